@@ -1,0 +1,5 @@
+using ManicTime.Server.Plugins.GoogleCalendar.Settings;
+
+namespace ManicTime.Server.Plugins.GoogleCalendar.Authentication;
+
+public record AuthenticationSession(Configuration Configuration, bool IsTest);

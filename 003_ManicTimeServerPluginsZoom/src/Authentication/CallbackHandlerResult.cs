@@ -1,0 +1,6 @@
+namespace ManicTime.Server.Plugins.Zoom.Authentication;
+
+public record CallbackHandlerResult(
+    AuthenticationSession Session,
+    AuthenticationTokens Tokens,
+    string ErrorMessage);

@@ -1,0 +1,3 @@
+namespace ManicTime.Server.Plugins.Zoom.Authentication;
+
+public record Credentials(string AccessToken, string RefreshToken);

@@ -1,0 +1,28 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace ManicTime.Server.Plugins.Zoom.Settings;
+
+public class GarbageCollector
+{
+    private readonly GlobalAppSettings _appSettings;
+
+    public GarbageCollector(GlobalAppSettings appSettings)
+    {
+        _appSettings = appSettings;
+    }
+
+    public async Task DeletePluginDataAsync(IReadOnlyList<SettingsScope> readOnlyList)
+    {
+        var updater = await _appSettings.GetUpdaterAsync(readOnlyList.ToArray()).ConfigureAwait(false);
+
+        try
+        {
+            updater.DeleteZoom();
+            await updater.CommitAsync().ConfigureAwait(false);
+        }
+        finally
+        {
+            updater?.Dispose();
+        }
+    }
+}

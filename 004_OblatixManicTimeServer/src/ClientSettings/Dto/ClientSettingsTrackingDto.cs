@@ -1,0 +1,20 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto
+{
+    public class ClientSettingsTrackingDto
+    {
+        public bool? TrackWindowTitles { get; set; }
+        public ClientSettingsTrackingTrackingListDto TrackingLists { get; set; }
+        public ClientSettingsTrackingScheduleDto Schedule { get; set; }
+        public bool? AllowOffTheRecord { get; set; }
+        public bool? TrackPrivateBrowsing { get; set; }
+        public int? AwayWhenInactiveFor { get; set; }
+        public bool? TrackAwayWithIdleTime { get; set; }
+        public bool? TreatSoundAsActive { get; set; }
+        public int? MinActivityDuration { get; set; }
+        public bool? TrackFavicons { get; set; }
+
+        public ClientSettingsTrackingScreenshotsDto Screenshots { get; set; }
+        public bool? ShowOvernightInactivity { get; set; }
+        public bool? ShowAwayViewAlwaysAfterUnlock { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto
+{
+    public class ClientSettingsTrackingScheduleDto
+    {
+        public ClientSettingsTrackingScheduleDayDto[] Days;
+    }
+}

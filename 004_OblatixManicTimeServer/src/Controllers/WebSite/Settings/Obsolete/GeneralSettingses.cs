@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete
+{
+    public class GeneralSettingses
+    {
+        public bool? AllowEdit { get; set; }
+
+        public bool? AllowExit { get; set; }
+    }
+}

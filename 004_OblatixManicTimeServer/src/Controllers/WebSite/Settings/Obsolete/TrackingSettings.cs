@@ -1,0 +1,17 @@
+using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete
+{
+    public class TrackingSettings
+    {
+        public TrackingListsDto TrackingLists { get; set; }
+
+        public TrackingScheduleDto Schedule { get; set; }
+
+        public bool? AllowOffTheRecord { get; set; }
+
+        public bool? TrackPrivateBrowsing { get; set; }
+
+        public int? AwayWhenInactiveFor { get; set; }
+    }
+}

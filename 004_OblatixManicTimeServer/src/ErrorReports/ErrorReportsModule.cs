@@ -1,0 +1,12 @@
+using Autofac;
+
+namespace Oblatix.ManicTime.Server.ErrorReports
+{
+    public class ErrorReportsModule : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterType<ErrorReportService>().As<IErrorReportService>().SingleInstance();
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Handlers.WebSite;
+
+public class WorkFreeDaysViewModel
+{
+    public string? WorkFreeDays { get; set; }
+}

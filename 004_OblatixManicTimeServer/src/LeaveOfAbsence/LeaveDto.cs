@@ -1,0 +1,53 @@
+using System;
+using System.Globalization;
+using Oblatix.ManicTime.Shared;
+
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence
+{
+	public class LeaveDto
+	{
+		public int Id { get; set; }
+
+		public int UserId { get; set; }
+
+		public int LeaveTypeId { get; set; }
+
+		public string? From { get; set; }
+
+		public string? To { get; set; }
+
+		/// <summary>
+		/// Timestamp for leave. 
+		/// Optional for input, but should always be present when doing queries so the client can store this for later use when saving.
+		/// </summary>
+		public string? Timestamp { get; set; }
+
+		public DateTime UpdatedUtcTime { get; set; }
+
+		public Leave CreateLeave()
+		{
+			return new Leave(
+				Id,
+				UserId,
+				LeaveTypeId,
+				DateOnly.ParseExact(From!, "yyyy-MM-dd", CultureInfo.InvariantCulture),
+				DateOnly.ParseExact(To!, "yyyy-MM-dd", CultureInfo.InvariantCulture),
+				RandomSequence.Parse(Timestamp),
+				UpdatedUtcTime);
+		}
+
+		public static LeaveDto Create(Leave leave)
+		{
+			return new LeaveDto
+			{
+				Id = leave.Id,
+				UserId = leave.UserId,
+				LeaveTypeId= leave.LeaveTypeId,
+				From = leave.From.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+				To = leave.To.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+				Timestamp = leave.Timestamp?.Format(),
+				UpdatedUtcTime= leave.UpdatedUtcTime
+			};
+		}
+	}
+}

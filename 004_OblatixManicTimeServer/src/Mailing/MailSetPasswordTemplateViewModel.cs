@@ -1,0 +1,13 @@
+namespace Oblatix.ManicTime.Server.Mailing
+{
+    public class MailSetPasswordTemplateViewModel : IMailTemplateViewModel
+    {
+        public string TemplateName { get; } = "MailSetPasswordTemplate";
+
+        public string Subject { get; set; }
+
+        public string SetPasswordUrl { get; set; }
+
+        public int SetPasswordType { get; set; }
+    }
+}

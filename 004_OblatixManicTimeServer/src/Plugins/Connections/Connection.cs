@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Plugins.Connections;
+
+public record Connection(string Name, string Description, ConnectionAction[] Actions);

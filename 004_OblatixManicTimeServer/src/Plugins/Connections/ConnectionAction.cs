@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Plugins.Connections;
+
+public record ConnectionAction(string Name, string Url, ConnectionActionType Type, string Warning = null);

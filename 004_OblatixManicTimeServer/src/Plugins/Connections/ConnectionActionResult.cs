@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Plugins.Connections;
+
+public record ConnectionActionResult(ConnectionActionType Type, string Url);

@@ -1,0 +1,16 @@
+using Autofac;
+using Oblatix.ManicTime.Server.Plugins.Connections;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
+
+namespace Oblatix.ManicTime.Server.Plugins;
+
+public class PluginsModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        builder.RegisterType<PluginStaticFileRootProvider>().SingleInstance();
+        builder.RegisterType<PluginFileProvider>().SingleInstance();
+        builder.RegisterType<PluginActionDescriptorChangeProvider>().AsSelf().As<IActionDescriptorChangeProvider>().SingleInstance();
+        builder.RegisterType<ConnectionRegistry>().SingleInstance();
+    }
+}

@@ -1,0 +1,13 @@
+namespace Oblatix.ManicTime.Server.Settings
+{
+	public class ServerSettingsChanged
+	{
+		public ServerSettings ServerSettings { get; }
+
+		public ServerSettingsChanged(ServerSettings serverSettings)
+		{
+			ServerSettings = serverSettings;
+		}
+
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Oblatix.ManicTime.Server.Settings
+{
+	public static class WorkTimeSettingsExtensions
+	{
+
+		public static int StartTimeSpanToSecondsWithDayStartShift(this TimeSpan start, int dayStartShift)
+			{
+			return Convert.ToInt32(TimeShiftHelper.AsShiftedStartTime(start, dayStartShift).TotalSeconds);
+			}
+		public static int EndTimeSpanToSecondsWithDayStartShift(this TimeSpan end, int dayStartShift)
+			{
+			return Convert.ToInt32(TimeShiftHelper.AsShiftedEndTime(end, dayStartShift).TotalSeconds);
+			}
+		public static int ExpectedWorkHoursToSeconds(this double workHours)
+			{
+			return Convert.ToInt32(TimeSpan.FromHours(workHours).TotalSeconds);
+			}
+	}
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.TagCombinationLists
+{
+    public class TagCombinationListFileUpdateCheckComplete
+    {
+    }
+}

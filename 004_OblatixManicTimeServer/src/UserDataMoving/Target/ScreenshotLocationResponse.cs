@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.UserDataMoving.Target
+{
+    public class ScreenshotLocationResponse
+    {
+        public string Location { get; set; }
+    }
+}

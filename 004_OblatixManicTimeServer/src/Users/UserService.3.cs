@@ -1,0 +1,97 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.Logging;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+    public async Task<ServerUser> CreateUserAsync(IUserSource user, CancellationToken cancellationToken = default)
+    {
+        using var _ = Profiler.Task("UserService.CreateUserAsync", null);
+
+        var manicTimeUser = (ManicTimeUser)user;
+
+        if (string.IsNullOrEmpty(manicTimeUser.LockSecret)
+            || string.IsNullOrEmpty(manicTimeUser.Username)
+            || !manicTimeUser.ValidateEmail())
+        {
+            throw new ArgumentException("CreateUser arguments are invalid or missing.");
+        }
+
+        var lockSecret = manicTimeUser.LockSecret.ToSha256();
+        var newUser = ServerUser.CreateNew(
+            "ManicTime",
+            manicTimeUser.UserKey,
+            manicTimeUser.Username,
+            manicTimeUser.DisplayName,
+            null,
+            null,
+            null,
+            lockSecret,
+            1,
+            null);
+
+        return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken = default)
+    {
+        using var _ = Profiler.Task("UserService.ChangeUserEmailAsync", null);
+
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
+        var user = users.SingleOrDefault();
+
+        if (user is null)
+        {
+            throw new NotFoundException($"User with id {userId} could not be found.");
+        }
+
+        if (user.UserType != "ManicTime")
+        {
+            throw new UserNotFoundException();
+        }
+
+        await _userDatabase.SaveAsync(
+            user
+                .Update(email, user.Name, email)
+                .ResetPasswordHard(user.Password, _tokenGenerator.Generate().ToSha256(), _tokenGenerator.Generate().ToSha256()),
+            CancellationToken.None);
+
+        _logger.LogInformation("User updated: {UserId},{UserKey},{Username}", user.UserId, user.UserKey, user.Username);
+    }
+
+    public async Task<ServerUser?> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken = default)
+    {
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey(serverUser.UserType, serverUser.UserKey), cancellationToken).ConfigureAwait(false);
+        var user = users.SingleOrDefault();
+
+        if (user is null) return null;
+
+        var deactivatedUser = user.Deactivate();
+
+        return await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task Delete(int userId, CancellationToken cancellationToken = default)
+    {
+        using var _ = Profiler.Task("UserService.Delete", null);
+
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
+
+        var user = users.SingleOrDefault();
+
+        if (user is null || user.Deleted)
+        {
+            return;
+        }
+
+        await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
+
+        await RemoveAllUserReferencesAsync(userId, cancellationToken).ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,14 @@
+using System.Security.Principal;
+using Autofac;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+    public class UserSettingsModule : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        }
+    }
+}
