@@ -378,12 +378,12 @@ public static class GlobalAppSettingsExtensions
         updater.Update("general.minRepublishTime", value);
     }
 
-    public static ClientSettings GetClientSettings(this IGlobalAppSettingsSnapshot snapshot)
+    public static ClientSettings.ClientSettings GetClientSettings(this IGlobalAppSettingsSnapshot snapshot)
     {
-        return snapshot.Get<ClientSettings>("clientSettings");
+        return snapshot.Get<ClientSettings.ClientSettings>("clientSettings");
     }
 
-    public static void SetClientSettings(this IGlobalAppSettingsUpdater updater, ClientSettings value)
+    public static void SetClientSettings(this IGlobalAppSettingsUpdater updater, ClientSettings.ClientSettings value)
     {
         updater.Update("clientSettings", value);
     }

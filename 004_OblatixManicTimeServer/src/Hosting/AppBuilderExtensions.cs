@@ -6,6 +6,7 @@ using Oblatix.ManicTime.Shared.Logging;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.HttpOverrides;
+using IPNetwork = Microsoft.AspNetCore.HttpOverrides.IPNetwork;
 
 namespace Oblatix.ManicTime.Server.Hosting
 {

@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;

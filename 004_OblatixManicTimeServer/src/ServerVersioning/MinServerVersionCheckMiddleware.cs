@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Logging;
 using System;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.SystemInformation;

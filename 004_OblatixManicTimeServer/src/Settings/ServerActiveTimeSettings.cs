@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Developer;
 
 namespace Oblatix.ManicTime.Server.Settings
 {

@@ -4,18 +4,13 @@ using System.Globalization;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.RequestThrottling;
-using Oblatix.ManicTime.Server.Security.Permissions;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Cache;
-using Oblatix.ManicTime.Shared.DocumentDb;
-using Oblatix.ManicTime.Shared.DynamicAutoMapper;
 using Oblatix.ManicTime.Shared.Json;
 using Oblatix.ManicTime.Shared.SystemInformation;
 using Oblatix.ManicTime.Shared.UserSettings.Dto;
 using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
-using Oblatix.ManicTime.Shared.Users;
 using Newtonsoft.Json;
 
 
@@ -65,27 +60,32 @@ namespace Oblatix.ManicTime.Server.Settings
 
 				.Update("web.throttling", new Throttling(
 					enabled: true,
-					excludeMaxRequestsPerWindowLimit: 300,
-					excludeDurationWindowLimit: 600,
+					minRetryAfter: null,
+					maxRetryAfter: null,
+					defaultRules: null,
 					rules: new[]
 						{
 						new ThrottlingRule(
 							enabled: true,
 							filters: new[]
 								{
-								new ThrottlingRuleFilter(httpMethod: "POST", urlPath: "/api/timelines/*/changes"),
-								new ThrottlingRuleFilter(httpMethod: "POST", urlPath: "/api/timelines/*/activityUpdates"),
+								new ThrottlingRuleFilter(type: null, method: "POST", path: "/api/timelines/*/changes"),
+								new ThrottlingRuleFilter(type: null, method: "POST", path: "/api/timelines/*/activityUpdates"),
 								},
-							maxConcurrentRequests: 1,
-							maxWaitingRequestsOnLimit: 1000),
+							maxConcurrency: 1,
+							maxConcurrencyPerUser: null,
+							maxConcurrencyPerIp: null,
+							maxQueueLength: 1000),
 						new ThrottlingRule(
 							enabled: true,
 							filters: new[]
 								{
-								new ThrottlingRuleFilter(httpMethod: "POST", urlPath: "/api/screenshots/*"),
+								new ThrottlingRuleFilter(type: null, method: "POST", path: "/api/screenshots/*"),
 								},
-							maxConcurrentRequests: 1,
-							maxWaitingRequestsOnLimit: 1000),
+							maxConcurrency: 1,
+							maxConcurrencyPerUser: null,
+							maxConcurrencyPerIp: null,
+							maxQueueLength: 1000),
 						new ThrottlingRule(
 							true, null, null, null, null,
 							10000)

@@ -12,6 +12,7 @@ using Microsoft.Win32;
 
 using Oblatix.ManicTime.Shared.AppSettings;
 using Server.Shell;
+using TimeoutException = System.ServiceProcess.TimeoutException;
 
 namespace Oblatix.ManicTime.Server.Host.WindowsService
 {

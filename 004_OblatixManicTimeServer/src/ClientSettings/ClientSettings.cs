@@ -1,0 +1,35 @@
+using Newtonsoft.Json;
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+namespace Oblatix.ManicTime.Server.ClientSettings
+{
+    /// <summary>
+    /// The settings that the server hands to the desktop clients: the global ones (JSON of <see cref="ClientSettingsDto"/>)
+    /// that an administrator set, the defaults, and the profiles that apply to some users.
+    /// </summary>
+    public record ClientSettings
+    {
+        public ClientSettings(string settings, bool hasModified, string defaultSettingsJson, ClientSettingsProfile[] staticProfiles)
+        {
+            Global = settings;
+            HasModified = hasModified;
+            DefaultSettingsJson = defaultSettingsJson;
+            StaticProfiles = staticProfiles;
+        }
+
+        [JsonConstructor]
+        private ClientSettings()
+        {
+        }
+
+        public string Global { get; init; }
+        public bool HasModified { get; init; }
+        public string DefaultSettingsJson { get; init; }
+        public ClientSettingsProfile[] StaticProfiles { get; init; }
+
+        public ClientSettingsDto DeserializeGlobal() => JsonConvert.DeserializeObject<ClientSettingsDto>(Global ?? DefaultSettingsJson ?? "{}") ?? new ClientSettingsDto();
+    }
+
+    /// <summary>Settings for the users and teams named (everyone when both are null).</summary>
+    public record ClientSettingsProfile(string Name, int[] UserIds, int[] TeamIds, string SettingsJson, bool HasModified);
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.RequestThrottling
+{
+    public enum HttpRequestType
+    {
+        Other,
+        Api,
+        Js,
+    }
+}

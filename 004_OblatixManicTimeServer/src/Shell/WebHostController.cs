@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Autofac;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.SystemInformation;
+
+namespace Server.Shell;
+
+/// <summary>
+/// Starts the server: builds the container, runs the startup services one after the other, then the web host.
+/// A command such as addadmin or initdb ends after the startup services.
+/// </summary>
+public class WebHostController
+{
+    private readonly ServerStartupArguments _startupArguments;
+    private readonly GlobalAppSettings _appSettings;
+    private readonly List<IStartupService> _startedServices = new();
+    private IContainer _container;
+    private IWebHost _webHost;
+
+    public WebHostController(ServerStartupArguments startupArguments, GlobalAppSettings appSettings)
+    {
+        _startupArguments = startupArguments;
+        _appSettings = appSettings;
+    }
+
+    public string Url => _webHost?.Url;
+
+    /// <summary>False when the server could not start.</summary>
+    public bool Start()
+    {
+        SystemInfo.Current = new SystemInfo(MainAssembly.Current);
+        _appSettings.SetServerDefaults();
+        FileServer.Initialize(_appSettings);
+
+        var snapshot = _appSettings.GetSnapshotForGlobalScope();
+        var configuration = new WebHostConfiguration(
+            snapshot.Get<string>("web.protocol") ?? "http",
+            snapshot.Get<string>("web.hostName") ?? "+",
+            snapshot.Get<int?>("web.port") ?? 8080,
+            snapshot.Get<string>("web.virtualDir") ?? "");
+
+        _container = new AutofacConfigurator()
+            .WithAssembly(MainAssembly.Current)
+            .WithInstance(_startupArguments)
+            .WithInstance(_appSettings)
+            .WithInstance(configuration)
+            .Configure()
+            .GetInstance<IContainer>();
+
+        var endsAfterStartupServices = _startupArguments.AddAdmin || _startupArguments.InitDb;
+        foreach (var type in ShellModule.StartupServices)
+        {
+            var service = (IStartupService)_container.Resolve(type);
+            var result = service.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
+            if (result != StartupServiceStartResult.NotStarted)
+            {
+                _startedServices.Add(service);
+            }
+            if (result == StartupServiceStartResult.StartedImmediately)
+            {
+                endsAfterStartupServices = true;
+                break;
+            }
+        }
+
+        if (endsAfterStartupServices)
+        {
+            Stop();
+            return true;
+        }
+
+        _webHost = _container.Resolve<IWebHost>();
+        _webHost.Initialize<Startup>(Array.Empty<System.Reflection.Assembly>(), Array.Empty<string>());
+        return _webHost.Start();
+    }
+
+    public void Stop()
+    {
+        _startedServices.Reverse();
+        _startedServices.ForEach(a => a.StopAsync(CancellationToken.None).GetAwaiter().GetResult());
+        _startedServices.Clear();
+
+        // The web host disposes the container when it stops.
+        if (_webHost != null)
+        {
+            _webHost.Stop();
+            _webHost = null;
+        }
+        else
+        {
+            _container?.Dispose();
+        }
+        _container = null;
+    }
+}

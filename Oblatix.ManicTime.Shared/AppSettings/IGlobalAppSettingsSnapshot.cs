@@ -1,0 +1,24 @@
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+public interface IGlobalAppSettingsSnapshot
+{
+	/// <summary>The value under the key as a JSON token, or null.</summary>
+	object Get(string key);
+
+	T Get<T>(string key);
+
+	/// <summary>False when a read-only source (settings file, environment) sets the key.</summary>
+	bool CanUpdate(string key);
+}
+
+public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDisposable
+{
+	void Update(string key, object value);
+
+	void Delete(string key);
+
+	/// <summary>Sets every value of the JSON object.</summary>
+	void Merge(string json);
+
+	Task CommitAsync(CancellationToken cancellationToken = default);
+}

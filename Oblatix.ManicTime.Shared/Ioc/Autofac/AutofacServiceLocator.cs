@@ -1,0 +1,17 @@
+using Autofac;
+
+namespace Oblatix.ManicTime.Shared.Ioc.Autofac;
+
+public class AutofacServiceLocator : IServiceLocator
+{
+	private readonly IComponentContext _context;
+
+	public AutofacServiceLocator(IComponentContext context)
+	{
+		_context = context;
+	}
+
+	public T GetInstance<T>() => _context.Resolve<T>();
+
+	public object GetInstance(Type serviceType) => _context.Resolve(serviceType);
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Ioc;
+
+public interface IServiceLocator
+{
+	T GetInstance<T>();
+
+	object GetInstance(Type serviceType);
+}

@@ -1,0 +1,28 @@
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Oblatix.ManicTime.Shared.Logging;
+
+/// <summary>
+/// The application's log for code that has no <see cref="ILogger"/> of its own. It writes through the
+/// web host's logger factory once the host has set it.
+/// </summary>
+public static class ApplicationLog
+{
+	private static ILogger _logger = NullLogger.Instance;
+
+	public static void SetLogger(ILoggerFactory loggerFactory)
+	{
+		_logger = loggerFactory?.CreateLogger("ManicTime") ?? NullLogger.Instance;
+	}
+
+	public static void WriteInfo(string message) => _logger.LogInformation(message);
+
+	public static void WriteWarning(string message) => _logger.LogWarning(message);
+
+	public static void WriteError(string message) => _logger.LogError(message);
+
+	public static void WriteError(Exception exception) => _logger.LogError(exception, exception.Message);
+
+	public static void WriteError(Exception exception, string message) => _logger.LogError(exception, message);
+}
