@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.SystemInformation;
@@ -21,6 +23,36 @@ public class SystemEnvironment : Dictionary<string, string>
 		DeviceDisplayName = environment.DeviceName,
 		DeviceSystemName = Environment.MachineName,
 	};
+
+	/// <summary>
+	/// The environment that a v2 client sends in its body (a JSON object, or an ExpandoObject), by the same names;
+	/// its "databaseId" is the environment id.
+	/// </summary>
+	public static SystemEnvironment CreateFromLegacy(object legacyEnvironment)
+	{
+		var values = legacyEnvironment switch
+		{
+			null => Enumerable.Empty<KeyValuePair<string, object>>(),
+			JObject json => json.Properties().Select(a => KeyValuePair.Create(a.Name, (object)(a.Value as JValue)?.Value)),
+			IDictionary<string, object> dictionary => dictionary,
+			_ => throw new ArgumentException("Unknown client environment: " + legacyEnvironment.GetType().Name),
+		};
+
+		var environment = new SystemEnvironment();
+		foreach (var (name, value) in values.Where(a => a.Value != null))
+		{
+			environment[name] = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+		}
+
+		if (environment.EnvironmentId == null && environment.TryGetValue("databaseId", out var databaseId))
+		{
+			environment.EnvironmentId = databaseId;
+		}
+
+		return environment;
+	}
+
+	public string ToJson() => JsonConvert.SerializeObject(this);
 
 	public string EnvironmentId
 	{

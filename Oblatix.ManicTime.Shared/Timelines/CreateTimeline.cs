@@ -1,0 +1,67 @@
+using Oblatix.ManicTime.Shared.SystemInformation;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
+
+namespace Oblatix.ManicTime.Shared.Timelines;
+
+/// <summary>What <see cref="ITimelineService.CreateTimelineAsync"/> creates.</summary>
+public sealed record CreateTimeline
+{
+	public string TimelineKey { get; init; }
+	public string SingleInstanceKey { get; init; }
+	public int OwnerId { get; init; }
+	public string Name { get; init; }
+	public ChangeLogSchema Schema { get; init; }
+	public TimelineProperty[] Properties { get; init; }
+	public TimelineSource Source { get; init; }
+	public TimelineUpdateProtocol UpdateProtocol { get; init; }
+	public SystemEnvironment HomeEnvironment { get; init; }
+	public SystemEnvironment CreatedFromEnvironment { get; init; }
+	public DeviceUpdateState DeviceUpdateState { get; init; }
+
+	/// <summary>The first changes, numbered from 1.</summary>
+	public Change[] Changes { get; init; } = Array.Empty<Change>();
+
+	/// <summary>The client's ids (source ids) of the entities that <see cref="Changes"/> write, by change sequence.</summary>
+	public Dictionary<int, string> SourceIdMap { get; init; }
+
+	/// <summary>A timeline that a v2 client publishes and fills by uploading activities (<see cref="TimelineUpdateProtocol.V1"/>).</summary>
+	public static CreateTimeline MasterWithActivitiesUpdateProtocol(string timelineKey, int ownerId, string name, ChangeLogSchema schema,
+		Change[] changes, DeviceUpdateState deviceUpdateState, Dictionary<int, string> sourceIdMap, TimelineProperty[] timelineProperties,
+		SystemEnvironment homeEnvironment) => new()
+	{
+		TimelineKey = timelineKey,
+		OwnerId = ownerId,
+		Name = name,
+		Schema = schema,
+		Changes = changes,
+		DeviceUpdateState = deviceUpdateState,
+		SourceIdMap = sourceIdMap,
+		Properties = timelineProperties,
+		UpdateProtocol = TimelineUpdateProtocol.V1,
+		HomeEnvironment = homeEnvironment,
+		CreatedFromEnvironment = homeEnvironment,
+	};
+
+	/// <summary>A timeline whose changes the server writes.</summary>
+	public static CreateTimeline ServerMaster(string timelineKey, string singleInstanceKey, SystemEnvironment homeEnvironment, int ownerId,
+		string name, ChangeLogSchema schema, TimelineProperty[] timelineProperties, SystemEnvironment createdFromEnvironment) => new()
+	{
+		TimelineKey = timelineKey,
+		SingleInstanceKey = singleInstanceKey,
+		HomeEnvironment = homeEnvironment,
+		OwnerId = ownerId,
+		Name = name,
+		Schema = schema,
+		Properties = timelineProperties,
+		UpdateProtocol = TimelineUpdateProtocol.V2,
+		CreatedFromEnvironment = createdFromEnvironment,
+	};
+
+	/// <summary>A timeline filled from outside the clients: by a server process, or read from an outside source when one is given.</summary>
+	public static CreateTimeline External(string timelineKey, string singleInstanceKey, SystemEnvironment homeEnvironment, int ownerId,
+		string name, ChangeLogSchema changeLogSchemaGroup, TimelineProperty[] timelineProperties, SystemEnvironment createdOnSystemEnvironment,
+		TimelineSource source) =>
+		ServerMaster(timelineKey, singleInstanceKey, homeEnvironment, ownerId, name, changeLogSchemaGroup, timelineProperties, createdOnSystemEnvironment)
+			with { Source = source };
+}
