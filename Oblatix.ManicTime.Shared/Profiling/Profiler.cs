@@ -17,9 +17,9 @@ public static class Profiler
 
 	public static IDisposable Task(string name, string details = null) => Start(name, details, _current.Value);
 
-	public static void Info(string name, string value) => _current.Value?.Lines.Add($"{name}: {value}");
+	public static void Info(string name, string value) => _current.Value?.Add($"{name}: {value}");
 
-	public static void Error(Exception exception, string message) => _current.Value?.Lines.Add($"{message}: {exception.Message}");
+	public static void Error(Exception exception, string message) => _current.Value?.Add($"{message}: {exception.Message}");
 
 	private static IDisposable Start(string name, string details, ProfilerTask parent)
 	{
@@ -43,14 +43,19 @@ public static class Profiler
 
 		public List<string> Lines { get; }
 
+		public void Add(string line)
+		{
+			lock (Lines)
+			{
+				Lines.Add(line);
+			}
+		}
+
 		public void Dispose()
 		{
 			_stopwatch.Stop();
 			_current.Value = _parent;
-			lock (Lines)
-			{
-				Lines.Add($"{_name}: {_stopwatch.ElapsedMilliseconds} ms");
-			}
+			Add($"{_name}: {_stopwatch.ElapsedMilliseconds} ms");
 			if (_parent == null && _stopwatch.Elapsed > SlowTaskThreshold)
 			{
 				ApplicationLog.WriteWarning("Slow task " + string.Join("; ", Lines));
