@@ -18,6 +18,8 @@ public static class ApplicationLog
 
 	public static void WriteInfo(string message) => _logger.LogInformation(message);
 
+	public static void WriteInfo(string format, params object[] args) => _logger.LogInformation(string.Format(format, args));
+
 	public static void WriteWarning(string message) => _logger.LogWarning(message);
 
 	public static void WriteError(string message) => _logger.LogError(message);

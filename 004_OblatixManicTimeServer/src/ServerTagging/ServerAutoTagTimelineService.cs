@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.SystemInformation;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
@@ -33,7 +32,7 @@ public class ServerAutoTagTimelineService
 
 	#region Methods
 
-	public Task<Timeline> CreateServerAutoTagTimelineAsync(ServerUser user, SystemEnvironment createdFromEnvironment, TimelineProperty[] timelineProperties, CancellationToken cancellationToken)
+	public Task<Timeline> CreateServerAutoTagTimelineAsync(ServerUser user, SystemEnvironment createdFromEnvironment, TimelineProperty[] timelineProperties, CancellationToken cancellationToken = default)
 		{
 		return CreateServerAutoTagTimelineAsync(Guid.NewGuid().ToString(), user, createdFromEnvironment, timelineProperties, cancellationToken);
 		}

@@ -7,7 +7,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
-using Oblatix.ManicTime.Shared.Timelines.Events.Tags;
+using Oblatix.ManicTime.Shared.SystemInformation;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.ServerTagging
@@ -97,7 +97,7 @@ namespace Oblatix.ManicTime.Server.ServerTagging
         /// <summary>
         /// Creates the server tag timeline for the user.
         /// </summary>
-        public Task<Timeline> CreateServerTagTimelineAsync(ServerUser user, SystemEnvironment createdFromEnvironment, TimelineProperty[] timelineProperties, CancellationToken cancellationToken)
+        public Task<Timeline> CreateServerTagTimelineAsync(ServerUser user, SystemEnvironment createdFromEnvironment, TimelineProperty[] timelineProperties, CancellationToken cancellationToken = default)
         {
             var timelineKey = Guid.NewGuid().ToString();
             return CreateServerTagTimelineAsync(timelineKey, user, createdFromEnvironment, timelineProperties, cancellationToken);

@@ -8,7 +8,6 @@ using Oblatix.ManicTime.Shared.SystemInformation;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
-using Oblatix.ManicTime.Shared.Timelines.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;

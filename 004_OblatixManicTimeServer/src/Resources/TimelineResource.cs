@@ -1,0 +1,143 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.LegacyTimelines;
+using Oblatix.ManicTime.Server.Links;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Resources
+{
+    /// <summary>A timeline in the v2 API: what a client publishes (key, name, type, update state, environment) and what the server answers.</summary>
+    public class TimelineResource
+    {
+        /// <summary>The id in the v2 addresses: the legacy id, else the key.</summary>
+        public string TimelineId { get; set; }
+
+        public string TimelineKey { get; set; }
+
+        public string Name { get; set; }
+
+        public TimelineTypeResource TimelineType { get; set; }
+
+        public OwnerResource Owner { get; set; }
+
+        /// <summary>From a client: its environment ("environmentId" or "databaseId", "deviceDisplayName", ...); from the server: the timeline's device.</summary>
+        public dynamic ClientEnvironment { get; set; }
+
+        public string DeviceDisplayName { get; set; }
+
+        public UpdateStateResource UpdateState { get; set; }
+
+        public Link[] Links { get; set; }
+
+        public static TimelineResource Create(IUris uris, int currentUserId, ServerUser owner, Timeline timeline, TimelineEnvironment environment,
+            bool isUpdating, string legacyTimelineId)
+        {
+            var timelineId = legacyTimelineId ?? timeline.TimelineKey;
+            var links = new[] { new Link("self", uris.Timeline(timelineId)), new Link("manictime/activities", uris.Activities(timelineId)) };
+            if (currentUserId == timeline.OwnerId)
+            {
+                links = links.Append(new Link("manictime/activityupdates", uris.ActivityUpdates(timelineId))).ToArray();
+            }
+
+            return new TimelineResource
+            {
+                TimelineId = timelineId,
+                TimelineKey = timeline.TimelineKey,
+                Name = timeline.Name,
+                TimelineType = TimelineTypeResource.Create(timeline),
+                Owner = OwnerResource.Create(owner),
+                ClientEnvironment = environment?.Environment,
+                DeviceDisplayName = timeline.GetDeviceDisplayName(environment),
+                UpdateState = UpdateStateResource.Create(timeline, isUpdating, legacyTimelineId),
+                Links = links,
+            };
+        }
+    }
+
+    public class TimelinesResource
+    {
+        public TimelineResource[] Timelines { get; set; }
+
+        public Link[] Links { get; set; }
+
+        public static async Task<TimelinesResource> CreateAsync(IUris uris, int currentUserId, Timeline[] timelines, TimelineEnvironment[] environments,
+            Func<int, ServerUser> getUser, Func<string, bool> isLocked, Func<string, CancellationToken, Task<string>> getLegacyTimelineId,
+            CancellationToken cancellationToken)
+        {
+            var environmentsById = environments.ToDictionary(a => a.Environment.EnvironmentId);
+            var resources = new TimelineResource[timelines.Length];
+            for (var i = 0; i < timelines.Length; i++)
+            {
+                var timeline = timelines[i];
+                resources[i] = TimelineResource.Create(uris, currentUserId, getUser(timeline.OwnerId), timeline,
+                    timeline.EnvironmentId == null ? null : environmentsById.GetValueOrDefault(timeline.EnvironmentId),
+                    isLocked(timeline.TimelineKey), await getLegacyTimelineId(timeline.PublishKey, cancellationToken));
+            }
+
+            return new TimelinesResource { Timelines = resources, Links = new[] { new Link("self", uris.Timelines()) } };
+        }
+    }
+
+    /// <summary>A v2 timeline type: a ManicTime type ("ManicTime/Applications") or a generic one and the type of its content.</summary>
+    public class TimelineTypeResource
+    {
+        public string TypeName { get; set; }
+
+        public string GenericTypeName { get; set; }
+
+        public static TimelineTypeResource Create(Timeline timeline)
+        {
+            var type = timeline.Schema.Type;
+            var (typeName, genericTypeName) = LegacyTimelineTypeSchemaMap.GetTimelineTypeAndGenericType(type.Name, type.BaseType?.Name ?? type.Name);
+            return new TimelineTypeResource { TypeName = typeName, GenericTypeName = genericTypeName };
+        }
+    }
+
+    public class OwnerResource
+    {
+        public int UserId { get; set; }
+
+        public string Username { get; set; }
+
+        public string DisplayName { get; set; }
+
+        public static OwnerResource Create(ServerUser user) =>
+            user == null ? null : new OwnerResource { UserId = user.UserId, Username = user.Username, DisplayName = user.DisplayName };
+    }
+
+    /// <summary>Where a timeline's uploads stand. A client sends the key and data of its first upload when it publishes.</summary>
+    public class UpdateStateResource
+    {
+        public string TimelineId { get; set; }
+
+        /// <summary>The key that the next upload must name as its current one.</summary>
+        public string UpdateKey { get; set; }
+
+        public string UpdateData { get; set; }
+
+        /// <summary>An upload is being processed.</summary>
+        public bool IsUpdating { get; set; }
+
+        /// <summary>The id of the timeline's last change.</summary>
+        public string LastChangeId { get; set; }
+
+        public static UpdateStateResource Create(Timeline timeline, bool isUpdating, string legacyTimelineId) => new()
+        {
+            TimelineId = legacyTimelineId ?? timeline.TimelineKey,
+            UpdateKey = timeline.DeviceUpdateState?.UpdateKey,
+            UpdateData = timeline.DeviceUpdateState?.UpdateData,
+            IsUpdating = isUpdating,
+            LastChangeId = timeline.GetLastChangeId()?.Format(),
+        };
+    }
+
+    /// <summary>PATCH of a v2 timeline: an empty name gives the device back its own name.</summary>
+    public class UpdateTimelineResource
+    {
+        public string UpdateDeviceDisplayName { get; set; }
+    }
+}
