@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Reactive.Subjects;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Json;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
@@ -15,11 +16,23 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 	private readonly List<MemorySettingsSource> _readOnlySources = new();
 	private readonly SemaphoreSlim _updateLock = new(1, 1);
 	private readonly Subject<IGlobalAppSettingsSnapshot> _changes = new();
+	private IGlobalAppSettingsStorage _storage;
 
 	public DynamicSettings Defaults { get; set; } = new();
 
 	/// <summary>Gives the scopes of the current request or task; without it every snapshot is global.</summary>
 	public ISettingsScopesAccessor ScopesAccessor { get; set; }
+
+	/// <summary>Keeps the stored values of each scope; without it they live in memory only.</summary>
+	public IGlobalAppSettingsStorage Storage
+	{
+		get => _storage;
+		set
+		{
+			_storage = value;
+			_stored.Clear();
+		}
+	}
 
 	public void AddReadOnlySource(MemorySettingsSource source)
 	{
@@ -29,9 +42,15 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 		}
 	}
 
+	/// <summary><paramref name="ignoreCache"/> reads the stored values of the scopes again.</summary>
 	public IGlobalAppSettingsSnapshot GetSnapshot(SettingsScope[] scopes = null, bool ignoreCache = false)
 	{
-		return new Snapshot(this, Compose(scopes ?? ScopesAccessor?.Scopes, null, null));
+		scopes ??= ScopesAccessor?.Scopes;
+		if (ignoreCache)
+		{
+			new[] { SettingsScope.Global }.Concat(scopes ?? Array.Empty<SettingsScope>()).Each(a => _stored.TryRemove(a, out _));
+		}
+		return new Snapshot(this, Compose(scopes, null, null));
 	}
 
 	public IGlobalAppSettingsSnapshot GetSnapshot(SettingsScope scope) => GetSnapshot(new[] { scope });
@@ -53,13 +72,27 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 	public async Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, SettingsScope updateScope = null, CancellationToken cancellationToken = default)
 	{
 		scopes = scopes is { Length: > 0 } ? scopes : new[] { SettingsScope.Global };
+		updateScope ??= scopes[^1];
 		await _updateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-		return new Updater(this, scopes, updateScope ?? scopes[^1]);
+		try
+		{
+			// The updater changes the values as they are stored now.
+			_stored[updateScope] = await LoadAsync(updateScope, cancellationToken).ConfigureAwait(false);
+			return new Updater(this, scopes, updateScope);
+		}
+		catch
+		{
+			_updateLock.Release();
+			throw;
+		}
 	}
 
 	public IDisposable Subscribe(IObserver<IGlobalAppSettingsSnapshot> observer) => _changes.Subscribe(observer);
 
-	private DynamicSettings GetStored(SettingsScope scope) => _stored.GetValueOrDefault(scope) ?? new DynamicSettings();
+	private DynamicSettings GetStored(SettingsScope scope) => _stored.GetOrAdd(scope, a => LoadAsync(a, CancellationToken.None).GetAwaiter().GetResult());
+
+	private async Task<DynamicSettings> LoadAsync(SettingsScope scope, CancellationToken cancellationToken) =>
+		_storage == null ? _stored.GetValueOrDefault(scope) ?? new DynamicSettings() : new DynamicSettings(await _storage.LoadAsync(scope, cancellationToken).ConfigureAwait(false));
 
 	private DynamicSettings Compose(SettingsScope[] scopes, SettingsScope changedScope, DynamicSettings changed)
 	{
@@ -125,11 +158,14 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 
 		public void Merge(string json) => _values = _values.Merge(new DynamicSettings(json));
 
-		public Task CommitAsync(CancellationToken cancellationToken = default)
+		public async Task CommitAsync(CancellationToken cancellationToken = default)
 		{
+			if (Owner._storage != null)
+			{
+				await Owner._storage.SaveAsync(_updateScope, _values.Serialize(), cancellationToken).ConfigureAwait(false);
+			}
 			Owner._stored[_updateScope] = _values;
 			Owner._changes.OnNext(Owner.GetSnapshotForGlobalScope());
-			return Task.CompletedTask;
 		}
 
 		public void Dispose()

@@ -1,9 +1,6 @@
 using System.Net;
-using System.Net.Sockets;
-using Oblatix.ManicTime.Server;
-using Oblatix.ManicTime.Shared;
+using Npgsql;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Server.Shell;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
@@ -13,38 +10,43 @@ public class StartTests
     [Fact]
     public async Task ServerStartsAndAnswersWithItsVersionHeaders()
     {
-        var port = FreePort();
-        var appSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(new DynamicSettings().Update("web.hostName", "127.0.0.1").Update("web.port", port)));
-        var controller = new WebHostController(new ServerStartupArguments(Array.Empty<string>(), null), appSettings);
+        using var server = new TestServer();
+        Assert.True(server.Run());
 
-        Assert.True(controller.Start());
-        try
-        {
-            using var client = new HttpClient();
-            var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/api");
-            request.Headers.Add("Accept", "application/vnd.manictime.v2+json");
-            var response = await client.SendAsync(request);
+        var request = new HttpRequestMessage(HttpMethod.Get, "api");
+        request.Headers.Add("Accept", "application/vnd.manictime.v2+json");
+        var response = await server.Client.SendAsync(request);
+        Assert.True(response.Headers.Contains("Server-Version"));
+        Assert.True(response.Headers.Contains("ManicTime-Env-EnvironmentId"));
 
-            Assert.True(response.Headers.Contains("Server-Version"));
-            Assert.True(response.Headers.Contains("ManicTime-Env-EnvironmentId"));
-
-            request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/");
-            request.Headers.Add("Min-Server-Version", "99.0");
-            Assert.Equal(HttpStatusCode.PreconditionFailed, (await client.SendAsync(request)).StatusCode);
-        }
-        finally
-        {
-            controller.Stop();
-        }
+        request = new HttpRequestMessage(HttpMethod.Get, "");
+        request.Headers.Add("Min-Server-Version", "99.0");
+        Assert.Equal(HttpStatusCode.PreconditionFailed, (await server.Client.SendAsync(request)).StatusCode);
     }
 
-    private static int FreePort()
+    [Fact]
+    public async Task InitDbCreatesTheDatabaseAndStoredSettingsOutliveARestart()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        using var server = new TestServer();
+        Assert.True(server.Run("initdb"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => server.Client.GetAsync(""));
+        await using (var connection = new NpgsqlConnection(server.Settings.GetToken("timeline.database.connectionString").ToString()))
+        {
+            await connection.OpenAsync();
+            Assert.Equal(1L, await new NpgsqlCommand("select count(*) from databaseregistry where name = 'Document'", connection).ExecuteScalarAsync());
+        }
+        Assert.True(server.Run("initdb"));
+
+        Assert.True(server.Run());
+        using (var updater = await server.AppSettings.GetUpdaterAsync(new SettingsScope("User", "7")))
+        {
+            updater.Update("display.language", "sl");
+            await updater.CommitAsync();
+        }
+        server.Stop();
+
+        Assert.True(server.Run());
+        Assert.Equal("sl", server.AppSettings.GetSnapshot(new[] { SettingsScope.Global, new SettingsScope("User", "7") }).Get<string>("display.language"));
+        Assert.Equal("en", server.AppSettings.GetSnapshotForGlobalScope().Get<string>("display.language"));
     }
 }

@@ -1,17 +1,22 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Reactive.Subjects;
 using Autofac;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Databases;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Shared.Storage.PostgreSql;
 
 namespace Server.Shell;
 
 /// <summary>
-/// What the start itself provides: the settings of each request or task, the events that services publish
+/// What the start itself provides: the storage, the settings of each request or task, the events that services publish
 /// (one subject a type, as IObserver and IObservable) and the startup services in their order.
 /// </summary>
-public class ShellModule : Module
+public class ShellModule : Autofac.Module
 {
     /// <summary>The startup services, in the order that they run.</summary>
     public static readonly Type[] StartupServices =
@@ -20,8 +25,18 @@ public class ShellModule : Module
         typeof(ApiConfigurationStartupService),
     };
 
+    /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>
+    public const string DatabaseProvider = "PostgreSql";
+
     protected override void Load(ContainerBuilder builder)
     {
+        foreach (var type in typeof(PostgreSqlDatabaseProvider).Assembly.GetTypes()
+                     .Where(a => a.GetCustomAttribute<DatabaseServiceProviderAttribute>()?.DatabaseProvider == DatabaseProvider))
+        {
+            ((IDatabaseServiceProvider)Activator.CreateInstance(type)!).RegisterServices(builder);
+        }
+        builder.RegisterType<GlobalAppSettingsDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>().InstancePerLifetimeScope();
         builder.RegisterGeneric(typeof(Subject<>)).As(typeof(IObserver<>), typeof(IObservable<>)).SingleInstance();
         builder.RegisterTypes(StartupServices).SingleInstance();

@@ -7,6 +7,8 @@ using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DatabaseInitialization;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.SystemInformation;
 
@@ -53,6 +55,17 @@ public class WebHostController
             .WithInstance(configuration)
             .Configure()
             .GetInstance<IContainer>();
+
+        // The databases are created or updated before anything uses them; then the stored settings are read.
+        foreach (var initializer in _container.Resolve<IEnumerable<IDatabaseInitializer>>())
+        {
+            initializer.InitializeAsync(CancellationToken.None).GetAwaiter().GetResult();
+        }
+        foreach (var documentDatabase in _container.Resolve<IEnumerable<IDocumentDatabase>>())
+        {
+            documentDatabase.Configure();
+        }
+        _appSettings.Storage = _container.Resolve<GlobalAppSettingsDatabase>();
 
         var endsAfterStartupServices = _startupArguments.AddAdmin || _startupArguments.InitDb;
         foreach (var type in ShellModule.StartupServices)
