@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Screenshots.Storage.Events;
+
+public enum ScreenshotDeleteReason
+{
+	Unknown,
+	UserInitiated,
+}
