@@ -1,0 +1,30 @@
+namespace Oblatix.ManicTime.Shared.Reporting;
+
+/// <summary>The order in which activities are read.</summary>
+public class ActivityReader
+{
+	public enum EnumerateActivitiesOrderField
+	{
+		StartTime,
+		EndTime,
+	}
+
+	public enum EnumerateActivitiesOrderDirection
+	{
+		Ascending,
+		Descending,
+	}
+
+	public class EnumerateActivitiesOrder
+	{
+		public EnumerateActivitiesOrder(EnumerateActivitiesOrderField field, EnumerateActivitiesOrderDirection direction)
+		{
+			Field = field;
+			Direction = direction;
+		}
+
+		public EnumerateActivitiesOrderField Field { get; }
+
+		public EnumerateActivitiesOrderDirection Direction { get; }
+	}
+}

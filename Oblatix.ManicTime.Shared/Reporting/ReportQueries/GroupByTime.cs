@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+
+public enum GroupByTime
+{
+	Day,
+	Week,
+	Month,
+	Year,
+}
