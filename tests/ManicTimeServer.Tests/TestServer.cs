@@ -27,10 +27,12 @@ public sealed class TestServer : IDisposable
 
     public TestServer(params (string Key, object Value)[] settings)
     {
+        var connectionString = new NpgsqlConnectionStringBuilder(Admin) { Database = _database }.ConnectionString;
         Settings = new DynamicSettings()
             .Update("web.hostName", "127.0.0.1")
             .Update("web.port", _port)
-            .Update("timeline.database.connectionString", new NpgsqlConnectionStringBuilder(Admin) { Database = _database }.ConnectionString);
+            .Update("timeline.database.connectionString", connectionString)
+            .Update("activityReport.database.connectionString", connectionString);
         Settings = settings.Aggregate(Settings, (a, s) => a.Update(s.Key, s.Value));
         Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri($"http://127.0.0.1:{_port}/") };
     }
