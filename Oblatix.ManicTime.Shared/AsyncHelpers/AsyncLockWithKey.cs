@@ -1,0 +1,53 @@
+namespace Oblatix.ManicTime.Shared.AsyncHelpers;
+
+/// <summary>One async lock a key: callers with the same key wait for each other, others do not. Unused keys are dropped.</summary>
+public sealed class AsyncLockWithKey
+{
+	private readonly Dictionary<string, (SemaphoreSlim Semaphore, int Users)> _locks;
+
+	public AsyncLockWithKey(bool ignoreCase)
+	{
+		_locks = new Dictionary<string, (SemaphoreSlim, int)>(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+	}
+
+	public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken = default)
+	{
+		SemaphoreSlim semaphore;
+		lock (_locks)
+		{
+			var entry = _locks.GetValueOrDefault(key);
+			semaphore = entry.Semaphore ?? new SemaphoreSlim(1, 1);
+			_locks[key] = (semaphore, entry.Users + 1);
+		}
+		try
+		{
+			await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+		}
+		catch
+		{
+			Leave(key);
+			throw;
+		}
+		return new Disposable(() =>
+		{
+			semaphore.Release();
+			Leave(key);
+		});
+	}
+
+	private void Leave(string key)
+	{
+		lock (_locks)
+		{
+			var entry = _locks[key];
+			if (entry.Users == 1)
+			{
+				_locks.Remove(key);
+			}
+			else
+			{
+				_locks[key] = (entry.Semaphore, entry.Users - 1);
+			}
+		}
+	}
+}

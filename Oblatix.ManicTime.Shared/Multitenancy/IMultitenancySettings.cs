@@ -1,0 +1,21 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Shared.Multitenancy;
+
+/// <summary>Whether each user is a tenant of his own (setting <c>multitenancy.enabled</c>): own leave types, shared reports, settings.</summary>
+public interface IMultitenancySettings
+{
+	bool Enabled { get; }
+}
+
+public class MultitenancySettings : IMultitenancySettings
+{
+	private readonly GlobalAppSettings _globalAppSettings;
+
+	public MultitenancySettings(GlobalAppSettings globalAppSettings)
+	{
+		_globalAppSettings = globalAppSettings;
+	}
+
+	public bool Enabled => _globalAppSettings.GetSnapshotForGlobalScope().Get<bool>("multitenancy.enabled");
+}

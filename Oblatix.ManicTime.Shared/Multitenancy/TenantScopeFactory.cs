@@ -1,0 +1,34 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Shared.Multitenancy;
+
+/// <summary>
+/// Runs the code up to the disposal of <see cref="Create"/> for a user: with multitenancy the user is the tenant, and the
+/// settings read and updated are those of the scopes (Global, ("User", id)). Disposing restores what was before.
+/// </summary>
+public class TenantScopeFactory
+{
+	private readonly TenantAccessor _tenantAccessor;
+	private readonly ISettingsScopesAccessor _settingsScopesAccessor;
+	private readonly IMultitenancySettings _multitenancySettings;
+
+	public TenantScopeFactory(TenantAccessor tenantAccessor, ISettingsScopesAccessor settingsScopesAccessor, IMultitenancySettings multitenancySettings)
+	{
+		_tenantAccessor = tenantAccessor;
+		_settingsScopesAccessor = settingsScopesAccessor;
+		_multitenancySettings = multitenancySettings;
+	}
+
+	public IDisposable Create(int userId)
+	{
+		var previousTenant = _tenantAccessor.Tenant;
+		var previousScopes = _settingsScopesAccessor.Scopes;
+		_tenantAccessor.Tenant = _multitenancySettings.Enabled ? new Tenant(userId) : null;
+		_settingsScopesAccessor.Scopes = new[] { SettingsScope.Global, new SettingsScope("User", userId.ToString()) };
+		return new Disposable(() =>
+		{
+			_tenantAccessor.Tenant = previousTenant;
+			_settingsScopesAccessor.Scopes = previousScopes;
+		});
+	}
+}
