@@ -23,4 +23,6 @@ public static class StringHelper
 		string.IsNullOrEmpty(value) || char.IsLower(value[0]) ? value : char.ToLowerInvariant(value[0]) + value.Substring(1);
 
 	public static string ToHexString(this byte[] value) => Convert.ToHexString(value).ToLowerInvariant();
+
+	public static string[] SplitIntoLines(this string value, StringSplitOptions options) => value.Split(new[] { "\r\n", "\n", "\r" }, options);
 }

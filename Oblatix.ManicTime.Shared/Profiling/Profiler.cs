@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using Oblatix.ManicTime.Shared.Logging;
 
@@ -15,7 +16,7 @@ public static class Profiler
 
 	public static IDisposable NewTask(string name) => Start(name, null, null);
 
-	public static IDisposable Task(string name, string details = null) => Start(name, details, _current.Value);
+	public static IDisposable Task([CallerMemberName] string name = null, string details = null) => Start(name, details, _current.Value);
 
 	public static void Info(string name, string value) => _current.Value?.Add($"{name}: {value}");
 

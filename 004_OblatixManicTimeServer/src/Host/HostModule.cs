@@ -1,4 +1,7 @@
 using Autofac;
+using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
 
 namespace Oblatix.ManicTime.Server.Host
 {
@@ -8,6 +11,11 @@ namespace Oblatix.ManicTime.Server.Host
         {
             builder.RegisterType<RequestStore>()
                 .InstancePerLifetimeScope();
+
+            // Loggers for the services of the container itself (the web host's requests have ASP.NET's).
+            builder.Register(a => LoggerFactory.Create(b => b.AddFileLogger(a.Resolve<GlobalAppSettings>(), "ManicTimeServer")))
+                .As<ILoggerFactory>().SingleInstance();
+            builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
         }
     }
 }

@@ -7,8 +7,9 @@ namespace Oblatix.ManicTime.Server.Mailing
         protected override void Load(ContainerBuilder builder)
         {
             builder.RegisterType<Mailer>().InstancePerLifetimeScope();
-            builder.RegisterType<MailTemplateViewModelInstanceBuilder>().InstancePerLifetimeScope();
+            // MailTemplateViewModelInstanceBuilder (for the report mails of Mailer.Reports.cs) is registered here when it exists.
             builder.RegisterType<MailUrlBuilder>().SingleInstance();
+            builder.RegisterType<RazorViewToStringRenderer>().InstancePerLifetimeScope();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Server;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Users;
 

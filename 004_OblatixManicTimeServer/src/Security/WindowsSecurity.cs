@@ -5,7 +5,6 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.ConsoleServices;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Shared.DynamicAutoMapper;
 
 namespace Oblatix.ManicTime.Server.Settings;
 

@@ -5,6 +5,8 @@ using System.Reactive.Subjects;
 using Autofac;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -22,6 +24,11 @@ public class ShellModule : Autofac.Module
     public static readonly Type[] StartupServices =
     {
         typeof(ServerDatabaseInitializationService),
+        // Adds IUserService: the services after it use it.
+        typeof(UserConfigurationStartupService),
+        typeof(AddAdministratorService),
+        typeof(RemoveElapsedPasswordResetsService),
+        typeof(RenameDuplicateUsernamesService),
         typeof(ApiConfigurationStartupService),
     };
 

@@ -13,7 +13,7 @@ namespace Oblatix.ManicTime.Server.Users
             using (Profiler.Task("UserService.UpdateNamesFromActiveDirectory"))
             {
                 foreach (var user in users)
-                    await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+                    await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
             }
         }
     }

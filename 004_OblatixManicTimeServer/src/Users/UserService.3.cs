@@ -23,7 +23,7 @@ public partial class UserService : IUserService
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
         }
 
-        var lockSecret = manicTimeUser.LockSecret.ToSha256();
+        var lockSecret = manicTimeUser.LockSecret.AsLockSecret();
         var newUser = ServerUser.CreateNew(
             "ManicTime",
             manicTimeUser.UserKey,
@@ -59,7 +59,7 @@ public partial class UserService : IUserService
         await _userDatabase.SaveAsync(
             user
                 .Update(email, user.Name, email)
-                .ResetPasswordHard(user.Password, _tokenGenerator.Generate().ToSha256(), _tokenGenerator.Generate().ToSha256()),
+                .ResetPasswordHard(user.Password, _tokenGenerator.Generate().ToBase64(), _tokenGenerator.Generate().ToBase64()),
             CancellationToken.None);
 
         _logger.LogInformation("User updated: {UserId},{UserKey},{Username}", user.UserId, user.UserKey, user.Username);
@@ -75,23 +75,5 @@ public partial class UserService : IUserService
         var deactivatedUser = user.Deactivate();
 
         return await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
-    }
-
-    public async Task Delete(int userId, CancellationToken cancellationToken = default)
-    {
-        using var _ = Profiler.Task("UserService.Delete", null);
-
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
-
-        var user = users.SingleOrDefault();
-
-        if (user is null || user.Deleted)
-        {
-            return;
-        }
-
-        await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
-
-        await RemoveAllUserReferencesAsync(userId, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -15,48 +15,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task RemoveCustomWorkTimeForAllUsers(int userId,
-            CancellationToken cancellationToken)
-        {
-            var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot(null, false);
-            var useUserUpdater =
-                globalAppSettingsSnapshot.AuthenticationType() == "OpenIdConnect" &&
-                globalAppSettingsSnapshot.Get<bool>("multitenancy.enabled");
-
-            using var result = useUserUpdater
-                ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
-                : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
-            var customWorkTime = result.GetWorkTimeCustomWorkTime();
-
-            var removedCustomWorkTimes = customWorkTime.Where(_ => _.UserId == userId).ToArray();
-            if (removedCustomWorkTimes.Any())
-            {
-                customWorkTime.RemoveRange(removedCustomWorkTimes);
-
-                result.SetWorkTimeCustomWorkTime(customWorkTime);
-
-                await result.CommitAsync(cancellationToken)
-                    .ConfigureAwait(false);
-            }
-        }
-
-        public async Task DeleteUserTimelines(
-            int userId, CancellationToken cancellationToken)
-        {
-            var timelines = await _timelineService.GetTimelinesAsync(cancellationToken)
-                .ConfigureAwait(false);
-
-            var userTimelines = timelines.Where(_ => _.UserId == userId);
-
-            foreach (var timeline in userTimelines)
-#pragma warning disable CS0618
-                await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser",
-#pragma warning restore CS0618
-                        systemEnvironment: null,
-                        cancellationToken)
-                    .ConfigureAwait(false);
-        }
-
         public async Task<ServerUser> GetAsync(IUserSource userSource,
             CancellationToken cancellationToken)
         {
@@ -96,75 +54,6 @@ namespace Oblatix.ManicTime.Server.Users
 
             return await _userDatabase.SaveAsync(user, cancellationToken)
                 .ConfigureAwait(false);
-        }
-
-        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(
-            IUserSource userSource, CancellationToken cancellationToken)
-        {
-            using var operation = Profiler.Task("UserService.GetOrCreateUserAsync", null);
-
-            var settings = _globalAppSettings.GetUserOrGlobalPartSnapshot();
-            if (settings.IsSingleTenantAndUsingWindowsAuth())
-            {
-                var users = await _userDatabase
-                    .GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted
-                        .WithUserTypeAndKey(userSource.UserType, userSource.UserKey),
-                        cancellationToken).ConfigureAwait(false);
-                var dbUser = users.SingleOrDefault();
-                if (dbUser is not null)
-                {
-                    return new GetOrCreateUserResult(dbUser, GetOrCreateUserResult.ActionDone
-                        .UserRetrieved);
-                }
-                else
-                {
-                    var userSourceDetails = await userSource.GetDetailsAsync();
-                    var createUserSettings = _globalAppSettings.GetUserOrGlobalPartSnapshot()
-                        .GetCreateUserSettings();
-                    dbUser = UserFactory.CreateUser(userSource.UserType,
-                        userSourceDetails.Name, createUserSettings, userSourceDetails.UserInfo,
-                        GetDefaultMaxTeslClientsPerUserForSingleTentant());
-
-                    dbUser = await _userDatabase.SaveAsync(dbUser, cancellationToken)
-                        .ConfigureAwait(false);
-                    return new GetOrCreateUserResult(dbUser, GetOrCreateUserResult.ActionDone
-                        .UserCreated);
-                }
-            }
-            else
-            {
-                var userSourceDetails = await userSource.GetDetailsAsync();
-
-                var users = await _userDatabase
-                    .GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted
-                        .WithUserTypeAndKey(userSource.UserType, userSource.UserKey),
-                        cancellationToken).ConfigureAwait(false);
-                var dbUser = users.SingleOrDefault();
-                if (dbUser is not null)
-                {
-                    if (!dbUser.IsLocked && dbUser.Name != userSourceDetails.Name)
-                    {
-                        dbUser = dbUser.ChangeName(userSourceDetails.Name);
-                        dbUser = await _userDatabase.SaveAsync(dbUser, cancellationToken)
-                            .ConfigureAwait(false);
-                    }
-
-                    return new GetOrCreateUserResult(dbUser, GetOrCreateUserResult.ActionDone
-                        .UserRetrieved);
-                }
-                else
-                {
-                    var createUserSettings = _globalAppSettings.GetUserOrGlobalPartSnapshot()
-                        .GetCreateUserSettings();
-                    dbUser = UserFactory.CreateUser(userSource.UserType, userSourceDetails.Name,
-                        createUserSettings, userSourceDetails.UserInfo);
-
-                    dbUser = await _userDatabase.SaveAsync(dbUser, cancellationToken)
-                        .ConfigureAwait(false);
-                    return new GetOrCreateUserResult(dbUser, GetOrCreateUserResult.ActionDone
-                        .UserCreated);
-                }
-            }
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Users
                             userSource.UserType,
                             userSource.UserKey,
                             username: userSource.Username ?? "",
-                            name: userDetails.Name ?? "",
+                            name: userDetails?.Name ?? "",
                             phone: null,
                             email: null,
                             avatarUrl: null,
@@ -102,7 +102,7 @@ namespace Oblatix.ManicTime.Server.Users
                     return null;
                 }
 
-                var locked = row.Lock(manicTimeUser.LockSecret.ComputeMD5Hash());
+                var locked = row.Lock(manicTimeUser.LockSecret.AsLockSecret());
                 return await _userDatabase.SaveAsync(locked, cancellationToken).ConfigureAwait(false);
             }
         }

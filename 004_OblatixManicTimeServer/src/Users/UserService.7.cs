@@ -2,6 +2,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -10,6 +15,70 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
+    // Out of the build (see the csproj) until LeaveService, LeaveTypeDatabase, ITimelineService and ScreenshotsDiagnosticsService
+    // exist: the deletion of users and of their references. The constructor in UserService.cs takes these then.
+    private readonly LeaveService _leaveService;
+    private readonly LeaveTypeDatabase _leaveTypeDatabase;
+    private readonly ITimelineService _timelineService;
+    private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
+
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+    {
+        foreach (var leaveType in await _leaveTypeDatabase.GetByUserAsync(userId, cancellationToken))
+            await _leaveService.DeleteLeaveTypeAsync(leaveType.Id, cancellationToken);
+
+        await _userDatabase.DeleteAsync(userId, cancellationToken);
+    }
+
+    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+    {
+        await _serverRoleDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+        await _teamDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+        await _leaveService.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+    }
+
+    public async Task RemoveCustomWorkTimeForAllUsers(int userId,
+        CancellationToken cancellationToken)
+    {
+        var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot(null, false);
+        var useUserUpdater =
+            globalAppSettingsSnapshot.AuthenticationType() == "OpenIdConnect" &&
+            globalAppSettingsSnapshot.Get<bool>("multitenancy.enabled");
+
+        using var result = useUserUpdater
+            ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
+            : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+        var customWorkTime = result.GetWorkTimeCustomWorkTime();
+
+        var removedCustomWorkTimes = customWorkTime.Where(_ => _.UserId == userId).ToArray();
+        if (removedCustomWorkTimes.Any())
+        {
+            customWorkTime.RemoveRange(removedCustomWorkTimes);
+
+            result.SetWorkTimeCustomWorkTime(customWorkTime);
+
+            await result.CommitAsync(cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
+    public async Task DeleteUserTimelines(
+        int userId, CancellationToken cancellationToken)
+    {
+        var timelines = await _timelineService.GetTimelinesAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        var userTimelines = timelines.Where(_ => _.UserId == userId);
+
+        foreach (var timeline in userTimelines)
+#pragma warning disable CS0618
+            await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser",
+#pragma warning restore CS0618
+                    systemEnvironment: null,
+                    cancellationToken)
+                .ConfigureAwait(false);
+    }
+
     public async Task DeleteUserAsync(int userId, CancellationToken cancellationToken)
     {
         // Inputs: userId — целевой пользователь; cancellationToken — токен отмены.
@@ -20,7 +89,7 @@ public partial class UserService : IUserService
         using var dbOpTask = Profiler.Task("UserService.RemoveAllUserReferences");
 
         // = 0.1. Удаляем данные пользователя из таймлайна.
-        await DeleteUserTimelinesAsync(userId, cancellationToken).ConfigureAwait(false);
+        await DeleteUserTimelines(userId, cancellationToken).ConfigureAwait(false);
 
         // = 0.2. Удаляем пользователя из всех ролей.
         await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(userId, cancellationToken);
@@ -50,7 +119,7 @@ public partial class UserService : IUserService
         }
 
         // = 0.5. Удаляем пользовательские настройки рабочего времени.
-        await DeleteCustomWorkTimeSettingsAsync(userId, cancellationToken).ConfigureAwait(false);
+        await RemoveCustomWorkTimeForAllUsers(userId, cancellationToken).ConfigureAwait(false);
         
         // = 0.6. Удаляем скриншоты пользователя.
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(userId.ToString(), cancellationToken).ConfigureAwait(false);

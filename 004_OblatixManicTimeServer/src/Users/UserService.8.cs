@@ -13,7 +13,7 @@ namespace Oblatix.ManicTime.Server.Users;
 public partial class UserService : IUserService
 {
 #pragma warning disable RCS1213
-    private async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
+    public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
     {
         using var task = Profiler.Task("UserService.RenameDuplicateUsernames");
 
@@ -67,12 +67,12 @@ public partial class UserService : IUserService
         if (user.PasswordResetSecret == null)
             return null;
 
-        if (Crypter.Hash(user.PasswordResetSecret) != manicTimeUser.PasswordResetSecret)
+        if (user.PasswordResetSecret.FromBase64() != manicTimeUser.PasswordResetSecret)
             return null;
 
         var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-        var token = Crypter.DecryptTrimmed(manicTimeUser.Token);
-        var cookieSecret = Crypter.DecryptTrimmed(manicTimeUser.CookieSecret);
+        var token = manicTimeUser.Token.ToBase64();
+        var cookieSecret = manicTimeUser.CookieSecret.ToBase64();
         return await _userDatabase.SaveAsync(user.ResetPassword(passwordHash, token, cookieSecret), cancellationToken).ConfigureAwait(false);
     }
 }

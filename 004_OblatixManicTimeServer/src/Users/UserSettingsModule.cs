@@ -1,6 +1,8 @@
 using System.Security.Principal;
 using Autofac;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.Users.Caching;
 
 namespace Oblatix.ManicTime.Server.Users
 {
@@ -9,6 +11,8 @@ namespace Oblatix.ManicTime.Server.Users
         protected override void Load(ContainerBuilder builder)
         {
             builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+            builder.RegisterType<UserDatabase>().As<IUserDatabase>().As<IDocumentDatabase>().SingleInstance();
+            builder.RegisterType<UserCache>().SingleInstance();
         }
     }
 }

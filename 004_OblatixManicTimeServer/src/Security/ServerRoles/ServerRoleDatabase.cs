@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Security.Authentication;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Helpers;

@@ -1,0 +1,11 @@
+namespace Oblatix.ManicTime.Server.PasswordPolicy
+{
+    public enum PasswordValidatorResultType
+    {
+        Ok,
+        TooShort,
+        TooLong,
+        MissingCharacterGroups,
+        ContainsForbiddenPattern,
+    }
+}
