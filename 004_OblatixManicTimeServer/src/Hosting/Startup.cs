@@ -3,7 +3,20 @@ using System.Collections.Generic;
 using System.Reflection;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using System.Linq;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Formatters;
+using Microsoft.Net.Http.Headers;
+using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Server.Authentication.CookieAuthentication;
+using Oblatix.ManicTime.Server.Authentication.OAuth;
+using Oblatix.ManicTime.Server.ClientEnvironmentHandling;
+using Oblatix.ManicTime.Server.ExceptionHandling;
+using Oblatix.ManicTime.Server.Handlers.Api;
+using Oblatix.ManicTime.Server.Multitenancy;
+using Oblatix.ManicTime.Server.Users;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.PathBaseHandling;
@@ -27,10 +40,30 @@ public class Startup
     {
         services.AddHttpContextAccessor();
         services.AddCors();
-        var mvc = services.AddControllers(a => a.Filters.Add<ActionProfilerFilter>())
+        if (Container.Resolve<GlobalAppSettings>().GetSnapshotForGlobalScope().AuthenticationType() == ServerAuthenticationTypes.ManicTime)
+        {
+            services.AddManicTimeAuthentication(() => Container.Resolve<CookieValidator>());
+            // A request with a bearer token (a desktop client) is signed in by the OAuth scheme, before UserMiddleware reads its user.
+            services.PostConfigure<CookieAuthenticationOptions>(ServerAuthenticationSchemes.Cookies, a => a.ForwardDefaultSelector = c =>
+                c.Request.Headers[HeaderNames.Authorization].ToString().StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? ServerAuthenticationSchemes.OAuth : null);
+        }
+        else
+        {
+            services.AddWindowsAuthentication();
+        }
+
+        // With views: the mails are Razor views (Mailing/RazorViewToStringRenderer).
+        var mvc = services.AddControllersWithViews(a => a.Filters.Add<ActionProfilerFilter>())
             .AddNewtonsoftJson()
             .AddApplicationPart(typeof(Startup).Assembly);
         ApplicationParts.ForEach(a => mvc.AddApplicationPart(a));
+        // The API's media types by name: RopcgResponseMiddleware picks the formatter's type that the request accepts.
+        services.Configure<MvcOptions>(a =>
+        {
+            var formatter = a.OutputFormatters.OfType<NewtonsoftJsonOutputFormatter>().Single();
+            formatter.SupportedMediaTypes.Add($"application/vnd.manictime.v{MajorVersions.Version2}+json");
+            formatter.SupportedMediaTypes.Add($"application/vnd.manictime.v{MajorVersions.Version3}+json");
+        });
 
         return new AutofacServiceProvider(Container.BeginLifetimeScope(b => b.Populate(services)));
     }
@@ -55,7 +88,15 @@ public class Startup
             app.UseCors(a => a.WithOrigins(allowOrigins).AllowAnyHeader().AllowAnyMethod().AllowCredentials());
         }
 
+        app.UseMiddleware<RopcgResponseMiddleware>();
+        app.UseAuthentication();
+        app.UseMiddleware<UserMiddleware>();
+        app.UseMiddleware<MultitenancyMiddleware>();
+        app.UseMiddleware<ExtractEnvironmentMiddleware>();
+        app.UseMiddleware<ActionExceptionHandlingMiddleware>();
+
         app.UseRouting();
+        app.UseAuthorization();
         app.UseEndpoints(a => a.MapControllers());
 
         app.UseSpa(a => a.Options.ConfigureSpaFileServing(httpContextAccessor, FileServer.ContentFolder));

@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Authentication.CookieAuthentication;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.PasswordPolicy;
@@ -24,6 +25,7 @@ namespace Oblatix.ManicTime.Server.Security
             builder.RegisterType<PasswordValidator>().SingleInstance();
             builder.RegisterType<ManicTimeSecurity>();
             builder.RegisterType<WindowsSecurity>();
+            builder.RegisterType<CookieValidator>().SingleInstance();
         }
     }
 }

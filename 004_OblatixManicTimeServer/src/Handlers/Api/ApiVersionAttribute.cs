@@ -1,0 +1,24 @@
+using System;
+using Microsoft.AspNetCore.Mvc.ActionConstraints;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.Web;
+
+namespace Oblatix.ManicTime.Server.Handlers.Api
+{
+    /// <summary>The action answers only requests of this API version (<see cref="IWebRequest.ApiVersion"/>, from the media type).</summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
+    public class ApiVersionAttribute : Attribute, IActionConstraint
+    {
+        public ApiVersionAttribute(int version)
+        {
+            Version = version;
+        }
+
+        public int Version { get; }
+
+        public int Order => 0;
+
+        public bool Accept(ActionConstraintContext context) =>
+            context.RouteContext.HttpContext.RequestServices.GetRequiredService<IWebRequest>().ApiVersion == Version;
+    }
+}
