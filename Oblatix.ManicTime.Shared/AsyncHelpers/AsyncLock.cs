@@ -1,7 +1,7 @@
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
 /// <summary>A lock that an async method holds across awaits; disposing what <see cref="LockAsync"/> gives releases it.</summary>
-public sealed class AsyncLock
+public sealed class AsyncLock : IDisposable
 {
 	private readonly SemaphoreSlim _semaphore = new(1, 1);
 
@@ -10,4 +10,6 @@ public sealed class AsyncLock
 		await _semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
 		return new Disposable(() => _semaphore.Release());
 	}
+
+	public void Dispose() => _semaphore.Dispose();
 }

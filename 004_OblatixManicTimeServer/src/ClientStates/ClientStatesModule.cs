@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.Api;
 
 namespace Oblatix.ManicTime.Server.ClientStates
 {
@@ -7,6 +8,7 @@ namespace Oblatix.ManicTime.Server.ClientStates
 		protected override void Load( ContainerBuilder builder )
 		{
 			builder.RegisterType<ClientStateContainer>().SingleInstance();
+			builder.RegisterType<ClientStateControllerHelper>().InstancePerLifetimeScope();
 		}
 	}
 }

@@ -5,6 +5,9 @@ using System.Reactive.Subjects;
 using Autofac;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.Teams;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -22,7 +25,13 @@ public class ShellModule : Autofac.Module
     public static readonly Type[] StartupServices =
     {
         typeof(ServerDatabaseInitializationService),
+        // Adds IUserService: the services after it use it.
+        typeof(UserConfigurationStartupService),
+        typeof(AddAdministratorService),
+        typeof(RemoveElapsedPasswordResetsService),
+        typeof(RenameDuplicateUsernamesService),
         typeof(ApiConfigurationStartupService),
+        typeof(DeviceNameChangeWatcherService),
     };
 
     /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>
