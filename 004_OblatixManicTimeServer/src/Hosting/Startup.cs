@@ -54,7 +54,8 @@ public class Startup
 
         // With views: the mails are Razor views (Mailing/RazorViewToStringRenderer).
         var mvc = services.AddControllersWithViews(a => a.Filters.Add<ActionProfilerFilter>())
-            .AddNewtonsoftJson()
+            // Times in untyped values (a v2 client's activities) keep their offset, the client's local time.
+            .AddNewtonsoftJson(a => a.SerializerSettings.DateParseHandling = Newtonsoft.Json.DateParseHandling.DateTimeOffset)
             .AddApplicationPart(typeof(Startup).Assembly);
         ApplicationParts.ForEach(a => mvc.AddApplicationPart(a));
         // The API's media types by name: RopcgResponseMiddleware picks the formatter's type that the request accepts.
