@@ -9,6 +9,14 @@ namespace Oblatix.ManicTime.Server.Links
         string Token();
 
         string Timelines();
+
+        string Timeline(string timelineId);
+
+        string Activities(string timelineId);
+
+        string ActivityUpdates(string timelineId);
+
+        string Environment(string environmentId);
     }
 
     public class Uris : IUris
@@ -26,6 +34,14 @@ namespace Oblatix.ManicTime.Server.Links
         public string Token() => Create(TokenPath);
 
         public string Timelines() => Create("/api/timelines");
+
+        public string Timeline(string timelineId) => Create("/api/timelines/" + System.Uri.EscapeDataString(timelineId));
+
+        public string Activities(string timelineId) => Timeline(timelineId) + "/activities";
+
+        public string ActivityUpdates(string timelineId) => Timeline(timelineId) + "/activityUpdates";
+
+        public string Environment(string environmentId) => Create("/api/environments/" + System.Uri.EscapeDataString(environmentId));
 
         private string Create(string path) => _webRequest.Url.GetLeftPart(System.UriPartial.Authority) + _webRequest.PathBase + path;
     }

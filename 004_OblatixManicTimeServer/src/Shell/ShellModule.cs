@@ -5,6 +5,7 @@ using System.Reactive.Subjects;
 using Autofac;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -30,6 +31,7 @@ public class ShellModule : Autofac.Module
         typeof(RemoveElapsedPasswordResetsService),
         typeof(RenameDuplicateUsernamesService),
         typeof(ApiConfigurationStartupService),
+        typeof(DeviceNameChangeWatcherService),
     };
 
     /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>
