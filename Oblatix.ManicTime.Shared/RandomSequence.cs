@@ -10,8 +10,6 @@ public sealed record RandomSequence(int Sequence, int RandomValue)
 {
 	public static RandomSequence CreateNew(int sequence = 1) => new(sequence, Random.Shared.Next());
 
-	public RandomSequence Next() => this with { Sequence = Sequence + 1 };
-
 	public string Format() => Sequence.ToString(CultureInfo.InvariantCulture) + "-" + RandomValue.ToString("x8", CultureInfo.InvariantCulture);
 
 	public override string ToString() => Format();
@@ -34,4 +32,10 @@ public sealed record RandomSequence(int Sequence, int RandomValue)
 
 		return new RandomSequence(sequence, randomValue);
 	}
+}
+
+public static class RandomSequenceExtensions
+{
+	/// <summary>The next number of the sequence; after none (a document not stored yet), the first of a new sequence.</summary>
+	public static RandomSequence Next(this RandomSequence sequence) => sequence == null ? RandomSequence.CreateNew() : sequence with { Sequence = sequence.Sequence + 1 };
 }

@@ -17,6 +17,8 @@ public static class StringHelper
 			: Tuple.Create(value.Substring(0, index), value.Substring(index + separator.Length));
 	}
 
+	public static string NullIfEmpty(this string value) => string.IsNullOrEmpty(value) ? null : value;
+
 	public static string Left(this string value, int length) => value.Length <= length ? value : value.Substring(0, length);
 
 	public static string ToCamelCase(this string value) =>

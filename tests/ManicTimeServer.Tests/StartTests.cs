@@ -1,6 +1,8 @@
 using System.Net;
 using Npgsql;
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
@@ -48,5 +50,25 @@ public class StartTests
         Assert.True(server.Run());
         Assert.Equal("sl", server.AppSettings.GetSnapshot(new[] { SettingsScope.Global, new SettingsScope("User", "7") }).Get<string>("display.language"));
         Assert.Equal("en", server.AppSettings.GetSnapshotForGlobalScope().Get<string>("display.language"));
+    }
+
+    [Fact]
+    public async Task LegacyServerAndUserSettingsMoveToTheGlobalSettings()
+    {
+        using var server = new TestServer();
+        Assert.True(server.Run("initdb"));
+        await using (var connection = new NpgsqlConnection(server.Settings.GetToken("timeline.database.connectionString").ToString()))
+        {
+            await connection.OpenAsync();
+            await new NpgsqlCommand("""
+                insert into document (documenttype, id, owner, timestamp, updatedutctime, content) values
+                ('ServerSettings', '0', null, null, now(), '{"minPasswordLength":12}'),
+                ('UserSettings', '5', '5', '1-0000000a', now(), '{"tagKeyShortcuts":[{"key":"a","tags":"meeting"}]}')
+                """, connection).ExecuteNonQueryAsync();
+        }
+
+        Assert.True(server.Run());
+        Assert.Equal(12, server.AppSettings.GetSnapshotForGlobalScope().GetPasswordPolicyMinLength());
+        Assert.Equal("meeting", server.AppSettings.GetSnapshot(new[] { SettingsScope.Global, new SettingsScope("User", "5") }).GetTaggingKeyShortcuts().Single(a => a.Key == 'a').Tags);
     }
 }

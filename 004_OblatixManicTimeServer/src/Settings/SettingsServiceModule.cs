@@ -1,6 +1,5 @@
 using Autofac;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DynamicAutoMapper;
 
 namespace Oblatix.ManicTime.Server.Settings;
 

@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
@@ -25,6 +26,8 @@ public class ShellModule : Autofac.Module
     public static readonly Type[] StartupServices =
     {
         typeof(ServerDatabaseInitializationService),
+        typeof(MigrateFromServerSettingsToGlobalAppSettingsService),
+        typeof(MigrateUserSettingsToGlobalAppSettingsService),
         // Adds IUserService: the services after it use it.
         typeof(UserConfigurationStartupService),
         typeof(AddAdministratorService),

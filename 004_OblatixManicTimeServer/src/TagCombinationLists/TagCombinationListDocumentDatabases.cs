@@ -53,11 +53,11 @@ namespace Oblatix.ManicTime.Server.TagCombinationLists
                 return null;
             }
 
-            var (sourceType, sourceFilePath) = (TagCombinationListSourceSettingsDtoType)a.SourceType switch
+            var (sourceType, sourceFilePath) = (TagCombinationListSourceType)a.SourceType switch
             {
-                TagCombinationListSourceSettingsDtoType.Manual => TagCombinationListSourceSettings.Manual,
-                TagCombinationListSourceSettingsDtoType.File => TagCombinationListSourceSettings.File(a.SourceFilePath),
-                TagCombinationListSourceSettingsDtoType.Service => TagCombinationListSourceSettings.Service,
+                TagCombinationListSourceType.Manual => TagCombinationListSourceSettings.Manual,
+                TagCombinationListSourceType.File => TagCombinationListSourceSettings.File(a.SourceFilePath),
+                TagCombinationListSourceType.Service => TagCombinationListSourceSettings.Service,
                 _ => TagCombinationListSourceSettings.Default
             };
 

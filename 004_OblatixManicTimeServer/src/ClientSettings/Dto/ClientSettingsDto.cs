@@ -1,3 +1,9 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete;
+using Oblatix.ManicTime.Shared.UserSettings.Dto;
+
 namespace Oblatix.ManicTime.Server.ClientSettings.Dto
 {
     /// <summary>The desktop client's settings; a null value leaves the client's own.</summary>
@@ -22,5 +28,40 @@ namespace Oblatix.ManicTime.Server.ClientSettings.Dto
         public static ClientSettingsDto CreateDefaultGlobal() => new();
 
         public static ClientSettingsDto CreateDefaultEveryone() => new();
+
+        /// <summary>The deployment file of a legacy server (the client's settings file, ManicTimeSettings.xml), as the web setup edits it.</summary>
+        public static JsonDeploymentFile FromXmlDeploymentFile(string xml)
+        {
+            if (string.IsNullOrEmpty(xml))
+            {
+                return null;
+            }
+
+            var settings = (ManicTimeSettings)new XmlSerializer(typeof(ManicTimeSettings)).Deserialize(new StringReader(xml))!;
+            var file = new JsonDeploymentFile
+            {
+                Paths = settings.DataDirectory == null ? null : new PathsSettings { DataDir = settings.DataDirectory.Path },
+                Database = { Password = settings.Password?.Value },
+                Licensing = { License = settings.License?.Value },
+                AutomaticVersionCheck = { Enabled = settings.Upgrade?.Check },
+                General = { AllowEdit = settings.UserSettings?.AllowEdit },
+                Screenshots = { EnableScreenshots = settings.UserSettings?.EnableScreenshots },
+                PrivacyAndNotifications =
+                {
+                    ShowTrayIcon = settings.TrayIcon?.Show,
+                    ComingFromAwayNotification = settings.UserSettings?.ComingFromAwayNotification,
+                },
+                Tracking =
+                {
+                    AllowOffTheRecord = settings.UserSettings?.AllowOffTheRecord,
+                    AwayWhenInactiveFor = settings.UserSettings?.AwayWhenInactiveFor,
+                    TrackPrivateBrowsing = settings.UserSettings?.TrackPrivateBrowsing,
+                    TrackingLists = settings.UserSettings?.TrackingLists,
+                },
+            };
+            var server = settings.Servers?.FirstOrDefault();
+            file.Server = server == null ? null : SettingsServer.CreateServerDtoFromLegacy(server, settings.TimelinePublisher?.PublishInterval);
+            return file;
+        }
     }
 }
