@@ -17,6 +17,12 @@ public class LruCache<TKey, TValue>
 		_maxAge = maxAge;
 	}
 
+	/// <summary>Entries are forgotten <paramref name="expirationTime"/> after they were set.</summary>
+	public LruCache(TimeSpan expirationTime)
+		: this(maxAge: expirationTime)
+	{
+	}
+
 	public bool TryGetValue(TKey key, out TValue value)
 	{
 		lock (_map)
@@ -65,6 +71,15 @@ public class LruCache<TKey, TValue>
 			}
 			_list.Remove(node);
 			return true;
+		}
+	}
+
+	public void Clear()
+	{
+		lock (_map)
+		{
+			_map.Clear();
+			_list.Clear();
 		}
 	}
 }
