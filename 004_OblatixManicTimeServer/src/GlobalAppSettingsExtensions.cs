@@ -432,4 +432,34 @@ public static class GlobalAppSettingsExtensions
     {
         updater.Update("display.theme", value);
     }
+
+    public static string GetDisplayLanguage(this IGlobalAppSettingsSnapshot snapshot)
+    {
+        return snapshot.Get<string>("display.language");
+    }
+
+    public static void SetDisplayLanguage(this IGlobalAppSettingsUpdater updater, string value)
+    {
+        updater.Update("display.language", value);
+    }
+
+    public static DisplayHourFormat GetDisplayHourFormat(this IGlobalAppSettingsSnapshot snapshot)
+    {
+        return snapshot.Get<DisplayHourFormat>("display.hourFormat");
+    }
+
+    public static TimeSpanFormat GetDisplayStatisticsTimeSpanFormat(this IGlobalAppSettingsSnapshot snapshot)
+    {
+        return snapshot.Get<TimeSpanFormat>("display.statisticsTimeSpanFormat");
+    }
+
+    public static DayOfWeek GetGeneralFirstDayOfWeek(this IGlobalAppSettingsSnapshot snapshot)
+    {
+        return snapshot.Get<DayOfWeek>("general.firstDayOfWeek");
+    }
+
+    public static void SetGeneralFirstDayOfWeek(this IGlobalAppSettingsUpdater updater, DayOfWeek value)
+    {
+        updater.Update("general.firstDayOfWeek", value);
+    }
 }

@@ -1,17 +1,10 @@
-using Oblatix.ManicTime.Server.Providers;
 using System;
 using System.Linq;
 using Oblatix.ManicTime.Shared;
-using Oblatix.Utilities;
 using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Collections;
-using Oblatix.ManicTime.Server.Domain.Deployment;
-using Oblatix.ManicTime.Shared.Client;
 using Oblatix.ManicTime.Shared.Display;
 using Oblatix.ManicTime.Shared.DocumentDb;
-using Oblatix.ManicTime.Shared.Enums;
-using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Settings

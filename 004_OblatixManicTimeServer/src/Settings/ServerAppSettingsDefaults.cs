@@ -33,6 +33,10 @@ namespace Oblatix.ManicTime.Server.Settings
 				.Update("display.decimalSeparator", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator)
 				.Update("display.language", "en")
 				.Update("display.theme", Themes.Dark)
+				.Update("display.statisticsTimeSpanFormat", TimeSpanFormat.Decimal)
+
+				.Update("export.csvDelimiter", ",")
+				.Update("export.dateTimeFormat", Shared.DataExport.ExportDateTimeFormat.Custom)
 
 				.Update("translations.defaultTranslation", "en")
 
@@ -45,6 +49,7 @@ namespace Oblatix.ManicTime.Server.Settings
 				.Update("emailReportingState.reports", new EmailReportState[0])
 
 				.Update("general.customCategoriesEnabled", false)
+				.Update("general.firstDayOfWeek", DayOfWeek.Monday)
 				.Update("general.minRepublishTime", TimeSpan.FromHours(12))
 
 				.Update("passwordPolicy.minCharacterGroups", 2)
