@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reactive.Subjects;
 using Autofac;
+using Oblatix.ManicTime.Server.Categories;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Security;
@@ -29,6 +30,7 @@ public class ShellModule : Autofac.Module
         typeof(AddAdministratorService),
         typeof(RemoveElapsedPasswordResetsService),
         typeof(RenameDuplicateUsernamesService),
+        typeof(CreateDefaultCategoriesService),
         typeof(ApiConfigurationStartupService),
     };
 

@@ -1,0 +1,68 @@
+using System.Globalization;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Profiling;
+
+namespace Oblatix.ManicTime.Shared.Categories;
+
+/// <summary>The categories as documents of type "Category": the id from the type's sequence, the lower-case name as the unique key.</summary>
+public class CategoryDatabase : ICategoryDatabase, IDocumentDatabase
+{
+	private readonly DocumentDatabase _documentDatabase;
+
+	public CategoryDatabase(DocumentDatabase documentDatabase)
+	{
+		_documentDatabase = documentDatabase;
+	}
+
+	public async Task<int?> GetCurrentCategoryIdAsync(CancellationToken cancellationToken) =>
+		(await GetAllCategoriesAsync(cancellationToken).ConfigureAwait(false)).Max(a => (int?)a.CategoryId);
+
+	public async Task<Category[]> GetAllCategoriesAsync(CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("CategoryDatabase.GetAllCategories"))
+		{
+			return (await _documentDatabase.GetAsync<Category>(DocumentQuery.All, cancellationToken).ConfigureAwait(false)).OrderBy(a => a.CategoryId).ToArray();
+		}
+	}
+
+	public async Task<Category> SetCategoryAsync(CategoryGroup[] groups, string name, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("CategoryDatabase.SetCategory"))
+		{
+			name = name.Trim();
+			var category = (await GetAllCategoriesAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+			if (category == null)
+			{
+				return await _documentDatabase.CreateAsync(new Category { Name = name, Groups = groups }, cancellationToken).ConfigureAwait(false);
+			}
+			if (groups.Length == 0)
+			{
+				return category;
+			}
+			category.Groups = category.Groups.Concat(groups).ToArray();
+			return await _documentDatabase.UpdateAsync(category, cancellationToken).ConfigureAwait(false);
+		}
+	}
+
+	public async Task DeleteCategoryAsync(int categoryId, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("CategoryDatabase.DeleteCategory"))
+		{
+			await _documentDatabase.DeleteAsync<Category>(DocumentQuery.All.WithIds(new[] { categoryId.ToString(CultureInfo.InvariantCulture) }), cancellationToken).ConfigureAwait(false);
+		}
+	}
+
+	void IDocumentDatabase.Configure()
+	{
+		_documentDatabase.Configure(DocumentConfiguration.Create<Category>()
+			.SetDocumentType("Category")
+			.SetId(a => a.CategoryId)
+			.SetKey(a => a.Name.ToLowerInvariant(), isGenerated: false)
+			.DoNotSerialize(a => a.CategoryId)
+			.SetUpdateDocumentMetadata((a, metadata) =>
+			{
+				a.CategoryId = int.Parse(metadata.Id, CultureInfo.InvariantCulture);
+				return a;
+			}));
+	}
+}
