@@ -6,6 +6,7 @@ using Autofac;
 using Oblatix.ManicTime.Server.Categories;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -32,6 +33,7 @@ public class ShellModule : Autofac.Module
         typeof(RenameDuplicateUsernamesService),
         typeof(CreateDefaultCategoriesService),
         typeof(ApiConfigurationStartupService),
+        typeof(DeviceNameChangeWatcherService),
     };
 
     /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>
