@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
@@ -50,6 +51,7 @@ public class ShellModule : Autofac.Module
 
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>().InstancePerLifetimeScope();
         builder.RegisterGeneric(typeof(Subject<>)).As(typeof(IObserver<>), typeof(IObservable<>)).SingleInstance();
+        builder.RegisterType<ServerSettingsChangedPublisher>().As<IStartable>().SingleInstance();
         builder.RegisterTypes(StartupServices).SingleInstance();
     }
 }

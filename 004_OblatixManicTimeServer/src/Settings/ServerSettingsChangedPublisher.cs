@@ -1,0 +1,28 @@
+using System;
+using Autofac;
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Server.Settings
+{
+    /// <summary>
+    /// After each commit of the settings, tells the subscribers of <see cref="ServerSettingsChanged"/> (AuthorizerCache) the
+    /// global default role (<c>permissions.defaultServerRoleId</c>): users without a role of their own get the new one at once.
+    /// </summary>
+    public sealed class ServerSettingsChangedPublisher : IStartable, IDisposable
+    {
+        private readonly GlobalAppSettings _globalAppSettings;
+        private readonly IObserver<ServerSettingsChanged> _observer;
+        private IDisposable _subscription;
+
+        public ServerSettingsChangedPublisher(GlobalAppSettings globalAppSettings, IObserver<ServerSettingsChanged> observer)
+        {
+            _globalAppSettings = globalAppSettings;
+            _observer = observer;
+        }
+
+        public void Start() => _subscription = _globalAppSettings.Subscribe(snapshot =>
+            _observer.OnNext(new ServerSettingsChanged(new ServerSettings { DefaultRoleId = snapshot.GetPermissionsDefaultServerRoleId() })));
+
+        public void Dispose() => _subscription?.Dispose();
+    }
+}
