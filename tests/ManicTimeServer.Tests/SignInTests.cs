@@ -65,7 +65,7 @@ public class SignInTests
         Assert.Equal(new[] { "viewTimelines" }, bobsRoles.Properties().Select(a => a.Name));
     }
 
-    private static Task<HttpResponseMessage> Login(TestServer server, string username, string password) =>
+    internal static Task<HttpResponseMessage> Login(TestServer server, string username, string password) =>
         Send(server, HttpMethod.Post, "ui-api/account/login", json: new JObject { ["username"] = username, ["password"] = password });
 
     private static Task<HttpResponseMessage> Token(TestServer server, string username, string password) =>
@@ -74,13 +74,13 @@ public class SignInTests
             ["grant_type"] = "password", ["username"] = username, ["password"] = password,
         }));
 
-    private static string Cookie(HttpResponseMessage response)
+    internal static string Cookie(HttpResponseMessage response)
     {
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return response.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
     }
 
-    private static Task<HttpResponseMessage> Send(TestServer server, HttpMethod method, string path, string cookie = null, string bearer = null,
+    internal static Task<HttpResponseMessage> Send(TestServer server, HttpMethod method, string path, string cookie = null, string bearer = null,
         string accept = null, JObject json = null)
     {
         var request = new HttpRequestMessage(method, path);

@@ -289,7 +289,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             await _authorizer.AssertAuthorizationAsync(Operation.EditServerRoles, CancellationToken.None);
 
             var owner = new[] { ServerRole.AnonymousAdmin.ServerRoleId, ServerRole.AnonymousRegular.ServerRoleId }.Contains(roleId);
-            if (owner && ServerRole.All.All(a => a.ServerRoleId != roleId))
+            if (owner || ServerRole.All.All(a => a.ServerRoleId != roleId))
                 return;
 
             using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
