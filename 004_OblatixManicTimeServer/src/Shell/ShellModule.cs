@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reactive.Subjects;
 using Autofac;
+using Oblatix.ManicTime.Server.Categories;
 using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Teams;
@@ -33,6 +34,7 @@ public class ShellModule : Autofac.Module
         typeof(AddAdministratorService),
         typeof(RemoveElapsedPasswordResetsService),
         typeof(RenameDuplicateUsernamesService),
+        typeof(CreateDefaultCategoriesService),
         typeof(ApiConfigurationStartupService),
         typeof(DeviceNameChangeWatcherService),
     };
@@ -51,6 +53,7 @@ public class ShellModule : Autofac.Module
 
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>().InstancePerLifetimeScope();
         builder.RegisterGeneric(typeof(Subject<>)).As(typeof(IObserver<>), typeof(IObservable<>)).SingleInstance();
+        builder.RegisterType<ServerSettingsChangedPublisher>().As<IStartable>().SingleInstance();
         builder.RegisterTypes(StartupServices).SingleInstance();
     }
 }
