@@ -57,9 +57,6 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 
 	public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope() => GetSnapshot(new[] { SettingsScope.Global });
 
-	/// <summary>The snapshot of the current user's scope when a request or task has one, else of the global scope.</summary>
-	public IGlobalAppSettingsSnapshot GetUserOrGlobalPartSnapshot() => GetSnapshot();
-
 	public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken = default) =>
 		GetUpdaterAsync(ScopesAccessor?.Scopes, null, cancellationToken);
 

@@ -3,6 +3,4 @@ namespace Oblatix.ManicTime.Shared.Ioc;
 public interface IServiceLocator
 {
 	T GetInstance<T>();
-
-	object GetInstance(Type serviceType);
 }

@@ -25,6 +25,4 @@ public static class ApplicationLog
 	public static void WriteError(string message) => _logger.LogError(message);
 
 	public static void WriteError(Exception exception) => _logger.LogError(exception, exception.Message);
-
-	public static void WriteError(Exception exception, string message) => _logger.LogError(exception, message);
 }

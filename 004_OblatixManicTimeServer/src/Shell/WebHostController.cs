@@ -32,8 +32,6 @@ public class WebHostController
         _appSettings = appSettings;
     }
 
-    public string Url => _webHost?.Url;
-
     /// <summary>False when the server could not start.</summary>
     public bool Start()
     {

@@ -12,6 +12,4 @@ public class AutofacServiceLocator : IServiceLocator
 	}
 
 	public T GetInstance<T>() => _context.Resolve<T>();
-
-	public object GetInstance(Type serviceType) => _context.Resolve(serviceType);
 }
