@@ -1,7 +1,6 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using static ManicTimeServer.Tests.SignInTests;
 
 namespace ManicTimeServer.Tests;
 
@@ -16,27 +15,27 @@ public class GeneralSettingsTests
         Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
         Assert.True(server.Run("addadmin", "-u", "bob", "-p", "Other-pass2"));
         Assert.True(server.Run());
-        var admin = Cookie(await Login(server, "admin", "Secret-pass1"));
-        var bob = Cookie(await Login(server, "bob", "Other-pass2"));
+        var admin = await server.CookieAsync("admin", "Secret-pass1");
+        var bob = await server.CookieAsync("bob", "Other-pass2");
         // Bob keeps the default role only.
-        await Send(server, HttpMethod.Post, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
+        await server.SendAsync(HttpMethod.Post, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
 
-        Assert.True((await Send(server, HttpMethod.Post, G + "savePasswordPolicy?minPasswordLength=12&minPasswordCharacterGroups=3", admin)).IsSuccessStatusCode);
-        var change = await Send(server, HttpMethod.Post, "ui-api/account/changePassword", admin,
+        Assert.True((await server.SendAsync(HttpMethod.Post, G + "savePasswordPolicy?minPasswordLength=12&minPasswordCharacterGroups=3", admin)).IsSuccessStatusCode);
+        var change = await server.SendAsync(HttpMethod.Post, "ui-api/account/changePassword", admin,
             json: new JObject { ["oldPassword"] = "Secret-pass1", ["password"] = "Short-pw1", ["confirmPassword"] = "Short-pw1" });
         Assert.False(JObject.Parse(await change.Content.ReadAsStringAsync())["passwordSuccess"]!.Value<bool>());
-        Assert.True((await Send(server, HttpMethod.Post, G + "saveDefaultRole?roleId=7", admin)).IsSuccessStatusCode);
-        Assert.Contains("editContent", await (await Send(server, HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", bob)).Content.ReadAsStringAsync());
+        Assert.True((await server.SendAsync(HttpMethod.Post, G + "saveDefaultRole?roleId=7", admin)).IsSuccessStatusCode);
+        Assert.Contains("editContent", await (await server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", bob)).Content.ReadAsStringAsync());
         server.Stop();
         Assert.True(server.Run());
 
-        var policy = JObject.Parse(await (await Send(server, HttpMethod.Get, G + "getPasswordPolicy", admin)).Content.ReadAsStringAsync());
+        var policy = JObject.Parse(await (await server.SendAsync(HttpMethod.Get, G + "getPasswordPolicy", admin)).Content.ReadAsStringAsync());
         Assert.Equal(new[] { 12, 3 }, new[] { policy["minPasswordLength"]!.Value<int>(), policy["minPasswordCharacterGroups"]!.Value<int>() });
-        Assert.Contains("editContent", await (await Send(server, HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", bob)).Content.ReadAsStringAsync());
+        Assert.Contains("editContent", await (await server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", bob)).Content.ReadAsStringAsync());
         // The content editor's role lacks EditServerRoles.
         foreach (var (method, path) in new[] { (HttpMethod.Get, "getPasswordPolicy"), (HttpMethod.Post, "savePasswordPolicy?minPasswordLength=6"), (HttpMethod.Post, "saveDefaultRole?roleId=1") })
         {
-            Assert.Equal(HttpStatusCode.Forbidden, (await Send(server, method, G + path, bob)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(method, G + path, bob)).StatusCode);
         }
     }
 }

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json.Linq;
 using Npgsql;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Host.CommandLineParser;
@@ -52,6 +54,39 @@ public sealed class TestServer : IDisposable
         _controller = new WebHostController(new ServerStartupArguments(args, CommandLineParser.Parse(args)), AppSettings);
         return _controller.Start();
     }
+
+    /// <summary>A request with the login cookie, the bearer token, the Accept media type (also the body's, else JSON) and the device's id as given.</summary>
+    public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string cookie = null, string bearer = null, string accept = null,
+        JObject json = null, string environmentId = null)
+    {
+        var request = new HttpRequestMessage(method, path);
+        if (cookie != null) request.Headers.Add("Cookie", cookie);
+        if (bearer != null) request.Headers.Add("Authorization", "Bearer " + bearer);
+        if (accept != null) request.Headers.Add("Accept", accept);
+        if (environmentId != null) request.Headers.Add("ManicTime-Env-EnvironmentId", environmentId);
+        if (json != null) request.Content = new StringContent(json.ToString(), Encoding.UTF8, accept ?? "application/json");
+        return Client.SendAsync(request);
+    }
+
+    /// <summary>The web UI's login.</summary>
+    public Task<HttpResponseMessage> LoginAsync(string username, string password) =>
+        SendAsync(HttpMethod.Post, "ui-api/account/login", json: new JObject { ["username"] = username, ["password"] = password });
+
+    /// <summary>The cookie of a successful login.</summary>
+    public async Task<string> CookieAsync(string username, string password) => Cookie(await LoginAsync(username, password));
+
+    private static string Cookie(HttpResponseMessage response)
+    {
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return response.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+    }
+
+    /// <summary>The desktop client's token request (OAuth password grant).</summary>
+    public Task<HttpResponseMessage> TokenAsync(string username, string password) =>
+        Client.PostAsync("api/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "password", ["username"] = username, ["password"] = password,
+        }));
 
     public void Stop()
     {

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using Autofac;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.ClientStates;
@@ -73,7 +72,7 @@ public class TimelineApiTests
 
         var teams = Startup.Container.Resolve<TeamDatabase>();
         await teams.SaveAsync(new Team { Name = "Team", Members = new[] { new TeamMember(1, "dev-2") } });
-        var cookie = await CookieAsync(server);
+        var cookie = await server.CookieAsync("admin", "Secret-pass1");
         await SendAsync(server, HttpMethod.Post, "ui-api/myTimelines/renameDatabase?databaseId=dev-2&name=Laptop", cookie: cookie);
         for (var i = 0; i < 50 && (await teams.GetAllAsync())[0].Members[0].DeviceName != "Laptop"; i++)
         {
@@ -100,31 +99,16 @@ public class TimelineApiTests
 
     private static async Task<string> TokenAsync(TestServer server, string username)
     {
-        var response = await server.Client.PostAsync("api/token", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["grant_type"] = "password", ["username"] = username, ["password"] = username == "admin" ? "Secret-pass1" : "Secret-pass2",
-        }));
+        var response = await server.TokenAsync(username, username == "admin" ? "Secret-pass1" : "Secret-pass2");
         return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["token"];
     }
 
-    private static async Task<string> CookieAsync(TestServer server)
-    {
-        var response = await SendAsync(server, HttpMethod.Post, "ui-api/account/login", json: new JObject { ["username"] = "admin", ["password"] = "Secret-pass1" });
-        return response.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
-    }
-
-    private static async Task<(HttpStatusCode Status, JToken Json, System.Net.Http.Headers.HttpResponseHeaders Headers)> SendAsync(TestServer server,
+    private static async Task<(HttpStatusCode Status, JToken Json)> SendAsync(TestServer server,
         HttpMethod method, string path, string bearer = null, int version = 0, JObject json = null, string environmentId = null, string cookie = null)
     {
-        var request = new HttpRequestMessage(method, path);
         var mediaType = version == 0 ? "application/json" : $"application/vnd.manictime.v{version}+json";
-        request.Headers.Add("Accept", mediaType);
-        if (bearer != null) request.Headers.Add("Authorization", "Bearer " + bearer);
-        if (cookie != null) request.Headers.Add("Cookie", cookie);
-        if (environmentId != null) request.Headers.Add("ManicTime-Env-EnvironmentId", environmentId);
-        if (json != null) request.Content = new StringContent(json.ToString(), Encoding.UTF8, mediaType);
-        var response = await server.Client.SendAsync(request);
+        var response = await server.SendAsync(method, path, cookie, bearer, mediaType, json, environmentId);
         var content = await response.Content.ReadAsStringAsync();
-        return (response.StatusCode, content.StartsWith('{') || content.StartsWith('[') ? JToken.Parse(content) : null, response.Headers);
+        return (response.StatusCode, content.StartsWith('{') || content.StartsWith('[') ? JToken.Parse(content) : null);
     }
 }
