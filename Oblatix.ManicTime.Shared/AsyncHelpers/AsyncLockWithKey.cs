@@ -10,7 +10,11 @@ public sealed class AsyncLockWithKey
 		_locks = new Dictionary<string, (SemaphoreSlim, int)>(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 	}
 
-	public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken = default)
+	public Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken = default) =>
+		LockAsync(key, Timeout.InfiniteTimeSpan, cancellationToken);
+
+	/// <summary>Null when another caller holds the key longer than the timeout.</summary>
+	public async Task<IDisposable> LockAsync(string key, TimeSpan timeout, CancellationToken cancellationToken)
 	{
 		SemaphoreSlim semaphore;
 		lock (_locks)
@@ -19,20 +23,35 @@ public sealed class AsyncLockWithKey
 			semaphore = entry.Semaphore ?? new SemaphoreSlim(1, 1);
 			_locks[key] = (semaphore, entry.Users + 1);
 		}
+		bool entered;
 		try
 		{
-			await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+			entered = await semaphore.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
 		}
 		catch
 		{
 			Leave(key);
 			throw;
 		}
+		if (!entered)
+		{
+			Leave(key);
+			return null;
+		}
 		return new Disposable(() =>
 		{
 			semaphore.Release();
 			Leave(key);
 		});
+	}
+
+	/// <summary>Whether a caller holds the key now.</summary>
+	public bool IsLocked(string key)
+	{
+		lock (_locks)
+		{
+			return _locks.TryGetValue(key, out var entry) && entry.Semaphore.CurrentCount == 0;
+		}
 	}
 
 	private void Leave(string key)

@@ -1,58 +1,24 @@
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+
 namespace Oblatix.ManicTime.Shared.Timelines.Locking;
 
 /// <summary>One writer at a time for each timeline (in this process).</summary>
 public class TimelineLockService
 {
 	private readonly ITimelineService _timelineService;
-	private readonly Dictionary<string, Entry> _locks = new();
+	private readonly AsyncLockWithKey _locks = new(ignoreCase: false);
 
 	public TimelineLockService(ITimelineService timelineService)
 	{
 		_timelineService = timelineService;
 	}
 
-	public bool IsTimelineLocked(string timelineKey)
-	{
-		lock (_locks)
-		{
-			return _locks.TryGetValue(timelineKey, out var entry) && entry.Semaphore.CurrentCount == 0;
-		}
-	}
+	public bool IsTimelineLocked(string timelineKey) => _locks.IsLocked(timelineKey);
 
 	/// <summary>Throws <see cref="TimeoutException"/> when another writer holds the timeline longer than the timeout.</summary>
-	public async Task<IDisposable> LockTimelineForUpdateAsync(string timelineKey, TimeSpan timeout, CancellationToken cancellationToken)
-	{
-		Entry entry;
-		lock (_locks)
-		{
-			if (!_locks.TryGetValue(timelineKey, out entry))
-			{
-				_locks[timelineKey] = entry = new Entry();
-			}
-
-			entry.Users++;
-		}
-
-		var entered = false;
-		try
-		{
-			entered = await entry.Semaphore.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
-		}
-		finally
-		{
-			if (!entered)
-			{
-				Release(timelineKey, entry, false);
-			}
-		}
-
-		if (!entered)
-		{
-			throw new TimeoutException($"Timeline '{timelineKey}' is locked by another update.");
-		}
-
-		return new Disposable(() => Release(timelineKey, entry, true));
-	}
+	public async Task<IDisposable> LockTimelineForUpdateAsync(string timelineKey, TimeSpan timeout, CancellationToken cancellationToken) =>
+		await _locks.LockAsync(timelineKey, timeout, cancellationToken).ConfigureAwait(false)
+			?? throw new TimeoutException($"Timeline '{timelineKey}' is locked by another update.");
 
 	/// <summary>Throws <see cref="TimelineNotFoundException"/> when there is no such timeline.</summary>
 	public async Task<SingleTimelineLock> LockAndGetTimelineForUpdateAsync(string timelineKey, TimeSpan timeout, CancellationToken cancellationToken)
@@ -69,28 +35,6 @@ public class TimelineLockService
 			timelineLock.Dispose();
 			throw;
 		}
-	}
-
-	private void Release(string timelineKey, Entry entry, bool entered)
-	{
-		lock (_locks)
-		{
-			if (entered)
-			{
-				entry.Semaphore.Release();
-			}
-
-			if (--entry.Users == 0)
-			{
-				_locks.Remove(timelineKey);
-			}
-		}
-	}
-
-	private class Entry
-	{
-		public readonly SemaphoreSlim Semaphore = new(1, 1);
-		public int Users;
 	}
 }
 
