@@ -33,6 +33,7 @@ public class V3ClientSettingsController : Controller
     public object Get()
     {
         var cachedClietSettings = _clientSettingsCache.Get(_requestStore.User.UserId);
+        HttpContext.Response.Headers[HeaderNames.ETag] = cachedClietSettings.Etag;
 
         if (HttpContext.Request.Headers[HeaderNames.IfNoneMatch] == cachedClietSettings.Etag)
         {

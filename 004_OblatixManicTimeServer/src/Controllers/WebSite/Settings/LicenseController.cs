@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Setup;
 using Oblatix.ManicTime.Server.Licensing;
 using Oblatix.ManicTime.Server.Resources;
 using Oblatix.ManicTime.Server.Security;
