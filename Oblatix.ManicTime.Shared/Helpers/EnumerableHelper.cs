@@ -10,6 +10,8 @@ public static class EnumerableHelper
 		}
 	}
 
+	public static void AddRange<T>(this HashSet<T> set, IEnumerable<T> items) => set.UnionWith(items);
+
 	public static HashSet<TKey> ToHashSet<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key) => items.Select(key).ToHashSet();
 
 	/// <summary>Both hold the same items, in any order.</summary>

@@ -34,6 +34,12 @@ public interface ITimelineService
 	/// <summary>The client's ids of the given entities (by entity id, the sequence of the change that created it).</summary>
 	Task<Dictionary<int, string>> GetEntitySourceIdsAsync(string timelineKey, int entityTypeId, int[] entityIds, CancellationToken cancellationToken);
 
+	/// <summary>The stored batches of changes of the timeline's change log that end after <paramref name="afterSequence"/> and at most at <paramref name="toSequence"/>, in order.</summary>
+	Task<Change[][]> GetChangesAsync(Timeline timeline, int afterSequence, int toSequence, CancellationToken cancellationToken);
+
 	/// <summary>The sequence of the latest change of each entity that the client knows by these ids.</summary>
 	Task<Dictionary<string, int>> GetEntityChangeIdsAsync(string timelineKey, int entityTypeId, string[] sourceIds, CancellationToken cancellationToken);
 }
+
+/// <summary>Published when a timeline's changes were stored (or the timeline was deleted).</summary>
+public sealed record TimelineChangesStored(string TimelineKey);

@@ -30,7 +30,7 @@ public class PostgreSqlTimelineDatabaseServiceProvider : IDatabaseServiceProvide
 	{
 		builder.RegisterPostgreSqlStorage();
 		builder.RegisterType<PostgreSqlTimelineDatabaseProvider>().As<ISqlTimelineDatabaseProvider>().SingleInstance();
-		builder.Register(c => new SqlTimelineService(c.Resolve<ISqlTimelineDatabaseProvider>(), c.Resolve<PostgreSqlDatabaseProvider>(), c.Resolve<TimelineEnvironmentDatabase>()))
+		builder.Register(c => new SqlTimelineService(c.Resolve<ISqlTimelineDatabaseProvider>(), c.Resolve<PostgreSqlDatabaseProvider>(), c.Resolve<TimelineEnvironmentDatabase>(), c.ResolveOptional<IObserver<TimelineChangesStored>>()))
 			.As<ITimelineService>()
 			.As<ITimelineCache>()
 			.SingleInstance();

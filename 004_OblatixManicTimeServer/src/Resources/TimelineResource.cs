@@ -1,9 +1,15 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.LegacyTimelines;
+using Oblatix.ManicTime.Server.LegacyTimelines.Data;
 using Oblatix.ManicTime.Server.Links;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Oblatix.ManicTime.Shared.Users;
@@ -32,6 +38,63 @@ namespace Oblatix.ManicTime.Server.Resources
         public UpdateStateResource UpdateState { get; set; }
 
         public Link[] Links { get; set; }
+
+        /// <summary>With the activities: the change that they are read up to; a client asks for later ones with updatedAfterTimestamp.</summary>
+        public string Timestamp { get; set; }
+
+        /// <summary>With the activities: the entities in the form of an upload, under the clients' ids (v2 clients' timelines), else the server's.</summary>
+        public LegacyEntity[] Folders { get; set; }
+
+        public LegacyEntity[] Groups { get; set; }
+
+        public LegacyEntity[] GroupLists { get; set; }
+
+        public LegacyEntity[] Activities { get; set; }
+
+        public string[] DeletedActivityIds { get; set; }
+
+        public string[] DeletedGroupListIds { get; set; }
+
+        public string[] DeletedGroupIds { get; set; }
+
+        public string[] DeletedFolderIds { get; set; }
+
+        /// <summary>A timeline with its activities of the time range (all, or those changed after the change <paramref name="updatedAfterSequence"/>).</summary>
+        public static TimelineResource Create(IUris uris, int currentUserId, ServerUser owner, Timeline timeline, TimelineEnvironment environment,
+            DateTime fromTime, DateTime toTime, int? updatedAfterSequence, RandomSequence position, bool isUpdating, string legacyTimelineId, ActivityReaderResult activities)
+        {
+            var resource = Create(uris, currentUserId, owner, timeline, environment, isUpdating, legacyTimelineId);
+            string GroupId(int id) => activities.Groups.GetValueOrDefault(id)?.SourceId ?? id.ToString(CultureInfo.InvariantCulture);
+            string GroupListId(int id) => activities.GroupLists.GetValueOrDefault(id)?.SourceId ?? id.ToString(CultureInfo.InvariantCulture);
+            resource.Timestamp = position?.Format();
+            resource.Folders = activities.Folders.Values.Select(a => CreateEntity(a.SourceId, a.FolderId, a.Values)).ToArray();
+            resource.Groups = activities.Groups.Values.Select(a => CreateEntity(a.SourceId, a.GroupId, a.Other,
+                ("displayName", a.Name), ("key", a.Key), ("color", a.Color), ("groupType", a.GroupType), ("isBillable", a.IsBillable))).ToArray();
+            resource.GroupLists = activities.GroupLists.Values.Select(a => CreateEntity(a.SourceId, a.GroupListId, a.Other,
+                ("displayName", a.Name), ("key", a.Key), ("color", a.Color), ("isBillable", a.IsBillable), ("groupIds", a.GroupIds.Select(GroupId).ToArray()))).ToArray();
+            resource.Activities = activities.Activities.Values.Select(a => CreateEntity(a.SourceId, a.ActivityId, a.Other,
+                ("displayName", a.Name), ("groupId", a.GroupId == null ? null : GroupId(a.GroupId.Value)),
+                ("groupListId", a.GroupListId == null ? null : GroupListId(a.GroupListId.Value)), ("startTime", a.StartTime), ("endTime", a.EndTime),
+                ("isActive", a.IsActive), ("isBillable", a.IsBillable), ("notes", a.Notes))).ToArray();
+            return resource;
+        }
+
+        private static LegacyEntity CreateEntity(string sourceId, int id, string other, params (string Name, object Value)[] values)
+        {
+            var entity = new LegacyEntity { Id = sourceId ?? id.ToString(CultureInfo.InvariantCulture) };
+            var otherValues = other == null ? new JObject() : JsonConvert.DeserializeObject<JObject>(other, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            foreach (var value in otherValues.Properties())
+            {
+                entity.Values[value.Name] = value.Value;
+            }
+
+            foreach (var value in values.Where(a => a.Value != null))
+            {
+                entity.Values[value.Name] = JToken.FromObject(value.Value);
+            }
+
+            return entity;
+        }
 
         public static TimelineResource Create(IUris uris, int currentUserId, ServerUser owner, Timeline timeline, TimelineEnvironment environment,
             bool isUpdating, string legacyTimelineId)

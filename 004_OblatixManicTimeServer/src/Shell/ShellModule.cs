@@ -13,6 +13,7 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Reporting;
 using Shared.Storage.PostgreSql;
 
 namespace Server.Shell;
@@ -37,6 +38,8 @@ public class ShellModule : Autofac.Module
         typeof(CreateDefaultCategoriesService),
         typeof(ApiConfigurationStartupService),
         typeof(DeviceNameChangeWatcherService),
+        // Keeps the activity reports up with the timelines' changes.
+        typeof(ReportService),
     };
 
     /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>

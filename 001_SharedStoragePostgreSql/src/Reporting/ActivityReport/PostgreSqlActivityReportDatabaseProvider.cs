@@ -33,6 +33,10 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
         public DbTable CommonGroupListTable { get; } =
             ActivityReportTables.CommonGroupListTable(TablePrefix);
 
+        public DbTable GroupTable { get; } = ActivityReportTables.GroupTable(TablePrefix);
+
+        public DbTable GroupListTable { get; } = ActivityReportTables.GroupListTable(TablePrefix);
+
         public PostgreSqlActivityReportDatabaseProvider(IGlobalAppSettingsSnapshot appSettingsSnapshot)
         {
             var connectionInfo = appSettingsSnapshot.GetConnectionInfo(DatabaseTypes.Reporting);
@@ -47,6 +51,73 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
 
             _weekSql = 0.Through(7).ToDictionary(d => (DayOfWeek)d,
                 d => $"('1900-01-01'::date + interval '1 hour' *({string.Format("(({{0}} - {{1}}) - {0}) / 168 * 168 + {0})", ((((7 - d) / 7) * 7 + d - 1) * 24))})");
+        }
+
+        public string GetReportsSql(bool byPublishKey)
+        {
+            return $"select ReportId, OwnerId, PublishKey, PositionSequence, PositionRandomValue from {TablePrefix}Timeline" +
+                   (byPublishKey ? " where PublishKey = @PublishKey" : "");
+        }
+
+        public string CreateReportSql()
+        {
+            return $"with t as (insert into {TablePrefix}Timeline (OwnerId, PublishKey) values (@OwnerId, @PublishKey) returning ReportId) " +
+                   $"insert into {TablePrefix}TimelineSummary (ReportId) select ReportId from t returning ReportId";
+        }
+
+        public string UpdateReportPositionSql()
+        {
+            return $"update {TablePrefix}Timeline set PositionSequence = @PositionSequence, PositionRandomValue = @PositionRandomValue where ReportId = @ReportId";
+        }
+
+        public string DeleteReportSql()
+        {
+            return $"delete from {TablePrefix}Group where ReportId = @ReportId; delete from {TablePrefix}GroupList where ReportId = @ReportId; " +
+                   $"delete from {TablePrefix}Timeline where ReportId = @ReportId";
+        }
+
+        public string GetActivitiesByChangeSequencesSql(IEnumerable<string> sequenceParameters)
+        {
+            return
+                $"select ReportId, ActivityId, Name, GroupId, CommonGroupId, GroupListId, CommonGroupListId, IsActive, " +
+                $"IsBillable, StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime, Notes, RelatedActivityId, SourceId, " +
+                $"CurrentChangeSequence, CurrentChangeRandomValue, Other " +
+                $"from {TablePrefix}Activity " +
+                $" where ReportId = @ReportId and CurrentChangeSequence in ({String.Join(", ", sequenceParameters.Select(p => "@" + p))})";
+        }
+
+        public string GetGroupsSql(bool byChangeSequence, IEnumerable<string> parameters)
+        {
+            return $"select {String.Join(", ", GroupTable.Columns.Select(c => c.Name))} from {TablePrefix}Group where ReportId = @ReportId and " +
+                   $"{(byChangeSequence ? "CurrentChangeSequence" : "GroupId")} in ({String.Join(", ", parameters.Select(p => "@" + p))})";
+        }
+
+        public string GetGroupListsSql(bool byChangeSequence, IEnumerable<string> parameters)
+        {
+            return $"select {String.Join(", ", GroupListTable.Columns.Select(c => c.Name))} from {TablePrefix}GroupList where ReportId = @ReportId and " +
+                   $"{(byChangeSequence ? "CurrentChangeSequence" : "GroupListId")} in ({String.Join(", ", parameters.Select(p => "@" + p))})";
+        }
+
+        public string UpdateGroupSql()
+        {
+            return $"update {TablePrefix}Group set {String.Join(", ", GroupTable.Columns.Skip(2).Select(c => $"{c.Name} = @{c.Name}"))} " +
+                   "where ReportId = @ReportId and GroupId = @GroupId";
+        }
+
+        public string DeleteGroupSql()
+        {
+            return $"delete from {TablePrefix}Group where ReportId = @ReportId and GroupId = @GroupId";
+        }
+
+        public string UpdateGroupListSql()
+        {
+            return $"update {TablePrefix}GroupList set {String.Join(", ", GroupListTable.Columns.Skip(2).Select(c => $"{c.Name} = @{c.Name}"))} " +
+                   "where ReportId = @ReportId and GroupListId = @GroupListId";
+        }
+
+        public string DeleteGroupListSql()
+        {
+            return $"delete from {TablePrefix}GroupList where ReportId = @ReportId and GroupListId = @GroupListId";
         }
 
         public string UpdateActivitySql()

@@ -28,6 +28,12 @@ public interface ISqlTimelineDatabaseProvider
 
 	DbTable ContentTable(string changeLogKey);
 
+	/// <summary>LastSequence and ContentId of the batches that end between the parameters FromLastSequence and ToLastSequence.</summary>
+	string GetChangeRows(string changeLogKey);
+
+	/// <summary>The Content of parameter ContentId.</summary>
+	string GetContentSql(string changeLogKey);
+
 	DbTable EntitySourceMapTable(string publicChangeLogKey);
 
 	/// <summary>Parameters CurrentChangeSequence, EntityTypeId, EntitySourceId.</summary>

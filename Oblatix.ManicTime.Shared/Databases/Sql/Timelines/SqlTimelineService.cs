@@ -26,14 +26,17 @@ public class SqlTimelineService : ITimelineService, ITimelineCache
 	private readonly ISqlTimelineDatabaseProvider _provider;
 	private readonly ISqlDatabaseProvider _databaseProvider;
 	private readonly TimelineEnvironmentDatabase _environmentDatabase;
+	private readonly IObserver<TimelineChangesStored> _changesStored;
 	private readonly SemaphoreSlim _writeLock = new(1, 1);
 	private ImmutableDictionary<string, Timeline> _timelines;
 
-	public SqlTimelineService(ISqlTimelineDatabaseProvider provider, ISqlDatabaseProvider databaseProvider, TimelineEnvironmentDatabase environmentDatabase)
+	public SqlTimelineService(ISqlTimelineDatabaseProvider provider, ISqlDatabaseProvider databaseProvider, TimelineEnvironmentDatabase environmentDatabase,
+		IObserver<TimelineChangesStored> changesStored = null)
 	{
 		_provider = provider;
 		_databaseProvider = databaseProvider;
 		_environmentDatabase = environmentDatabase;
+		_changesStored = changesStored;
 	}
 
 	private ISqlDatabase Database => _databaseProvider.GetDatabase(_provider.ConnectionInfo);
@@ -140,6 +143,7 @@ public class SqlTimelineService : ITimelineService, ITimelineCache
 		}
 
 		ApplicationLog.WriteInfo($"Timeline '{timeline.TimelineKey}' ({timeline.Schema.Type.Name}) created for user {timeline.OwnerId} from {create.CreatedFromEnvironment?.ToJson()}.");
+		_changesStored?.OnNext(new TimelineChangesStored(timeline.TimelineKey));
 		return timeline;
 	}
 
@@ -178,6 +182,7 @@ public class SqlTimelineService : ITimelineService, ITimelineCache
 		}
 
 		ApplicationLog.WriteInfo($"Timeline '{timelineKey}' deleted ({reason}) from {environment?.ToJson()}.");
+		_changesStored?.OnNext(new TimelineChangesStored(timelineKey));
 	}
 
 	public async Task<Timeline> AddLegacyTimelineChangesAsync(Timeline timeline, Change[] changes, RandomSequence expectedLastChangeId, DeviceUpdateState deviceUpdateState,
@@ -210,6 +215,11 @@ public class SqlTimelineService : ITimelineService, ITimelineCache
 			await _environmentDatabase.CreateOrUpdateSystemEnvironmentAsync(updateEnvironment, cancellationToken, false).ConfigureAwait(false);
 		}
 
+		if (changes.Length > 0)
+		{
+			_changesStored?.OnNext(new TimelineChangesStored(timeline.TimelineKey));
+		}
+
 		return updated;
 	}
 
@@ -231,6 +241,29 @@ public class SqlTimelineService : ITimelineService, ITimelineCache
 		var rows = await QueryEntitySourceMapAsync(timelineKey, entityTypeId, entityIds.Cast<object>().ToArray(), _provider.GetEntitySourceMapSourceIdsSql, cancellationToken)
 			.ConfigureAwait(false);
 		return rows.ToDictionary(a => a.Get<int>(0), a => a.Get<string>(1));
+	}
+
+	public async Task<Change[][]> GetChangesAsync(Timeline timeline, int afterSequence, int toSequence, CancellationToken cancellationToken)
+	{
+		if (timeline.PublicChangeLog == null || toSequence <= afterSequence)
+		{
+			return Array.Empty<Change[]>();
+		}
+
+		var key = timeline.PublicChangeLog.Key;
+		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+		var rows = await connection.QueryAsync(DbQuery.Create(_provider.GetChangeRows(key),
+			new DbQueryParameter("FromLastSequence", afterSequence + 1),
+			new DbQueryParameter("ToLastSequence", toSequence)), cancellationToken).ConfigureAwait(false);
+		var batches = new List<Change[]>();
+		foreach (var row in rows.OrderBy(a => a.Get<int>(0)))
+		{
+			var content = await connection.QueryAsync(DbQuery.Create(_provider.GetContentSql(key), new DbQueryParameter("ContentId", row.Get<int>(1))), cancellationToken)
+				.ConfigureAwait(false);
+			batches.Add(Decompress(content.Single().Get<byte[]>(0)));
+		}
+
+		return batches.ToArray();
 	}
 
 	public async Task<Dictionary<string, int>> GetEntityChangeIdsAsync(string timelineKey, int entityTypeId, string[] sourceIds, CancellationToken cancellationToken)
@@ -373,6 +406,14 @@ public class SqlTimelineService : ITimelineService, ITimelineCache
 		connection.ExecuteAsync(DbQuery.Create(sql), cancellationToken);
 
 	private static string Serialize(Timeline timeline) => JsonConvert.SerializeObject(timeline with { Timestamp = null }, StateSettings);
+
+	private static Change[] Decompress(byte[] content)
+	{
+		using var gzip = new GZipStream(new MemoryStream(content), CompressionMode.Decompress);
+		using var reader = new StreamReader(gzip, Encoding.UTF8);
+		var settings = new JsonSerializerSettings(JsonSettings.Default) { DateParseHandling = DateParseHandling.DateTimeOffset };
+		return JsonConvert.DeserializeObject<Change[]>(reader.ReadToEnd(), settings);
+	}
 
 	private static byte[] Compress(Change[] changes)
 	{

@@ -66,6 +66,40 @@ public static class ActivityReportTables
 		DbColumn.Create<bool?>("IsBillable"),
 		DbColumn.Create<string>("UpperKey"));
 
+	/// <summary>The groups of each report (GroupId: the sequence of the change that created it), with the common group of their key.</summary>
+	public static DbTable GroupTable(string prefix) => DbTable.Create(prefix + "Group",
+		DbColumn.Create<int>("ReportId"),
+		DbColumn.Create<int>("GroupId"),
+		DbColumn.Create<int?>("CommonId"),
+		DbColumn.Create<byte>("ReportGroupType"),
+		DbColumn.Create<string>("KeyHash"),
+		DbColumn.Create<string>("GroupType"),
+		DbColumn.Create<string>("Key"),
+		DbColumn.Create<string>("Name"),
+		DbColumn.Create<string>("Color"),
+		DbColumn.Create<byte[]>("Icon16"),
+		DbColumn.Create<byte[]>("Icon32"),
+		DbColumn.Create<bool?>("IsBillable"),
+		DbColumn.Create<int>("CurrentChangeSequence"),
+		DbColumn.Create<string>("SourceId"),
+		DbColumn.Create<string>("Other"));
+
+	/// <summary>The group lists (tags) of each report; GroupIds lists their groups ("1,5").</summary>
+	public static DbTable GroupListTable(string prefix) => DbTable.Create(prefix + "GroupList",
+		DbColumn.Create<int>("ReportId"),
+		DbColumn.Create<int>("GroupListId"),
+		DbColumn.Create<int?>("CommonId"),
+		DbColumn.Create<byte>("ReportGroupType"),
+		DbColumn.Create<string>("KeyHash"),
+		DbColumn.Create<string>("Key"),
+		DbColumn.Create<string>("Name"),
+		DbColumn.Create<string>("Color"),
+		DbColumn.Create<bool?>("IsBillable"),
+		DbColumn.Create<int>("CurrentChangeSequence"),
+		DbColumn.Create<string>("SourceId"),
+		DbColumn.Create<string>("GroupIds"),
+		DbColumn.Create<string>("Other"));
+
 	/// <summary>The hours that each activity covers.</summary>
 	public static DbTable ActivityTimeTable(string prefix) => DbTable.Create(GetActivityTimeTableName(prefix),
 		DbColumn.Create<int>("ReportId"),

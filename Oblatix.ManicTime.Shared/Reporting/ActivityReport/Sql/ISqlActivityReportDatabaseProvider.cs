@@ -21,6 +21,36 @@ public interface ISqlActivityReportDatabaseProvider
 
 	DbTable CommonGroupListTable { get; }
 
+	DbTable GroupTable { get; }
+
+	DbTable GroupListTable { get; }
+
+	/// <summary>The reports (ReportId, OwnerId, PublishKey, PositionSequence, PositionRandomValue), of @PublishKey when <paramref name="byPublishKey"/>.</summary>
+	string GetReportsSql(bool byPublishKey);
+
+	/// <summary>Adds the report of @PublishKey (@OwnerId) with its timeline summary; returns its ReportId.</summary>
+	string CreateReportSql();
+
+	string UpdateReportPositionSql();
+
+	/// <summary>Deletes the report's own rows: its groups, group lists and the report itself.</summary>
+	string DeleteReportSql();
+
+	string GetActivitiesByChangeSequencesSql(IEnumerable<string> sequenceParameters);
+
+	/// <summary>The report's groups by their ids, or by their current change sequences.</summary>
+	string GetGroupsSql(bool byChangeSequence, IEnumerable<string> parameters);
+
+	string GetGroupListsSql(bool byChangeSequence, IEnumerable<string> parameters);
+
+	string UpdateGroupSql();
+
+	string DeleteGroupSql();
+
+	string UpdateGroupListSql();
+
+	string DeleteGroupListSql();
+
 	string UpdateActivitySql();
 
 	string UpdateActivityNamesSql();
@@ -57,7 +87,7 @@ public interface ISqlActivityReportDatabaseProvider
 
 	string GetFirstOrLastActivitySql(bool onlyActive, FirstActivityOrder order);
 
-	string GetActivitiesSql(IEnumerable<string> reportIdParameters, DateTime? fromTime, DateTime? toTime, ActivityReader.EnumerateActivitiesOrder order = null);
+	string GetActivitiesSql(IEnumerable<string> reportIdParameters, DateTime? fromTime, DateTime? toTime, Reporting.ActivityReader.EnumerateActivitiesOrder order = null);
 
 	string GetLastCreatedActivitiesSql();
 
