@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Settings;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Setup;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Setup;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Http;
@@ -144,7 +145,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
                             CancellationToken.None);
                         var user = users
                             .SingleOrDefault(a => a.LockSecret == null);
-                        newServerSettings.AccessToken = user?.Token;
+                        newServerSettings.AccessToken = user?.Token.FromBase64();
                     }
                 }
                 else

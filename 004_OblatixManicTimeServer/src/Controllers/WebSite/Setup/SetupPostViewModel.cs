@@ -1,12 +1,4 @@
 using Autofac;
-using Oblatix.ManicTime.Server.Api.Auth.Controllers;
-using Oblatix.ManicTime.Server.Api.Auth.Db;
-using Oblatix.ManicTime.Server.Configuration;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Models;
-using Oblatix.ManicTime.Server.Db;
-using Oblatix.ManicTime.Server.Filters.Security;
-using Oblatix.ManicTime.Server.Resources;
-using Oblatix.ManicTime.Server.Services;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
