@@ -41,6 +41,10 @@ public class TeamDatabase : IDocumentDatabase
 		}
 	}
 
+	/// <summary>The team with the id, or null.</summary>
+	public async Task<Team> GetAsync(int id, CancellationToken cancellationToken = default) =>
+		(await _documentDatabase.GetAsync<Team>(DocumentQuery.All.WithIds(new[] { id.ToString(CultureInfo.InvariantCulture) }), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+
 	/// <summary>Creates the team (without an id) or updates it; the team as stored.</summary>
 	public Task<Team> SaveAsync(Team team, CancellationToken cancellationToken = default) => team.TeamId == 0
 		? _documentDatabase.CreateAsync(team, cancellationToken)

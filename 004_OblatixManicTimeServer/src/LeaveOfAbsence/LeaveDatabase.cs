@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.DocumentDb;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -158,7 +157,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
                     a.Id = Convert.ToInt32(c.Id);
                     a.UserId = Convert.ToInt32(c.Owner);
                     a.Timestamp = c.Timestamp;
-                    a.UpdatedUtcTime = a.UpdatedUtcTime;
+                    a.UpdatedUtcTime = c.UpdatedUtcTime;
                     return a;
                 });
             _documentDatabase = _documentDatabaseFactory.Create(DocumentDatabaseWithCachingConfiguration.Create(configuration,

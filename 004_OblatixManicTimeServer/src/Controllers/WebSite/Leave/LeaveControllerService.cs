@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Enums;
 using Oblatix.ManicTime.Server.Handlers.WebSite.Analytics;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared;

@@ -1,0 +1,19 @@
+using Autofac;
+using Oblatix.ManicTime.Server.WorkFreeDays;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
+
+namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
+{
+	/// <summary>The services of the report screens and the work-day calendar.</summary>
+	public class AnalyticsModule : Module
+	{
+		protected override void Load(ContainerBuilder builder)
+		{
+			builder.RegisterType<WorkFreeDayService>().SingleInstance();
+			builder.RegisterType<RangeServiceProvider>().SingleInstance();
+			builder.RegisterType<ActiveTimeReport>().SingleInstance();
+			builder.RegisterType<AnalyticsService>().InstancePerLifetimeScope();
+			builder.RegisterType<ActiveDaysReport>().InstancePerLifetimeScope();
+		}
+	}
+}

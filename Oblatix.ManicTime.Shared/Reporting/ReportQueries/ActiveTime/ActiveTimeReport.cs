@@ -1,0 +1,94 @@
+using Oblatix.ManicTime.Shared.Databases;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+
+namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
+
+/// <summary>
+/// The active time of report groups, day by day, from the activities of the reports (all but those marked inactive) and
+/// the timeline summaries (the first active time).
+/// </summary>
+public class ActiveTimeReport
+{
+	private const int MaxParameters = 500;
+	private readonly SqlActivityReportDatabase _database;
+
+	public ActiveTimeReport(SqlActivityReportDatabase database)
+	{
+		_database = database;
+	}
+
+	public async Task<GetActiveTimeGroup[]> GetAsync(GetActiveTimeQuery query, CancellationToken cancellationToken)
+	{
+		var shift = TimeSpan.FromHours(query.DayStartShift);
+		var from = query.From.StartDateTime() + shift;
+		var to = query.To.StartDateTime().AddDays(1) + shift;
+		var activities = new List<(int ReportId, DateTime Start, DateTime End)>();
+		var firstTimes = new Dictionary<int, DateTime>();
+		using (var connection = await _database.Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
+		{
+			foreach (var batch in query.Groups.SelectMany(a => a.Reports).Select(a => a.ReportId).Distinct().Chunk(MaxParameters))
+			{
+				var parameters = batch.Select((a, i) => new DbQueryParameter("R" + i, a)).ToArray();
+				var names = parameters.Select(a => a.Name).ToArray();
+				var rows = await connection.QueryAsync(DbQuery.Create(_database.Provider.GetActiveTimeActivitiesSql(names, from, to), parameters.Concat(new[]
+				{
+					new DbQueryParameter("FromHour", SqlActivityReportDatabase.ToHour(from)), new DbQueryParameter("ToHour", SqlActivityReportDatabase.ToHour(to.AddTicks(-1))),
+					new DbQueryParameter("FromTime", from), new DbQueryParameter("ToTime", to),
+				}).ToArray()), cancellationToken).ConfigureAwait(false);
+				activities.AddRange(rows.Where(a => a[0] != null && a.Get<bool?>(3) != false).Select(a => (a.Get<int>(0), a.Get<DateTime>(4), a.Get<DateTime>(5))));
+
+				rows = await connection.QueryAsync(DbQuery.Create(_database.Provider.GetFirstLastActivitiesSql(names, true), parameters), cancellationToken).ConfigureAwait(false);
+				foreach (var row in rows.Where(a => a[1] != null))
+				{
+					firstTimes[row.Get<int>(0)] = row.Get<DateTime>(1);
+				}
+			}
+		}
+
+		return query.Groups.Select(group =>
+		{
+			var userByReport = group.Reports.ToDictionary(a => a.ReportId, a => a.UserId);
+			var days = activities.Where(a => userByReport.ContainsKey(a.ReportId))
+				.SelectMany(a => Split(a.Start, a.End, from, to, shift, query.HoursOfDay).Select(p => (User: userByReport[a.ReportId], Day: (p.Start - shift).Date, p.Start, p.End)))
+				.Where(a => query.DaysOfWeek == null || query.DaysOfWeek.Contains(a.Day.DayOfWeek))
+				.GroupBy(a => a.Day)
+				.OrderBy(a => a.Key)
+				.Select(day =>
+				{
+					var users = day.GroupBy(a => a.User).Select(a => (Start: a.Min(p => p.Start) - day.Key, End: a.Max(p => p.End) - day.Key)).ToArray();
+					return new GetActiveTimeDay { Day = new Date(day.Key), ActiveAverageStartTime = Average(users.Select(a => a.Start)), ActiveAverageEndTime = Average(users.Select(a => a.End)) };
+				})
+				.ToArray();
+			var first = group.Reports.Where(a => firstTimes.ContainsKey(a.ReportId)).Select(a => firstTimes[a.ReportId]).ToArray();
+			return new GetActiveTimeGroup
+			{
+				GroupId = group.GroupId,
+				GroupName = group.GroupName,
+				ActiveDays = days,
+				ActiveAverageStartTime = days.Length == 0 ? null : Average(days.Select(a => a.ActiveAverageStartTime)),
+				ActiveAverageEndTime = days.Length == 0 ? null : Average(days.Select(a => a.ActiveAverageEndTime)),
+				FirstActivityTime = first.Length == 0 ? null : first.Min(),
+			};
+		}).ToArray();
+	}
+
+	/// <summary>The parts of an activity in the range, cut at the days' starts (and at each hour when only some hours count).</summary>
+	private static IEnumerable<(DateTime Start, DateTime End)> Split(DateTime start, DateTime end, DateTime from, DateTime to, TimeSpan shift, int[] hoursOfDay)
+	{
+		start = start < from ? from : start;
+		end = end > to ? to : end;
+		while (start < end)
+		{
+			var next = hoursOfDay == null ? (start - shift).Date.AddDays(1) + shift : start.Date.AddHours(start.Hour + 1);
+			next = next < end ? next : end;
+			if (hoursOfDay == null || hoursOfDay.Contains(start.Hour))
+			{
+				yield return (start, next);
+			}
+
+			start = next;
+		}
+	}
+
+	private static TimeSpan Average(IEnumerable<TimeSpan> times) => TimeSpan.FromTicks((long)times.Average(a => a.Ticks));
+}
