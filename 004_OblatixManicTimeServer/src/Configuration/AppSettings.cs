@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Xml.Serialization;
-using Oblatix.ManicTime.Server.Helpers;
-using Oblatix.ManicTime.Server.Hubs;
-using Oblatix.ManicTime.Server.Properties;
 using Oblatix.ManicTime.Server.Resources;
 
 namespace Oblatix.ManicTime.Server.Configuration

@@ -9,6 +9,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Formatters;
 using Microsoft.Net.Http.Headers;
+using Microsoft.Extensions.Configuration;
+using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Authentication.CookieAuthentication;
 using Oblatix.ManicTime.Server.Authentication.OAuth;
@@ -36,8 +38,18 @@ public class Startup
     /// <summary>Assemblies whose controllers the server serves besides its own (plug-ins).</summary>
     public static List<Assembly> ApplicationParts { get; } = new();
 
+    private readonly IConfiguration _configuration;
+
+    public Startup(IConfiguration configuration)
+    {
+        _configuration = configuration;
+    }
+
     public IServiceProvider ConfigureServices(IServiceCollection services)
     {
+        // Application Insights: nothing is sent without appInsights.connectionString; sampling from appInsights.sampling.
+        services.AddApplicationInsightsTelemetry(a => a.ConnectionString = _configuration["appInsights:connectionString"]);
+        services.Configure<AppInsightsSamplingSettings>(_configuration.GetSection("appInsights:sampling"));
         services.AddHttpContextAccessor();
         services.AddCors();
         if (Container.Resolve<GlobalAppSettings>().GetSnapshotForGlobalScope().AuthenticationType() == ServerAuthenticationTypes.ManicTime)
@@ -73,6 +85,7 @@ public class Startup
     {
         var settings = globalAppSettings.GetSnapshotForGlobalScope();
 
+        app.ConfigureAppInsights();
         app.UseMiddleware<RequestExceptionLoggingMiddleware>();
         app.UseReverseProxy(settings.Get<string[]>("web.knownProxies"), settings.Get<string[]>("web.knownNetworks"));
         app.UsePathBaseHandling(settings);

@@ -13,6 +13,7 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 using Shared.Storage.PostgreSql;
 
 namespace Server.Shell;
@@ -55,5 +56,7 @@ public class ShellModule : Autofac.Module
         builder.RegisterGeneric(typeof(Subject<>)).As(typeof(IObserver<>), typeof(IObservable<>)).SingleInstance();
         builder.RegisterType<ServerSettingsChangedPublisher>().As<IStartable>().SingleInstance();
         builder.RegisterTypes(StartupServices).SingleInstance();
+        // The outgoing HTTP clients (http.hostMap), the plug-ins' too.
+        builder.RegisterType<HttpRequestSenderCache>().AsSelf().As<System.Net.Http.IHttpClientFactory>().SingleInstance();
     }
 }

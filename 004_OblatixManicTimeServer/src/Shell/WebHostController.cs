@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DatabaseInitialization;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.PublicServer;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.SystemInformation;
 
@@ -45,6 +46,7 @@ public class WebHostController
             snapshot.Get<string>("web.hostName") ?? "+",
             snapshot.Get<int?>("web.port") ?? 8080,
             snapshot.Get<string>("web.virtualDir") ?? "");
+        ServiceUrls.ErrorReportService = snapshot.Get<string>("serviceUrls.errorReportService");
 
         _container = new AutofacConfigurator()
             .WithAssembly(MainAssembly.Current)

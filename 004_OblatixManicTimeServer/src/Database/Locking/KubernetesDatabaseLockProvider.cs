@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DatabaseInitialization.Locking;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Json;
 using Newtonsoft.Json;
 

@@ -26,6 +26,12 @@ namespace Oblatix.ManicTime.Server.Handlers.Api
         public static int? GetApiVersionFromAccept(HttpRequest request) =>
             request.Headers[HeaderNames.Accept].SelectMany(a => a.Split(',')).Select(GetApiVersion).FirstOrDefault(a => a != null);
 
+        /// <summary>A desktop client's request (api/...).</summary>
+        public static bool IsApiRequest(HttpRequest request) => request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>A request of the web application's scripts (ui-api/...).</summary>
+        public static bool IsJavascriptRequest(HttpRequest request) => request.Path.StartsWithSegments("/ui-api", StringComparison.OrdinalIgnoreCase);
+
         public static bool IsValidApiVersion(this int? apiVersion) =>
             apiVersion >= MinSupportedApiVersion && apiVersion <= MaxSupportedApiVersion;
 

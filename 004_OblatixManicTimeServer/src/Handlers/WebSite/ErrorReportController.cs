@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.ErrorReports;
-using Oblatix.ManicTime.Server.WebSite;
 using Oblatix.ManicTime.Shared.Logging;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Database.Logging
+{
+    public enum DatabaseCommandLoggingLevel
+    {
+        None,
+        Commands,
+        CommandsAndStackTraces,
+    }
+}

@@ -1,0 +1,12 @@
+using System.Collections.Specialized;
+
+namespace Oblatix.ManicTime.Shared;
+
+public static class QueryStringHelper
+{
+	/// <summary>name=value pairs joined by '&amp;', both escaped; a null value leaves its pair out.</summary>
+	public static string CreateQueryString(NameValueCollection values) =>
+		string.Join("&", values.AllKeys
+			.Where(a => values[a] != null)
+			.Select(a => Uri.EscapeDataString(a) + "=" + Uri.EscapeDataString(values[a])));
+}
