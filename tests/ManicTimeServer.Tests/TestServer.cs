@@ -34,7 +34,8 @@ public sealed class TestServer : IDisposable
             .Update("web.hostName", "127.0.0.1")
             .Update("web.port", _port)
             .Update("timeline.database.connectionString", connectionString)
-            .Update("activityReport.database.connectionString", connectionString);
+            .Update("activityReport.database.connectionString", connectionString)
+            .Update("automaticVersionCheck.enabled", false);
         Settings = settings.Aggregate(Settings, (a, s) => a.Update(s.Key, s.Value));
         Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri($"http://127.0.0.1:{_port}/") };
     }

@@ -33,6 +33,7 @@ public class PostgreSqlTimelineDatabaseServiceProvider : IDatabaseServiceProvide
 		builder.Register(c => new SqlTimelineService(c.Resolve<ISqlTimelineDatabaseProvider>(), c.Resolve<PostgreSqlDatabaseProvider>(), c.Resolve<TimelineEnvironmentDatabase>()))
 			.As<ITimelineService>()
 			.As<ITimelineCache>()
+			.As<ITimelineDatabase>()
 			.SingleInstance();
 		builder.RegisterType<TimelineEnvironmentDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
 		builder.RegisterPostgreSqlDatabaseUpdater(c => c.Resolve<ISqlTimelineDatabaseProvider>().ConnectionInfo, DatabaseName, _updaters);

@@ -19,7 +19,7 @@ namespace Oblatix.ManicTime.Shared.Databases.Sql.Timelines;
 /// The timelines in an SQL database: a ChangeLog row for each timeline holds its state (JSON) and timestamp; the changes
 /// of its public change log (the publish key) are stored in batches of gzipped JSON. All states are kept in memory.
 /// </summary>
-public class SqlTimelineService : ITimelineService, ITimelineCache
+public class SqlTimelineService : ITimelineService, ITimelineCache, ITimelineDatabase
 {
 	private const int MaxParameters = 500;
 	private static readonly JsonSerializerSettings StateSettings = new() { NullValueHandling = NullValueHandling.Ignore, Converters = { new StringEnumConverter() } };
@@ -351,6 +351,13 @@ public class SqlTimelineService : ITimelineService, ITimelineCache
 		}
 
 		return lastChangeId with { Sequence = changes[^1].Sequence };
+	}
+
+	public async Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken)
+	{
+		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+		var rows = await connection.QueryAsync(DbQuery.Create("select count(*) from changelog"), cancellationToken).ConfigureAwait(false);
+		return new CacheInfo(rows[0].Get<long>(0), _timelines?.Count ?? 0);
 	}
 
 	private async Task<ImmutableDictionary<string, Timeline>> LoadAsync(CancellationToken cancellationToken)
