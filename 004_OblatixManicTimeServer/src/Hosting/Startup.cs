@@ -48,7 +48,13 @@ public class Startup
     public IServiceProvider ConfigureServices(IServiceCollection services)
     {
         // Application Insights: nothing is sent without appInsights.connectionString; sampling from appInsights.sampling.
-        services.AddApplicationInsightsTelemetry(a => a.ConnectionString = _configuration["appInsights:connectionString"]);
+        var appInsightsConnectionString = _configuration["appInsights:connectionString"];
+        services.AddApplicationInsightsTelemetry(a =>
+        {
+            a.ConnectionString = appInsightsConnectionString;
+            // Without it not even Azure's instance metadata or the live metrics are asked for.
+            a.EnableAzureInstanceMetadataTelemetryModule = a.EnableQuickPulseMetricStream = a.EnableHeartbeat = appInsightsConnectionString != null;
+        });
         services.Configure<AppInsightsSamplingSettings>(_configuration.GetSection("appInsights:sampling"));
         services.AddHttpContextAccessor();
         services.AddCors();
