@@ -26,7 +26,7 @@ public class OutsideServicesTests
         // The check runs in the background: wait for its answer.
         JObject info = null;
         JArray queries = null;
-        for (var i = 0; i < 50 && !(queries?.Count == (enabled ? 1 : 0) && info["latestVersion"]!.Value<string>() == latestVersion); i++)
+        for (var i = 0; i < 50 && !(queries?.Count > 0 == enabled && info["latestVersion"]!.Value<string>() == latestVersion); i++)
         {
             await Task.Delay(100);
             info = JObject.Parse(await (await server.SendAsync(HttpMethod.Get, "ui-api/versionCheck", admin)).Content.ReadAsStringAsync());
@@ -34,12 +34,14 @@ public class OutsideServicesTests
         }
 
         Assert.Equal(("1.0.0.0", latestVersion, true), (info["currentVersion"]!.Value<string>(), info["latestVersion"]!.Value<string>(), info["isAdmin"]!.Value<bool>()));
-        Assert.Equal(enabled ? 1 : 0, queries.Count);
+        // addadmin runs the startup services too: its check may have asked as well.
+        Assert.Equal(enabled, queries.Count > 0);
         if (enabled)
         {
-            Assert.Equal("1.0.0.0", queries[0]["currentVersion"]!.Value<string>());
-            Assert.False(string.IsNullOrEmpty(queries[0]["platform"]?.Value<string>()));
-            Assert.Contains(Environment.Version.ToString(), queries[0]["dotNetVersions"]!.Value<string>());
+            var query = queries.Last();
+            Assert.Equal("1.0.0.0", query["currentVersion"]!.Value<string>());
+            Assert.False(string.IsNullOrEmpty(query["platform"]?.Value<string>()));
+            Assert.Contains(Environment.Version.ToString(), query["dotNetVersions"]!.Value<string>());
         }
     }
 
