@@ -14,6 +14,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
+using Oblatix.ManicTime.Shared.Reporting;
 using Shared.Storage.PostgreSql;
 
 namespace Server.Shell;
@@ -38,6 +39,9 @@ public class ShellModule : Autofac.Module
         typeof(CreateDefaultCategoriesService),
         typeof(ApiConfigurationStartupService),
         typeof(DeviceNameChangeWatcherService),
+        // Keeps the activity reports up with the timelines' changes.
+        typeof(ReportService),
+        typeof(Oblatix.ManicTime.Server.LatestVersionChecks.LatestVersionCheckTimer),
     };
 
     /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>
