@@ -26,7 +26,7 @@ public class OutsideServicesTests
         // The check runs in the background: wait for its answer.
         JObject info = null;
         JArray queries = null;
-        for (var i = 0; i < 50 && !(queries?.Count > 0 == enabled && info["latestVersion"]!.Value<string>() == latestVersion); i++)
+        for (var i = 0; i < 50 && !(info != null && queries.Count > 0 == enabled && info["latestVersion"]!.Value<string>() == latestVersion); i++)
         {
             await Task.Delay(100);
             info = JObject.Parse(await (await server.SendAsync(HttpMethod.Get, "ui-api/versionCheck", admin)).Content.ReadAsStringAsync());
