@@ -12,8 +12,11 @@ public class Team
 
 	public TeamMember[] Members { get; set; } = Array.Empty<TeamMember>();
 
+	/// <summary>The stored version, new on each save (null before the first).</summary>
+	public string Timestamp { get; set; }
+
 	/// <summary>A copy of the team with these members.</summary>
-	public Team SetMembers(IEnumerable<TeamMember> members) => new() { TeamId = TeamId, Name = Name, Members = members.ToArray() };
+	public Team SetMembers(IEnumerable<TeamMember> members) => new() { TeamId = TeamId, Name = Name, Members = members.ToArray(), Timestamp = Timestamp };
 }
 
 /// <summary>A user in a team, with all his devices or (by its display name) one of them.</summary>
@@ -52,9 +55,12 @@ public class TeamDatabase : IDocumentDatabase
 			.SetDocumentType("Team")
 			.SetId(a => a.TeamId)
 			.DoNotSerialize(a => a.TeamId)
+			.SetComputedTimestamp(a => a.Timestamp, a => RandomSequence.Parse(a).Next().Format())
+			.DoNotSerialize(a => a.Timestamp)
 			.SetUpdateDocumentMetadata((a, metadata) =>
 			{
 				a.TeamId = int.Parse(metadata.Id, CultureInfo.InvariantCulture);
+				a.Timestamp = metadata.Timestamp;
 				return a;
 			}));
 	}

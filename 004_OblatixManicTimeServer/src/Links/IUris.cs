@@ -17,6 +17,8 @@ namespace Oblatix.ManicTime.Server.Links
         string ActivityUpdates(string timelineId);
 
         string Environment(string environmentId);
+
+        string TagCombinationList();
     }
 
     public class Uris : IUris
@@ -42,6 +44,8 @@ namespace Oblatix.ManicTime.Server.Links
         public string ActivityUpdates(string timelineId) => Timeline(timelineId) + "/activityUpdates";
 
         public string Environment(string environmentId) => Create("/api/environments/" + System.Uri.EscapeDataString(environmentId));
+
+        public string TagCombinationList() => Create("/api/tagCombinationList");
 
         private string Create(string path) => _webRequest.Url.GetLeftPart(System.UriPartial.Authority) + _webRequest.PathBase + path;
     }

@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.TagCombinationLists;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
@@ -37,6 +38,7 @@ public class ShellModule : Autofac.Module
         typeof(CreateDefaultCategoriesService),
         typeof(ApiConfigurationStartupService),
         typeof(DeviceNameChangeWatcherService),
+        typeof(TagCombinationListStartupService),
     };
 
     /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>

@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.Api;
 using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Server.TagCombinationLists;
@@ -12,6 +13,7 @@ public class TagCombinationListsModule : Module
         builder.RegisterType<TagCombinationListFileUpdateScheduler>().SingleInstance();
         builder.RegisterType<TagCombinationListFileWatcher>().SingleInstance();
         builder.RegisterType<TagCombinationListCache>().SingleInstance();
+        builder.RegisterType<TagCombinationListControllerHelper>().InstancePerLifetimeScope();
         builder.RegisterType<TagCombinationListDocumentDatabases>().AsSelf().As<IDocumentDatabase>().SingleInstance();
     }
 }

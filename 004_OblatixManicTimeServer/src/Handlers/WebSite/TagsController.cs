@@ -7,7 +7,7 @@ using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.TagCombinationLists;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Tags.TagsParser;
+using static Oblatix.ManicTime.Shared.Tags.TagsParser;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
