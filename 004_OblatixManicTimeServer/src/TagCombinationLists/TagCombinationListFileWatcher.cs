@@ -24,6 +24,11 @@ namespace Oblatix.ManicTime.Server.TagCombinationLists
         {
             try
             {
+                if (_watcher != null && Path.Combine(_watcher.Path, _watcher.Filter) != filePath)
+                {
+                    DisposeWatcher();
+                }
+
                 if (_watcher == null)
                 {
                     _watcher = new FileSystemWatcher(Path.GetDirectoryName(filePath), Path.GetFileName(filePath));
