@@ -19,6 +19,8 @@ namespace Oblatix.ManicTime.Server.Links
         string Environment(string environmentId);
 
         string TagCombinationList();
+
+        string ClientSettings();
     }
 
     public class Uris : IUris
@@ -46,6 +48,8 @@ namespace Oblatix.ManicTime.Server.Links
         public string Environment(string environmentId) => Create("/api/environments/" + System.Uri.EscapeDataString(environmentId));
 
         public string TagCombinationList() => Create("/api/tagCombinationList");
+
+        public string ClientSettings() => Create("/api/clientsettings");
 
         private string Create(string path) => _webRequest.Url.GetLeftPart(System.UriPartial.Authority) + _webRequest.PathBase + path;
     }
