@@ -18,6 +18,8 @@ namespace Oblatix.ManicTime.Server.Links
 
         string Environment(string environmentId);
 
+        string TagCombinationList();
+
         string ClientSettings();
     }
 
@@ -44,6 +46,8 @@ namespace Oblatix.ManicTime.Server.Links
         public string ActivityUpdates(string timelineId) => Timeline(timelineId) + "/activityUpdates";
 
         public string Environment(string environmentId) => Create("/api/environments/" + System.Uri.EscapeDataString(environmentId));
+
+        public string TagCombinationList() => Create("/api/tagCombinationList");
 
         public string ClientSettings() => Create("/api/clientsettings");
 

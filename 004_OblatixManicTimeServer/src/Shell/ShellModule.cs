@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.TagCombinationLists;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
@@ -41,6 +42,7 @@ public class ShellModule : Autofac.Module
         typeof(DeviceNameChangeWatcherService),
         // Keeps the activity reports up with the timelines' changes.
         typeof(ReportService),
+        typeof(TagCombinationListStartupService),
         typeof(Oblatix.ManicTime.Server.LatestVersionChecks.LatestVersionCheckTimer),
     };
 
