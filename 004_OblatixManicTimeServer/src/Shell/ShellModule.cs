@@ -9,10 +9,12 @@ using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.TagCombinationLists;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 using Oblatix.ManicTime.Shared.Reporting;
 using Shared.Storage.PostgreSql;
 
@@ -40,6 +42,8 @@ public class ShellModule : Autofac.Module
         typeof(DeviceNameChangeWatcherService),
         // Keeps the activity reports up with the timelines' changes.
         typeof(ReportService),
+        typeof(TagCombinationListStartupService),
+        typeof(Oblatix.ManicTime.Server.LatestVersionChecks.LatestVersionCheckTimer),
     };
 
     /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>
@@ -58,5 +62,7 @@ public class ShellModule : Autofac.Module
         builder.RegisterGeneric(typeof(Subject<>)).As(typeof(IObserver<>), typeof(IObservable<>)).SingleInstance();
         builder.RegisterType<ServerSettingsChangedPublisher>().As<IStartable>().SingleInstance();
         builder.RegisterTypes(StartupServices).SingleInstance();
+        // The outgoing HTTP clients (http.hostMap), the plug-ins' too.
+        builder.RegisterType<HttpRequestSenderCache>().AsSelf().As<System.Net.Http.IHttpClientFactory>().SingleInstance();
     }
 }

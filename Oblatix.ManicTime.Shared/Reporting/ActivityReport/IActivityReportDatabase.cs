@@ -4,6 +4,9 @@ namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 public interface IActivityReportDatabase
 {
 	IEntityReportDatabase EntityReportDatabase { get; }
+
+	/// <summary>The stored reports (none is kept in memory).</summary>
+	Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken);
 }
 
 /// <summary>The reports that hold a timeline's entities.</summary>
