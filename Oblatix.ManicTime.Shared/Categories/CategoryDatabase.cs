@@ -30,6 +30,11 @@ public class CategoryDatabase : ICategoryDatabase, IDocumentDatabase
 		using (Profiler.Task("CategoryDatabase.SetCategory"))
 		{
 			name = name.Trim();
+			if (groups.Length > 0)
+			{
+				await ClearCategoryAsync(groups.Select(a => a.CategoryGroupKey).ToArray(), cancellationToken).ConfigureAwait(false);
+			}
+
 			var category = (await GetAllCategoriesAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 			if (category == null)
 			{
@@ -42,6 +47,37 @@ public class CategoryDatabase : ICategoryDatabase, IDocumentDatabase
 			category.Groups = category.Groups.Concat(groups).ToArray();
 			return await _documentDatabase.UpdateAsync(category, cancellationToken).ConfigureAwait(false);
 		}
+	}
+
+	public async Task<Category> UpdateCategoryAsync(Category category, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("CategoryDatabase.UpdateCategory"))
+		{
+			return await _documentDatabase.UpdateAsync(category, cancellationToken).ConfigureAwait(false);
+		}
+	}
+
+	public async Task ClearCategoryAsync(CategoryGroupKey[] keys, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("CategoryDatabase.ClearCategory"))
+		{
+			foreach (var category in (await GetAllCategoriesAsync(cancellationToken).ConfigureAwait(false)).Where(a => a.Groups.Any(g => keys.Contains(g.CategoryGroupKey))))
+			{
+				category.Groups = category.Groups.Where(a => !keys.Contains(a.CategoryGroupKey)).ToArray();
+				await _documentDatabase.UpdateAsync(category, cancellationToken).ConfigureAwait(false);
+			}
+		}
+	}
+
+	public async Task<CategoryGroup[]> GetCategoryGroupsAsync(string categoryName, CancellationToken cancellationToken)
+	{
+		var category = (await GetAllCategoriesAsync(cancellationToken).ConfigureAwait(false))
+			.SingleOrDefault(a => a.Name.Equals(categoryName?.Trim(), StringComparison.OrdinalIgnoreCase));
+		return category?.Groups.Select(a =>
+		{
+			a.CategoryId = category.CategoryId;
+			return a;
+		}).ToArray() ?? Array.Empty<CategoryGroup>();
 	}
 
 	public async Task DeleteCategoryAsync(int categoryId, CancellationToken cancellationToken)

@@ -29,6 +29,19 @@ public static class ReportGroupTypeMap
 		return ReportGroupType.Firm;
 	}
 
+	/// <summary>
+	/// The name of the schema whose timelines hold groups of the type (the one that <see cref="GetReportGroupType"/> maps back
+	/// to it): server folders know a group by it and by its key hash.
+	/// </summary>
+	public static string GetSchemaName(ReportGroupType reportGroupType) => reportGroupType switch
+	{
+		ReportGroupType.Application => ChangeLogSchemas.Application.Type.Name,
+		ReportGroupType.Title or ReportGroupType.Website => ChangeLogSchemas.Document.Type.Name,
+		ReportGroupType.Firm => ChangeLogSchemas.Group.Type.Name,
+		ReportGroupType.Tag => ChangeLogSchemas.Tag.Type.Name,
+		_ => throw new ArgumentOutOfRangeException(nameof(reportGroupType), reportGroupType, "No schema holds groups of this type."),
+	};
+
 	/// <summary>Whether the timeline's activities belong to group lists (tags) rather than to single groups.</summary>
 	public static bool IsGroupListSchema(ChangeLogSchema schema) =>
 		schema.Type.Name == ChangeLogSchemas.GroupList.Type.Name || schema.Type.BaseType?.Name == ChangeLogSchemas.GroupList.Type.Name;

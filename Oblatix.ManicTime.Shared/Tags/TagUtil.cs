@@ -9,6 +9,12 @@ public static class TagUtil
 	public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(string tagCombination) =>
 		(tagCombination ?? "").Split(TagSeparator).Select(a => a.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
+	/// <summary>A label (such as the billable one) is a single tag that starts with this.</summary>
+	public const char LabelPrefix = ':';
+
+	/// <summary>The single tags that are not labels, in their order.</summary>
+	public static string[] GetDisplayNameWithoutLabels(string[] tags) => tags.Where(a => !a.StartsWith(LabelPrefix)).ToArray();
+
 	/// <summary>A single tag is not blank and holds no separator and no control character (such as a line break).</summary>
 	public static bool IsValidTag(string tag) => !string.IsNullOrWhiteSpace(tag) && !tag.Any(a => a == TagSeparator || char.IsControl(a));
 }

@@ -4,6 +4,12 @@ namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 public interface IActivityReportDatabase
 {
 	IEntityReportDatabase EntityReportDatabase { get; }
+
+	/// <summary>
+	/// The group lists of all reports (one a key: GroupListId is 0) of the type whose key starts with the single tags of
+	/// <paramref name="keyStart"/> and goes on with more; all of them when it is empty.
+	/// </summary>
+	Task<ReportGroupList[]> GetCommonGroupListsAsync(ReportGroupType reportGroupType, string keyStart, CancellationToken cancellationToken);
 }
 
 /// <summary>The reports that hold a timeline's entities.</summary>

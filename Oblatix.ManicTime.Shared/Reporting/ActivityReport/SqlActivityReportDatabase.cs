@@ -3,6 +3,8 @@ using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.Databases.Sql;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.Sql;
+using Oblatix.ManicTime.Shared.Tags;
+using System.Text.RegularExpressions;
 using Oblatix.ManicTime.Shared.Timelines;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
@@ -36,6 +38,20 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 	{
 		var report = (await GetReportsAsync(publishKey, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
 		return report?.SubscriptionPosition == null ? null : report;
+	}
+
+	public async Task<ReportGroupList[]> GetCommonGroupListsAsync(ReportGroupType reportGroupType, string keyStart, CancellationToken cancellationToken)
+	{
+		var tags = TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(keyStart).Where(a => a.Length > 0).ToArray();
+		var pattern = tags.Length == 0 ? "%" : Regex.Replace(string.Join(TagUtil.TagSeparator + " ", tags).ToUpperInvariant(), @"[\\%_]", @"\$0") + TagUtil.TagSeparator + "%";
+		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+		var rows = await connection.QueryAsync(DbQuery.Create(Provider.GetCommonGroupListSql(new[] { "KeyStart" }),
+			new DbQueryParameter("ReportGroupType", (short)reportGroupType), new DbQueryParameter("KeyStart", pattern)), cancellationToken).ConfigureAwait(false);
+		return rows.Select(a => new ReportGroupList
+		{
+			CommonId = a.Get<int>(0), ReportGroupType = Convert.ToByte(a[1]), KeyHash = a.Get<string>(2), Key = a.Get<string>(3), Name = a.Get<string>(4),
+			Color = a.Get<string>(5), IsBillable = a.Get<bool?>(6),
+		}).ToArray();
 	}
 
 	/// <summary>All reports (with or without a position), or the one of the publish key.</summary>

@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Databases;
 using Oblatix.ManicTime.Shared.DatabaseInitialization.Sql;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.Sql;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -48,6 +49,7 @@ public class PostgreSqlActivityReportDatabaseServiceProvider : IDatabaseServiceP
 			.As<IActivityReportDatabase>()
 			.SingleInstance();
 		builder.RegisterType<SqlActivityReader>().As<IActivityReader>().SingleInstance();
+		builder.RegisterType<CommonReportingQueries>().SingleInstance();
 		builder.RegisterPostgreSqlDatabaseUpdater(c => c.Resolve<ISqlActivityReportDatabaseProvider>().ConnectionInfo, DatabaseName, _updaters);
 	}
 
