@@ -10,6 +10,9 @@ public interface IActivityReportDatabase
 	/// <paramref name="keyStart"/> and goes on with more; all of them when it is empty.
 	/// </summary>
 	Task<ReportGroupList[]> GetCommonGroupListsAsync(ReportGroupType reportGroupType, string keyStart, CancellationToken cancellationToken);
+
+	/// <summary>The stored reports (none is kept in memory).</summary>
+	Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken);
 }
 
 /// <summary>The reports that hold a timeline's entities.</summary>

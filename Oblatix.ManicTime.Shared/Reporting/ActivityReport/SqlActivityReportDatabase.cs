@@ -54,6 +54,9 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 		}).ToArray();
 	}
 
+	public async Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken) =>
+		new((await GetReportsAsync(null, cancellationToken).ConfigureAwait(false)).Length, 0);
+
 	/// <summary>All reports (with or without a position), or the one of the publish key.</summary>
 	public async Task<Report[]> GetReportsAsync(string publishKey, CancellationToken cancellationToken)
 	{
