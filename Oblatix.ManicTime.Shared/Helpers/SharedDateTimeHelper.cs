@@ -9,7 +9,7 @@ public static class SharedDateTimeHelper
 
 	public static Date ToDate(this DateTime time) => new(time);
 
-	/// <summary>Reads a date written <see cref="DateFormat"/> (12-2-2026); a <see cref="FormatException"/> for anything else.</summary>
+	/// <summary>Reads a date written <see cref="DateFormat"/> (12-2-2026) or yyyy-MM-dd (the day view's); a <see cref="FormatException"/> for anything else.</summary>
 	public static Date ToDate(this string value) =>
-		new(DateTime.ParseExact(value?.Trim() ?? "", DateFormat, CultureInfo.InvariantCulture));
+		new(DateTime.ParseExact(value?.Trim() ?? "", new[] { DateFormat, "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None));
 }

@@ -17,4 +17,12 @@ public static class TagUtil
 
 	/// <summary>A single tag is not blank and holds no separator and no control character (such as a line break).</summary>
 	public static bool IsValidTag(string tag) => !string.IsNullOrWhiteSpace(tag) && !tag.Any(a => a == TagSeparator || char.IsControl(a));
+
+	/// <summary>The combination as it is shown: its single tags without the labels, joined by ", ".</summary>
+	public static string GetTagCombinationDisplayName(this string tagCombination) =>
+		string.Join(TagSeparator + " ", GetDisplayNameWithoutLabels((tagCombination ?? "").Split(TagSeparator).Select(a => a.Trim()).Where(a => a.Length > 0).ToArray()));
+
+	/// <summary>The color (RRGGBB) of a tag combination: its own, else that of its first single tag that has one and does not skip coloring, else gray.</summary>
+	public static string GetColor<T>(string color, T[] groups, Func<T, string> getColor, Func<T, bool> skipColor) =>
+		!string.IsNullOrEmpty(color) ? color : groups.Where(a => !skipColor(a)).Select(getColor).FirstOrDefault(a => !string.IsNullOrEmpty(a)) ?? "808080";
 }

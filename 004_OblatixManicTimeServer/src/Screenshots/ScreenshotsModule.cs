@@ -1,5 +1,6 @@
 using Autofac;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Screenshots.Storage;
 
 namespace Oblatix.ManicTime.Server.Screenshots
 {
@@ -17,6 +18,12 @@ namespace Oblatix.ManicTime.Server.Screenshots
             builder.RegisterType<ScreenshotsDiagnosticsService>().InstancePerLifetimeScope();
             
             builder.RegisterType<ScreenshotUrlProvider>().As<IScreenshotUrlProvider>().SingleInstance();
+
+            // The screenshot folders and files (Shared.Screenshots.Storage).
+            builder.RegisterType<ScreenshotUserService>().SingleInstance();
+            builder.RegisterType<ScreenshotDeviceService>().SingleInstance();
+            builder.RegisterType<ScreenshotStorageService>().SingleInstance();
+            builder.RegisterType<ScreenshotCaptureFileService>().SingleInstance();
         }
     }
 }

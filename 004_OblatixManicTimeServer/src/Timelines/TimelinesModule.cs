@@ -1,11 +1,10 @@
 using Autofac;
 using Oblatix.ManicTime.Server.Handlers.Api;
 using Oblatix.ManicTime.Server.LegacyTimelines;
-using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Timelines.Legacy;
 using Oblatix.ManicTime.Shared.DocumentDb;
-using Oblatix.ManicTime.Shared.Screenshots.Storage;
+using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 
 namespace Oblatix.ManicTime.Server.Timelines;
@@ -19,18 +18,13 @@ public class TimelinesModule : Module
         builder.RegisterType<LegacyTimelineDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
 
         builder.RegisterType<TimelineLockService>().SingleInstance();
-        builder.RegisterType<TimelinesViewHelper>().SingleInstance();
+        builder.RegisterType<TimelinesViewHelper>().InstancePerLifetimeScope();
+        builder.RegisterType<TimelineSourceRegistry>().InstancePerLifetimeScope();
         builder.RegisterType<TimelinesHandlerHelper>().InstancePerLifetimeScope();
         builder.RegisterType<TimelineHandlerHelper>().InstancePerLifetimeScope();
         builder.RegisterType<LegacyTimelineChangeGenerator>().InstancePerLifetimeScope();
         builder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
         builder.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
         builder.RegisterType<ServerAutoTagTimelineService>().InstancePerLifetimeScope();
-
-        // The screenshots that the timelines' devices have, until Screenshots/ScreenshotsModule.cs builds.
-        builder.RegisterType<ScreenshotsDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
-        builder.RegisterType<ScreenshotUserService>().SingleInstance();
-        builder.RegisterType<ScreenshotDeviceService>().SingleInstance();
-        builder.RegisterType<ScreenshotsDiagnosticsService>().InstancePerLifetimeScope();
     }
 }

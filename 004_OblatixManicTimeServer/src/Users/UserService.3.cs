@@ -36,7 +36,11 @@ public partial class UserService : IUserService
             1,
             null);
 
-        return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
+        newUser = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
+
+        await _screenshotsDiagnosticsService.HandleUserCreatedAsync(newUser.UserId, cancellationToken).ConfigureAwait(false);
+
+        return newUser;
     }
 
     public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken = default)

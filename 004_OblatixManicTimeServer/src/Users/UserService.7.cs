@@ -15,12 +15,12 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    // Out of the build (see the csproj) until LeaveService, LeaveTypeDatabase, ITimelineService and ScreenshotsDiagnosticsService
-    // exist: the deletion of users and of their references. The constructor in UserService.cs takes these then.
+    // Out of the build (see the csproj) until LeaveService, LeaveTypeDatabase and ITimelineService
+    // exist: the deletion of users and of their references. The constructor in UserService.cs takes these then
+    // (and already takes ScreenshotsDiagnosticsService, whose field stands there).
     private readonly LeaveService _leaveService;
     private readonly LeaveTypeDatabase _leaveTypeDatabase;
     private readonly ITimelineService _timelineService;
-    private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
 
     public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {

@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
@@ -21,6 +22,7 @@ public partial class UserService : IUserService
     private readonly TokenGenerator _tokenGenerator;
     private readonly TenantScopeFactory _tenantScopeFactory;
     private readonly IMultitenancySettings _multitenancySettings;
+    private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
 
     public UserService(
         IUserDatabase userDatabase,
@@ -32,8 +34,10 @@ public partial class UserService : IUserService
         ILogger<UserService> logger,
         TokenGenerator tokenGenerator,
         TenantScopeFactory tenantScopeFactory,
-        IMultitenancySettings multitenancySettings)
+        IMultitenancySettings multitenancySettings,
+        ScreenshotsDiagnosticsService screenshotsDiagnosticsService)
     {
+        _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
         _userDatabase = userDatabase;
         _serverRoleDatabase = serverRoleDatabase;
         _teamDatabase = teamDatabase;

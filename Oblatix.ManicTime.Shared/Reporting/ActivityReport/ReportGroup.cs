@@ -31,6 +31,9 @@ public class ReportGroup
 
 	/// <summary>The group's other values as the change gave them (a JSON object), or null.</summary>
 	public string Other { get; set; }
+
+	/// <summary>A tag that leaves the color of its combinations to the other tags (the value skipColor).</summary>
+	public bool SkipColor => Other != null && Newtonsoft.Json.Linq.JObject.Parse(Other).GetValue("skipColor", StringComparison.OrdinalIgnoreCase)?.ToObject<bool?>() == true;
 }
 
 /// <summary>A group list (a tag combination) of a report, and the groups (single tags) that it lists.</summary>

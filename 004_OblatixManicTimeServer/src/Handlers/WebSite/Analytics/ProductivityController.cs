@@ -136,7 +136,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
                             EndTime = a.End
                         },
                         a.Start < fromTime ? fromTime : a.Start,
-                        a.End > toTime ? toTime : a.End, showWhiteFillToNextActivity: false))
+                        a.End > toTime ? toTime : a.End, removeLabels: false))
                     .OrderBy(a => a.StartTime)
                     .ToArray();
 
@@ -197,8 +197,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
         private void AssignProductivityRows(TimelineDetailsActivityViewModel[] activities)
         {
-            var productiveId = ((int)ProductivityType.Productive).ToString();
-            var unproductiveId = ((int)ProductivityType.Unproductive).ToString();
+            var productiveId = ((int)DefaultCategoryType.Productive).ToString();
+            var unproductiveId = ((int)DefaultCategoryType.Unproductive).ToString();
 
             activities
                 .Where(g => g.GroupId == productiveId)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;

@@ -350,7 +350,7 @@ public class TimelinesController : Controller
             return new StatusCodeResult(404);
         }
 
-        var previousSnap = await _screenshotCaptureFileService.GetNextSnapAsync(snappedFile, cancellationToken);
+        var previousSnap = await _screenshotCaptureFileService.GetPreviousSnapAsync(snappedFile, cancellationToken);
         var nextSnap = await _screenshotCaptureFileService.GetNextSnapAsync(snappedFile, cancellationToken);
             
         var resultImageSize = new ImageSize(snappedFile.Key.Width ?? BitmapScalingHelper.ThumbnailDefaultSize.Width,
