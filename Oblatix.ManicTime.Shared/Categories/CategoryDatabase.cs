@@ -80,6 +80,18 @@ public class CategoryDatabase : ICategoryDatabase, IDocumentDatabase
 		}).ToArray() ?? Array.Empty<CategoryGroup>();
 	}
 
+	public async Task<CategoryGroup[]> GetCategoryGroupsAsync(CategoryGroupKey[] keys, CancellationToken cancellationToken)
+	{
+		var keySet = keys.ToHashSet();
+		return (await GetAllCategoriesAsync(cancellationToken).ConfigureAwait(false))
+			.SelectMany(category => category.Groups.Where(a => keySet.Contains(a.CategoryGroupKey)).Select(a =>
+			{
+				a.CategoryId = category.CategoryId;
+				return a;
+			}))
+			.ToArray();
+	}
+
 	public async Task DeleteCategoryAsync(int categoryId, CancellationToken cancellationToken)
 	{
 		using (Profiler.Task("CategoryDatabase.DeleteCategory"))

@@ -61,5 +61,8 @@ public interface ICategoryDatabase
 	/// <summary>The groups of the category of that name (none when there is no such category), with its id.</summary>
 	Task<CategoryGroup[]> GetCategoryGroupsAsync(string categoryName, CancellationToken cancellationToken);
 
+	/// <summary>The groups of those keys that are in a category, with its id.</summary>
+	Task<CategoryGroup[]> GetCategoryGroupsAsync(CategoryGroupKey[] keys, CancellationToken cancellationToken);
+
 	Task DeleteCategoryAsync(int categoryId, CancellationToken cancellationToken);
 }

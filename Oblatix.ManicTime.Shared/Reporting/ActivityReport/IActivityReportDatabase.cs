@@ -11,6 +11,9 @@ public interface IActivityReportDatabase
 	/// </summary>
 	Task<ReportGroupList[]> GetCommonGroupListsAsync(ReportGroupType reportGroupType, string keyStart, CancellationToken cancellationToken);
 
+	/// <summary>The groups of the type of all reports whose keys are given (compared ignoring case), in the order of the keys.</summary>
+	Task<ActivityReportCommonGroup[]> GetCommonGroupsAsync(ReportGroupType reportGroupType, string[] keys, CancellationToken cancellationToken);
+
 	/// <summary>The stored reports (none is kept in memory).</summary>
 	Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken);
 }
@@ -20,4 +23,10 @@ public interface IEntityReportDatabase
 {
 	/// <summary>The report of the publish key; null while it holds no change.</summary>
 	Task<Report> GetReportAsync(string publishKey, CancellationToken cancellationToken);
+}
+
+/// <summary>A group as all reports know it by its key.</summary>
+public class ActivityReportCommonGroup
+{
+	public string Name { get; set; }
 }

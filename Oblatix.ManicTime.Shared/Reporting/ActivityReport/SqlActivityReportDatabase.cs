@@ -54,6 +54,19 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 		}).ToArray();
 	}
 
+	public async Task<ActivityReportCommonGroup[]> GetCommonGroupsAsync(ReportGroupType reportGroupType, string[] keys, CancellationToken cancellationToken)
+	{
+		var hashes = keys.Select(ReportHelper.CreateKeyHash).Distinct().ToArray();
+		if (hashes.Length == 0)
+		{
+			return Array.Empty<ActivityReportCommonGroup>();
+		}
+
+		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+		var rows = await connection.QueryAsync(DbQuery.Create(Provider.GetGroupReportCommonGroupsSql(hashes, (byte)reportGroupType)), cancellationToken).ConfigureAwait(false);
+		return rows.OrderBy(a => Array.IndexOf(hashes, a.Get<string>(2))).Select(a => new ActivityReportCommonGroup { Name = a.Get<string>(5) }).ToArray();
+	}
+
 	public async Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken) =>
 		new((await GetReportsAsync(null, cancellationToken).ConfigureAwait(false)).Length, 0);
 

@@ -22,7 +22,7 @@ public class ActiveTimeReport
 		var shift = TimeSpan.FromHours(query.DayStartShift);
 		var from = query.From.StartDateTime() + shift;
 		var to = query.To.StartDateTime().AddDays(1) + shift;
-		var activities = new List<(int ReportId, DateTime Start, DateTime End)>();
+		var activities = new List<(int ReportId, DateTime Start, DateTime End, bool Active)>();
 		var firstTimes = new Dictionary<int, DateTime>();
 		using (var connection = await _database.Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
 		{
@@ -35,7 +35,7 @@ public class ActiveTimeReport
 					new DbQueryParameter("FromHour", SqlActivityReportDatabase.ToHour(from)), new DbQueryParameter("ToHour", SqlActivityReportDatabase.ToHour(to.AddTicks(-1))),
 					new DbQueryParameter("FromTime", from), new DbQueryParameter("ToTime", to),
 				}).ToArray()), cancellationToken).ConfigureAwait(false);
-				activities.AddRange(rows.Where(a => a[0] != null && a.Get<bool?>(3) != false).Select(a => (a.Get<int>(0), a.Get<DateTime>(4), a.Get<DateTime>(5))));
+				activities.AddRange(rows.Where(a => a[0] != null).Select(a => (a.Get<int>(0), a.Get<DateTime>(4), a.Get<DateTime>(5), a.Get<bool?>(3) != false)));
 
 				rows = await connection.QueryAsync(DbQuery.Create(_database.Provider.GetFirstLastActivitiesSql(names, true), parameters), cancellationToken).ConfigureAwait(false);
 				foreach (var row in rows.Where(a => a[1] != null))
@@ -49,14 +49,24 @@ public class ActiveTimeReport
 		{
 			var userByReport = group.Reports.ToDictionary(a => a.ReportId, a => a.UserId);
 			var days = activities.Where(a => userByReport.ContainsKey(a.ReportId))
-				.SelectMany(a => Split(a.Start, a.End, from, to, shift, query.HoursOfDay).Select(p => (User: userByReport[a.ReportId], Day: (p.Start - shift).Date, p.Start, p.End)))
+				.SelectMany(a => Split(a.Start, a.End, from, to, shift, query.HoursOfDay).Select(p => (User: userByReport[a.ReportId], Day: (p.Start - shift).Date, p.Start, p.End, a.Active)))
 				.Where(a => query.DaysOfWeek == null || query.DaysOfWeek.Contains(a.Day.DayOfWeek))
 				.GroupBy(a => a.Day)
+				.Where(a => a.Any(p => p.Active))
 				.OrderBy(a => a.Key)
 				.Select(day =>
 				{
-					var users = day.GroupBy(a => a.User).Select(a => (Start: a.Min(p => p.Start) - day.Key, End: a.Max(p => p.End) - day.Key)).ToArray();
-					return new GetActiveTimeDay { Day = new Date(day.Key), ActiveAverageStartTime = Average(users.Select(a => a.Start)), ActiveAverageEndTime = Average(users.Select(a => a.End)) };
+					var users = day.Where(a => a.Active).GroupBy(a => a.User).ToDictionary(a => a.Key, a => (Start: a.Min(p => p.Start), End: a.Max(p => p.End)));
+					var away = day.Where(a => !a.Active && users.ContainsKey(a.User))
+						.Select(a => (users[a.User].End < a.End ? users[a.User].End : a.End) - (users[a.User].Start > a.Start ? users[a.User].Start : a.Start))
+						.Where(a => a > TimeSpan.Zero).ToArray();
+					return new GetActiveTimeDay
+					{
+						Day = new Date(day.Key), ActiveAverageStartTime = Average(users.Values.Select(a => a.Start - day.Key)),
+						ActiveAverageEndTime = Average(users.Values.Select(a => a.End - day.Key)),
+						ActiveTotalTime = TimeSpan.FromTicks(day.Where(a => a.Active).Sum(a => (a.End - a.Start).Ticks)),
+						AwayTotalTime = TimeSpan.FromTicks(away.Sum(a => a.Ticks)), AwayCount = away.Length,
+					};
 				})
 				.ToArray();
 			var first = group.Reports.Where(a => firstTimes.ContainsKey(a.ReportId)).Select(a => firstTimes[a.ReportId]).ToArray();

@@ -28,6 +28,15 @@ public class GetActiveTimeDay
 
 	/// <summary>The average over the group's users of their last active time of the day, from the day's midnight.</summary>
 	public TimeSpan ActiveAverageEndTime { get; init; }
+
+	/// <summary>The active time of the group's users in the day.</summary>
+	public TimeSpan ActiveTotalTime { get; init; }
+
+	/// <summary>The away (inactive) time of the group's users between their first and last active time of the day.</summary>
+	public TimeSpan AwayTotalTime { get; init; }
+
+	/// <summary>The away times (interruptions) that <see cref="AwayTotalTime"/> sums.</summary>
+	public int AwayCount { get; init; }
 }
 
 /// <summary>

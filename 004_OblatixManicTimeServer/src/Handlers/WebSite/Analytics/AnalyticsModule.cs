@@ -1,6 +1,7 @@
 using Autofac;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroups;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
@@ -14,6 +15,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			builder.RegisterType<ActiveTimeReport>().SingleInstance();
 			builder.RegisterType<AnalyticsService>().InstancePerLifetimeScope();
 			builder.RegisterType<ActiveDaysReport>().InstancePerLifetimeScope();
+			builder.RegisterType<TopGroupsReports>().SingleInstance();
+			builder.RegisterType<TopGroupsReportService>().InstancePerLifetimeScope();
+			builder.RegisterType<CategoriesReportService>().InstancePerLifetimeScope();
 		}
 	}
 }

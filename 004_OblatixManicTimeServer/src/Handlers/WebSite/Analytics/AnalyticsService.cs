@@ -58,6 +58,10 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			return new CommonReportQuery(types.Length == 1 ? types[0] : null, result);
 		}
 
+		/// <summary>The reports of the timelines with groups of one type (see the other overload); no caller sets <paramref name="reserved"/>, which changes nothing.</summary>
+		public Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType type, int? teamId, string[] userIds, CancellationToken cancellationToken, bool reserved = false) =>
+			CreateReportQueryAsync(new[] { type }, teamId, userIds, cancellationToken);
+
 		/// <summary>Days of the week as numbers separated by commas (0 Sunday); null for all days.</summary>
 		public static DayOfWeek[] ParseDaysOfWeek(string daysOfWeek) => ParseNumbers(daysOfWeek)?.Select(a => (DayOfWeek)a).ToArray();
 

@@ -60,6 +60,15 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
 		public DateTime[] GetWorkFreeDays(Date from, Date to) => GetAllDays(from, to, false).Where(IsWorkFreeDay).ToArray();
 
+		/// <summary>The averages over all active days of the result of the day's start and end times (seconds from midnight); nulls without active days.</summary>
+		public static Tuple<int?, int?> GetStartAndEndTime(ActiveDaysResult result)
+		{
+			var days = result.Groups.SelectMany(a => a.ActiveDays).ToArray();
+			return days.Length == 0
+				? Tuple.Create<int?, int?>(null, null)
+				: Tuple.Create<int?, int?>((int)days.Average(a => a.ActiveAverageStartTime.TotalSeconds), (int)days.Average(a => a.ActiveAverageEndTime.TotalSeconds));
+		}
+
 		/// <summary>The seconds from start to end (seconds of the day); null when one is missing.</summary>
 		public static int? GetDuration(int? startSeconds, int? endSeconds) => endSeconds - startSeconds;
 	}
