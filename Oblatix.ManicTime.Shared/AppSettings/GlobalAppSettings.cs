@@ -50,7 +50,7 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 		{
 			new[] { SettingsScope.Global }.Concat(scopes ?? Array.Empty<SettingsScope>()).Each(a => _stored.TryRemove(a, out _));
 		}
-		return new Snapshot(this, Compose(scopes, null, null));
+		return new Snapshot(this, Compose(scopes, null, null), scopes);
 	}
 
 	public IGlobalAppSettingsSnapshot GetSnapshot(SettingsScope scope) => GetSnapshot(new[] { scope });
@@ -113,11 +113,14 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 	{
 		protected readonly GlobalAppSettings Owner;
 
-		public Snapshot(GlobalAppSettings owner, DynamicSettings settings)
+		public Snapshot(GlobalAppSettings owner, DynamicSettings settings, SettingsScope[] scopes)
 		{
 			Owner = owner;
 			Settings = settings;
+			Scopes = scopes ?? Array.Empty<SettingsScope>();
 		}
+
+		public IReadOnlyList<SettingsScope> Scopes { get; }
 
 		protected virtual DynamicSettings Settings { get; }
 
@@ -140,7 +143,7 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 		private bool _disposed;
 
 		public Updater(GlobalAppSettings owner, SettingsScope[] scopes, SettingsScope updateScope)
-			: base(owner, null)
+			: base(owner, null, scopes)
 		{
 			_scopes = scopes;
 			_updateScope = updateScope;
@@ -150,6 +153,8 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 		protected override DynamicSettings Settings => Owner.Compose(_scopes.Append(_updateScope).ToArray(), _updateScope, _values);
 
 		public void Update(string key, object value) => _values = _values.Update(key, value);
+
+		public void Update(string key, object value, UpdateOptions options) => Update(key, value);
 
 		public void Delete(string key) => _values = _values.Delete(key);
 

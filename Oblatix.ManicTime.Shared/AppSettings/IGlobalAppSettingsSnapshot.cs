@@ -9,11 +9,23 @@ public interface IGlobalAppSettingsSnapshot
 
 	/// <summary>False when a read-only source (settings file, environment) sets the key.</summary>
 	bool CanUpdate(string key);
+
+	/// <summary>The scopes that the snapshot reads, most general first (none: the global scope only).</summary>
+	IReadOnlyList<SettingsScope> Scopes { get; }
+}
+
+/// <summary>Whom a changed value concerns; the updater stores it alike.</summary>
+public enum UpdateOptions
+{
+	None,
+	SingleSignedInUser,
 }
 
 public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDisposable
 {
 	void Update(string key, object value);
+
+	void Update(string key, object value, UpdateOptions options);
 
 	void Delete(string key);
 

@@ -9,7 +9,7 @@ public class AccessTokenCache
     public AccessTokenCache()
     {
         _tokens =
-            new LruCache<string, (string token, DateTime expiration)>(expiration: TimeSpan.FromHours(1));
+            new LruCache<string, (string token, DateTime expiration)>(expirationTime: TimeSpan.FromHours(1));
     }
 
     public void Add(string refreshToken, string accessToken, DateTime expirationUtcTime)

@@ -13,7 +13,7 @@ public class AuthenticationSessionService
     private readonly ConnectionUrls _connectionUrls;
 
     private readonly LruCache<string, AuthenticationSession> _sessions =
-        new(expiration: TimeSpan.FromHours(1));
+        new(expirationTime: TimeSpan.FromHours(1));
 
     public AuthenticationSessionService(AuthenticationApi authenticationApi,
         ILogger<AuthenticationSessionService> logger,

@@ -1,6 +1,7 @@
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Plugins.Connections;
 using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Timelines;
 using System.Linq;
 

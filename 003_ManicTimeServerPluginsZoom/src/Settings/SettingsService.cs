@@ -207,7 +207,7 @@ namespace ManicTime.Server.Plugins.Zoom.Settings
                 timelineKey,
                 null,
                 homeEnvironment,
-                userId: user.UserId,
+                ownerId: user.UserId,
                 null,
                 ChangeLogSchemas.Group.CreateInherited(TimelineSourceName, new Version(1, 0, 0, 0)),
                 zoomUserId == null ? null : new[] { TimelineProperty.Create("userId", zoomUserId, null, true) },

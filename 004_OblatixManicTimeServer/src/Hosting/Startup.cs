@@ -75,7 +75,8 @@ public class Startup
             // Times in untyped values (a v2 client's activities) keep their offset, the client's local time.
             .AddNewtonsoftJson(a => a.SerializerSettings.DateParseHandling = Newtonsoft.Json.DateParseHandling.DateTimeOffset)
             .AddApplicationPart(typeof(Startup).Assembly);
-        ApplicationParts.ForEach(a => mvc.AddApplicationPart(a));
+        // A start after a stop in the same process adds the plug-ins again.
+        ApplicationParts.Distinct().ToList().ForEach(a => mvc.AddApplicationPart(a));
         // The API's media types by name: RopcgResponseMiddleware picks the formatter's type that the request accepts.
         services.Configure<MvcOptions>(a =>
         {

@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading;
 using Autofac;
 using Oblatix.ManicTime.Server;
@@ -9,6 +13,8 @@ using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DatabaseInitialization;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Oblatix.ManicTime.Shared.PublicServer;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.SystemInformation;
@@ -48,13 +54,14 @@ public class WebHostController
             snapshot.Get<string>("web.virtualDir") ?? "");
         ServiceUrls.ErrorReportService = snapshot.Get<string>("serviceUrls.errorReportService");
 
-        _container = new AutofacConfigurator()
+        var plugins = LoadPlugins();
+        var configurator = new AutofacConfigurator()
             .WithAssembly(MainAssembly.Current)
             .WithInstance(_startupArguments)
             .WithInstance(_appSettings)
-            .WithInstance(configuration)
-            .Configure()
-            .GetInstance<IContainer>();
+            .WithInstance(configuration);
+        plugins.Each(a => configurator.WithAssembly(a));
+        _container = configurator.Configure().GetInstance<IContainer>();
 
         // The databases are created or updated before anything uses them; then the stored settings are read.
         foreach (var initializer in _container.Resolve<IEnumerable<IDatabaseInitializer>>())
@@ -90,9 +97,31 @@ public class WebHostController
         }
 
         _webHost = _container.Resolve<IWebHost>();
-        _webHost.Initialize<Startup>(Array.Empty<System.Reflection.Assembly>(), Array.Empty<string>());
+        _webHost.Initialize<Startup>(plugins, Array.Empty<string>());
         return _webHost.Start();
     }
+
+    /// <summary>
+    /// The assemblies of the enabled plug-ins: the dlls in each plug-in's folder (Plugins/&lt;id&gt; beside the program).
+    /// What the server itself has it takes from the server; other dependencies come from the plug-ins' folders.
+    /// </summary>
+    private static Assembly[] LoadPlugins()
+    {
+        var dirs = new PluginManager().GetInstalledPlugins().Where(a => a.State == PluginState.Enabled).Select(a => a.RootDir).ToArray();
+        lock (PluginDirs)
+        {
+            if (PluginDirs.Count == 0)
+            {
+                AssemblyLoadContext.Default.Resolving += (context, name) => PluginDirs.Select(a => Path.Combine(a, name.Name + ".dll"))
+                    .Where(File.Exists).Select(context.LoadFromAssemblyPath).FirstOrDefault();
+            }
+            PluginDirs.UnionWith(dirs);
+        }
+        return dirs.SelectMany(a => Directory.GetFiles(a, "*.dll").Order())
+            .Select(a => AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.GetFullPath(a))).ToArray();
+    }
+
+    private static readonly HashSet<string> PluginDirs = new();
 
     public void Stop()
     {

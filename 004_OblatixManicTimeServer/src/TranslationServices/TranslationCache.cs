@@ -25,6 +25,8 @@ namespace Oblatix.ManicTime.Server.TranslationServices
             _translationCache.Clear();
         }
 
+        public Task<Translation> GetTranslationAsync() => GetTranslationAsync(false, System.Threading.CancellationToken.None);
+
         public async Task<Translation> GetTranslationAsync(bool withInvoiceTranslation, System.Threading.CancellationToken cancellationToken)
         {
             var language = _appSettings.GetSnapshot().GetDisplayLanguage();

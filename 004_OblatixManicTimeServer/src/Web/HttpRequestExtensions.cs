@@ -25,7 +25,7 @@ public static class HttpRequestExtensions
 
         if (!s.IsAnyOf("+", "*"))
         {
-            return new[] { configuration.Url};
+            return new[] { $"{configuration.Url}/{path}" };
         }
 
         var res = new List<string>

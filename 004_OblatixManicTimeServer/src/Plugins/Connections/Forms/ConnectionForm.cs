@@ -1,0 +1,18 @@
+namespace Oblatix.ManicTime.Server.Plugins.Connections.Forms;
+
+/// <summary>A form that the web application shows for a plug-in: its fields and the actions under it.</summary>
+public class ConnectionForm
+{
+    public ConnectionForm(string header, string footer, ConnectionField[] fields, ConnectionAction[] actions = null)
+    {
+        Header = header;
+        Footer = footer;
+        Fields = fields;
+        Actions = actions;
+    }
+
+    public string Header { get; }
+    public string Footer { get; }
+    public ConnectionField[] Fields { get; }
+    public ConnectionAction[] Actions { get; }
+}
