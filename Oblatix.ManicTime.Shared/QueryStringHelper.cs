@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Net;
 
 namespace Oblatix.ManicTime.Shared;
 
@@ -9,4 +10,7 @@ public static class QueryStringHelper
 		string.Join("&", values.AllKeys
 			.Where(a => values[a] != null)
 			.Select(a => Uri.EscapeDataString(a) + "=" + Uri.EscapeDataString(values[a])));
+
+	/// <summary>The value with its %XX escapes and '+' decoded (the web application encodes some values once more).</summary>
+	public static string UrlDecode(string value) => WebUtility.UrlDecode(value);
 }

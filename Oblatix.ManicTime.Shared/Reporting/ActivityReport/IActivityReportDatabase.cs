@@ -5,6 +5,12 @@ public interface IActivityReportDatabase
 {
 	IEntityReportDatabase EntityReportDatabase { get; }
 
+	/// <summary>
+	/// The group lists of all reports (one a key: GroupListId is 0) of the type whose key starts with the single tags of
+	/// <paramref name="keyStart"/> and goes on with more; all of them when it is empty.
+	/// </summary>
+	Task<ReportGroupList[]> GetCommonGroupListsAsync(ReportGroupType reportGroupType, string keyStart, CancellationToken cancellationToken);
+
 	/// <summary>The stored reports (none is kept in memory).</summary>
 	Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken);
 }
