@@ -63,7 +63,9 @@ public class DayViewAndScreenshotTests
 
         var builder = new ContainerBuilder();
         builder.RegisterInstance(new MeetingReader()).Named<IExternalSourceActivityReader>("Test/Meetings");
+#pragma warning disable CS0618 // Autofac 4.9.4 changes a built container so (as UpdateContainer does).
         builder.Update(Startup.Container);
+#pragma warning restore CS0618
 
         var day = await SendAsync(server, HttpMethod.Get, Timelines + "getActivities?timelineKey=Test/Meetings&date=2026-12-10&timezoneOffsetInSeconds=3600", cookie);
         Assert.Equal(("Meetings", "#95BA89"), ((string)day["groups"]![0]!["displayName"], (string)day["groups"]![0]!["color"]));
