@@ -61,6 +61,8 @@ public class LruCache<TKey, TValue>
 		}
 	}
 
+	public void Add(TKey key, TValue value) => this[key] = value;
+
 	public bool Remove(TKey key)
 	{
 		lock (_map)

@@ -1,3 +1,5 @@
+using Oblatix.ManicTime.Shared.Tags.Labels;
+
 namespace Oblatix.ManicTime.Shared.Tags;
 
 /// <summary>A tag combination is single tags joined by commas: "Project A, Client B".</summary>
@@ -11,4 +13,18 @@ public static class TagUtil
 
 	/// <summary>A single tag is not blank and holds no separator and no control character (such as a line break).</summary>
 	public static bool IsValidTag(string tag) => !string.IsNullOrWhiteSpace(tag) && !tag.Any(a => a == TagSeparator || char.IsControl(a));
+
+	/// <summary>A combination that a client may save: not blank, and each of its tags valid ("A,,B" and "A, " are not).</summary>
+	public static bool IsValidTagCombinationStrict(string tagCombination) =>
+		!string.IsNullOrWhiteSpace(tagCombination) && tagCombination.Split(TagSeparator).All(a => IsValidTag(a.Trim()));
+
+	/// <summary>The single tags as one combination: "Client A, Design".</summary>
+	public static string GetDisplayKey(IEnumerable<string> tags) => string.Join(TagSeparator + " ", tags);
+
+	/// <summary>The display key of the tags that are not labels (such as <see cref="TagLabels.Billable"/>).</summary>
+	public static string GetDisplayNameWithoutLabels(IEnumerable<string> tags) => GetDisplayKey(tags.Where(a => !TagLabels.IsLabel(a)));
+
+	/// <summary>The combination's own color, else that of its first group that does not skip its color; hex without '#' (gray when none).</summary>
+	public static string GetColor<T>(string color, T[] groups, Func<T, string> getColor, Func<T, bool> skipColor) =>
+		(!string.IsNullOrEmpty(color) ? color : groups.Where(a => !skipColor(a)).Select(getColor).FirstOrDefault(a => !string.IsNullOrEmpty(a)) ?? "A0A0A0").TrimStart('#');
 }

@@ -5,7 +5,9 @@ using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Timelines.Legacy;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
+using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 
 namespace Oblatix.ManicTime.Server.Timelines;
@@ -26,6 +28,8 @@ public class TimelinesModule : Module
         builder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
         builder.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
         builder.RegisterType<ServerAutoTagTimelineService>().InstancePerLifetimeScope();
+        builder.RegisterType<TagService>().SingleInstance();
+        builder.RegisterType<RecentTagsReport>().SingleInstance();
 
         // The screenshots that the timelines' devices have, until Screenshots/ScreenshotsModule.cs builds.
         builder.RegisterType<ScreenshotsDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();

@@ -4,6 +4,14 @@ namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 public interface IActivityReportDatabase
 {
 	IEntityReportDatabase EntityReportDatabase { get; }
+
+	/// <summary>The report of the publish key; null while it holds no change.</summary>
+	Task<Report> GetReportAsync(string publishKey, CancellationToken cancellationToken);
+
+	/// <summary>The report's group lists of these keys (in any casing).</summary>
+	Task<ReportGroupList[]> GetGroupListsAsync(string publishKey, string[] keys, CancellationToken cancellationToken);
+
+	Task<ReportGroup[]> GetGroupsAsync(string publishKey, int[] groupIds, CancellationToken cancellationToken);
 }
 
 /// <summary>The reports that hold a timeline's entities.</summary>
@@ -11,4 +19,9 @@ public interface IEntityReportDatabase
 {
 	/// <summary>The report of the publish key; null while it holds no change.</summary>
 	Task<Report> GetReportAsync(string publishKey, CancellationToken cancellationToken);
+
+	/// <summary>The report's group lists of these keys (in any casing).</summary>
+	Task<ReportGroupList[]> GetGroupListsAsync(string publishKey, string[] keys, CancellationToken cancellationToken);
+
+	Task<ReportGroup[]> GetGroupsAsync(string publishKey, int[] groupIds, CancellationToken cancellationToken);
 }

@@ -1,3 +1,5 @@
+using Oblatix.ManicTime.Shared.Tags.Labels;
+
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
 /// <summary>A group of a report: its id is the sequence of the change that created it; CommonId numbers its key among all reports.</summary>
@@ -26,6 +28,9 @@ public class ReportGroup
 	public byte[] Icon32 { get; set; }
 
 	public bool? IsBillable { get; set; }
+
+	/// <summary>A label (such as billable) gives a tag combination no color.</summary>
+	public bool SkipColor => TagLabels.IsLabel(Key);
 
 	public int CurrentChangeSequence { get; set; }
 

@@ -137,6 +137,46 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 	public Task<ReportGroupList[]> GetGroupListsAsync(IDatabaseConnection connection, int reportId, IEnumerable<int> groupListIds, CancellationToken cancellationToken) =>
 		QueryByValuesAsync(connection, reportId, groupListIds, a => Provider.GetGroupListsSql(false, a), ReadGroupList, cancellationToken);
 
+	public Task<ReportGroupList[]> GetGroupListsAsync(string publishKey, string[] keys, CancellationToken cancellationToken) =>
+		GetByKeysAsync(publishKey, Provider.GroupListTable, keys, ReadGroupList, cancellationToken);
+
+	/// <summary>The report's groups of these keys (in any casing).</summary>
+	public Task<ReportGroup[]> GetGroupsByKeysAsync(string publishKey, string[] keys, CancellationToken cancellationToken) =>
+		GetByKeysAsync(publishKey, Provider.GroupTable, keys, ReadGroup, cancellationToken);
+
+	public async Task<ReportGroup[]> GetGroupsAsync(string publishKey, int[] groupIds, CancellationToken cancellationToken)
+	{
+		var report = (await GetReportsAsync(publishKey, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+		if (report == null || groupIds.Length == 0)
+		{
+			return Array.Empty<ReportGroup>();
+		}
+
+		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+		return await GetGroupsAsync(connection, report.ReportId, groupIds, cancellationToken).ConfigureAwait(false);
+	}
+
+	private async Task<T[]> GetByKeysAsync<T>(string publishKey, DbTable table, string[] keys, Func<DbRow, T> read, CancellationToken cancellationToken)
+	{
+		var report = (await GetReportsAsync(publishKey, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+		var result = new List<T>();
+		if (report == null)
+		{
+			return result.ToArray();
+		}
+
+		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+		foreach (var batch in keys.Select(ReportHelper.CreateKeyHash).Distinct().Chunk(MaxParameters))
+		{
+			var parameters = batch.Select((a, i) => new DbQueryParameter("H" + i, a)).Append(new DbQueryParameter("ReportId", report.ReportId)).ToArray();
+			var sql = $"select {string.Join(", ", table.Columns.Select(a => a.Name))} from {table.Name} where ReportId = @ReportId and KeyHash in " +
+				$"({string.Join(", ", parameters.SkipLast(1).Select(a => "@" + a.Name))})";
+			result.AddRange((await connection.QueryAsync(DbQuery.Create(sql, parameters), cancellationToken).ConfigureAwait(false)).Select(read));
+		}
+
+		return result.ToArray();
+	}
+
 	public static DateTime ToHour(DateTime time) => new(time.Year, time.Month, time.Day, time.Hour, 0, 0, DateTimeKind.Unspecified);
 
 	public static ActivityReportActivity ReadActivity(DbRow a, string publishKey) => new()

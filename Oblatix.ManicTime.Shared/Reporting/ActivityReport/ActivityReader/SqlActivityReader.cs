@@ -34,6 +34,32 @@ public class SqlActivityReader : IActivityReader
 		return result;
 	}
 
+	public Task<ActivityReaderResult> GetActivitiesAsync(Timeline timeline, int[] activityIds, CancellationToken cancellationToken) =>
+		ReadAsync(timeline, (connection, report) => _database.GetActivitiesByIdsAsync(connection, report, activityIds, cancellationToken), cancellationToken);
+
+	public Task<ActivityReaderResult> GetLastCreatedActivitiesAsync(Timeline timeline, int count, CancellationToken cancellationToken) =>
+		ReadAsync(timeline, async (connection, report) => (await connection.QueryAsync(DbQuery.Create(_database.Provider.GetLastCreatedActivitiesSql(),
+				new DbQueryParameter("ReportId", report.ReportId), new DbQueryParameter("ActivityCount", count)), cancellationToken).ConfigureAwait(false))
+			.Select(a => SqlActivityReportDatabase.ReadActivity(a, report.PublishKey)).ToArray(), cancellationToken);
+
+	/// <summary>The activities that <paramref name="read"/> gets from the timeline's report, with their groups and group lists.</summary>
+	private async Task<ActivityReaderResult> ReadAsync(Timeline timeline, Func<IDatabaseConnection, Report, Task<ActivityReportActivity[]>> read,
+		CancellationToken cancellationToken)
+	{
+		var result = new ActivityReaderResult();
+		var report = await _database.GetReportAsync(timeline.PublishKey, cancellationToken).ConfigureAwait(false);
+		if (report == null)
+		{
+			return result;
+		}
+
+		using var connection = await _database.Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+		var activities = await read(connection, report).ConfigureAwait(false);
+		activities.Each(a => result.Activities[a.ActivityId] = a);
+		await AddGroupsAsync(connection, report, activities, result.Groups, result.GroupLists, cancellationToken).ConfigureAwait(false);
+		return result;
+	}
+
 	public async Task<ActivityUpdateResult> GetUpdatesAsync(Timeline timeline, Report report, DateTime from, DateTime to, bool includeAggregates, RandomSequence updatedAfter,
 		CancellationToken cancellationToken)
 	{

@@ -10,13 +10,11 @@ using Oblatix.ManicTime.Server.Resources.V3;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
-using Oblatix.ManicTime.Shared.Sql;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -411,7 +409,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
             return V3TimelineResource.Create(_uris, _requestStore.User.UserId, user, timelineAfterUpdate, timelineEnvironment,
                 TimelineUpdateState.Get(false), V3TimelinePropertyResource.CreateDefault,
                 GetResources(activitiesAfterUpdate ?? new ActivityReaderResult()), null, null,
-                timelineAfterUpdate.Timestamp, true, true);
+                timelineAfterUpdate.GetLastChangeId(), true, true);
         }
 
         #endregion Methods

@@ -58,13 +58,13 @@ public class AddTagController : Controller
             return null;
         }
 
-        int? timelineSequence = serverTagTimeline.GetLastChangeId()?.Sequence;
-        if (timelineSequence != null)
+        var lastChangeId = serverTagTimeline.GetLastChangeId();
+        if (lastChangeId != null)
         {
             await _reportService.WaitForReportAsync(
                 "Activity",
                 serverTagTimeline.PublishKey,
-                timelineSequence.GetValueOrDefault(),
+                lastChangeId,
                 TimeSpan.FromSeconds(5),
                 cancellationToken);
         }

@@ -1,0 +1,24 @@
+namespace Oblatix.ManicTime.Server.Handlers.WebSite.Personal;
+
+/// <summary>A recently used tag combination (without labels) and its notes in the Add-tag dialog; <see cref="Order"/>: its latest change.</summary>
+public class RecentTagViewModel
+{
+    public RecentTagViewModel(string tagCombination, string notes, int order, string color, bool billable)
+    {
+        TagCombination = tagCombination;
+        Notes = notes;
+        Order = order;
+        Color = color;
+        Billable = billable;
+    }
+
+    public string TagCombination { get; }
+
+    public string Notes { get; }
+
+    public int Order { get; }
+
+    public string Color { get; }
+
+    public bool Billable { get; }
+}

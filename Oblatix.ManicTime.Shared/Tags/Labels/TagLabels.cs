@@ -1,0 +1,13 @@
+namespace Oblatix.ManicTime.Shared.Tags.Labels;
+
+/// <summary>Labels are single tags that mark a tag combination rather than name it; they start with ':'.</summary>
+public static class TagLabels
+{
+	public const string Billable = ":billable";
+
+	public static bool IsLabel(string tag) => tag?.StartsWith(':') == true;
+
+	/// <summary>The combination holds the billable label.</summary>
+	public static bool IsBillable(string tagCombination) =>
+		TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(tagCombination).Contains(Billable, StringComparer.OrdinalIgnoreCase);
+}
