@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
@@ -20,7 +21,6 @@ public sealed record SaveTagActivityResult(Timeline UpdatedTimeline, ActivityRea
 /// </summary>
 public class TagService
 {
-	private static readonly string[] Palette = { "E57373", "64B5F6", "81C784", "FFB74D", "BA68C8", "4DB6AC", "F06292", "A1887F" };
 	private static readonly TimeSpan ReportTimeout = TimeSpan.FromSeconds(10);
 	private readonly ITimelineService _timelineService;
 	private readonly SqlActivityReportDatabase _reportDatabase;
@@ -75,7 +75,7 @@ public class TagService
 				.GroupBy(a => a.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(a => a.Key, a => a.First(), StringComparer.OrdinalIgnoreCase);
 			var groupIds = tags.Select(tag => groups.TryGetValue(tag, out var group)
 				? group.CurrentChangeSequence
-				: Add(ChangeType.Create, EntityTypes.Group, null, new JObject { ["displayName"] = tag, ["key"] = tag, ["color"] = GetColor(tag) })).ToArray();
+				: Add(ChangeType.Create, EntityTypes.Group, null, new JObject { ["displayName"] = tag, ["key"] = tag, ["color"] = ColorHelper.ToRgbString(RandomColorGenerator.GetRandomColor(tag)) })).ToArray();
 			groupListId = Add(ChangeType.Create, EntityTypes.GroupList, null,
 				new JObject { ["displayName"] = key, ["key"] = key, ["isBillable"] = TagLabels.IsBillable(key), ["groupIds"] = new JArray(groupIds) });
 		}
@@ -133,6 +133,4 @@ public class TagService
 		await CatchUpAsync(timeline, null, cancellationToken).ConfigureAwait(false);
 		return timeline;
 	}
-
-	private static string GetColor(string tag) => Palette[(int)((uint)tag.ToUpperInvariant().Aggregate(17, (a, c) => a * 31 + c) % Palette.Length)];
 }

@@ -1,5 +1,3 @@
-using Oblatix.ManicTime.Shared.Tags.Labels;
-
 namespace Oblatix.ManicTime.Shared.Tags;
 
 /// <summary>A tag combination is single tags joined by commas: "Project A, Client B".</summary>
@@ -11,6 +9,12 @@ public static class TagUtil
 	public static string[] GetAllSingleTagsInSingleCasingFromTagCombination(string tagCombination) =>
 		(tagCombination ?? "").Split(TagSeparator).Select(a => a.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
+	/// <summary>A label (such as the billable one) is a single tag that starts with this.</summary>
+	public const char LabelPrefix = ':';
+
+	/// <summary>The single tags that are not labels, in their order.</summary>
+	public static string[] GetDisplayNameWithoutLabels(string[] tags) => tags.Where(a => !a.StartsWith(LabelPrefix)).ToArray();
+
 	/// <summary>A single tag is not blank and holds no separator and no control character (such as a line break).</summary>
 	public static bool IsValidTag(string tag) => !string.IsNullOrWhiteSpace(tag) && !tag.Any(a => a == TagSeparator || char.IsControl(a));
 
@@ -20,9 +24,6 @@ public static class TagUtil
 
 	/// <summary>The single tags as one combination: "Client A, Design".</summary>
 	public static string GetDisplayKey(IEnumerable<string> tags) => string.Join(TagSeparator + " ", tags);
-
-	/// <summary>The display key of the tags that are not labels (such as <see cref="TagLabels.Billable"/>).</summary>
-	public static string GetDisplayNameWithoutLabels(IEnumerable<string> tags) => GetDisplayKey(tags.Where(a => !TagLabels.IsLabel(a)));
 
 	/// <summary>The combination's own color, else that of its first group that does not skip its color; hex without '#' (gray when none).</summary>
 	public static string GetColor<T>(string color, T[] groups, Func<T, string> getColor, Func<T, bool> skipColor) =>

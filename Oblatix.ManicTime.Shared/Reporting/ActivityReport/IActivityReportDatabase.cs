@@ -8,10 +8,14 @@ public interface IActivityReportDatabase
 	/// <summary>The report of the publish key; null while it holds no change.</summary>
 	Task<Report> GetReportAsync(string publishKey, CancellationToken cancellationToken);
 
-	/// <summary>The report's group lists of these keys (in any casing).</summary>
-	Task<ReportGroupList[]> GetGroupListsAsync(string publishKey, string[] keys, CancellationToken cancellationToken);
+	/// <summary>
+	/// The group lists of all reports (one a key: GroupListId is 0) of the type whose key starts with the single tags of
+	/// <paramref name="keyStart"/> and goes on with more; all of them when it is empty.
+	/// </summary>
+	Task<ReportGroupList[]> GetCommonGroupListsAsync(ReportGroupType reportGroupType, string keyStart, CancellationToken cancellationToken);
 
-	Task<ReportGroup[]> GetGroupsAsync(string publishKey, int[] groupIds, CancellationToken cancellationToken);
+	/// <summary>The stored reports (none is kept in memory).</summary>
+	Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken);
 }
 
 /// <summary>The reports that hold a timeline's entities.</summary>

@@ -5,7 +5,7 @@ public static class TagLabels
 {
 	public const string Billable = ":billable";
 
-	public static bool IsLabel(string tag) => tag?.StartsWith(':') == true;
+	public static bool IsLabel(string tag) => tag?.StartsWith(TagUtil.LabelPrefix) == true;
 
 	/// <summary>The combination holds the billable label.</summary>
 	public static bool IsBillable(string tagCombination) =>
