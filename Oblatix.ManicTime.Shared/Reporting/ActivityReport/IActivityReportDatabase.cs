@@ -5,6 +5,9 @@ public interface IActivityReportDatabase
 {
 	IEntityReportDatabase EntityReportDatabase { get; }
 
+	/// <summary>The report of the publish key; null while it holds no change.</summary>
+	Task<Report> GetReportAsync(string publishKey, CancellationToken cancellationToken);
+
 	/// <summary>
 	/// The group lists of all reports (one a key: GroupListId is 0) of the type whose key starts with the single tags of
 	/// <paramref name="keyStart"/> and goes on with more; all of them when it is empty.
@@ -23,6 +26,11 @@ public interface IEntityReportDatabase
 {
 	/// <summary>The report of the publish key; null while it holds no change.</summary>
 	Task<Report> GetReportAsync(string publishKey, CancellationToken cancellationToken);
+
+	/// <summary>The report's group lists of these keys (in any casing).</summary>
+	Task<ReportGroupList[]> GetGroupListsAsync(string publishKey, string[] keys, CancellationToken cancellationToken);
+
+	Task<ReportGroup[]> GetGroupsAsync(string publishKey, int[] groupIds, CancellationToken cancellationToken);
 }
 
 /// <summary>A group as all reports know it by its key.</summary>
