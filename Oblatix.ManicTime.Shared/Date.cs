@@ -20,6 +20,22 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 	/// <summary>The day's midnight.</summary>
 	public DateTime StartDateTime() => _day;
 
+	public Date YearStartDate() => new(_day.Year, 1, 1);
+
+	public Date MonthStartDate() => new(_day.Year, _day.Month, 1);
+
+	/// <summary>The first day of the week (that starts on <paramref name="firstDayOfWeek"/>) that holds this day.</summary>
+	public Date WeekStartDate(DayOfWeek firstDayOfWeek) => new(_day.AddDays(-(((int)_day.DayOfWeek - (int)firstDayOfWeek + 7) % 7)));
+
+	public Date AddMonths(int months) => new(_day.AddMonths(months));
+
+	/// <summary>The days from this one to <paramref name="to"/>, both included; none when <paramref name="to"/> is earlier.</summary>
+	public IEnumerable<Date> Through(Date to)
+	{
+		var start = _day;
+		return Enumerable.Range(0, Math.Max(0, (to._day - start).Days + 1)).Select(a => new Date(start.AddDays(a)));
+	}
+
 	public static Date Max(Date a, Date b) => a >= b ? a : b;
 
 	public static Date Min(Date a, Date b) => a <= b ? a : b;

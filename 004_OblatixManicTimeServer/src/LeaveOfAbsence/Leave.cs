@@ -13,11 +13,6 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 		public static LeaveType CreteNew(string name, string color) => new(Random.Shared.Next(1, int.MaxValue), name, color, null, DateTime.UtcNow);
 	}
 
-	/// <summary>The leaves of the users (any user when null) that overlap the days from <see cref="From"/> to <see cref="To"/>.</summary>
-	public sealed record LeaveQuery(int[] UserIds, DateOnly FromDate, DateOnly ToDate)
-	{
-		public DateOnly From => FromDate;
-
-		public DateOnly To => ToDate;
-	}
+	/// <summary>The leaves of the users (any user when null) that overlap the days from <see cref="FromDate"/> to <see cref="ToDate"/>.</summary>
+	public sealed record LeaveQuery(int[] UserIds, DateOnly FromDate, DateOnly ToDate);
 }

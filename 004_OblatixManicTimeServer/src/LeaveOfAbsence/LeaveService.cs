@@ -52,8 +52,8 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 			var all = await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 			var matching = all.Where(a =>
 				(query.UserIds == null || query.UserIds.Contains(a.UserId))
-				&& query.From <= a.To
-				&& query.To >= a.From
+				&& query.FromDate <= a.To
+				&& query.ToDate >= a.From
 				).ToArray();
 
 			var leavesCurrentUserCanSee = await GetLeavesCurrentUserCanSeeAsync(matching, cancellationToken).ConfigureAwait(false);

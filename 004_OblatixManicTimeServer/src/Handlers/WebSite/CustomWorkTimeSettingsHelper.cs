@@ -55,7 +55,7 @@ public static class CustomWorkTimeSettingsHelper
         return presenceRange.Item2;
     }
 
-    public static Dictionary<int, int> GetExpectedWorkHoursByUser(IGlobalAppSettingsSnapshot settingsSnapshot)
+    public static Dictionary<int, int> GetExpectedWorkHoursByUser(this IGlobalAppSettingsSnapshot settingsSnapshot)
     {
         var expectedWorkHours = settingsSnapshot.GetWorkTimeExpectedWorkHours();
         if (!expectedWorkHours.Enabled || !settingsSnapshot.CanUpdateWorkTimeCustomWorkTime())

@@ -55,8 +55,13 @@ public class ActiveTimeReport
 				.OrderBy(a => a.Key)
 				.Select(day =>
 				{
-					var users = day.GroupBy(a => a.User).Select(a => (Start: a.Min(p => p.Start) - day.Key, End: a.Max(p => p.End) - day.Key)).ToArray();
-					return new GetActiveTimeDay { Day = new Date(day.Key), ActiveAverageStartTime = Average(users.Select(a => a.Start)), ActiveAverageEndTime = Average(users.Select(a => a.End)) };
+					var users = day.GroupBy(a => a.User)
+						.Select(a => (User: a.Key, Start: a.Min(p => p.Start) - day.Key, End: a.Max(p => p.End) - day.Key, Active: TotalTime(a.Select(p => (p.Start, p.End))))).ToArray();
+					return new GetActiveTimeDay
+					{
+						Day = new Date(day.Key), ActiveAverageStartTime = Average(users.Select(a => a.Start)), ActiveAverageEndTime = Average(users.Select(a => a.End)),
+						ActiveTotalTime = TimeSpan.FromTicks(users.Sum(a => a.Active.Ticks)), UserIds = users.Select(a => a.User).ToArray(),
+					};
 				})
 				.ToArray();
 			var first = group.Reports.Where(a => firstTimes.ContainsKey(a.ReportId)).Select(a => firstTimes[a.ReportId]).ToArray();
@@ -88,6 +93,24 @@ public class ActiveTimeReport
 
 			start = next;
 		}
+	}
+
+	/// <summary>The time that the intervals cover, overlaps once.</summary>
+	private static TimeSpan TotalTime(IEnumerable<(DateTime Start, DateTime End)> intervals)
+	{
+		var total = TimeSpan.Zero;
+		var end = DateTime.MinValue;
+		foreach (var interval in intervals.OrderBy(a => a.Start))
+		{
+			var start = interval.Start > end ? interval.Start : end;
+			if (interval.End > start)
+			{
+				total += interval.End - start;
+				end = interval.End;
+			}
+		}
+
+		return total;
 	}
 
 	private static TimeSpan Average(IEnumerable<TimeSpan> times) => TimeSpan.FromTicks((long)times.Average(a => a.Ticks));

@@ -28,6 +28,12 @@ public class GetActiveTimeDay
 
 	/// <summary>The average over the group's users of their last active time of the day, from the day's midnight.</summary>
 	public TimeSpan ActiveAverageEndTime { get; init; }
+
+	/// <summary>The day's active time, the sum over the group's users (a user's overlapping activities count once).</summary>
+	public TimeSpan ActiveTotalTime { get; init; }
+
+	/// <summary>The users of the group that were active on the day.</summary>
+	public int[] UserIds { get; init; }
 }
 
 /// <summary>

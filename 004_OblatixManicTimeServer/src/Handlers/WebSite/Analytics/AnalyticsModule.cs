@@ -1,6 +1,8 @@
 using Autofac;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
@@ -12,6 +14,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			builder.RegisterType<WorkFreeDayService>().SingleInstance();
 			builder.RegisterType<RangeServiceProvider>().SingleInstance();
 			builder.RegisterType<ActiveTimeReport>().SingleInstance();
+			builder.RegisterType<LastActiveTimeReport>().SingleInstance();
+			builder.RegisterType<UntaggedTimeReports>().SingleInstance();
 			builder.RegisterType<AnalyticsService>().InstancePerLifetimeScope();
 			builder.RegisterType<ActiveDaysReport>().InstancePerLifetimeScope();
 		}

@@ -7,6 +7,8 @@ using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
@@ -57,6 +59,12 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 				.ToArray();
 			return new CommonReportQuery(types.Length == 1 ? types[0] : null, result);
 		}
+
+		/// <summary>The query of the first and last active time of the query's timelines, a group a user (its id).</summary>
+		public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery query) => new(query.Timelines
+			.GroupBy(a => a.Timeline.OwnerId)
+			.Select(a => new GetLastActiveTimeQueryGroup(a.Key.ToString(), a.Select(t => t.ReportId).ToArray()))
+			.ToArray());
 
 		/// <summary>Days of the week as numbers separated by commas (0 Sunday); null for all days.</summary>
 		public static DayOfWeek[] ParseDaysOfWeek(string daysOfWeek) => ParseNumbers(daysOfWeek)?.Select(a => (DayOfWeek)a).ToArray();

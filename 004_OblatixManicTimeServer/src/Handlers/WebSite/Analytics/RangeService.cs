@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
@@ -41,6 +43,12 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
 		public bool IsWorkDay(DateTime day) => !IsWeekend(day) && !IsWorkFreeDay(day);
 
+		public bool IsWeekend(Date day) => IsWeekend(day.StartDateTime());
+
+		public bool IsWorkFreeDay(Date day) => _workFreeDays.Contains(day);
+
+		public bool IsWorkDay(Date day) => IsWorkDay(day.StartDateTime());
+
 		/// <summary>The days from <paramref name="from"/> to <paramref name="to"/> (none after today when <paramref name="untilToday"/>), as midnights.</summary>
 		public DateTime[] GetAllDays(Date from, Date to, bool untilToday)
 		{
@@ -59,6 +67,13 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 		public DateTime[] GetWeekendDays(Date from, Date to) => GetAllDays(from, to, false).Where(IsWeekend).ToArray();
 
 		public DateTime[] GetWorkFreeDays(Date from, Date to) => GetAllDays(from, to, false).Where(IsWorkFreeDay).ToArray();
+
+		/// <summary>The seconds worked on the day: its active time.</summary>
+		public static int GetTotalWorkTime(GetActiveTimeDay day, ActiveTimeSource activeTimeSource) => (int)day.ActiveTotalTime.TotalSeconds;
+
+		/// <summary>The seconds that the day's active users were expected to work: each its own expected time, else <paramref name="expectedUserWorkHoursInSeconds"/>.</summary>
+		public static int GetExpectedUserWorkHoursByActiveUsers(GetActiveTimeDay day, int expectedUserWorkHoursInSeconds, Dictionary<int, int> expectedWorkHoursByUser) =>
+			day.UserIds.Sum(a => expectedWorkHoursByUser.GetValueOrDefault(a, expectedUserWorkHoursInSeconds));
 
 		/// <summary>The seconds from start to end (seconds of the day); null when one is missing.</summary>
 		public static int? GetDuration(int? startSeconds, int? endSeconds) => endSeconds - startSeconds;
