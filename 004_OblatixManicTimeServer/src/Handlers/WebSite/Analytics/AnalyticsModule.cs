@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroups;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
@@ -18,6 +19,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			builder.RegisterType<UntaggedTimeReports>().SingleInstance();
 			builder.RegisterType<AnalyticsService>().InstancePerLifetimeScope();
 			builder.RegisterType<ActiveDaysReport>().InstancePerLifetimeScope();
+			builder.RegisterType<TopGroupsReports>().SingleInstance();
+			builder.RegisterType<TopGroupsReportService>().InstancePerLifetimeScope();
+			builder.RegisterType<CategoriesReportService>().InstancePerLifetimeScope();
 		}
 	}
 }

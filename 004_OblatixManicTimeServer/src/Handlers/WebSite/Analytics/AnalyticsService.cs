@@ -60,6 +60,10 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			return new CommonReportQuery(types.Length == 1 ? types[0] : null, result);
 		}
 
+		/// <summary>The reports of the timelines with groups of one type (see the other overload); no caller sets <paramref name="reserved"/>, which changes nothing.</summary>
+		public Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType type, int? teamId, string[] userIds, CancellationToken cancellationToken, bool reserved = false) =>
+			CreateReportQueryAsync(new[] { type }, teamId, userIds, cancellationToken);
+
 		/// <summary>The query of the first and last active time of the query's timelines, a group a user (its id).</summary>
 		public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery query) => new(query.Timelines
 			.GroupBy(a => a.Timeline.OwnerId)
