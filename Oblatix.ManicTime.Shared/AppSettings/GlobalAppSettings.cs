@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Reactive.Subjects;
+using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Json;
 
@@ -152,6 +153,8 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 		public void Update(string key, object value) => _values = _values.Update(key, value);
 
 		public void Delete(string key) => _values = _values.Delete(key);
+
+		public string[] GetAllRootKeys() => ((JObject)_values.GetToken("")).Properties().Select(a => a.Name).ToArray();
 
 		public void Merge(string json) => _values = _values.Merge(new DynamicSettings(json));
 

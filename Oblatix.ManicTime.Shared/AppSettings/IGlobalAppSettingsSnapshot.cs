@@ -17,6 +17,9 @@ public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDispos
 
 	void Delete(string key);
 
+	/// <summary>The top-level keys of the values stored in the updated scope.</summary>
+	string[] GetAllRootKeys();
+
 	/// <summary>Sets every value of the JSON object.</summary>
 	void Merge(string json);
 

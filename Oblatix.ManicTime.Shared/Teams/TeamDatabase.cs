@@ -1,6 +1,7 @@
 using System.Globalization;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Shared.Teams;
 
@@ -17,6 +18,14 @@ public class Team
 
 	/// <summary>A copy of the team with these members.</summary>
 	public Team SetMembers(IEnumerable<TeamMember> members) => new() { TeamId = TeamId, Name = Name, Members = members.ToArray(), Timestamp = Timestamp };
+
+	/// <summary>A team not stored yet, without members.</summary>
+	public static Team CreateNew(string name) => new() { Name = name };
+
+	public Team UpdateName(string name) => new() { TeamId = TeamId, Name = name, Members = Members, Timestamp = Timestamp };
+
+	/// <summary>A copy of the team without the user (with all its devices).</summary>
+	public Team RemoveMember(int userId) => SetMembers(Members.Where(a => a.UserId != userId));
 }
 
 /// <summary>A user in a team, with all his devices or (by its display name) one of them.</summary>
@@ -30,10 +39,12 @@ public sealed record TeamMember(int UserId, string DeviceName)
 public class TeamDatabase : IDocumentDatabase
 {
 	private readonly DocumentDatabase _documentDatabase;
+	private readonly IUserDatabase _userDatabase;
 
-	public TeamDatabase(DocumentDatabase documentDatabase)
+	public TeamDatabase(DocumentDatabase documentDatabase, IUserDatabase userDatabase)
 	{
 		_documentDatabase = documentDatabase;
+		_userDatabase = userDatabase;
 	}
 
 	public async Task<Team[]> GetAllAsync(CancellationToken cancellationToken = default)
@@ -52,6 +63,19 @@ public class TeamDatabase : IDocumentDatabase
 	public Task<Team> SaveAsync(Team team, CancellationToken cancellationToken = default) => team.TeamId == 0
 		? _documentDatabase.CreateAsync(team, cancellationToken)
 		: _documentDatabase.UpdateAsync(team, cancellationToken);
+
+	public Task<int> DeleteAsync(int id, CancellationToken cancellationToken = default) =>
+		_documentDatabase.DeleteAsync<Team>(DocumentQuery.All.WithIds(new[] { id.ToString(CultureInfo.InvariantCulture) }), cancellationToken);
+
+	/// <summary>Takes the users marked as deleted out of every team.</summary>
+	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken = default)
+	{
+		var deletedUserIds = (await _userDatabase.GetAsync(UserDatabaseQuery.AllMarkedAsDeleted, cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
+		foreach (var team in (await GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(a => a.Members.Any(m => deletedUserIds.Contains(m.UserId))))
+		{
+			await SaveAsync(team.SetMembers(team.Members.Where(a => !deletedUserIds.Contains(a.UserId))), cancellationToken).ConfigureAwait(false);
+		}
+	}
 
 	void IDocumentDatabase.Configure()
 	{

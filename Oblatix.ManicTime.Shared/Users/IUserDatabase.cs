@@ -15,6 +15,9 @@ public interface IUserDatabase
 	/// the same username (in any case): that fails with a <see cref="ConcurrencyException"/>.
 	/// </summary>
 	Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken = default);
+
+	/// <summary>Marks the user as deleted (its username is free again); the stores drop their references to it later.</summary>
+	Task DeleteAsync(int userId, CancellationToken cancellationToken = default);
 }
 
 /// <summary>Published after a user was saved.</summary>

@@ -43,6 +43,15 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
 		}
 	}
 
+	public async Task DeleteAsync(int userId, CancellationToken cancellationToken = default)
+	{
+		var user = (await GetUsersAsync(cancellationToken, userId).ConfigureAwait(false)).SingleOrDefault();
+		if (user is { Deleted: false })
+		{
+			await SaveAsync(user with { Deleted = true }, cancellationToken).ConfigureAwait(false);
+		}
+	}
+
 	private async Task<ServerUser[]> GetAsync(DocumentQuery query, CancellationToken cancellationToken)
 	{
 		using (Profiler.Task("UserDatabase.Get"))

@@ -5,6 +5,8 @@ public class UserDatabaseQuery
 {
 	public static readonly UserDatabaseQuery AllNotMarkedAsDeleted = new(false, null, null);
 
+	public static readonly UserDatabaseQuery AllMarkedAsDeleted = new(true, null, null);
+
 	private UserDatabaseQuery(bool markedAsDeleted, int[] userIds, string userTypeAndKey)
 	{
 		MarkedAsDeleted = markedAsDeleted;

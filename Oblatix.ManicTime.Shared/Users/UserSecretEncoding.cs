@@ -22,4 +22,7 @@ public static class UserSecretEncoding
 
 	/// <summary>A stored lock secret as it stands in the user's link.</summary>
 	public static string EncodeLockSecret(string storedLockSecret) => storedLockSecret.FromBase64();
+
+	/// <summary>A stored lock secret as it stands in the user's link.</summary>
+	public static string LockSecretToHex(this string storedLockSecret) => EncodeLockSecret(storedLockSecret);
 }

@@ -6,6 +6,7 @@ using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 {
@@ -15,14 +16,19 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 		private readonly TimelineServiceHelper _timelineServiceHelper;
 		private readonly RequestStore _requestStore;
 		private readonly IAuthorizer _authorizer;
+		private readonly LeaveTypeDatabase _leaveTypeDatabase;
+		private readonly IUserDatabase _userDatabase;
 		private readonly AsyncLockWithKey _updateLockWithKey = new AsyncLockWithKey(true);
 
-		public LeaveService(LeaveDatabase leaveDatabase, TimelineServiceHelper timelineServiceHelper, RequestStore requestStore, IAuthorizer authorizer)
+		public LeaveService(LeaveDatabase leaveDatabase, TimelineServiceHelper timelineServiceHelper, RequestStore requestStore, IAuthorizer authorizer,
+			LeaveTypeDatabase leaveTypeDatabase, IUserDatabase userDatabase)
 		{
 			_leaveDatabase = leaveDatabase;
 			_timelineServiceHelper = timelineServiceHelper;
 			_requestStore = requestStore;
 			_authorizer = authorizer;
+			_leaveTypeDatabase = leaveTypeDatabase;
+			_userDatabase = userDatabase;
 		}
 
 		public async Task<Leave?> GetAsync(int id, CancellationToken cancellationToken)
@@ -126,6 +132,27 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 			foreach (var id in matchingIds)
 			{
 				await _leaveDatabase.DeleteAsync(id, cancellationToken).ConfigureAwait(false);
+			}
+		}
+
+		/// <summary>Deletes the leave type (of the current tenant) and its leaves.</summary>
+		public async Task DeleteLeaveTypeAsync(int leaveTypeId, CancellationToken cancellationToken)
+		{
+			foreach (var leave in (await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(a => a.LeaveTypeId == leaveTypeId))
+			{
+				await _leaveDatabase.DeleteAsync(leave.Id, cancellationToken).ConfigureAwait(false);
+			}
+
+			await _leaveTypeDatabase.DeleteAsync(leaveTypeId, cancellationToken).ConfigureAwait(false);
+		}
+
+		/// <summary>Deletes the leaves of the users marked as deleted (a background task: no signed-in user, no tenant).</summary>
+		public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+		{
+			var deletedUserIds = (await _userDatabase.GetAsync(UserDatabaseQuery.AllMarkedAsDeleted, cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
+			foreach (var leave in (await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(a => deletedUserIds.Contains(a.UserId)))
+			{
+				await _leaveDatabase.DeleteAsync(leave.Id, cancellationToken).ConfigureAwait(false);
 			}
 		}
 

@@ -41,6 +41,13 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
             }
         }
 
+        /// <summary>The leave types of the user as a tenant (with multitenancy), whatever the current tenant.</summary>
+        public async Task<LeaveType[]> GetByUserAsync(int userId, CancellationToken cancellationToken)
+        {
+            var dtos = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            return dtos.Where(a => a.OwnerId == userId).Select(a => a.CreateLeaveType()).ToArray();
+        }
+
         public async Task<LeaveType> GetAsync(int id, CancellationToken cancellationToken)
         {
             using (Profiler.Task($"{nameof(LeaveTypeDatabase)}.{nameof(GetAsync)}"))

@@ -57,7 +57,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             return "noreply@mailer.example";
         }
 
-        public async Task SendActivationMailAsync(int userId, string recipient, string lockSecret, CancellationToken cancellationToken)
+        public async Task SendActivationMailAsync(int userId, string recipient, string lockSecret, CancellationToken cancellationToken = default)
         {
             await SendPasswordSetMailAsync(userId, recipient, lockSecret, "ManicTime Server - Complete user registration", 0, cancellationToken).ConfigureAwait(false);
         }
@@ -67,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             await SendPasswordSetMailAsync(null, recipient, passwordResetSecret, "ManicTime Server - Password reset", 1, cancellationToken).ConfigureAwait(false);
         }
 
-        public async Task SendPasswordResetMailForLockedUserAsync(int userId, string recipient, string lockSecret, CancellationToken cancellationToken)
+        public async Task SendPasswordResetMailForLockedUserAsync(int userId, string recipient, string lockSecret, CancellationToken cancellationToken = default)
         {
             await SendPasswordSetMailAsync(userId, recipient, lockSecret, "ManicTime Server - Password reset", 1, cancellationToken, 0).ConfigureAwait(false);
         }

@@ -37,6 +37,9 @@ public class ShellModule : Autofac.Module
         typeof(AddAdministratorService),
         typeof(RemoveElapsedPasswordResetsService),
         typeof(RenameDuplicateUsernamesService),
+        // Both drop the role and team entries and the leaves of deleted users, every minute.
+        typeof(DeleteDeletedUserReferencesService),
+        typeof(RemoveUserReferencesService),
         typeof(CreateDefaultCategoriesService),
         typeof(ApiConfigurationStartupService),
         typeof(DeviceNameChangeWatcherService),

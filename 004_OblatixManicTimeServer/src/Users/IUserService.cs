@@ -50,5 +50,11 @@ namespace Oblatix.ManicTime.Server.Users
         Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken = default);
 
         Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken = default);
+
+        /// <summary>Deletes the user with its leave types, timelines, role and team entries, leaves, screenshots and settings.</summary>
+        Task DeleteAsync(int userId, CancellationToken cancellationToken = default);
+
+        /// <summary>Drops the role and team entries and the leaves of the users marked as deleted.</summary>
+        Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken = default);
     }
 }

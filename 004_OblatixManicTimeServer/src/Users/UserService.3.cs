@@ -58,7 +58,7 @@ public partial class UserService : IUserService
 
         await _userDatabase.SaveAsync(
             user
-                .Update(email, user.Name, email)
+                .Update(email, user.Name, email?.ToLowerInvariant())
                 .ResetPasswordHard(user.Password, _tokenGenerator.Generate().ToBase64(), _tokenGenerator.Generate().ToBase64()),
             CancellationToken.None);
 

@@ -10,27 +10,26 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Helpers;
 
 namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    // Out of the build (see the csproj) until LeaveService, LeaveTypeDatabase, ITimelineService and ScreenshotsDiagnosticsService
-    // exist: the deletion of users and of their references. The constructor in UserService.cs takes these then.
     private readonly LeaveService _leaveService;
     private readonly LeaveTypeDatabase _leaveTypeDatabase;
     private readonly ITimelineService _timelineService;
     private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
 
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken = default)
     {
         foreach (var leaveType in await _leaveTypeDatabase.GetByUserAsync(userId, cancellationToken))
             await _leaveService.DeleteLeaveTypeAsync(leaveType.Id, cancellationToken);
 
-        await _userDatabase.DeleteAsync(userId, cancellationToken);
+        await DeleteUserAsync(userId, cancellationToken);
     }
 
-    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken = default)
     {
         await _serverRoleDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
         await _teamDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
@@ -50,7 +49,7 @@ public partial class UserService : IUserService
             : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
         var customWorkTime = result.GetWorkTimeCustomWorkTime();
 
-        var removedCustomWorkTimes = customWorkTime.Where(_ => _.UserId == userId).ToArray();
+        var removedCustomWorkTimes = customWorkTime.Where(_ => _.OwnerId == userId).ToArray();
         if (removedCustomWorkTimes.Any())
         {
             customWorkTime.RemoveRange(removedCustomWorkTimes);
@@ -68,13 +67,13 @@ public partial class UserService : IUserService
         var timelines = await _timelineService.GetTimelinesAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        var userTimelines = timelines.Where(_ => _.UserId == userId);
+        var userTimelines = timelines.Where(_ => _.OwnerId == userId);
 
         foreach (var timeline in userTimelines)
 #pragma warning disable CS0618
             await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser",
 #pragma warning restore CS0618
-                    systemEnvironment: null,
+                    environment: null,
                     cancellationToken)
                 .ConfigureAwait(false);
     }
@@ -99,7 +98,7 @@ public partial class UserService : IUserService
         {
             await _leaveService.DeleteAllForUserAsync(userId, cancellationToken);
 
-            if ( ! _multitenancySettings.Enabled ) {
+            if ( _multitenancySettings.Enabled ) {
                 await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken);
             }
         }

@@ -1,9 +1,12 @@
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;
 
@@ -32,7 +35,11 @@ public partial class UserService : IUserService
         ILogger<UserService> logger,
         TokenGenerator tokenGenerator,
         TenantScopeFactory tenantScopeFactory,
-        IMultitenancySettings multitenancySettings)
+        IMultitenancySettings multitenancySettings,
+        LeaveService leaveService,
+        LeaveTypeDatabase leaveTypeDatabase,
+        ITimelineService timelineService,
+        ScreenshotsDiagnosticsService screenshotsDiagnosticsService)
     {
         _userDatabase = userDatabase;
         _serverRoleDatabase = serverRoleDatabase;
@@ -44,6 +51,10 @@ public partial class UserService : IUserService
         _tokenGenerator = tokenGenerator;
         _tenantScopeFactory = tenantScopeFactory;
         _multitenancySettings = multitenancySettings;
+        _leaveService = leaveService;
+        _leaveTypeDatabase = leaveTypeDatabase;
+        _timelineService = timelineService;
+        _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
     }
 
     public bool CanEditUsers => true;

@@ -13,6 +13,7 @@ namespace Oblatix.ManicTime.Server.Users
             builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
             builder.RegisterType<UserDatabase>().As<IUserDatabase>().As<IDocumentDatabase>().SingleInstance();
             builder.RegisterType<UserCache>().SingleInstance();
+            builder.RegisterType<UsersParsingService>().SingleInstance();
         }
     }
 }

@@ -191,13 +191,13 @@ public class UsersController : Controller
 
         if (_globalAppSettings.GetSnapshot().GetEmail() == null)
         {
-            throw new Security.SecurityException("Send activation mail was requested but mailing is disabled.");
+            throw new System.Security.SecurityException("Send activation mail was requested but mailing is disabled.");
         }
             
         var user = (await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserIds(userId))).SingleOrDefault();
         if (user?.LockSecret == null)
         {
-            throw new Security.SecurityException("Send activation mail was requested but user is not locked.");
+            throw new System.Security.SecurityException("Send activation mail was requested but user is not locked.");
         }
 
         var hex = user.LockSecret.LockSecretToHex();
@@ -211,7 +211,7 @@ public class UsersController : Controller
                 await _mailer.SendPasswordResetMailForLockedUserAsync(user.UserId, user.Username, hex);
                 break;
             default:
-                throw new Security.SecurityException("Send activation mail was requested but user has invalid status.");
+                throw new System.Security.SecurityException("Send activation mail was requested but user has invalid status.");
         }
 
         return new StatusCodeResult(200);

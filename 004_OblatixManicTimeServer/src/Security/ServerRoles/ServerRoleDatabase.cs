@@ -6,6 +6,7 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Security.ServerRoles
 {
@@ -14,11 +15,23 @@ namespace Oblatix.ManicTime.Server.Security.ServerRoles
         private static readonly ServerRoleMembersUpdated ServerRoleMembersUpdatedInstance = new ServerRoleMembersUpdated();
         private readonly DocumentDatabase _documentDatabase;
         private readonly IObserver<ServerRoleMembersUpdated> _serverRoleMembersUpdatedObserver;
+        private readonly IUserDatabase _userDatabase;
 
-        public ServerRoleDatabase(DocumentDatabase documentDatabase, IObserver<ServerRoleMembersUpdated> serverRoleMembersUpdatedObserver)
+        public ServerRoleDatabase(DocumentDatabase documentDatabase, IObserver<ServerRoleMembersUpdated> serverRoleMembersUpdatedObserver, IUserDatabase userDatabase)
         {
             _documentDatabase = documentDatabase;
             _serverRoleMembersUpdatedObserver = serverRoleMembersUpdatedObserver;
+            _userDatabase = userDatabase;
+        }
+
+        /// <summary>Takes the users marked as deleted out of every role.</summary>
+        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+        {
+            var deletedUserIds = (await _userDatabase.GetAsync(UserDatabaseQuery.AllMarkedAsDeleted, cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
+            foreach (var memberId in (await GetServerRoleMembersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.MemberId).Where(deletedUserIds.Contains).Distinct())
+            {
+                await RemoveUserFromAllServerRolesAsync(memberId, cancellationToken).ConfigureAwait(false);
+            }
         }
 
         public async Task RemoveUserFromAllServerRolesAsync(int userId, CancellationToken cancellationToken)
@@ -99,7 +112,7 @@ namespace Oblatix.ManicTime.Server.Security.ServerRoles
             }
         }
 
-        public async Task<ServerRoleMember[]> GetServerRoleMembersAsync(CancellationToken cancellationToken)
+        public async Task<ServerRoleMember[]> GetServerRoleMembersAsync(CancellationToken cancellationToken = default)
         {
             using (Profiler.Task("ServerRoleDatabase.GetServerRoleMembers"))
             {
