@@ -67,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite {
 				? Team.CreateNew("new team")
 				: await _teamDatabase.GetAsync(teamId.Value, cancellationToken);
 
-			var allUsers = await _userDatabase.GetAllUsersAsync(cancellationToken);
+			var allUsers = await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted, cancellationToken);
 
 			return new SaveTeamGetModel {
 				Name = teamId == null ? "" : team.Name,
@@ -175,7 +175,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite {
 		}
 
 		private async Task<ServerUser[]> GetServerUsersAsync(string[] parsedUsernames, CancellationToken cancellationToken) {
-			var existingUsers = (await _userDatabase.GetAllUsersAsync(cancellationToken))
+			var existingUsers = (await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted, cancellationToken))
 														.Where(a => parsedUsernames.Any(c => a.Username.Equals(c, StringComparison.OrdinalIgnoreCase)))
 														.ToArray();
 			if (_globalAppSettings.GetSnapshot(null, false).AuthenticationType() != "Windows") {
