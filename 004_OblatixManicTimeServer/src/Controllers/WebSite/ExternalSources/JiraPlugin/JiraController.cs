@@ -9,7 +9,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
     using Oblatix.ManicTime.Server.Host;
     using Oblatix.ManicTime.Server.Plugins.Connections;
     using Oblatix.ManicTime.Server.Plugins.Connections.Forms;
-    using Oblatix.ManicTime.Server.ServerContext;
     using Oblatix.ManicTime.Shared;
     using Oblatix.ManicTime.Shared.AppSettings;
 
@@ -150,7 +149,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
                                         "ShowIssues",
                                         false,
                                         settings.IssueStatuses.Select(status => new ConnectionOption(status.StatusName, status.Id)).ToArray(),
-                                        settings.Projects.Where(project => project.IsSelected).Select(project => project.Id).ToArray())
+                                        _globalAppSettings.GetSnapshot().GetJiraSettings()?.IssueStatuses?.Select(status => status.Id).ToArray() ?? Array.Empty<string>())
                     });
         }
 
