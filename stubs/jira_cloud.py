@@ -107,7 +107,7 @@ class Handler(BaseHTTPRequestHandler):
         self.answer(404, {"errorMessages": ["Not found"]})
 
     def do_POST(self):
-        body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+        body = json.loads(self.read_body() or b"{}")
         if urlsplit(self.path).path != "/oauth/token":
             return self.answer(404, None)
         if body.get("client_id") != client_id or body.get("client_secret") != client_secret:
@@ -124,6 +124,16 @@ class Handler(BaseHTTPRequestHandler):
         refresh_tokens.add(refresh_token)
         self.answer(200, {"access_token": access_token, "token_type": "Bearer", "expires_in": lifetime,
                           "refresh_token": refresh_token, "scope": "read:jira-work read:jira-user offline_access"})
+
+    def read_body(self):
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        body = b""
+        while size := int(self.rfile.readline().split(b";")[0], 16):
+            body += self.rfile.read(size)
+            self.rfile.readline()
+        self.rfile.readline()
+        return body
 
     def answer(self, status, value):
         body = json.dumps(value).encode()
