@@ -22,7 +22,14 @@ public static class TagUtil
 	public static string GetTagCombinationDisplayName(this string tagCombination) =>
 		string.Join(TagSeparator + " ", GetDisplayNameWithoutLabels((tagCombination ?? "").Split(TagSeparator).Select(a => a.Trim()).Where(a => a.Length > 0).ToArray()));
 
-	/// <summary>The color (RRGGBB) of a tag combination: its own, else that of its first single tag that has one and does not skip coloring, else gray.</summary>
+	/// <summary>A combination that a client may save: not blank, and each of its tags valid ("A,,B" and "A, " are not).</summary>
+	public static bool IsValidTagCombinationStrict(string tagCombination) =>
+		!string.IsNullOrWhiteSpace(tagCombination) && tagCombination.Split(TagSeparator).All(a => IsValidTag(a.Trim()));
+
+	/// <summary>The single tags as one combination: "Client A, Design".</summary>
+	public static string GetDisplayKey(IEnumerable<string> tags) => string.Join(TagSeparator + " ", tags);
+
+	/// <summary>The combination's own color, else that of its first group that does not skip its color; hex without '#' (gray when none).</summary>
 	public static string GetColor<T>(string color, T[] groups, Func<T, string> getColor, Func<T, bool> skipColor) =>
-		!string.IsNullOrEmpty(color) ? color : groups.Where(a => !skipColor(a)).Select(getColor).FirstOrDefault(a => !string.IsNullOrEmpty(a)) ?? "808080";
+		(!string.IsNullOrEmpty(color) ? color : groups.Where(a => !skipColor(a)).Select(getColor).FirstOrDefault(a => !string.IsNullOrEmpty(a)) ?? "A0A0A0").TrimStart('#');
 }

@@ -5,6 +5,8 @@ using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Timelines.Legacy;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
+using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 
 namespace Oblatix.ManicTime.Server.Timelines;
@@ -26,5 +28,7 @@ public class TimelinesModule : Module
         builder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
         builder.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
         builder.RegisterType<ServerAutoTagTimelineService>().InstancePerLifetimeScope();
+        builder.RegisterType<TagService>().SingleInstance();
+        builder.RegisterType<RecentTagsReport>().SingleInstance();
     }
 }

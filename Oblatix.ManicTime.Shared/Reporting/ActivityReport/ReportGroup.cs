@@ -1,3 +1,5 @@
+using Oblatix.ManicTime.Shared.Tags.Labels;
+
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
 /// <summary>A group of a report: its id is the sequence of the change that created it; CommonId numbers its key among all reports.</summary>
@@ -27,13 +29,13 @@ public class ReportGroup
 
 	public bool? IsBillable { get; set; }
 
+	/// <summary>A label (such as billable) gives a tag combination no color.</summary>
+	public bool SkipColor => TagLabels.IsLabel(Key);
+
 	public int CurrentChangeSequence { get; set; }
 
 	/// <summary>The group's other values as the change gave them (a JSON object), or null.</summary>
 	public string Other { get; set; }
-
-	/// <summary>A tag that leaves the color of its combinations to the other tags (the value skipColor).</summary>
-	public bool SkipColor => Other != null && Newtonsoft.Json.Linq.JObject.Parse(Other).GetValue("skipColor", StringComparison.OrdinalIgnoreCase)?.ToObject<bool?>() == true;
 }
 
 /// <summary>A group list (a tag combination) of a report, and the groups (single tags) that it lists.</summary>

@@ -64,7 +64,8 @@ public class ActiveTimeReport
 					{
 						Day = new Date(day.Key), ActiveAverageStartTime = Average(users.Values.Select(a => a.Start - day.Key)),
 						ActiveAverageEndTime = Average(users.Values.Select(a => a.End - day.Key)),
-						ActiveTotalTime = TimeSpan.FromTicks(day.Where(a => a.Active).Sum(a => (a.End - a.Start).Ticks)),
+						ActiveTotalTime = TimeSpan.FromTicks(day.Where(a => a.Active).GroupBy(a => a.User).Sum(a => TotalTime(a.Select(p => (p.Start, p.End))).Ticks)),
+						UserIds = users.Keys.ToArray(),
 						AwayTotalTime = TimeSpan.FromTicks(away.Sum(a => a.Ticks)), AwayCount = away.Length,
 					};
 				})
@@ -98,6 +99,24 @@ public class ActiveTimeReport
 
 			start = next;
 		}
+	}
+
+	/// <summary>The time that the intervals cover, overlaps once.</summary>
+	private static TimeSpan TotalTime(IEnumerable<(DateTime Start, DateTime End)> intervals)
+	{
+		var total = TimeSpan.Zero;
+		var end = DateTime.MinValue;
+		foreach (var interval in intervals.OrderBy(a => a.Start))
+		{
+			var start = interval.Start > end ? interval.Start : end;
+			if (interval.End > start)
+			{
+				total += interval.End - start;
+				end = interval.End;
+			}
+		}
+
+		return total;
 	}
 
 	private static TimeSpan Average(IEnumerable<TimeSpan> times) => TimeSpan.FromTicks((long)times.Average(a => a.Ticks));
