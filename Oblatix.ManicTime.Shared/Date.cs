@@ -20,6 +20,9 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 	/// <summary>The day's midnight.</summary>
 	public DateTime StartDateTime() => _day;
 
+	/// <summary>The day's end: the next day's midnight.</summary>
+	public DateTime EndDateTime() => _day.AddDays(1);
+
 	public Date YearStartDate() => new(_day.Year, 1, 1);
 
 	public Date MonthStartDate() => new(_day.Year, _day.Month, 1);

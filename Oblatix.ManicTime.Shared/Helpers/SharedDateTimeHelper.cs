@@ -9,6 +9,14 @@ public static class SharedDateTimeHelper
 
 	public static Date ToDate(this DateTime time) => new(time);
 
+	/// <summary>The part of the time from <paramref name="start"/> to <paramref name="end"/> that is on the day (that <paramref name="date"/> is in).</summary>
+	public static TimeSpan GetDateDuration(this DateTime date, DateTime start, DateTime end)
+	{
+		var dayStart = date.Date;
+		var duration = (end < dayStart.AddDays(1) ? end : dayStart.AddDays(1)) - (start > dayStart ? start : dayStart);
+		return duration > TimeSpan.Zero ? duration : TimeSpan.Zero;
+	}
+
 	/// <summary>Reads a date written <see cref="DateFormat"/> (12-2-2026); a <see cref="FormatException"/> for anything else.</summary>
 	public static Date ToDate(this string value) =>
 		new(DateTime.ParseExact(value?.Trim() ?? "", DateFormat, CultureInfo.InvariantCulture));

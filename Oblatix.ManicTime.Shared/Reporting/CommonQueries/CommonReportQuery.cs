@@ -9,4 +9,10 @@ public sealed record CommonReportQuery(ReportGroupType? GroupType, CommonReportQ
 }
 
 /// <summary>A timeline of a <see cref="CommonReportQuery"/>, its report and its device's name.</summary>
-public sealed record CommonReportQueryTimeline(int ReportId, Timeline Timeline, string DeviceName);
+public sealed record CommonReportQueryTimeline(int ReportId, Timeline Timeline, string DeviceName)
+{
+	public string TimelineKey => Timeline.TimelineKey;
+
+	/// <summary>The timeline's owner (only its id: the display name is not read here).</summary>
+	public CommonReportUser Owner => new(Timeline.OwnerId, null);
+}

@@ -1,9 +1,13 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Handlers.WebSite.Analytics.TimeSheet;
 using Oblatix.ManicTime.Server.WorkFreeDays;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.ManicTimeGrammar;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroups;
+using Oblatix.ManicTime.Shared.Timesheets;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
@@ -22,6 +26,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			builder.RegisterType<TopGroupsReports>().SingleInstance();
 			builder.RegisterType<TopGroupsReportService>().InstancePerLifetimeScope();
 			builder.RegisterType<CategoriesReportService>().InstancePerLifetimeScope();
+			builder.RegisterType<TimeSheetActivityReader>().SingleInstance();
+			builder.RegisterType<MTGrammarWrapper>().SingleInstance();
+			builder.RegisterType<TimesheetDatabase>().As<ITimesheetDatabase>().As<IDocumentDatabase>().SingleInstance();
 		}
 	}
 }

@@ -50,7 +50,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			var users = userIds?.Where(a => !string.IsNullOrEmpty(a)).Select(a => a == "0" ? _requestStore.User?.UserId.ToString() : a).ToArray();
 
 			var result = timelines
-				.Where(a => reportIds.ContainsKey(a.PublishKey) && types.Any(t => ReportGroupTypeMap.GetReportGroupType(a.Schema, t == ReportGroupType.Website ? "web" : null) == t))
+				.Where(a => reportIds.ContainsKey(a.PublishKey) && types.Any(t => ReportGroupTypeMap.GetReportGroupType(a.Schema, t == ReportGroupType.Website ? "web" : null) == ToGroupType(t)))
 				.Select(a => new CommonReportQueryTimeline(reportIds[a.PublishKey], a,
 					a.GetDeviceDisplayName(a.EnvironmentId == null ? null : environments.GetValueOrDefault(a.EnvironmentId))))
 				.Where(a => teamId == null || team?.Members.Any(m => m.Includes(a.Timeline.OwnerId, a.DeviceName)) == true)
@@ -59,6 +59,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 				.ToArray();
 			return new CommonReportQuery(types.Length == 1 ? types[0] : null, result);
 		}
+
+		/// <summary>A timesheet reads the tag timelines.</summary>
+		private static ReportGroupType ToGroupType(ReportGroupType type) => type == ReportGroupType.TimesheetExport ? ReportGroupType.Tag : type;
 
 		/// <summary>The reports of the timelines with groups of one type (see the other overload); no caller sets <paramref name="reserved"/>, which changes nothing.</summary>
 		public Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType type, int? teamId, string[] userIds, CancellationToken cancellationToken, bool reserved = false) =>
@@ -75,6 +78,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
 		/// <summary>Hours of the day (0 to 23) separated by commas; null for all hours.</summary>
 		public static int[] ParseHoursOfDay(string hoursOfDay) => ParseNumbers(hoursOfDay);
+
+		/// <summary>The hours of the day from and to (<c>9,17</c>: 9:00 to 17:00); null for all hours.</summary>
+		public static int[] ParseHoursOfDayRange(string hoursOfDay) => ParseNumbers(hoursOfDay) is { Length: > 0 } hours ? new[] { hours[0], hours[^1] } : null;
 
 		private static int[] ParseNumbers(string value) => string.IsNullOrWhiteSpace(value)
 			? null
