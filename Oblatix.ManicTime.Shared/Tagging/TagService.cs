@@ -98,6 +98,84 @@ public class TagService
 		return new SaveTagActivityResult(timeline, after, changes.ToArray());
 	}
 
+	/// <summary>Writes the tag activities (those of one activity id, name and notes together); <see cref="TagMode.Replace"/> first cuts their intervals out of the tags there.</summary>
+	public async Task<SaveTagActivityResult> SaveAsync(Timeline timeline, TagActivityToSave[] activities, TagMode mode, string createdBy, CancellationToken cancellationToken)
+	{
+		var result = new SaveTagActivityResult(timeline, new ActivityReaderResult(), Array.Empty<Change>());
+		if (mode == TagMode.Replace)
+		{
+			result = await CutOutAsync(timeline, activities, createdBy, cancellationToken).ConfigureAwait(false);
+		}
+
+		foreach (var group in activities.GroupBy(a => (a.ActivityId, a.Name, a.Notes)))
+		{
+			var existing = group.Key.ActivityId == null
+				? new ActivityReaderResult()
+				: await _activityReader.GetActivitiesAsync(result.UpdatedTimeline, new[] { group.Key.ActivityId.Value }, cancellationToken).ConfigureAwait(false);
+			result = await SaveTagActivityAsync(result.UpdatedTimeline, null, existing, group.Key.ActivityId, group.Key.Name, group.Key.Notes,
+				group.Select(a => a.Interval).ToArray(), createdBy, cancellationToken).ConfigureAwait(false);
+		}
+
+		return result;
+	}
+
+	/// <summary>Trims, splits or deletes the tag activities (other than those updated) that the intervals overlap.</summary>
+	private async Task<SaveTagActivityResult> CutOutAsync(Timeline timeline, TagActivityToSave[] activities, string createdBy, CancellationToken cancellationToken)
+	{
+		await CatchUpAsync(timeline, null, cancellationToken).ConfigureAwait(false);
+		var intervals = activities.Where(a => a.Interval != null).Select(a => a.Interval).ToArray();
+		var there = new ActivityReaderResult();
+		foreach (var interval in intervals)
+		{
+			var read = await _activityReader.GetActivitiesAsync(timeline, interval.Start.DateTime, interval.End.DateTime, false, cancellationToken).ConfigureAwait(false);
+			read.Activities.Values.Where(a => activities.All(b => b.ActivityId != a.ActivityId)).ToList().ForEach(a => there.Activities[a.ActivityId] = a);
+			read.GroupLists.Values.ToList().ForEach(a => there.GroupLists[a.GroupListId] = a);
+		}
+
+		var changes = new List<Change>();
+		foreach (var activity in there.Activities.Values.OrderBy(a => a.ActivityId))
+		{
+			var parts = new List<(DateTimeOffset Start, DateTimeOffset End)> { (activity.StartTime, activity.EndTime) };
+			foreach (var interval in intervals)
+			{
+				parts = parts.SelectMany(a => new[] { (a.Start, a.End < interval.Start ? a.End : interval.Start), (a.Start > interval.End ? a.Start : interval.End, a.End) })
+					.Where(a => a.Item2 > a.Item1).ToList();
+			}
+
+			if (parts.Count == 1 && parts[0] == (activity.StartTime, activity.EndTime))
+			{
+				continue;
+			}
+
+			int Next() => (timeline.GetLastChangeId()?.Sequence ?? 0) + changes.Count + 1;
+			var values = activity.Other == null ? new JObject() : JObject.Parse(activity.Other);
+			values["displayName"] = activity.Name;
+			values["groupListId"] = activity.GroupListId == null ? null : there.GroupLists[activity.GroupListId.Value].CurrentChangeSequence;
+			values["isBillable"] = activity.IsBillable;
+			values["notes"] = activity.Notes;
+			if (createdBy != null)
+			{
+				values["createdBy"] = createdBy;
+			}
+
+			changes.Add(parts.Count == 0
+				? new Change(Next(), ChangeType.Delete, EntityTypes.Activity, activity.CurrentChangeSequence, null)
+				: new Change(Next(), ChangeType.Update, EntityTypes.Activity, activity.CurrentChangeSequence, With(values, parts[0])));
+			parts.Skip(1).ToList().ForEach(a => changes.Add(new Change(Next(), ChangeType.Create, EntityTypes.Activity, null, With(values, a))));
+		}
+
+		static JObject With(JObject values, (DateTimeOffset Start, DateTimeOffset End) part)
+		{
+			var copy = (JObject)values.DeepClone();
+			copy["startTime"] = part.Start;
+			copy["endTime"] = part.End;
+			return copy;
+		}
+
+		return new SaveTagActivityResult(changes.Count == 0 ? timeline : await AppendAsync(timeline, changes.ToArray(), cancellationToken).ConfigureAwait(false),
+			new ActivityReaderResult(), changes.ToArray());
+	}
+
 	/// <summary>Deletes the activity; no changes when the report has no such activity.</summary>
 	public async Task<SaveTagActivityResult> DeleteTagActivityAsync(Timeline timeline, Report report, int activityId, string createdBy, CancellationToken cancellationToken)
 	{

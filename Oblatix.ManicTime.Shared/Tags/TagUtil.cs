@@ -25,6 +25,9 @@ public static class TagUtil
 	/// <summary>The single tags as one combination: "Client A, Design".</summary>
 	public static string GetDisplayKey(IEnumerable<string> tags) => string.Join(TagSeparator + " ", tags);
 
+	/// <summary>A combination as the user wrote it, as a key: its single tags trimmed, each once, joined by ", ".</summary>
+	public static string GetTagCombinationDisplayKeyFromName(string name) => GetDisplayKey(GetAllSingleTagsInSingleCasingFromTagCombination(name));
+
 	/// <summary>The combination's own color, else that of its first group that does not skip its color; hex without '#' (gray when none).</summary>
 	public static string GetColor<T>(string color, T[] groups, Func<T, string> getColor, Func<T, bool> skipColor) =>
 		(!string.IsNullOrEmpty(color) ? color : groups.Where(a => !skipColor(a)).Select(getColor).FirstOrDefault(a => !string.IsNullOrEmpty(a)) ?? "A0A0A0").TrimStart('#');

@@ -21,7 +21,7 @@ public interface ITimelineService
 
 	/// <summary>
 	/// Appends changes numbered on from the timeline's last change and records the client's new update state.
-	/// Throws <see cref="System.Data.DBConcurrencyException"/> when the timeline changed since it was read, or its last change is not the expected one.
+	/// Throws <see cref="ConcurrencyException"/> when the timeline changed since it was read, or its last change is not the expected one.
 	/// </summary>
 	/// <param name="incomingSourceIdMap">The client's ids of the entities that the changes write, by change sequence.</param>
 	Task<Timeline> AddLegacyTimelineChangesAsync(Timeline timeline, Change[] changes, RandomSequence expectedLastChangeId, DeviceUpdateState deviceUpdateState,

@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Search;
 using Oblatix.ManicTime.Server.Handlers.Api;
 using Oblatix.ManicTime.Server.LegacyTimelines;
 using Oblatix.ManicTime.Server.Screenshots;
@@ -7,6 +8,9 @@ using Oblatix.ManicTime.Server.Timelines.Legacy;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
+using Oblatix.ManicTime.Shared.Searching;
+using Oblatix.ManicTime.Shared.DataExport.Exporter;
+using Oblatix.ManicTime.Shared.TimelineEntities;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 
@@ -30,6 +34,10 @@ public class TimelinesModule : Module
         builder.RegisterType<ServerAutoTagTimelineService>().InstancePerLifetimeScope();
         builder.RegisterType<TagService>().SingleInstance();
         builder.RegisterType<RecentTagsReport>().SingleInstance();
+        builder.RegisterType<SearchService>().InstancePerLifetimeScope();
+        builder.RegisterType<ActivitySearcher>().InstancePerLifetimeScope();
+        builder.RegisterType<ActivityExporterService>().SingleInstance();
+        builder.RegisterType<ActivityService>().InstancePerLifetimeScope();
 
         // The screenshots that the timelines' devices have, until Screenshots/ScreenshotsModule.cs builds.
         builder.RegisterType<ScreenshotsDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();

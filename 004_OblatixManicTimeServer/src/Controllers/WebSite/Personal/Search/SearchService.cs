@@ -2,6 +2,7 @@ using System.Data;
 using System.Runtime.CompilerServices;
 using Oblatix.ManicTime.Server.DataExport;
 using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Common;
 using Oblatix.ManicTime.Shared.DataExport;
@@ -334,7 +335,7 @@ public class SearchService
             .Where(a => environmentIds.Contains(a.Environment.EnvironmentId))
             .Select(a => new SearchEnvironment(
                 EnvironmentId: a.Environment.EnvironmentId,
-                Name: a.Environment.EnvironmentId == deviceInfo.EnvironmentId ? "Server" : a.DeviceDisplayName))
+                Name: a.Environment.EnvironmentId == deviceInfo.EnvironmentId ? "Server" : a.GetDisplayName()))
             .ToDictionary(a => a.EnvironmentId, a => a);
     }
 
@@ -351,7 +352,7 @@ public class SearchService
 
                 return await executeAsync(tryTimeline).ConfigureAwait(false);
             }
-            catch (DBConcurrencyException)
+            catch (ConcurrencyException)
             {
                 tryCount += 1;
 
