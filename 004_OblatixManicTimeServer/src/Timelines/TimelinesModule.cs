@@ -2,12 +2,11 @@ using Autofac;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Search;
 using Oblatix.ManicTime.Server.Handlers.Api;
 using Oblatix.ManicTime.Server.LegacyTimelines;
-using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Timelines.Legacy;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
-using Oblatix.ManicTime.Shared.Screenshots.Storage;
 using Oblatix.ManicTime.Shared.Searching;
 using Oblatix.ManicTime.Shared.DataExport.Exporter;
 using Oblatix.ManicTime.Shared.TimelineEntities;
@@ -25,7 +24,8 @@ public class TimelinesModule : Module
         builder.RegisterType<LegacyTimelineDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
 
         builder.RegisterType<TimelineLockService>().SingleInstance();
-        builder.RegisterType<TimelinesViewHelper>().SingleInstance();
+        builder.RegisterType<TimelinesViewHelper>().InstancePerLifetimeScope();
+        builder.RegisterType<TimelineSourceRegistry>().InstancePerLifetimeScope();
         builder.RegisterType<TimelinesHandlerHelper>().InstancePerLifetimeScope();
         builder.RegisterType<TimelineHandlerHelper>().InstancePerLifetimeScope();
         builder.RegisterType<LegacyTimelineChangeGenerator>().InstancePerLifetimeScope();
@@ -38,11 +38,5 @@ public class TimelinesModule : Module
         builder.RegisterType<ActivitySearcher>().InstancePerLifetimeScope();
         builder.RegisterType<ActivityExporterService>().SingleInstance();
         builder.RegisterType<ActivityService>().InstancePerLifetimeScope();
-
-        // The screenshots that the timelines' devices have, until Screenshots/ScreenshotsModule.cs builds.
-        builder.RegisterType<ScreenshotsDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
-        builder.RegisterType<ScreenshotUserService>().SingleInstance();
-        builder.RegisterType<ScreenshotDeviceService>().SingleInstance();
-        builder.RegisterType<ScreenshotsDiagnosticsService>().InstancePerLifetimeScope();
     }
 }

@@ -8,6 +8,6 @@ public static class TagLabels
 	public static bool IsLabel(string tag) => tag?.StartsWith(TagUtil.LabelPrefix) == true;
 
 	/// <summary>The combination holds the billable label.</summary>
-	public static bool IsBillable(string tagCombination) =>
+	public static bool IsBillable(this string tagCombination) =>
 		TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(tagCombination).Contains(Billable, StringComparer.OrdinalIgnoreCase);
 }
