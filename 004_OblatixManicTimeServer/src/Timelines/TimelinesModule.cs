@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Search;
 using Oblatix.ManicTime.Server.Handlers.Api;
 using Oblatix.ManicTime.Server.LegacyTimelines;
 using Oblatix.ManicTime.Server.ServerTagging;
@@ -6,6 +7,9 @@ using Oblatix.ManicTime.Server.Timelines.Legacy;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
+using Oblatix.ManicTime.Shared.Searching;
+using Oblatix.ManicTime.Shared.DataExport.Exporter;
+using Oblatix.ManicTime.Shared.TimelineEntities;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 
@@ -30,5 +34,9 @@ public class TimelinesModule : Module
         builder.RegisterType<ServerAutoTagTimelineService>().InstancePerLifetimeScope();
         builder.RegisterType<TagService>().SingleInstance();
         builder.RegisterType<RecentTagsReport>().SingleInstance();
+        builder.RegisterType<SearchService>().InstancePerLifetimeScope();
+        builder.RegisterType<ActivitySearcher>().InstancePerLifetimeScope();
+        builder.RegisterType<ActivityExporterService>().SingleInstance();
+        builder.RegisterType<ActivityService>().InstancePerLifetimeScope();
     }
 }
