@@ -87,7 +87,6 @@ namespace Oblatix.ManicTime.Server.Mailing
                 passwordSetViewModel
             );
             var mail = CreateMail(GetFromMailAddressFromSettings(), _globalAppSettings.GetSnapshot().GetEmailFromDisplayName(), new[] { recipient }, passwordSetViewModel.Subject, fullMailContent, null);
-            mail.To.Add(new MailAddress(recipient));
             await SendActivationMailWithErrorHandlingAsync(userId, mail, cancellationToken).ConfigureAwait(false);
         }
 

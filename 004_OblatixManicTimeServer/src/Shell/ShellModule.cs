@@ -41,6 +41,8 @@ public class ShellModule : Autofac.Module
         typeof(DeleteDeletedUserReferencesService),
         typeof(RemoveUserReferencesService),
         typeof(CreateDefaultCategoriesService),
+        // Adds IMailSender (SMTP, or the web mailer of mailing.url).
+        typeof(Oblatix.ManicTime.Server.Mailing.MailingStartupService),
         typeof(ApiConfigurationStartupService),
         typeof(DeviceNameChangeWatcherService),
         // Keeps the activity reports up with the timelines' changes.
