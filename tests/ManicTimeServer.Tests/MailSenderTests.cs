@@ -1,0 +1,129 @@
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using MimeKit;
+using netDumbster.smtp;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ManicTimeServer.Tests;
+
+/// <summary>The set-password mails over SMTP (W1 reset, W13 activation), to an SMTP server inside the test.</summary>
+public class MailSenderTests
+{
+    // A forgotten password: one mail to the user, whose link sets the new password; an empty address is refused, an unknown one is no user.
+    [Fact]
+    public async Task TheResetMailArrivesAndItsLinkSetsThePassword()
+    {
+        using var smtp = SimpleSmtpServer.Start(FreePort());
+        using var server = Server(smtp);
+        Assert.True(server.Run("addadmin", "-u", "bob@example.com", "-p", "Old-pass11"));
+        Assert.True(server.Run());
+
+        Assert.Equal(HttpStatusCode.OK, (await ResetAsync(server, "Bob@Example.com")).StatusCode);
+        var (to, secret, type) = LastMail(smtp, 1);
+        Assert.Equal(("bob@example.com", "1"), (to, type));
+        var response = await server.SendAsync(HttpMethod.Post, "ui-api/account/setPassword/" + secret,
+            json: new JObject { ["password"] = "New-pass22", ["confirmPassword"] = "New-pass22", ["setPasswordType"] = 1 });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        await server.CookieAsync("bob@example.com", "New-pass22");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.LoginAsync("bob@example.com", "Old-pass11")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await ResetAsync(server, "")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await ResetAsync(server, "nobody@example.com")).StatusCode);
+        Assert.Equal(1, smtp.ReceivedEmailCount);
+    }
+
+    // A new user's activation mail; its link activates the user, after which no activation mail is sent (403).
+    [Fact]
+    public async Task TheActivationMailArrivesAndAnActiveUserGetsNone()
+    {
+        using var smtp = SimpleSmtpServer.Start(FreePort());
+        using var server = Server(smtp);
+        var admin = await StartAsync(server);
+        var ann = await CreateAsync(server, admin, "ann@example.com");
+
+        Assert.Equal(HttpStatusCode.OK, (await SendActivationMailAsync(server, admin, ann)).StatusCode);
+        var (to, secret, type) = LastMail(smtp, 1);
+        Assert.Equal(("ann@example.com", "0"), (to, type));
+        var response = await server.SendAsync(HttpMethod.Post, "ui-api/account/setPassword/" + secret,
+            json: new JObject { ["password"] = "Ann-pass11", ["confirmPassword"] = "Ann-pass11", ["setPasswordType"] = 0 });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        await server.CookieAsync("ann@example.com", "Ann-pass11");
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await SendActivationMailAsync(server, admin, ann)).StatusCode);
+        Assert.Equal(1, smtp.ReceivedEmailCount);
+    }
+
+    // With the SMTP server down the request still succeeds and the user shows a mail error, also after a restart; a later good send clears it.
+    [Fact]
+    public async Task AFailedSendIsRecordedUntilAGoodOne()
+    {
+        var port = FreePort();
+        var smtp = SimpleSmtpServer.Start(port);
+        smtp.Stop();
+        using var server = Server(smtp);
+        var admin = await StartAsync(server);
+        var ann = await CreateAsync(server, admin, "ann@example.com");
+
+        Assert.Equal(HttpStatusCode.OK, (await SendActivationMailAsync(server, admin, ann)).StatusCode);
+        Assert.True(await HasMailErrorAsync(server, admin, ann));
+        server.Stop();
+        Assert.True(server.Run());
+        admin = await server.CookieAsync("admin@example.com", "Secret-pass1");
+        Assert.True(await HasMailErrorAsync(server, admin, ann));
+
+        using var restarted = SimpleSmtpServer.Start(port);
+        Assert.Equal(HttpStatusCode.OK, (await SendActivationMailAsync(server, admin, ann)).StatusCode);
+        Assert.False(await HasMailErrorAsync(server, admin, ann));
+        Assert.Equal("ann@example.com", LastMail(restarted, 1).To);
+    }
+
+    private static TestServer Server(SimpleSmtpServer smtp) =>
+        new(("email.hostName", "127.0.0.1"), ("email.port", smtp.Configuration.Port));
+
+    private static async Task<string> StartAsync(TestServer server)
+    {
+        Assert.True(server.Run("addadmin", "-u", "admin@example.com", "-p", "Secret-pass1"));
+        Assert.True(server.Run());
+        return await server.CookieAsync("admin@example.com", "Secret-pass1");
+    }
+
+    private static async Task<int> CreateAsync(TestServer server, string admin, string username)
+    {
+        var response = await server.SendAsync(HttpMethod.Post, $"ui-api/users/create?username={username}&name=Ann&roleId=4", admin);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return (int)JObject.Parse(await response.Content.ReadAsStringAsync())["userId"]!;
+    }
+
+    private static Task<HttpResponseMessage> ResetAsync(TestServer server, string email) =>
+        server.SendAsync(HttpMethod.Post, "ui-api/account/resetPassword", json: new JObject { ["email"] = email });
+
+    private static Task<HttpResponseMessage> SendActivationMailAsync(TestServer server, string admin, int userId) =>
+        server.SendAsync(HttpMethod.Post, "ui-api/users/sendActivationMail?userId=" + userId, admin);
+
+    private static async Task<bool> HasMailErrorAsync(TestServer server, string admin, int userId)
+    {
+        var users = JArray.Parse(await (await server.SendAsync(HttpMethod.Get, "ui-api/users", admin)).Content.ReadAsStringAsync());
+        return (bool)users.Single(a => (int)a["userId"]! == userId)["hasMailError"]!;
+    }
+
+    /// <summary>The recipient of the last mail (of <paramref name="count"/>) and the secret and type of its set-password link.</summary>
+    private static (string To, string Secret, string Type) LastMail(SimpleSmtpServer smtp, int count)
+    {
+        Assert.Equal(count, smtp.ReceivedEmailCount);
+        var message = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(smtp.ReceivedEmail.Last().Data)));
+        var link = Regex.Match(message.HtmlBody, @"href=""http://127\.0\.0\.1:\d+/setPassword/([0-9a-f]+)\?type=(\d)""");
+        Assert.True(link.Success, message.HtmlBody);
+        return (message.To.Mailboxes.Single().Address, link.Groups[1].Value, link.Groups[2].Value);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
