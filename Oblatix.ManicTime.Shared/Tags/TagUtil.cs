@@ -18,6 +18,10 @@ public static class TagUtil
 	/// <summary>A single tag is not blank and holds no separator and no control character (such as a line break).</summary>
 	public static bool IsValidTag(string tag) => !string.IsNullOrWhiteSpace(tag) && !tag.Any(a => a == TagSeparator || char.IsControl(a));
 
+	/// <summary>The combination as it is shown: its single tags without the labels, joined by ", ".</summary>
+	public static string GetTagCombinationDisplayName(this string tagCombination) =>
+		string.Join(TagSeparator + " ", GetDisplayNameWithoutLabels((tagCombination ?? "").Split(TagSeparator).Select(a => a.Trim()).Where(a => a.Length > 0).ToArray()));
+
 	/// <summary>A combination that a client may save: not blank, and each of its tags valid ("A,,B" and "A, " are not).</summary>
 	public static bool IsValidTagCombinationStrict(string tagCombination) =>
 		!string.IsNullOrWhiteSpace(tagCombination) && tagCombination.Split(TagSeparator).All(a => IsValidTag(a.Trim()));
