@@ -23,6 +23,11 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 	/// <summary>The day's end: the next day's midnight.</summary>
 	public DateTime EndDateTime() => _day.AddDays(1);
 
+	public int Year => _day.Year;
+
+	/// <summary>Monday to Friday.</summary>
+	public bool IsWeekDay => _day.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
+
 	public Date YearStartDate() => new(_day.Year, 1, 1);
 
 	public Date MonthStartDate() => new(_day.Year, _day.Month, 1);

@@ -9,6 +9,13 @@ public static class SharedDateTimeHelper
 
 	public static Date ToDate(this DateTime time) => new(time);
 
+	/// <summary>The midnight of the first day of the week (that starts on <paramref name="firstDayOfWeek"/>) that holds the time.</summary>
+	public static DateTime GetWeekFirstDate(this DateTime time, DayOfWeek firstDayOfWeek) => new Date(time).WeekStartDate(firstDayOfWeek).StartDateTime();
+
+	public static DateTime GetMonthFirstDate(this DateTime time) => new(time.Year, time.Month, 1);
+
+	public static DateTime GetYearFirstDate(this DateTime time) => new(time.Year, 1, 1);
+
 	/// <summary>The part of the time from <paramref name="start"/> to <paramref name="end"/> that is on the day (that <paramref name="date"/> is in).</summary>
 	public static TimeSpan GetDateDuration(this DateTime date, DateTime start, DateTime end)
 	{

@@ -85,7 +85,10 @@ public class Startup
             formatter.SupportedMediaTypes.Add($"application/vnd.manictime.v{MajorVersions.Version3}+json");
         });
 
-        return new AutofacServiceProvider(Container.BeginLifetimeScope(b => b.Populate(services)));
+        var serviceProvider = new AutofacServiceProvider(Container.BeginLifetimeScope(b => b.Populate(services)));
+        // The mails' views are rendered with these services, also in the container's own scopes (the scheduled report mails).
+        Oblatix.ManicTime.Server.Mailing.RazorViewToStringRenderer.WebServices = serviceProvider;
+        return serviceProvider;
     }
 
     public void Configure(IApplicationBuilder app, IHttpContextAccessor httpContextAccessor, GlobalAppSettings globalAppSettings)

@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.Handlers.WebSite;
 using Oblatix.ManicTime.Server.Handlers.WebSite.Analytics;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.TranslationServices;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DayStartShift;
 using Oblatix.ManicTime.Shared.Helpers;
@@ -216,7 +217,7 @@ namespace Oblatix.ManicTime.Server.Mailing
           .GetReportAsync(types, _teamId, userIds, from, to,
               AnalyticsService.ParseDaysOfWeek(daysOfWeek),
               AnalyticsService.ParseHoursOfDay(hoursOfDay),
-              maxGroupDetailCount: 0,
+              startAt: 0,
               maxResultCount: maxResultCount,
               cancellationToken: cancellationToken)
           .ConfigureAwait(false);

@@ -22,6 +22,9 @@ namespace Oblatix.ManicTime.Server.Mailing
         public string GetSetPasswordUrl(string secret, int setPasswordType = 0) =>
             $"{GetServerUrl()}/setPassword/{secret}?type={setPasswordType}";
 
+        /// <summary>The web application's address (for the test mail).</summary>
+        public string GetServerUrlAsync() => GetServerUrl();
+
         /// <summary>The setting web.serverUrl, else the address that the server listens on.</summary>
         private string GetServerUrl() => (_globalAppSettings.GetSnapshotForGlobalScope().GetActualServerUrl() ?? _webHostConfiguration.Url).TrimEnd('/');
     }

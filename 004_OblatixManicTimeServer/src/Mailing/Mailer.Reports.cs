@@ -21,8 +21,7 @@ namespace Oblatix.ManicTime.Server.Mailing
 {
     public partial class Mailer
     {
-        // Out of the build (see the csproj) until the report types exist (B1). The fields of the password mails and their
-        // constructor are in Mailer.cs.
+        // The report and test mails (B1, W19); the fields of the password mails are in Mailer.cs.
         private readonly LastActiveTimeReport _lastActiveTimeReport;
         private readonly AnalyticsService _analyticsService;
         private readonly MailTemplateViewModelInstanceBuilder _mailTemplateViewModelBuilder;
@@ -312,7 +311,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             var translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
             foreach (var emailReport in emailReports)
             {
-                var emailStateWithSameId = emailReportStates.SingleOrDefault(p => p.Id == emailReport.Id);
+                var emailStateWithSameId = emailReportStates.SingleOrDefault(p => p.Id == emailReport.Id) ?? new MailReportState { Id = emailReport.Id };
                 MailReportType[] reportTypes = GetReportTypes(emailStateWithSameId, emailReport, activeTimeRange, firstDayOfWeek);
                 foreach (var rt in reportTypes)
                 {
@@ -359,7 +358,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             }
         }
 
-        public async Task SendTestMailAsync(string recipients, CancellationToken cancellationToken)
+        public async Task SendTestMailAsync(string recipients, CancellationToken cancellationToken = default)
         {
             var translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
             var viewModel = new MailTestTemplateViewModel

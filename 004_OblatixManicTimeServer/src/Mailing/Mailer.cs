@@ -16,23 +16,6 @@ namespace Oblatix.ManicTime.Server.Mailing
         private readonly Oblatix.ManicTime.Shared.AppSettings.GlobalAppSettings _globalAppSettings;
         private readonly ILogger<Mailer> _logger;
 
-        /// <summary>The mails that set a password (activation and reset); an IMailSender comes with the mailing settings (MailingStartupService).</summary>
-        public Mailer(
-            RazorViewToStringRenderer viewRenderer,
-            MailUrlBuilder mailUrlBuilder,
-            IUserService userService,
-            Oblatix.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings,
-            ILogger<Mailer> logger,
-            IMailSender mailSender = null)
-        {
-            _viewRenderer = viewRenderer;
-            _mailUrlBuilder = mailUrlBuilder;
-            _userService = userService;
-            _globalAppSettings = globalAppSettings;
-            _logger = logger;
-            _mailSender = mailSender;
-        }
-
         private Mail CreateMail(string fromMailAddress, string fromDisplayName, string[] mailReciepients, string subject, string mailContent, IEnumerable<Attachment> attachments)
         {
             Mail mail = new Mail

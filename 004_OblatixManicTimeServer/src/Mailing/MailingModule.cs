@@ -7,7 +7,7 @@ namespace Oblatix.ManicTime.Server.Mailing
         protected override void Load(ContainerBuilder builder)
         {
             builder.RegisterType<Mailer>().InstancePerLifetimeScope();
-            // MailTemplateViewModelInstanceBuilder (for the report mails of Mailer.Reports.cs) is registered here when it exists.
+            builder.RegisterType<MailTemplateViewModelInstanceBuilder>().InstancePerLifetimeScope();
             builder.RegisterType<MailUrlBuilder>().SingleInstance();
             builder.RegisterType<RazorViewToStringRenderer>().InstancePerLifetimeScope();
         }

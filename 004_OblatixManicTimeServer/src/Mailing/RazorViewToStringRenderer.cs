@@ -8,32 +8,30 @@ using Microsoft.AspNetCore.Mvc.Razor;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Oblatix.ManicTime.Server.Mailing
 {
     /// <summary>Renders a mail's Razor view with its model to HTML.</summary>
     public class RazorViewToStringRenderer
     {
-        private readonly IRazorViewEngine _viewEngine;
-        private readonly ITempDataProvider _tempDataProvider;
-        private readonly IServiceProvider _serviceProvider;
-
-        public RazorViewToStringRenderer(IRazorViewEngine viewEngine, ITempDataProvider tempDataProvider, IServiceProvider serviceProvider)
-        {
-            _viewEngine = viewEngine;
-            _tempDataProvider = tempDataProvider;
-            _serviceProvider = serviceProvider;
-        }
+        /// <summary>
+        /// ASP.NET's services (the web host's scope, set by Startup): the views are rendered with them, in a request or in a task
+        /// of the container (the scheduled report mails of MailerService), whose scopes lack them.
+        /// </summary>
+        public static IServiceProvider WebServices { get; set; }
 
         public string RenderViewToString<TModel>(string viewName, TModel model)
         {
-            var actionContext = new ActionContext(new DefaultHttpContext { RequestServices = _serviceProvider }, new RouteData(), new ActionDescriptor());
-            var view = _viewEngine.FindView(actionContext, viewName, false).View
+            using var scope = (WebServices ?? throw new InvalidOperationException("The web host has not started.")).CreateScope();
+            var services = scope.ServiceProvider;
+            var actionContext = new ActionContext(new DefaultHttpContext { RequestServices = services }, new RouteData(), new ActionDescriptor());
+            var view = services.GetRequiredService<IRazorViewEngine>().FindView(actionContext, viewName, false).View
                 ?? throw new InvalidOperationException($"The mail view '{viewName}' was not found.");
             using var writer = new StringWriter();
             var viewContext = new ViewContext(actionContext, view,
                 new ViewDataDictionary<TModel>(new EmptyModelMetadataProvider(), new ModelStateDictionary()) { Model = model },
-                new TempDataDictionary(actionContext.HttpContext, _tempDataProvider), writer, new HtmlHelperOptions());
+                new TempDataDictionary(actionContext.HttpContext, services.GetRequiredService<ITempDataProvider>()), writer, new HtmlHelperOptions());
             view.RenderAsync(viewContext).GetAwaiter().GetResult();
             return writer.ToString();
         }

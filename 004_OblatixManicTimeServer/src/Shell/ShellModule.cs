@@ -43,6 +43,8 @@ public class ShellModule : Autofac.Module
         typeof(CreateDefaultCategoriesService),
         // Adds IMailSender (SMTP, or the web mailer of mailing.url).
         typeof(Oblatix.ManicTime.Server.Mailing.MailingStartupService),
+        // Every quarter hour: the scheduled report mails (emailReporting.reports).
+        typeof(Oblatix.ManicTime.Server.Mailing.MailerService),
         typeof(ApiConfigurationStartupService),
         typeof(DeviceNameChangeWatcherService),
         // Keeps the activity reports up with the timelines' changes.

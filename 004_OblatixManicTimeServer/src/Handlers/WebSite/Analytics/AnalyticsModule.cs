@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroups;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.Tags;
 using Oblatix.ManicTime.Shared.Timesheets;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
@@ -24,6 +25,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			builder.RegisterType<AnalyticsService>().InstancePerLifetimeScope();
 			builder.RegisterType<ActiveDaysReport>().InstancePerLifetimeScope();
 			builder.RegisterType<TopGroupsReports>().SingleInstance();
+			builder.RegisterType<TagReports>().SingleInstance();
 			builder.RegisterType<TopGroupsReportService>().InstancePerLifetimeScope();
 			builder.RegisterType<CategoriesReportService>().InstancePerLifetimeScope();
 			builder.RegisterType<TimeSheetActivityReader>().SingleInstance();

@@ -71,6 +71,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 		/// <summary>The seconds worked on the day: its active time.</summary>
 		public static int GetTotalWorkTime(GetActiveTimeDay day, ActiveTimeSource activeTimeSource) => (int)day.ActiveTotalTime.TotalSeconds;
 
+		public static int GetTotalWorkTime(IEnumerable<GetActiveTimeDay> days, ActiveTimeSource activeTimeSource) => WorktimeService.GetTotalWorkTime(days, activeTimeSource);
+
 		/// <summary>The seconds that the day's active users were expected to work: each its own expected time, else <paramref name="expectedUserWorkHoursInSeconds"/>.</summary>
 		public static int GetExpectedUserWorkHoursByActiveUsers(GetActiveTimeDay day, int expectedUserWorkHoursInSeconds, Dictionary<int, int> expectedWorkHoursByUser) =>
 			day.UserIds.Sum(a => expectedWorkHoursByUser.GetValueOrDefault(a, expectedUserWorkHoursInSeconds));
@@ -86,6 +88,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
 		/// <summary>The seconds from start to end (seconds of the day); null when one is missing.</summary>
 		public static int? GetDuration(int? startSeconds, int? endSeconds) => endSeconds - startSeconds;
+
+		/// <summary>The seconds from start to end (times of the day).</summary>
+		public static int GetDuration(TimeSpan start, TimeSpan end) => (int)(end - start).TotalSeconds;
 	}
 
 	/// <summary>A user's attendance of a day.</summary>
