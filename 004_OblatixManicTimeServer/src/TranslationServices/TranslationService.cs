@@ -82,8 +82,9 @@ namespace Oblatix.ManicTime.Server.TranslationServices
 
     public static class TranslationSettingsExtensions
     {
-        /// <summary>Each text of the translation by its dotted key ("invoicing.total").</summary>
+        /// <summary>Each text of the translation by its dotted key ("invoicing.total"; a name as written, "ManicTime/Tags", not as a JSON path quotes it).</summary>
         public static ReadOnlyDictionary<string, string> GetTranslationMapper(this DynamicSettings translations) =>
-            new((translations.GetToken("") as JContainer)?.Descendants().OfType<JValue>().ToDictionary(a => a.Path, a => a.ToString()) ?? new());
+            new((translations.GetToken("") as JContainer)?.Descendants().OfType<JValue>()
+                .ToDictionary(a => string.Join(".", a.Ancestors().OfType<JProperty>().Reverse().Select(p => p.Name)), a => a.ToString()) ?? new());
     }
 }
