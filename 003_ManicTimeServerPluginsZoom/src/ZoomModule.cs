@@ -1,12 +1,14 @@
 using Autofac;
 using Autofac.Core;
 using ManicTime.Server.Plugins.Zoom.Authentication;
+using ManicTime.Server.Plugins.Zoom.DataAccess;
 using ManicTime.Server.Plugins.Zoom.Settings;
 using Oblatix.ManicTime.Server.Plugins.Connections;
+using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 
 namespace ManicTime.Server.Plugins.Zoom;
 
-/// <summary>The Zoom plug-in (id <c>zoom</c>): its connection, the OAuth sessions and the access tokens.</summary>
+/// <summary>The Zoom plug-in (id <c>zoom</c>): its connection, the OAuth sessions and the access tokens, the meetings' reader.</summary>
 public class ZoomModule : Module
 {
     public const string PluginId = "zoom";
@@ -24,5 +26,9 @@ public class ZoomModule : Module
         builder.RegisterType<AuthenticationService>().SingleInstance();
         builder.RegisterType<AuthenticationSessionService>().WithParameters(parameters).SingleInstance();
         builder.RegisterType<SettingsService>().WithParameters(parameters).InstancePerLifetimeScope();
+        builder.RegisterType<ServerAuthenticationService>().InstancePerLifetimeScope();
+        builder.RegisterType<DataAccessApi>().InstancePerLifetimeScope();
+        builder.RegisterType<DataProvider>().InstancePerLifetimeScope();
+        builder.RegisterType<ActivityReader>().Named<IExternalSourceActivityReader>(SettingsService.TimelineSourceName);
     }
 }

@@ -25,7 +25,7 @@ namespace ManicTime.Server.Plugins.Zoom.DataAccess
             CancellationToken cancellationToken)
         {
             var activities = await _dataProvider.Value
-                .GetMeetings(fromLocalTime, toLocalTime)
+                .GetMeetings(fromLocalTime.Subtract(timezoneOffset), toLocalTime.Subtract(timezoneOffset))
                 .ConfigureAwait(false);
 
             var group = new ExternalSourceGroup(
