@@ -34,6 +34,6 @@ public class AccessTokenCache
 
     public AccessTokenCache()
     {
-        _tokens = new LruCache<string, (string, DateTime)>(ttl: TimeSpan.FromHours(1));
+        _tokens = new LruCache<string, (string, DateTime)>(expirationTime: TimeSpan.FromHours(1));
     }
 }

@@ -1,13 +1,10 @@
 using Oblatix.ManicTime.Server.Plugins.Connections;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
-using Oblatix.ManicTime.Shared.Timelines.Time;
-using Oblatix.ManicTime.Shared.Timelines.Timestamps;
 using ManicTime.Server.Plugins.GoogleCalendar.Settings;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar.DataAccess;

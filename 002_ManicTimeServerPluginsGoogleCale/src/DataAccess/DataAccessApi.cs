@@ -45,7 +45,8 @@ public class DataAccessApi
         
         foreach (var calendar in calendars)
         {
-            var calendarEvents = await GetCalendarEventsAsync(service, calendar.Id, from, to);
+            var calendarEvents = await GetCalendarEventsAsync(service, calendar.Id, DateTime.SpecifyKind(from - timezoneOffset, DateTimeKind.Utc),
+                DateTime.SpecifyKind(to - timezoneOffset, DateTimeKind.Utc));
             var eventGroup = new CalendarEventGroup(calendar.Id, calendar.Summary, ColorHelper.ToRgb(_calendarColors[calendar.ColorId].Background),
                 calendarEvents.Items.Select(x => CalendarEvent.FromGoogleEvent(x, timezoneOffset)).ToArray());
                 

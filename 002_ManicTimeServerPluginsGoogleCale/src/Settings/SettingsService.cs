@@ -213,10 +213,10 @@ public class SettingsService
 		var createTimelineArgs = CreateTimeline
 			.External(
 				timelineKey,
-				ownerName: null,
+				singleInstanceKey: null,
 				homeEnvironment: homeEnvironment,
 				ownerId: user.UserId,
-				deviceManufacturerName: null,
+				name: null,
 				changeLogSchemaGroup: ChangeLogSchemas.Group.CreateInherited(TimelineSourceName, new Version(1, 0, 0, 0)),
 				timelineProperties: null,
 				createdOnSystemEnvironment: SystemEnvironment.CreateCurrent(SystemInfo.Current,
@@ -247,7 +247,7 @@ public class SettingsService
 				configuration.RedirectUri ??
 				_httpContextAccessor.HttpContext.Request.GetAbsoluteUrl(_connectionUrls.RedirectUriEndpoint())
 			),
-			refreshLogin: false
+			IsTest: false
 		);
 
 		var sessionId = _authenticationSessionService.StartSession(session);

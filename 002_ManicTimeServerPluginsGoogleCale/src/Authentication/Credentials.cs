@@ -1,0 +1,3 @@
+namespace ManicTime.Server.Plugins.GoogleCalendar.Authentication;
+
+public record Credentials(string AccessToken, string RefreshToken);
