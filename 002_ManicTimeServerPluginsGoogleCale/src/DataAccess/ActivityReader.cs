@@ -51,8 +51,8 @@ public class ActivityReader : IExternalSourceActivityReader
 				var externalSourceActivity = new ExternalSourceActivity(
 					calendarEvent.Id,
 					externalSourceGroup.GroupId,
-					calendarEvent.Description,
 					calendarEvent.Summary,
+					calendarEvent.Description,
 					calendarEvent.StartTime,
 					calendarEvent.EndTime
 				);
