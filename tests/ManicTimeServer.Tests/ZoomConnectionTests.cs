@@ -68,7 +68,7 @@ public sealed class ZoomConnectionTests : IDisposable
             .SelectMany(a => a["timelines"]).Select(a => (string)a["timelineKey"]).ToArray();
 
     private async Task<string[]> ActionUrlsAsync(string path, string cookie) =>
-        (await JsonAsync(HttpMethod.Get, path, cookie)).SelectMany(a => a["actions"]).Select(a => (string)a["url"]).ToArray();
+        (await JsonAsync(HttpMethod.Get, path, cookie)).Where(a => (string)a["name"] == "Zoom").SelectMany(a => a["actions"]).Select(a => (string)a["url"]).ToArray();
 
     [Fact]
     public async Task AdministratorSetsUpEditsAndRemovesZoom()
