@@ -118,6 +118,11 @@ class Handler(BaseHTTPRequestHandler):
         self.answer(200, {"access_token": access_token(client_id), "token_type": "bearer", "expires_in": 3599,
                           "refresh_token": refresh_token, "scope": "meeting:read"})
 
+    def end_headers(self):
+        # Each answer closes its connection, so that no client sends a next request on it.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def answer(self, status, value):
         body = json.dumps(value).encode()
         self.send_response(status)
