@@ -28,6 +28,11 @@ class Handler(BaseHTTPRequestHandler):
         else:
             self.answer(404, "")
 
+    def end_headers(self):
+        # Each answer closes its connection, so that no client sends a next request on it.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def answer(self, status, text, content_type="text/plain"):
         body = text.encode()
         self.send_response(status)

@@ -25,6 +25,11 @@ class Handler(BaseHTTPRequestHandler):
                  for name in names if name in pods]
         self.answer(200, {"kind": "PodList", "apiVersion": "v1", "metadata": {}, "items": items})
 
+    def end_headers(self):
+        # Each answer closes its connection, so that no client sends a next request on it.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def answer(self, status, value):
         body = json.dumps(value).encode()
         self.send_response(status)

@@ -27,6 +27,11 @@ class Handler(BaseHTTPRequestHandler):
         else:
             self.answer(404, None)
 
+    def end_headers(self):
+        # Each answer closes its connection, so that no client sends a next request on it.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def answer(self, status, value):
         body = json.dumps(value).encode()
         self.send_response(status)
