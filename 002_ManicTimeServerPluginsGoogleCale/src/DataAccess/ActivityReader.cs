@@ -1,13 +1,10 @@
 using Oblatix.ManicTime.Server.Plugins.Connections;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
-using Oblatix.ManicTime.Shared.Timelines.Time;
-using Oblatix.ManicTime.Shared.Timelines.Timestamps;
 using ManicTime.Server.Plugins.GoogleCalendar.Settings;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar.DataAccess;
@@ -54,8 +51,8 @@ public class ActivityReader : IExternalSourceActivityReader
 				var externalSourceActivity = new ExternalSourceActivity(
 					calendarEvent.Id,
 					externalSourceGroup.GroupId,
-					calendarEvent.Description,
 					calendarEvent.Summary,
+					calendarEvent.Description,
 					calendarEvent.StartTime,
 					calendarEvent.EndTime
 				);
