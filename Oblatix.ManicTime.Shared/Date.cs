@@ -17,6 +17,8 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 
 	public static Date Today => new(DateTime.Today);
 
+	public DayOfWeek DayOfWeek => _day.DayOfWeek;
+
 	/// <summary>The day's midnight.</summary>
 	public DateTime StartDateTime() => _day;
 

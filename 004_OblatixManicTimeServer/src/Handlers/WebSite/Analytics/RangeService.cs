@@ -86,6 +86,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
 		/// <summary>The seconds from start to end (seconds of the day); null when one is missing.</summary>
 		public static int? GetDuration(int? startSeconds, int? endSeconds) => endSeconds - startSeconds;
+
+		/// <summary>The seconds from start to end (times of the day).</summary>
+		public static int GetDuration(TimeSpan start, TimeSpan end) => (int)(end - start).TotalSeconds;
 	}
 
 	/// <summary>A user's attendance of a day.</summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Reporting;
+using ReportQueries = Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics {
     public class StartEndDetailsViewModel {

@@ -1,14 +1,10 @@
 using JetBrains.Annotations;
-using Oblatix.ManicTime.Server.Services;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 using System.Linq;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 using System;
 using System.Collections.Generic;
-using Oblatix.ManicTime.Server.Handlers.WebSite.Reports;
-using Oblatix.ManicTime.Server.Handlers.WebSite.Reports.Day;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Reporting.Templates.Reports;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
