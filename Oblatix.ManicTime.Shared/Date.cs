@@ -15,7 +15,7 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 	{
 	}
 
-	public static Date Today => new(DateTime.Today);
+	public static Date Today => new(DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Unspecified));
 
 	public DayOfWeek DayOfWeek => _day.DayOfWeek;
 

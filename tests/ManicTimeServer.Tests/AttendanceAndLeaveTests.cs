@@ -34,6 +34,11 @@ public class AttendanceAndLeaveTests
         Assert.Equal("12-2-2026", (string)(await GetAsync(server, "ui-api/workFreeDays", admin))["workFreeDays"]);
         Assert.Equal(new[] { "3 1 0 4" }, Counts(await GetAsync(server, Attendance.Replace("groupBy=0", "groupBy=2") + "3", admin)));
         Assert.Equal(Counts(await GetAsync(server, Attendance + "3", admin)), Counts(await GetAsync(server, Attendance + "1", admin)));
+        await PostAsync(server, "ui-api/teams/saveTeam?name=Dev&userIds=1", admin);
+        var qa = await PostAsync(server, "ui-api/teams/saveTeam?name=QA&userIds=1", admin);
+        string[] Teams(JToken attendance) => attendance["items"]!.Select(a => (string)a["groupName"]).ToArray();
+        Assert.Equal(new[] { "Dev", "QA" }, Teams(await GetAsync(server, Attendance.Replace("groupBy=0", "groupBy=1") + "3", admin)).Order());
+        Assert.Equal(new[] { "QA" }, Teams(await GetAsync(server, Attendance.Replace("groupBy=0", "groupBy=1") + "3&teamId=" + qa, admin)));
 
         await PostAsync(server, "ui-api/leaveType/edit?name=Vacation&color=%232b579a", admin);
         await PostAsync(server, "ui-api/leaveType/edit?name=Sick&color=%23ff0000", admin);

@@ -78,6 +78,8 @@ public class PersonalDashboardAndTodayTests
         await PostAsync(server, "ui-api/generalSettings/postWorktime?shiftDayStart=0&requiredPresenceEnabled=true&requiredPresenceFrom=09:30&requiredPresenceTo=17:00" +
             "&expectedUserWorkHours=8&expectedUserWorkHoursEnabled=true&activeTimeSource=0&activeTagsType=0&customWorktimeSettingsJson=" + custom, admin);
         Assert.False((bool)(await GetAsync(server, Today + "&userIds=1", admin))["users"]!.Single()["isLate"]);
+        string WorkTime(JToken settings) => $"{settings["requiredPresenceEnabled"]} {settings["requiredPresenceFrom"]}-{settings["requiredPresenceTo"]} {settings["expectedUserWorkHours"]}";
+        Assert.Equal("True 09:30:00-17:00:00 8", WorkTime((await GetAsync(server, "ui-api/generalSettings/getWorkTime", admin))["settings"]));
 
         await PostAsync(server, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
         Assert.Empty((await GetAsync(server, Today + "&userIds=1", bob))["users"]!);
@@ -87,6 +89,7 @@ public class PersonalDashboardAndTodayTests
         server.Stop();
         Assert.True(server.Run());
         var again = (await GetAsync(server, Today + "&userIds=1", admin))["users"]!.Single();
+        Assert.Equal("True 09:30:00-17:00:00 8", WorkTime((await GetAsync(server, "ui-api/generalSettings/getWorkTime", admin))["settings"]));
         Assert.Equal((DateTime.Parse("2026-12-01T10:00"), 0), ((DateTime)again["firstActivityTime"], again["stopwatches"]!.Count()));
     }
 

@@ -53,7 +53,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			var timelines = query.Timelines.Where(a => a.Timeline.Schema.Type.Name == ChangeLogSchemas.ComputerUsage.Type.Name).ToArray();
 			var users = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(a => a.UserId);
 			IEnumerable<GetActiveTimeQueryGroup> groups = groupBy == GroupByUnit.Team
-				? (await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Select(team => new GetActiveTimeQueryGroup(team.TeamId.ToString(), team.Name,
+				? (await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(team => teamId == null || team.TeamId == teamId).Select(team => new GetActiveTimeQueryGroup(team.TeamId.ToString(), team.Name,
 					timelines.Where(a => team.Members.Any(m => m.Includes(a.Timeline.OwnerId, a.DeviceName))).Select(ToReport).ToArray()))
 				: timelines.Where(a => users.ContainsKey(a.Timeline.OwnerId))
 					.GroupBy(a => groupBy == GroupByUnit.Category ? (a.Timeline.OwnerId, a.DeviceName) : (a.Timeline.OwnerId, null))

@@ -25,6 +25,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.General
             CsvDelimiter = snapshot.GetExportCsvDelimiter();
             ExportDateFormat = snapshot.GetExportDateTimeFormat().ToString();
             ShiftDayStart = snapshot.GetDayStartShift();
+            var requiredPresence = snapshot.GetWorkTimeRequiredPresence();
+            RequiredPresenceEnabled = requiredPresence.Enabled;
+            RequiredPresenceFrom = requiredPresence.StartTimeOfDay;
+            RequiredPresenceTo = requiredPresence.EndTimeOfDay;
+            var expectedWorkHours = snapshot.GetWorkTimeExpectedWorkHours();
+            ExpectedUserWorkHoursEnabled = expectedWorkHours.Enabled;
+            ExpectedUserWorkHours = expectedWorkHours.Hours;
             DarkTheme = snapshot.GetTheme() == Themes.Dark;
             AuthenticationType = snapshot.AuthenticationType();
             MultitenancyEnabled = multitenancySettings.Enabled;
@@ -46,6 +53,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.General
         public string CsvDelimiter { get; }
         public string ExportDateFormat { get; }
         public int ShiftDayStart { get; }
+        public bool RequiredPresenceEnabled { get; }
+        public TimeSpan RequiredPresenceFrom { get; }
+        public TimeSpan RequiredPresenceTo { get; }
+        public bool ExpectedUserWorkHoursEnabled { get; }
+        public double ExpectedUserWorkHours { get; }
         public bool DarkTheme { get; }
         public string AuthenticationType { get; }
         public bool MultitenancyEnabled { get; }
