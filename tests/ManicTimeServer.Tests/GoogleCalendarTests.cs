@@ -106,7 +106,7 @@ public sealed class GoogleCalendarTests : IDisposable
     }
 
     // G2, G3: the day 2026-12-10 at +01:00 (from 2026-12-09T23:00Z); a group per chosen calendar in its colour, the day's
-    // events at the viewer's clock, an all-day event; the choice and the sign-in (a refresh after a restart) are kept.
+    // events at the viewer's clock, an all-day event (not on the next day); the choice and the sign-in (a refresh after a restart) are kept.
     [Fact]
     public async Task UserConnectsChoosesCalendarsAndSeesTheirEvents()
     {
@@ -126,15 +126,16 @@ public sealed class GoogleCalendarTests : IDisposable
             await ActionUrlsAsync("ui-api/plugins/myConnections", admin));
         var day = new DateTimeOffset(2026, 12, 10, 0, 0, 0, TimeSpan.Zero);
         long Ms(double hours) => day.AddHours(hours).ToUnixTimeMilliseconds();
-        async Task<string[]> DayAsync()
+        async Task<string[]> DayAsync(string date = "2026-12-10")
         {
-            var view = await JsonAsync(HttpMethod.Get, $"ui-api/analytics/timelines/getActivities?timelineKey={timeline}&date=2026-12-10&timezoneOffsetInSeconds=3600", admin);
+            var view = await JsonAsync(HttpMethod.Get, $"ui-api/analytics/timelines/getActivities?timelineKey={timeline}&date={date}&timezoneOffsetInSeconds=3600", admin);
             return view["groups"]!.Select(a => $"{a["displayName"]} {a["color"]}")
                 .Concat(view["activities"]!.OrderBy(a => (long)a["startTime"]).Select(a => $"{a["displayName"]} {a["groupId"]} {a["startTime"]}-{a["endTime"]}")).ToArray();
         }
 
         Assert.Equal(new[] { "Work #7BD148", "Home #D06B64", $"Offsite work@group {Ms(0)}-{Ms(24)}", $"Early work@group {Ms(0.5)}-{Ms(1)}",
             $"Standup work@group {Ms(9)}-{Ms(9.25)}", $"Dentist home {Ms(16)}-{Ms(17)}" }, await DayAsync());
+        Assert.Equal(new[] { "Work #7BD148", "Home #D06B64", $"Next day work@group {Ms(24.5)}-{Ms(25)}" }, await DayAsync("2026-12-11"));
         var form = (await JsonAsync(HttpMethod.Get, Google + "settings", admin))["fields"]![0]!;
         Assert.Equal(new[] { "work@group", "home" }, form["selectedOptions"]!.Select(a => (string)a));
         await JsonAsync(HttpMethod.Post, Google + "settings", admin, JObject.Parse("""{"calendarList":["work@group"]}"""));

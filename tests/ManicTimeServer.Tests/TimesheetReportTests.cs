@@ -67,17 +67,22 @@ public class TimesheetReportTests
 
         var saved = JObject.Parse(await (await server.SendAsync(HttpMethod.Post, Timesheet + "/saveTimesheet", admin,
             json: JObject.Parse("{name: 'Weekly', groupBy: '0', totalBy: 1}"))).Content.ReadAsStringAsync());
+        var daily = JObject.Parse(await (await server.SendAsync(HttpMethod.Post, Timesheet + "/saveTimesheet", admin,
+            json: JObject.Parse("{name: 'Daily', groupBy: '1'}"))).Content.ReadAsStringAsync());
         await server.SendAsync(HttpMethod.Post, Timesheet + "/saveTimesheet", bob, json: JObject.Parse("{name: 'Bob', groupBy: '6'}"));
+        Assert.Equal(HttpStatusCode.Conflict, (await server.SendAsync(HttpMethod.Post, Timesheet + "/saveTimesheet", bob,
+            json: JObject.Parse($"{{timesheetId: {saved["timesheetId"]}, name: 'Bob', groupBy: '6'}}"))).StatusCode);
+        await server.SendAsync(HttpMethod.Post, $"{Timesheet}/deleteTimesheet?timesheetId={daily["timesheetId"]}", bob);
         server.Stop();
         Assert.True(server.Run());
         admin = await server.CookieAsync("admin", "Secret-pass1");
         async Task<string[]> NamesAsync(string cookie) =>
             JArray.Parse(await (await server.SendAsync(HttpMethod.Get, Timesheet + "/getSavedTimesheets", cookie)).Content.ReadAsStringAsync())
                 .Select(a => $"{a["name"]} {a["groupBy"]} {a["totalBy"]}").ToArray();
-        Assert.Equal(new[] { "Weekly 0 1" }, await NamesAsync(admin));
+        Assert.Equal(new[] { "Weekly 0 1", "Daily 1 0" }, await NamesAsync(admin));
         Assert.Equal(new[] { "Bob 6 0" }, await NamesAsync(await server.CookieAsync("bob", "Secret-pass2")));
         await server.SendAsync(HttpMethod.Post, $"{Timesheet}/deleteTimesheet?timesheetId={saved["timesheetId"]}", admin);
-        Assert.Empty(await NamesAsync(admin));
+        Assert.Equal(new[] { "Daily 1 0" }, await NamesAsync(admin));
     }
 
     // Days start at 4:00: the hours of the day trim an activity; week totals start on the first day of the week (Monday), days of the week filter.

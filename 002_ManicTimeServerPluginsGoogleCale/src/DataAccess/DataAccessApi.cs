@@ -48,7 +48,8 @@ public class DataAccessApi
             var calendarEvents = await GetCalendarEventsAsync(service, calendar.Id, DateTime.SpecifyKind(from - timezoneOffset, DateTimeKind.Utc),
                 DateTime.SpecifyKind(to - timezoneOffset, DateTimeKind.Utc));
             var eventGroup = new CalendarEventGroup(calendar.Id, calendar.Summary, ColorHelper.ToRgb(_calendarColors[calendar.ColorId].Background),
-                calendarEvents.Items.Select(x => CalendarEvent.FromGoogleEvent(x, timezoneOffset)).ToArray());
+                calendarEvents.Items.Select(x => CalendarEvent.FromGoogleEvent(x, timezoneOffset))
+                    .Where(x => x.EndTime.DateTime > from && x.StartTime.DateTime < to).ToArray());
                 
             eventGroups.Add(eventGroup);
         }
