@@ -26,6 +26,28 @@ public class StartTests
         Assert.Equal(HttpStatusCode.PreconditionFailed, (await server.Client.SendAsync(request)).StatusCode);
     }
 
+    // A loaded plug-in's wwwroot (written here into the test's copy of Plugins/zoom) is served under its id; a path that is
+    // no file there answers the plug-in's index with its base; a plug-in without one leaves the path to the web application.
+    [Fact]
+    public async Task PluginStaticFilesAreServedUnderThePluginsId()
+    {
+        var wwwroot = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Plugins", "zoom", "wwwroot")).FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(wwwroot, "index.html"), "<base href=\"/\">zoom");
+            File.WriteAllText(Path.Combine(wwwroot, "app.js"), "zoom()");
+            using var server = new TestServer();
+            Assert.True(server.Run());
+            Assert.Equal("zoom()", await server.Client.GetStringAsync("zoom/app.js"));
+            Assert.Equal("<base href=\"/zoom/\">zoom", await server.Client.GetStringAsync("zoom/some/page"));
+            Assert.Contains("<title>ManicTime Server</title>", await server.Client.GetStringAsync("googlecalendar/x"));
+        }
+        finally
+        {
+            Directory.Delete(wwwroot, true);
+        }
+    }
+
     [Fact]
     public async Task InitDbCreatesTheDatabaseAndStoredSettingsOutliveARestart()
     {

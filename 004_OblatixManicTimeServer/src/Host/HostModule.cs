@@ -13,7 +13,7 @@ namespace Oblatix.ManicTime.Server.Host
                 .InstancePerLifetimeScope();
 
             // Loggers for the services of the container itself (the web host's requests have ASP.NET's).
-            builder.Register(a => LoggerFactory.Create(b => b.AddFileLogger(a.Resolve<GlobalAppSettings>(), "ManicTimeServer")))
+            builder.Register(a => LoggerFactory.Create(b => b.AddConsole().AddFileLogger(a.Resolve<GlobalAppSettings>(), "ManicTimeServer")))
                 .As<ILoggerFactory>().SingleInstance();
             builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
         }

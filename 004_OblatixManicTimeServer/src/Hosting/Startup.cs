@@ -22,6 +22,7 @@ using Oblatix.ManicTime.Server.Users;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.PathBaseHandling;
+using Oblatix.ManicTime.Server.Plugins;
 using Oblatix.ManicTime.Server.Profiling;
 using Oblatix.ManicTime.Server.ServerVersioning;
 using Oblatix.ManicTime.Server.SpaFileServing;
@@ -105,6 +106,7 @@ public class Startup
         app.UseMiddleware<AddServerVersionMiddleware>();
         app.UseMiddleware<RequestDecompressionMiddleware>();
         app.UseStaticFiles();
+        app.UsePluginStaticFiles();
 
         var allowOrigins = settings.AllowOrigins();
         if (allowOrigins is { Length: > 0 })

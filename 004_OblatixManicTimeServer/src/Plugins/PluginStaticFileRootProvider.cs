@@ -12,7 +12,7 @@ public class PluginStaticFileRootProvider
 
     public PluginStaticFileRootProvider(PluginManager pluginManager)
     {
-        _roots = new Lazy<Dictionary<string, string>>(() => pluginManager.GetInstalledPlugins().Where(a => a.State == PluginState.Installed).ToDictionary(a => a.Spec.Id, a => Path.Combine(a.RootDir, "wwwroot"), StringComparer.OrdinalIgnoreCase));
+        _roots = new Lazy<Dictionary<string, string>>(() => pluginManager.GetInstalledPlugins().Where(a => a.State == PluginState.Enabled).ToDictionary(a => a.Spec.Id, a => Path.Combine(a.RootDir, "wwwroot"), StringComparer.OrdinalIgnoreCase));
     }
 
     public string GetRoot(string pluginId) => _roots.Value.GetValueOrDefault(pluginId);

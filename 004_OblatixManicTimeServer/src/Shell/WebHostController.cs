@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Threading;
+using Microsoft.Extensions.Logging;
 using Autofac;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Hosting;
@@ -14,6 +15,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DatabaseInitialization;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Oblatix.ManicTime.Shared.PublicServer;
 using Oblatix.ManicTime.Shared.StartupServices;
@@ -73,6 +75,7 @@ public class WebHostController
             documentDatabase.Configure();
         }
         _appSettings.Storage = _container.Resolve<GlobalAppSettingsDatabase>();
+        ApplicationLog.SetLogger(_container.Resolve<ILoggerFactory>());
 
         var endsAfterStartupServices = _startupArguments.AddAdmin || _startupArguments.InitDb;
         foreach (var type in ShellModule.StartupServices)
