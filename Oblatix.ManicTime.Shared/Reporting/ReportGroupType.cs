@@ -14,4 +14,6 @@ public enum ReportGroupType : byte
 	Category = 5,
 	TimesheetExport = 6,
 	FirmsAndTags = 7,
+	// Computer usage (active and away), for active time only: it has no time tables.
+	ComputerUsage = 8,
 }

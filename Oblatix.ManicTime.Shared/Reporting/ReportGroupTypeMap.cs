@@ -7,7 +7,7 @@ public static class ReportGroupTypeMap
 {
 	/// <summary>
 	/// Group lists (tags, schemas derived from the generic group list): Tag; applications: Application; documents: Website
-	/// when the group's type names a web site, else Title; the groups of the other schemas: Firm.
+	/// when the group's type names a web site, else Title; computer usage: ComputerUsage; the groups of the other schemas: Firm.
 	/// </summary>
 	public static ReportGroupType GetReportGroupType(ChangeLogSchema schema, string groupType)
 	{
@@ -26,7 +26,7 @@ public static class ReportGroupTypeMap
 			return groupType != null && groupType.Contains("web", StringComparison.OrdinalIgnoreCase) ? ReportGroupType.Website : ReportGroupType.Title;
 		}
 
-		return ReportGroupType.Firm;
+		return schema.Type.Name == ChangeLogSchemas.ComputerUsage.Type.Name ? ReportGroupType.ComputerUsage : ReportGroupType.Firm;
 	}
 
 	/// <summary>

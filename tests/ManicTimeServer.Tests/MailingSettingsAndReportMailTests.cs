@@ -91,6 +91,7 @@ public class MailingSettingsAndReportMailTests
         Assert.Equal("Design report", mails[1].Subject);
         Assert.All(mails, a => Assert.Equal("boss@example.com", a.To.Mailboxes.Single().Address));
         Assert.Contains("Worked work days", mails[0].HtmlBody);
+        Assert.DoesNotContain("<td>Active</td>", mails[0].HtmlBody);
         Assert.Contains(">Tags</a>", mails[0].HtmlBody);
         Assert.Contains("cid:logo", mails[0].HtmlBody);
 
