@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.SystemInformation;
 using Oblatix.ManicTime.Shared.Users;
@@ -15,6 +16,48 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
+        public async Task RemoveCustomWorkTimeForAllUsers(int userId,
+            CancellationToken cancellationToken)
+        {
+            var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot(null, false);
+            var useUserUpdater =
+                globalAppSettingsSnapshot.AuthenticationType() == "OpenIdConnect" &&
+                globalAppSettingsSnapshot.Get<bool>("multitenancy.enabled");
+
+            using var result = useUserUpdater
+                ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
+                : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+            var customWorkTime = result.GetWorkTimeCustomWorkTime();
+
+            var removedCustomWorkTimes = customWorkTime.Where(_ => _.OwnerId == userId).ToArray();
+            if (removedCustomWorkTimes.Any())
+            {
+                customWorkTime.RemoveRange(removedCustomWorkTimes);
+
+                result.SetWorkTimeCustomWorkTime(customWorkTime);
+
+                await result.CommitAsync(cancellationToken)
+                    .ConfigureAwait(false);
+            }
+        }
+
+        public async Task DeleteUserTimelines(
+            int userId, CancellationToken cancellationToken)
+        {
+            var timelines = await _timelineService.GetTimelinesAsync(cancellationToken)
+                .ConfigureAwait(false);
+
+            var userTimelines = timelines.Where(_ => _.OwnerId == userId);
+
+            foreach (var timeline in userTimelines)
+#pragma warning disable CS0618
+                await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser",
+#pragma warning restore CS0618
+                        environment: null,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+        }
+
         public async Task<ServerUser> GetAsync(IUserSource userSource,
             CancellationToken cancellationToken)
         {

@@ -2,82 +2,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Server.Screenshots;
-using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Helpers;
 
 namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    private readonly LeaveService _leaveService;
-    private readonly LeaveTypeDatabase _leaveTypeDatabase;
-    private readonly ITimelineService _timelineService;
-    private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
-
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken = default)
-    {
-        foreach (var leaveType in await _leaveTypeDatabase.GetByUserAsync(userId, cancellationToken))
-            await _leaveService.DeleteLeaveTypeAsync(leaveType.Id, cancellationToken);
-
-        await DeleteUserAsync(userId, cancellationToken);
-    }
-
-    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken = default)
-    {
-        await _serverRoleDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-        await _teamDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-        await _leaveService.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-    }
-
-    public async Task RemoveCustomWorkTimeForAllUsers(int userId,
-        CancellationToken cancellationToken)
-    {
-        var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot(null, false);
-        var useUserUpdater =
-            globalAppSettingsSnapshot.AuthenticationType() == "OpenIdConnect" &&
-            globalAppSettingsSnapshot.Get<bool>("multitenancy.enabled");
-
-        using var result = useUserUpdater
-            ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
-            : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
-        var customWorkTime = result.GetWorkTimeCustomWorkTime();
-
-        var removedCustomWorkTimes = customWorkTime.Where(_ => _.OwnerId == userId).ToArray();
-        if (removedCustomWorkTimes.Any())
-        {
-            customWorkTime.RemoveRange(removedCustomWorkTimes);
-
-            result.SetWorkTimeCustomWorkTime(customWorkTime);
-
-            await result.CommitAsync(cancellationToken)
-                .ConfigureAwait(false);
-        }
-    }
-
-    public async Task DeleteUserTimelines(
-        int userId, CancellationToken cancellationToken)
-    {
-        var timelines = await _timelineService.GetTimelinesAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var userTimelines = timelines.Where(_ => _.OwnerId == userId);
-
-        foreach (var timeline in userTimelines)
-#pragma warning disable CS0618
-            await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser",
-#pragma warning restore CS0618
-                    environment: null,
-                    cancellationToken)
-                .ConfigureAwait(false);
-    }
-
     public async Task DeleteUserAsync(int userId, CancellationToken cancellationToken)
     {
         // Inputs: userId — целевой пользователь; cancellationToken — токен отмены.

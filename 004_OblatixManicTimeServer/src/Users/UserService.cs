@@ -1,7 +1,9 @@
+using System.Runtime.Versioning;
+using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
-using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
@@ -17,8 +19,12 @@ public partial class UserService : IUserService
     private readonly IUserDatabase _userDatabase;
     private readonly ServerRoleDatabase _serverRoleDatabase;
     private readonly TeamDatabase _teamDatabase;
+    private readonly LeaveService _leaveService;
+    private readonly LeaveTypeDatabase _leaveTypeDatabase;
     private readonly IWindowsUserFinder _windowsUserFinder;
+    private readonly ITimelineService _timelineService;
     private readonly PasswordHasher _passwordHasher;
+    private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
     private readonly GlobalAppSettings _globalAppSettings;
     private readonly ILogger<UserService> _logger;
     private readonly TokenGenerator _tokenGenerator;
@@ -29,35 +35,50 @@ public partial class UserService : IUserService
         IUserDatabase userDatabase,
         ServerRoleDatabase serverRoleDatabase,
         TeamDatabase teamDatabase,
+        LeaveService leaveService,
+        LeaveTypeDatabase leaveTypeDatabase,
         IWindowsUserFinder windowsUserFinder,
+        ITimelineService timelineService,
         PasswordHasher passwordHasher,
+        ScreenshotsDiagnosticsService screenshotsDiagnosticsService,
         GlobalAppSettings globalAppSettings,
         ILogger<UserService> logger,
         TokenGenerator tokenGenerator,
         TenantScopeFactory tenantScopeFactory,
-        IMultitenancySettings multitenancySettings,
-        LeaveService leaveService,
-        LeaveTypeDatabase leaveTypeDatabase,
-        ITimelineService timelineService,
-        ScreenshotsDiagnosticsService screenshotsDiagnosticsService)
+        IMultitenancySettings multitenancySettings)
     {
         _userDatabase = userDatabase;
         _serverRoleDatabase = serverRoleDatabase;
         _teamDatabase = teamDatabase;
+        _leaveService = leaveService;
+        _leaveTypeDatabase = leaveTypeDatabase;
         _windowsUserFinder = windowsUserFinder;
+        _timelineService = timelineService;
         _passwordHasher = passwordHasher;
+        _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
         _globalAppSettings = globalAppSettings;
         _logger = logger;
         _tokenGenerator = tokenGenerator;
         _tenantScopeFactory = tenantScopeFactory;
         _multitenancySettings = multitenancySettings;
-        _leaveService = leaveService;
-        _leaveTypeDatabase = leaveTypeDatabase;
-        _timelineService = timelineService;
-        _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
     }
 
     public bool CanEditUsers => true;
 
     private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
+
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken = default)
+    {
+        foreach (var leaveType in await _leaveTypeDatabase.GetByUserAsync(userId, cancellationToken))
+            await _leaveService.DeleteLeaveTypeAsync(leaveType.Id, cancellationToken);
+
+        await DeleteUserAsync(userId, cancellationToken);
+    }
+
+    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken = default)
+    {
+        await _serverRoleDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+        await _teamDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+        await _leaveService.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+    }
 }
