@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared;
 
-/// <summary>Pairs that can be looked up from either side.</summary>
 public class BiDictionary<TFirst, TSecond>
 {
 	private readonly Dictionary<TFirst, TSecond> _byFirst = new();

@@ -2,6 +2,5 @@ namespace Oblatix.ManicTime.Shared;
 
 public static class Clock
 {
-	/// <summary>The local time, with its offset.</summary>
 	public static DateTimeOffset Now() => DateTimeOffset.Now;
 }

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared;
 
-/// <summary>A calendar day, without a time; ordered by day.</summary>
 public readonly struct Date : IEquatable<Date>, IComparable<Date>
 {
 	private readonly DateTime _day;
@@ -19,27 +18,22 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 
 	public DayOfWeek DayOfWeek => _day.DayOfWeek;
 
-	/// <summary>The day's midnight.</summary>
 	public DateTime StartDateTime() => _day;
 
-	/// <summary>The day's end: the next day's midnight.</summary>
 	public DateTime EndDateTime() => _day.AddDays(1);
 
 	public int Year => _day.Year;
 
-	/// <summary>Monday to Friday.</summary>
 	public bool IsWeekDay => _day.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
 
 	public Date YearStartDate() => new(_day.Year, 1, 1);
 
 	public Date MonthStartDate() => new(_day.Year, _day.Month, 1);
 
-	/// <summary>The first day of the week (that starts on <paramref name="firstDayOfWeek"/>) that holds this day.</summary>
 	public Date WeekStartDate(DayOfWeek firstDayOfWeek) => new(_day.AddDays(-(((int)_day.DayOfWeek - (int)firstDayOfWeek + 7) % 7)));
 
 	public Date AddMonths(int months) => new(_day.AddMonths(months));
 
-	/// <summary>The days from this one to <paramref name="to"/>, both included; none when <paramref name="to"/> is earlier.</summary>
 	public IEnumerable<Date> Through(Date to)
 	{
 		var start = _day;

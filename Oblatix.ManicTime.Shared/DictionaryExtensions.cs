@@ -4,7 +4,6 @@ namespace Oblatix.ManicTime.Shared;
 
 public static class DictionaryExtensions
 {
-	/// <summary>Removes the entries that still have these values.</summary>
 	public static void RemoveRange<TKey, TValue>(this ConcurrentDictionary<TKey, TValue> dictionary, IEnumerable<KeyValuePair<TKey, TValue>> entries)
 	{
 		foreach (var entry in entries.ToArray())

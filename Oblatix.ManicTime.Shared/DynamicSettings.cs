@@ -4,9 +4,6 @@ using Oblatix.ManicTime.Shared.Json;
 
 namespace Oblatix.ManicTime.Shared;
 
-/// <summary>
-/// An immutable tree of settings, addressed by dotted keys ("web.serverUrl"), stored as JSON.
-/// </summary>
 public class DynamicSettings
 {
 	private readonly JObject _root;
@@ -26,7 +23,6 @@ public class DynamicSettings
 		_root = root;
 	}
 
-	/// <summary>The value under the key; the empty key is the whole tree.</summary>
 	public JToken GetToken(string key)
 	{
 		JToken token = _root;
@@ -65,7 +61,6 @@ public class DynamicSettings
 		return new DynamicSettings(root);
 	}
 
-	/// <summary>Sets the value unless it is null or the same as in <paramref name="defaults"/>.</summary>
 	public DynamicSettings UpdateOrNull(string key, object value, DynamicSettings defaults)
 	{
 		if (value == null || JToken.DeepEquals(ToToken(value), defaults?.GetToken(key)))
@@ -77,7 +72,6 @@ public class DynamicSettings
 
 	public DynamicSettings Delete(string key) => Update(key, null);
 
-	/// <summary>The values of <paramref name="other"/> over these.</summary>
 	public DynamicSettings Merge(DynamicSettings other)
 	{
 		var root = (JObject)_root.DeepClone();

@@ -1,9 +1,5 @@
 namespace Oblatix.ManicTime.Shared;
 
-/// <summary>
-/// Thread safe cache that keeps at most <c>capacity</c> entries, dropping the least recently used one,
-/// and forgets entries older than <c>maxAge</c>.
-/// </summary>
 public class LruCache<TKey, TValue>
 {
 	private readonly int _capacity;
@@ -17,7 +13,6 @@ public class LruCache<TKey, TValue>
 		_maxAge = maxAge;
 	}
 
-	/// <summary>Entries are forgotten <paramref name="expirationTime"/> after they were set.</summary>
 	public LruCache(TimeSpan expirationTime)
 		: this(maxAge: expirationTime)
 	{

@@ -4,7 +4,6 @@ namespace Oblatix.ManicTime.Shared;
 
 public static class SafeObservableExtensions
 {
-	/// <summary>Subscribes the action; an error that it throws goes to the log instead of to the publisher.</summary>
 	public static IDisposable SafeSubscribe<T>(this IObservable<T> observable, Action<T> onNext) =>
 		System.ObservableExtensions.Subscribe(observable, value =>
 		{

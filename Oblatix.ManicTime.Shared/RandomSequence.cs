@@ -2,10 +2,6 @@ using System.Globalization;
 
 namespace Oblatix.ManicTime.Shared;
 
-/// <summary>
-/// A number in a sequence, told apart from the same number of another sequence by the sequence's random value:
-/// the id of a timeline change, the timestamp of a stored version. Written as "sequence-randomValue" (hex).
-/// </summary>
 public sealed record RandomSequence(int Sequence, int RandomValue)
 {
 	public static RandomSequence CreateNew(int sequence = 1) => new(sequence, Random.Shared.Next());
@@ -14,7 +10,6 @@ public sealed record RandomSequence(int Sequence, int RandomValue)
 
 	public override string ToString() => Format();
 
-	/// <summary>Null for an empty value.</summary>
 	public static RandomSequence Parse(string value)
 	{
 		if (string.IsNullOrEmpty(value))
@@ -36,6 +31,5 @@ public sealed record RandomSequence(int Sequence, int RandomValue)
 
 public static class RandomSequenceExtensions
 {
-	/// <summary>The next number of the sequence; after none (a document not stored yet), the first of a new sequence.</summary>
 	public static RandomSequence Next(this RandomSequence sequence) => sequence == null ? RandomSequence.CreateNew() : sequence with { Sequence = sequence.Sequence + 1 };
 }

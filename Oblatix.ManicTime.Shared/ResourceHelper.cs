@@ -4,7 +4,6 @@ namespace Oblatix.ManicTime.Shared;
 
 public static class ResourceHelper
 {
-	/// <summary>The text of the embedded resource of that manifest name, in whichever loaded assembly holds it.</summary>
 	public static string GetStringResourceByFullName(string fullName)
 	{
 		var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).FirstOrDefault(a => a.GetManifestResourceNames().Contains(fullName))

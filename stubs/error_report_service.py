@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the vendor's error-report service, where the web application's errors go (W28).
+"""Stand-in for the vendor's error-report service, where the web application's errors go.
 
 python3 stubs/error_report_service.py PORT   (PORT 0: a free port; the first line printed names it)
 POST /save (any path) with an XML report -> 200, the report is kept; without a body -> 400.

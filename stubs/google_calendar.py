@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for Google's OAuth server (accounts.google.com, oauth2.googleapis.com) and Calendar API v3 (www.googleapis.com),
-which the Google Calendar plug-in signs its users in with (G2) and reads the events from (G3). One Google account.
+which the Google Calendar plug-in signs its users in with and reads the events from. One Google account.
 
 python3 stubs/google_calendar.py PORT CLIENT_ID:CLIENT_SECRET...   (PORT 0: a free port; the first line names it)
 GET  /o/oauth2/v2/auth?response_type=code&client_id&redirect_uri&scope&state -> 302 to redirect_uri?code=..&state=.. (the
@@ -13,7 +13,7 @@ POST /calendar/v3/calendars/ID/events {summary, description, start: {dateTime} o
      an event in (the run's way in, no token) -> 201.
 GET  /calendar/v3/users/me/calendarList, /calendar/v3/colors, /calendar/v3/calendars/ID/events?timeMin&timeMax with
      Authorization: Bearer (a live access token, else 401): the calendars (backgroundColor of their colorId), the calendar
-     colours, the events that overlap timeMin..timeMax (all-day dates as UTC days); 404 for an unknown calendar.
+     colors, the events that overlap timeMin..timeMax (all-day dates as UTC days); 404 for an unknown calendar.
 Map the hosts to it: http.hostMap = ["accounts.google.com=URL", "oauth2.googleapis.com=URL", "www.googleapis.com=URL"].
 """
 import json

@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for Jira Cloud (auth.atlassian.com, api.atlassian.com), which the Jira settings (W26) sign in to and read.
+"""Stand-in for Jira Cloud (auth.atlassian.com, api.atlassian.com), which the Jira settings sign in to and read.
 
 python3 stubs/jira_cloud.py PORT CLIENT_ID:CLIENT_SECRET [ITEM]...   (PORT 0: a free port; the first line names it)
 ITEM: project=ID:KEY:NAME (project=ID:KEY:NAME:nobrowse: the user has no permission in it), status=ID:NAME,

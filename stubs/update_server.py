@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the vendor's update server (updates.example), which the version check (W27) asks for the newest server.
+"""Stand-in for the vendor's update server (updates.example), which the version check asks for the newest server.
 
 python3 stubs/update_server.py PORT [VERSION ...]   (PORT 0: a free port; the first line printed names it)
 GET /ServerVersions/Latest?... -> the newest of the VERSIONs as a JSON string (null without any); each query is kept.

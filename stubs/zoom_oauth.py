@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
-"""Stand-in for Zoom's OAuth server (zoom.us), which the Zoom plug-in (Z2) signs its users in with, and for the meetings API
-(api.zoom.us) that its day view reads (Z3).
+"""Stand-in for Zoom's OAuth server (zoom.us), which the Zoom plug-in signs its users in with, and for the meetings API
+(api.zoom.us) that its day view reads.
 
 python3 stubs/zoom_oauth.py PORT ZOOM_USER_ID CLIENT_ID:CLIENT_SECRET...   (PORT 0: a free port; the first line names it)
 GET  /oauth/authorize?response_type=code&client_id&redirect_uri&state -> 302 to redirect_uri?code=..&state=.. (the code is

@@ -3,7 +3,6 @@ using System.Data;
 
 namespace Shared.Storage.PostgreSql;
 
-/// <summary>The parameter types of PostgreSQL for .NET types; null for the others, whose type Npgsql infers (arrays, ...).</summary>
 public static class DbTypeMap
 {
 	private static readonly Dictionary<Type, DbType> _map = new()

@@ -8,7 +8,6 @@ using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar;
 
-/// <summary>The Google Calendar plug-in (actions under <c>ui-api/plugins/googleCalendar</c>): its connection, the OAuth sessions and access tokens, the events' reader.</summary>
 public class GoogleCalendarModule : Module
 {
     public const string PluginId = "googleCalendar";

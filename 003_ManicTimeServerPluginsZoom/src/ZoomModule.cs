@@ -8,7 +8,6 @@ using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 
 namespace ManicTime.Server.Plugins.Zoom;
 
-/// <summary>The Zoom plug-in (id <c>zoom</c>): its connection, the OAuth sessions and the access tokens, the meetings' reader.</summary>
 public class ZoomModule : Module
 {
     public const string PluginId = "zoom";

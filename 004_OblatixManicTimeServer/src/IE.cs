@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.Encryption;
 
 namespace Oblatix.ManicTime.Server;
 
-/// <summary>Encrypts the secrets that the plug-ins keep in the settings (<see cref="EncryptionHelper"/> with the default key).</summary>
 public class IE
 {
     public IE()
@@ -14,7 +13,6 @@ public class IE
 
     public string E(string value) => EncryptionHelper.Encrypt(value);
 
-    /// <summary>The decrypted value, or null when it is no encrypted value of this key.</summary>
     public string DOrNull(string value)
     {
         try

@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Server.Host.CommandLineParser;
 
 namespace Oblatix.ManicTime.Server;
 
-/// <summary>What the command line asks of this run.</summary>
 public class ServerStartupArguments
 {
     public ServerStartupArguments(string[] commandLineArguments, CommandLineParserResult parsed)
@@ -29,6 +28,5 @@ public class ServerStartupArguments
     public bool NoAdmin { get; }
     public bool InitDb { get; }
 
-    /// <summary>Tests only: the user of a request comes from its Test-User header.</summary>
     public bool TestMode { get; set; }
 }

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
-/// <summary>How durations are shown: 1.50 h, or 1 h 30 min.</summary>
 public enum TimeSpanFormat
 {
 	Longhand,

@@ -6,11 +6,6 @@ using Oblatix.ManicTime.Shared.Json;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
-/// <summary>
-/// The application's settings. A snapshot reads, from the weakest to the strongest: the defaults, the stored values
-/// of the global scope, then of each further scope (such as ("User", id)), then the read-only sources (settings file,
-/// environment). Updaters change the stored values of one scope; subscribers get the global snapshot after each commit.
-/// </summary>
 public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 {
 	private readonly ConcurrentDictionary<SettingsScope, DynamicSettings> _stored = new();
@@ -21,10 +16,8 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 
 	public DynamicSettings Defaults { get; set; } = new();
 
-	/// <summary>Gives the scopes of the current request or task; without it every snapshot is global.</summary>
 	public ISettingsScopesAccessor ScopesAccessor { get; set; }
 
-	/// <summary>Keeps the stored values of each scope; without it they live in memory only.</summary>
 	public IGlobalAppSettingsStorage Storage
 	{
 		get => _storage;
@@ -43,7 +36,6 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 		}
 	}
 
-	/// <summary><paramref name="ignoreCache"/> reads the stored values of the scopes again.</summary>
 	public IGlobalAppSettingsSnapshot GetSnapshot(SettingsScope[] scopes = null, bool ignoreCache = false)
 	{
 		scopes ??= ScopesAccessor?.Scopes;
@@ -66,7 +58,6 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>
 	public Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) =>
 		GetUpdaterAsync(new[] { SettingsScope.Global }, null, cancellationToken);
 
-	/// <summary>An updater of <paramref name="updateScope"/>, by default the last of <paramref name="scopes"/>; one at a time.</summary>
 	public async Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, SettingsScope updateScope = null, CancellationToken cancellationToken = default)
 	{
 		scopes = scopes is { Length: > 0 } ? scopes : new[] { SettingsScope.Global };

@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
-/// <summary>Keeps the stored settings in the document database: one document a scope.</summary>
 public class GlobalAppSettingsDatabase : IGlobalAppSettingsStorage, IDocumentDatabase
 {
 	private readonly DocumentDatabase _documentDatabase;

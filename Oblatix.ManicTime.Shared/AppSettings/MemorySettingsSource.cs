@@ -2,7 +2,6 @@ using Newtonsoft.Json.Linq;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
-/// <summary>Settings that are read only: they win over the stored ones and cannot be updated.</summary>
 public class MemorySettingsSource
 {
 	public MemorySettingsSource(DynamicSettings settings)
@@ -12,10 +11,6 @@ public class MemorySettingsSource
 
 	public DynamicSettings Settings { get; }
 
-	/// <summary>
-	/// The settings of a JSON file, nested ({"web": {"serverUrl": ...}}) or with dotted keys
-	/// ({"web.serverUrl": ...}); none when the file does not exist.
-	/// </summary>
 	public static MemorySettingsSource FromFile(string path)
 	{
 		var settings = new DynamicSettings();
@@ -29,10 +24,6 @@ public class MemorySettingsSource
 		return new MemorySettingsSource(settings);
 	}
 
-	/// <summary>
-	/// The environment variables named <c>{prefix}key__with__parts</c>, for the key "key.with.parts". A value that
-	/// reads as JSON (true, 8080, ["a","b"]) is taken as such, any other as text.
-	/// </summary>
 	public static MemorySettingsSource FromEnvironment(string prefix)
 	{
 		var settings = new DynamicSettings();

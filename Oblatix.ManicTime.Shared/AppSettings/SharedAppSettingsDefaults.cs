@@ -3,7 +3,6 @@ using System.Text;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
-/// <summary>The device that this server is to the timelines: its id and its name.</summary>
 public record EnvironmentSettings(string EnvironmentId, string DeviceName);
 
 public static class SharedAppSettingsDefaults

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
-/// <summary>A lock that an async method holds across awaits; disposing what <see cref="LockAsync"/> gives releases it.</summary>
 public sealed class AsyncLock : IDisposable
 {
 	private readonly SemaphoreSlim _semaphore = new(1, 1);

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
-/// <summary>One async lock a key: callers with the same key wait for each other, others do not. Unused keys are dropped.</summary>
 public sealed class AsyncLockWithKey
 {
 	private readonly Dictionary<string, (SemaphoreSlim Semaphore, int Users)> _locks;
@@ -13,7 +12,6 @@ public sealed class AsyncLockWithKey
 	public Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken = default) =>
 		LockAsync(key, Timeout.InfiniteTimeSpan, cancellationToken);
 
-	/// <summary>Null when another caller holds the key longer than the timeout.</summary>
 	public async Task<IDisposable> LockAsync(string key, TimeSpan timeout, CancellationToken cancellationToken)
 	{
 		SemaphoreSlim semaphore;
@@ -45,7 +43,6 @@ public sealed class AsyncLockWithKey
 		});
 	}
 
-	/// <summary>Whether a caller holds the key now.</summary>
 	public bool IsLocked(string key)
 	{
 		lock (_locks)

@@ -4,7 +4,6 @@ namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
 public static class TaskExtensions
 {
-	/// <summary>Lets the task run on without waiting for it; its error, if any, goes to the log.</summary>
 	public static void Forget(this Task task) =>
 		task.ContinueWith(a => ApplicationLog.WriteError(a.Exception!), TaskContinuationOptions.OnlyOnFaulted);
 }

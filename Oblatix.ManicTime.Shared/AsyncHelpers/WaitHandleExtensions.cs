@@ -2,7 +2,6 @@ namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
 public static class WaitHandleExtensions
 {
-	/// <summary>Sets the event, unless it is disposed already.</summary>
 	public static void SafeSet(this ManualResetEvent resetEvent)
 	{
 		try
@@ -14,7 +13,6 @@ public static class WaitHandleExtensions
 		}
 	}
 
-	/// <summary>True when the handle is signalled within the timeout, false when the timeout passes first.</summary>
 	public static async Task<bool> WaitOneAsync(this WaitHandle handle, TimeSpan timeout, CancellationToken cancellationToken)
 	{
 		var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);

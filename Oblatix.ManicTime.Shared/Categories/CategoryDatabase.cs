@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared.Profiling;
 
 namespace Oblatix.ManicTime.Shared.Categories;
 
-/// <summary>The categories as documents of type "Category": the id from the type's sequence, the lower-case name as the unique key.</summary>
 public class CategoryDatabase : ICategoryDatabase, IDocumentDatabase
 {
 	private readonly DocumentDatabase _documentDatabase;

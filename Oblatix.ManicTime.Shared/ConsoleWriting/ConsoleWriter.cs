@@ -8,9 +8,7 @@ public enum ConsoleWriterEntryType
 
 public enum ConsoleLineEnding
 {
-	/// <summary>The entry ends its line.</summary>
 	None,
-	/// <summary>The entry goes on in the next one.</summary>
 	Standard,
 }
 
@@ -19,7 +17,6 @@ public interface IConsoleWriterOutput
 	void Write(ConsoleWriterEntryType entryType, string entry, ConsoleLineEnding lineEnding);
 }
 
-/// <summary>Messages for the person at the console: plain coloured lines, or another output such as JSON.</summary>
 public static class ConsoleWriter
 {
 	public static IConsoleWriterOutput Output { get; set; } = new ColoredConsoleWriterOutput();

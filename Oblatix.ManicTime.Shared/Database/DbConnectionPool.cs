@@ -3,10 +3,6 @@ using System.Data.Common;
 
 namespace Oblatix.ManicTime.Shared.Database;
 
-/// <summary>
-/// Keeps open connections for reuse: at most <c>maxConnections</c> are handed out at once (more callers wait); an idle
-/// connection is closed after <c>maxConnectionIdleTime</c>, any connection once it is older than <c>maxConnectionAge</c>.
-/// </summary>
 public class DbConnectionPool : IDisposable
 {
 	private readonly Func<DbConnection> _createConnection;
@@ -71,7 +67,6 @@ public class DbConnectionPool : IDisposable
 		}
 	}
 
-	/// <summary>Gives back a connection of <see cref="GetConnectionAsync"/>, once.</summary>
 	public void ReleaseConnection(DbConnection connection)
 	{
 		bool keep;
@@ -90,7 +85,6 @@ public class DbConnectionPool : IDisposable
 		_available.Release();
 	}
 
-	/// <summary>Closes the idle connections; the pool opens new ones as needed.</summary>
 	public async Task CloseIdleConnectionsAsync()
 	{
 		while (TakeIdle() is { } idle)

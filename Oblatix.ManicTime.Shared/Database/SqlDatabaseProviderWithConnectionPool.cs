@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.DocumentDb.Sql;
 
 namespace Oblatix.ManicTime.Shared.Database;
 
-/// <summary>Gives one database, over one connection pool, for each connection info (its key and connection string).</summary>
 public class SqlDatabaseProviderWithConnectionPool<TDatabase> : IDisposable
 {
 	private readonly Func<SqlConnectionInfo, DbConnectionPool> _createConnectionPool;
@@ -29,7 +28,6 @@ public class SqlDatabaseProviderWithConnectionPool<TDatabase> : IDisposable
 		}
 	}
 
-	/// <summary>Closes the idle connections of every pool.</summary>
 	public async Task CloseConnectionPoolAsync(CancellationToken cancellationToken)
 	{
 		foreach (var pool in GetPools())

@@ -9,7 +9,6 @@ public class DatabaseConnection : IDatabaseConnection
 	private readonly Func<Type, DbType?> _getDbType;
 	private Action<DbConnection> _releaseConnection;
 
-	/// <param name="getDbType">The parameter type of a value's type; null lets the driver choose.</param>
 	public DatabaseConnection(ISqlDatabase database, DbConnection connection, Func<Type, DbType?> getDbType, Action<DbConnection> releaseConnection)
 	{
 		Database = database;

@@ -2,10 +2,6 @@ using Autofac;
 
 namespace Oblatix.ManicTime.Shared.Databases;
 
-/// <summary>
-/// Names the database (such as "PostgreSql") and the service (such as "Document") that an
-/// <see cref="IDatabaseServiceProvider"/> registers; the program picks the provider of its configured database.
-/// </summary>
 [AttributeUsage(AttributeTargets.Class)]
 public class DatabaseServiceProviderAttribute : Attribute
 {

@@ -14,7 +14,6 @@ public class DatabaseTransaction : DatabaseConnection, IDatabaseTransaction
 
 	protected DbTransaction Transaction { get; }
 
-	/// <summary>The most rows that one insert statement of <see cref="InsertRowsAsync"/> writes.</summary>
 	protected virtual int MaxInsertBatchSize => 100;
 
 	public virtual async Task InsertRowsAsync(DbTable table, DbRow[] rows, CancellationToken cancellationToken)
@@ -46,7 +45,6 @@ public class DatabaseTransaction : DatabaseConnection, IDatabaseTransaction
 
 public static class DatabaseTransactionHelper
 {
-	/// <summary>Opens a connection and begins a transaction on it; the connection is given back if that fails.</summary>
 	public static async Task<DbTransaction> StartTransactionAsync(Func<CancellationToken, Task<DbConnection>> openConnectionAsync, Action<DbConnection> releaseConnection, Func<DbConnection, DbTransaction> beginTransaction, CancellationToken cancellationToken)
 	{
 		var connection = await openConnectionAsync(cancellationToken).ConfigureAwait(false);

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Databases;
 
-/// <summary>An SQL statement whose parameters are written @Name.</summary>
 public class DbQuery
 {
 	private DbQuery(string sql, DbQueryParameter[] parameters)

@@ -32,7 +32,6 @@ public class DbColumn
 	public static DbColumn Create<T>(string name) => new(name, typeof(T));
 }
 
-/// <summary>The values of one row, in the order of the columns; null for a database null.</summary>
 public class DbRow : ReadOnlyCollection<object>
 {
 	public DbRow(params object[] values)

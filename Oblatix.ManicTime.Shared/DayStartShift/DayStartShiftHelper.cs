@@ -1,9 +1,7 @@
 namespace Oblatix.ManicTime.Shared.DayStartShift;
 
-/// <summary>Days that start <c>dayStartShift</c> after midnight (local times).</summary>
 public static class DayStartShiftHelper
 {
-	/// <summary>The parts of [start, end) split at each day's start, with their days; parts that <paramref name="create"/> makes null are left out.</summary>
 	public static IEnumerable<(DateOnly, T)> GetIntervalsByDate<T>(DateTimeOffset start, DateTimeOffset end, TimeSpan dayStartShift,
 		Func<DateTimeOffset, DateTimeOffset, T> create) where T : class
 	{

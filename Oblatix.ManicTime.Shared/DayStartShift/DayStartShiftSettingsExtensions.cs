@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.DayStartShift;
 
-/// <summary>The hour after midnight at which a day of the reports starts (<c>display.dayStartShift</c>, 0 by default).</summary>
 public static class DayStartShiftSettingsExtensions
 {
 	public static int GetDayStartShift(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<int>("display.dayStartShift");

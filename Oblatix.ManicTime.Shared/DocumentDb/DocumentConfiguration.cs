@@ -13,7 +13,6 @@ public static class DocumentConfiguration
 	public static DocumentConfiguration<T> Create<T>() => new();
 }
 
-/// <summary>What the database keeps of a document besides its content: <see cref="DocumentConfiguration{T}.SetUpdateDocumentMetadata"/> puts it back into the document.</summary>
 public class DocumentMetadata
 {
 	public DocumentMetadata(string id, string key, string owner, string timestamp, DateTime updatedUtcTime)
@@ -27,23 +26,15 @@ public class DocumentMetadata
 
 	public string Id { get; }
 
-	/// <summary>A second unique id, or null.</summary>
 	public string Key { get; }
 
 	public string Owner { get; }
 
-	/// <summary>The version that an update must name (optimistic check), or null.</summary>
 	public string Timestamp { get; }
 
 	public DateTime UpdatedUtcTime { get; }
 }
 
-/// <summary>
-/// How documents of type T are stored: as JSON content (less the <see cref="DoNotSerialize{TProperty}"/> members) with
-/// their type (the class name unless set), id, key, owner, index, timestamp and updated time in columns. A type without
-/// an id holds one document. With a timestamp, an update must carry the stored timestamp, else it fails with a
-/// <see cref="ConcurrencyException"/>; each save stores the next timestamp.
-/// </summary>
 public class DocumentConfiguration<T>
 {
 	private const string SingleDocumentId = "0";
@@ -76,10 +67,6 @@ public class DocumentConfiguration<T>
 		return this;
 	}
 
-	/// <summary>
-	/// The id is the member's value. When <paramref name="isGenerated"/> and the value is the default (0, null), creating
-	/// the document gives it an id: a new Guid when <paramref name="isGuid"/>, else the next number of the type's sequence.
-	/// </summary>
 	public DocumentConfiguration<T> SetId<TId>(Func<T, TId> id, bool isGenerated = true, bool isGuid = false)
 	{
 		_id = a => Convert.ToString(id(a), CultureInfo.InvariantCulture);
@@ -88,7 +75,6 @@ public class DocumentConfiguration<T>
 		return this;
 	}
 
-	/// <summary>The id is computed from the document; it is never generated.</summary>
 	public DocumentConfiguration<T> SetComputedId(Func<T, string> id)
 	{
 		_id = id;
@@ -96,14 +82,12 @@ public class DocumentConfiguration<T>
 		return this;
 	}
 
-	/// <summary>Generated ids come from no sequence: only Guids (<c>isGuid</c>) can be generated.</summary>
 	public DocumentConfiguration<T> DisableSequence()
 	{
 		UsesSequence = false;
 		return this;
 	}
 
-	/// <summary>A second id, unique in the type; when <paramref name="isGenerated"/> and null, creating the document gives it a random one.</summary>
 	public DocumentConfiguration<T> SetKey(Func<T, string> key, bool isGenerated = true)
 	{
 		_key = key;
@@ -119,14 +103,12 @@ public class DocumentConfiguration<T>
 
 	public DocumentConfiguration<T> SetComputedOwner(Func<T, string> owner) => SetOwner(owner);
 
-	/// <summary>A value that <see cref="DocumentQuery.WithIndex"/> finds documents by; many documents may share it.</summary>
 	public DocumentConfiguration<T> SetComputedIndex(Func<T, string> index)
 	{
 		_index = index;
 		return this;
 	}
 
-	/// <summary>The document's timestamp (null before it is created) and the function that gives the next one from it.</summary>
 	public DocumentConfiguration<T> SetComputedTimestamp(Func<T, string> timestamp, Func<string, string> nextTimestamp)
 	{
 		_timestamp = timestamp;
@@ -134,7 +116,6 @@ public class DocumentConfiguration<T>
 		return this;
 	}
 
-	/// <summary>The updated time stored with the document: the time of the save when <paramref name="isComputed"/>, else the member's value.</summary>
 	public DocumentConfiguration<T> SetUpdatedUtcTime(Func<T, DateTime> updatedUtcTime, bool isComputed = true)
 	{
 		_updatedUtcTime = updatedUtcTime;
@@ -154,21 +135,18 @@ public class DocumentConfiguration<T>
 		return this;
 	}
 
-	/// <summary>Puts the stored id, key, owner, timestamp and updated time into a document that was read or saved.</summary>
 	public DocumentConfiguration<T> SetUpdateDocumentMetadata(Func<T, DocumentMetadata, T> updateDocumentMetadata)
 	{
 		_updateDocumentMetadata = updateDocumentMetadata;
 		return this;
 	}
 
-	/// <summary>True when creating the document must generate its id.</summary>
 	internal bool LacksId(T document) => _lacksId(document);
 
 	internal string GetId(T document) => _id == null ? SingleDocumentId : _id(document);
 
 	internal string GetTimestamp(T document) => _timestamp?.Invoke(document);
 
-	/// <summary>The row that saving the document stores; <paramref name="isNew"/> generates a missing key.</summary>
 	internal DocumentRow CreateRow(T document, string id, bool isNew)
 	{
 		var key = _key?.Invoke(document) ?? (isNew && _isKeyGenerated ? Guid.NewGuid().ToString("N") : null);

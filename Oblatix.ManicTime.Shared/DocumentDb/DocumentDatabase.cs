@@ -4,10 +4,6 @@ using Oblatix.ManicTime.Shared.DocumentDb.Sql;
 
 namespace Oblatix.ManicTime.Shared.DocumentDb;
 
-/// <summary>
-/// The documents of the configured types in one database; each call is one statement on a pooled connection. A
-/// duplicate id or key, and an update of a changed or deleted document, fail with a <see cref="ConcurrencyException"/>.
-/// </summary>
 public class DocumentDatabase
 {
 	private readonly ISqlDatabaseProvider _provider;
@@ -26,15 +22,12 @@ public class DocumentDatabase
 	public Task<T[]> GetAsync<T>(DocumentQuery query, CancellationToken cancellationToken) =>
 		RunAsync(c => _sqlDocumentDatabase.GetAsync<T>(c, query, cancellationToken), cancellationToken);
 
-	/// <summary>The number of documents deleted.</summary>
 	public Task<int> DeleteAsync<T>(DocumentQuery query, CancellationToken cancellationToken) =>
 		RunAsync(c => _sqlDocumentDatabase.DeleteAsync<T>(c, query, cancellationToken), cancellationToken);
 
-	/// <summary>The document as stored (with its generated id, timestamp and updated time).</summary>
 	public Task<T> CreateAsync<T>(T document, CancellationToken cancellationToken) =>
 		RunAsync(c => _sqlDocumentDatabase.CreateAsync(c, document, cancellationToken), cancellationToken);
 
-	/// <summary>The document as stored (with its next timestamp and updated time).</summary>
 	public Task<T> UpdateAsync<T>(T document, CancellationToken cancellationToken) =>
 		RunAsync(c => _sqlDocumentDatabase.UpdateAsync(c, document, cancellationToken), cancellationToken);
 

@@ -5,11 +5,6 @@ namespace Oblatix.ManicTime.Shared.DocumentDb;
 
 public static class DocumentDatabaseWithCachingConfiguration
 {
-	/// <param name="records">How the DTOs are stored.</param>
-	/// <param name="parseDocumentId">The id of a stored id.</param>
-	/// <param name="formatDocumentId">The stored id of an id.</param>
-	/// <param name="idSelector">The document's id.</param>
-	/// <param name="cacheDuration">How long the documents read are served without reading them again.</param>
 	public static DocumentDatabaseWithCachingConfiguration<TDocument, TId, TDto> Create<TDocument, TId, TDto>(
 		DocumentConfiguration<TDto> records,
 		Func<TDto, TDocument> dtoToDocument,
@@ -34,10 +29,6 @@ public record DocumentDatabaseWithCachingConfiguration<TDocument, TId, TDto>(
 	Func<TDocument, DateTime> UpdatesSelector,
 	TimeSpan CacheDuration);
 
-/// <summary>
-/// The documents of one type, stored as DTOs and kept in memory: reads are served from the documents read last, for the
-/// cache duration (or read anew each time while the cache is disabled); this server's saves update them at once.
-/// </summary>
 public class DocumentDatabaseWithCaching<TDocument, TId, TDto>
 {
 	private readonly DocumentDatabase _database;
@@ -57,14 +48,12 @@ public class DocumentDatabaseWithCaching<TDocument, TId, TDto>
 	public async Task<TDocument[]> GetAllAsync(CancellationToken cancellationToken) =>
 		(await GetDocumentsAsync(cancellationToken).ConfigureAwait(false)).Values.ToArray();
 
-	/// <summary>The document with the id, or null.</summary>
 	public async Task<TDocument> GetSingleAsync(TId id, CancellationToken cancellationToken) =>
 		(await GetDocumentsAsync(cancellationToken).ConfigureAwait(false)).GetValueOrDefault(id);
 
 	public Task<TDocument> CreateAsync(TDocument document, CancellationToken cancellationToken) =>
 		SaveAsync(dto => _database.CreateAsync(dto, cancellationToken), document, cancellationToken);
 
-	/// <summary>Fails with a <see cref="ConcurrencyException"/> when the document's timestamp is not the stored one.</summary>
 	public Task<TDocument> UpdateAsync(TDocument document, CancellationToken cancellationToken) =>
 		SaveAsync(dto => _database.UpdateAsync(dto, cancellationToken), document, cancellationToken);
 
@@ -153,7 +142,6 @@ public class DocumentDatabaseWithCaching<TDocument, TId, TDto>
 	private record Cache(Dictionary<TId, TDocument> Documents, DateTime ExpiresUtc);
 }
 
-/// <summary>Creates the caching document databases of the document database; as <see cref="ICacheThingsAsync"/> it enables or disables their caches.</summary>
 public class DocumentDatabaseWithCachingFactory : SqlDocumentDatabaseWithCachingFactory
 {
 	private readonly ISqlDatabaseProvider _provider;

@@ -2,7 +2,6 @@ using System.Runtime.Serialization;
 
 namespace Oblatix.ManicTime.Shared.ErrorReports;
 
-/// <summary>An error report for the vendor's error-report service (XML of the DataContractSerializer).</summary>
 [DataContract(Namespace = Namespace)]
 public class ErrorReport
 {

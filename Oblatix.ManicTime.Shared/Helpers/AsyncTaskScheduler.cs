@@ -2,11 +2,6 @@ using Oblatix.ManicTime.Shared.Logging;
 
 namespace Oblatix.ManicTime.Shared.Helpers;
 
-/// <summary>
-/// Runs a task on the thread pool when it is due, one run at a time. <see cref="Schedule"/> sets when it is next due
-/// (replacing the time that was set); a run returns when it is next due (null: not until scheduled again).
-/// A schedule that falls due while the task runs runs it again right after.
-/// </summary>
 public class AsyncTaskScheduler
 {
 	private readonly Func<CancellationToken, Task<TimeSpan?>> _task;
@@ -36,7 +31,6 @@ public class AsyncTaskScheduler
 		}
 	}
 
-	/// <summary>Cancels the running task and waits for it; nothing runs after.</summary>
 	public async Task StopAsync()
 	{
 		Task running;

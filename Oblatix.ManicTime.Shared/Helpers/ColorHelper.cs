@@ -4,12 +4,10 @@ namespace Oblatix.ManicTime.Shared.Helpers;
 
 public static class ColorHelper
 {
-	/// <summary>The color as six hexadecimal digits, RRGGBB (no '#').</summary>
 	public static string ToRgbString(Color color) => $"{color.R:X2}{color.G:X2}{color.B:X2}";
 
 	public static Color RgbValuesToColor(int r, int g, int b) => Color.FromArgb(r, g, b);
 
-	/// <summary>The color of "#rrggbb".</summary>
 	public static Color ToRgb(string rgb)
 	{
 		var value = Convert.ToInt32(rgb.TrimStart('#'), 16);

@@ -14,10 +14,8 @@ public static class EnumerableHelper
 
 	public static HashSet<TKey> ToHashSet<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key) => items.Select(key).ToHashSet();
 
-	/// <summary>Both hold the same items, in any order.</summary>
 	public static bool IsEquivalentTo<T>(this IEnumerable<T> items, IEnumerable<T> other) => items.ToHashSet().SetEquals(other);
 
-	/// <summary>Whether the exception is the cancellation that the token asked for.</summary>
 	public static bool IsCancelledBy(this Exception exception, CancellationToken cancellationToken) =>
 		exception is OperationCanceledException && cancellationToken.IsCancellationRequested;
 }

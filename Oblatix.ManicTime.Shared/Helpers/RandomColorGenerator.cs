@@ -4,7 +4,6 @@ using System.Text;
 
 namespace Oblatix.ManicTime.Shared.Helpers;
 
-/// <summary>Colors for names that have none: the same name (in any case) always gets the same color.</summary>
 public static class RandomColorGenerator
 {
 	public static Color GetRandomColor(string name)

@@ -8,7 +8,6 @@ public static class StringHelper
 
 	public static bool IsAnyOf(this string value, IEqualityComparer<string> comparer, params string[] values) => values.Contains(value, comparer);
 
-	/// <summary>Splits the value at the last occurrence of the separator; without one, the whole value is the first part.</summary>
 	public static Tuple<string, string> SplitLast(this string value, string separator)
 	{
 		var index = value.LastIndexOf(separator, StringComparison.Ordinal);

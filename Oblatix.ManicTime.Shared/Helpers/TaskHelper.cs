@@ -2,7 +2,6 @@ namespace Oblatix.ManicTime.Shared.Helpers;
 
 public static class TaskHelper
 {
-	/// <summary>How long to wait before the n-th retry (from 1); past the last, the last.</summary>
 	public class TaskRetryDelays
 	{
 		private readonly TimeSpan[] _delays;

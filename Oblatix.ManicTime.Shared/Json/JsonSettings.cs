@@ -6,7 +6,6 @@ namespace Oblatix.ManicTime.Shared.Json;
 
 public static class JsonSettings
 {
-	/// <summary>camelCase names, enums as their names, no null values.</summary>
 	public static readonly JsonSerializerSettings Default = new()
 	{
 		ContractResolver = new CamelCasePropertyNamesContractResolver(),

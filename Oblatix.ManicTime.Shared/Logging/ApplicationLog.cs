@@ -3,10 +3,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Oblatix.ManicTime.Shared.Logging;
 
-/// <summary>
-/// The application's log for code that has no <see cref="ILogger"/> of its own. It writes through the
-/// web host's logger factory once the host has set it.
-/// </summary>
 public static class ApplicationLog
 {
 	private static ILogger _logger = NullLogger.Instance;

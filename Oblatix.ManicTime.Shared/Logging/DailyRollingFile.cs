@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Logging;
 
-/// <summary>A text file of a day: lines go to <c>NAME.yyyy-MM-dd.EXT</c> of the path's folder, a new file each day.</summary>
 public class DailyRollingFile
 {
 	private readonly string _filePath;

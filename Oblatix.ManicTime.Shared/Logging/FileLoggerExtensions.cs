@@ -5,10 +5,6 @@ namespace Oblatix.ManicTime.Shared.Logging;
 
 public static class FileLoggerExtensions
 {
-	/// <summary>
-	/// Writes the log to <c>{name}.log</c> in the folder that the setting <c>logging.dir</c> names
-	/// (default: <c>Logs</c> beside the program), one line an entry.
-	/// </summary>
 	public static ILoggingBuilder AddFileLogger(this ILoggingBuilder builder, GlobalAppSettings appSettings, string name)
 	{
 		var dir = Paths.GetAbsolutePath(appSettings.GetSnapshotForGlobalScope().Get<string>("logging.dir") ?? "Logs");

@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.ManicTimeGrammar.Tokens;
 
 namespace Oblatix.ManicTime.Shared.ManicTimeGrammar;
 
-/// <summary>A parsed filter: a term, or <c>not</c>, <c>and</c>, <c>or</c> of others.</summary>
 public abstract record QueryNode;
 
 public sealed record TermNode(string Text) : QueryNode;
@@ -14,13 +13,8 @@ public sealed record AndNode(QueryNode Left, QueryNode Right) : QueryNode;
 
 public sealed record OrNode(QueryNode Left, QueryNode Right) : QueryNode;
 
-/// <summary>
-/// The filter language: terms (words, "quoted text"), parentheses, <c>and</c>, <c>or</c>, <c>not</c>; terms side by side mean
-/// <c>and</c>; <c>not</c> binds before <c>and</c>, <c>and</c> before <c>or</c>.
-/// </summary>
 public class MTGrammarWrapper
 {
-	/// <summary>The filter's query; a <see cref="ValidationException"/> when it does not parse.</summary>
 	public QueryNode Parse(string filter)
 	{
 		var parser = new Parser(Token.Tokenize(filter ?? ""));

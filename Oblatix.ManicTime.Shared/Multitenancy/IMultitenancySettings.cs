@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.Multitenancy;
 
-/// <summary>Whether each user is a tenant of his own (setting <c>multitenancy.enabled</c>): own leave types, shared reports, settings.</summary>
 public interface IMultitenancySettings
 {
 	bool Enabled { get; }

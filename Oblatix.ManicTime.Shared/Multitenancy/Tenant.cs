@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Multitenancy;
 
-/// <summary>The tenant whose data the current request or task sees: with multitenancy, a user.</summary>
 public class Tenant
 {
 	public Tenant(int userId)
@@ -11,7 +10,6 @@ public class Tenant
 	public int UserId { get; }
 }
 
-/// <summary>The tenant of the current request or task (it flows with the async calls); null without multitenancy.</summary>
 public class TenantAccessor
 {
 	private readonly AsyncLocal<Tenant> _tenant = new();

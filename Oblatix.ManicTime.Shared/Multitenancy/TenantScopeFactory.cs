@@ -2,10 +2,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.Multitenancy;
 
-/// <summary>
-/// Runs the code up to the disposal of <see cref="Create"/> for a user: with multitenancy the user is the tenant, and the
-/// settings read and updated are those of the scopes (Global, ("User", id)). Disposing restores what was before.
-/// </summary>
 public class TenantScopeFactory
 {
 	private readonly TenantAccessor _tenantAccessor;

@@ -4,10 +4,6 @@ using Oblatix.ManicTime.Shared.Logging;
 
 namespace Oblatix.ManicTime.Shared.Profiling;
 
-/// <summary>
-/// Times the work of a request or background task: <see cref="NewTask"/> starts a root, <see cref="Task"/> the parts
-/// inside it. A root that took longer than <see cref="SlowTaskThreshold"/> is written to the log with its parts.
-/// </summary>
 public static class Profiler
 {
 	private static readonly AsyncLocal<ProfilerTask> _current = new();

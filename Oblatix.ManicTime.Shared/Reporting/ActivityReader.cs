@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Reporting;
 
-/// <summary>The order in which activities are read.</summary>
 public class ActivityReader
 {
 	public enum EnumerateActivitiesOrderField

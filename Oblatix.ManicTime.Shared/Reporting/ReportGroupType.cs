@@ -1,9 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Reporting;
 
-/// <summary>
-/// The kinds of group that reports count time for. The first ones are numbered as their time tables
-/// (<see cref="ActivityReport.Sql.ActivityReportTables.GroupTimeTableNames"/>: Tag's are the TagList tables).
-/// </summary>
 public enum ReportGroupType : byte
 {
 	Application = 0,

@@ -6,10 +6,6 @@ using Oblatix.ManicTime.Shared.Timelines;
 
 namespace Oblatix.ManicTime.Shared.Reporting;
 
-/// <summary>
-/// Keeps the activity reports up with the timelines' change logs: at start and after each stored batch of changes it
-/// applies what the reports lack, one timeline after the other, and deletes the reports of timelines that are gone.
-/// </summary>
 public class ReportService : IStartupService
 {
 	private readonly ITimelineService _timelineService;
@@ -47,10 +43,6 @@ public class ReportService : IStartupService
 		}
 	}
 
-	/// <summary>
-	/// The report (of the report name, "Activity") of the publish key once it holds the change <paramref name="changeId"/>,
-	/// or as it is when the timeout passes (null while it holds no change).
-	/// </summary>
 	public async Task<Report> WaitForReportAsync(string reportName, string publishKey, RandomSequence changeId, TimeSpan timeout, CancellationToken cancellationToken)
 	{
 		var deadline = DateTime.UtcNow + timeout;

@@ -5,13 +5,8 @@ using Oblatix.ManicTime.Shared.Timelines;
 
 namespace Oblatix.ManicTime.Shared.Searching;
 
-/// <summary>
-/// The activities of the timelines (by key) that end after <see cref="From"/> and at or before <see cref="To"/> (local times; a next
-/// query's end is the end where the last one stopped), whose name holds <see cref="Filter"/> in any case (none: all), in the order.
-/// </summary>
 public sealed record ActivitySearcherQuery(string[] TimelineKeys, DateTime From, DateTime? To, string Filter, ActivityReader.EnumerateActivitiesOrder Order);
 
-/// <summary>Searches the activity reports of timelines.</summary>
 public class ActivitySearcher
 {
 	private readonly SqlActivityReportDatabase _database;

@@ -4,10 +4,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.SystemInformation;
 
-/// <summary>
-/// The facts of a device that a client or this server runs on, by camelCase name ("environmentId", "application", ...).
-/// Clients send them as ManicTime-Env-* headers.
-/// </summary>
 public class SystemEnvironment : Dictionary<string, string>
 {
 	public SystemEnvironment()
@@ -24,10 +20,6 @@ public class SystemEnvironment : Dictionary<string, string>
 		DeviceSystemName = Environment.MachineName,
 	};
 
-	/// <summary>
-	/// The environment that a v2 client sends in its body (a JSON object, or an ExpandoObject), by the same names;
-	/// its "databaseId" is the environment id.
-	/// </summary>
 	public static SystemEnvironment CreateFromLegacy(object legacyEnvironment)
 	{
 		var values = legacyEnvironment switch

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace Oblatix.ManicTime.Shared.SystemInformation;
 
-/// <summary>What this program is and runs on: its name and version, the system, the installed .NET runtimes.</summary>
 public class SystemInfo
 {
 	public SystemInfo(Assembly mainAssembly)
@@ -30,7 +29,6 @@ public class SystemInfo
 		ApplicationVersion = applicationVersion;
 	}
 
-	/// <summary>The running program; the start sets it to the server's main assembly.</summary>
 	public static SystemInfo Current { get; set; } = new(Assembly.GetEntryAssembly() ?? typeof(SystemInfo).Assembly);
 
 	public DateTimeOffset ApplicationStartTime { get; }
@@ -41,7 +39,6 @@ public class SystemInfo
 
 	public string OperatingSystem { get; }
 
-	/// <summary>Windows, Linux, OSX or FreeBSD.</summary>
 	public string Platform { get; }
 
 	public string RuntimeIdentifier { get; }
@@ -50,7 +47,6 @@ public class SystemInfo
 
 	public string CurrentUser { get; }
 
-	/// <summary>The versions of the .NET runtimes (Microsoft.NETCore.App) beside the running one.</summary>
 	public Version[] InstalledDotNetVersions { get; }
 
 	public string ApplicationName { get; }

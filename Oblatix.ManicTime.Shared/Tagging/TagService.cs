@@ -12,13 +12,8 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 namespace Oblatix.ManicTime.Shared.Tagging;
 
-/// <summary>The timeline after the changes, the saved activities as its report holds them, and the changes (none: nothing to do).</summary>
 public sealed record SaveTagActivityResult(Timeline UpdatedTimeline, ActivityReaderResult ActivitiesAfterUpdate, Change[] AddedChanges);
 
-/// <summary>
-/// Writes tag activities to a tag timeline (the caller holds its lock): a tag combination is a group list of groups (its single
-/// tags), reused by key; changes are valued as v2 uploads are and appended to the change log; the report follows them.
-/// </summary>
 public class TagService
 {
 	private static readonly TimeSpan ReportTimeout = TimeSpan.FromSeconds(10);
@@ -35,10 +30,6 @@ public class TagService
 		_reportService = reportService;
 	}
 
-	/// <summary>
-	/// Creates an activity of the tag combination for each time interval; with <paramref name="activityId"/> (one of
-	/// <paramref name="activities"/>) the first interval updates that activity instead.
-	/// </summary>
 	public async Task<SaveTagActivityResult> SaveTagActivityAsync(Timeline timeline, Report report, ActivityReaderResult activities, int? activityId, string name,
 		string notes, ActivityTimeInterval[] timeIntervals, string createdBy, CancellationToken cancellationToken)
 	{
@@ -98,7 +89,6 @@ public class TagService
 		return new SaveTagActivityResult(timeline, after, changes.ToArray());
 	}
 
-	/// <summary>Writes the tag activities (those of one activity id, name and notes together); <see cref="TagMode.Replace"/> first cuts their intervals out of the tags there.</summary>
 	public async Task<SaveTagActivityResult> SaveAsync(Timeline timeline, TagActivityToSave[] activities, TagMode mode, string createdBy, CancellationToken cancellationToken)
 	{
 		var result = new SaveTagActivityResult(timeline, new ActivityReaderResult(), Array.Empty<Change>());
@@ -119,7 +109,6 @@ public class TagService
 		return result;
 	}
 
-	/// <summary>Trims, splits or deletes the tag activities (other than those updated) that the intervals overlap.</summary>
 	private async Task<SaveTagActivityResult> CutOutAsync(Timeline timeline, TagActivityToSave[] activities, string createdBy, CancellationToken cancellationToken)
 	{
 		await CatchUpAsync(timeline, null, cancellationToken).ConfigureAwait(false);
@@ -176,7 +165,6 @@ public class TagService
 			new ActivityReaderResult(), changes.ToArray());
 	}
 
-	/// <summary>Deletes the activity; no changes when the report has no such activity.</summary>
 	public async Task<SaveTagActivityResult> DeleteTagActivityAsync(Timeline timeline, Report report, int activityId, string createdBy, CancellationToken cancellationToken)
 	{
 		await CatchUpAsync(timeline, report, cancellationToken).ConfigureAwait(false);
@@ -195,7 +183,6 @@ public class TagService
 		return new SaveTagActivityResult(timeline, new ActivityReaderResult(), changes);
 	}
 
-	/// <summary>The report must hold the timeline's changes: the entities are named by their latest changes.</summary>
 	private async Task CatchUpAsync(Timeline timeline, Report report, CancellationToken cancellationToken)
 	{
 		if (timeline.GetLastChangeId() != null && report?.SubscriptionPosition?.Sequence != timeline.GetLastChangeId().Sequence)

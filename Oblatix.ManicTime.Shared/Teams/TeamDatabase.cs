@@ -13,29 +13,23 @@ public class Team
 
 	public TeamMember[] Members { get; set; } = Array.Empty<TeamMember>();
 
-	/// <summary>The stored version, new on each save (null before the first).</summary>
 	public string Timestamp { get; set; }
 
-	/// <summary>A copy of the team with these members.</summary>
 	public Team SetMembers(IEnumerable<TeamMember> members) => new() { TeamId = TeamId, Name = Name, Members = members.ToArray(), Timestamp = Timestamp };
 
-	/// <summary>A team not stored yet, without members.</summary>
 	public static Team CreateNew(string name) => new() { Name = name };
 
 	public Team UpdateName(string name) => new() { TeamId = TeamId, Name = name, Members = Members, Timestamp = Timestamp };
 
-	/// <summary>A copy of the team without the user (with all its devices).</summary>
 	public Team RemoveMember(int userId) => SetMembers(Members.Where(a => a.UserId != userId));
 }
 
-/// <summary>A user in a team, with all his devices or (by its display name) one of them.</summary>
 public sealed record TeamMember(int UserId, string DeviceName)
 {
 	public bool Includes(int userId, string deviceName) =>
 		UserId == userId && (string.IsNullOrEmpty(DeviceName) || string.Equals(DeviceName, deviceName, StringComparison.OrdinalIgnoreCase));
 }
 
-/// <summary>The teams as documents of type "Team", their id from the type's sequence.</summary>
 public class TeamDatabase : IDocumentDatabase
 {
 	private readonly DocumentDatabase _documentDatabase;
@@ -55,11 +49,9 @@ public class TeamDatabase : IDocumentDatabase
 		}
 	}
 
-	/// <summary>The team with the id, or null.</summary>
 	public async Task<Team> GetAsync(int id, CancellationToken cancellationToken = default) =>
 		(await _documentDatabase.GetAsync<Team>(DocumentQuery.All.WithIds(new[] { id.ToString(CultureInfo.InvariantCulture) }), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
 
-	/// <summary>Creates the team (without an id) or updates it; the team as stored.</summary>
 	public Task<Team> SaveAsync(Team team, CancellationToken cancellationToken = default) => team.TeamId == 0
 		? _documentDatabase.CreateAsync(team, cancellationToken)
 		: _documentDatabase.UpdateAsync(team, cancellationToken);
@@ -67,7 +59,6 @@ public class TeamDatabase : IDocumentDatabase
 	public Task<int> DeleteAsync(int id, CancellationToken cancellationToken = default) =>
 		_documentDatabase.DeleteAsync<Team>(DocumentQuery.All.WithIds(new[] { id.ToString(CultureInfo.InvariantCulture) }), cancellationToken);
 
-	/// <summary>Takes the users marked as deleted out of every team.</summary>
 	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken = default)
 	{
 		var deletedUserIds = (await _userDatabase.GetAsync(UserDatabaseQuery.AllMarkedAsDeleted, cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.TimeSheet;
 
-/// <summary>What a timesheet groups its rows by (the request's <c>groupBy</c> numbers).</summary>
 public enum ColumnType
 {
 	AllTags,
@@ -13,7 +12,6 @@ public enum ColumnType
 	Device,
 }
 
-/// <summary>A column that a timesheet can group by: its header and the value of an activity.</summary>
 public class ColumnOptions
 {
 	public static readonly ColumnOptions[] Columns =

@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.Tags;
 
 namespace Oblatix.ManicTime.Shared.TimeSheet;
 
-/// <summary>A tag activity as a timesheet counts it: its local times, its single tags (labels left out), notes, user and device.</summary>
 public class TimeSheetActivity
 {
 	public DateTimeOffset StartTime { get; init; }
@@ -17,6 +16,5 @@ public class TimeSheetActivity
 
 	public string Device { get; init; }
 
-	/// <summary>The tags as one combination: "Client A, Design".</summary>
 	public string TagCombination => TagUtil.GetDisplayKey(Tags);
 }

@@ -7,7 +7,6 @@ public enum RoundingOption
 	Down,
 }
 
-/// <summary>How a timesheet rounds each of its cells (seconds) to a multiple of the accuracy.</summary>
 public class TimeSheetRounding
 {
 	private readonly bool _enabled;

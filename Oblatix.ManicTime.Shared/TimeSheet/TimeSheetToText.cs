@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.TimeSheet;
 
-/// <summary>A timesheet as a tab-separated table: a header, the rows and a last row of totals; times as h:mm.</summary>
 public static class TimeSheetToText
 {
 	public static string GetText(List<TimeSheetTreeNode> nodes, string[] columnNames, string[] totalsHeaderNames, bool includeTotals, bool includeNotes)
@@ -26,7 +25,6 @@ public static class TimeSheetToText
 		return string.Join("\r\n", lines.Select(a => string.Join("\t", a.Select(Clean)))) + "\r\n";
 	}
 
-	/// <summary>Hours and minutes (to the nearest minute): 1:05, 26:30.</summary>
 	private static string Format(int seconds)
 	{
 		var minutes = (int)Math.Round(seconds / 60.0, MidpointRounding.AwayFromZero);
@@ -35,6 +33,5 @@ public static class TimeSheetToText
 
 	private static string FormatCell(int seconds) => seconds == 0 ? "" : Format(seconds);
 
-	/// <summary>A tab or line break in a value would break the table.</summary>
 	private static string Clean(string value) => value?.Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
 }

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.TimeSheet;
 
-/// <summary>A row of a timesheet: a value of its level's column, its seconds in each total column (one cell without them) and its notes.</summary>
 public class TimeSheetTreeNode
 {
 	public TimeSheetTreeNode(string name, int level, int cellCount)
@@ -13,12 +12,10 @@ public class TimeSheetTreeNode
 
 	public string Name { get; }
 
-	/// <summary>The index of the column that the row holds a value of.</summary>
 	public int Level { get; }
 
 	public int[] Seconds { get; }
 
-	/// <summary>The cells after <see cref="TimeSheetTreeBuilder.UpdateRoundedTotals"/>: a parent's are the sums of its children's.</summary>
 	public int[] RoundedSeconds { get; private set; }
 
 	public int RoundedTotal => RoundedSeconds.Sum();
@@ -44,7 +41,6 @@ public class TimeSheetTreeNode
 	}
 }
 
-/// <summary>Sums the time of activities, day by day, into rows grouped by the columns (a level a column) and their total columns.</summary>
 public class TimeSheetTreeBuilder
 {
 	private readonly ColumnOptions[] _columns;
@@ -54,7 +50,6 @@ public class TimeSheetTreeBuilder
 	private readonly Func<TimeSheetActivity, DateTime, int> _getElapsedSecondsForDate;
 	private readonly TimeSheetTreeNode _root;
 
-	/// <param name="getElapsedSecondsForDate">The seconds of the activity that count on the day (its midnight).</param>
 	public TimeSheetTreeBuilder(ColumnOptions[] columns, bool includeNotes, TotalsColumnGenerator totals, int dayStartShift,
 		Func<TimeSheetActivity, DateTime, int> getElapsedSecondsForDate)
 	{
@@ -68,7 +63,6 @@ public class TimeSheetTreeBuilder
 
 	private int CellCount => Math.Max(1, _totals.ColumnCount);
 
-	/// <summary>Adds the activity's seconds on each day (that starts at the day start shift) that it covers and that counts.</summary>
 	public void AddActivitiy(TimeSheetActivity activity)
 	{
 		var firstDay = (activity.StartTime.DateTime - _dayStartShift).Date;
@@ -101,10 +95,8 @@ public class TimeSheetTreeBuilder
 		}
 	}
 
-	/// <summary>Rounds each cell of the last level's rows; the rows above sum the rounded cells.</summary>
 	public void UpdateRoundedTotals(TimeSheetRounding rounding) => _root.UpdateRoundedSeconds(rounding);
 
-	/// <summary>The rows, each followed by its children, in the order of their values.</summary>
 	public List<TimeSheetTreeNode> GetTreeList()
 	{
 		var result = new List<TimeSheetTreeNode>();

@@ -2,7 +2,6 @@ using System.Globalization;
 
 namespace Oblatix.ManicTime.Shared.TimeSheet;
 
-/// <summary>What a timesheet totals its rows by besides the whole range.</summary>
 public enum TotalType
 {
 	None,
@@ -12,7 +11,6 @@ public enum TotalType
 	Year,
 }
 
-/// <summary>The total columns of a timesheet: a column a day, week (from the first day of the week), month or year of the range.</summary>
 public class TotalsColumnGenerator
 {
 	private readonly DayOfWeek _firstDayOfWeek;
@@ -22,9 +20,6 @@ public class TotalsColumnGenerator
 	private readonly DayOfWeek[] _daysOfWeek;
 	private readonly string[] _headers;
 
-	/// <param name="from">The first day's midnight.</param>
-	/// <param name="to">The last day's midnight.</param>
-	/// <param name="daysOfWeek">The days of the week that count; null for all.</param>
 	public TotalsColumnGenerator(DayOfWeek firstDayOfWeek, TotalType totalType, DateTime from, DateTime to, DayOfWeek[] daysOfWeek)
 	{
 		_firstDayOfWeek = firstDayOfWeek;
@@ -37,10 +32,8 @@ public class TotalsColumnGenerator
 			: new Date(_from).Through(new Date(_to)).Where(a => Includes(a.StartDateTime())).Select(a => GetHeader(a.StartDateTime())).Distinct().ToArray();
 	}
 
-	/// <summary>Whether the day (its midnight) is in the range and one of the days of the week that count.</summary>
 	public bool Includes(DateTime date) => date >= _from && date <= _to && (_daysOfWeek == null || _daysOfWeek.Contains(date.DayOfWeek));
 
-	/// <summary>The index of the day's total column; -1 without total columns.</summary>
 	public int GetColumnIndex(DateTime date) => _totalType == TotalType.None ? -1 : Array.IndexOf(_headers, GetHeader(date));
 
 	public int ColumnCount => _headers.Length;

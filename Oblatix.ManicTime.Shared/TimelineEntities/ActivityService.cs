@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 namespace Oblatix.ManicTime.Shared.TimelineEntities;
 
-/// <summary>Changes a timeline's activities on the server: changes appended to its change log, which its report follows.</summary>
 public class ActivityService
 {
 	private static readonly TimeSpan ReportTimeout = TimeSpan.FromSeconds(10);
@@ -22,10 +21,6 @@ public class ActivityService
 		_reportService = reportService;
 	}
 
-	/// <summary>
-	/// Deletes the activities (ids that the report lacks are skipped): the updated timeline and the changes. A timeline that changed
-	/// since it was read fails with a <see cref="ConcurrencyException"/>.
-	/// </summary>
 	public async Task<(Timeline, Change[])> DeleteActivitiesAsync(Timeline timeline, int[] activityIds, CancellationToken cancellationToken)
 	{
 		await WaitForReportAsync(timeline, cancellationToken).ConfigureAwait(false);

@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 namespace Oblatix.ManicTime.Shared.Timelines;
 
-/// <summary>What <see cref="ITimelineService.CreateTimelineAsync"/> creates.</summary>
 public sealed record CreateTimeline
 {
 	public string TimelineKey { get; init; }
@@ -19,13 +18,10 @@ public sealed record CreateTimeline
 	public SystemEnvironment CreatedFromEnvironment { get; init; }
 	public DeviceUpdateState DeviceUpdateState { get; init; }
 
-	/// <summary>The first changes, numbered from 1.</summary>
 	public Change[] Changes { get; init; } = Array.Empty<Change>();
 
-	/// <summary>The client's ids (source ids) of the entities that <see cref="Changes"/> write, by change sequence.</summary>
 	public Dictionary<int, string> SourceIdMap { get; init; }
 
-	/// <summary>A timeline that a v2 client publishes and fills by uploading activities (<see cref="TimelineUpdateProtocol.V1"/>).</summary>
 	public static CreateTimeline MasterWithActivitiesUpdateProtocol(string timelineKey, int ownerId, string name, ChangeLogSchema schema,
 		Change[] changes, DeviceUpdateState deviceUpdateState, Dictionary<int, string> sourceIdMap, TimelineProperty[] timelineProperties,
 		SystemEnvironment homeEnvironment) => new()
@@ -43,7 +39,6 @@ public sealed record CreateTimeline
 		CreatedFromEnvironment = homeEnvironment,
 	};
 
-	/// <summary>A timeline whose changes the server writes.</summary>
 	public static CreateTimeline ServerMaster(string timelineKey, string singleInstanceKey, SystemEnvironment homeEnvironment, int ownerId,
 		string name, ChangeLogSchema schema, TimelineProperty[] timelineProperties, SystemEnvironment createdFromEnvironment) => new()
 	{
@@ -58,7 +53,6 @@ public sealed record CreateTimeline
 		CreatedFromEnvironment = createdFromEnvironment,
 	};
 
-	/// <summary>A timeline filled from outside the clients: by a server process, or read from an outside source when one is given.</summary>
 	public static CreateTimeline External(string timelineKey, string singleInstanceKey, SystemEnvironment homeEnvironment, int ownerId,
 		string name, ChangeLogSchema changeLogSchemaGroup, TimelineProperty[] timelineProperties, SystemEnvironment createdOnSystemEnvironment,
 		TimelineSource source) =>

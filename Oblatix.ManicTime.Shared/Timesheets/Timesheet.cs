@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Timesheets;
 
-/// <summary>A saved timesheet definition of a user: its name and the timesheet report's parameters.</summary>
 public sealed record Timesheet
 {
 	public int TimesheetId { get; init; }

@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Shared.Timesheets;
 
-/// <summary>The saved timesheets as documents of type "Timesheet", their id from the type's sequence, found by their owner.</summary>
 public class TimesheetDatabase : ITimesheetDatabase, IDocumentDatabase
 {
 	private readonly DocumentDatabase _documentDatabase;

@@ -2,7 +2,6 @@ using System.Net.Mail;
 
 namespace Oblatix.ManicTime.Shared.Users;
 
-/// <summary>Who signs in or is named (a ManicTime or Windows user): the user that the server finds or creates for it.</summary>
 public interface IUserSource
 {
 	string UserType { get; }
@@ -32,7 +31,6 @@ public class UserDetails
 
 public static class UserSourceExtensions
 {
-	/// <summary>True when the username is an e-mail address (ManicTime users are named by their address).</summary>
 	public static bool ValidateEmail(this IUserSource userSource) =>
 		MailAddress.TryCreate(userSource.Username, out var address) && address.Address == userSource.Username;
 }

@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared.Profiling;
 
 namespace Oblatix.ManicTime.Shared.Users;
 
-/// <summary>The users as documents of type "User": the id from the type's sequence, the username in lower case as the unique key.</summary>
 public class UserDatabase : IUserDatabase, IDocumentDatabase
 {
 	private static readonly UsersChanged UsersChangedInstance = new();

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Users;
 
-/// <summary>Which users: those marked as deleted or not, with one of the ids, and of one type and key.</summary>
 public class UserDatabaseQuery
 {
 	public static readonly UserDatabaseQuery AllNotMarkedAsDeleted = new(false, null, null);
@@ -16,10 +15,8 @@ public class UserDatabaseQuery
 
 	public bool MarkedAsDeleted { get; }
 
-	/// <summary>Null for any id.</summary>
 	public int[] UserIds { get; }
 
-	/// <summary>As <see cref="Users.UserTypeAndKey.Format"/> gives it; null for any.</summary>
 	public string UserTypeAndKey { get; }
 
 	public UserDatabaseQuery WithUserIds(params int[] userIds) => new(MarkedAsDeleted, userIds, UserTypeAndKey);

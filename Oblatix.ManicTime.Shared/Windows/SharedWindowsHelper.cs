@@ -8,7 +8,6 @@ public static class SharedWindowsHelper
 {
 	private const int NetSetupDomainName = 3;
 
-	/// <summary>The NetBIOS name of the domain that this machine belongs to; the machine's name when it is in none.</summary>
 	public static string GetMachineNetBiosDomain()
 	{
 		if (NetGetJoinInformation(null, out var buffer, out var status) != 0)

@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 
 namespace Oblatix.ManicTime.Shared.Xml;
 
-/// <summary>An <see cref="XmlSerializer"/> of <typeparamref name="T"/> that writes to a string (declared as UTF-8).</summary>
 public class MemoryXmlSerializer<T>
 {
 	private readonly XmlSerializer _serializer = new(typeof(T));

@@ -93,7 +93,6 @@ public class EventsResource
 		[RequestParameter("timeMin", RequestParameterType.Query)]
 		public virtual string TimeMinRaw { get; private set; }
 
-		/// <summary>As RFC 3339; a time of unspecified kind is taken as the machine's local time (as in Google's library).</summary>
 		public virtual DateTime? TimeMin
 		{
 			get => Utilities.GetDateTimeFromString(TimeMinRaw);

@@ -50,7 +50,6 @@ public class Event : IDirectResponseSchema
 	[JsonProperty("etag")] public virtual string ETag { get; set; }
 }
 
-/// <summary>An all-day event has <see cref="Date"/> (yyyy-mm-dd), others the time.</summary>
 public class EventDateTime : IDirectResponseSchema
 {
 	[JsonProperty("date")] public virtual string Date { get; set; }

@@ -1,5 +1,5 @@
 // STAND-IN for the Infralution licensing library (outside code, not to be had here) that checks a ManicTime Server
-// licence's name and key. It refuses every name and key: no key, setting or date makes it accept. Compiled into the
+// license's name and key. It refuses every name and key: no key, setting or date makes it accept. Compiled into the
 // server (linked from 004_OblatixManicTimeServer/ManicTimeServer.csproj); its module registers it as
 // IInfralutionLicenseProvider, which LicenseController (ui-api/license/check) takes.
 using Autofac;

@@ -29,7 +29,6 @@ public class PostgreSqlDatabaseUpdateProviderFactory : ISqlDatabaseUpdateProvide
 
 		public ISqlDatabase Database { get; }
 
-		/// <summary>When the database of the connection string does not exist, creates it from the database "postgres" (the user needs the right to).</summary>
 		public async Task CreateDatabaseIfNotExistsAsync(CancellationToken cancellationToken)
 		{
 			try

@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.DatabaseInitialization.Sql;
 
 namespace Shared.Storage.PostgreSql.DatabaseInitialization;
 
-/// <summary>A version step that runs an SQL script (statements separated by semicolons).</summary>
 public class PostgreSqlScriptUpdater : ISqlDatabaseVersionUpdater
 {
 	private readonly string _script;

@@ -3,10 +3,6 @@ using Oblatix.ManicTime.Shared.DatabaseInitialization.Sql;
 
 namespace Shared.Storage.PostgreSql.DatabaseRegistry;
 
-/// <summary>
-/// The table databaseregistry: the version and the stored lock of each logical database ("Document", ...) in this
-/// PostgreSQL database. The session lock is an advisory lock of the registry.
-/// </summary>
 public class PostgreSqlDatabaseRegistryTableProvider : ISqlDatabaseRegistryTableProvider
 {
 	public DbQuery CreateTableIfNotExists() => DbQuery.Create(

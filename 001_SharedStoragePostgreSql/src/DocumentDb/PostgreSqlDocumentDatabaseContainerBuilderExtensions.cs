@@ -8,7 +8,6 @@ namespace Shared.Storage.PostgreSql.DocumentDb;
 
 public static class PostgreSqlDocumentDatabaseContainerBuilderExtensions
 {
-	/// <summary>The name of the document database in the registry table.</summary>
 	public const string DatabaseName = "Document";
 
 	private static readonly ISqlDatabaseVersionUpdater[] _updaters =
@@ -32,7 +31,6 @@ public static class PostgreSqlDocumentDatabaseContainerBuilderExtensions
 			"constraint pk_documentsequence primary key (name))"),
 	};
 
-	/// <summary>Registers the statements and sequence of the document table, and the updater that creates it in the database of the connection info.</summary>
 	public static void RegisterPostgreSqlDocumentDatabase(this ContainerBuilder builder, Func<IComponentContext, SqlConnectionInfo> getConnectionInfo)
 	{
 		builder.RegisterType<PostgreSqlDocumentDatabaseProvider>().SingleInstance();

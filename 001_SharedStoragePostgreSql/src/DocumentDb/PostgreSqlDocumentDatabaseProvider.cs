@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Shared.DocumentDb.Sql;
 
 namespace Shared.Storage.PostgreSql.DocumentDb;
 
-/// <summary>The statements of the table document (see <see cref="PostgreSqlDocumentDatabaseContainerBuilderExtensions"/>).</summary>
 public class PostgreSqlDocumentDatabaseProvider : ISqlDocumentDatabaseProvider
 {
 	public DbQuery GetDocuments(string documentType, DocumentQuery query) =>

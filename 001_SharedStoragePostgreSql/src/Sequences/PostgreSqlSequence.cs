@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.DocumentDb.Sql;
 
 namespace Shared.Storage.PostgreSql.Sequences;
 
-/// <summary>Named counters in the table documentsequence (created by the document database's updater), one row each.</summary>
 public class PostgreSqlSequence : ISqlSequence
 {
 	public async Task<long> GetNextValueAsync(IDatabaseConnection connection, string name, CancellationToken cancellationToken)

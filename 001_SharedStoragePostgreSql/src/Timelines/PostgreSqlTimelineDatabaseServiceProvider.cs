@@ -11,14 +11,9 @@ using Shared.Storage.PostgreSql.Timelines.ChangeLogs;
 
 namespace Shared.Storage.PostgreSql.Timelines;
 
-/// <summary>
-/// The timelines' change logs (<see cref="ITimelineService"/>) in the database of "timeline.database.connectionString",
-/// the devices' database, and the updater that creates their table.
-/// </summary>
 [DatabaseServiceProvider("PostgreSql", "Timeline")]
 public class PostgreSqlTimelineDatabaseServiceProvider : IDatabaseServiceProvider
 {
-	/// <summary>The name of the timeline database in the registry table.</summary>
 	public const string DatabaseName = "Timeline";
 
 	private static readonly ISqlDatabaseVersionUpdater[] _updaters =

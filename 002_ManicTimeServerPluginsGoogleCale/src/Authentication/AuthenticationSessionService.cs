@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar.Authentication;
 
-/// <summary>The OAuth sessions (kept 1 h): Google's consent page is sent the session's key as <c>state</c>, which starts with the callback's path.</summary>
 public class AuthenticationSessionService
 {
     private readonly AuthenticationApi _authenticationApi;

@@ -2,7 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar.Authentication;
 
-/// <summary>Google's token answer; a refresh brings no new refresh token.</summary>
 public record AuthenticationTokens(
     [property: JsonPropertyName("access_token")] string AccessToken,
     [property: JsonPropertyName("expires_in")] int ExpiresIn,

@@ -13,7 +13,6 @@ using Oblatix.ManicTime.Shared.SystemInformation;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar.Controllers;
 
-/// <summary>The Google Calendar plug-in's actions (<see cref="ConnectionUrls.ApiAction"/>): the administrator's set-up, the user's connection and calendars.</summary>
 [Authorize]
 [Route("ui-api/plugins/" + GoogleCalendarModule.PluginId)]
 public class GoogleCalendarController : Controller
@@ -44,7 +43,6 @@ public class GoogleCalendarController : Controller
         return await _settingsService.GetConfigurationFormAsync();
     }
 
-    /// <summary>A changed id or secret asks for a confirmation (<see cref="EditConfiguration"/>): it deletes the users' Google Calendar data.</summary>
     [HttpPost("configure")]
     public async Task<ConnectionAction> SaveConfiguration([FromBody] Configuration configuration, CancellationToken cancellationToken)
     {
@@ -59,7 +57,6 @@ public class GoogleCalendarController : Controller
         return await _settingsService.EditConfigurationFormAsync(configuration, cancellationToken);
     }
 
-    /// <summary>Signs in to Google with the form's client without keeping anything: the callback only reports.</summary>
     [HttpPost("testconnection")]
     public async Task<ConnectionAction> TestConnection([FromBody] Configuration configuration, CancellationToken cancellationToken)
     {
@@ -82,14 +79,12 @@ public class GoogleCalendarController : Controller
     [HttpPost("disconnect")]
     public Task<ConnectionAction> Disconnect() => _settingsService.DisconnectUserAsync();
 
-    /// <summary>The calendars to choose from (Google's list; the chosen ones checked, all when none is chosen).</summary>
     [HttpGet("settings")]
     public Task<ConnectionForm> GetSettings() => _settingsService.GetSettingsFormAsync();
 
     [HttpPost("settings")]
     public Task<ConnectionAction> SaveSettings([FromBody] SettingsForm form) => _settingsService.SaveSettingsFormAsync(form);
 
-    /// <summary>Google's answer (through <c>ui-api/plugins/oauth</c>): the user's refresh token and Google Calendar timeline.</summary>
     [HttpGet("callback")]
     public async Task<IActionResult> Callback(string code, string state, CancellationToken cancellationToken)
     {

@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar.DataAccess;
 
-/// <summary>Google.Apis' HTTP clients, whose requests go where <c>http.hostMap</c> sends their host.</summary>
 public class HostMapHttpClientFactory : Google.Apis.Http.HttpClientFactory
 {
     private readonly HttpRequestSenderCache _httpRequestSenderCache;

@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Server.Plugins.Connections;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar.Settings;
 
-/// <summary>Google Calendar in the connections lists: the user's (connect, or settings and disconnect) and the administrator's.</summary>
 public class ConnectionProvider : IMyConnectionProvider, IConnectionConfigurationProvider
 {
     private readonly Lazy<ConnectionUrls> _connectionUrls;

@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace ManicTime.Server.Plugins.GoogleCalendar.Settings;
 
-/// <summary>The settings under <c>googleCalendar.</c>: the administrator's client (global), a user's refresh token, timeline and chosen calendars.</summary>
 public static class SettingsExtensions
 {
     public static Configuration GetGoogleCalendarConfiguration(this IGlobalAppSettingsSnapshot snapshot, IE ie)
@@ -29,7 +28,6 @@ public static class SettingsExtensions
     public static void SetGoogleCalendarTimelineKey(this IGlobalAppSettingsUpdater updater, string value) =>
         updater.Update("googleCalendar.timelineKey", value, UpdateOptions.SingleSignedInUser);
 
-    /// <summary>The ids of the chosen calendars; none: every calendar.</summary>
     public static string[] GetGoogleCalendarSettings(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string[]>("googleCalendar.calendars");
 
     public static void SetGoogleCalendarSettings(this IGlobalAppSettingsUpdater updater, string[] calendarIds) =>

@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace ManicTime.Server.Plugins.Zoom.Authentication;
 
-/// <summary>The signed-in user's Zoom access token, from the stored app and refresh token; a new refresh token is stored (Zoom's rotate).</summary>
 public class ServerAuthenticationService
 {
     private readonly GlobalAppSettings _globalAppSettings;

@@ -14,7 +14,6 @@ using Oblatix.ManicTime.Shared.SystemInformation;
 
 namespace ManicTime.Server.Plugins.Zoom.Controllers;
 
-/// <summary>The Zoom plug-in's actions (<see cref="ConnectionUrls.ApiAction"/>): the administrator's set-up, the user's connection.</summary>
 [Authorize]
 [Route("ui-api/plugins/" + ZoomModule.PluginId)]
 public class ZoomController : Controller
@@ -45,7 +44,6 @@ public class ZoomController : Controller
         return await _settingsService.GetConfigurationFormAsync();
     }
 
-    /// <summary>A changed id or secret asks for a confirmation (<see cref="EditConfiguration"/>): it deletes the users' Zoom data.</summary>
     [HttpPost("configure")]
     public async Task<ConnectionAction> SaveConfiguration([FromBody] Configuration configuration, CancellationToken cancellationToken)
     {
@@ -60,7 +58,6 @@ public class ZoomController : Controller
         return await _settingsService.EditConfigurationFormAsync(configuration, cancellationToken);
     }
 
-    /// <summary>Signs in to Zoom with the form's app without keeping anything: the callback only reports.</summary>
     [HttpPost("testconnection")]
     public async Task<ConnectionAction> TestConnection([FromBody] Configuration configuration, CancellationToken cancellationToken)
     {
@@ -83,7 +80,6 @@ public class ZoomController : Controller
     [HttpPost("disconnect")]
     public Task<ConnectionAction> Disconnect() => _settingsService.DisconnectUserAsync();
 
-    /// <summary>Zoom's answer (through <c>ui-api/plugins/oauth</c>): the user's refresh token and Zoom timeline.</summary>
     [HttpGet("callback")]
     public async Task<IActionResult> Callback(string code, string state, CancellationToken cancellationToken)
     {
@@ -113,7 +109,6 @@ public class ZoomController : Controller
         return Redirect("~/" + ConnectionUrls.MyConnections);
     }
 
-    /// <summary>Zoom's deauthorization event: its Authorization header is the app's verification token (<c>zoom.verificationToken</c>).</summary>
     [AllowAnonymous]
     [HttpPost("deauthorize")]
     public async Task<IActionResult> Deauthorize([FromBody] DeauthorizationContent content, CancellationToken cancellationToken) =>

@@ -1,6 +1,5 @@
 namespace ManicTime.Server.Plugins.Zoom.DataAccess;
 
-/// <summary>Zoom's meeting <c>type</c>.</summary>
 public enum MeetingType
 {
     Instant = 1,

@@ -3,10 +3,6 @@ using Oblatix.ManicTime.Server.ClientSettings.Dto;
 
 namespace Oblatix.ManicTime.Server.ClientSettings
 {
-    /// <summary>
-    /// The settings that the server hands to the desktop clients: the global ones (JSON of <see cref="ClientSettingsDto"/>)
-    /// that an administrator set, the defaults, and the profiles that apply to some users.
-    /// </summary>
     public record ClientSettings
     {
         public ClientSettings(string settings, bool hasModified, string defaultSettingsJson, ClientSettingsProfile[] staticProfiles)
@@ -30,6 +26,5 @@ namespace Oblatix.ManicTime.Server.ClientSettings
         public ClientSettingsDto DeserializeGlobal() => JsonConvert.DeserializeObject<ClientSettingsDto>(Global ?? DefaultSettingsJson ?? "{}") ?? new ClientSettingsDto();
     }
 
-    /// <summary>Settings for the users and teams named (everyone when both are null).</summary>
     public record ClientSettingsProfile(string Name, int[] UserIds, int[] TeamIds, string SettingsJson, bool HasModified);
 }

@@ -7,10 +7,6 @@ using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Server.ClientSettings
 {
-	/// <summary>
-	/// Each user's client settings: the global ones (else the defaults) with the profiles that apply to everyone, to the
-	/// user or to one of its teams over them, and their ETag. Cleared when the settings change.
-	/// </summary>
 	public class ClientSettingsCache
 	{
 		private readonly GlobalAppSettings _globalAppSettings;

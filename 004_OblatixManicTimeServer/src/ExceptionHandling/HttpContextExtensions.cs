@@ -10,7 +10,6 @@ namespace Oblatix.ManicTime.Server.ExceptionHandling
 {
     public static class HttpContextExtensions
     {
-        /// <summary>Writes an MVC result outside an action (from a middleware), as MVC would: with content negotiation.</summary>
         public static Task WriteResultAsync<TResult>(this HttpContext context, TResult result)
             where TResult : IActionResult
         {

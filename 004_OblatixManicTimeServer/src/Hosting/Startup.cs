@@ -31,12 +31,10 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Hosting;
 
-/// <summary>ASP.NET's configuration of the server: its services come from the Autofac container that the start built.</summary>
 public class Startup
 {
     public static IContainer Container { get; set; }
 
-    /// <summary>Assemblies whose controllers the server serves besides its own (plug-ins).</summary>
     public static List<Assembly> ApplicationParts { get; } = new();
 
     private readonly IConfiguration _configuration;

@@ -135,7 +135,6 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 			}
 		}
 
-		/// <summary>Deletes the leave type (of the current tenant) and its leaves.</summary>
 		public async Task DeleteLeaveTypeAsync(int leaveTypeId, CancellationToken cancellationToken)
 		{
 			foreach (var leave in (await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(a => a.LeaveTypeId == leaveTypeId))
@@ -146,7 +145,6 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 			await _leaveTypeDatabase.DeleteAsync(leaveTypeId, cancellationToken).ConfigureAwait(false);
 		}
 
-		/// <summary>Deletes the leaves of the users marked as deleted (a background task: no signed-in user, no tenant).</summary>
 		public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
 		{
 			var deletedUserIds = (await _userDatabase.GetAsync(UserDatabaseQuery.AllMarkedAsDeleted, cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();

@@ -41,7 +41,6 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
             }
         }
 
-        /// <summary>The leave types of the user as a tenant (with multitenancy), whatever the current tenant.</summary>
         public async Task<LeaveType[]> GetByUserAsync(int userId, CancellationToken cancellationToken)
         {
             var dtos = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);

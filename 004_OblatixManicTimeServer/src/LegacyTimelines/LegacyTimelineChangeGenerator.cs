@@ -13,14 +13,8 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 namespace Oblatix.ManicTime.Server.LegacyTimelines
 {
-    /// <summary>The changes of a v2 upload, numbered on from the timeline's last change, and the client ids of the entities that they write, by change sequence.</summary>
     public record LegacyTimelineChanges(Change[] Changes, Dictionary<int, string> SourceIdMap);
 
-    /// <summary>
-    /// Turns a v2 client's upload into timeline changes: folders, groups, group lists and activities (created when the client's
-    /// id is new, else updated), then the deletions. Values that name other entities by the client's ids are written as the
-    /// sequences of those entities' latest changes; an entity must come after those that it names.
-    /// </summary>
     public class LegacyTimelineChangeGenerator
     {
         private static readonly Dictionary<string, int> ReferenceTypes = new(StringComparer.OrdinalIgnoreCase)

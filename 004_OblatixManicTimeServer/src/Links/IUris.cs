@@ -2,10 +2,8 @@ using Oblatix.ManicTime.Server.Web;
 
 namespace Oblatix.ManicTime.Server.Links
 {
-    /// <summary>The addresses of the client API that its resources link to, on the address of the request.</summary>
     public interface IUris
     {
-        /// <summary>Where a client asks for a token with its username and password (grant_type=password).</summary>
         string Token();
 
         string Timelines();
@@ -25,7 +23,6 @@ namespace Oblatix.ManicTime.Server.Links
 
     public class Uris : IUris
     {
-        /// <summary>The path of <see cref="Token"/> below the path base.</summary>
         public const string TokenPath = "/api/token";
 
         private readonly IWebRequest _webRequest;

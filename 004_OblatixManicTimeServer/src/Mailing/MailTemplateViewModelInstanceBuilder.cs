@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Server.Mailing
 {
-    /// <summary>Builds the model of a report mail: a <see cref="MailTemplateViewModelBuilderInstance"/> for its period type, team and subject.</summary>
     public class MailTemplateViewModelInstanceBuilder
     {
         private readonly TopGroupsReportService _topGroupsReportService;

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Mailing
 {
-    /// <summary>The test mail of the mailing settings.</summary>
     public class MailTestTemplateViewModel : IMailTemplateViewModel
     {
         public string TemplateName { get; } = "MailTestTemplate";

@@ -12,13 +12,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Oblatix.ManicTime.Server.Mailing
 {
-    /// <summary>Renders a mail's Razor view with its model to HTML.</summary>
     public class RazorViewToStringRenderer
     {
-        /// <summary>
-        /// ASP.NET's services (the web host's scope, set by Startup): the views are rendered with them, in a request or in a task
-        /// of the container (the scheduled report mails of MailerService), whose scopes lack them.
-        /// </summary>
         public static IServiceProvider WebServices { get; set; }
 
         public string RenderViewToString<TModel>(string viewName, TModel model)

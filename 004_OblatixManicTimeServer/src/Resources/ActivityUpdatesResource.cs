@@ -2,10 +2,6 @@ using Oblatix.ManicTime.Server.LegacyTimelines.Data;
 
 namespace Oblatix.ManicTime.Server.Resources
 {
-    /// <summary>
-    /// A v2 client's upload of a timeline's changes since its last upload. Entities carry the client's ids; an entity that the
-    /// server does not know yet is created, else updated. The upload must name the update key of the previous one.
-    /// </summary>
     public class ActivityUpdatesResource
     {
         public string TimelineKey { get; set; }

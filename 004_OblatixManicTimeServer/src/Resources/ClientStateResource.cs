@@ -7,7 +7,6 @@ namespace Oblatix.ManicTime.Server.Resources
         public dynamic ClientEnvironment { get; set; }
     }
 
-    /// <summary>A running stopwatch of the client: its tags and when it started.</summary>
     public class StopwatchStateResource
     {
         public string Tags { get; set; }

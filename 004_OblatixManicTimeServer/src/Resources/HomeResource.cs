@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Server.Links;
 
 namespace Oblatix.ManicTime.Server.Resources
 {
-    /// <summary>A link of a v2 resource: its relation ("self", "manictime/...") and address.</summary>
     public class Link
     {
         public Link(string rel, string href)
@@ -16,7 +15,6 @@ namespace Oblatix.ManicTime.Server.Resources
         public string Href { get; }
     }
 
-    /// <summary>What <c>GET api</c> answers a v2 client: where its timelines are and where it gets a token.</summary>
     public class HomeResource
     {
         public Link[] Links { get; set; }

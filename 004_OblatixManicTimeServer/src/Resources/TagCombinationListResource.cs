@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Resources
 {
-    /// <summary>The predefined tag list of a v2 client (the same lists as the v3 resource).</summary>
     public class TagCombinationListResource
     {
         public string[] TagCombinations { get; set; }

@@ -16,10 +16,8 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Resources
 {
-    /// <summary>A timeline in the v2 API: what a client publishes (key, name, type, update state, environment) and what the server answers.</summary>
     public class TimelineResource
     {
-        /// <summary>The id in the v2 addresses: the legacy id, else the key.</summary>
         public string TimelineId { get; set; }
 
         public string TimelineKey { get; set; }
@@ -30,7 +28,6 @@ namespace Oblatix.ManicTime.Server.Resources
 
         public OwnerResource Owner { get; set; }
 
-        /// <summary>From a client: its environment ("environmentId" or "databaseId", "deviceDisplayName", ...); from the server: the timeline's device.</summary>
         public dynamic ClientEnvironment { get; set; }
 
         public string DeviceDisplayName { get; set; }
@@ -39,10 +36,8 @@ namespace Oblatix.ManicTime.Server.Resources
 
         public Link[] Links { get; set; }
 
-        /// <summary>With the activities: the change that they are read up to; a client asks for later ones with updatedAfterTimestamp.</summary>
         public string Timestamp { get; set; }
 
-        /// <summary>With the activities: the entities in the form of an upload, under the clients' ids (v2 clients' timelines), else the server's.</summary>
         public LegacyEntity[] Folders { get; set; }
 
         public LegacyEntity[] Groups { get; set; }
@@ -59,7 +54,6 @@ namespace Oblatix.ManicTime.Server.Resources
 
         public string[] DeletedFolderIds { get; set; }
 
-        /// <summary>A timeline with its activities of the time range (all, or those changed after the change <paramref name="updatedAfterSequence"/>).</summary>
         public static TimelineResource Create(IUris uris, int currentUserId, ServerUser owner, Timeline timeline, TimelineEnvironment environment,
             DateTime fromTime, DateTime toTime, int? updatedAfterSequence, RandomSequence position, bool isUpdating, string legacyTimelineId, ActivityReaderResult activities)
         {
@@ -145,7 +139,6 @@ namespace Oblatix.ManicTime.Server.Resources
         }
     }
 
-    /// <summary>A v2 timeline type: a ManicTime type ("ManicTime/Applications") or a generic one and the type of its content.</summary>
     public class TimelineTypeResource
     {
         public string TypeName { get; set; }
@@ -172,20 +165,16 @@ namespace Oblatix.ManicTime.Server.Resources
             user == null ? null : new OwnerResource { UserId = user.UserId, Username = user.Username, DisplayName = user.DisplayName };
     }
 
-    /// <summary>Where a timeline's uploads stand. A client sends the key and data of its first upload when it publishes.</summary>
     public class UpdateStateResource
     {
         public string TimelineId { get; set; }
 
-        /// <summary>The key that the next upload must name as its current one.</summary>
         public string UpdateKey { get; set; }
 
         public string UpdateData { get; set; }
 
-        /// <summary>An upload is being processed.</summary>
         public bool IsUpdating { get; set; }
 
-        /// <summary>The id of the timeline's last change.</summary>
         public string LastChangeId { get; set; }
 
         public static UpdateStateResource Create(Timeline timeline, bool isUpdating, string legacyTimelineId) => new()
@@ -198,7 +187,6 @@ namespace Oblatix.ManicTime.Server.Resources
         };
     }
 
-    /// <summary>PATCH of a v2 timeline: an empty name gives the device back its own name.</summary>
     public class UpdateTimelineResource
     {
         public string UpdateDeviceDisplayName { get; set; }

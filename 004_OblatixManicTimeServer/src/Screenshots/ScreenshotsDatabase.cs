@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Server.Screenshots
 {
-    /// <summary>Which storage folder holds the screenshots of each user's device: "Screenshot" documents by user and environment id.</summary>
     public class ScreenshotsDatabase : IDocumentDatabase
     {
         private readonly DocumentDatabase _documentDatabase;
@@ -23,14 +22,12 @@ namespace Oblatix.ManicTime.Server.Screenshots
 
         public Task<ScreenshotDocument[]> GetByUserAsync(string userId, CancellationToken cancellationToken) => GetByUsersAsync(new[] { userId }, cancellationToken);
 
-        /// <summary>Null when the device has no screenshots.</summary>
         public async Task<ScreenshotDocument> GetAsync(string userId, string environmentId, CancellationToken cancellationToken) =>
             (await GetAsync(DocumentQuery.All.WithIds(new[] { ScreenshotDocumentDto.CreateComputedId(userId, environmentId) }), cancellationToken)).SingleOrDefault();
 
         public Task DeleteAsync(string userId, string environmentId, CancellationToken cancellationToken) =>
             _documentDatabase.DeleteAsync<ScreenshotDocumentDto>(DocumentQuery.All.WithIds(new[] { ScreenshotDocumentDto.CreateComputedId(userId, environmentId) }), cancellationToken);
 
-        /// <summary>The screenshots of the user's replaced device become those of the new one, unless it has its own.</summary>
         public async Task ReplaceEnvironmentAsync(string userId, string environmentId, string newEnvironmentId, CancellationToken cancellationToken)
         {
             var document = await GetAsync(userId, environmentId, cancellationToken);

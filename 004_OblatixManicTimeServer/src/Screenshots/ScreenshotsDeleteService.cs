@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Shared.Screenshots.Storage;
 
 namespace Oblatix.ManicTime.Server.Screenshots;
 
-/// <summary>Handles <see cref="DeleteScreenshotsRequest"/>: deletes the device's captures of those sequences and those up to ToSequence.</summary>
 public class ScreenshotsDeleteService
 {
     private readonly ScreenshotCaptureFileService _captureFileService;

@@ -153,7 +153,6 @@ public class ScreenshotsDiagnosticsService
         await _screenshotUserService.DeleteUserAsync(userDir, default, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>A new user starts without screenshots: a folder or documents left under its id (by a user deleted before) go.</summary>
     public Task HandleUserCreatedAsync(int userId, CancellationToken cancellationToken) => DeleteScreenshotsForUserAsync(userId.ToString(), cancellationToken);
 
     public async Task DeleteScreenshotsAsync(string userId, string environmentId, CancellationToken cancellationToken)

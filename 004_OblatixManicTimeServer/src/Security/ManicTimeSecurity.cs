@@ -14,12 +14,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Security
 {
-    /// <summary>
-    /// The administrator of a server whose users sign in with a ManicTime password. <c>addadmin -u NAME [-p PASSWORD]</c>
-    /// creates the user if needed, sets its password and makes it an administrator. A start without <c>-noadmin</c> on a
-    /// server without administrator does the same for the user "admin". A user without password stays locked: the console
-    /// shows the link where it sets its password.
-    /// </summary>
     public class ManicTimeSecurity : ISecurityService
     {
         public const string DefaultAdministratorUsername = "admin";

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Security
 {
-    /// <summary>What a server role permits; <see cref="ModifyNotAllowed"/> and <see cref="AccessDenied"/> take away.</summary>
     public enum Operation
     {
         ViewTimelines,
@@ -20,7 +19,6 @@ namespace Oblatix.ManicTime.Server.Security
         ViewInvoices,
         ManagePlugins,
         EditContent,
-        /// <summary>The user may look but not change (anonymous or demo users).</summary>
         ModifyNotAllowed,
         AccessDenied,
     }

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Identity;
 
 namespace Oblatix.ManicTime.Server.Security
 {
-    /// <summary>Hashes passwords with ASP.NET Core Identity's salted PBKDF2 format.</summary>
     public class PasswordHasher
     {
         private readonly PasswordHasher<object> _hasher = new PasswordHasher<object>();

@@ -9,7 +9,6 @@ namespace Oblatix.ManicTime.Server.Security
         Team = 1,
     }
 
-    /// <summary>What a role is given on: the server, or one team; formatted as "Type:Id".</summary>
     public class ResourceKey : IEquatable<ResourceKey>
     {
         public static readonly ResourceKey Server = new ResourceKey(ResourceType.Server, "");

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 
 namespace Oblatix.ManicTime.Server.Security
 {
-    /// <summary>Gives the names of the resources of one type (such as the teams); it is marked with <see cref="ServiceProviderAttribute"/>.</summary>
     public interface IResourceNameProvider
     {
         Task<Dictionary<string, string>> GetResourceNamesAsync(IEnumerable<string> resourceIds, CancellationToken cancellationToken);
@@ -24,7 +23,6 @@ namespace Oblatix.ManicTime.Server.Security
         public ResourceType ResourceType { get; }
     }
 
-    /// <summary>The names of resources, for the roles given on them; the server itself has the empty name.</summary>
     public class ResourceService
     {
         private readonly IEnumerable<IResourceNameProvider> _resourceNameProviders;

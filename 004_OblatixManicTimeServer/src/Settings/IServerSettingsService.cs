@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 namespace Oblatix.ManicTime.Server.Settings
 {
-	/// <summary>The legacy server settings document, kept until its values are migrated to the global settings.</summary>
 	public interface IServerSettingsService
 	{
 		Task<ServerSettings> GetAsync(CancellationToken cancellationToken);

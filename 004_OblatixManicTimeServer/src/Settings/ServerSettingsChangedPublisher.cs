@@ -4,10 +4,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Settings
 {
-    /// <summary>
-    /// After each commit of the settings, tells the subscribers of <see cref="ServerSettingsChanged"/> (AuthorizerCache) the
-    /// global default role (<c>permissions.defaultServerRoleId</c>): users without a role of their own get the new one at once.
-    /// </summary>
     public sealed class ServerSettingsChangedPublisher : IStartable, IDisposable
     {
         private readonly GlobalAppSettings _globalAppSettings;

@@ -14,10 +14,8 @@ namespace Server.Shell;
 
 public static class Program
 {
-    /// <summary>The settings file beside the program; the environment variable MANICTIME_SETTINGS_FILE names another.</summary>
     public const string SettingsFileName = "ManicTimeServer.json";
 
-    /// <summary>Environment variables named ManicTime__a__b set the setting "a.b".</summary>
     public const string SettingsEnvironmentPrefix = "ManicTime__";
 
     public static int Main(string[] args)

@@ -20,13 +20,8 @@ using Shared.Storage.PostgreSql;
 
 namespace Server.Shell;
 
-/// <summary>
-/// What the start itself provides: the storage, the settings of each request or task, the events that services publish
-/// (one subject a type, as IObserver and IObservable) and the startup services in their order.
-/// </summary>
 public class ShellModule : Autofac.Module
 {
-    /// <summary>The startup services, in the order that they run.</summary>
     public static readonly Type[] StartupServices =
     {
         typeof(ServerDatabaseInitializationService),
@@ -53,7 +48,6 @@ public class ShellModule : Autofac.Module
         typeof(Oblatix.ManicTime.Server.LatestVersionChecks.LatestVersionCheckTimer),
     };
 
-    /// <summary>The database that the storage services come from (their DatabaseServiceProvider attribute).</summary>
     public const string DatabaseProvider = "PostgreSql";
 
     protected override void Load(ContainerBuilder builder)

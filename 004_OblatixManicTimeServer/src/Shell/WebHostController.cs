@@ -23,10 +23,6 @@ using Oblatix.ManicTime.Shared.SystemInformation;
 
 namespace Server.Shell;
 
-/// <summary>
-/// Starts the server: builds the container, runs the startup services one after the other, then the web host.
-/// A command such as addadmin or initdb ends after the startup services.
-/// </summary>
 public class WebHostController
 {
     private readonly ServerStartupArguments _startupArguments;
@@ -41,7 +37,6 @@ public class WebHostController
         _appSettings = appSettings;
     }
 
-    /// <summary>False when the server could not start.</summary>
     public bool Start()
     {
         SystemInfo.Current = new SystemInfo(MainAssembly.Current);
@@ -104,10 +99,6 @@ public class WebHostController
         return _webHost.Start();
     }
 
-    /// <summary>
-    /// The assemblies of the enabled plug-ins: the dlls in each plug-in's folder (Plugins/&lt;id&gt; beside the program).
-    /// What the server itself has it takes from the server; other dependencies come from the plug-ins' folders.
-    /// </summary>
     private static Assembly[] LoadPlugins()
     {
         var dirs = new PluginManager().GetInstalledPlugins().Where(a => a.State == PluginState.Enabled).Select(a => a.RootDir).ToArray();

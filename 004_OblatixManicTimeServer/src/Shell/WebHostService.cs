@@ -3,7 +3,6 @@ using System.ServiceProcess;
 
 namespace Server.Shell;
 
-/// <summary>The server as a Windows service.</summary>
 [SupportedOSPlatform("windows")]
 public class WebHostService : ServiceBase
 {

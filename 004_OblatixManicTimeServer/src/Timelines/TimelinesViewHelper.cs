@@ -18,7 +18,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Timelines
 {
-    /// <summary>How the web pages name the devices of timelines (the server's own device is "Server"), and the day view's users, devices and rows.</summary>
     public class TimelinesViewHelper
     {
         public const string ServerDeviceName = "Server";
@@ -54,10 +53,6 @@ namespace Oblatix.ManicTime.Server.Timelines
         public string GetDeviceSystemName(Timeline timeline, EnvironmentSettings deviceInfo, Func<string, TimelineEnvironment> getEnvironment) =>
             timeline.EnvironmentId == null ? null : getEnvironment(timeline.EnvironmentId)?.Environment.DeviceSystemName;
 
-        /// <summary>
-        /// The users whose timelines the current user may view, with their devices and timelines: only the timeline types given (all without),
-        /// of the team's members and of the users given (all without); <paramref name="onlyOwnTimelines"/>: only the current user's.
-        /// </summary>
         public async Task<UserDetailsViewModel[]> GetUserEnvironmentsAsync(string[] timelineTypes, int? teamId, string[] userIds, bool onlyOwnTimelines,
             CancellationToken cancellationToken)
         {
@@ -101,7 +96,6 @@ namespace Oblatix.ManicTime.Server.Timelines
                 .ToArray();
         }
 
-        /// <summary>Whether a productivity folder (a default one) holds a group.</summary>
         public async Task<bool> IsProductivityDefinedAsync(CancellationToken cancellationToken)
         {
             foreach (var category in DefaultCategories.Get())
@@ -115,11 +109,9 @@ namespace Oblatix.ManicTime.Server.Timelines
             return false;
         }
 
-        /// <summary>The timeline's name for its type: a plug-in's timeline its own name, else the last part of its schema's name (Applications).</summary>
         public static string GetTimelineTypeName(Timeline timeline) =>
             timeline.Source != null && !string.IsNullOrEmpty(timeline.Name) ? timeline.Name : timeline.Schema.Type.Name.Split('/').Last();
 
-        /// <summary>Puts overlapping activities on rows of their own: each in the first row that is free at its start.</summary>
         public static void AssignActivityRows(TimelineDetailsActivityViewModel[] activities)
         {
             var rowEnds = new List<long>();
@@ -137,7 +129,6 @@ namespace Oblatix.ManicTime.Server.Timelines
             }
         }
 
-        /// <summary>The tag combination of the groups (single tags), labels left out.</summary>
         public static string GetTagName(IEnumerable<ReportGroup> groups) =>
             string.Join(", ", TagUtil.GetDisplayNameWithoutLabels(groups.Select(a => a.Name ?? "").ToArray()));
 

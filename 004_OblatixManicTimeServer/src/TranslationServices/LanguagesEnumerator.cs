@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.TranslationServices
 {
-    /// <summary>The languages that have a translation file in a translation folder, and the default language.</summary>
     public class LanguagesEnumerator
     {
         private readonly ITranslationDirProvider _dirProvider;

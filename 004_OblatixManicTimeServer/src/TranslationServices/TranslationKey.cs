@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared;
 
 namespace Oblatix.ManicTime.Server.TranslationServices
 {
-    /// <summary>A language's translation files as they are now (length, time written): another key means another content.</summary>
     public record TranslationKey(string Language, string Files)
     {
         public TranslationKey(string language, IEnumerable<TranslationFileKey> files)

@@ -12,10 +12,6 @@ using Oblatix.ManicTime.Shared.Logging;
 
 namespace Oblatix.ManicTime.Server.TranslationServices
 {
-    /// <summary>
-    /// A language's translation: the JSON files of the default language (<c>translations.defaultTranslation</c>) and then of
-    /// the language in each translation folder, merged (the later wins). The invoice's texts are in the folders' <c>Invoice</c> folder.
-    /// </summary>
     public class TranslationService
     {
         private readonly ITranslationDirProvider _dirProvider;
@@ -52,7 +48,6 @@ namespace Oblatix.ManicTime.Server.TranslationServices
             return Translation.Create(translation.Key with { Files = translation.Key.Files + "|Invoice|" + new TranslationKey(null, files.Select(ToKey)).Files }, translations);
         }
 
-        /// <summary>A language is a name such as "en" or "pt-BR": nothing that leaves the folder.</summary>
         public static bool IsLanguage(string language) => !string.IsNullOrEmpty(language) && language.All(a => char.IsAsciiLetterOrDigit(a) || a == '-' || a == '_');
 
         private FileInfo[] GetFiles(string language, string subDir)
@@ -82,7 +77,6 @@ namespace Oblatix.ManicTime.Server.TranslationServices
 
     public static class TranslationSettingsExtensions
     {
-        /// <summary>Each text of the translation by its dotted key ("invoicing.total"; a name as written, "ManicTime/Tags", not as a JSON path quotes it).</summary>
         public static ReadOnlyDictionary<string, string> GetTranslationMapper(this DynamicSettings translations) =>
             new((translations.GetToken("") as JContainer)?.Descendants().OfType<JValue>()
                 .ToDictionary(a => string.Join(".", a.Ancestors().OfType<JProperty>().Reverse().Select(p => p.Name)), a => a.ToString()) ?? new());

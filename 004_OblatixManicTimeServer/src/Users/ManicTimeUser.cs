@@ -6,10 +6,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users
 {
-    /// <summary>
-    /// A user who signs in with a ManicTime password, and what a request gives of it: the password, the secrets as they are
-    /// given out (<see cref="UserSecretEncoding"/> stores them). Its key is the username in lower case.
-    /// </summary>
     public class ManicTimeUser : IUserSource
     {
         public const string UserTypeName = "ManicTime";
@@ -30,14 +26,12 @@ namespace Oblatix.ManicTime.Server.Users
         {
         }
 
-        /// <summary>A forgotten password: the user of the address gets the reset secret.</summary>
         public ManicTimeUser(string email, string passwordResetSecret, DateTime passwordResetDate)
             : this(email, null, null, null, null, null, passwordResetSecret)
         {
             PasswordResetDate = passwordResetDate;
         }
 
-        /// <summary>The signed-in user of a cookie or token: its key (<see cref="ClaimTypes.NameIdentifier"/>) and name.</summary>
         public static ManicTimeUser Create(ClaimsIdentity identity) =>
             new ManicTimeUser(identity.FindFirst(ClaimTypes.NameIdentifier)?.Value, identity.Name, null, null, null, null, null);
 

@@ -6,10 +6,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users
 {
-    /// <summary>
-    /// Test mode only: the Test-User header names the user of the request, a ManicTime user that the server creates
-    /// (without password) when it does not exist.
-    /// </summary>
     public class TestUser : IUserSource
     {
         private TestUser(string username)
@@ -17,7 +13,6 @@ namespace Oblatix.ManicTime.Server.Users
             Username = username;
         }
 
-        /// <summary>The user that the header names, or null without the header.</summary>
         public static TestUser CreateFromWebRequestHeaderValue(StringValues headerValue) =>
             string.IsNullOrWhiteSpace(headerValue) ? null : new TestUser(headerValue.ToString().Trim());
 

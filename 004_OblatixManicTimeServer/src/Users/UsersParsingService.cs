@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Server.Users;
 
-/// <summary>Reads the users that the web application sends: "id" (the user with all its devices) or "id;device" (one device).</summary>
 public class UsersParsingService
 {
     public TeamMember[] ParseTeamMembers(string[] userIds) => userIds

@@ -16,7 +16,6 @@ public interface IWebHost : IDisposable
     void Stop();
 }
 
-/// <summary>Whether this user may listen on the configured address (http.sys URL reservation).</summary>
 public enum HttpConfigurationState
 {
     Registered,

@@ -9,10 +9,6 @@ using Oblatix.ManicTime.Shared.Multitenancy;
 
 namespace Oblatix.ManicTime.Server.WorkFreeDays
 {
-	/// <summary>
-	/// The work-free days (holidays): the text that the web application saves, a date (M-d-yyyy) a line or separated by
-	/// commas, kept in the setting <c>workTime.workFreeDays</c> as the other work-time settings (a tenant's own with multitenancy).
-	/// </summary>
 	public class WorkFreeDayService
 	{
 		public const string SettingKey = "workTime.workFreeDays";
@@ -31,7 +27,6 @@ namespace Oblatix.ManicTime.Server.WorkFreeDays
 		public async Task<Date[]> GetWorkFreeDatesAsync(CancellationToken cancellationToken) =>
 			Parse(await GetWorkFreeDatesAsContentAsync(cancellationToken).ConfigureAwait(false));
 
-		/// <summary>Keeps the text; a <see cref="FormatException"/>, and nothing saved, when a date can't be read.</summary>
 		public async Task SaveWorkFreeDatesAsync(string dates)
 		{
 			Parse(dates);

@@ -4,9 +4,6 @@ using Oblatix.ManicTime.Shared.Helpers;
 
 namespace Oblatix.ManicTime.Shared.AppSettings.ConfigurationSource;
 
-/// <summary>
-/// Shows the global settings to ASP.NET's configuration: the key "a.b.c" is "a:b:c". It reloads when the settings change.
-/// </summary>
 public class GlobalAppSettingsConfigurationSource : IConfigurationSource
 {
 	private readonly GlobalAppSettings _appSettings;

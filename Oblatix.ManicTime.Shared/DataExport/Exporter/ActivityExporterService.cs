@@ -4,10 +4,8 @@ using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace Oblatix.ManicTime.Shared.DataExport.Exporter;
 
-/// <summary>Opens exports of activities to files.</summary>
 public class ActivityExporterService
 {
-	/// <summary>Creates (or overwrites) the file; the timeline types name what is exported, the device column is written when asked.</summary>
 	public Task<ActivityExporter> OpenAsync(ExportDataSettings settings, string fileName, ExportType exportType, string timelineType, string baseTimelineType,
 		bool includeDevice, CancellationToken cancellationToken)
 	{
@@ -16,7 +14,6 @@ public class ActivityExporterService
 	}
 }
 
-/// <summary>Writes a header, then a row an activity: name, start, end, duration (h:mm:ss), device (when asked).</summary>
 public sealed class ActivityExporter : IAsyncDisposable
 {
 	private readonly TextWriter _writer;
@@ -33,10 +30,6 @@ public sealed class ActivityExporter : IAsyncDisposable
 	public Task ExportHeaderAsync(CancellationToken cancellationToken) =>
 		WriteRowAsync(new[] { "Name", "Start", "End", "Duration", "Device" }, cancellationToken);
 
-	/// <summary>
-	/// Writes the part of the activity within [from, to); false (nothing written) when it ends at or before <paramref name="from"/>:
-	/// activities come latest end first, so the rest end earlier.
-	/// </summary>
 	public async Task<bool> ExportActivityAsync(ActivityReportActivity activity, string device, DateTime from, DateTime? to, CancellationToken cancellationToken)
 	{
 		if (activity.EndTime.DateTime <= from)

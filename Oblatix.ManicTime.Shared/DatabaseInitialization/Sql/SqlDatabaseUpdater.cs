@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Shared.Logging;
 
 namespace Oblatix.ManicTime.Shared.DatabaseInitialization.Sql;
 
-/// <summary>One step of a database's schema: run once, in a transaction, when the database's version is below <see cref="Version"/>.</summary>
 public interface ISqlDatabaseVersionUpdater
 {
 	int Version { get; }
@@ -22,40 +21,28 @@ public interface ISqlDatabaseUpdateProviderFactory
 
 public interface ISqlDatabaseUpdateProvider
 {
-	/// <summary>Creates the database of the connection info when it does not exist.</summary>
 	Task CreateDatabaseIfNotExistsAsync(CancellationToken cancellationToken);
 
-	/// <summary>The database to update, on connections of its own (not pooled).</summary>
 	ISqlDatabase Database { get; }
 }
 
-/// <summary>The statements of the registry table: one row for each (logical) database, with its version and its stored lock.</summary>
 public interface ISqlDatabaseRegistryTableProvider
 {
 	DbQuery CreateTableIfNotExists();
 
 	DbQuery AddDatabaseIfNotExists(string databaseName);
 
-	/// <summary>Selects the version and the stored lock.</summary>
 	DbQuery GetDatabase(string databaseName);
 
 	DbQuery SetVersion(string databaseName, int version);
 
-	/// <summary>Stores <paramref name="newLock"/> (null to release) while the stored lock is still <paramref name="currentLock"/>.</summary>
 	DbQuery ReplaceLock(string databaseName, string currentLock, string newLock);
 
-	/// <summary>Waits for and takes the registry's lock for this connection's session.</summary>
 	DbQuery LockSession();
 
 	DbQuery UnlockSession();
 }
 
-/// <summary>
-/// Creates the database if needed and brings it to the last version of its updaters, each step in a transaction that
-/// also stores the new version in the registry table. One server updates at a time: the others wait for the lock. With
-/// an <see cref="IDatabaseLockProvider"/> the lock is a value stored in the registry row (taken over when its owner is
-/// this server or dead), else a lock of the database session.
-/// </summary>
 public class SqlDatabaseUpdater : IDatabaseInitializer
 {
 	private static readonly TimeSpan LockRetryDelay = TimeSpan.FromSeconds(2);
@@ -145,10 +132,6 @@ public class SqlDatabaseUpdater : IDatabaseInitializer
 
 public static class SqlDatabaseUpdaterContainerBuilderExtensions
 {
-	/// <summary>
-	/// Registers, as an <see cref="IDatabaseInitializer"/>, the updater of the database that the connection info names,
-	/// registered in the registry table under <paramref name="databaseName"/>; it uses an <see cref="IDatabaseLockProvider"/> when one is registered.
-	/// </summary>
 	public static void RegisterSqlDatabaseUpdater<TUpdateProviderFactory, TRegistryTableProvider>(this ContainerBuilder builder, Func<IComponentContext, SqlConnectionInfo> getConnectionInfo, string databaseName, params ISqlDatabaseVersionUpdater[] updaters)
 		where TUpdateProviderFactory : ISqlDatabaseUpdateProviderFactory
 		where TRegistryTableProvider : ISqlDatabaseRegistryTableProvider

@@ -2,11 +2,7 @@ using Newtonsoft.Json;
 
 namespace Oblatix.ManicTime.Shared.Databases.Timelines;
 
-/// <summary>
-/// An entity's values (<c>Dictionary&lt;string, object&gt;</c>) as a JSON object: a nested object is again such a
-/// dictionary, an array a <c>List&lt;object&gt;</c>, anything else the reader's plain value (a date stays the string
-/// that was written when the reader does not parse dates).
-/// </summary>
+// A date stays the string that was written when the reader does not parse dates.
 public class EntityValuesConverter : JsonConverter
 {
 	public override bool CanConvert(Type objectType) => objectType == typeof(Dictionary<string, object>);

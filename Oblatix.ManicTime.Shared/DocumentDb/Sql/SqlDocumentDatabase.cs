@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared.Databases;
 
 namespace Oblatix.ManicTime.Shared.DocumentDb.Sql;
 
-/// <summary>Stores the configured document types in the document table of an SQL database, on a connection that the caller gives.</summary>
 public class SqlDocumentDatabase
 {
 	private readonly ISqlDocumentDatabaseProvider _provider;
@@ -28,11 +27,9 @@ public class SqlDocumentDatabase
 			.ToArray();
 	}
 
-	/// <summary>The number of documents deleted.</summary>
 	public Task<int> DeleteAsync<T>(IDatabaseConnection connection, DocumentQuery query, CancellationToken cancellationToken) =>
 		connection.ExecuteAsync(_provider.DeleteDocuments(GetConfiguration<T>().DocumentType, query), cancellationToken);
 
-	/// <summary>Stores a new document; the document as stored. A duplicate id or key fails on the table's unique constraints.</summary>
 	public async Task<T> CreateAsync<T>(IDatabaseConnection connection, T document, CancellationToken cancellationToken)
 	{
 		var configuration = GetConfiguration<T>();
@@ -48,7 +45,6 @@ public class SqlDocumentDatabase
 		return configuration.Read(row);
 	}
 
-	/// <summary>Replaces a stored document; fails with a <see cref="ConcurrencyException"/> when it is gone or its timestamp is not the stored one.</summary>
 	public async Task<T> UpdateAsync<T>(IDatabaseConnection connection, T document, CancellationToken cancellationToken)
 	{
 		var configuration = GetConfiguration<T>();

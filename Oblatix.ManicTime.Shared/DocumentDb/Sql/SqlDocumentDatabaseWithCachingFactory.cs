@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.Databases.Sql;
 
 namespace Oblatix.ManicTime.Shared.DocumentDb.Sql;
 
-/// <summary>Creates caching document databases over its SQL document database; enables or disables the caches of all it created.</summary>
 public class SqlDocumentDatabaseWithCachingFactory : ICacheThingsAsync
 {
 	private readonly SqlDocumentDatabase _documentDatabase;
@@ -14,7 +13,6 @@ public class SqlDocumentDatabaseWithCachingFactory : ICacheThingsAsync
 		_documentDatabase = documentDatabase;
 	}
 
-	/// <summary>A caching document database of the documents in the database of the connection info.</summary>
 	public DocumentDatabaseWithCaching<TDocument, TId, TDto> Create<TDocument, TId, TDto>(ISqlDatabaseProvider provider, SqlConnectionInfo connectionInfo, DocumentDatabaseWithCachingConfiguration<TDocument, TId, TDto> configuration)
 	{
 		lock (_enableCaches)

@@ -3,11 +3,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.Http.HttpRequestSending;
 
-/// <summary>
-/// The server's outgoing HTTP clients: one handler a name, shared by the clients it creates. A request to a host that
-/// the setting <c>http.hostMap</c> names (entries <c>host=http://127.0.0.1:PORT</c>) goes to that address instead;
-/// other hosts are called as written.
-/// </summary>
 public class HttpRequestSenderCache : IHttpClientFactory
 {
 	public const string HostMapKey = "http.hostMap";
@@ -20,13 +15,11 @@ public class HttpRequestSenderCache : IHttpClientFactory
 		_appSettings = appSettings;
 	}
 
-	/// <summary>A client of the handler of <paramref name="name"/> (null: the default one).</summary>
 	public HttpClient Get(string name) =>
 		new(_handlers.GetOrAdd(name ?? string.Empty, _ => new HostMapHandler(this) { InnerHandler = new SocketsHttpHandler() }), false);
 
 	public HttpClient CreateClient(string name) => Get(name);
 
-	/// <summary>The address that a request to <paramref name="uri"/> goes to.</summary>
 	public Uri Map(Uri uri)
 	{
 		foreach (var entry in _appSettings.GetSnapshotForGlobalScope().Get<string[]>(HostMapKey) ?? Array.Empty<string>())

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 
 namespace Oblatix.ManicTime.Shared.Http.ServicesHttpClient;
 
-/// <summary>A service's answer: its status and its JSON body read as <typeparamref name="T"/> (default when it failed or is empty).</summary>
 public class ServerHttpResponse<T>
 {
 	public ServerHttpResponse(HttpResponseMessage response)

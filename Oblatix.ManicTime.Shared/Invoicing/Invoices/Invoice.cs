@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Invoicing.Invoices;
 
-/// <summary>An invoice: who bills whom, its items (quantity times rate, with their taxes), a discount in percent and the payments made.</summary>
 public class Invoice
 {
 	public string InvoiceNumber { get; init; }
@@ -11,19 +10,16 @@ public class Invoice
 
 	public DateTime DueDate { get; init; }
 
-	/// <summary>The biller's name and address, a line each.</summary>
 	public string From { get; init; }
 
 	public InvoiceClient Client { get; init; }
 
 	public InvoiceCurrency Currency { get; init; }
 
-	/// <summary>The currency's symbol after the amount rather than before it.</summary>
 	public bool CurrencySignPositionRight { get; init; }
 
 	public InvoiceItem[] Items { get; init; }
 
-	/// <summary>The discount in percent of the subtotal.</summary>
 	public decimal Discount { get; init; }
 
 	public InvoicePayment[] Payments { get; init; }
@@ -58,7 +54,6 @@ public class InvoiceItem
 	public InvoiceTax[] Taxes { get; init; }
 }
 
-/// <summary>A tax of items, in percent of their amount.</summary>
 public class InvoiceTax
 {
 	public int Id { get; init; }
@@ -73,7 +68,6 @@ public class InvoicePayment
 	public decimal Amount { get; init; }
 }
 
-/// <summary>The biller's logo image (PNG, JPEG...).</summary>
 public class InvoiceLogo
 {
 	public byte[] FileContents { get; init; }

@@ -5,7 +5,6 @@ namespace Oblatix.ManicTime.Shared.Ioc.Autofac;
 
 public static class ContainerBuilderExtensions
 {
-	/// <summary>Adds this builder's registrations to a container that is built already.</summary>
 	public static void UpdateContainer(this ContainerBuilder builder, IContainer container)
 	{
 #pragma warning disable CS0618 // Autofac 4 still lets a built container be updated; the server relies on it.

@@ -2,12 +2,10 @@ using Oblatix.ManicTime.Shared.TimeSheet;
 
 namespace Oblatix.ManicTime.Shared.ManicTimeGrammar.QueryEvaluation;
 
-/// <summary>Whether an activity satisfies a filter: a term holds when the activity's tags or notes contain it, in any case.</summary>
 public class QueryToActivityMatcher
 {
 	private readonly QueryNode _query;
 
-	/// <summary>Parses the filter; a <see cref="System.ComponentModel.DataAnnotations.ValidationException"/> when it does not parse.</summary>
 	public QueryToActivityMatcher(MTGrammarWrapper grammar, string filter)
 	{
 		_query = grammar.Parse(filter);

@@ -13,10 +13,8 @@ public enum TokenType
 	Not,
 }
 
-/// <summary>A token of a filter: a word or a quoted text (a term), a parenthesis, or one of the words and, or, not (any case).</summary>
 public sealed record Token(TokenType Type, string Text)
 {
-	/// <summary>The filter's tokens; a <see cref="ValidationException"/> for a quote that is not closed.</summary>
 	public static List<Token> Tokenize(string filter)
 	{
 		var tokens = new List<Token>();

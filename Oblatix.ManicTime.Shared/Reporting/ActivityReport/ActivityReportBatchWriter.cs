@@ -8,11 +8,6 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
-/// <summary>
-/// Writes one batch of a timeline's changes into its report, in one transaction: the groups and group lists (with the
-/// common groups of new keys), the activities and the hours that they cover, the group times of the hours that the batch
-/// touched (counted again from the activities), the timeline summary and the report's new position.
-/// </summary>
 internal class ActivityReportBatchWriter
 {
 	private static readonly string[] ActivityColumns = { "displayName", "groupId", "groupListId", "isActive", "isBillable", "startTime", "endTime", "notes" };
@@ -65,7 +60,6 @@ internal class ActivityReportBatchWriter
 			P("PositionSequence", _position.Sequence), P("PositionRandomValue", _position.RandomValue)), cancellationToken).ConfigureAwait(false);
 	}
 
-	/// <summary>The stored entities that the changes update, delete or name, by their current change sequences.</summary>
 	private async Task LoadAsync(Change[] changes, CancellationToken cancellationToken)
 	{
 		IEnumerable<int> Previous(int entityTypeId) => changes.Where(a => a.EntityTypeId == entityTypeId && a.PreviousSequence != null).Select(a => a.PreviousSequence.Value);
@@ -201,7 +195,6 @@ internal class ActivityReportBatchWriter
 		return value == null || value.Type == JTokenType.Null ? default : value.ToObject<T>();
 	}
 
-	/// <summary>The clients' ids of the new entities of a timeline that v2 clients upload.</summary>
 	private async Task SetSourceIdsAsync(CancellationToken cancellationToken)
 	{
 		if (_timeline.UpdateProtocol != TimelineUpdateProtocol.V1)
@@ -273,7 +266,6 @@ internal class ActivityReportBatchWriter
 		}
 	}
 
-	/// <summary>The common ids of the (report group type, key hash) pairs; the pairs that have none yet are added.</summary>
 	private async Task<Dictionary<(byte, string), int>> GetCommonIdsAsync((byte Type, string KeyHash)[] keys, DbTable table, Func<IEnumerable<string>, string> getSql,
 		Func<byte, string, DbRow> createRow, CancellationToken cancellationToken)
 	{
@@ -300,7 +292,6 @@ internal class ActivityReportBatchWriter
 		return result;
 	}
 
-	/// <summary>Inserts the new entities, updates the changed ones and deletes the deleted ones.</summary>
 	private async Task WriteEntitiesAsync<T>(IEnumerable<int> ids, Dictionary<int, T> entities, Dictionary<int, T> old, DbTable table, Func<T, object[]> getValues,
 		string updateSql, string deleteSql, CancellationToken cancellationToken) where T : class
 	{
@@ -387,7 +378,6 @@ internal class ActivityReportBatchWriter
 		_hours.UnionWith(rows.SelectMany(a => GetHours(SqlActivityReportDatabase.ReadActivity(a, null))));
 	}
 
-	/// <summary>Counts the seconds of the touched hours again from the activities that cover them, and writes those that differ.</summary>
 	private async Task WriteGroupTimesAsync(CancellationToken cancellationToken)
 	{
 		if (_hours.Count == 0)
@@ -458,7 +448,6 @@ internal class ActivityReportBatchWriter
 
 	private const int MaxHours = 500;
 
-	/// <summary>The first and last activity, and the first and last active one.</summary>
 	private async Task WriteSummaryAsync(CancellationToken cancellationToken)
 	{
 		var parameters = new List<DbQueryParameter> { P("ReportId", _reportId) };
@@ -479,7 +468,6 @@ internal class ActivityReportBatchWriter
 		await _transaction.ExecuteAsync(DbQuery.Create(Provider.UpdateTimelineSummarySql(), parameters.ToArray()), cancellationToken).ConfigureAwait(false);
 	}
 
-	/// <summary>The local hours that an activity covers (the hour of its start when it has no length).</summary>
 	public static IEnumerable<DateTime> GetHours(ActivityReportActivity activity)
 	{
 		var hour = SqlActivityReportDatabase.ToHour(activity.StartTime.DateTime);

@@ -6,5 +6,4 @@ public enum ActivityField
 	EndLocalTime,
 }
 
-/// <summary>Which end of a timeline to read: its first activity by start time, or its last by end time.</summary>
 public record FirstActivityOrder(ActivityField Field);

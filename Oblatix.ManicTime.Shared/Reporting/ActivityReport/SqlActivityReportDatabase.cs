@@ -9,10 +9,6 @@ using Oblatix.ManicTime.Shared.Timelines;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
-/// <summary>
-/// The activity reports in an SQL database: a report a timeline publish key, which follows the timeline's change log.
-/// <see cref="UpdateReportAsync"/> applies the stored batches of changes after the report's position, a transaction a batch.
-/// </summary>
 public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportDatabase
 {
 	public const string ActivityReportName = "Activity";
@@ -70,7 +66,6 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 	public async Task<CacheInfo> GetCacheInfoAsync(CancellationToken cancellationToken) =>
 		new((await GetReportsAsync(null, cancellationToken).ConfigureAwait(false)).Length, 0);
 
-	/// <summary>All reports (with or without a position), or the one of the publish key.</summary>
 	public async Task<Report[]> GetReportsAsync(string publishKey, CancellationToken cancellationToken)
 	{
 		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
@@ -80,7 +75,6 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 			a[3] == null ? null : new RandomSequence(a.Get<int>(3), a.Get<int>(4)))).ToArray();
 	}
 
-	/// <summary>Applies the timeline's stored changes that the report lacks; the report, null while the timeline has no change.</summary>
 	public async Task<Report> UpdateReportAsync(Timeline timeline, CancellationToken cancellationToken)
 	{
 		var lastChangeId = timeline.GetLastChangeId();
@@ -113,7 +107,6 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 		return new Report(rows.Single().Get<int>(0), ActivityReportName, timeline.PublishKey, timeline.OwnerId, null);
 	}
 
-	/// <summary>Deletes the rows of a report whose timeline is gone (or republished), a batch at a time, then the common groups that no report uses.</summary>
 	public async Task DeleteReportAsync(Report report, CancellationToken cancellationToken)
 	{
 		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
@@ -133,7 +126,6 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 		await connection.ExecuteAsync(DbQuery.Create(Provider.CollectCommonGroupListGarbageSql()), cancellationToken).ConfigureAwait(false);
 	}
 
-	/// <summary>The report's activities that overlap the time range (local times), ordered by start.</summary>
 	public async Task<ActivityReportActivity[]> GetActivitiesAsync(IDatabaseConnection connection, Report report, DateTime from, DateTime to, CancellationToken cancellationToken)
 	{
 		var rows = await connection.QueryAsync(DbQuery.Create(Provider.GetActivitiesSql(new[] { "R0" }, from, to),
@@ -144,7 +136,6 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 			.OrderBy(a => a.StartTime.DateTime).ThenBy(a => a.ActivityId).ToArray();
 	}
 
-	/// <summary>The report's rows of a table by id, or by current change sequence: <paramref name="getSql"/> gets the names of the parameters of the values.</summary>
 	public async Task<T[]> QueryByValuesAsync<T>(IDatabaseConnection connection, int reportId, IEnumerable<int> values, Func<IEnumerable<string>, string> getSql,
 		Func<DbRow, T> read, CancellationToken cancellationToken)
 	{
@@ -172,7 +163,6 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 	public Task<ReportGroupList[]> GetGroupListsAsync(string publishKey, string[] keys, CancellationToken cancellationToken) =>
 		GetByKeysAsync(publishKey, Provider.GroupListTable, keys, ReadGroupList, cancellationToken);
 
-	/// <summary>The report's groups of these keys (in any casing).</summary>
 	public Task<ReportGroup[]> GetGroupsByKeysAsync(string publishKey, string[] keys, CancellationToken cancellationToken) =>
 		GetByKeysAsync(publishKey, Provider.GroupTable, keys, ReadGroup, cancellationToken);
 
@@ -269,7 +259,6 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 
 	private static DateTimeOffset ToDateTimeOffset(DateTime local, DateTime utc) => new(local, local - utc);
 
-	/// <summary>The values of a change that are not columns, as a JSON object; null when there are none.</summary>
 	public static string GetOther(JObject values, IEnumerable<string> columnNames)
 	{
 		var other = new JObject((values ?? new JObject()).Properties().Where(a => !columnNames.Contains(a.Name, StringComparer.OrdinalIgnoreCase)));

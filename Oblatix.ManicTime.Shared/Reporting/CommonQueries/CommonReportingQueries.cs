@@ -7,13 +7,10 @@ namespace Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 
 public sealed record CommonReportUser(int UserId, string DisplayName);
 
-/// <summary>A reported timeline of a device. Timelines here have no privacy setting: none is private.</summary>
 public sealed record CommonReportTimeline(string TimelineKey, CommonReportUser Owner, string EnvironmentId, string SchemaName, bool IsPrivate = false);
 
-/// <summary>The timelines of one device, by the device's display name.</summary>
 public sealed record CommonReportDevice(string DeviceName, CommonReportTimeline[] Timelines);
 
-/// <summary>What the report filters offer: the users and the devices whose timelines have an activity report.</summary>
 public class CommonReportingQueries
 {
 	private readonly SqlActivityReportDatabase _activityReportDatabase;
@@ -30,14 +27,12 @@ public class CommonReportingQueries
 		_userDatabase = userDatabase;
 	}
 
-	/// <summary>The users (not deleted) that own a timeline whose report holds changes.</summary>
 	public async Task<CommonReportUser[]> GetAllUsersWithActiveTimelinesAsync(CancellationToken cancellationToken)
 	{
 		var timelines = await GetReportedTimelinesAsync(cancellationToken).ConfigureAwait(false);
 		return (await GetUsersAsync(timelines, cancellationToken).ConfigureAwait(false)).Values.ToArray();
 	}
 
-	/// <summary>The devices of the reported timelines (of these owners; of all when null) of users that are not deleted.</summary>
 	public async Task<CommonReportDevice[]> GetDevicesAsync(int[] ownerIds, CancellationToken cancellationToken)
 	{
 		var timelines = (await GetReportedTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(a => ownerIds == null || ownerIds.Contains(a.OwnerId)).ToArray();

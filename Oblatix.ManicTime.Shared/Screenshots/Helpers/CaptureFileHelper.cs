@@ -2,10 +2,6 @@ using System.Globalization;
 
 namespace Oblatix.ManicTime.Shared.Screenshots.Helpers;
 
-/// <summary>
-/// The names of capture files: {yyyy-MM-dd_HH-mm-ss}_{+HHmm offset}_{screen index}_{width}_{sequence}[_k (kept)][_d{description, escaped}],
-/// the thumbnail's with ".thumbnail" after it, both with the extension ".jpg".
-/// </summary>
 public static class CaptureFileHelper
 {
 	public const string FileExtension = ".jpg";
@@ -23,7 +19,6 @@ public static class CaptureFileHelper
 
 	public static bool IsThumbnail(string fileName) => fileName.EndsWith(ThumbnailSuffix + FileExtension, StringComparison.OrdinalIgnoreCase);
 
-	/// <summary>Reads a capture's or thumbnail's name (with or without the extension); <paramref name="addIndexToTimestamp"/>: a further screen's capture, whose time adds its index.</summary>
 	public static bool TryParseFileName(string fileName, out DateTimeOffset capturedAt, out int captureIndex, out int width, out long sequenceNumber, out bool forceKeep,
 		out string description, out bool addIndexToTimestamp)
 	{

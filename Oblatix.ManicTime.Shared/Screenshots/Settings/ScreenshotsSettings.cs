@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.Screenshots.Settings;
 
-/// <summary>Whether the server keeps the clients' screenshots, and where (a path beside the program unless set), for how many days.</summary>
 public sealed record ScreenshotsSettings(bool Enabled, string Dir, ScreenshotsDayCacheSettings DayCache, int? KeepDays, bool MultiUser)
 {
 	public const string DefaultDir = "Screenshots";
@@ -10,7 +9,6 @@ public sealed record ScreenshotsSettings(bool Enabled, string Dir, ScreenshotsDa
 	public string GetAbsoluteDir() => Paths.GetAbsolutePath(Dir ?? DefaultDir);
 }
 
-/// <summary>The screenshots' day cache (<c>screenshots.dayCache</c>).</summary>
 public sealed record ScreenshotsDayCacheSettings(int? MaxDays);
 
 public static class ScreenshotsSettingsExtensions
@@ -19,7 +17,6 @@ public static class ScreenshotsSettingsExtensions
 		new(snapshot.Get<bool?>("screenshots.enabled") ?? false, snapshot.Get<string>("screenshots.dir"),
 			snapshot.Get<ScreenshotsDayCacheSettings>("screenshots.dayCache"), snapshot.Get<int?>("screenshots.keepDays"), snapshot.Get<bool>("screenshots.multiUser"));
 
-	/// <summary>Each value under <c>screenshots</c>; a null one is removed (its default applies), the other keys there stay.</summary>
 	public static void SetScreenshotsSettings(this IGlobalAppSettingsUpdater updater, ScreenshotsSettings value)
 	{
 		updater.Update("screenshots.enabled", value.Enabled);

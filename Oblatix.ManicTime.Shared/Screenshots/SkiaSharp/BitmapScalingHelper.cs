@@ -3,20 +3,16 @@ using SkiaSharp;
 
 namespace Oblatix.ManicTime.Shared.Screenshots.SkiaSharp;
 
-/// <summary>Reads and scales screenshot images (SkiaSharp).</summary>
 public static class BitmapScalingHelper
 {
-	/// <summary>The box that a thumbnail fits in.</summary>
 	public static readonly ImageSize ThumbnailDefaultSize = new(320, 180);
 
-	/// <summary>The image's size from its header, null when the file is no image.</summary>
 	public static ImageSize? GetImageSize(string path)
 	{
 		using var codec = SKCodec.Create(path);
 		return codec == null ? null : new ImageSize(codec.Info.Width, codec.Info.Height);
 	}
 
-	/// <summary>Writes the image scaled down to fit <paramref name="maxSize"/> (never up) as a JPEG; false when the source is no image.</summary>
 	public static bool CreateThumbnail(string sourcePath, string thumbnailPath, ImageSize maxSize)
 	{
 		using var bitmap = SKBitmap.Decode(sourcePath);

@@ -13,7 +13,6 @@ public enum CaptureFileOrder
 	KeyDescending,
 }
 
-/// <summary>Finds, serves, thumbnails and deletes the capture files of a user's device folder.</summary>
 public class ScreenshotCaptureFileService
 {
 	private readonly ScreenshotStorageService _storageService;
@@ -25,7 +24,6 @@ public class ScreenshotCaptureFileService
 		_deviceService = deviceService;
 	}
 
-	/// <summary>The capture or thumbnail file of that name in the day's folder, null when there is none.</summary>
 	public Task<CaptureFilePath> GetScreenshotAsync(int userId, string storageId, DateTime date, string fileName, CancellationToken cancellationToken)
 	{
 		var name = Path.GetFileName(fileName ?? "");
@@ -38,7 +36,6 @@ public class ScreenshotCaptureFileService
 	public Task<Stream> OpenDownloadScreenshotStreamAsync(string path, CancellationToken cancellationToken) =>
 		Task.FromResult<Stream>(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 81920, true));
 
-	/// <summary>The captures whose times are from <paramref name="from"/> to before <paramref name="to"/> (clock times).</summary>
 	public Task<CaptureFile[]> GetScreenshotsInRangeAsync(int userId, string storageId, DateTime from, DateTime to, CaptureFileOrder order,
 		CancellationToken cancellationToken)
 	{
@@ -46,7 +43,6 @@ public class ScreenshotCaptureFileService
 		return Task.FromResult((order == CaptureFileOrder.KeyAscending ? files : files.Reverse()).ToArray());
 	}
 
-	/// <summary>The last capture at or before the time, else the first one after it, with its image's size; null when the device has none.</summary>
 	public Task<CaptureFile> GetSnapAtAsync(int userId, string storageId, DateTime time, CancellationToken cancellationToken)
 	{
 		var files = GetCaptureFiles(userId, storageId);
@@ -61,7 +57,6 @@ public class ScreenshotCaptureFileService
 	public Task<CaptureFile> GetPreviousSnapAsync(CaptureFile file, CancellationToken cancellationToken) =>
 		Task.FromResult(GetCaptureFiles(file.Key.UserId, file.Key.StorageId).LastOrDefault(a => CaptureFileKey.Compare(a.Key, file.Key) < 0));
 
-	/// <summary>Makes the capture's thumbnail when it has none; false when the capture is missing or no image.</summary>
 	public Task<bool> EnsureThumbnailExistsAsync(CaptureFile file, CancellationToken cancellationToken)
 	{
 		if (File.Exists(file.ThumbnailFilePath))
@@ -72,7 +67,6 @@ public class ScreenshotCaptureFileService
 		return Task.FromResult(File.Exists(file.FilePath) && BitmapScalingHelper.CreateThumbnail(file.FilePath, file.ThumbnailFilePath, BitmapScalingHelper.ThumbnailDefaultSize));
 	}
 
-	/// <summary>Deletes the capture and its thumbnail.</summary>
 	public Task DeleteCaptureFileAsync(CaptureFile file, ScreenshotDeleteReason reason, CancellationToken cancellationToken)
 	{
 		File.Delete(file.FilePath);
@@ -81,7 +75,6 @@ public class ScreenshotCaptureFileService
 		return Task.CompletedTask;
 	}
 
-	/// <summary>The device's captures (thumbnails aside) that are in the folder of their day, by key.</summary>
 	private CaptureFile[] GetCaptureFiles(int userId, string storageId)
 	{
 		var device = _deviceService.BuildDevice(userId, storageId);

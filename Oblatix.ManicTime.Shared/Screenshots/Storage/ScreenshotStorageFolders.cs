@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Shared.Screenshots.Storage.Events;
 
 namespace Oblatix.ManicTime.Shared.Screenshots.Storage;
 
-/// <summary>The users' folders in the screenshots folder.</summary>
 public class ScreenshotUserService
 {
 	private readonly GlobalAppSettings _appSettings;
@@ -19,7 +18,6 @@ public class ScreenshotUserService
 	public UserCaptureDirectory BuildUser(int userId) =>
 		new(userId, Path.Combine(_appSettings.GetSnapshotForGlobalScope().GetScreenshotsSettings().GetAbsoluteDir(), userId.ToString()));
 
-	/// <summary>Deletes the user's folder with all the screenshots in it.</summary>
 	public Task DeleteUserAsync(UserCaptureDirectory user, ScreenshotDeleteReason reason, CancellationToken cancellationToken)
 	{
 		if (Directory.Exists(user.Path))
@@ -32,7 +30,6 @@ public class ScreenshotUserService
 	}
 }
 
-/// <summary>The devices' folders in the users' folders.</summary>
 public class ScreenshotDeviceService
 {
 	private readonly GlobalAppSettings _appSettings;
@@ -46,7 +43,6 @@ public class ScreenshotDeviceService
 
 	public DeviceCaptureDirectory BuildDevice(int userId, string storageId) => new(userId, storageId, Path.Combine(_userService.BuildUser(userId).Path, storageId));
 
-	/// <summary>The device folders of all users.</summary>
 	public Task<DeviceCaptureDirectory[]> GetDevicesAsync(CancellationToken cancellationToken)
 	{
 		var dir = _appSettings.GetSnapshotForGlobalScope().GetScreenshotsSettings().GetAbsoluteDir();
@@ -61,7 +57,6 @@ public class ScreenshotDeviceService
 		.SelectMany(a => Directory.GetDirectories(a.Path).Select(d => new DeviceCaptureDirectory(a.UserId, Path.GetFileName(d), d)))
 		.ToArray());
 
-	/// <summary>The bytes of the device's screenshots.</summary>
 	public Task<long> GetDeviceSizeAsync(DeviceCaptureDirectory device, CancellationToken cancellationToken) => Task.FromResult(Directory.Exists(device.Path)
 		? new DirectoryInfo(device.Path).EnumerateFiles("*", SearchOption.AllDirectories).Sum(a => a.Length)
 		: 0L);

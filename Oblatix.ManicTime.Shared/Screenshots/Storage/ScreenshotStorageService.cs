@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared.Screenshots.Storage.Helpers;
 
 namespace Oblatix.ManicTime.Shared.Screenshots.Storage;
 
-/// <summary>Where a capture's files are: {screenshots dir}/{user id}/{storage id}/{yyyy-MM-dd of the capture}/{name}.</summary>
 public class ScreenshotStorageService
 {
 	private readonly ScreenshotDeviceService _deviceService;

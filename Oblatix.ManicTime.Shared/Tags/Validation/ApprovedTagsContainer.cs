@@ -2,10 +2,6 @@ using Oblatix.ManicTime.Shared.Tags.Labels;
 
 namespace Oblatix.ManicTime.Shared.Tags.Validation;
 
-/// <summary>
-/// The approved tag combinations: a combination is approved when its tags (labels aside, in any order and casing) are those of
-/// one of them, or, with <c>allowSubsets</c>, some of them. An empty list approves every combination.
-/// </summary>
 public class ApprovedTagsContainer
 {
 	private readonly HashSet<string>[] _approved;

@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Shared.SystemInformation;
 
 namespace Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 
-/// <summary>The devices (environments) of the timelines, as "TimelineEnvironment" documents; all kept in memory. Each change is published.</summary>
 public class TimelineEnvironmentDatabase : IDocumentDatabase
 {
 	private readonly DocumentDatabase _documentDatabase;
@@ -23,21 +22,17 @@ public class TimelineEnvironmentDatabase : IDocumentDatabase
 
 	public IObservable<TimelineEnvironmentSaved> Observe() => _savedObservable;
 
-	/// <summary>Null when the id is null or unknown.</summary>
 	public async Task<TimelineEnvironment> GetAsync(string environmentId, CancellationToken cancellationToken) =>
 		environmentId == null ? null : (await LoadAsync(cancellationToken).ConfigureAwait(false)).GetValueOrDefault(environmentId);
 
 	public async Task<TimelineEnvironment[]> GetAllAsync(CancellationToken cancellationToken) =>
 		(await LoadAsync(cancellationToken).ConfigureAwait(false)).Values.ToArray();
 
-	/// <summary>Stores what the client tells of its device, keeping the name that a user gave it.</summary>
-	/// <param name="onlyIfMissing">Leave a stored device as it is.</param>
 	public Task<TimelineEnvironment> CreateOrUpdateSystemEnvironmentAsync(SystemEnvironment environment, CancellationToken cancellationToken, bool onlyIfMissing) =>
 		SaveAsync(environment.EnvironmentId, a => a != null && (onlyIfMissing || IsSame(a.Environment, environment))
 			? a
 			: new TimelineEnvironment(Copy(environment), a?.DeviceDisplayName, DateTime.UtcNow), cancellationToken);
 
-	/// <summary>Sets the name that a user gives the device (null for the client's own).</summary>
 	public Task<TimelineEnvironment> CreateOrUpdateDeviceDisplayNameAsync(string environmentId, string deviceDisplayName, CancellationToken cancellationToken) =>
 		SaveAsync(environmentId, a => a?.DeviceDisplayName == deviceDisplayName && a != null
 			? a

@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.AsyncHelpers;
 
 namespace Oblatix.ManicTime.Shared.Timelines.Locking;
 
-/// <summary>One writer at a time for each timeline (in this process).</summary>
 public class TimelineLockService
 {
 	private readonly ITimelineService _timelineService;
@@ -15,12 +14,10 @@ public class TimelineLockService
 
 	public bool IsTimelineLocked(string timelineKey) => _locks.IsLocked(timelineKey);
 
-	/// <summary>Throws <see cref="TimeoutException"/> when another writer holds the timeline longer than the timeout.</summary>
 	public async Task<IDisposable> LockTimelineForUpdateAsync(string timelineKey, TimeSpan timeout, CancellationToken cancellationToken) =>
 		await _locks.LockAsync(timelineKey, timeout, cancellationToken).ConfigureAwait(false)
 			?? throw new TimeoutException($"Timeline '{timelineKey}' is locked by another update.");
 
-	/// <summary>Throws <see cref="TimelineNotFoundException"/> when there is no such timeline.</summary>
 	public async Task<SingleTimelineLock> LockAndGetTimelineForUpdateAsync(string timelineKey, TimeSpan timeout, CancellationToken cancellationToken)
 	{
 		var timelineLock = await LockTimelineForUpdateAsync(timelineKey, timeout, cancellationToken).ConfigureAwait(false);
@@ -38,7 +35,6 @@ public class TimelineLockService
 	}
 }
 
-/// <summary>A held timeline lock and the timeline as it was read under it.</summary>
 public sealed class SingleTimelineLock : IDisposable
 {
 	private readonly IDisposable _lock;

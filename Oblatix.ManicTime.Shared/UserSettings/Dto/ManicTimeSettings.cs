@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 
 namespace Oblatix.ManicTime.Shared.UserSettings.Dto;
 
-/// <summary>The client's settings file (ManicTimeSettings.xml) that a deployment hands out.</summary>
 public class ManicTimeSettings
 {
 	public ManicTimeSettingsDataDirectory DataDirectory { get; set; }
@@ -47,7 +46,6 @@ public class ManicTimeSettingsServer
 	public string Password { get; set; }
 	public bool PublishScreenshots { get; set; }
 	public ManicTimeSettingsServerPublishedTimeline[] PublishedTimelines { get; set; }
-	/// <summary>How the client treats the server's tags: display, highlight or allowOnly.</summary>
 	public string Tags { get; set; }
 }
 

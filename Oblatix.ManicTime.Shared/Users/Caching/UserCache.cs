@@ -1,9 +1,5 @@
 namespace Oblatix.ManicTime.Shared.Users.Caching;
 
-/// <summary>
-/// The users not marked as deleted, in memory for the sign-in of each request. Read anew after a user was saved here, and
-/// at most a minute after the last read (another process, such as <c>addadmin</c>, may have changed them).
-/// </summary>
 public sealed class UserCache : IDisposable
 {
 	private static readonly TimeSpan MaxAge = TimeSpan.FromMinutes(1);

@@ -11,14 +11,9 @@ using Shared.Storage.PostgreSql.DatabaseInitialization;
 
 namespace Shared.Storage.PostgreSql.Reporting.ActivityReport;
 
-/// <summary>
-/// The activity-report tables (<see cref="ISqlActivityReportDatabaseProvider"/>) in the database of
-/// "activityReport.database.connectionString", which the provider requires, and the updater that creates them.
-/// </summary>
 [DatabaseServiceProvider("PostgreSql", "ActivityReport")]
 public class PostgreSqlActivityReportDatabaseServiceProvider : IDatabaseServiceProvider
 {
-	/// <summary>The name of the activity-report database in the registry table.</summary>
 	public const string DatabaseName = "ActivityReport";
 
 	private static readonly ISqlDatabaseVersionUpdater[] _updaters =
@@ -53,7 +48,6 @@ public class PostgreSqlActivityReportDatabaseServiceProvider : IDatabaseServiceP
 		builder.RegisterPostgreSqlDatabaseUpdater(c => c.Resolve<ISqlActivityReportDatabaseProvider>().ConnectionInfo, DatabaseName, _updaters);
 	}
 
-	/// <summary>The tables that the provider's statements use, with the indexes of their lookups.</summary>
 	private static string CreateTablesScript()
 	{
 		const string group = "reportgrouptype smallint not null, keyhash text not null, ";

@@ -1,6 +1,5 @@
 namespace Shared.Storage.PostgreSql.Timelines.ChangeLogs;
 
-/// <summary>The schema of the change logs; {TableName} is a change log's table.</summary>
 public static class ChangeLogDbScripts
 {
 	public const string CreateChangeLogTable =

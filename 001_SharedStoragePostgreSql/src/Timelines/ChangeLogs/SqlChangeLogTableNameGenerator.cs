@@ -3,7 +3,6 @@ using System.Text;
 
 namespace Shared.Storage.PostgreSql.Timelines.ChangeLogs;
 
-/// <summary>The tables of a change log: "changelog_" + the key as 32 hex digits (a GUID's, else its MD5) + the table's part.</summary>
 public static class SqlChangeLogTableNameGenerator
 {
 	public const string TableNamePrefix = "ChangeLog_";

@@ -8,11 +8,6 @@ using Oblatix.ManicTime.Shared.Users.Caching;
 
 namespace Oblatix.ManicTime.Server.Authentication.CookieAuthentication
 {
-    /// <summary>
-    /// The web sign-in cookie holds the user's key and cookie secret (<see cref="ClaimTypes.Hash"/>): it is valid while the
-    /// user exists, is not locked and has that secret (a new password gives a new one). The web application gets 401 or
-    /// 403 rather than a redirect.
-    /// </summary>
     public class CookieValidator
     {
         private readonly UserCache _userCache;

@@ -16,11 +16,6 @@ using Oblatix.ManicTime.Shared.Users.Caching;
 
 namespace Oblatix.ManicTime.Server.Authentication.OAuth
 {
-    /// <summary>
-    /// The sign-in of desktop clients (OAuth 2 resource owner password credentials grant). A POST of the form
-    /// grant_type=password, username, password to <see cref="Uris.TokenPath"/> answers the user's token
-    /// (<see cref="RopcgResponse"/>); requests carry it as <c>Authorization: Bearer</c>. A new password gives a new token.
-    /// </summary>
     public class RopcgAuthenticationHandler : AuthenticationHandler<RopcgAuthenticationOptions>, IAuthenticationRequestHandler
     {
         private const string BearerPrefix = "Bearer ";
@@ -91,7 +86,6 @@ namespace Oblatix.ManicTime.Server.Authentication.OAuth
             return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme.Name)));
         }
 
-        /// <summary>401 with <c>WWW-Authenticate: Bearer</c>: <see cref="RopcgResponseMiddleware"/> adds the token link.</summary>
         protected override Task HandleChallengeAsync(AuthenticationProperties properties)
         {
             Response.StatusCode = StatusCodes.Status401Unauthorized;

@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Shared.UserSettings.Dto;
 
 namespace Oblatix.ManicTime.Server.ClientSettings.Dto
 {
-    /// <summary>The desktop client's settings; a null value leaves the client's own.</summary>
     public class ClientSettingsDto
     {
         public ClientSettingsGeneralDto General { get; set; }
@@ -24,12 +23,10 @@ namespace Oblatix.ManicTime.Server.ClientSettings.Dto
         public ClientSettingsDayViewDto DayView { get; set; }
         public ClientSettingsDisplayDto Display { get; set; }
 
-        /// <summary>Nothing set: each client keeps its own settings.</summary>
         public static ClientSettingsDto CreateDefaultGlobal() => new();
 
         public static ClientSettingsDto CreateDefaultEveryone() => new();
 
-        /// <summary>The deployment file of a legacy server (the client's settings file, ManicTimeSettings.xml), as the web setup edits it.</summary>
         public static JsonDeploymentFile FromXmlDeploymentFile(string xml)
         {
             if (string.IsNullOrEmpty(xml))

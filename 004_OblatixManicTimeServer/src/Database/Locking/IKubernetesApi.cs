@@ -6,7 +6,6 @@ namespace Oblatix.ManicTime.Server.Database.Locking
 {
     public interface IKubernetesApi
     {
-        /// <summary>The pods of this pod's namespace that are named <paramref name="podName"/>.</summary>
         Task<V1PodList> ListPodsAsync(string podName, CancellationToken cancellationToken = default);
     }
 }

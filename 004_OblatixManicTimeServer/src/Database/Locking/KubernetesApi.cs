@@ -5,7 +5,6 @@ using k8s.Models;
 
 namespace Oblatix.ManicTime.Server.Database.Locking
 {
-    /// <summary>The Kubernetes API of the cluster that the server runs in (its service account).</summary>
     public class KubernetesApi : IKubernetesApi
     {
         private readonly Kubernetes _client;

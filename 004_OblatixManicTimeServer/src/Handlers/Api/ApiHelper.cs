@@ -12,7 +12,6 @@ namespace Oblatix.ManicTime.Server.Handlers.Api
         public const int Version3 = 3;
     }
 
-    /// <summary>Reads the API version from the media type application/vnd.manictime.vN+json.</summary>
     public static class ApiHelper
     {
         private static readonly Regex VersionedMediaType = new(@"^application/vnd\.manictime\.v(\d+)\+json$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -26,10 +25,8 @@ namespace Oblatix.ManicTime.Server.Handlers.Api
         public static int? GetApiVersionFromAccept(HttpRequest request) =>
             request.Headers[HeaderNames.Accept].SelectMany(a => a.Split(',')).Select(GetApiVersion).FirstOrDefault(a => a != null);
 
-        /// <summary>A desktop client's request (api/...).</summary>
         public static bool IsApiRequest(HttpRequest request) => request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>A request of the web application's scripts (ui-api/...).</summary>
         public static bool IsJavascriptRequest(HttpRequest request) => request.Path.StartsWithSegments("/ui-api", StringComparison.OrdinalIgnoreCase);
 
         public static bool IsValidApiVersion(this int? apiVersion) =>

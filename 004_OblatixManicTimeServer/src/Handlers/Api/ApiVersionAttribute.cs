@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Server.Web;
 
 namespace Oblatix.ManicTime.Server.Handlers.Api
 {
-    /// <summary>The action answers only requests of this API version (<see cref="IWebRequest.ApiVersion"/>, from the media type).</summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
     public class ApiVersionAttribute : Attribute, IActionConstraint
     {

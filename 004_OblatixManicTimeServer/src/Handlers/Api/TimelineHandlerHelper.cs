@@ -9,7 +9,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Handlers.Api
 {
-    /// <summary>A timeline that the user may access, its device and owner, and whether an upload to it is being processed.</summary>
     public record GetTimelineResult(Timeline Timeline, TimelineEnvironment TimelineEnvironment, ServerUser Owner, bool IsUpdating);
 
     public class TimelineHandlerHelper
@@ -30,12 +29,10 @@ namespace Oblatix.ManicTime.Server.Handlers.Api
             _userDatabase = userDatabase;
         }
 
-        /// <summary>Throws NotFoundException when there is no such timeline, SecurityException when the user lacks the access.</summary>
         public async Task<GetTimelineResult> GetTimelineAsync(string timelineKey, TimelineAccessType accessType, bool includeLockState, CancellationToken cancellationToken) =>
             await GetTimelineAsync(await _timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false) ??
                 throw new NotFoundException("Timeline does not exist: " + timelineKey), accessType, includeLockState, cancellationToken).ConfigureAwait(false);
 
-        /// <param name="includeLockState">Tell whether an upload holds the timeline (else IsUpdating is false).</param>
         public async Task<GetTimelineResult> GetTimelineAsync(Timeline timeline, TimelineAccessType accessType, bool includeLockState, CancellationToken cancellationToken)
         {
             if (timeline == null)
@@ -49,7 +46,6 @@ namespace Oblatix.ManicTime.Server.Handlers.Api
             return new GetTimelineResult(timeline, environment, owner, includeLockState && _timelineLockService.IsTimelineLocked(timeline.TimelineKey));
         }
 
-        /// <summary>Deletes the timeline when the user may write it (else SecurityException), under its lock.</summary>
         public async Task DeleteTimelineAsync(string timelineKey, CancellationToken cancellationToken)
         {
             using var timelineLock = await _timelineLockService.LockAndGetTimelineForUpdateAsync(timelineKey, System.TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false);

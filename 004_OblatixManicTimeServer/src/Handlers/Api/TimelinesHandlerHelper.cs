@@ -10,7 +10,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Handlers.Api
 {
-    /// <summary>The timelines that an API request lists, with all devices and the owners of those timelines.</summary>
     public record GetTimelinesResult(Timeline[] Timelines, TimelineEnvironment[] TimelineEnvironments, Dictionary<int, ServerUser> Users);
 
     public class TimelinesHandlerHelper
@@ -31,7 +30,6 @@ namespace Oblatix.ManicTime.Server.Handlers.Api
             _requestStore = requestStore;
         }
 
-        /// <summary>The timelines that match the filters (null for any); with <paramref name="visibleOnly"/>, only those the user may see.</summary>
         public async Task<GetTimelinesResult> GetTimelinesAsync(string timelineKey, bool ownedOnly, string environmentId, string schemaName, bool visibleOnly,
             CancellationToken cancellationToken)
         {
@@ -57,7 +55,6 @@ namespace Oblatix.ManicTime.Server.Handlers.Api
             return new GetTimelinesResult(timelines.Where(a => users.ContainsKey(a.OwnerId)).ToArray(), environments, users);
         }
 
-        /// <summary>Only its owner republishes a timeline, and not one that is read from an outside source.</summary>
         public bool CanTimelineBeRepublished(Timeline existingTimeline, int userId) => existingTimeline.OwnerId == userId && existingTimeline.Source == null;
     }
 }

@@ -9,11 +9,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Mailing.Smtp
 {
-    /// <summary>
-    /// Sends mail over SMTP with the settings email.* as they are at each send (the password as MailingSettingsController
-    /// stores it, encrypted). SSL is TLS from the start on port 465, else STARTTLS. Each recipient gets a copy of its own,
-    /// so that one refused recipient does not keep the mail from the others.
-    /// </summary>
     public class SmtpMailSender : IMailSender
     {
         private readonly GlobalAppSettings _globalAppSettings;

@@ -12,10 +12,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Mailing.Web
 {
-    /// <summary>
-    /// Hands the mail to the web mailer at the setting mailing.url: a POST of the mail as JSON (from, replyTo, to, subject,
-    /// htmlContent, sendImmediately, attachments with their content in base64). An answer other than 2xx is a failed send.
-    /// </summary>
     public class WebMailSender : IMailSender
     {
         private readonly GlobalAppSettings _globalAppSettings;

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Plugins.Connections;
 
-/// <summary>What the web application does with a connection action's URL.</summary>
 public enum ConnectionActionType
 {
     Redirect,

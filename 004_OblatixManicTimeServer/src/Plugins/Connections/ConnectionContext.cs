@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Shared.Timelines;
 
 namespace Oblatix.ManicTime.Server.Plugins.Connections;
 
-/// <summary>What a plug-in sees of the request: the settings of its scopes, the user's timelines, the texts.</summary>
 public record ConnectionContext(
     IGlobalAppSettingsSnapshot AppSettingsSnapshot,
     IReadOnlyList<Timeline> Timelines,

@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace Oblatix.ManicTime.Server.Plugins.Connections;
 
-/// <summary>The connections of the loaded plug-ins (their modules register the providers).</summary>
 public class ConnectionRegistry
 {
     private readonly Lazy<IEnumerable<IMyConnectionProvider>> _myConnectionProviders;

@@ -1,9 +1,5 @@
 namespace Oblatix.ManicTime.Server.Plugins.Connections;
 
-/// <summary>
-/// The addresses of a plug-in's connection: its API actions (<c>ui-api/plugins/{id}/{name}</c>), the shared OAuth redirect
-/// endpoint and the web application's pages.
-/// </summary>
 public class ConnectionUrls
 {
     public const string MyConnections = "private/administration/myConnections";
@@ -27,6 +23,5 @@ public class ConnectionUrls
 
     public string ConnectionsConfigurationForm(string name) => $"{ConnectionsConfiguration}/{PluginId}/{name}";
 
-    /// <summary>The page that shows a failed connection.</summary>
     public string ErrorPage() => $"{MyConnections}/error/{PluginId}";
 }

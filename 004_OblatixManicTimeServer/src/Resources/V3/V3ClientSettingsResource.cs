@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Shared.Databases.Timelines;
 
 namespace Oblatix.ManicTime.Server.Resources.V3;
 
-/// <summary>The desktop client's settings (the JSON of the user's client settings, dates as written).</summary>
 public class V3ClientSettingsResource
 {
     private static readonly JsonSerializerSettings ContentSettings = new()

@@ -7,10 +7,6 @@ using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace Oblatix.ManicTime.Server.Resources.V3;
 
-/// <summary>
-/// An entity of a timeline in the v3 API: its type ("activity", "group", "groupList", "folder"), its id (the sequence of the
-/// change that created it) and its values, whose references (groupId, groupListId, groupIds) are such ids; a deleted one has no values.
-/// </summary>
 public class V3EntityResource
 {
     public string EntityType { get; set; }
@@ -47,7 +43,6 @@ public class V3EntityResource
 
     private static V3EntityResource CreateDeleted(string entityType, int id) => new() { EntityType = entityType, EntityId = Id(id), IsDeleted = true };
 
-    /// <summary>The values: the other values as the change gave them (JSON), then those of the columns that are set.</summary>
     private static V3EntityResource Create(string entityType, int id, string other, params (string Name, object Value)[] values)
     {
         var result = other == null ? new JObject() : JsonConvert.DeserializeObject<JObject>(other, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });

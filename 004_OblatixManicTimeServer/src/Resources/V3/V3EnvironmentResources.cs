@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 
 namespace Oblatix.ManicTime.Server.Resources.V3;
 
-/// <summary>A device that timelines belong to: its id, name and what its client told of it.</summary>
 public class V3EnvironmentGetResource
 {
     public string EnvironmentId { get; set; }
@@ -37,7 +36,6 @@ public class V3EnvironmentsResource
         new() { Environments = environments.Select(a => V3EnvironmentGetResource.Create(uris, a)).ToArray() };
 }
 
-/// <summary>Moves the caller's timelines from the device <see cref="ReplaceEnvironmentId"/> to this one (the request's environment unless given).</summary>
 public class V3EnvironmentPostResource
 {
     public string ReplaceEnvironmentId { get; set; }

@@ -15,7 +15,6 @@ namespace Oblatix.ManicTime.Server.Resources.V3
         public static V3Link Create(string rel, string href) => new V3Link(rel, href);
     }
 
-    /// <summary>Links for a v3 client, such as the token link of an answer 401.</summary>
     public class V3HomeResource
     {
         public V3Link[] Links { get; set; }

@@ -2,10 +2,6 @@ using System;
 
 namespace Oblatix.ManicTime.Server.Resources.V3;
 
-/// <summary>
-/// A tag activity that a client creates or changes on its server tag timeline; <see cref="ExpectedLastChangeId"/>, when given,
-/// must be the timeline's last change id.
-/// </summary>
 public class V3TagActivitySaveResource
 {
     public string ExpectedLastChangeId { get; set; }
@@ -15,7 +11,6 @@ public class V3TagActivitySaveResource
 
 public class V3TagActivityValuesResource
 {
-    /// <summary>The tag combination: "Client A, Design".</summary>
     public string Name { get; set; }
 
     public string Notes { get; set; }
@@ -25,9 +20,7 @@ public class V3TagActivityValuesResource
 
 public class V3TimeIntervalResource
 {
-    /// <summary>The local start time with its offset.</summary>
     public DateTimeOffset? Start { get; set; }
 
-    /// <summary>Seconds.</summary>
     public int Duration { get; set; }
 }

@@ -6,10 +6,6 @@ using Oblatix.ManicTime.Shared.Tags;
 
 namespace Oblatix.ManicTime.Server.Resources.V3;
 
-/// <summary>
-/// The predefined tag list: the combinations for everyone and the groups for some users or teams (<see cref="V3UserTagCombinationListResource.Users"/>:
-/// usernames or header lines, <c>[bob, ann]</c> or <c>{team}</c>).
-/// </summary>
 public class V3TagCombinationListResource
 {
     public string[] TagCombinations { get; set; }
@@ -18,7 +14,6 @@ public class V3TagCombinationListResource
 
     public V3Link[] Links { get; set; }
 
-    /// <summary>From a list as stored (see <see cref="TagsParser"/>): its header lines open the groups.</summary>
     public static V3TagCombinationListResource Create(IUris uris, string[] tagCombinations)
     {
         var groups = TagsParser.LineParser.ParseTagCombinationLists(string.Join("\n", tagCombinations ?? Array.Empty<string>()));

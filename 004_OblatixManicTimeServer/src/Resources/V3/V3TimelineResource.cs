@@ -10,10 +10,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Resources.V3;
 
-/// <summary>
-/// A timeline in the v3 API. A client creates one with a key, name, schema and properties (a null key with schema
-/// "ManicTime/Tags" or "ManicTime/AutoTags" creates the user's server timeline of that schema); <see cref="Republish"/> replaces its own.
-/// </summary>
 public class V3TimelineResource
 {
     public string TimelineKey { get; set; }
@@ -34,7 +30,6 @@ public class V3TimelineResource
 
     public TimelineUpdateState UpdateState { get; set; }
 
-    /// <summary>The id of the timeline's last change, or the position that the entities are read up to.</summary>
     public string LastChangeId { get; set; }
 
     public bool IsServerTagTimeline { get; set; }
@@ -108,7 +103,6 @@ public class V3TimelinesResource
     }
 }
 
-/// <summary>A schema: a known one by name, or a generic one (with its base "ManicTime/Generic/Group" or "ManicTime/Generic/GroupList").</summary>
 public class V3SchemaResource
 {
     public string Name { get; set; }
@@ -120,7 +114,6 @@ public class V3SchemaResource
     public static V3SchemaResource Create(ChangeLogSchema schema) =>
         new() { Name = schema.Type.Name, Version = schema.Type.Version, BaseSchemaName = schema.Type.BaseType?.Name };
 
-    /// <summary>Null when the server does not support the schema.</summary>
     public ChangeLogSchema CreateSchema()
     {
         var known = ChangeLogSchemas.GetByName(Name ?? "");
@@ -147,7 +140,6 @@ public class V3TimelinePropertyResource
 
     public string ValueHash { get; set; }
 
-    /// <summary>The property as clients see it; null for a private one.</summary>
     public static V3TimelinePropertyResource CreateDefault(TimelineProperty property) =>
         property.IsPrivate ? null : new V3TimelinePropertyResource { Name = property.Name, Value = property.Value, ValueHash = property.ValueHash };
 }
@@ -167,7 +159,6 @@ public class V3OwnerResource
         : new V3OwnerResource { UserId = user.UserId, Username = user.Username, DisplayName = user.DisplayName, IsCurrentUser = user.UserId == currentUserId };
 }
 
-/// <summary>Whether an upload to the timeline is being processed.</summary>
 public class TimelineUpdateState
 {
     private static readonly TimelineUpdateState Updating = new() { IsUpdating = true };

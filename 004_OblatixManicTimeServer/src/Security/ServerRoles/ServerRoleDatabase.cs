@@ -24,7 +24,6 @@ namespace Oblatix.ManicTime.Server.Security.ServerRoles
             _userDatabase = userDatabase;
         }
 
-        /// <summary>Takes the users marked as deleted out of every role.</summary>
         public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
         {
             var deletedUserIds = (await _userDatabase.GetAsync(UserDatabaseQuery.AllMarkedAsDeleted, cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 namespace Oblatix.ManicTime.Server.Web.ScopedTasks
 {
-    /// <summary>Runs work in a lifetime scope of its own, as a request does.</summary>
     public interface IScopedTaskRunner
     {
         Task ExecuteAsync<T>(Func<T, Task> action, CancellationToken cancellationToken, params ScopeInstance[] scopeInstances);

@@ -15,10 +15,6 @@ using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 
 namespace Oblatix.ManicTime.Shared.Databases.Sql.Timelines;
 
-/// <summary>
-/// The timelines in an SQL database: a ChangeLog row for each timeline holds its state (JSON) and timestamp; the changes
-/// of its public change log (the publish key) are stored in batches of gzipped JSON. All states are kept in memory.
-/// </summary>
 public class SqlTimelineService : ITimelineService, ITimelineCache, ITimelineDatabase
 {
 	private const int MaxParameters = 500;
@@ -294,7 +290,6 @@ public class SqlTimelineService : ITimelineService, ITimelineCache, ITimelineDat
 		return rows.ToArray();
 	}
 
-	/// <summary>Stores the new state (checking that the stored one is still the old), with what <paramref name="write"/> writes in the same transaction.</summary>
 	private async Task<Timeline> UpdateAsync(Timeline timeline, Timeline updated, SystemEnvironment updateEnvironment,
 		Func<IDatabaseTransaction, CancellationToken, Task> write, CancellationToken cancellationToken)
 	{
@@ -333,7 +328,6 @@ public class SqlTimelineService : ITimelineService, ITimelineCache, ITimelineDat
 		}
 	}
 
-	/// <summary>One batch: its content, its change row, and the map of the clients' ids of the entities that it writes.</summary>
 	private async Task WriteChangesAsync(IDatabaseTransaction transaction, Timeline timeline, Change[] changes, Dictionary<int, string> sourceIdMap,
 		CancellationToken cancellationToken)
 	{
@@ -372,7 +366,6 @@ public class SqlTimelineService : ITimelineService, ITimelineCache, ITimelineDat
 		}
 	}
 
-	/// <summary>The id of the last of the changes, which must follow the timeline's last change one by one.</summary>
 	private static RandomSequence GetLastChangeId(Timeline timeline, RandomSequence lastChangeId, Change[] changes)
 	{
 		for (var i = 0; i < changes.Length; i++)

@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 
-/// <summary>Reads the activity reports of <see cref="SqlActivityReportDatabase"/>; the updates follow the timeline's change log.</summary>
 public class SqlActivityReader : IActivityReader
 {
 	private readonly SqlActivityReportDatabase _database;
@@ -42,7 +41,6 @@ public class SqlActivityReader : IActivityReader
 				new DbQueryParameter("ReportId", report.ReportId), new DbQueryParameter("ActivityCount", count)), cancellationToken).ConfigureAwait(false))
 			.Select(a => SqlActivityReportDatabase.ReadActivity(a, report.PublishKey)).ToArray(), cancellationToken);
 
-	/// <summary>The activities that <paramref name="read"/> gets from the timeline's report, with their groups and group lists.</summary>
 	private async Task<ActivityReaderResult> ReadAsync(Timeline timeline, Func<IDatabaseConnection, Report, Task<ActivityReportActivity[]>> read,
 		CancellationToken cancellationToken)
 	{
@@ -127,7 +125,6 @@ public class SqlActivityReader : IActivityReader
 		return result;
 	}
 
-	/// <summary>The change of the sequence, from the batches read so far or from the change log.</summary>
 	private async Task<Change> GetChangeAsync(Timeline timeline, List<Change[]> batches, int sequence, CancellationToken cancellationToken)
 	{
 		var batch = batches.FirstOrDefault(a => a[0].Sequence <= sequence && a[^1].Sequence >= sequence);
@@ -150,7 +147,6 @@ public class SqlActivityReader : IActivityReader
 		return batch.Single(a => a.Sequence == sequence);
 	}
 
-	/// <summary>Adds the groups and group lists that the activities name (and the groups of those group lists) that are not there yet.</summary>
 	private async Task AddGroupsAsync(IDatabaseConnection connection, Report report, IEnumerable<ActivityReportActivity> activities, Dictionary<int, ReportGroup> groups,
 		Dictionary<int, ReportGroupList> groupLists, CancellationToken cancellationToken)
 	{

@@ -2,14 +2,8 @@ using Oblatix.ManicTime.Shared.Databases;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport.Sql;
 
-/// <summary>The activity-report tables (names start with a prefix, such as "Ar_") that rows are inserted into.</summary>
 public static class ActivityReportTables
 {
-	/// <summary>
-	/// The report group types that keep times, by their number (the index), with the middle of their time tables'
-	/// names: the times of report group type 0 are in "{prefix}ApplicationByDay" and "{prefix}ApplicationByYear".
-	/// The tags' tables are TagList, as the report statements name them.
-	/// </summary>
 	public static readonly IReadOnlyList<string> GroupTimeTableNames = new[] { "Application", "Title", "Website", "Firm", "TagList" };
 
 	public static DbTable ActivityTable(string prefix) => DbTable.Create(prefix + "Activity",
@@ -43,7 +37,6 @@ public static class ActivityReportTables
 			}))
 			.ToArray());
 
-	/// <summary>The groups of all reports, one a report group type and key hash; the database numbers them (CommonId).</summary>
 	public static DbTable CommonGroupTable(string prefix) => DbTable.Create(prefix + "CommonGroup",
 		DbColumn.Create<byte>("ReportGroupType"),
 		DbColumn.Create<string>("KeyHash"),
@@ -56,7 +49,6 @@ public static class ActivityReportTables
 		DbColumn.Create<bool?>("IsBillable"),
 		DbColumn.Create<string>("UpperKey"));
 
-	/// <summary>The group lists (tags) of all reports, one a report group type and key hash; the database numbers them (CommonId).</summary>
 	public static DbTable CommonGroupListTable(string prefix) => DbTable.Create(prefix + "CommonGroupList",
 		DbColumn.Create<byte>("ReportGroupType"),
 		DbColumn.Create<string>("KeyHash"),
@@ -66,7 +58,6 @@ public static class ActivityReportTables
 		DbColumn.Create<bool?>("IsBillable"),
 		DbColumn.Create<string>("UpperKey"));
 
-	/// <summary>The groups of each report (GroupId: the sequence of the change that created it), with the common group of their key.</summary>
 	public static DbTable GroupTable(string prefix) => DbTable.Create(prefix + "Group",
 		DbColumn.Create<int>("ReportId"),
 		DbColumn.Create<int>("GroupId"),
@@ -84,7 +75,6 @@ public static class ActivityReportTables
 		DbColumn.Create<string>("SourceId"),
 		DbColumn.Create<string>("Other"));
 
-	/// <summary>The group lists (tags) of each report; GroupIds lists their groups ("1,5").</summary>
 	public static DbTable GroupListTable(string prefix) => DbTable.Create(prefix + "GroupList",
 		DbColumn.Create<int>("ReportId"),
 		DbColumn.Create<int>("GroupListId"),
@@ -100,7 +90,6 @@ public static class ActivityReportTables
 		DbColumn.Create<string>("GroupIds"),
 		DbColumn.Create<string>("Other"));
 
-	/// <summary>The hours that each activity covers.</summary>
 	public static DbTable ActivityTimeTable(string prefix) => DbTable.Create(GetActivityTimeTableName(prefix),
 		DbColumn.Create<int>("ReportId"),
 		DbColumn.Create<DateTime>("Hour"),
@@ -108,7 +97,6 @@ public static class ActivityReportTables
 
 	public static string GetActivityTimeTableName(string prefix) => prefix + "ActivityByHour";
 
-	/// <summary>The seconds of each common group (CommonId) in each hour of a report.</summary>
 	public static DbTable GroupTimeTable(string prefix, ActivityReportTimeTableRule timeTableRule, byte reportGroupType) => DbTable.Create(
 		GetGroupTimeTableName(prefix, timeTableRule.TimeGrouping, reportGroupType),
 		new[] { DbColumn.Create<int>("ReportId"), DbColumn.Create<DateTime>("Hour") }

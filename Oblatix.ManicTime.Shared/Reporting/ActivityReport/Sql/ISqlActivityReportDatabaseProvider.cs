@@ -5,10 +5,6 @@ using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport.Sql;
 
-/// <summary>
-/// The statements of the activity-report tables in one kind of database, and the tables that rows are inserted into.
-/// Parameters are written @Name; a query index, when given, ends each parameter's name (batches of statements).
-/// </summary>
 public interface ISqlActivityReportDatabaseProvider
 {
 	SqlConnectionInfo ConnectionInfo { get; }
@@ -25,20 +21,16 @@ public interface ISqlActivityReportDatabaseProvider
 
 	DbTable GroupListTable { get; }
 
-	/// <summary>The reports (ReportId, OwnerId, PublishKey, PositionSequence, PositionRandomValue), of @PublishKey when <paramref name="byPublishKey"/>.</summary>
 	string GetReportsSql(bool byPublishKey);
 
-	/// <summary>Adds the report of @PublishKey (@OwnerId) with its timeline summary; returns its ReportId.</summary>
 	string CreateReportSql();
 
 	string UpdateReportPositionSql();
 
-	/// <summary>Deletes the report's own rows: its groups, group lists and the report itself.</summary>
 	string DeleteReportSql();
 
 	string GetActivitiesByChangeSequencesSql(IEnumerable<string> sequenceParameters);
 
-	/// <summary>The report's groups by their ids, or by their current change sequences.</summary>
 	string GetGroupsSql(bool byChangeSequence, IEnumerable<string> parameters);
 
 	string GetGroupListsSql(bool byChangeSequence, IEnumerable<string> parameters);

@@ -3,10 +3,6 @@ using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 
-/// <summary>
-/// The active time of report groups, day by day, from the activities of the reports (all but those marked inactive) and
-/// the timeline summaries (the first active time).
-/// </summary>
 public class ActiveTimeReport
 {
 	private const int MaxParameters = 500;
@@ -83,7 +79,6 @@ public class ActiveTimeReport
 		}).ToArray();
 	}
 
-	/// <summary>The parts of an activity in the range, cut at the days' starts (and at each hour when only some hours count).</summary>
 	private static IEnumerable<(DateTime Start, DateTime End)> Split(DateTime start, DateTime end, DateTime from, DateTime to, TimeSpan shift, int[] hoursOfDay)
 	{
 		start = start < from ? from : start;
@@ -101,7 +96,6 @@ public class ActiveTimeReport
 		}
 	}
 
-	/// <summary>The time that the intervals cover, overlaps once.</summary>
 	private static TimeSpan TotalTime(IEnumerable<(DateTime Start, DateTime End)> intervals)
 	{
 		var total = TimeSpan.Zero;

@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 
-/// <summary>The first and the last active time ever of report groups, from the timeline summaries of their reports.</summary>
 public class LastActiveTimeReport
 {
 	private const int MaxParameters = 500;
@@ -44,7 +43,6 @@ public class LastActiveTimeReport
 	}
 }
 
-/// <summary>The groups whose first and last active time are asked for, each with the reports of its active-time timelines.</summary>
 public sealed record GetLastActiveTimeQuery(GetLastActiveTimeQueryGroup[] Groups);
 
 public sealed record GetLastActiveTimeQueryGroup(string GroupId, int[] ReportIds);
@@ -53,9 +51,7 @@ public class GetLastActiveTimeGroup
 {
 	public string GroupId { get; init; }
 
-	/// <summary>The local start of the group's first active time; null when it was never active.</summary>
 	public DateTime? FirstActiveTime { get; init; }
 
-	/// <summary>The local end of the group's last active time; null when it was never active.</summary>
 	public DateTime? LastActiveTime { get; init; }
 }

@@ -3,13 +3,10 @@ using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
 
-/// <summary>The reports of the timelines (publish keys) whose used tags are asked for.</summary>
 public sealed record GetRecentTagsQuery(string[] PublishKeys);
 
-/// <summary>A tag combination with notes that activities use, and the latest change of those activities.</summary>
 public sealed record RecentTag(string TagCombination, string Notes, int ChangeSequence);
 
-/// <summary>The tag combinations (with their notes) of the reports' activities, the most recently changed first.</summary>
 public class RecentTagsReport
 {
 	private readonly SqlActivityReportDatabase _database;

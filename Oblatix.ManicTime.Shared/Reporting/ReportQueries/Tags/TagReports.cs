@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.Tags;
 
-/// <summary>The tag time of the query's tag timelines: the seconds of each tag combination (group list) in the days of the query.</summary>
 public class TagReports
 {
 	private readonly SqlActivityReportDatabase _database;
@@ -47,23 +46,15 @@ public class TagReports
 	}
 }
 
-/// <summary>The periods that a tag report totals by (the mails' reports take the range's totals only).</summary>
 public enum TagReportTotalBy
 {
 	DayAndHours,
 	Week,
 }
 
-/// <summary>
-/// The days from <see cref="From"/> to <see cref="To"/> (local midnights), only <see cref="DaysOfWeek"/> (by an activity's start) and
-/// <see cref="TagCombinations"/>, only the billable (or other) ones when <see cref="Billable"/> is given, the <see cref="MaxResultCount"/>
-/// combinations with the most time.
-/// </summary>
 public sealed record GetTagsQuery(Date From, Date To, DayOfWeek[] DaysOfWeek, string[] TagCombinations, bool? Billable, TagReportTotalBy TotalBy,
 	int? MaxResultCount, CommonReportQuery Query);
 
-/// <summary>The tag combinations (most time first) and, for each, its seconds (<c>TotalSeconds[i][0]</c>: the range's total).</summary>
 public sealed record TagReportResult(TagReportRow[] Rows, long[][] TotalSeconds);
 
-/// <summary>A tag combination (the group list's key).</summary>
 public sealed record TagReportRow(string Key);

@@ -6,10 +6,6 @@ using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroups;
 
-/// <summary>
-/// The groups of one type with the most time in the reports of the query, and the type's total time, from the hourly group
-/// times (the yearly tables are not filled: reports keep no yearly times yet). Days start at the day start shift.
-/// </summary>
 public class TopGroupsReports
 {
 	private readonly SqlActivityReportDatabase _database;
@@ -60,11 +56,8 @@ public class TopGroupsReports
 	private static double ToHours(object seconds) => seconds == null ? 0 : Convert.ToDouble(seconds) / 3600;
 }
 
-/// <summary>The days from <see cref="From"/> to <see cref="To"/> (all when null), only <see cref="DaysOfWeek"/> and <see cref="HoursOfDay"/> when given.</summary>
 public sealed record GetTopGroupsQuery(Date? From, Date? To, DayOfWeek[] DaysOfWeek, int[] HoursOfDay, int? MaxResultCount, CommonReportQuery Query);
 
-/// <summary>The type's total hours and its groups with the most hours, most first.</summary>
 public sealed record TopGroupsReportsResult(double TotalHours, GroupReportResult[] GroupReportResults);
 
-/// <summary>A group (by its key) and its hours.</summary>
 public sealed record GroupReportResult(string Key, string Name, string Color, ReportGroupType ReportGroupType, double TotalHours);

@@ -4,7 +4,6 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
 
-/// <summary>A user's active computer usage and tagged time (the activities of its <c>ManicTime/Tags</c> timelines), to tell the untagged active time.</summary>
 public class UntaggedTimeReports
 {
 	private readonly SqlActivityReportDatabase _database;
@@ -53,10 +52,8 @@ public class UntaggedTimeReports
 	}
 }
 
-/// <summary>The days from <see cref="From"/> to <see cref="To"/> (each starting <see cref="DayStartShift"/> hours after its midnight) of the user.</summary>
 public sealed record GetUntaggedTimeQuery(Date From, Date To, int DayStartShift, int UserId);
 
-/// <summary>The user's active computer usage and its tagged time, local times, each merged into intervals that do not overlap.</summary>
 public class UntaggedTimeReportResult
 {
 	public UntaggedTimeReportResult((DateTime Start, DateTime End)[] computerUsage, (DateTime Start, DateTime End)[] tags)
@@ -73,12 +70,10 @@ public class UntaggedTimeReportResult
 
 	public UntaggedTimeIntervalsByDate[] GetTagIntervalsByDate(int dayStartShift) => ByDate(Tags, dayStartShift);
 
-	/// <summary>The active time that a tag covers.</summary>
 	public UntaggedTimeIntervalsByDate[] GetTaggedActiveIntervalsByDate(int dayStartShift) =>
 		ByDate(ComputerUsage.SelectMany(a => Tags.Where(t => t.Start < a.End && t.End > a.Start)
 			.Select(t => (Start: t.Start > a.Start ? t.Start : a.Start, End: t.End < a.End ? t.End : a.End))), dayStartShift);
 
-	/// <summary>The active time that no tag covers.</summary>
 	public UntaggedTimeIntervalsByDate[] GetUntaggedActiveIntervalsByDate(int dayStartShift) => ByDate(ComputerUsage.SelectMany(a =>
 	{
 		var parts = new List<(DateTime Start, DateTime End)>();
@@ -101,7 +96,6 @@ public class UntaggedTimeReportResult
 		return parts;
 	}), dayStartShift);
 
-	/// <summary>The intervals ordered, overlapping and touching ones joined.</summary>
 	public static (DateTime Start, DateTime End)[] Merge(IEnumerable<(DateTime Start, DateTime End)> intervals)
 	{
 		var result = new List<(DateTime Start, DateTime End)>();
@@ -120,7 +114,6 @@ public class UntaggedTimeReportResult
 		return result.ToArray();
 	}
 
-	/// <summary>The intervals cut at the days' starts, grouped by day, in seconds from the day's midnight.</summary>
 	private static UntaggedTimeIntervalsByDate[] ByDate(IEnumerable<(DateTime Start, DateTime End)> intervals, int dayStartShift)
 	{
 		var shift = TimeSpan.FromHours(dayStartShift);
@@ -140,8 +133,6 @@ public class UntaggedTimeReportResult
 	}
 }
 
-/// <summary>The intervals of a day.</summary>
 public sealed record UntaggedTimeIntervalsByDate(Date Date, UntaggedTimeInterval[] Intervals);
 
-/// <summary>An interval in seconds from the day's midnight.</summary>
 public sealed record UntaggedTimeInterval(int Start, int End);

@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.Screenshots.Storage.Entities;
 
 namespace Oblatix.ManicTime.Shared.Screenshots.Storage.Helpers;
 
-/// <summary>A day's folder is named by its date, yyyy-MM-dd (which DateTime.Parse reads back).</summary>
 public static class CaptureDirectoryHelper
 {
 	public const string DateFormat = "yyyy-MM-dd";

@@ -1,12 +1,9 @@
 namespace Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
-/// <summary>The schemas that the server knows: two generic ones and the ManicTime timelines derived from them.</summary>
 public static class ChangeLogSchemas
 {
-	/// <summary>Activities that each belong to one group.</summary>
 	public static readonly ChangeLogSchema Group = Create("ManicTime/Generic/Group", null);
 
-	/// <summary>Activities that each belong to a list of groups (tags).</summary>
 	public static readonly ChangeLogSchema GroupList = Create("ManicTime/Generic/GroupList", null);
 
 	public static readonly ChangeLogSchema Application = Create("ManicTime/Applications", Group);

@@ -1,11 +1,9 @@
 namespace Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 
-/// <summary>What the client does when it is closed; the client's own numbers, none of which the server names.</summary>
 public enum TrackOnClose
 {
 }
 
-/// <summary>What the client does with its database when it is closed; the client's own numbers.</summary>
 public enum LockOnClose
 {
 }
@@ -19,7 +17,6 @@ public class TrackingListsDto
 	public string[] WebsiteBlacklist { get; set; }
 }
 
-/// <summary>The times of each day of the week (Sunday is 0) that the client tracks.</summary>
 public class TrackingScheduleDto
 {
 	public Day[] Days { get; set; }
@@ -27,10 +24,8 @@ public class TrackingScheduleDto
 
 public record Day(int DayOfWeek, TrackingEnabledDto[] TrackingEnabled);
 
-/// <summary>From and to, as hh:mm.</summary>
 public record TrackingEnabledDto(string From, string To);
 
-/// <summary>The schedule as the older clients' settings file has it: one entry a tracked period.</summary>
 public class LegacyTrackingScheduleDto
 {
 	public LegacyTrackingScheduleEntryDto[] Entries { get; set; }

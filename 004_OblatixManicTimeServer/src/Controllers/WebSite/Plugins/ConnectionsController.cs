@@ -13,7 +13,6 @@ using Oblatix.ManicTime.Shared.Timelines;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Plugins;
 
-/// <summary>The plug-ins' connections: the user's own, the administrator's set-up, and the OAuth providers' redirect.</summary>
 [Authorize]
 [Route("ui-api/plugins")]
 public class ConnectionsController : Controller
@@ -47,7 +46,6 @@ public class ConnectionsController : Controller
         return _connectionRegistry.GetConnectionsConfiguration(await GetContextAsync(cancellationToken));
     }
 
-    /// <summary>The redirect URI of every plug-in: the state starts with the local path of the plug-in's callback.</summary>
     [AllowAnonymous]
     [HttpGet("oauth")]
     public IActionResult OAuthRedirect(string code, string state)

@@ -16,10 +16,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
-	/// <summary>
-	/// The active days of each group (user, team, user and device) from the computer-usage timelines that the caller may see:
-	/// the days worked, those on work days and on other days, and the work days that count (from the group's first activity to today).
-	/// </summary>
 	public class ActiveDaysReport
 	{
 		private readonly AnalyticsService _analyticsService;
@@ -40,7 +36,6 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			_globalAppSettings = globalAppSettings;
 		}
 
-		/// <summary>The web application's form: dates M-d-yyyy, <paramref name="groupBy"/> a <see cref="GroupByUnit"/>, days and hours as numbers separated by commas.</summary>
 		public Task<ActiveDaysResult> GetAsync(string from, string to, int? teamId, string[] userIds = null, int groupBy = (int)GroupByUnit.ShowAll,
 			string daysOfWeek = null, string hoursOfDay = null, CancellationToken cancellationToken = default) =>
 			GetAsync(from.ToDate(), to.ToDate(), teamId, userIds, (GroupByUnit)groupBy, AnalyticsService.ParseDaysOfWeek(daysOfWeek),

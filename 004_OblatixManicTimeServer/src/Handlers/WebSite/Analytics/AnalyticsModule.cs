@@ -12,7 +12,6 @@ using Oblatix.ManicTime.Shared.Timesheets;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
-	/// <summary>The services of the report screens and the work-day calendar.</summary>
 	public class AnalyticsModule : Module
 	{
 		protected override void Load(ContainerBuilder builder)

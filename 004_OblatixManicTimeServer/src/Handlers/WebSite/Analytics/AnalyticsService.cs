@@ -15,7 +15,6 @@ using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
-	/// <summary>What the report screens share: the reports that a query reads and the filters of the request.</summary>
 	public class AnalyticsService
 	{
 		private readonly TimelineServiceHelper _timelineServiceHelper;
@@ -34,13 +33,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			_requestStore = requestStore;
 		}
 
-		/// <summary>The group types of the timelines that active time comes from (computer usage).</summary>
 		public ReportGroupType[] GetActiveTimeReportGroupTypes() => new[] { ReportGroupTypeMap.GetReportGroupType(ChangeLogSchemas.ComputerUsage, null) };
 
-		/// <summary>
-		/// The reports of the timelines with groups of the types that the caller may see, of the team's members (and devices) when
-		/// <paramref name="teamId"/> is given, else of the users (<c>id</c>, <c>id;device</c>, 0 for the caller) when any are given.
-		/// </summary>
 		public async Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType[] types, int? teamId, string[] userIds, CancellationToken cancellationToken)
 		{
 			var timelines = await _timelineServiceHelper.GetTimelinesVisibleToCurrentUserAsync(cancellationToken).ConfigureAwait(false);
@@ -60,26 +54,21 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			return new CommonReportQuery(types.Length == 1 ? types[0] : null, result);
 		}
 
-		/// <summary>A timesheet reads the tag timelines.</summary>
 		private static ReportGroupType ToGroupType(ReportGroupType type) => type == ReportGroupType.TimesheetExport ? ReportGroupType.Tag : type;
 
-		/// <summary>The reports of the timelines with groups of one type (see the other overload); no caller sets <paramref name="reserved"/>, which changes nothing.</summary>
+		// The last parameter, which callers pass as false, changes nothing.
 		public Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType type, int? teamId, string[] userIds, CancellationToken cancellationToken, bool reserved = false) =>
 			CreateReportQueryAsync(new[] { type }, teamId, userIds, cancellationToken);
 
-		/// <summary>The query of the first and last active time of the query's timelines, a group a user (its id).</summary>
 		public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery query) => new(query.Timelines
 			.GroupBy(a => a.Timeline.OwnerId)
 			.Select(a => new GetLastActiveTimeQueryGroup(a.Key.ToString(), a.Select(t => t.ReportId).ToArray()))
 			.ToArray());
 
-		/// <summary>Days of the week as numbers separated by commas (0 Sunday); null for all days.</summary>
 		public static DayOfWeek[] ParseDaysOfWeek(string daysOfWeek) => ParseNumbers(daysOfWeek)?.Select(a => (DayOfWeek)a).ToArray();
 
-		/// <summary>Hours of the day (0 to 23) separated by commas; null for all hours.</summary>
 		public static int[] ParseHoursOfDay(string hoursOfDay) => ParseNumbers(hoursOfDay);
 
-		/// <summary>The hours of the day from and to (<c>9,17</c>: 9:00 to 17:00); null for all hours.</summary>
 		public static int[] ParseHoursOfDayRange(string hoursOfDay) => ParseNumbers(hoursOfDay) is { Length: > 0 } hours ? new[] { hours[0], hours[^1] } : null;
 
 		private static int[] ParseNumbers(string value) => string.IsNullOrWhiteSpace(value)

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics;
 
-/// <summary>A device and the timelines on it that the day view shows.</summary>
 public class EnvironmentDetailsViewModel
 {
     public string EnvironmentId { get; set; }

@@ -3,7 +3,6 @@ using Oblatix.ManicTime.Shared.Reporting.ReportQueries.TopGroups;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
-    /// <summary>A row of the usage report: a group (or a server folder) with its hours and its share of the report's hours.</summary>
     public class GroupReportViewModel
     {
         public GroupReportViewModel()
@@ -26,10 +25,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
             FolderId = folderId;
         }
 
-        /// <summary>The group's key (a server folder's name).</summary>
         public string DisplayKey { get; set; }
 
-        /// <summary>A server folder's id.</summary>
         public int? DisplayKeyId { get; set; }
 
         public string DisplayName { get; set; }
@@ -42,11 +39,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
         public double HourPercentage { get; set; }
 
-        /// <summary>The server folder that holds the group; null when none does.</summary>
         public int? FolderId { get; set; }
     }
 
-    /// <summary>The title of groups picked by their keys.</summary>
     public class GroupInfo
     {
         public string Title { get; set; }

@@ -10,7 +10,6 @@ using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
-	/// <summary>Creates the <see cref="RangeService"/> of the work-free days saved now.</summary>
 	public class RangeServiceProvider
 	{
 		private readonly WorkFreeDayService _workFreeDayService;
@@ -24,7 +23,6 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 			new(await _workFreeDayService.GetWorkFreeDatesAsync(cancellationToken).ConfigureAwait(false));
 	}
 
-	/// <summary>The work-day calendar: Saturdays and Sundays are the weekend; a work day is neither a weekend day nor a work-free day.</summary>
 	public class RangeService
 	{
 		private readonly HashSet<Date> _workFreeDays;
@@ -49,7 +47,6 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
 		public bool IsWorkDay(Date day) => IsWorkDay(day.StartDateTime());
 
-		/// <summary>The days from <paramref name="from"/> to <paramref name="to"/> (none after today when <paramref name="untilToday"/>), as midnights.</summary>
 		public DateTime[] GetAllDays(Date from, Date to, bool untilToday)
 		{
 			var last = untilToday ? Date.Min(to, Date.Today) : to;
@@ -68,16 +65,13 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
 		public DateTime[] GetWorkFreeDays(Date from, Date to) => GetAllDays(from, to, false).Where(IsWorkFreeDay).ToArray();
 
-		/// <summary>The seconds worked on the day: its active time.</summary>
 		public static int GetTotalWorkTime(GetActiveTimeDay day, ActiveTimeSource activeTimeSource) => (int)day.ActiveTotalTime.TotalSeconds;
 
 		public static int GetTotalWorkTime(IEnumerable<GetActiveTimeDay> days, ActiveTimeSource activeTimeSource) => WorktimeService.GetTotalWorkTime(days, activeTimeSource);
 
-		/// <summary>The seconds that the day's active users were expected to work: each its own expected time, else <paramref name="expectedUserWorkHoursInSeconds"/>.</summary>
 		public static int GetExpectedUserWorkHoursByActiveUsers(GetActiveTimeDay day, int expectedUserWorkHoursInSeconds, Dictionary<int, int> expectedWorkHoursByUser) =>
 			day.UserIds.Sum(a => expectedWorkHoursByUser.GetValueOrDefault(a, expectedUserWorkHoursInSeconds));
 
-		/// <summary>The averages over all active days of the result of the day's start and end times (seconds from midnight); nulls without active days.</summary>
 		public static Tuple<int?, int?> GetStartAndEndTime(ActiveDaysResult result)
 		{
 			var days = result.Groups.SelectMany(a => a.ActiveDays).ToArray();
@@ -86,14 +80,11 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 				: Tuple.Create<int?, int?>((int)days.Average(a => a.ActiveAverageStartTime.TotalSeconds), (int)days.Average(a => a.ActiveAverageEndTime.TotalSeconds));
 		}
 
-		/// <summary>The seconds from start to end (seconds of the day); null when one is missing.</summary>
 		public static int? GetDuration(int? startSeconds, int? endSeconds) => endSeconds - startSeconds;
 
-		/// <summary>The seconds from start to end (times of the day).</summary>
 		public static int GetDuration(TimeSpan start, TimeSpan end) => (int)(end - start).TotalSeconds;
 	}
 
-	/// <summary>A user's attendance of a day.</summary>
 	public enum AttendanceStatus
 	{
 		None,

@@ -1,7 +1,6 @@
 using System;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics {
-    /// <summary>A day of the start/end details: its start, end and duration (seconds of the day) beside the expected ones.</summary>
     public class StartEndDetailsItemViewModel {
         public DateTime Date { get; set; }
         public bool IsWorkFreeDay { get; set; }

@@ -9,17 +9,12 @@ using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
-	/// <summary>The "Today" overview: for each user of the query, the day's activity, lateness, expected time, leave and running stopwatches.</summary>
 	public class TodayAllViewModel
 	{
 		public DateTime Date { get; private set; }
 
 		public TodayAllUserViewModel[] Users { get; private set; }
 
-		/// <param name="requiredPresenceFromInSeconds">The global start of the required presence, seconds from the day's midnight.</param>
-		/// <param name="expectedWorkHours">The global expected work hours of a work day.</param>
-		/// <param name="expectedPresenceByUser">The users' own required presence (start, end in seconds).</param>
-		/// <param name="expectedWorkHoursByUser">The users' own expected seconds of a work day.</param>
 		public static TodayAllViewModel CreateFromResult(Date day, ActiveDaysResult activeDays, GetLastActiveTimeGroup[] lastActiveTimes, DayOfWeek firstDayOfWeek,
 			bool requiredPresenceEnabled, int requiredPresenceFromInSeconds, double expectedWorkHours, ClientState[] stopwatchStates, RangeService rangeService,
 			Dictionary<int, Tuple<int, int>> expectedPresenceByUser, Dictionary<int, int> expectedWorkHoursByUser, ActiveTimeSource activeTimeSource, Leave[] leaves,
@@ -60,26 +55,20 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
 		public string Name { get; init; }
 
-		/// <summary>The day's first active time; null when the user was not active on the day.</summary>
 		public DateTime? FirstActivityTime { get; init; }
 
 		public DateTime? LastActivityTime { get; init; }
 
-		/// <summary>The end of the user's last active time ever.</summary>
 		public DateTime? LastActiveTime { get; init; }
 
-		/// <summary>The day's active seconds.</summary>
 		public int ActiveTime { get; init; }
 
-		/// <summary>The first activity was after the user's required presence (its own, else the global one) on a work day.</summary>
 		public bool IsLate { get; init; }
 
 		public int? RequiredPresenceFromInSeconds { get; init; }
 
-		/// <summary>The seconds that the user is expected to work on the day (none on a day off).</summary>
 		public int ExpectedWorkTime { get; init; }
 
-		/// <summary>The type of the user's leave on the day; null when not on leave.</summary>
 		public LeaveType LeaveType { get; init; }
 
 		public StopwatchViewModel[] Stopwatches { get; init; }

@@ -3,7 +3,6 @@ using System.Linq;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 {
-    /// <summary>The chart of the average start and end times (seconds from midnight) of each active day, with the averages of the range.</summary>
     public class UsageChartData
     {
         public int DayStartShift { get; set; }

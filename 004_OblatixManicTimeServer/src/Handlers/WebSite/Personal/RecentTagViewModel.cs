@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Shared.Tags;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Personal;
 
-/// <summary>A recently used tag combination (its tags without labels) and its notes in the Add-tag dialog; <see cref="Order"/>: its latest change.</summary>
 public class RecentTagViewModel
 {
     public RecentTagViewModel(string[] tagCombination, string notes, int order, string color, bool billable)

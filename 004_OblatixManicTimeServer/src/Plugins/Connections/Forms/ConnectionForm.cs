@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Plugins.Connections.Forms;
 
-/// <summary>A form that the web application shows for a plug-in: its fields and the actions under it.</summary>
 public class ConnectionForm
 {
     public ConnectionForm(string header, string footer, ConnectionField[] fields, ConnectionAction[] actions = null)

@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Plugins.Connections.Forms;
 
-/// <summary>Read-only values to copy (such as the redirect URIs), with a help text.</summary>
 public class ConnectionLabelsField : ConnectionTextField
 {
     public ConnectionLabelsField(string name, string label, string dependsOn, object dependsOnValue, string[] values, string help)

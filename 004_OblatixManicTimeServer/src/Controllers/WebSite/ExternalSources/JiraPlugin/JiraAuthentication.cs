@@ -13,10 +13,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugin
 {
-    /// <summary>
-    /// Signs the user in to Jira Cloud (Atlassian OAuth 2.0, 3LO) with the Jira app of <c>jira.clientId</c> and
-    /// <c>jira.clientSecret</c>; the redirect URI is the server's <see cref="CallbackPath"/>. The credentials are the user's settings.
-    /// </summary>
     public class JiraAuthentication
     {
         public const string CallbackPath = "ui-api/jira/callback";
@@ -25,7 +21,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
 
         private const string AccessibleResourcesUrl = "https://api.atlassian.com/oauth/token/accessible-resources";
 
-        /// <summary>A token is renewed when less than this is left of it.</summary>
         private static readonly TimeSpan RenewBefore = TimeSpan.FromMinutes(5);
 
         private readonly GlobalAppSettings _globalAppSettings;
@@ -41,7 +36,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
             _httpContextAccessor = httpContextAccessor;
         }
 
-        /// <summary>Exchanges the authorization code, finds the user's cloud and stores the credentials; false when Jira refuses.</summary>
         public async Task<bool> GetCredentialsFromCodeAsync(string code)
         {
             var tokens = await GetTokensAsync(new Dictionary<string, string>
@@ -70,7 +64,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
             return true;
         }
 
-        /// <summary>Renews the user's access token when it has expired or is about to.</summary>
         public async Task EnsureAuthenticatedAsync()
         {
             var credentials = _globalAppSettings.GetSnapshot().GetJiraCredentials();

@@ -8,7 +8,6 @@ using Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugin.Mo
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugin
 {
-    /// <summary>The Jira Cloud REST API (v3) of one cloud (site), as the signed-in user (<c>api.atlassian.com/ex/jira/{cloudId}</c>).</summary>
     public class JiraHttpClient
     {
         private const int PageSize = 100;

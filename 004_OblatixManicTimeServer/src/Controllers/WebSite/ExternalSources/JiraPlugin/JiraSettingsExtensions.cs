@@ -3,10 +3,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugin
 {
-    /// <summary>
-    /// The Jira settings: the Jira app (<c>jira.clientId</c>, <c>jira.clientSecret</c>, set by the administrator) and, in
-    /// the request's scope (the user's), the sign-in (<c>jira.credentials</c>) and the chosen projects and statuses (<c>jira.settings</c>).
-    /// </summary>
     public static class JiraSettingsExtensions
     {
         public static string GetJiraClientId(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("jira.clientId");

@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.General
 {
-    /// <summary>The settings that the web UI shows and formats with, as the signed-in user sees them (GET ui-api/generalSettings).</summary>
     public class GeneralSettings
     {
         public GeneralSettings(GlobalAppSettings globalAppSettings, bool usersTimelineExists, ServerUser user, IMultitenancySettings multitenancySettings)
@@ -61,7 +60,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.General
         public bool DarkTheme { get; }
         public string AuthenticationType { get; }
         public bool MultitenancyEnabled { get; }
-        /// <summary>Whether the signed-in user sees any timeline.</summary>
         public bool UsersTimelineExists { get; }
         public int? UserId { get; }
         public string Username { get; }

@@ -2,10 +2,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete
 {
     public static class XmlDeploymentFileExtensions
     {
-        /// <summary>
-        /// Fills the parts that a stored file lacks, so that it converts to ManicTimeSettings.xml;
-        /// <paramref name="forDisplay"/> removes the passwords that the web page never shows.
-        /// </summary>
         public static void ToComputedSettings(this JsonDeploymentFile file, bool forDisplay = false)
         {
             if (file == null)

@@ -4,10 +4,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Setup
 {
     public static class DeploymentFileHelper
     {
-        /// <summary>
-        /// Brings a stored or new tracker deployment file to its current form (the server's id is its url, as in the
-        /// legacy files); <paramref name="forDisplay"/> removes the secrets (password, tokens) that the web page never shows.
-        /// </summary>
         public static void EnsureMigrated(this DeploymentFileDto file, bool forDisplay = false)
         {
             if (file?.Server == null)

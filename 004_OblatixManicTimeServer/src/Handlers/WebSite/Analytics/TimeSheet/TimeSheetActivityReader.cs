@@ -12,7 +12,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics.TimeSheet
 {
-	/// <summary>Reads a tag timeline's activities from its report as a timesheet counts them.</summary>
 	public class TimeSheetActivityReader
 	{
 		private readonly IActivityReader _activityReader;
@@ -22,10 +21,6 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics.TimeSheet
 			_activityReader = activityReader;
 		}
 
-		/// <summary>
-		/// The tag activities of the timeline that overlap the days from <paramref name="from"/> to <paramref name="to"/> (midnights; each day starts
-		/// <paramref name="dayStartShift"/> hours later), only the billable ones when <paramref name="onlyBillable"/>.
-		/// </summary>
 		public async Task EnumerateActivitiesAsync(ServerUser user, Timeline timeline, TimelineEnvironment environment, DateTime from, DateTime to, bool onlyBillable,
 			int dayStartShift, Action<TimeSheetActivity> onActivity, CancellationToken cancellationToken)
 		{

@@ -3,7 +3,6 @@ using System.Linq;
 
 namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics.Usage
 {
-    /// <summary>A row a group: its active days and their average start, end and active time (seconds).</summary>
     public class UsageGridData
     {
         public UsageGridRow[] Rows { get; set; }
@@ -37,7 +36,6 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics.Usage
         public int? AvgActiveTime { get; set; }
     }
 
-    /// <summary>A row a group and day of the range (up to today, only the days of the week asked for): its times (seconds), none on a day without activity.</summary>
     public class UsageDetailsGridData
     {
         public UsageDetailsGridRow[] Rows { get; set; }

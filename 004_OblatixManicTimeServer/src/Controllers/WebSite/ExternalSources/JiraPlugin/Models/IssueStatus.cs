@@ -1,6 +1,5 @@
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugin.Models
 {
-    /// <summary>A Jira issue status (<c>rest/api/3/status</c>).</summary>
     public class IssueStatus
     {
         public string Id { get; set; }

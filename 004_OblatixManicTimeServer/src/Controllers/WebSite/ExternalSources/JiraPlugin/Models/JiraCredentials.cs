@@ -2,7 +2,6 @@ using System;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugin.Models
 {
-    /// <summary>A user's Jira Cloud sign-in: its tokens and the cloud (site) that the API calls go to.</summary>
     public class JiraCredentials
     {
         public string AccessToken { get; set; }
