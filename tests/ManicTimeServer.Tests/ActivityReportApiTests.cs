@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using Autofac;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Shared;
@@ -26,7 +25,7 @@ public class ActivityReportApiTests
         using var server = new TestServer();
         Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
         Assert.True(server.Run());
-        var token = (string)JObject.Parse(await (await server.TokenAsync("admin", "Secret-pass1")).Content.ReadAsStringAsync())["token"];
+        var token = await server.TokenAsync("admin", "Secret-pass1");
         await SendAsync(server, token, HttpMethod.Post, "api/timelines", "{timelineKey: 'k1', name: 'Apps', timelineType: {typeName: 'ManicTime/Applications'}, " +
             "updateState: {updateKey: 'u1'}, clientEnvironment: {databaseId: 'd1'}}");
         await UploadAsync(server, token, "u1", "groups: [{id: 'g1', displayName: 'Word', key: 'winword'}], " +
@@ -65,7 +64,7 @@ public class ActivityReportApiTests
         using var server = new TestServer();
         Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
         Assert.True(server.Run());
-        var token = (string)JObject.Parse(await (await server.TokenAsync("admin", "Secret-pass1")).Content.ReadAsStringAsync())["token"];
+        var token = await server.TokenAsync("admin", "Secret-pass1");
         await SendAsync(server, token, HttpMethod.Post, "api/timelines", "{timelineKey: 'k1', name: 'Apps', timelineType: {typeName: 'ManicTime/Applications'}, " +
             "updateState: {updateKey: 'u1'}, clientEnvironment: {databaseId: 'd1'}}");
         await UploadAsync(server, token, "u1", "groups: [{id: 'g1', displayName: 'Word'}]");
@@ -80,22 +79,19 @@ public class ActivityReportApiTests
         Assert.Equal(1, report.SubscriptionPosition.Sequence);
     }
 
-    private static async Task<JObject> SendAsync(TestServer server, string token, HttpMethod method, string path, string json = null)
+    private static async Task<JToken> SendAsync(TestServer server, string token, HttpMethod method, string path, string json = null)
     {
-        var response = await server.SendAsync(method, path, bearer: token, accept: V2, json: json == null ? null : Parse(json));
+        var response = await server.SendAsync(method, path, bearer: token, accept: V2, json: json == null ? null : TestServer.Parse(json));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return Parse(await response.Content.ReadAsStringAsync());
+        return TestServer.Parse(await response.Content.ReadAsStringAsync());
     }
-
-    // Times as they are written, with their offsets.
-    private static JObject Parse(string json) => JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
     private static Task UploadAsync(TestServer server, string token, string updateKey, string body) =>
         SendAsync(server, token, HttpMethod.Post, "api/timelines/k1/activityUpdates",
             $"{{timelineKey: 'k1', currentUpdateKey: '{updateKey}', newUpdateKey: 'u{int.Parse(updateKey[1..]) + 1}', {body}}}");
 
-    /// <summary>The activities (changed after the timestamp) once the report holds the change that the timestamp starts with.</summary>
-    private static async Task<JObject> GetCaughtUpAsync(TestServer server, string token, string timestamp, string updatedAfter = null)
+    // The activities (changed after updatedAfter) once the report has caught up: the answer's timestamp starts with the given one.
+    private static async Task<JToken> GetCaughtUpAsync(TestServer server, string token, string timestamp, string updatedAfter = null)
     {
         for (var i = 0; ; i++)
         {

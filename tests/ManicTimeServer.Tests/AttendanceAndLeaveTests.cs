@@ -1,22 +1,13 @@
 using System.Net;
-using Autofac;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Handlers.WebSite.Analytics;
-using Oblatix.ManicTime.Server.Host;
-using Oblatix.ManicTime.Server.Hosting;
-using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Reporting;
-using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>The attendance report (W8), the work-free days (W17) and the leave types (W18).</summary>
 public class AttendanceAndLeaveTests
 {
-    private const string V2 = "application/vnd.manictime.v2+json";
     // A group a user (GroupByUnit.User); ShowAll (2) also groups by user but counts leave days as absent too.
     private const string Attendance = "ui-api/analytics/attendance?from=11-30-2026&to=12-4-2026&groupBy=0&attendanceFilter=";
 
@@ -26,46 +17,46 @@ public class AttendanceAndLeaveTests
     public async Task AttendanceCountsWorkFreeDaysAndLeavesAndOutlivesARestart()
     {
         using var server = new TestServer();
-        var (admin, bob) = await StartAsync(server);
-        await UploadComputerUsageAsync(server, "2026-11-30", "2026-12-01", "2026-12-03");
+        var (admin, bob) = await server.StartAsync();
+        await server.UploadComputerUsageAsync(new DateTime(2026, 11, 30), new DateTime(2026, 12, 1), new DateTime(2026, 12, 3));
 
-        Assert.Equal("true", await PostAsync(server, "ui-api/workFreeDays/saveWorkFreeDays?dates=12-2-2026", admin));
+        Assert.Equal("true", await server.PostAsync("ui-api/workFreeDays/saveWorkFreeDays?dates=12-2-2026", admin));
         Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays?dates=12-3-2026%0A13-45-2026", admin)).StatusCode);
-        Assert.Equal("12-2-2026", (string)(await GetAsync(server, "ui-api/workFreeDays", admin))["workFreeDays"]);
-        Assert.Equal(new[] { "3 1 0 4" }, Counts(await GetAsync(server, Attendance.Replace("groupBy=0", "groupBy=2") + "3", admin)));
-        Assert.Equal(Counts(await GetAsync(server, Attendance + "3", admin)), Counts(await GetAsync(server, Attendance + "1", admin)));
-        await PostAsync(server, "ui-api/teams/saveTeam?name=Dev&userIds=1", admin);
-        var qa = await PostAsync(server, "ui-api/teams/saveTeam?name=QA&userIds=1", admin);
+        Assert.Equal("12-2-2026", (string)(await server.GetAsync("ui-api/workFreeDays", admin))["workFreeDays"]);
+        Assert.Equal(new[] { "3 1 0 4" }, Counts(await server.GetAsync(Attendance.Replace("groupBy=0", "groupBy=2") + "3", admin)));
+        Assert.Equal(Counts(await server.GetAsync(Attendance + "3", admin)), Counts(await server.GetAsync(Attendance + "1", admin)));
+        await server.PostAsync("ui-api/teams/saveTeam?name=Dev&userIds=1", admin);
+        var qa = await server.PostAsync("ui-api/teams/saveTeam?name=QA&userIds=1", admin);
         string[] Teams(JToken attendance) => attendance["items"]!.Select(a => (string)a["groupName"]).ToArray();
-        Assert.Equal(new[] { "Dev", "QA" }, Teams(await GetAsync(server, Attendance.Replace("groupBy=0", "groupBy=1") + "3", admin)).Order());
-        Assert.Equal(new[] { "QA" }, Teams(await GetAsync(server, Attendance.Replace("groupBy=0", "groupBy=1") + "3&teamId=" + qa, admin)));
+        Assert.Equal(new[] { "Dev", "QA" }, Teams(await server.GetAsync(Attendance.Replace("groupBy=0", "groupBy=1") + "3", admin)).Order());
+        Assert.Equal(new[] { "QA" }, Teams(await server.GetAsync(Attendance.Replace("groupBy=0", "groupBy=1") + "3&teamId=" + qa, admin)));
 
-        await PostAsync(server, "ui-api/leaveType/edit?name=Vacation&color=%232b579a", admin);
-        await PostAsync(server, "ui-api/leaveType/edit?name=Sick&color=%23ff0000", admin);
-        var sick = (await GetAsync(server, "ui-api/leaveType/all", admin)).Single(a => (string)a["name"] == "Sick");
-        await PostAsync(server, $"ui-api/leaveType/edit?id={sick["id"]}&name=Illness&color=%23ff0000", admin);
-        Assert.Equal(new[] { "Illness", "Vacation" }, (await GetAsync(server, "ui-api/leaveType/all", admin)).Select(a => (string)a["name"]).Order());
-        var vacation = (int)(await GetAsync(server, "ui-api/leaveType/all", admin)).Single(a => (string)a["name"] == "Vacation")["id"];
-        Assert.True(await SaveLeaveAsync(1, 1, vacation, new DateOnly(2026, 12, 4), new DateOnly(2026, 12, 6)));
+        await server.PostAsync("ui-api/leaveType/edit?name=Vacation&color=%232b579a", admin);
+        await server.PostAsync("ui-api/leaveType/edit?name=Sick&color=%23ff0000", admin);
+        var sick = (await server.GetAsync("ui-api/leaveType/all", admin)).Single(a => (string)a["name"] == "Sick");
+        await server.PostAsync($"ui-api/leaveType/edit?id={sick["id"]}&name=Illness&color=%23ff0000", admin);
+        Assert.Equal(new[] { "Illness", "Vacation" }, (await server.GetAsync("ui-api/leaveType/all", admin)).Select(a => (string)a["name"]).Order());
+        var vacation = (int)(await server.GetAsync("ui-api/leaveType/all", admin)).Single(a => (string)a["name"] == "Vacation")["id"];
+        Assert.True(await server.SaveLeaveAsync(1, vacation, new DateOnly(2026, 12, 4), new DateOnly(2026, 12, 6)));
 
-        Assert.Equal(new[] { "3 0 1 4" }, Counts(await GetAsync(server, Attendance + "3", admin)));
-        Assert.Empty(Counts(await GetAsync(server, Attendance + "1", admin)));
-        Assert.Single(Counts(await GetAsync(server, Attendance + "2", admin)));
-        var details = (await GetAsync(server, Attendance.Replace("?", "/getDetails?") + "3&userIds=1&singleUserDetails=true", admin))["items"]!;
+        Assert.Equal(new[] { "3 0 1 4" }, Counts(await server.GetAsync(Attendance + "3", admin)));
+        Assert.Empty(Counts(await server.GetAsync(Attendance + "1", admin)));
+        Assert.Single(Counts(await server.GetAsync(Attendance + "2", admin)));
+        var details = (await server.GetAsync(Attendance.Replace("?", "/getDetails?") + "3&userIds=1&singleUserDetails=true", admin))["items"]!;
         Assert.Equal(new[] { "active", "active", "workFree absent", "active", "Vacation" }, details.Select(Describe));
 
-        Assert.Equal("1", await PostAsync(server, $"ui-api/leaveType/confirmDelete?id={vacation}", admin));
-        await PostAsync(server, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
+        Assert.Equal("1", await server.PostAsync($"ui-api/leaveType/confirmDelete?id={vacation}", admin));
+        await server.PostAsync("ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays?dates=12-5-2026", bob)).StatusCode);
-        Assert.Empty(Counts(await GetAsync(server, Attendance + "3&userIds=1", bob)));
+        Assert.Empty(Counts(await server.GetAsync(Attendance + "3&userIds=1", bob)));
 
         server.Stop();
         Assert.True(server.Run());
-        Assert.Equal("12-2-2026", (string)(await GetAsync(server, "ui-api/workFreeDays", admin))["workFreeDays"]);
-        Assert.Equal(new[] { "3 0 1 4" }, Counts(await GetAsync(server, Attendance + "3", admin)));
-        await PostAsync(server, $"ui-api/leaveType/delete?id={vacation}", admin);
-        Assert.Equal("0", await PostAsync(server, $"ui-api/leaveType/confirmDelete?id={vacation}", admin));
-        Assert.Equal(new[] { "3 1 0 4" }, Counts(await GetAsync(server, Attendance + "3", admin)));
+        Assert.Equal("12-2-2026", (string)(await server.GetAsync("ui-api/workFreeDays", admin))["workFreeDays"]);
+        Assert.Equal(new[] { "3 0 1 4" }, Counts(await server.GetAsync(Attendance + "3", admin)));
+        await server.PostAsync($"ui-api/leaveType/delete?id={vacation}", admin);
+        Assert.Equal("0", await server.PostAsync($"ui-api/leaveType/confirmDelete?id={vacation}", admin));
+        Assert.Equal(new[] { "3 1 0 4" }, Counts(await server.GetAsync(Attendance + "3", admin)));
     }
 
     // A leave that overlaps another of the user's is refused; nobody saves a leave for someone else; with multitenancy each user has its own types.
@@ -73,16 +64,16 @@ public class AttendanceAndLeaveTests
     public async Task OverlappingAndOthersLeavesAreRefusedAndTypesArePerTenant()
     {
         using var server = new TestServer(("multitenancy.enabled", true));
-        var (admin, bob) = await StartAsync(server);
-        Assert.True(await SaveLeaveAsync(1, 1, 7, new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 3)));
-        Assert.False(await SaveLeaveAsync(1, 1, 7, new DateOnly(2026, 12, 3), new DateOnly(2026, 12, 8)));
-        Assert.True(await SaveLeaveAsync(1, 1, 7, new DateOnly(2026, 12, 4), new DateOnly(2026, 12, 8)));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => SaveLeaveAsync(2, 1, 7, new DateOnly(2026, 12, 20), new DateOnly(2026, 12, 20)));
+        var (admin, bob) = await server.StartAsync();
+        Assert.True(await server.SaveLeaveAsync(1, 7, new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 3)));
+        Assert.False(await server.SaveLeaveAsync(1, 7, new DateOnly(2026, 12, 3), new DateOnly(2026, 12, 8)));
+        Assert.True(await server.SaveLeaveAsync(1, 7, new DateOnly(2026, 12, 4), new DateOnly(2026, 12, 8)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => server.SaveLeaveAsync(1, 7, new DateOnly(2026, 12, 20), new DateOnly(2026, 12, 20), asUserId: 2));
 
-        await PostAsync(server, "ui-api/leaveType/edit?name=Vacation&color=%232b579a", admin);
-        await PostAsync(server, "ui-api/leaveType/edit?name=Holiday&color=%232b579a", bob);
-        Assert.Equal("Vacation", (string)(await GetAsync(server, "ui-api/leaveType/all", admin)).Single()["name"]);
-        var holiday = (await GetAsync(server, "ui-api/leaveType/all", bob)).Single();
+        await server.PostAsync("ui-api/leaveType/edit?name=Vacation&color=%232b579a", admin);
+        await server.PostAsync("ui-api/leaveType/edit?name=Holiday&color=%232b579a", bob);
+        Assert.Equal("Vacation", (string)(await server.GetAsync("ui-api/leaveType/all", admin)).Single()["name"]);
+        var holiday = (await server.GetAsync("ui-api/leaveType/all", bob)).Single();
         Assert.Equal("Holiday", (string)holiday["name"]);
         Assert.Equal("", await (await server.SendAsync(HttpMethod.Get, $"ui-api/leaveType?id={holiday["id"]}", admin)).Content.ReadAsStringAsync());
     }
@@ -103,38 +94,6 @@ public class AttendanceAndLeaveTests
         Assert.Null(RangeService.GetDuration(null, 10800));
     }
 
-    private static async Task<(string Admin, string Bob)> StartAsync(TestServer server)
-    {
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run("addadmin", "-u", "bob", "-p", "Other-pass2"));
-        Assert.True(server.Run());
-        return (await server.CookieAsync("admin", "Secret-pass1"), await server.CookieAsync("bob", "Other-pass2"));
-    }
-
-    /// <summary>Saves a leave through LeaveService as the user <paramref name="asUserId"/> would (no controller records leaves).</summary>
-    private static async Task<bool> SaveLeaveAsync(int asUserId, int userId, int typeId, DateOnly from, DateOnly to)
-    {
-        using var scope = Startup.Container.BeginLifetimeScope();
-        scope.Resolve<RequestStore>().User = (await scope.Resolve<IUserDatabase>().GetAllUsersAsync()).Single(a => a.UserId == asUserId);
-        return await scope.Resolve<LeaveService>().TrySaveAsync(new Leave(0, userId, typeId, from, to, null, DateTime.UtcNow), default);
-    }
-
-    private static async Task UploadComputerUsageAsync(TestServer server, params string[] days)
-    {
-        var token = (string)JObject.Parse(await (await server.TokenAsync("admin", "Secret-pass1")).Content.ReadAsStringAsync())["token"];
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "api/timelines", bearer: token, accept: V2, json: JObject.Parse(
-            "{timelineKey: 'cu', name: 'Computer usage', timelineType: {typeName: 'ManicTime/ComputerUsage'}, updateState: {updateKey: 'u1'}, clientEnvironment: {databaseId: 'd1'}}"))).StatusCode);
-        var activities = new JArray(days.Select((a, i) => JObject.Parse($"{{id: 'a{i}', groupId: 'g1', isActive: true, startTime: '{a}T09:00:00+01:00', endTime: '{a}T17:00:00+01:00'}}")));
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "api/timelines/cu/activityUpdates", bearer: token, accept: V2, json: new JObject
-        {
-            ["timelineKey"] = "cu", ["currentUpdateKey"] = "u1", ["newUpdateKey"] = "u2", ["activities"] = activities,
-            ["groups"] = JArray.Parse("[{id: 'g1', displayName: 'Active', key: 'active'}]"),
-        })).StatusCode);
-        var timeline = await Startup.Container.Resolve<ITimelineService>().GetTimelineAsync("cu", default);
-        await Startup.Container.Resolve<ReportService>().WaitForReportAsync("Activity", timeline.PublishKey, timeline.GetLastChangeId(), TimeSpan.FromSeconds(20), default);
-    }
-
-    /// <summary>Each item's active, absent and leave days and its work days.</summary>
     private static string[] Counts(JToken attendance) => attendance["items"]!
         .Select(a => $"{a["activeWorkdayCount"]} {a["absentWorkdayCount"]} {a["leaveWorkdaysCount"]} {a["totalWorkdayCount"]}").ToArray();
 
@@ -142,18 +101,4 @@ public class AttendanceAndLeaveTests
         : day["leaveTypesWithUsers"]!.HasValues ? (string)day["leaveTypesWithUsers"]![0]!["type"]!["name"] : Status(day["users"]![0]!);
 
     private static string Status(JToken user) => (AttendanceStatus)(int)user["attendanceStatus"]! == AttendanceStatus.Active ? "active" : "absent";
-
-    private static async Task<JToken> GetAsync(TestServer server, string path, string cookie)
-    {
-        var response = await server.SendAsync(HttpMethod.Get, path, cookie);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return JToken.Parse(await response.Content.ReadAsStringAsync());
-    }
-
-    private static async Task<string> PostAsync(TestServer server, string path, string cookie)
-    {
-        var response = await server.SendAsync(HttpMethod.Post, path, cookie);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return await response.Content.ReadAsStringAsync();
-    }
 }

@@ -17,8 +17,9 @@ public class ClientSettingsAndLicenseTests
     [Fact]
     public async Task TrialLicenceReachesTheClientSettingsUnderANewETagAndOutlivesARestart()
     {
-        using var server = await StartAsync();
-        var (cookie, token) = (await server.CookieAsync("admin", "Secret-pass1"), await TokenAsync(server, "admin", "Secret-pass1"));
+        using var server = new TestServer();
+        var (cookie, _) = await server.StartAsync(bobIsAdmin: false);
+        var token = await server.TokenAsync("admin", "Secret-pass1");
         var first = await ClientSettingsAsync(server, token);
         Assert.Equal(HttpStatusCode.OK, first.StatusCode);
         var etag = first.Headers.ETag!.Tag;
@@ -39,7 +40,8 @@ public class ClientSettingsAndLicenseTests
     [Fact]
     public async Task ProfilesApplyToEveryoneTheUserAndItsTeamsOnly()
     {
-        using var server = await StartAsync();
+        using var server = new TestServer();
+        await server.StartAsync(bobIsAdmin: false);
         var users = await Startup.Container.Resolve<IUserDatabase>().GetAllUsersAsync();
         var (admin, bob) = (users.Single(a => a.Username == "admin").UserId, users.Single(a => a.Username == "bob").UserId);
         var teams = Startup.Container.Resolve<TeamDatabase>();
@@ -57,7 +59,7 @@ public class ClientSettingsAndLicenseTests
             await updater.CommitAsync();
         }
 
-        var response = await ClientSettingsAsync(server, await TokenAsync(server, "bob", "Other-pass2"));
+        var response = await ClientSettingsAsync(server, await server.TokenAsync("bob", "Other-pass2"));
         var general = (JObject)JObject.Parse(await response.Content.ReadAsStringAsync())["Settings"]!["general"];
         Assert.Equal(new[] { "a:1", "b:2", "everyone:1", "bobsTeam:1" }, general!.Properties().Select(a => a.Name + ":" + a.Value));
     }
@@ -65,8 +67,8 @@ public class ClientSettingsAndLicenseTests
     [Fact]
     public async Task TheCheckRefusesAnyKeyAndALicenceWithoutAKeyIsNotStored()
     {
-        using var server = await StartAsync();
-        var cookie = await server.CookieAsync("admin", "Secret-pass1");
+        using var server = new TestServer();
+        var (cookie, _) = await server.StartAsync(bobIsAdmin: false);
         var check = await server.SendAsync(HttpMethod.Get, L + "/check?licenseName=Acme&licenseKey=ABCD-1234", cookie);
         Assert.Equal("Invalid license key", JObject.Parse(await check.Content.ReadAsStringAsync())["errorMessage"]!.ToString());
 
@@ -78,18 +80,6 @@ public class ClientSettingsAndLicenseTests
         await server.SendAsync(HttpMethod.Post, L, cookie, json: new JObject { ["licenseType"] = "license", ["licenseName"] = "Acme", ["licenseKey"] = " " });
         Assert.Null(await LicenseAsync(server, cookie));
     }
-
-    private static async Task<TestServer> StartAsync()
-    {
-        var server = new TestServer();
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run("addadmin", "-u", "bob", "-p", "Other-pass2", "-noadmin"));
-        Assert.True(server.Run());
-        return server;
-    }
-
-    private static async Task<string> TokenAsync(TestServer server, string username, string password) =>
-        JObject.Parse(await (await server.TokenAsync(username, password)).Content.ReadAsStringAsync())["token"]!.ToString();
 
     private static Task<HttpResponseMessage> ClientSettingsAsync(TestServer server, string token, string etag = null)
     {

@@ -1,6 +1,5 @@
 using System.Net;
 using Autofac;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Oblatix.ManicTime.Server.Hosting;
@@ -25,7 +24,8 @@ public class DayViewAndScreenshotTests
     public async Task DayViewShowsTheActivitiesAndTheProductivityLane()
     {
         using var server = new TestServer();
-        var (cookie, token) = await StartAsync(server);
+        var (cookie, _) = await server.StartAsync(bob: false);
+        var token = await server.TokenAsync("admin", "Secret-pass1");
         await SendAsync(server, HttpMethod.Post, "api/timelines", bearer: token, accept: V2, json: "{timelineKey: 'k1', name: 'Apps', " +
             "timelineType: {typeName: 'ManicTime/Applications'}, updateState: {updateKey: 'u1'}, clientEnvironment: {databaseId: 'd1', deviceDisplayName: 'Laptop'}}");
         var lastChange = (string)(await SendAsync(server, HttpMethod.Post, "api/timelines/k1/activityUpdates", bearer: token, accept: V2,
@@ -52,7 +52,7 @@ public class DayViewAndScreenshotTests
     public async Task ExternalSourceTimelinesAreReadByTheirPluginReader()
     {
         using var server = new TestServer();
-        var (cookie, _) = await StartAsync(server);
+        var (cookie, _) = await server.StartAsync(bob: false);
         var timelines = Startup.Container.Resolve<ITimelineService>();
         foreach (var source in new[] { "Test/Meetings", "Test/Unread" })
         {
@@ -81,7 +81,8 @@ public class DayViewAndScreenshotTests
     {
         var dir = Directory.CreateTempSubdirectory("mt-shots-").FullName;
         using var server = new TestServer();
-        var (cookie, token) = await StartAsync(server);
+        var (cookie, _) = await server.StartAsync(bob: false);
+        var token = await server.TokenAsync("admin", "Secret-pass1");
         await SendAsync(server, HttpMethod.Post, "api/timelines", bearer: token, accept: V3, environmentId: "dev-1",
             json: "{timelineKey: 'tl-1', name: 'Apps', schema: {name: 'ManicTime/Applications'}}");
         var forDay = Timelines + "getScreenshotUrlsForDay?timelineKey=tl-1&date=2026-12-10";
@@ -160,27 +161,16 @@ public class DayViewAndScreenshotTests
             a => Assert.False(CaptureFileHelper.TryParseFileName(a, out _, out _, out _, out _, out _, out _, out _)));
     }
 
-    private static async Task<(string Cookie, string Token)> StartAsync(TestServer server)
-    {
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run());
-        var token = (string)JObject.Parse(await (await server.TokenAsync("admin", "Secret-pass1")).Content.ReadAsStringAsync())["token"];
-        return (await server.CookieAsync("admin", "Secret-pass1"), token);
-    }
-
     private static async Task<JToken> SendAsync(TestServer server, HttpMethod method, string path, string cookie = null, string bearer = null, string accept = null,
         string json = null, string environmentId = null)
     {
-        var response = await server.SendAsync(method, path, cookie, bearer, accept, json == null ? null : Parse(json), environmentId);
+        var response = await server.SendAsync(method, path, cookie, bearer, accept, json == null ? null : TestServer.Parse(json), environmentId);
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{path}: {response.StatusCode} {text}");
         return text.Length == 0 ? null : JToken.Parse(text);
     }
 
-    // Times as they are written, with their offsets.
-    private static JObject Parse(string json) => JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-
-    /// <summary>The web application's time of 2026-12-10 at the clock time.</summary>
+    // The web application's time: the clock time of 2026-12-10 in Unix milliseconds as if it were UTC.
     private static long Ms(int hour, int minute) => new DateTimeOffset(2026, 12, 10, hour, minute, 0, TimeSpan.Zero).ToUnixTimeMilliseconds();
 
     private sealed class MeetingReader : IExternalSourceActivityReader

@@ -6,8 +6,6 @@ using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>The Google Calendar plug-in, loaded from Plugins/googlecalendar, against the stand-in stubs/google_calendar.py:
-/// the administrator's set-up (G1), a user's connection and calendar choice (G2), the events in the day view (G3).</summary>
 public sealed class GoogleCalendarTests : IDisposable
 {
     private const string Google = "ui-api/plugins/googleCalendar/";
@@ -34,13 +32,6 @@ public sealed class GoogleCalendarTests : IDisposable
         Assert.True(_server.Run());
     }
 
-    private async Task<JToken> JsonAsync(HttpMethod method, string path, string cookie, JObject json = null)
-    {
-        var response = await _server.SendAsync(method, path, cookie, json: json);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return JToken.Parse(await response.Content.ReadAsStringAsync());
-    }
-
     private async Task<string> LocationAsync(string url, string cookie = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_server.Client.BaseAddress!, url));
@@ -50,19 +41,19 @@ public sealed class GoogleCalendarTests : IDisposable
         return response.Headers.Location!.OriginalString;
     }
 
-    /// <summary>The browser's way: Google's consent page (the stand-in), the server's OAuth endpoint, the plug-in's callback.</summary>
+    // The browser's way: Google's consent page (the stand-in), the server's OAuth endpoint, the plug-in's callback.
     private async Task<string> SignInAsync(string authorizeUrl, string cookie) =>
         await LocationAsync(await LocationAsync(await LocationAsync(authorizeUrl.Replace("https://accounts.google.com", _googleUrl))), cookie);
 
     private async Task<string> ConnectAsync(string cookie) =>
-        await SignInAsync((string)(await JsonAsync(HttpMethod.Post, Google + "oauthuri", cookie))["url"], cookie);
+        await SignInAsync((string)(await _server.JsonAsync(HttpMethod.Post, Google + "oauthuri", cookie))["url"], cookie);
 
     private async Task<string[]> TimelinesAsync(string cookie) =>
-        (await JsonAsync(HttpMethod.Get, "ui-api/myTimelines", cookie)).Where(a => (string)a["deviceDisplayName"] == "Google Calendar")
+        (await _server.GetAsync("ui-api/myTimelines", cookie)).Where(a => (string)a["deviceDisplayName"] == "Google Calendar")
             .SelectMany(a => a["timelines"]).Select(a => (string)a["timelineKey"]).ToArray();
 
     private async Task<string[]> ActionUrlsAsync(string path, string cookie) =>
-        (await JsonAsync(HttpMethod.Get, path, cookie)).SelectMany(a => a["actions"]).Select(a => (string)a["url"]).ToArray();
+        (await _server.GetAsync(path, cookie)).SelectMany(a => a["actions"]).Select(a => (string)a["url"]).ToArray();
 
     private async Task PutAsync(string path, JObject value) =>
         Assert.Equal(HttpStatusCode.Created, (await _client.PostAsync(_googleUrl + "/calendar/v3/" + path, new StringContent(value.ToString(), Encoding.UTF8, "application/json"))).StatusCode);
@@ -78,30 +69,30 @@ public sealed class GoogleCalendarTests : IDisposable
         Assert.True((await _server.SendAsync(HttpMethod.Post, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin)).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await _server.SendAsync(HttpMethod.Post, Google + "configure", bob, json: App)).StatusCode);
 
-        await JsonAsync(HttpMethod.Post, Google + "configure", admin, App);
+        await _server.JsonAsync(HttpMethod.Post, Google + "configure", admin, App);
         Assert.NotEqual("gs", (string)_server.AppSettings.GetSnapshotForGlobalScope().Get<JObject>("googleCalendar.configuration")["clientSecret"]);
-        Assert.Equal("gs", (string)(await JsonAsync(HttpMethod.Get, Google + "configure", admin))["fields"]![1]!["value"]);
+        Assert.Equal("gs", (string)(await _server.GetAsync(Google + "configure", admin))["fields"]![1]!["value"]);
         Assert.Contains(Google + "remove", await ActionUrlsAsync("ui-api/plugins/connectionsConfiguration", admin));
 
         // A failed sign-in (a wrong secret, tried by the test connection) ends on the error page and keeps nothing.
-        var test = await JsonAsync(HttpMethod.Post, Google + "testconnection", admin, new JObject { ["clientId"] = "gid", ["clientSecret"] = "bad" });
+        var test = await _server.JsonAsync(HttpMethod.Post, Google + "testconnection", admin, new JObject { ["clientId"] = "gid", ["clientSecret"] = "bad" });
         Assert.Equal("/private/administration/myConnections/error/googleCalendar", await SignInAsync((string)test["url"], admin));
 
         // A changed secret asks first; the confirmed change deletes every user's Google Calendar timeline.
         await ConnectAsync(bob);
         Assert.Single(await TimelinesAsync(bob));
-        var confirm = await JsonAsync(HttpMethod.Post, Google + "configure", admin, new JObject { ["clientId"] = "gid", ["clientSecret"] = "gs2" });
+        var confirm = await _server.JsonAsync(HttpMethod.Post, Google + "configure", admin, new JObject { ["clientId"] = "gid", ["clientSecret"] = "gs2" });
         Assert.Equal(Google + "editconfiguration", (string)confirm["url"]);
         Assert.NotNull((string)confirm["warning"]);
-        Assert.Equal("gs", (string)(await JsonAsync(HttpMethod.Get, Google + "configure", admin))["fields"]![1]!["value"]);
+        Assert.Equal("gs", (string)(await _server.GetAsync(Google + "configure", admin))["fields"]![1]!["value"]);
         Assert.Single(await TimelinesAsync(bob));
-        await JsonAsync(HttpMethod.Post, Google + "editconfiguration", admin, App);
+        await _server.JsonAsync(HttpMethod.Post, Google + "editconfiguration", admin, App);
         Assert.Empty(await TimelinesAsync(bob));
 
         await ConnectAsync(bob);
-        await JsonAsync(HttpMethod.Post, Google + "remove", admin);
+        await _server.JsonAsync(HttpMethod.Post, Google + "remove", admin);
         Assert.Empty(await TimelinesAsync(bob));
-        Assert.Empty(await JsonAsync(HttpMethod.Get, "ui-api/plugins/myConnections", bob));
+        Assert.Empty(await _server.GetAsync("ui-api/plugins/myConnections", bob));
         Assert.Contains("private/administration/connections/googleCalendar/configure", await ActionUrlsAsync("ui-api/plugins/connectionsConfiguration", admin));
     }
 
@@ -111,7 +102,7 @@ public sealed class GoogleCalendarTests : IDisposable
     public async Task UserConnectsChoosesCalendarsAndSeesTheirEvents()
     {
         var admin = await _server.CookieAsync("admin", "Secret-pass1");
-        await JsonAsync(HttpMethod.Post, Google + "configure", admin, App);
+        await _server.JsonAsync(HttpMethod.Post, Google + "configure", admin, App);
         await PutAsync("users/me/calendarList", new JObject { ["id"] = "work@group", ["summary"] = "Work", ["colorId"] = "9" });
         await PutAsync("users/me/calendarList", new JObject { ["id"] = "home", ["summary"] = "Home", ["colorId"] = "2" });
         await PutAsync("calendars/work@group/events", Event("Standup", "2026-12-10T08:00:00Z", "2026-12-10T08:15:00Z"));
@@ -128,7 +119,7 @@ public sealed class GoogleCalendarTests : IDisposable
         long Ms(double hours) => day.AddHours(hours).ToUnixTimeMilliseconds();
         async Task<string[]> DayAsync(string date = "2026-12-10")
         {
-            var view = await JsonAsync(HttpMethod.Get, $"ui-api/analytics/timelines/getActivities?timelineKey={timeline}&date={date}&timezoneOffsetInSeconds=3600", admin);
+            var view = await _server.GetAsync($"ui-api/analytics/timelines/getActivities?timelineKey={timeline}&date={date}&timezoneOffsetInSeconds=3600", admin);
             return view["groups"]!.Select(a => $"{a["displayName"]} {a["color"]}")
                 .Concat(view["activities"]!.OrderBy(a => (long)a["startTime"]).Select(a => $"{a["displayName"]} {a["groupId"]} {a["startTime"]}-{a["endTime"]}")).ToArray();
         }
@@ -136,20 +127,20 @@ public sealed class GoogleCalendarTests : IDisposable
         Assert.Equal(new[] { "Work #7BD148", "Home #D06B64", $"Offsite work@group {Ms(0)}-{Ms(24)}", $"Early work@group {Ms(0.5)}-{Ms(1)}",
             $"Standup work@group {Ms(9)}-{Ms(9.25)}", $"Dentist home {Ms(16)}-{Ms(17)}" }, await DayAsync());
         Assert.Equal(new[] { "Work #7BD148", "Home #D06B64", $"Next day work@group {Ms(24.5)}-{Ms(25)}" }, await DayAsync("2026-12-11"));
-        var form = (await JsonAsync(HttpMethod.Get, Google + "settings", admin))["fields"]![0]!;
+        var form = (await _server.GetAsync(Google + "settings", admin))["fields"]![0]!;
         Assert.Equal(new[] { "work@group", "home" }, form["selectedOptions"]!.Select(a => (string)a));
-        await JsonAsync(HttpMethod.Post, Google + "settings", admin, JObject.Parse("""{"calendarList":["work@group"]}"""));
+        await _server.JsonAsync(HttpMethod.Post, Google + "settings", admin, JObject.Parse("""{"calendarList":["work@group"]}"""));
         var workOnly = await DayAsync();
         Assert.Equal(new[] { "Work #7BD148", $"Offsite work@group {Ms(0)}-{Ms(24)}", $"Early work@group {Ms(0.5)}-{Ms(1)}", $"Standup work@group {Ms(9)}-{Ms(9.25)}" }, workOnly);
 
         _server.Stop();
         Assert.True(_server.Run());
-        form = (await JsonAsync(HttpMethod.Get, Google + "settings", admin))["fields"]![0]!;
+        form = (await _server.GetAsync(Google + "settings", admin))["fields"]![0]!;
         Assert.Equal(new[] { "Work", "Home" }, form["pluginAppOptions"]!.Select(a => (string)a["label"]));
         Assert.Equal(new[] { "work@group" }, form["selectedOptions"]!.Select(a => (string)a));
         Assert.Equal(workOnly, await DayAsync());
 
-        await JsonAsync(HttpMethod.Post, Google + "disconnect", admin);
+        await _server.JsonAsync(HttpMethod.Post, Google + "disconnect", admin);
         Assert.Empty(await TimelinesAsync(admin));
         Assert.Equal(new[] { Google + "oauthuri" }, await ActionUrlsAsync("ui-api/plugins/myConnections", admin));
     }

@@ -8,7 +8,6 @@ using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>The Jira settings (W26) through the Jira Cloud stand-in: connect, pick projects and statuses, disconnect.</summary>
 public sealed class JiraSettingsTests : IDisposable
 {
     private const string Jira = "ui-api/jira/";
@@ -38,7 +37,6 @@ public sealed class JiraSettingsTests : IDisposable
         Assert.True(_server.Run());
     }
 
-    /// <summary>The Location of the callback with the code.</summary>
     private async Task<string> CallbackAsync(string code, string cookie)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_server.Client.BaseAddress!, Jira + "callback?code=" + code));
@@ -48,20 +46,13 @@ public sealed class JiraSettingsTests : IDisposable
         return response.Headers.Location!.OriginalString;
     }
 
-    /// <summary>The browser's way: Jira's authorize page (the stand-in) sends it back to the callback with a code.</summary>
+    // The browser's way: Jira's authorize page (the stand-in) sends it back to the callback with a code.
     private async Task<string> ConnectAsync(string cookie)
     {
         var redirectUri = _server.Client.BaseAddress + Jira + "callback";
         var response = await _client.GetAsync($"{_jiraUrl}/authorize?audience=api.atlassian.com&client_id=jid&redirect_uri={redirectUri}&response_type=code&state=s");
         var code = response.Headers.Location!.Query.Split('&')[0].Replace("?code=", "");
         return await CallbackAsync(code, cookie);
-    }
-
-    private async Task<JToken> JsonAsync(string path, string cookie)
-    {
-        var response = await _server.SendAsync(HttpMethod.Get, path, cookie);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return JToken.Parse(await response.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -74,7 +65,7 @@ public sealed class JiraSettingsTests : IDisposable
         var admin = await _server.CookieAsync("admin", "Secret-pass1");
         Assert.Equal("http://localhost:4200/private/administration/myPlugins/jira/settings", await ConnectAsync(admin));
 
-        var fields = (await JsonAsync(Jira + "settings", admin))["fields"]!;
+        var fields = (await _server.GetAsync(Jira + "settings", admin))["fields"]!;
         Assert.Equal(new[] { "Demo", "Operations", "Secret" }, fields[1]!["pluginAppOptions"]!.Select(a => (string)a["label"]));
         Assert.Equal(new[] { "Open", "Done" }, fields[3]!["pluginAppOptions"]!.Select(a => (string)a["label"]));
 
@@ -82,10 +73,10 @@ public sealed class JiraSettingsTests : IDisposable
         Assert.Equal(HttpStatusCode.OK, (await _server.SendAsync(HttpMethod.Post, Jira + "settings", admin, json: saved)).StatusCode);
         _server.Stop();
         Assert.True(_server.Run());
-        Assert.True(JToken.DeepEquals(saved, await JsonAsync(Jira + "savedjirasettings", admin)));
+        Assert.True(JToken.DeepEquals(saved, await _server.GetAsync(Jira + "savedjirasettings", admin)));
 
         // The saved projects and statuses are selected; the others that Jira has follow them.
-        fields = (await JsonAsync(Jira + "settings", admin))["fields"]!;
+        fields = (await _server.GetAsync(Jira + "settings", admin))["fields"]!;
         Assert.Equal(new[] { "10000", "10001", "10002" }, fields[1]!["pluginAppOptions"]!.Select(a => (string)a["value"]));
         Assert.Equal(new[] { "10000" }, fields[1]!["selectedOptions"]!.Select(a => (string)a));
         Assert.Equal(new[] { "1" }, fields[3]!["selectedOptions"]!.Select(a => (string)a));
@@ -112,7 +103,7 @@ public sealed class JiraSettingsTests : IDisposable
             updater.SetJiraCredentials(credentials);
             await updater.CommitAsync();
         }
-        await JsonAsync(Jira + "settings", admin);
+        await _server.GetAsync(Jira + "settings", admin);
         var renewed = _server.AppSettings.GetSnapshot(Admin).GetJiraCredentials();
         Assert.NotEqual("expired", renewed.AccessToken);
         Assert.NotEqual(credentials.RefreshToken, renewed.RefreshToken);

@@ -8,14 +8,13 @@ using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>The set-password mails over SMTP (W1 reset, W13 activation), to an SMTP server inside the test.</summary>
 public class MailSenderTests
 {
     // A forgotten password: one mail to the user, whose link sets the new password; an empty address is refused, an unknown one is no user.
     [Fact]
     public async Task TheResetMailArrivesAndItsLinkSetsThePassword()
     {
-        using var smtp = SimpleSmtpServer.Start(FreePort());
+        using var smtp = SimpleSmtpServer.Start(TestServer.FreePort());
         using var server = Server(smtp);
         Assert.True(server.Run("addadmin", "-u", "bob@example.com", "-p", "Old-pass11"));
         Assert.True(server.Run());
@@ -38,9 +37,9 @@ public class MailSenderTests
     [Fact]
     public async Task TheActivationMailArrivesAndAnActiveUserGetsNone()
     {
-        using var smtp = SimpleSmtpServer.Start(FreePort());
+        using var smtp = SimpleSmtpServer.Start(TestServer.FreePort());
         using var server = Server(smtp);
-        var admin = await StartAsync(server);
+        var (admin, _) = await server.StartAsync("admin@example.com", bob: false);
         var ann = await CreateAsync(server, admin, "ann@example.com");
 
         Assert.Equal(HttpStatusCode.OK, (await SendActivationMailAsync(server, admin, ann)).StatusCode);
@@ -59,11 +58,11 @@ public class MailSenderTests
     [Fact]
     public async Task AFailedSendIsRecordedUntilAGoodOne()
     {
-        var port = FreePort();
+        var port = TestServer.FreePort();
         var smtp = SimpleSmtpServer.Start(port);
         smtp.Stop();
         using var server = Server(smtp);
-        var admin = await StartAsync(server);
+        var (admin, _) = await server.StartAsync("admin@example.com", bob: false);
         var ann = await CreateAsync(server, admin, "ann@example.com");
 
         Assert.Equal(HttpStatusCode.OK, (await SendActivationMailAsync(server, admin, ann)).StatusCode);
@@ -81,13 +80,6 @@ public class MailSenderTests
 
     private static TestServer Server(SimpleSmtpServer smtp) =>
         new(("email.hostName", "127.0.0.1"), ("email.port", smtp.Configuration.Port));
-
-    private static async Task<string> StartAsync(TestServer server)
-    {
-        Assert.True(server.Run("addadmin", "-u", "admin@example.com", "-p", "Secret-pass1"));
-        Assert.True(server.Run());
-        return await server.CookieAsync("admin@example.com", "Secret-pass1");
-    }
 
     private static async Task<int> CreateAsync(TestServer server, string admin, string username)
     {
@@ -108,7 +100,6 @@ public class MailSenderTests
         return (bool)users.Single(a => (int)a["userId"]! == userId)["hasMailError"]!;
     }
 
-    /// <summary>The recipient of the last mail (of <paramref name="count"/>) and the secret and type of its set-password link.</summary>
     private static (string To, string Secret, string Type) LastMail(SimpleSmtpServer smtp, int count)
     {
         Assert.Equal(count, smtp.ReceivedEmailCount);
@@ -116,14 +107,5 @@ public class MailSenderTests
         var link = Regex.Match(message.HtmlBody, @"href=""http://127\.0\.0\.1:\d+/setPassword/([0-9a-f]+)\?type=(\d)""");
         Assert.True(link.Success, message.HtmlBody);
         return (message.To.Mailboxes.Single().Address, link.Groups[1].Value, link.Groups[2].Value);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -6,27 +6,21 @@ using netDumbster.smtp;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Server.Mailing;
-using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
-using Oblatix.ManicTime.Shared.Reporting;
-using Oblatix.ManicTime.Shared.Timelines;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>The mailing settings with the test mail (W19) and the scheduled report mails (B1), to an SMTP server inside the test.</summary>
 public class MailingSettingsAndReportMailTests
 {
-    private const string V2 = "application/vnd.manictime.v2+json";
-
     // W19: the posted settings are shown, also after a restart; an empty host name is refused and changes nothing; the test mail
     // arrives with its subject and the inline logo.
     [Fact]
     public async Task TheSettingsAreKeptAndTheTestMailArrives()
     {
-        using var smtp = SimpleSmtpServer.Start(FreePort());
+        using var smtp = SimpleSmtpServer.Start(TestServer.FreePort());
         using var server = new TestServer();
-        var admin = await StartAsync(server);
+        var (admin, _) = await server.StartAsync(bob: false);
         Assert.Equal(HttpStatusCode.OK, (await PostSettingsAsync(server, admin, $"predefinedSmtpProviderId=0&port={smtp.Configuration.Port}&hostName=127.0.0.1")).StatusCode);
         server.Stop();
         Assert.True(server.Run());
@@ -50,7 +44,7 @@ public class MailingSettingsAndReportMailTests
     public async Task InvalidSettingsAreRefusedAndAProviderSetsItsServer()
     {
         using var server = new TestServer();
-        var admin = await StartAsync(server);
+        var (admin, _) = await server.StartAsync(bob: false);
         foreach (var refused in new[]
                  {
                      "predefinedSmtpProviderId=0&hostName=smtp.example", "predefinedSmtpProviderId=0&port=25&hostName=",
@@ -78,11 +72,11 @@ public class MailingSettingsAndReportMailTests
     [Fact]
     public async Task AWeeklyReportIsMailedOnce()
     {
-        using var smtp = SimpleSmtpServer.Start(FreePort());
+        using var smtp = SimpleSmtpServer.Start(TestServer.FreePort());
         using var server = ReportServer(smtp, Report("all", "All [range]", "00:00:00"), Report("team", "[team] report", "00:00:00", teamId: 1));
-        var admin = await StartAsync(server);
+        var (admin, _) = await server.StartAsync(bob: false);
         Assert.Equal("1", await (await server.SendAsync(HttpMethod.Post, "ui-api/teams/saveTeam?name=Design&userIds=1", admin)).Content.ReadAsStringAsync());
-        await UploadComputerUsageAsync(server, DateTime.Today.AddDays(-8), DateTime.Today.AddDays(-9));
+        await server.UploadComputerUsageAsync(DateTime.Today.AddDays(-8), DateTime.Today.AddDays(-9));
 
         await RunMailerAsync();
         var mails = Mails(smtp).OrderBy(a => a.Subject).ToArray();
@@ -106,10 +100,10 @@ public class MailingSettingsAndReportMailTests
     [Fact]
     public async Task NoMailOnAWorkFreeDayNorBeforeItsTime()
     {
-        using var smtp = SimpleSmtpServer.Start(FreePort());
+        using var smtp = SimpleSmtpServer.Start(TestServer.FreePort());
         using var server = ReportServer(smtp, Report("late", "Late", "23:59:59"), Report("now", "Now", "00:00:00"));
-        var admin = await StartAsync(server);
-        await UploadComputerUsageAsync(server, DateTime.Today.AddDays(-8));
+        var (admin, _) = await server.StartAsync(bob: false);
+        await server.UploadComputerUsageAsync(DateTime.Today.AddDays(-8));
         Assert.Equal(HttpStatusCode.OK, (await SaveWorkFreeDaysAsync(server, admin, DateTime.Today.ToString("M-d-yyyy"))).StatusCode);
         await RunMailerAsync();
         Assert.Equal(0, smtp.ReceivedEmailCount);
@@ -131,16 +125,9 @@ public class MailingSettingsAndReportMailTests
         ["timeOfDay"] = timeOfDay,
     };
 
-    /// <summary>One run of the scheduled mails, in a scope of the container as MailerService runs it.</summary>
+    // One run of the scheduled mails, in a scope of the container as MailerService runs it.
     private static Task RunMailerAsync() =>
         Startup.Container.Resolve<IScopedTaskRunner>().ExecuteAsync<Mailer>(a => a.SendMailsAsync(CancellationToken.None), CancellationToken.None);
-
-    private static async Task<string> StartAsync(TestServer server)
-    {
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run());
-        return await server.CookieAsync("admin", "Secret-pass1");
-    }
 
     private static Task<HttpResponseMessage> PostSettingsAsync(TestServer server, string admin, string query) =>
         server.SendAsync(HttpMethod.Post, "ui-api/mailingSettings/postMailingSettings?fromMail=Reports&fromMailAddress=mt@example.com&" + query, admin);
@@ -148,32 +135,6 @@ public class MailingSettingsAndReportMailTests
     private static async Task<JObject> GetSettingsAsync(TestServer server, string admin) =>
         JObject.Parse(await (await server.SendAsync(HttpMethod.Get, "ui-api/mailingSettings/getMailingSettings", admin)).Content.ReadAsStringAsync());
 
-    /// <summary>The admin's computer usage, 9:00 to 17:00 on each day.</summary>
-    private static async Task UploadComputerUsageAsync(TestServer server, params DateTime[] days)
-    {
-        var token = (string)JObject.Parse(await (await server.TokenAsync("admin", "Secret-pass1")).Content.ReadAsStringAsync())["token"];
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "api/timelines", bearer: token, accept: V2, json: JObject.Parse(
-            "{timelineKey: 'cu', name: 'Computer usage', timelineType: {typeName: 'ManicTime/ComputerUsage'}, updateState: {updateKey: 'u1'}, clientEnvironment: {databaseId: 'd1'}}"))).StatusCode);
-        var activities = new JArray(days.Select((a, i) => JObject.Parse(
-            $"{{id: 'a{i}', groupId: 'g1', isActive: true, startTime: '{a:yyyy-MM-dd}T09:00:00+00:00', endTime: '{a:yyyy-MM-dd}T17:00:00+00:00'}}")));
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "api/timelines/cu/activityUpdates", bearer: token, accept: V2, json: new JObject
-        {
-            ["timelineKey"] = "cu", ["currentUpdateKey"] = "u1", ["newUpdateKey"] = "u2", ["activities"] = activities,
-            ["groups"] = JArray.Parse("[{id: 'g1', displayName: 'Active', key: 'active'}]"),
-        })).StatusCode);
-        var timeline = await Startup.Container.Resolve<ITimelineService>().GetTimelineAsync("cu", default);
-        await Startup.Container.Resolve<ReportService>().WaitForReportAsync("Activity", timeline.PublishKey, timeline.GetLastChangeId(), TimeSpan.FromSeconds(20), default);
-    }
-
     private static MimeMessage[] Mails(SimpleSmtpServer smtp) =>
         smtp.ReceivedEmail.Select(a => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(a.Data)))).ToArray();
-
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }

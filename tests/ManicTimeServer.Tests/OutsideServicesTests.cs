@@ -7,7 +7,6 @@ using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>The version check (W27), the web error reports (W28) and the Kubernetes lock, through the stand-ins of stubs/.</summary>
 public class OutsideServicesTests
 {
     [Theory]
@@ -91,7 +90,7 @@ public class OutsideServicesTests
         Assert.False(await provider.IsLockOwnerAliveAsync("{\"podName\":\"gone\"}"));
     }
 
-    /// <summary>A stand-in of stubs/ (python3) on a free port.</summary>
+    // A stand-in of stubs/ (python3) on a free port.
     private sealed class StandIn : IDisposable
     {
         private readonly Process _process;

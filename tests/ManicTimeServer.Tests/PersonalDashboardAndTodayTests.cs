@@ -1,22 +1,12 @@
 using System.Net;
-using Autofac;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Oblatix.ManicTime.Server.Host;
-using Oblatix.ManicTime.Server.Hosting;
-using Oblatix.ManicTime.Server.LeaveOfAbsence;
-using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
-using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>The personal dashboard (W2) and the "Today" overview (W9).</summary>
 public class PersonalDashboardAndTodayTests
 {
-    private const string V2 = "application/vnd.manictime.v2+json";
     private const string V3 = "application/vnd.manictime.v3+json";
 
     // Mon 11-30 and Tue 12-1 a full day, Thu 12-3 three hours (under the expected 8), Wed 12-2 work-free, Fri 12-4 nothing, Mon 12-7 a leave;
@@ -25,28 +15,28 @@ public class PersonalDashboardAndTodayTests
     public async Task DashboardShowsWorkTimeWorkHistoryAndUntaggedTime()
     {
         using var server = new TestServer();
-        var (admin, _) = await StartAsync(server);
-        await UploadAsync(server, "admin", "Secret-pass1", "cu", "ManicTime/ComputerUsage", ComputerUsage(("11-30", 9, 17), ("12-01", 9, 17), ("12-03", 9, 12)));
-        await UploadAsync(server, "admin", "Secret-pass1", "tg", "ManicTime/Tags", "groupLists: [{id: 'l1', displayName: 'Project A'}], " +
+        var (admin, _) = await server.StartAsync();
+        await server.UploadAsync("admin", "Secret-pass1", "cu", "ManicTime/ComputerUsage", ComputerUsage(("11-30", 9, 17), ("12-01", 9, 17), ("12-03", 9, 12)));
+        await server.UploadAsync("admin", "Secret-pass1", "tg", "ManicTime/Tags", "groupLists: [{id: 'l1', displayName: 'Project A'}], " +
             "activities: [{id: 't1', groupListId: 'l1', startTime: '2026-11-30T08:00:00+01:00', endTime: '2026-11-30T11:00:00+01:00'}]");
-        await PostAsync(server, "ui-api/workFreeDays/saveWorkFreeDays?dates=12-2-2026", admin);
-        await PostAsync(server, "ui-api/leaveType/edit?name=Vacation&color=%232b579a", admin);
-        var vacation = (int)(await GetAsync(server, "ui-api/leaveType/all", admin))[0]!["id"];
-        Assert.True(await SaveLeaveAsync(1, vacation, new DateOnly(2026, 12, 7), new DateOnly(2026, 12, 7)));
+        await server.PostAsync("ui-api/workFreeDays/saveWorkFreeDays?dates=12-2-2026", admin);
+        await server.PostAsync("ui-api/leaveType/edit?name=Vacation&color=%232b579a", admin);
+        var vacation = (int)(await server.GetAsync("ui-api/leaveType/all", admin))[0]!["id"];
+        Assert.True(await server.SaveLeaveAsync(1, vacation, new DateOnly(2026, 12, 7), new DateOnly(2026, 12, 7)));
 
-        var days = (await GetAsync(server, "ui-api/personal/dashboard/workHistory?dayDate=12-8-2026", admin))["days"]!
+        var days = (await server.GetAsync("ui-api/personal/dashboard/workHistory?dayDate=12-8-2026", admin))["days"]!
             .ToDictionary(a => ((DateTime)a["date"]).ToString("MM-dd"));
         Assert.Equal(28800, (int)days["11-30"]["workTime"]);
         Assert.Equal(new[] { 0, 0, 0, 2, 1, 0 }, new[] { "11-29", "11-30", "12-02", "12-03", "12-04", "12-05" }.Select(a => (int)days[a]["workHistoryType"]));
         Assert.True((bool)days["12-02"]["isWorkFreeDay"]);
         Assert.Equal("Vacation", (string)days["12-07"]["leaveType"]!["name"]);
 
-        var header = await GetAsync(server, "ui-api/personal/dashboard/header?dayDate=12-4-2026", admin);
+        var header = await server.GetAsync("ui-api/personal/dashboard/header?dayDate=12-4-2026", admin);
         Assert.Equal((86400 - 18000, 86400), ((int)header["actualWorkTimeWeek"], (int)header["expectedWorkTimeWeek"]));
-        var progress = await GetAsync(server, "ui-api/personal/dashboard?dayDate=12-3-2026", admin);
+        var progress = await server.GetAsync("ui-api/personal/dashboard?dayDate=12-3-2026", admin);
         Assert.Equal((10800, 28800, 32400), ((int)progress["activeTimeInSeconds"], (int)progress["avgWorktime"], (int)progress["startTime"]));
 
-        var untagged = (await GetAsync(server, "ui-api/personal/dashboard/untagged?dayDate=12-4-2026", admin))["days"]![0]!;
+        var untagged = (await server.GetAsync("ui-api/personal/dashboard/untagged?dayDate=12-4-2026", admin))["days"]![0]!;
         Assert.Equal((28800, 7200, 21600, 10800),
             ((int)untagged["activeTime"], (int)untagged["taggedActiveTime"], (int)untagged["untaggedActiveTime"], (int)untagged["taggedTime"]));
     }
@@ -57,17 +47,17 @@ public class PersonalDashboardAndTodayTests
     public async Task TodayShowsLatenessLeaveAndStopwatchesToWhoMaySeeThem()
     {
         using var server = new TestServer();
-        var (admin, bob) = await StartAsync(server);
-        await UploadAsync(server, "admin", "Secret-pass1", "cu", "ManicTime/ComputerUsage", ComputerUsage(("12-01", 10, 12)));
-        await UploadAsync(server, "bob", "Other-pass2", "cb", "ManicTime/ComputerUsage", ComputerUsage(("11-30", 9, 17)));
-        await PostAsync(server, "ui-api/leaveType/edit?name=Sick&color=%23ff0000", bob);
-        Assert.True(await SaveLeaveAsync(2, (int)(await GetAsync(server, "ui-api/leaveType/all", bob))[0]!["id"], new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 2)));
-        var token = (string)JObject.Parse(await (await server.TokenAsync("admin", "Secret-pass1")).Content.ReadAsStringAsync())["token"];
+        var (admin, bob) = await server.StartAsync();
+        await server.UploadAsync("admin", "Secret-pass1", "cu", "ManicTime/ComputerUsage", ComputerUsage(("12-01", 10, 12)));
+        await server.UploadAsync("bob", "Other-pass2", "cb", "ManicTime/ComputerUsage", ComputerUsage(("11-30", 9, 17)));
+        await server.PostAsync("ui-api/leaveType/edit?name=Sick&color=%23ff0000", bob);
+        Assert.True(await server.SaveLeaveAsync(2, (int)(await server.GetAsync("ui-api/leaveType/all", bob))[0]!["id"], new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 2)));
+        var token = await server.TokenAsync("admin", "Secret-pass1");
         var stopwatch = JObject.Parse($"{{stopwatchState: {{tags: 'Project A', startTime: '{DateTime.Now.AddMinutes(-5):s}'}}}}");
         Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "api/clientState", bearer: token, accept: V3, json: stopwatch, environmentId: "e1")).StatusCode);
 
         const string Today = "ui-api/analytics/todayAll?dayDate=12-1-2026";
-        var users = (await GetAsync(server, Today, admin))["users"]!.ToDictionary(a => (string)a["name"]);
+        var users = (await server.GetAsync(Today, admin))["users"]!.ToDictionary(a => (string)a["name"]);
         Assert.Equal((DateTime.Parse("2026-12-01T10:00"), 7200, true, 28800), ((DateTime)users["admin"]["firstActivityTime"], (int)users["admin"]["activeTime"],
             (bool)users["admin"]["isLate"], (int)users["admin"]["expectedWorkTime"]));
         Assert.Equal("Project A", (string)users["admin"]["stopwatches"]!.Single()["tags"]);
@@ -75,21 +65,21 @@ public class PersonalDashboardAndTodayTests
         Assert.Equal(("Sick", false), ((string)users["bob"]["leaveType"]!["name"], (bool)users["bob"]["isLate"]));
 
         var custom = Uri.EscapeDataString("[{ownerId: 1, expectedUserWorkHoursType: 1, requiredPresenceType: 3, requiredPresenceFrom: '11:00', requiredPresenceTo: '15:00'}]");
-        await PostAsync(server, "ui-api/generalSettings/postWorktime?shiftDayStart=0&requiredPresenceEnabled=true&requiredPresenceFrom=09:30&requiredPresenceTo=17:00" +
+        await server.PostAsync("ui-api/generalSettings/postWorktime?shiftDayStart=0&requiredPresenceEnabled=true&requiredPresenceFrom=09:30&requiredPresenceTo=17:00" +
             "&expectedUserWorkHours=8&expectedUserWorkHoursEnabled=true&activeTimeSource=0&activeTagsType=0&customWorktimeSettingsJson=" + custom, admin);
-        Assert.False((bool)(await GetAsync(server, Today + "&userIds=1", admin))["users"]!.Single()["isLate"]);
+        Assert.False((bool)(await server.GetAsync(Today + "&userIds=1", admin))["users"]!.Single()["isLate"]);
         string WorkTime(JToken settings) => $"{settings["requiredPresenceEnabled"]} {settings["requiredPresenceFrom"]}-{settings["requiredPresenceTo"]} {settings["expectedUserWorkHours"]}";
-        Assert.Equal("True 09:30:00-17:00:00 8", WorkTime((await GetAsync(server, "ui-api/generalSettings/getWorkTime", admin))["settings"]));
+        Assert.Equal("True 09:30:00-17:00:00 8", WorkTime((await server.GetAsync("ui-api/generalSettings/getWorkTime", admin))["settings"]));
 
-        await PostAsync(server, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
-        Assert.Empty((await GetAsync(server, Today + "&userIds=1", bob))["users"]!);
-        Assert.Equal("bob", (string)(await GetAsync(server, Today, bob))["users"]!.Single()["name"]);
+        await server.PostAsync("ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
+        Assert.Empty((await server.GetAsync(Today + "&userIds=1", bob))["users"]!);
+        Assert.Equal("bob", (string)(await server.GetAsync(Today, bob))["users"]!.Single()["name"]);
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.SendAsync(HttpMethod.Get, Today)).StatusCode);
 
         server.Stop();
         Assert.True(server.Run());
-        var again = (await GetAsync(server, Today + "&userIds=1", admin))["users"]!.Single();
-        Assert.Equal("True 09:30:00-17:00:00 8", WorkTime((await GetAsync(server, "ui-api/generalSettings/getWorkTime", admin))["settings"]));
+        var again = (await server.GetAsync(Today + "&userIds=1", admin))["users"]!.Single();
+        Assert.Equal("True 09:30:00-17:00:00 8", WorkTime((await server.GetAsync("ui-api/generalSettings/getWorkTime", admin))["settings"]));
         Assert.Equal((DateTime.Parse("2026-12-01T10:00"), 0), ((DateTime)again["firstActivityTime"], again["stopwatches"]!.Count()));
     }
 
@@ -109,46 +99,4 @@ public class PersonalDashboardAndTodayTests
 
     private static string ComputerUsage(params (string Day, int From, int To)[] days) => "groups: [{id: 'g1', displayName: 'Active', key: 'active'}], activities: [" +
         string.Join(", ", days.Select((a, i) => $"{{id: 'a{i}', groupId: 'g1', isActive: true, startTime: '2026-{a.Day}T{a.From:00}:00:00+01:00', endTime: '2026-{a.Day}T{a.To:00}:00:00+01:00'}}")) + "]";
-
-    private static async Task<(string Admin, string Bob)> StartAsync(TestServer server)
-    {
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run("addadmin", "-u", "bob", "-p", "Other-pass2"));
-        Assert.True(server.Run());
-        return (await server.CookieAsync("admin", "Secret-pass1"), await server.CookieAsync("bob", "Other-pass2"));
-    }
-
-    /// <summary>Saves the user's own leave through LeaveService (no controller records leaves).</summary>
-    private static async Task<bool> SaveLeaveAsync(int userId, int typeId, DateOnly from, DateOnly to)
-    {
-        using var scope = Startup.Container.BeginLifetimeScope();
-        scope.Resolve<RequestStore>().User = (await scope.Resolve<IUserDatabase>().GetAllUsersAsync()).Single(a => a.UserId == userId);
-        return await scope.Resolve<LeaveService>().TrySaveAsync(new Leave(0, userId, typeId, from, to, null, DateTime.UtcNow), default);
-    }
-
-    /// <summary>A v2 timeline with one upload, once its report holds it.</summary>
-    private static async Task UploadAsync(TestServer server, string user, string password, string key, string schema, string body)
-    {
-        var token = (string)JObject.Parse(await (await server.TokenAsync(user, password)).Content.ReadAsStringAsync())["token"];
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "api/timelines", bearer: token, accept: V2, json: Json(
-            $"{{timelineKey: '{key}', name: 'T', timelineType: {{typeName: '{schema}'}}, updateState: {{updateKey: 'u1'}}, clientEnvironment: {{databaseId: '{key}-db'}}}}"))).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, $"api/timelines/{key}/activityUpdates", bearer: token, accept: V2,
-            json: Json($"{{timelineKey: '{key}', currentUpdateKey: 'u1', newUpdateKey: 'u2', {body}}}"))).StatusCode);
-        var timeline = await Startup.Container.Resolve<ITimelineService>().GetTimelineAsync(key, default);
-        Assert.NotNull(await Startup.Container.Resolve<ReportService>().WaitForReportAsync("Activity", timeline.PublishKey, timeline.GetLastChangeId(), TimeSpan.FromSeconds(20), default));
-    }
-
-    /// <summary>The JSON with its times as written (JObject.Parse would move them to this machine's zone).</summary>
-    private static JObject Json(string json) => JObject.Load(new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None });
-
-    private static async Task<JToken> GetAsync(TestServer server, string path, string cookie)
-    {
-        var response = await server.SendAsync(HttpMethod.Get, path, cookie);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Equal("application/json", response.Content.Headers.ContentType?.MediaType);
-        return JToken.Parse(await response.Content.ReadAsStringAsync());
-    }
-
-    private static async Task PostAsync(TestServer server, string path, string cookie) =>
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, path, cookie)).StatusCode);
 }

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Reflection;
 using Autofac;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Search;
 using Oblatix.ManicTime.Server.Hosting;
@@ -10,7 +9,6 @@ using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>Search my activities, then export, delete or tag all found (W3).</summary>
 public class SearchApiTests
 {
     private const string V2 = "application/vnd.manictime.v2+json";
@@ -18,40 +16,21 @@ public class SearchApiTests
     private const string Types = "timelineType=ManicTime/Applications&from=2026-12-07";
     private const string Query = Types + "&to=2026-12-07";
 
-    private static async Task<(TestServer, string Token, string Cookie)> StartAsync(params (string, object)[] settings)
+    // The activities of the group App ("name start end", times of 2026-12-07 unless dated).
+    private static string Activities(params string[] activities)
     {
-        var server = new TestServer(settings);
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run());
-        var token = (string)JObject.Parse(await (await server.TokenAsync("admin", "Secret-pass1")).Content.ReadAsStringAsync())["token"];
-        return (server, token, await server.CookieAsync("admin", "Secret-pass1"));
-    }
-
-    /// <summary>A v2 client of the device publishes the timeline and uploads the activities ("name start end", times of 2026-12-07 unless dated).</summary>
-    private static async Task UploadAsync(TestServer server, string token, string key, string device, params string[] activities)
-    {
-        await SendAsync(server, token, "api/timelines", $"{{timelineKey: '{key}', name: 'Apps', timelineType: {{typeName: 'ManicTime/Applications'}}, " +
-            $"updateState: {{updateKey: 'u1'}}, clientEnvironment: {{databaseId: '{device}', deviceDisplayName: '{device}'}}}}");
         static string Time(string a) => (a.Contains('T') ? a : "2026-12-07T" + a) + ":00+01:00";
         var values = activities.Select(a => a.Split(' ')).Select((a, i) =>
             $"{{id: 'a{i}', groupId: 'g1', displayName: '{string.Join(' ', a[..^2])}', startTime: '{Time(a[^2])}', endTime: '{Time(a[^1])}'}}");
-        await SendAsync(server, token, $"api/timelines/{key}/activityUpdates", $"{{timelineKey: '{key}', currentUpdateKey: 'u1', newUpdateKey: 'u2', " +
-            $"groups: [{{id: 'g1', displayName: 'App'}}], activities: [{string.Join(", ", values)}]}}");
+        return $"groups: [{{id: 'g1', displayName: 'App'}}], activities: [{string.Join(", ", values)}]";
     }
 
     private static async Task SendAsync(TestServer server, string token, string path, string json) =>
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, path, bearer: token, accept: V2, json: Parse(json))).StatusCode);
-
-    // Times as they are written, with their offsets.
-    private static JObject Parse(string json) => JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-
-    private static async Task<JObject> GetAsync(TestServer server, string cookie, string path) =>
-        Parse(await (await server.SendAsync(HttpMethod.Get, path, cookie)).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, path, bearer: token, accept: V2, json: TestServer.Parse(json))).StatusCode);
 
     private static async Task<string[]> FindAsync(TestServer server, string cookie, string query) =>
-        (await GetAsync(server, cookie, Search + "get?waitForReport=true&" + query))["activities"]!.Select(a => (string)a["name"]).ToArray();
+        (await server.GetAsync(Search + "get?waitForReport=true&" + query, cookie))["activities"]!.Select(a => (string)a["name"]).ToArray();
 
-    /// <summary>The user's server tag timeline's activities of the day: "name start-end".</summary>
     private static async Task<string[]> TagsAsync(TestServer server, string token, string day = "2026-12-07")
     {
         var v3 = "application/vnd.manictime.v3+json";
@@ -59,7 +38,7 @@ public class SearchApiTests
         var key = timelines["timelines"]!.Single(a => (string)a["schema"]!["name"] == "ManicTime/Tags")["timelineKey"];
         var response = await server.SendAsync(HttpMethod.Get, $"api/timelines/{key}/activities?fromTime={day}T00:00:00%2B01:00&toTime=2026-12-09T00:00:00%2B01:00",
             bearer: token, accept: v3, environmentId: "dev1");
-        var entities = Parse(await response.Content.ReadAsStringAsync())["entities"]!.Where(a => (string)a["entityType"] == "activity");
+        var entities = TestServer.Parse(await response.Content.ReadAsStringAsync())["entities"]!.Where(a => (string)a["entityType"] == "activity");
         return entities.Select(a => a["values"]!).Select(a => $"{a["displayName"]} {((string)a["startTime"])![5..16]}-{((string)a["endTime"])![5..16]}").Order().ToArray();
     }
 
@@ -67,14 +46,15 @@ public class SearchApiTests
     [Fact]
     public async Task FoundActivitiesAreTaggedExportedAndDeleted()
     {
-        var (server, token, cookie) = await StartAsync();
-        using var _ = server;
-        await UploadAsync(server, token, "k1", "Laptop", "Report - Word 09:00 10:00", "Inbox - Outlook 10:00 10:30");
+        using var server = new TestServer();
+        var (cookie, _) = await server.StartAsync(bob: false);
+        var token = await server.TokenAsync("admin", "Secret-pass1");
+        await server.UploadAsync("admin", "Secret-pass1", "k1", "ManicTime/Applications", Activities("Report - Word 09:00 10:00", "Inbox - Outlook 10:00 10:30"), "Laptop");
 
-        var init = await GetAsync(server, cookie, Search + "timelineTypesAndDevices");
+        var init = await server.GetAsync(Search + "timelineTypesAndDevices", cookie);
         Assert.Equal(("ManicTime/Applications", "Laptop"), ((string)init["timelineTypes"]![0], (string)init["devices"]!.Single()["name"]));
         Assert.Equal(new[] { "Report - Word" }, await FindAsync(server, cookie, Query + "&filter=WORD"));
-        var page = await GetAsync(server, cookie, Search + "get?waitForReport=true&maxCount=1&" + Query);
+        var page = await server.GetAsync(Search + "get?waitForReport=true&maxCount=1&" + Query, cookie);
         Assert.Equal("Inbox - Outlook", (string)page["activities"]!.Single()["name"]);
         var next = page["nextSearchQuery"]!;
         Assert.Equal(new[] { "Report - Word" }, await FindAsync(server, cookie, $"{Types}&to={next["toTime"]}&maxEndTime={next["maxEndTime"]}&maxCount=1"));
@@ -100,12 +80,13 @@ public class SearchApiTests
     [Fact]
     public async Task PagesEndBetweenEndTimesAndTagsSplitAtTheDayStart()
     {
-        var (server, token, cookie) = await StartAsync(("display.dayStartShift", 6));
-        using var _ = server;
-        await UploadAsync(server, token, "k1", "Laptop", "A 10:00 11:00", "B 09:00 10:00", "D 2026-12-07T05:00 08:00");
-        await UploadAsync(server, token, "k2", "Desktop", "C 09:30 10:00", "E 2026-12-06T23:00 2026-12-07T01:00");
+        using var server = new TestServer(("display.dayStartShift", 6));
+        var (cookie, _) = await server.StartAsync(bob: false);
+        var token = await server.TokenAsync("admin", "Secret-pass1");
+        await server.UploadAsync("admin", "Secret-pass1", "k1", "ManicTime/Applications", Activities("A 10:00 11:00", "B 09:00 10:00", "D 2026-12-07T05:00 08:00"), "Laptop");
+        await server.UploadAsync("admin", "Secret-pass1", "k2", "ManicTime/Applications", Activities("C 09:30 10:00", "E 2026-12-06T23:00 2026-12-07T01:00"), "Desktop");
 
-        var page = await GetAsync(server, cookie, Search + "get?waitForReport=true&maxCount=2&" + Query);
+        var page = await server.GetAsync(Search + "get?waitForReport=true&maxCount=2&" + Query, cookie);
         Assert.Equal(new[] { "A", "B", "C" }, page["activities"]!.Select(a => (string)a["name"]).Order());
         var next = page["nextSearchQuery"]!;
         Assert.Equal(new[] { "D", "E" }, await FindAsync(server, cookie, $"{Types}&to={next["toTime"]}&maxEndTime={next["maxEndTime"]}&maxCount=2"));
@@ -122,9 +103,10 @@ public class SearchApiTests
     [Fact]
     public async Task DeleteAllRetriesOnAStaleTimeline()
     {
-        var (server, token, _) = await StartAsync();
-        using var __ = server;
-        await UploadAsync(server, token, "k1", "Laptop", "Report - Word 09:00 10:00", "Inbox - Outlook 10:00 10:30");
+        using var server = new TestServer();
+        await server.StartAsync(bob: false);
+        var token = await server.TokenAsync("admin", "Secret-pass1");
+        await server.UploadAsync("admin", "Secret-pass1", "k1", "ManicTime/Applications", Activities("Report - Word 09:00 10:00", "Inbox - Outlook 10:00 10:30"), "Laptop");
         var proxy = DispatchProxy.Create<ITimelineService, UploadFirst>();
         ((UploadFirst)(object)proxy).Timelines = Startup.Container.Resolve<ITimelineService>();
         ((UploadFirst)(object)proxy).Upload = () => SendAsync(server, token, "api/timelines/k1/activityUpdates",
@@ -140,7 +122,7 @@ public class SearchApiTests
         Assert.Equal(new[] { "New - Word", "Inbox - Outlook" }, found.Activities.Select(a => a.Name));
     }
 
-    /// <summary>The timelines, but an upload lands before the first change is written.</summary>
+    // The timelines, but an upload lands before the first change is written.
     public class UploadFirst : DispatchProxy
     {
         public ITimelineService Timelines;

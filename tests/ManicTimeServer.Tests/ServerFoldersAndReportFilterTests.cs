@@ -5,15 +5,15 @@ using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Shared.Categories;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Teams;
-using Oblatix.ManicTime.Shared.Timelines;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
 
 public class ServerFoldersAndReportFilterTests
 {
-    private const string V2 = "application/vnd.manictime.v2+json";
     private const string Folders = "ui-api/analytics/serverFolders/";
+    private const string Word = "groups: [{id: 'g1', displayName: 'Word', key: 'winword'}], " +
+        "activities: [{id: 'a1', groupId: 'g1', startTime: '2026-12-10T09:00:00+01:00', endTime: '2026-12-10T10:00:00+01:00'}]";
 
     // W12: a folder holds (schema, key hash) pairs, a group in one folder at most; rename survives a restart; clear, delete, defaults.
     [Fact]
@@ -51,9 +51,9 @@ public class ServerFoldersAndReportFilterTests
     {
         using var server = Start("admin");
         var cookie = await server.CookieAsync("admin", "Secret-pass1");
-        await UploadAsync(server, "admin", "Secret-pass1", "t1", "ManicTime/Tags", "Laptop", "groupLists: [{id: 'l1', displayName: 'Project A, Client B'}, " +
+        await server.UploadAsync("admin", "Secret-pass1", "t1", "ManicTime/Tags", "groupLists: [{id: 'l1', displayName: 'Project A, Client B'}, " +
             "{id: 'l2', displayName: 'Project AB, Other, :billable'}, {id: 'l3', displayName: 'Project A, Client C'}, {id: 'l4', displayName: '100%, x'}, {id: 'l5', displayName: '1000, y'}], " +
-            "activities: [{id: 'a1', groupListId: 'l1', startTime: '2026-12-10T09:00:00+01:00', endTime: '2026-12-10T10:00:00+01:00'}]");
+            "activities: [{id: 'a1', groupListId: 'l1', startTime: '2026-12-10T09:00:00+01:00', endTime: '2026-12-10T10:00:00+01:00'}]", "Laptop");
 
         async Task<string[]> TagsAsync(string query) =>
             ((JArray)(await SendAsync(server, cookie, "ui-api/analytics/tagPicker/get?" + query, HttpMethod.Get))["tags"]).Select(a => (string)a["name"]).ToArray();
@@ -71,10 +71,10 @@ public class ServerFoldersAndReportFilterTests
     public async Task UserTeamIsScopedByRoleAndTeam()
     {
         using var server = Start("admin", "bob", "carol");
-        await UploadAsync(server, "admin", "Secret-pass1", "k1", "ManicTime/Applications", "Laptop");
-        await UploadAsync(server, "admin", "Secret-pass1", "k2", "ManicTime/Applications", "Desktop");
-        await UploadAsync(server, "bob", "Secret-pass1", "k3", "ManicTime/Applications", "Bob's PC");
-        await UploadAsync(server, "carol", "Secret-pass1", "k4", "ManicTime/Applications", "Carol's PC");
+        await server.UploadAsync("admin", "Secret-pass1", "k1", "ManicTime/Applications", Word, "Laptop");
+        await server.UploadAsync("admin", "Secret-pass1", "k2", "ManicTime/Applications", Word, "Desktop");
+        await server.UploadAsync("bob", "Secret-pass1", "k3", "ManicTime/Applications", Word, "Bob's PC");
+        await server.UploadAsync("carol", "Secret-pass1", "k4", "ManicTime/Applications", Word, "Carol's PC");
         var team = await Startup.Container.Resolve<TeamDatabase>().SaveAsync(new Team { Name = "Sales", Members = new[] { new TeamMember(3, null) } });
         var admin = await server.CookieAsync("admin", "Secret-pass1");
         Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin)).StatusCode);
@@ -117,26 +117,5 @@ public class ServerFoldersAndReportFilterTests
         Assert.Equal("application/json", response.Content.Headers.ContentType?.MediaType ?? "application/json");
         var text = await response.Content.ReadAsStringAsync();
         return text.Length == 0 ? null : JToken.Parse(text);
-    }
-
-    /// <summary>A v2 timeline of the device with one upload (by default a group and its activity), once its report holds it.</summary>
-    private static async Task UploadAsync(TestServer server, string user, string password, string key, string schema, string device, string body = null)
-    {
-        var token = (string)JObject.Parse(await (await server.TokenAsync(user, password)).Content.ReadAsStringAsync())["token"];
-        body ??= "groups: [{id: 'g1', displayName: 'Word', key: 'winword'}], " +
-                 "activities: [{id: 'a1', groupId: 'g1', startTime: '2026-12-10T09:00:00+01:00', endTime: '2026-12-10T10:00:00+01:00'}]";
-        foreach (var (path, json) in new[]
-                 {
-                     ("api/timelines", $"{{timelineKey: '{key}', name: 'T', timelineType: {{typeName: '{schema}'}}, updateState: {{updateKey: 'u1'}}, " +
-                                       $"clientEnvironment: {{databaseId: '{key}-db', deviceDisplayName: \"{device}\"}}}}"),
-                     ($"api/timelines/{key}/activityUpdates", $"{{timelineKey: '{key}', currentUpdateKey: 'u1', newUpdateKey: 'u2', {body}}}"),
-                 })
-        {
-            Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, path, bearer: token, accept: V2, json: JObject.Parse(json))).StatusCode);
-        }
-
-        var timeline = await Startup.Container.Resolve<ITimelineService>().GetTimelineAsync(key, default);
-        var report = await Startup.Container.Resolve<ReportService>().WaitForReportAsync("Activity", timeline.PublishKey, timeline.GetLastChangeId(), TimeSpan.FromSeconds(10), default);
-        Assert.NotNull(report);
     }
 }

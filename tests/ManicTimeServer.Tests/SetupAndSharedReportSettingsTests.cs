@@ -4,45 +4,35 @@ using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>Screenshot settings (W21), shared-report definitions (W23) and the tracker setup files (W25).</summary>
 public class SetupAndSharedReportSettingsTests
 {
     private const string Shots = "ui-api/screenshotsSettings";
     private const string Reports = "ui-api/sharedReportSettings/";
 
-    private static async Task<JToken> GetJsonAsync(TestServer server, string path, string cookie) =>
-        JToken.Parse(await (await server.SendAsync(HttpMethod.Get, path, cookie)).Content.ReadAsStringAsync());
-
-    private static async Task PostAsync(TestServer server, string path, string cookie) =>
-        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, path, cookie)).StatusCode);
-
-    private static async Task<(TestServer Server, string Admin, string Bob)> StartAsync(params (string, object)[] settings)
+    // carol, a user without a password, besides admin and bob.
+    private static async Task<(string Admin, string Bob)> StartWithCarolAsync(TestServer server)
     {
-        var server = new TestServer(settings);
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run("addadmin", "-u", "bob", "-p", "Other-pass2"));
         Assert.True(server.Run("addadmin", "-u", "carol"));
-        Assert.True(server.Run());
-        return (server, await server.CookieAsync("admin", "Secret-pass1"), await server.CookieAsync("bob", "Other-pass2"));
+        return await server.StartAsync();
     }
 
     [Fact]
     public async Task ScreenshotSettingsOutliveARestartAndTurningThemOffKeepsFolderAndDays()
     {
-        var (server, admin, bob) = await StartAsync();
-        using var _ = server;
-        await PostAsync(server, Shots + "?screenshotsEnabled=true&path=/tmp/shots&isPathDefault=false&daysLimitValue=7&blurSelected=true", admin);
+        using var server = new TestServer();
+        var (admin, bob) = await StartWithCarolAsync(server);
+        await server.PostAsync(Shots + "?screenshotsEnabled=true&path=/tmp/shots&isPathDefault=false&daysLimitValue=7&blurSelected=true", admin);
         server.Stop();
         Assert.True(server.Run());
-        Assert.Equal(JObject.Parse("""{"enabled":true,"dir":"/tmp/shots","keepDays":7,"blur":true}"""), await GetJsonAsync(server, Shots, admin), JToken.EqualityComparer);
+        Assert.Equal(JObject.Parse("""{"enabled":true,"dir":"/tmp/shots","keepDays":7,"blur":true}"""), await server.GetAsync(Shots, admin), JToken.EqualityComparer);
 
-        await PostAsync(server, Shots + "?screenshotsEnabled=false&path=/other&isPathDefault=false&daysLimitValue=1&blurSelected=false", admin);
-        Assert.Equal(JObject.Parse("""{"enabled":false,"dir":"/tmp/shots","keepDays":7,"blur":true}"""), await GetJsonAsync(server, Shots, admin), JToken.EqualityComparer);
+        await server.PostAsync(Shots + "?screenshotsEnabled=false&path=/other&isPathDefault=false&daysLimitValue=1&blurSelected=false", admin);
+        Assert.Equal(JObject.Parse("""{"enabled":false,"dir":"/tmp/shots","keepDays":7,"blur":true}"""), await server.GetAsync(Shots, admin), JToken.EqualityComparer);
         // The default folder and days.
-        await PostAsync(server, Shots + "?screenshotsEnabled=true&path=/x&isPathDefault=true&blurSelected=false", admin);
-        Assert.Equal(JObject.Parse("""{"enabled":true,"dir":null,"keepDays":3,"blur":false}"""), await GetJsonAsync(server, Shots, admin), JToken.EqualityComparer);
+        await server.PostAsync(Shots + "?screenshotsEnabled=true&path=/x&isPathDefault=true&blurSelected=false", admin);
+        Assert.Equal(JObject.Parse("""{"enabled":true,"dir":null,"keepDays":3,"blur":false}"""), await server.GetAsync(Shots, admin), JToken.EqualityComparer);
 
-        await PostAsync(server, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
+        await server.PostAsync("ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, Shots, bob)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, Reports + "getAll", bob)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Post, "ui-api/setup", bob)).StatusCode);
@@ -51,50 +41,50 @@ public class SetupAndSharedReportSettingsTests
     [Fact]
     public async Task SharedReportIsEditedResetAndDeletedButNotWithoutNameOrTags()
     {
-        var (server, admin, _) = await StartAsync();
-        using var __ = server;
-        await PostAsync(server, Reports + "edit?name=&tagCombinations=acme&billableFilterType=1", admin);
-        await PostAsync(server, Reports + "edit?name=Billable&tagCombinations=&billableFilterType=1", admin);
-        Assert.Empty(await GetJsonAsync(server, Reports + "getAll", admin));
+        using var server = new TestServer();
+        var (admin, _) = await StartWithCarolAsync(server);
+        await server.PostAsync(Reports + "edit?name=&tagCombinations=acme&billableFilterType=1", admin);
+        await server.PostAsync(Reports + "edit?name=Billable&tagCombinations=&billableFilterType=1", admin);
+        Assert.Empty(await server.GetAsync(Reports + "getAll", admin));
 
-        await PostAsync(server, Reports + "edit?name=Billable&tagCombinations=acme,%20web%0Aacme,%20web%0Abad,,tag&billableFilterType=1", admin);
-        var report = (await GetJsonAsync(server, Reports + "getAll", admin)).Single();
+        await server.PostAsync(Reports + "edit?name=Billable&tagCombinations=acme,%20web%0Aacme,%20web%0Abad,,tag&billableFilterType=1", admin);
+        var report = (await server.GetAsync(Reports + "getAll", admin)).Single();
         Assert.Equal(new[] { "acme, web" }, report["tagCombinations"]!.ToObject<string[]>());
         Assert.Equal(1, report["billableFilterType"]!.Value<int>());
         var id = report["id"]!.Value<int>();
-        await PostAsync(server, Reports + $"edit?id={id}&name=Renamed&tagCombinations=acme&billableFilterType=2", admin);
-        await PostAsync(server, Reports + $"reset?id={id}", admin);
-        var changed = await GetJsonAsync(server, Reports + $"get?id={id}", admin);
+        await server.PostAsync(Reports + $"edit?id={id}&name=Renamed&tagCombinations=acme&billableFilterType=2", admin);
+        await server.PostAsync(Reports + $"reset?id={id}", admin);
+        var changed = await server.GetAsync(Reports + $"get?id={id}", admin);
         Assert.Equal("Renamed", changed["name"]!.ToString());
         Assert.NotEqual(report["hash"]!.ToString(), changed["hash"]!.ToString());
 
-        await PostAsync(server, Reports + $"delete?id={id}", admin);
-        Assert.Empty(await GetJsonAsync(server, Reports + "getAll", admin));
+        await server.PostAsync(Reports + $"delete?id={id}", admin);
+        Assert.Empty(await server.GetAsync(Reports + "getAll", admin));
     }
 
     [Fact]
     public async Task UnderMultitenancyEachOwnerSeesAndChangesOnlyItsOwnSharedReports()
     {
-        var (server, admin, bob) = await StartAsync(("multitenancy.enabled", true));
-        using var _ = server;
-        await PostAsync(server, Reports + "edit?name=Mine&tagCombinations=acme&billableFilterType=0", admin);
-        var id = (await GetJsonAsync(server, Reports + "getAll", admin)).Single()["id"]!.Value<int>();
-        Assert.Empty(await GetJsonAsync(server, Reports + "getAll", bob));
-        Assert.Null((await GetJsonAsync(server, Reports + $"get?id={id}", bob))["name"]!.Value<string>());
+        using var server = new TestServer(("multitenancy.enabled", true));
+        var (admin, bob) = await StartWithCarolAsync(server);
+        await server.PostAsync(Reports + "edit?name=Mine&tagCombinations=acme&billableFilterType=0", admin);
+        var id = (await server.GetAsync(Reports + "getAll", admin)).Single()["id"]!.Value<int>();
+        Assert.Empty(await server.GetAsync(Reports + "getAll", bob));
+        Assert.Null((await server.GetAsync(Reports + $"get?id={id}", bob))["name"]!.Value<string>());
 
-        await PostAsync(server, Reports + $"delete?id={id}", bob);
-        await PostAsync(server, Reports + $"edit?id={id}&name=Stolen&tagCombinations=x&billableFilterType=0", bob);
-        Assert.Equal("Mine", (await GetJsonAsync(server, Reports + "getAll", admin)).Single()["name"]!.ToString());
+        await server.PostAsync(Reports + $"delete?id={id}", bob);
+        await server.PostAsync(Reports + $"edit?id={id}&name=Stolen&tagCombinations=x&billableFilterType=0", bob);
+        Assert.Equal("Mine", (await server.GetAsync(Reports + "getAll", admin)).Single()["name"]!.ToString());
     }
 
     [Fact]
     public async Task TrackerSetupFileCarriesATokenThatTheApiTakesAndIsKeptWithoutSecrets()
     {
-        var (server, admin, _) = await StartAsync();
-        using var __ = server;
+        using var server = new TestServer();
+        var (admin, _) = await StartWithCarolAsync(server);
         foreach (var (name, status) in new[] { ("admin", 0), ("carol", 2), ("nobody", 1), ("", 1) })
         {
-            Assert.Equal(status, (await GetJsonAsync(server, "ui-api/setup/checkUser?clientUsername=" + name, admin)).Value<int>());
+            Assert.Equal(status, (await server.GetAsync("ui-api/setup/checkUser?clientUsername=" + name, admin)).Value<int>());
         }
 
         var post = new HttpRequestMessage(HttpMethod.Post, "ui-api/setup") { Content = new FormUrlEncodedContent(new Dictionary<string, string>
@@ -111,7 +101,7 @@ public class SetupAndSharedReportSettingsTests
 
         server.Stop();
         Assert.True(server.Run());
-        var saved = await GetJsonAsync(server, "ui-api/setup", admin);
+        var saved = await server.GetAsync("ui-api/setup", admin);
         Assert.Equal(new[] { "http://127.0.0.1:8080", "Admin", null }, new[] { "url", "username", "accessToken" }.Select(a => saved["server"]![a]!.Value<string>()));
         Assert.Equal("forbid", saved["_override"]!.ToString());
     }
@@ -119,8 +109,8 @@ public class SetupAndSharedReportSettingsTests
     [Fact]
     public async Task ObsoleteSetupFileIsXmlWithTheLicenceAndTheServer()
     {
-        var (server, admin, _) = await StartAsync();
-        using var __ = server;
+        using var server = new TestServer();
+        var (admin, _) = await StartWithCarolAsync(server);
         var post = new HttpRequestMessage(HttpMethod.Post, "ui-api/setup-obsolete") { Content = new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["licenseType"] = "trial", ["serverUrl"] = "http://127.0.0.1:8080", ["publishTagTimeline"] = "true", ["password"] = "db-secret",
@@ -135,7 +125,7 @@ public class SetupAndSharedReportSettingsTests
         Assert.Equal("http://127.0.0.1:8080", published.Element("Url")!.Value);
         Assert.Equal("ManicTime/Tags", published.Descendants("TimelineType").Single().Value);
 
-        var saved = await GetJsonAsync(server, "ui-api/setup-obsolete", admin);
+        var saved = await server.GetAsync("ui-api/setup-obsolete", admin);
         Assert.Equal("trial", saved["license"]!["value"]!.ToString());
         Assert.Equal(JTokenType.Null, saved["password"]!.Type);
     }

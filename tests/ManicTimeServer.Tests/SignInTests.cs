@@ -28,8 +28,8 @@ public class SignInTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", cookie: cookie)).StatusCode);
 
         // The desktop client: a token for the username and password, then the API's home links with it.
-        Assert.Equal(HttpStatusCode.BadRequest, (await server.TokenAsync("admin", "Secret-pass1")).StatusCode);
-        var token = JObject.Parse(await (await server.TokenAsync("admin", "Other-pass2")).Content.ReadAsStringAsync())["token"]!.ToString();
+        Assert.Equal(HttpStatusCode.BadRequest, (await server.RequestTokenAsync("admin", "Secret-pass1")).StatusCode);
+        var token = await server.TokenAsync("admin", "Other-pass2");
         var home = await server.SendAsync(HttpMethod.Get, "api", bearer: token, accept: V2);
         Assert.Contains("manictime/timelines", await home.Content.ReadAsStringAsync());
         foreach (var bearer in new[] { null, "unknown" + token })

@@ -1,39 +1,28 @@
 using System.Net;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.Tags.Validation;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>Tag activities on the server tag timeline (A5, A4 v3) and the Add-tag dialog's recent and approved tags and key shortcuts (W4).</summary>
 public class TagActivityApiTests
 {
     private const string V3 = "application/vnd.manictime.v3+json";
     private const string Range = "?fromTime=2026-12-07T00:00:00%2B01:00&toTime=2026-12-08T00:00:00%2B01:00";
 
-    private static async Task<(TestServer Server, string Admin, string Bob)> StartAsync()
+    private static async Task<(TestServer Server, string Admin, string Bob)> StartWithTokensAsync()
     {
         var server = new TestServer();
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run("addadmin", "-u", "bob", "-p", "Secret-pass2"));
-        Assert.True(server.Run());
-        await server.SendAsync(HttpMethod.Post, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", await server.CookieAsync("admin", "Secret-pass1"));
-        return (server, await TokenAsync(server, "admin", "Secret-pass1"), await TokenAsync(server, "bob", "Secret-pass2"));
+        await server.PostAsync("ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", (await server.StartAsync()).Admin);
+        return (server, await server.TokenAsync("admin", "Secret-pass1"), await server.TokenAsync("bob", "Other-pass2"));
     }
 
-    private static async Task<string> TokenAsync(TestServer server, string username, string password) =>
-        (string)JObject.Parse(await (await server.TokenAsync(username, password)).Content.ReadAsStringAsync())["token"];
-
-    private static async Task<(HttpStatusCode, JObject)> SendAsync(TestServer server, string token, HttpMethod method, string path, string json = null)
+    private static async Task<(HttpStatusCode, JToken)> SendAsync(TestServer server, string token, HttpMethod method, string path, string json = null)
     {
-        var response = await server.SendAsync(method, path, bearer: token, accept: V3, json: json == null ? null : Parse(json), environmentId: "dev1");
+        var response = await server.SendAsync(method, path, bearer: token, accept: V3, json: json == null ? null : TestServer.Parse(json), environmentId: "dev1");
         var text = await response.Content.ReadAsStringAsync();
-        return (response.StatusCode, text.StartsWith('{') ? Parse(text) : null);
+        return (response.StatusCode, text.StartsWith('{') ? TestServer.Parse(text) : null);
     }
-
-    // Times as they are written, with their offsets.
-    private static JObject Parse(string json) => JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
     private static string Tag(string name, int duration, string expected = null) =>
         $"{{expectedLastChangeId: {(expected == null ? "null" : $"'{expected}'")}, values: {{name: '{name}', notes: 'Home', " +
@@ -43,7 +32,7 @@ public class TagActivityApiTests
     [Fact]
     public async Task TagActivitiesAreSavedOnTheServerTagTimeline()
     {
-        var (server, admin, bob) = await StartAsync();
+        var (server, admin, bob) = await StartWithTokensAsync();
         using var _ = server;
         var (_, timeline) = await SendAsync(server, admin, HttpMethod.Post, "api/timelines", "{schema: {name: 'ManicTime/Tags'}}");
         var activities = $"api/timelines/{timeline["timelineKey"]}/activities";
@@ -78,9 +67,9 @@ public class TagActivityApiTests
     [Fact]
     public async Task AddTagDialogGetsApprovedRecentTagsAndShortcuts()
     {
-        var (server, admin, _) = await StartAsync();
+        var (server, admin, _) = await StartWithTokensAsync();
         using var __ = server;
-        var (cookie, bobCookie) = (await server.CookieAsync("admin", "Secret-pass1"), await server.CookieAsync("bob", "Secret-pass2"));
+        var (cookie, bobCookie) = (await server.CookieAsync("admin", "Secret-pass1"), await server.CookieAsync("bob", "Other-pass2"));
         var (_, timeline) = await SendAsync(server, admin, HttpMethod.Post, "api/timelines", "{schema: {name: 'ManicTime/Tags'}}");
         await SendAsync(server, admin, HttpMethod.Post, $"api/timelines/{timeline["timelineKey"]}/activities", Tag("Client A, Design", 60));
         await SendAsync(server, admin, HttpMethod.Post, $"api/timelines/{timeline["timelineKey"]}/activities", Tag("Meeting, :billable", 60));

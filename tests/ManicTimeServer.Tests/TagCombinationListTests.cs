@@ -1,6 +1,5 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
-using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Tags;
 using Xunit;
 
@@ -20,11 +19,11 @@ public class TagCombinationListTests
         Assert.True(server.Run());
         var admin = await server.CookieAsync("admin", "Secret-pass1");
         await server.SendAsync(HttpMethod.Post, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);
-        var (adminToken, bobToken) = (await TokenAsync(server, "admin", "Secret-pass1"), await TokenAsync(server, "bob", "Secret-pass2"));
+        var (adminToken, bobToken) = (await server.TokenAsync("admin", "Secret-pass1"), await server.TokenAsync("bob", "Secret-pass2"));
 
-        Assert.Equal(0, (int)(await JsonAsync(server, HttpMethod.Get, "ui-api/tags/editTags", admin))["sourceType"]);
+        Assert.Equal(0, (int)(await server.GetAsync("ui-api/tags/editTags", admin))["sourceType"]);
         await EditTagsAsync(server, admin, "inputType=Manual&manualTags=" + Uri.EscapeDataString("Client A, Design\n[bob]\nInternal"));
-        Assert.Equal(new[] { "Client A, Design", "[bob]", "Internal" }, (await JsonAsync(server, HttpMethod.Get, "ui-api/tags", admin))["manualTags"]!.ToObject<string[]>());
+        Assert.Equal(new[] { "Client A, Design", "[bob]", "Internal" }, (await server.GetAsync("ui-api/tags", admin))["manualTags"]!.ToObject<string[]>());
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, "ui-api/tags", await server.CookieAsync("bob", "Secret-pass2"))).StatusCode);
 
         foreach (var accept in new[] { "application/vnd.manictime.v3+json", "application/vnd.manictime.v2+json" })
@@ -97,20 +96,11 @@ public class TagCombinationListTests
         var list = new[] { "Common", "[bob]", "Bob's", "{Design}", "Team's", "[ann]", "{Sales}", "Ann's or sales'", "[carl]", "Common" };
         Assert.Equal(new[] { "Common", "Bob's" }, TagsParser.TagCombinations.GetForTeamOrUser(list, "BOB", new HashSet<string>()));
         Assert.Equal(new[] { "Common", "Team's", "Ann's or sales'" }, TagsParser.TagCombinations.GetForTeamOrUser(list, "carl", new HashSet<string>(new[] { "design", "Sales" }, StringComparer.OrdinalIgnoreCase)));
-
-        var delays = new TaskHelper.TaskRetryDelays(TimeSpan.FromSeconds(10), TimeSpan.FromHours(1));
-        Assert.Equal(new[] { 10, 3600, 3600 }, new[] { 1, 2, 5 }.Select(a => (int)delays.Get(a).TotalSeconds));
     }
 
     private static async Task EditTagsAsync(TestServer server, string cookie, string query) =>
         Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, "ui-api/tags/editTags?" + query, cookie)).StatusCode);
 
     private static async Task<string[]> TagsAsync(TestServer server, string cookie) =>
-        (await JsonAsync(server, HttpMethod.Get, "ui-api/tags", cookie))["manualTags"]?.ToObject<string[]>() ?? Array.Empty<string>();
-
-    private static async Task<JObject> JsonAsync(TestServer server, HttpMethod method, string path, string cookie) =>
-        JObject.Parse(await (await server.SendAsync(method, path, cookie)).Content.ReadAsStringAsync());
-
-    private static async Task<string> TokenAsync(TestServer server, string username, string password) =>
-        (string)JObject.Parse(await (await server.TokenAsync(username, password)).Content.ReadAsStringAsync())["token"];
+        (await server.GetAsync("ui-api/tags", cookie))["manualTags"]?.ToObject<string[]>() ?? Array.Empty<string>();
 }

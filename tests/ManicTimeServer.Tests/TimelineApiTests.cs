@@ -17,8 +17,9 @@ public class TimelineApiTests
     [Fact]
     public async Task PublishUploadReadRenameAndDelete()
     {
-        using var server = Start();
-        var (admin, bob) = (await TokenAsync(server, "admin"), await TokenAsync(server, "bob"));
+        using var server = new TestServer();
+        await server.StartAsync();
+        var (admin, bob) = (await server.TokenAsync("admin", "Secret-pass1"), await server.TokenAsync("bob", "Other-pass2"));
         var v3Timeline = new JObject { ["timelineKey"] = Key.Replace('3', '1'), ["name"] = "Tags", ["schema"] = new JObject { ["name"] = "ManicTime/Tags" } };
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(server, HttpMethod.Post, "api/timelines", admin, 3, v3Timeline, "dev-1")).Status);
         Assert.Equal(HttpStatusCode.Conflict, (await SendAsync(server, HttpMethod.Post, "api/timelines", admin, 3, v3Timeline, "dev-1")).Status);
@@ -56,8 +57,9 @@ public class TimelineApiTests
     [Fact]
     public async Task DevicesClientStateAndMyTimelines()
     {
-        using var server = Start();
-        var admin = await TokenAsync(server, "admin");
+        using var server = new TestServer();
+        await server.StartAsync();
+        var admin = await server.TokenAsync("admin", "Secret-pass1");
         var body = new JObject { ["timelineKey"] = Key, ["name"] = "Apps", ["schema"] = new JObject { ["name"] = "ManicTime/Applications" } };
         await SendAsync(server, HttpMethod.Post, "api/timelines", admin, 3, body, "dev-1");
         Assert.Equal("dev-1", (await SendAsync(server, HttpMethod.Get, "api/environments", admin, 3)).Json["environments"]![0]!["environmentId"]);
@@ -86,21 +88,6 @@ public class TimelineApiTests
 
         await SendAsync(server, HttpMethod.Post, "ui-api/myTimelines/deleteTimeline?timelineKey=" + Key, cookie: cookie);
         Assert.Empty((await SendAsync(server, HttpMethod.Get, "ui-api/myTimelines", cookie: cookie)).Json);
-    }
-
-    private static TestServer Start()
-    {
-        var server = new TestServer();
-        Assert.True(server.Run("addadmin", "-u", "admin", "-p", "Secret-pass1"));
-        Assert.True(server.Run("addadmin", "-u", "bob", "-p", "Secret-pass2"));
-        Assert.True(server.Run());
-        return server;
-    }
-
-    private static async Task<string> TokenAsync(TestServer server, string username)
-    {
-        var response = await server.TokenAsync(username, username == "admin" ? "Secret-pass1" : "Secret-pass2");
-        return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["token"];
     }
 
     private static async Task<(HttpStatusCode Status, JToken Json)> SendAsync(TestServer server,

@@ -5,7 +5,6 @@ using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>The Zoom plug-in, loaded from Plugins/zoom: the administrator's set-up (Z1), a user's connection (Z2).</summary>
 public sealed class ZoomConnectionTests : IDisposable
 {
     private const string Zoom = "ui-api/plugins/zoom/";
@@ -35,14 +34,6 @@ public sealed class ZoomConnectionTests : IDisposable
         _client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
     }
 
-    private async Task<JToken> JsonAsync(HttpMethod method, string path, string cookie, JObject json = null)
-    {
-        var response = await _server.SendAsync(method, path, cookie, json: json);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return JToken.Parse(await response.Content.ReadAsStringAsync());
-    }
-
-    /// <summary>The Location of a GET that answers a redirect.</summary>
     private async Task<string> RedirectAsync(string url, string cookie = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_server.Client.BaseAddress!, url));
@@ -52,7 +43,7 @@ public sealed class ZoomConnectionTests : IDisposable
         return response.Headers.Location!.OriginalString;
     }
 
-    /// <summary>The browser's way: Zoom's authorize page (the stand-in), the server's OAuth endpoint, the plug-in's callback.</summary>
+    // The browser's way: Zoom's authorize page (the stand-in), the server's OAuth endpoint, the plug-in's callback.
     private async Task<string> SignInAsync(string authorizeUrl, string cookie)
     {
         var afterZoom = await RedirectAsync(authorizeUrl.Replace("https://zoom.us", _zoomUrl));
@@ -61,14 +52,14 @@ public sealed class ZoomConnectionTests : IDisposable
     }
 
     private async Task<string> ConnectAsync(string cookie) =>
-        await SignInAsync((string)(await JsonAsync(HttpMethod.Post, Zoom + "oauthuri", cookie))["url"], cookie);
+        await SignInAsync((string)(await _server.JsonAsync(HttpMethod.Post, Zoom + "oauthuri", cookie))["url"], cookie);
 
     private async Task<string[]> ZoomTimelinesAsync(string cookie) =>
-        (await JsonAsync(HttpMethod.Get, "ui-api/myTimelines", cookie)).Where(a => (string)a["deviceDisplayName"] == "Zoom")
+        (await _server.GetAsync("ui-api/myTimelines", cookie)).Where(a => (string)a["deviceDisplayName"] == "Zoom")
             .SelectMany(a => a["timelines"]).Select(a => (string)a["timelineKey"]).ToArray();
 
     private async Task<string[]> ActionUrlsAsync(string path, string cookie) =>
-        (await JsonAsync(HttpMethod.Get, path, cookie)).Where(a => (string)a["name"] == "Zoom").SelectMany(a => a["actions"]).Select(a => (string)a["url"]).ToArray();
+        (await _server.GetAsync(path, cookie)).Where(a => (string)a["name"] == "Zoom").SelectMany(a => a["actions"]).Select(a => (string)a["url"]).ToArray();
 
     [Fact]
     public async Task AdministratorSetsUpEditsAndRemovesZoom()
@@ -78,12 +69,12 @@ public sealed class ZoomConnectionTests : IDisposable
         // Bob keeps the default role only: no ManagePlugins.
         Assert.True((await _server.SendAsync(HttpMethod.Post, "ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin)).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await _server.SendAsync(HttpMethod.Post, Zoom + "configure", bob, json: App)).StatusCode);
-        Assert.Empty(await JsonAsync(HttpMethod.Get, "ui-api/plugins/myConnections", bob));
+        Assert.Empty(await _server.GetAsync("ui-api/plugins/myConnections", bob));
 
-        Assert.Equal("private/administration/connections", (string)(await JsonAsync(HttpMethod.Post, Zoom + "configure", admin, App))["url"]);
+        Assert.Equal("private/administration/connections", (string)(await _server.JsonAsync(HttpMethod.Post, Zoom + "configure", admin, App))["url"]);
         Assert.Equal("zid", (string)_server.AppSettings.GetSnapshotForGlobalScope().Get<JObject>("zoom.configuration")["clientId"]);
         Assert.NotEqual("zs", (string)_server.AppSettings.GetSnapshotForGlobalScope().Get<JObject>("zoom.configuration")["clientSecret"]);
-        var form = await JsonAsync(HttpMethod.Get, Zoom + "configure", admin);
+        var form = await _server.GetAsync(Zoom + "configure", admin);
         Assert.Equal("zs", (string)form["fields"]![1]!["value"]);
         Assert.Equal(_server.Client.BaseAddress + "ui-api/plugins/oauth", (string)form["fields"]![2]!["values"]![0]);
         Assert.Equal(new[] { Zoom + "remove", "private/administration/connections/zoom/configure" },
@@ -93,16 +84,16 @@ public sealed class ZoomConnectionTests : IDisposable
         await ConnectAsync(bob);
         Assert.Single(await ZoomTimelinesAsync(bob));
         var changed = new JObject { ["clientId"] = "zid", ["clientSecret"] = "new" };
-        var confirm = await JsonAsync(HttpMethod.Post, Zoom + "configure", admin, changed);
+        var confirm = await _server.JsonAsync(HttpMethod.Post, Zoom + "configure", admin, changed);
         Assert.Equal((Zoom + "editconfiguration", 5), ((string)confirm["url"], (int)confirm["type"]));
         Assert.Single(await ZoomTimelinesAsync(bob));
-        await JsonAsync(HttpMethod.Post, Zoom + "editconfiguration", admin, App);
+        await _server.JsonAsync(HttpMethod.Post, Zoom + "editconfiguration", admin, App);
         Assert.Empty(await ZoomTimelinesAsync(bob));
 
         await ConnectAsync(bob);
-        await JsonAsync(HttpMethod.Post, Zoom + "remove", admin);
+        await _server.JsonAsync(HttpMethod.Post, Zoom + "remove", admin);
         Assert.Empty(await ZoomTimelinesAsync(bob));
-        Assert.Empty(await JsonAsync(HttpMethod.Get, "ui-api/plugins/myConnections", bob));
+        Assert.Empty(await _server.GetAsync("ui-api/plugins/myConnections", bob));
         Assert.Equal(new[] { "private/administration/connections/zoom/configure" }, await ActionUrlsAsync("ui-api/plugins/connectionsConfiguration", admin));
     }
 
@@ -110,7 +101,7 @@ public sealed class ZoomConnectionTests : IDisposable
     public async Task UserConnectsGetsATimelineAndDisconnects()
     {
         var admin = await _server.CookieAsync("admin", "Secret-pass1");
-        await JsonAsync(HttpMethod.Post, Zoom + "configure", admin, App);
+        await _server.JsonAsync(HttpMethod.Post, Zoom + "configure", admin, App);
         Assert.Equal(new[] { Zoom + "oauthuri" }, await ActionUrlsAsync("ui-api/plugins/myConnections", admin));
 
         Assert.Equal("/private/administration/myConnections", await ConnectAsync(admin));
@@ -123,7 +114,7 @@ public sealed class ZoomConnectionTests : IDisposable
         Assert.Equal(new[] { timeline }, await ZoomTimelinesAsync(admin));
         Assert.Equal(new[] { Zoom + "disconnect" }, await ActionUrlsAsync("ui-api/plugins/myConnections", admin));
 
-        await JsonAsync(HttpMethod.Post, Zoom + "disconnect", admin);
+        await _server.JsonAsync(HttpMethod.Post, Zoom + "disconnect", admin);
         Assert.Empty(await ZoomTimelinesAsync(admin));
         Assert.Equal(new[] { Zoom + "oauthuri" }, await ActionUrlsAsync("ui-api/plugins/myConnections", admin));
     }
@@ -132,7 +123,7 @@ public sealed class ZoomConnectionTests : IDisposable
     public async Task UnknownStateTestConnectionAndDeauthorization()
     {
         var admin = await _server.CookieAsync("admin", "Secret-pass1");
-        await JsonAsync(HttpMethod.Post, Zoom + "configure", admin, App);
+        await _server.JsonAsync(HttpMethod.Post, Zoom + "configure", admin, App);
 
         // A state that no session started ends on the error page; the OAuth endpoint sends only to a local path.
         Assert.Equal("/private/administration/myConnections/error/zoom",
@@ -141,9 +132,9 @@ public sealed class ZoomConnectionTests : IDisposable
         Assert.Empty(await ZoomTimelinesAsync(admin));
 
         // The test connection signs in and reports, keeping nothing; a wrong secret fails at the token exchange.
-        var test = await JsonAsync(HttpMethod.Post, Zoom + "testconnection", admin, App);
+        var test = await _server.JsonAsync(HttpMethod.Post, Zoom + "testconnection", admin, App);
         Assert.Equal("/private/administration/connections/zoom/configure?testConnection=success", await SignInAsync((string)test["url"], admin));
-        test = await JsonAsync(HttpMethod.Post, Zoom + "testconnection", admin, new JObject { ["clientId"] = "zid", ["clientSecret"] = "bad" });
+        test = await _server.JsonAsync(HttpMethod.Post, Zoom + "testconnection", admin, new JObject { ["clientId"] = "zid", ["clientSecret"] = "bad" });
         Assert.Equal("/private/administration/myConnections/error/zoom", await SignInAsync((string)test["url"], admin));
         Assert.Empty(await ZoomTimelinesAsync(admin));
 

@@ -6,7 +6,6 @@ using Xunit;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>Z3: a connected user's Zoom meetings in the day view, read live from Zoom (the stand-in stubs/zoom_oauth.py).</summary>
 public sealed class ZoomMeetingsTests : IDisposable
 {
     private readonly Process _zoom;
@@ -30,13 +29,6 @@ public sealed class ZoomMeetingsTests : IDisposable
         Assert.True(_server.Run());
     }
 
-    private async Task<JToken> JsonAsync(HttpMethod method, string path, string cookie, JObject json = null)
-    {
-        var response = await _server.SendAsync(method, path, cookie, json: json);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return JToken.Parse(await response.Content.ReadAsStringAsync());
-    }
-
     private async Task<string> LocationAsync(string url, string cookie = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_server.Client.BaseAddress!, url));
@@ -57,8 +49,8 @@ public sealed class ZoomMeetingsTests : IDisposable
     public async Task ConnectedUsersMeetingsAreReadLiveIntoTheDayView()
     {
         var cookie = await _server.CookieAsync("admin", "Secret-pass1");
-        await JsonAsync(HttpMethod.Post, "ui-api/plugins/zoom/configure", cookie, new JObject { ["clientId"] = "zid", ["clientSecret"] = "zs" });
-        var authorize = (string)(await JsonAsync(HttpMethod.Post, "ui-api/plugins/zoom/oauthuri", cookie))["url"];
+        await _server.JsonAsync(HttpMethod.Post, "ui-api/plugins/zoom/configure", cookie, new JObject { ["clientId"] = "zid", ["clientSecret"] = "zs" });
+        var authorize = (string)(await _server.JsonAsync(HttpMethod.Post, "ui-api/plugins/zoom/oauthuri", cookie))["url"];
         var toServer = await LocationAsync(authorize.Replace("https://zoom.us", _zoomUrl));
         Assert.Equal("/private/administration/myConnections", await LocationAsync(await LocationAsync(toServer), cookie));
 
@@ -69,12 +61,12 @@ public sealed class ZoomMeetingsTests : IDisposable
             Assert.Equal(HttpStatusCode.Created, await ZoomAsync(HttpMethod.Post, "/v2/users/zu-7/meetings", Meeting("M" + i, $"2026-12-10T{8 + i / 4:00}:{i % 4 * 15:00}:00Z")));
         }
 
-        var user = (await JsonAsync(HttpMethod.Get, "ui-api/analytics/timelines/getTimelines", cookie))["users"]!.Single();
+        var user = (await _server.GetAsync("ui-api/analytics/timelines/getTimelines", cookie))["users"]!.Single();
         var timeline = user["environments"]!.Single()["timelines"]!.Single();
         Assert.Equal("ManicTime/Zoom", (string)timeline["timelineTypeName"]);
         var day = "ui-api/analytics/timelines/getActivities?date=2026-12-10&timezoneOffsetInSeconds=3600&timelineKey=" + timeline["timelineKey"];
 
-        var result = await JsonAsync(HttpMethod.Get, day, cookie);
+        var result = await _server.GetAsync(day, cookie);
         var group = result["groups"]!.Single();
         Assert.Equal(("Zoom", "#95BA89"), ((string)group["displayName"], (string)group["color"]));
         var activities = result["activities"]!.OrderBy(a => (long)a["startTime"]).ToArray();
@@ -87,7 +79,7 @@ public sealed class ZoomMeetingsTests : IDisposable
         _server.Stop();
         Assert.True(_server.Run());
         Assert.Equal(HttpStatusCode.NoContent, await ZoomAsync(HttpMethod.Patch, "/v2/meetings/80000000001", new JObject { ["start_time"] = "2026-12-11T09:00:00Z" }));
-        activities = (await JsonAsync(HttpMethod.Get, day, cookie))["activities"]!.ToArray();
+        activities = (await _server.GetAsync(day, cookie))["activities"]!.ToArray();
         Assert.Equal(30, activities.Length);
         Assert.DoesNotContain(activities, a => (string)a["displayName"] == "Early");
     }
