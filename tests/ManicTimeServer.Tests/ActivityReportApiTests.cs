@@ -17,7 +17,7 @@ public class ActivityReportApiTests
     private const string V2 = "application/vnd.manictime.v2+json";
     private const string Range = "fromTime=2026-12-10T00:00:00%2B01:00&toTime=2026-12-11T00:00:00%2B01:00";
 
-    // A4 and P2: the report follows the uploads (an update moves its hours and times, a delete removes its rows), the changes
+    // The report follows the uploads (an update moves its hours and times, a delete removes its rows), the changes
     // since a position, and a restart that catches up with what was stored meanwhile, without duplicates.
     [Fact]
     public async Task UploadedActivitiesAreReportedAndReadBack()

@@ -19,7 +19,7 @@ public class DayViewAndScreenshotTests
     private const string V3 = "application/vnd.manictime.v3+json";
     private const string Timelines = "ui-api/analytics/timelines/";
 
-    // W5: the device's timelines, a day's activities in their groups, and a folder set on the group shown in the productivity lane.
+    // The device's timelines, a day's activities in their groups, and a folder set on the group shown in the productivity lane.
     [Fact]
     public async Task DayViewShowsTheActivitiesAndTheProductivityLane()
     {
@@ -74,7 +74,7 @@ public class DayViewAndScreenshotTests
         Assert.Equal(HttpStatusCode.NoContent, (await server.SendAsync(HttpMethod.Get, Timelines + "getActivities?timelineKey=Test/Unread&date=2026-12-10", cookie)).StatusCode);
     }
 
-    // W6 and W24: a device's screenshots as the README places them: the day's list, a capture, a thumbnail, the previous and next
+    // A device's screenshots as the README places them: the day's list, a capture, a thumbnail, the previous and next
     // ones around a time, a deleted one (also after a restart), the diagnostics, deleting them all; disabled, every action answers 400.
     [Fact]
     public async Task ScreenshotsAreListedShownThumbnailedAndDeleted()

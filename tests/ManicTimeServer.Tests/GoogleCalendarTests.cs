@@ -96,7 +96,7 @@ public sealed class GoogleCalendarTests : IDisposable
         Assert.Contains("private/administration/connections/googleCalendar/configure", await ActionUrlsAsync("ui-api/plugins/connectionsConfiguration", admin));
     }
 
-    // G2, G3: the day 2026-12-10 at +01:00 (from 2026-12-09T23:00Z); a group per chosen calendar in its colour, the day's
+    // The day 2026-12-10 at +01:00 (from 2026-12-09T23:00Z); a group per chosen calendar in its color, the day's
     // events at the viewer's clock, an all-day event (not on the next day); the choice and the sign-in (a refresh after a restart) are kept.
     [Fact]
     public async Task UserConnectsChoosesCalendarsAndSeesTheirEvents()

@@ -13,7 +13,7 @@ namespace ManicTimeServer.Tests;
 
 public class MailingSettingsAndReportMailTests
 {
-    // W19: the posted settings are shown, also after a restart; an empty host name is refused and changes nothing; the test mail
+    // The posted settings are shown, also after a restart; an empty host name is refused and changes nothing; the test mail
     // arrives with its subject and the inline logo.
     [Fact]
     public async Task TheSettingsAreKeptAndTheTestMailArrives()
@@ -67,7 +67,7 @@ public class MailingSettingsAndReportMailTests
         Assert.Null(server.AppSettings.GetSnapshot().Get<string>("email.hostName"));
     }
 
-    // B1: with last week's activity, a run (as MailerService runs it) mails the weekly report of everyone and the team's, with [range]
+    // With last week's activity, a run (as MailerService runs it) mails the weekly report of everyone and the team's, with [range]
     // and [team] in the subjects; the next run, also after a restart, none.
     [Fact]
     public async Task AWeeklyReportIsMailedOnce()

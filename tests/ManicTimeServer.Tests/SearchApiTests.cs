@@ -42,7 +42,7 @@ public class SearchApiTests
         return entities.Select(a => a["values"]!).Select(a => $"{a["displayName"]} {((string)a["startTime"])![5..16]}-{((string)a["endTime"])![5..16]}").Order().ToArray();
     }
 
-    // W3 as the issue tries it: types and devices, search by text and by page, tag all, export, delete all (kept over a restart).
+    // Types and devices, search by text and by page, tag all, export, delete all (kept over a restart).
     [Fact]
     public async Task FoundActivitiesAreTaggedExportedAndDeleted()
     {

@@ -15,7 +15,7 @@ public class ServerFoldersAndReportFilterTests
     private const string Word = "groups: [{id: 'g1', displayName: 'Word', key: 'winword'}], " +
         "activities: [{id: 'a1', groupId: 'g1', startTime: '2026-12-10T09:00:00+01:00', endTime: '2026-12-10T10:00:00+01:00'}]";
 
-    // W12: a folder holds (schema, key hash) pairs, a group in one folder at most; rename survives a restart; clear, delete, defaults.
+    // A folder holds (schema, key hash) pairs, a group in one folder at most; rename survives a restart; clear, delete, defaults.
     [Fact]
     public async Task ServerFoldersAreSetRenamedClearedAndDeleted()
     {
@@ -44,7 +44,7 @@ public class ServerFoldersAndReportFilterTests
         Assert.Equal(new[] { "Unproductive", "Neutral", "Productive" }, Names(await SendAsync(server, cookie, Folders + "getDefaults", HttpMethod.Get)));
     }
 
-    // W11: the single tags at the level after the start tags, labels left out, a longer tag that starts the same (or
+    // The single tags at the level after the start tags, labels left out, a longer tag that starts the same (or
     // matches it as a pattern) not taken.
     [Fact]
     public async Task TagPickerGivesTheTagsAfterTheStartTags()
@@ -65,7 +65,7 @@ public class ServerFoldersAndReportFilterTests
         Assert.Equal(new[] { "Client B" }, await TagsAsync("startTags=Project%20A&sortAscending=true&filter=client%20b"));
     }
 
-    // W11: an administrator sees every user with a report (and the devices of one with several), a team reader its team's users
+    // An administrator sees every user with a report (and the devices of one with several), a team reader its team's users
     // and itself, a regular user only itself; a regular user may not change folders.
     [Fact]
     public async Task UserTeamIsScopedByRoleAndTeam()

@@ -28,7 +28,7 @@ public class TagActivityApiTests
         $"{{expectedLastChangeId: {(expected == null ? "null" : $"'{expected}'")}, values: {{name: '{name}', notes: 'Home', " +
         $"timeInterval: {{start: '2026-12-07T09:00:00+01:00', duration: {duration}}}}}}}";
 
-    // A5 and A4 v3: create, update (with the last change id that the answer gave), delete; the v3 GET agrees after a restart.
+    // Create, update (with the last change id that the answer gave), delete; the v3 GET agrees after a restart.
     [Fact]
     public async Task TagActivitiesAreSavedOnTheServerTagTimeline()
     {
@@ -63,7 +63,7 @@ public class TagActivityApiTests
         Assert.Equal(new[] { "Internal" }, read["entities"]!.Where(a => (string)a["entityType"] == "activity").Select(a => (string)a["values"]!["displayName"]));
     }
 
-    // W4: recent tags with their colors, hidden when the predefined list lacks them; tag key shortcuts are the user's own.
+    // Recent tags with their colors, hidden when the predefined list lacks them; tag key shortcuts are the user's own.
     [Fact]
     public async Task AddTagDialogGetsApprovedRecentTagsAndShortcuts()
     {

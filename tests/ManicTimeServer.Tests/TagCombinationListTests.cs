@@ -9,7 +9,7 @@ public class TagCombinationListTests
 {
     private const string List = "api/tagCombinationList";
 
-    // W22 and A10 (v2 and v3): a manual list with a group for bob, ETag/304, getAll and the web page for editors only, POST only from a service.
+    // A manual list with a group for bob, ETag/304, getAll and the web page for editors only, POST only from a service.
     [Fact]
     public async Task ManualListServedToClientsAndServicePost()
     {
@@ -47,7 +47,7 @@ public class TagCombinationListTests
         }
     }
 
-    // B2: the file is read when it is chosen, an edit is picked up, and it is still watched after a restart; a missing file is an empty list.
+    // The file is read when it is chosen, an edit is picked up, and it is still watched after a restart; a missing file is an empty list.
     [Fact]
     public async Task FileListFollowsTheFile()
     {

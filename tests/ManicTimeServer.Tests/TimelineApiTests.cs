@@ -13,7 +13,7 @@ public class TimelineApiTests
 {
     private const string Key = "33333333-1111-1111-1111-111111111111";
 
-    // A2 (v2 and v3), A3, A6; a duplicate 409, a bad schema 422, a stale or busy upload 409, another user's timeline refused.
+    // A duplicate 409, a bad schema 422, a stale or busy upload 409, another user's timeline refused.
     [Fact]
     public async Task PublishUploadReadRenameAndDelete()
     {
@@ -53,7 +53,7 @@ public class TimelineApiTests
         Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(server, HttpMethod.Get, timeline, admin, 2)).Status);
     }
 
-    // A7, A9, W24, B4: devices and their replacement, the stopwatch state, my timelines in the web UI, after a restart.
+    // Devices and their replacement, the stopwatch state, my timelines in the web UI, after a restart.
     [Fact]
     public async Task DevicesClientStateAndMyTimelines()
     {

@@ -14,7 +14,7 @@ namespace ManicTimeServer.Tests;
 
 public class TimelineStorageTests
 {
-    // P1: change logs, their content and the clients' ids in PostgreSQL; duplicates and stale states refused.
+    // Change logs, their content and the clients' ids in PostgreSQL; duplicates and stale states refused.
     [Fact]
     public async Task ChangeLogsOutliveARestart()
     {

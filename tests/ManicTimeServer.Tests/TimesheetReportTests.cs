@@ -40,7 +40,7 @@ public class TimesheetReportTests
         return (response.StatusCode, (await response.Content.ReadAsStringAsync()).Replace("\r\n", "\n"));
     }
 
-    // W7: rows by tags with day totals and notes, the filter, rounding, a range without tags; saved timesheets are the user's own, over a restart.
+    // Rows by tags with day totals and notes, the filter, rounding, a range without tags; saved timesheets are the user's own, over a restart.
     [Fact]
     public async Task TimesheetSumsTagTimeAndSavedTimesheetsAreKept()
     {

@@ -43,7 +43,7 @@ public sealed class ZoomMeetingsTests : IDisposable
 
     private static long Ms(int hour, int minute) => new DateTimeOffset(2026, 12, 10, hour, minute, 0, TimeSpan.Zero).ToUnixTimeMilliseconds();
 
-    // Z3: 31 meetings of the day and one the day before, read in two pages with the day's times at +01:00; the day view reads on
+    // 31 meetings of the day and one the day before, read in two pages with the day's times at +01:00; the day view reads on
     // after a restart (Zoom rotates refresh tokens: the new one was stored) and stores nothing (a moved meeting leaves the day).
     [Fact]
     public async Task ConnectedUsersMeetingsAreReadLiveIntoTheDayView()
