@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 
         public static bool IsRunning()
         {
-            var serviceController = new ServiceController(ServiceName);
+            using var serviceController = new ServiceController(ServiceName);
 
             return serviceController.Status == ServiceControllerStatus.Running;
         }
@@ -129,12 +129,12 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
             }
 
             // Make sure that service is installed
-            if (!IsInstalled())
+            if (!IsInstalled() && !Install())
             {
-                Install();
+                return false;
             }
 
-            var serviceController = new ServiceController(ServiceName);
+            using var serviceController = new ServiceController(ServiceName);
 
             if (serviceController.Status == ServiceControllerStatus.Running)
             {
@@ -191,7 +191,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
                 return true;
             }
 
-            var serviceController = new ServiceController(ServiceName);
+            using var serviceController = new ServiceController(ServiceName);
 
             if (serviceController.Status == ServiceControllerStatus.Stopped)
             {
@@ -229,7 +229,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
         {
             try
             {
-                return GetWindowsServiceCommandLine("ManicTime Service", "ManicTimeServer.exe");
+                return GetWindowsServiceCommandLine(ServiceName, "ManicTimeServer.exe");
             }
             catch (Exception e)
             {
@@ -289,9 +289,9 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 
         private static WindowsServiceInfo GetWindowsServiceCommandLine(string serviceName, string exeName)
         {
-            string exePath = Registry.LocalMachine
-                .OpenSubKey(@"SYSTEM\CurrentControlSet\Services")?
-                .OpenSubKey("ManicTime Server")?.GetValue("ImagePath").ToString();
+            using var servicesKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services");
+            using var serviceKey = servicesKey?.OpenSubKey(serviceName);
+            string exePath = serviceKey?.GetValue("ImagePath")?.ToString();
 
             if (exePath == null)
             {
