@@ -112,6 +112,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite {
 				var serverUsers = users.ToDictionary(a => a.Username, a => a, StringComparer.OrdinalIgnoreCase);
 				var teamMembers = parsedTeamMembers.Where(a => serverUsers.ContainsKey(a.Item1)).Select(a => new TeamMember(serverUsers[a.Item1].UserId, a.Item2));
 				team = team.SetMembers(teamMembers);
+			} else {
+				team = team.SetMembers(Array.Empty<TeamMember>());
 			}
 
 			await _teamDatabase.SaveAsync(team, CancellationToken.None);
@@ -205,7 +207,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite {
 			var index = identifier.IndexOf(';');
 
 			if (index == -1 || index == identifier.Length - 1) {
-				return Tuple.Create(identifier.Trim(), (string)null);
+				return Tuple.Create(identifier.TrimEnd(';').Trim(), (string)null);
 			}
 
 			return Tuple.Create(identifier.Substring(0, index), identifier.Substring(index + 1));
