@@ -56,6 +56,7 @@ namespace Oblatix.ManicTime.Server.LatestVersionChecks
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
+            _versionCheckTimer?.Dispose();
             _cancellationTokenSource?.Cancel();
             return Task.FromResult(true);
         }

@@ -35,10 +35,13 @@ namespace Oblatix.ManicTime.Server.Users
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
-            if (!_disposed)
+            lock (_timer)
             {
-                _disposed = true;
-                _timer.Dispose();
+                if (!_disposed)
+                {
+                    _disposed = true;
+                    _timer.Dispose();
+                }
             }
             return Task.FromResult(true);
         }
@@ -63,9 +66,12 @@ namespace Oblatix.ManicTime.Server.Users
             }
             finally
             {
-                if (!_disposed)
+                lock (_timer)
                 {
-                    _timer.Start();
+                    if (!_disposed)
+                    {
+                        _timer.Start();
+                    }
                 }
             }
         }

@@ -25,6 +25,8 @@ public class RenameDuplicateUsernamesService : IStartupService {
     }
 
     public Task StopAsync(CancellationToken cancellationToken) {
+        _cancellationTokenSource.Cancel();
+        _cancellationTokenSource.Dispose();
         return Task.FromResult(true);
     }
 

@@ -57,6 +57,10 @@ namespace Oblatix.ManicTime.Server.Users
                                     return displayName;
                             }
                         }
+                        catch (OperationCanceledException)
+                        {
+                            throw;
+                        }
                         catch (Exception exc)
                         {
                             ApplicationLog.WriteError(exc);
@@ -74,7 +78,7 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 using (var ctx = new PrincipalContext(contextType))
                 {
-                    var user = UserPrincipal.FindByIdentity(ctx, securityIdentifier);
+                    using var user = UserPrincipal.FindByIdentity(ctx, securityIdentifier);
                     if (user != null)
                         return user.DisplayName;
                 }
