@@ -31,7 +31,7 @@ namespace Oblatix.ManicTime.Server.Hosting;
 
 public class AspNetWebListenerWebHost : Web.IWebHost
 {
-	private const Int32 Win32ErrorCanceledByUser = unchecked((Int32)0x80004005);
+	private const Int32 Win32ErrorCanceledByUser = 1223;
 	private readonly ServerStartupArguments _startupArguments;
 	private readonly WebHostConfiguration _configuration;
 	private readonly IContainer _container;
@@ -177,7 +177,7 @@ public class AspNetWebListenerWebHost : Web.IWebHost
 
 			try
 			{
-				var process = Process.Start(info);
+				using var process = Process.Start(info);
 
 				if (process == null)
 				{
@@ -201,7 +201,7 @@ public class AspNetWebListenerWebHost : Web.IWebHost
 			{
 				ApplicationLog.WriteError(e);
 
-				if (e is not Win32Exception { ErrorCode: Win32ErrorCanceledByUser })
+				if (e is not Win32Exception { NativeErrorCode: Win32ErrorCanceledByUser })
 				{
 					Console.WriteLine(e);
 				}

@@ -81,8 +81,13 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 				{
 					var before = await _leaveDatabase.GetAsync(leave.Id, cancellationToken).ConfigureAwait(false);
 
+					if (before == null)
+					{
+						throw new System.Data.DBConcurrencyException($"Leave {leave.Id} not found");
+					}
+
 					// Clients are not allowed to change user.
-					if (before!.UserId != leave.UserId)
+					if (before.UserId != leave.UserId)
 					{
 						throw new InvalidOperationException("Cannot change user for leave");
 					}

@@ -91,7 +91,7 @@ namespace Oblatix.ManicTime.Server.Mailing
 
       if (_teamId.HasValue && _teamId != 0)
       {
-        model.Subtitle = await GetSubtitleAsync(_teamId.Value, CancellationToken.None).ConfigureAwait(false);
+        model.Subtitle = await GetSubtitleAsync(_teamId.Value, cancellationToken).ConfigureAwait(false);
       }
 
       var tables = new List<MailTemplateTableViewModel>

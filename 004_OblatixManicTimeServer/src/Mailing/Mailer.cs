@@ -335,7 +335,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             var generatedMailCollection = new List<Tuple<Mail, EmailReport, MailReportState, MailReportType>>();
             var snapshot = _globalAppSettings.GetSnapshot();
             var firstDayOfWeek = snapshot.GetGeneralFirstDayOfWeek();
-            string subjectTemplate = snapshot.GetEmailUsername();
+            var fromDisplayName = snapshot.GetEmailFromDisplayName();
             var emailReports = snapshot.GetEmailReportingReports();
             var emailReportStates = snapshot.GetEmailReportingStateReports();
             var translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
@@ -346,7 +346,7 @@ namespace Oblatix.ManicTime.Server.Mailing
                 foreach (var rt in reportTypes)
                 {
                     var viewModel = await _mailTemplateViewModelBuilder.BuildAsync(today, rt, emailReport.TeamId == 0 ? null : emailReport.TeamId, false, emailReport.Subject, translation, cancellationToken).ConfigureAwait(false);
-                    var mailMessageCollection = GenerateMailMessages(GetFromMailAddressFromSettings(), subjectTemplate, emailReport.Recipients, viewModel)
+                    var mailMessageCollection = GenerateMailMessages(GetFromMailAddressFromSettings(), fromDisplayName, emailReport.Recipients, viewModel)
                         .Select(a => Tuple.Create(a, emailReport, emailStateWithSameId, rt));
                     generatedMailCollection.AddRange(mailMessageCollection);
                 }

@@ -8,7 +8,7 @@ public class ThrottlingRuleFilterEquivalentComparer : IEqualityComparer<Throttli
 {
     public bool Equals(ThrottlingRuleFilter x, ThrottlingRuleFilter y)
     {
-        return ReferenceEquals(x, y) || (x != null && y != null && EqualIgnoringCase(x.Method, y.Method) && EqualIgnoringCase(x.Path, y.Path));
+        return ReferenceEquals(x, y) || (x != null && y != null && x.Type == y.Type && EqualIgnoringCase(x.Method, y.Method) && EqualIgnoringCase(x.Path, y.Path));
     }
 
     public int GetHashCode(ThrottlingRuleFilter obj)

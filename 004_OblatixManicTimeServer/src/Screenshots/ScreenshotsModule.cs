@@ -15,7 +15,7 @@ namespace Oblatix.ManicTime.Server.Screenshots
             
             builder.RegisterType<ScreenshotsDeleteService>().SingleInstance();
 
-            builder.RegisterType<ScreenshotsDiagnosticsService>().InstancePerLifetimeScope();
+            builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
             
             builder.RegisterType<ScreenshotUrlProvider>().As<IScreenshotUrlProvider>().SingleInstance();
 

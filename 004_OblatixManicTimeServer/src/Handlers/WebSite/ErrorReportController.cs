@@ -32,12 +32,12 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
                 return;
             }
             
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             try
             {
                 var stringContent = new StringContent(sendReport.Content, Encoding.UTF8, sendReport.ContentType);
-                var response = await client.PostAsync(sendReport.Url, stringContent);
+                using var response = await client.PostAsync(sendReport.Url, stringContent);
                 response.EnsureSuccessStatusCode();
             }
             catch (Exception ex)

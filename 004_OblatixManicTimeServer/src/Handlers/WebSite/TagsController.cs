@@ -114,7 +114,7 @@ public class TagsController : Controller
 
         if (sourceType == TagCombinationListSourceType.File)
         {
-            var fileUpdateCheckWaiter = new ManualResetEvent(initialState: false);
+            using var fileUpdateCheckWaiter = new ManualResetEvent(initialState: false);
             using (_tagCombinationListFileUpdateCheckCompleteObservable.SafeSubscribe(_ => fileUpdateCheckWaiter.SafeSet()))
             {
                 await _tagCombinationListService.SetSourceSettingsAsync(TagCombinationListSourceSettings.File(fileLocation), CancellationToken.None);

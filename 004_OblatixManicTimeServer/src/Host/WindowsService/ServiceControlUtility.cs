@@ -59,7 +59,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
                 RedirectStandardOutput = true
             };
             Console.WriteLine("{0} {1}", startInfo.FileName, startInfo.Arguments);
-            var process = Process.Start(startInfo);
+            using var process = Process.Start(startInfo);
             while (true)
             {
                 var x = process.StandardOutput.Read();

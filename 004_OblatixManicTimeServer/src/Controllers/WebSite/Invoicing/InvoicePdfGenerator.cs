@@ -217,7 +217,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 
             var x = MinWriteX;
 
-            var writeWithTax = invoice.Items.Any(a => a.Taxes?.Length != 0);
+            var writeWithTax = invoice.Items.Any(a => a.Taxes?.Length > 0);
             topMargin = WriteItemHeaders(cb, translations, writeWithTax, defaultFont, x, topMargin);
 
             var items = invoice.Items;
