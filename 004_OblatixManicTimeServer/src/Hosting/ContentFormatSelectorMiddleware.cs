@@ -43,7 +43,7 @@ public class ContentFormatSelectorMiddleware
 
 			request.ApiVersion = acceptApiVersion.Value;
 		}
-		else
+		else if (contentTypeApiVersion == null)
 		{
 			request.ApiVersion = 3;
 		}
