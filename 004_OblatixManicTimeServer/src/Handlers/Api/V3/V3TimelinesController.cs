@@ -128,6 +128,10 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V3
 
                 try
                 {
+                    var schema = timelineResource.Schema?.CreateSchema();
+                    if (schema == null)
+                        return StatusCode(422, "Unsupported schema.");
+
                     existingTimeline = await _timelineService.GetTimelineAsync(timelineResource.TimelineKey, CancellationToken.None);
                     if (existingTimeline != null)
                     {
@@ -141,10 +145,6 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V3
                             return StatusCode(409, "Timeline with the same key already exist.");
                         }
                     }
-
-                    var schema = timelineResource.Schema?.CreateSchema();
-                    if (schema == null)
-                        return StatusCode(422, "Unsupported schema.");
 
                     var createTimeline = CreateTimeline.ServerMaster(timelineResource.TimelineKey, null, _requestStore.Environment, _requestStore.User.UserId, timelineResource.Name, schema, timelineProperties, _requestStore.Environment);
                     timeline = await _timelineService.CreateTimelineAsync(createTimeline, CancellationToken.None);
