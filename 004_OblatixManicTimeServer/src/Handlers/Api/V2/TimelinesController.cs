@@ -103,6 +103,14 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V2
 
             try
             {
+                var changeLogSchema = LegacyTimelineTypeSchemaMap.GetSchema(timelineResource.TimelineType.TypeName, timelineResource.TimelineType.GenericTypeName);
+
+                if (changeLogSchema == null)
+                {
+                    return StatusCode(422, "Invalid timeline type or generic type " +
+                                           $"('{timelineResource.TimelineType.TypeName}', '{timelineResource.TimelineType.GenericTypeName}'.");
+                }
+
                 var existingTimeline = await _timelineService.GetTimelineAsync(timelineResource.TimelineKey, CancellationToken.None);
 
                 if (existingTimeline != null && _timelinesHandlerHelper.CanTimelineBeRepublished(existingTimeline, _requestStore.User.UserId))
@@ -112,14 +120,6 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V2
                         "Republish",
                         SystemEnvironment.CreateFromLegacy(timelineResource.ClientEnvironment),
                         CancellationToken.None);
-                }
-
-                var changeLogSchema = LegacyTimelineTypeSchemaMap.GetSchema(timelineResource.TimelineType.TypeName, timelineResource.TimelineType.GenericTypeName);
-
-                if (changeLogSchema == null)
-                {
-                    return StatusCode(422, "Invalid timeline type or generic type " +
-                                           $"('{timelineResource.TimelineType.TypeName}', '{timelineResource.TimelineType.GenericTypeName}'.");
                 }
 
                 var createTimeline = CreateTimeline.MasterWithActivitiesUpdateProtocol(
