@@ -69,12 +69,12 @@ namespace Oblatix.ManicTime.Server.Timelines.Legacy
                     if (cache is null)
                     {
                         var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
-                        var timelinePublishKeys = timelines.ToHashSet(a => a.PublishKey);
+                        var timelinePublishKeys = timelines.ToHashSet(a => (a.TimelineKey, a.PublishKey));
 
                         var timelineDtos = await _documentDatabase.GetAsync<LegacyTimelineDto>(DocumentQuery.All, cancellationToken).ConfigureAwait(false);
 
                         // Delete legacy timelines that do not have corresponding timeline
-                        var timelineDatabase1 = timelineDtos.Where(a => timelinePublishKeys.Contains(a.PublishKey));
+                        var timelineDatabase1 = timelineDtos.Where(a => timelinePublishKeys.Contains((a.TimelineKey, a.PublishKey)));
 
                         var timelineByLegacyTimelineId = timelineDatabase1.ToDictionary(a => a.LegacyTimelineId);
                         var legacyTimelineIdByTimelinePublishKey = timelineByLegacyTimelineId.Values.ToDictionary(a => a.PublishKey, a => a.LegacyTimelineId);
