@@ -1,9 +1,13 @@
 using System.Net;
+using System.Text;
 using Autofac;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.ClientStates;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Server.Timelines.Legacy;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Xunit;
 
@@ -13,7 +17,8 @@ public class TimelineApiTests
 {
     private const string Key = "33333333-1111-1111-1111-111111111111";
 
-    // A duplicate 409, a bad schema 422, a stale or busy upload 409, another user's timeline refused.
+    // A duplicate 409, a bad schema 422 (also on republish, which keeps the timeline), a stale or busy upload 409, another user's timeline refused;
+    // a v2 body read as v2 when Accept names no version; a legacy id whose base timeline is gone is not found.
     [Fact]
     public async Task PublishUploadReadRenameAndDelete()
     {
@@ -26,6 +31,9 @@ public class TimelineApiTests
         v3Timeline["schema"]!["name"] = "Unknown/Schema";
         v3Timeline["timelineKey"] = Key.Replace('3', '2');
         Assert.Equal(422, (int)(await SendAsync(server, HttpMethod.Post, "api/timelines", admin, 3, v3Timeline, "dev-1")).Status);
+        v3Timeline["timelineKey"] = Key.Replace('3', '1');
+        v3Timeline["republish"] = true;
+        Assert.Equal(422, (int)(await SendAsync(server, HttpMethod.Post, "api/timelines", admin, 3, v3Timeline, "dev-1")).Status);
 
         var published = await SendAsync(server, HttpMethod.Post, "api/timelines", admin, 2, JObject.Parse(
             "{timelineKey: '" + Key + "', name: 'Apps', timelineType: {typeName: 'ManicTime/Applications'}, updateState: {updateKey: 'u1'}, " +
@@ -33,6 +41,12 @@ public class TimelineApiTests
         Assert.Equal("Desktop", published.Json["deviceDisplayName"]);
         var listed = (await SendAsync(server, HttpMethod.Get, "api/timelines", admin, 3)).Json["timelines"]!.Select(a => (string)a["timelineKey"]);
         Assert.Equal(new[] { Key.Replace('3', '1'), Key }, listed.Order());
+        var v2Body = new HttpRequestMessage(HttpMethod.Post, "api/timelines") { Content = new StringContent("{timelineKey: '" + Key.Replace('3', '4') +
+            "', name: 'Apps', timelineType: {typeName: 'ManicTime/Applications'}, updateState: {updateKey: 'u1'}, clientEnvironment: {databaseId: 'dev-2'}}",
+            Encoding.UTF8, "application/vnd.manictime.v2+json") };
+        v2Body.Headers.Add("Authorization", "Bearer " + admin);
+        v2Body.Headers.Add("Accept", "application/json");
+        Assert.Equal(HttpStatusCode.OK, (await server.Client.SendAsync(v2Body)).StatusCode);
 
         var updates = "api/timelines/" + Key + "/activityUpdates";
         var upload = JObject.Parse("{timelineKey: '" + Key + "', currentUpdateKey: 'u1', newUpdateKey: 'u2', groups: [{id: 'g1', displayName: 'Word'}], " +
@@ -49,6 +63,12 @@ public class TimelineApiTests
         var timeline = "api/timelines/" + Key;
         await SendAsync(server, HttpMethod.Patch, timeline, admin, 2, new JObject { ["updateDeviceDisplayName"] = "Office" });
         Assert.Equal("Office", (await SendAsync(server, HttpMethod.Get, timeline, admin, 2)).Json["deviceDisplayName"]);
+        var publishKey = (await Startup.Container.Resolve<ITimelineService>().GetTimelineAsync(Key, default)).PublishKey;
+        await Startup.Container.Resolve<DocumentDatabase>().CreateAsync(new LegacyTimelineDto("legacy-1", "gone", publishKey), default);
+        Startup.Container.Resolve<LegacyTimelineDatabase>().ClearCache();
+        var legacy = SendAsync(server, HttpMethod.Get, "api/timelines/legacy-1", admin, 2);
+        Assert.Same(legacy, await Task.WhenAny(legacy, Task.Delay(TimeSpan.FromSeconds(10))));
+        Assert.Equal(HttpStatusCode.NotFound, (await legacy).Status);
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(server, HttpMethod.Delete, timeline, admin, 2)).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(server, HttpMethod.Get, timeline, admin, 2)).Status);
     }
