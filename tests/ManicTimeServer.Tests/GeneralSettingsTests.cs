@@ -38,4 +38,15 @@ public class GeneralSettingsTests
             Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(method, G + path, bob)).StatusCode);
         }
     }
+
+    // A translation file with a list of texts.
+    [Fact]
+    public async Task TranslationWithAList()
+    {
+        var dir = Directory.CreateTempSubdirectory("mt-translations-").FullName;
+        await File.WriteAllTextAsync(Path.Combine(dir, "en.json"), "{\"save\": \"Save\", \"days\": [\"Mon\", \"Tue\"]}");
+        using var server = new TestServer(("translations.path", dir));
+        var (admin, _) = await server.StartAsync(bob: false);
+        Assert.Equal(new[] { "Mon", "Tue" }, (await server.GetAsync(G + "getTranslation", admin))["days"]!.ToObject<string[]>());
+    }
 }

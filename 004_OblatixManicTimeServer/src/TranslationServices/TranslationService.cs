@@ -79,6 +79,6 @@ namespace Oblatix.ManicTime.Server.TranslationServices
     {
         public static ReadOnlyDictionary<string, string> GetTranslationMapper(this DynamicSettings translations) =>
             new((translations.GetToken("") as JContainer)?.Descendants().OfType<JValue>()
-                .ToDictionary(a => string.Join(".", a.Ancestors().OfType<JProperty>().Reverse().Select(p => p.Name)), a => a.ToString()) ?? new());
+                .ToDictionary(a => string.Concat(a.AncestorsAndSelf().Reverse().Select(t => t is JProperty p ? "." + p.Name : t.Parent is JArray array ? $"[{array.IndexOf(t)}]" : "")).Substring(1), a => a.ToString()) ?? new());
     }
 }
