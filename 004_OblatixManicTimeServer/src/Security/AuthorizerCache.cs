@@ -103,6 +103,7 @@ public class AuthorizerCache : IDisposable, ICacheThingsAsync
 		_cacheEnabled = enabled;
 		_authorizedOperationsByMemberId = new();
 		_authorizedResourceIds = new();
+		_timeSinceLastFullUpdate = null;
 	}
 
 	private void OnServerSettingsChanged(ServerSettingsChanged serverSettingsChanged)
