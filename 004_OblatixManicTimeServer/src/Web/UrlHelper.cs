@@ -21,7 +21,7 @@ public class UrlHelper
     {
         var uri = new Uri(path, UriKind.RelativeOrAbsolute);
             
-        if(uri.IsAbsoluteUri)
+        if(uri.IsAbsoluteUri && !path.StartsWith('/'))
             return path;
             
         return scheme + "://" + host + (string.IsNullOrEmpty(pathBase) ? "/" : pathBase + "/") + path.TrimStart('/');
