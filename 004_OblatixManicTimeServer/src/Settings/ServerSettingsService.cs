@@ -49,7 +49,7 @@ namespace Oblatix.ManicTime.Server.Settings
 				}
 			}
 
-			var result = settings;
+			var result = new ServerSettings(settings);
 
 			// fall back to Global Settings file or to runtime calculated values here :)
 			result.ServerUrl = _globalAppSettings.GetSnapshot().GetActualServerUrl().NullIfEmpty()
@@ -72,7 +72,8 @@ namespace Oblatix.ManicTime.Server.Settings
 					? await _documentDatabase.CreateAsync(settings, cancellationToken).ConfigureAwait(false)
 					: await _documentDatabase.UpdateAsync(settings, cancellationToken).ConfigureAwait(false);
 
-				_cachedSettings = saved;
+				if (_cacheEnabled)
+					_cachedSettings = saved;
 				_settingsChangedObserver.OnNext(new ServerSettingsChanged(saved));
 			}
 		}
@@ -80,7 +81,7 @@ namespace Oblatix.ManicTime.Server.Settings
 
 		public void EnableCache(bool enabled)
 		{
-			lock (_syncRoot)
+			using (_syncRoot.LockAsync().GetAwaiter().GetResult())
 			{
 				_cachedSettings = null;
 				_cacheEnabled = enabled;
