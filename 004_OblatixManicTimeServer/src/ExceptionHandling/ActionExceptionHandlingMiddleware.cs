@@ -47,7 +47,7 @@ namespace Oblatix.ManicTime.Server.ExceptionHandling
                         context.Response.StatusCode = StatusCodes.Status400BadRequest;
                     }
 
-                    if (!String.IsNullOrEmpty(e.Message))
+                    if (!String.IsNullOrEmpty(actualException.Message))
                     {
                         await context.WriteResultAsync(new ObjectResult(new ErrorResponse(errorCodeException.ErrorCode)));
                     }
@@ -73,7 +73,7 @@ namespace Oblatix.ManicTime.Server.ExceptionHandling
                 {
                     throw;
                 }
-                ApplicationLog.WriteInfo($"Error status code {context.Response.StatusCode} response returned for exception '{e.GetType().Name}'{errorCodeText}: {e.Message}");
+                ApplicationLog.WriteInfo($"Error status code {context.Response.StatusCode} response returned for exception '{actualException.GetType().Name}'{errorCodeText}: {actualException.Message}");
             }
         }
 
