@@ -35,7 +35,8 @@ public class AspNetWebRequest : IWebRequest
 			.Split(',')
 			.Select(a => a.Trim())
 			.Where(a => !String.IsNullOrEmpty(a))
-			.Select(a => new ContentType(a))
+			.Select(a => { try { return new ContentType(a); } catch (FormatException) { return null; } })
+			.Where(a => a != null)
 			.ToArray();
 	}
 }
