@@ -28,8 +28,7 @@ public class IndexFileInfo : IFileInfo
         _pathBase = pathBase;
         OriginalFileInfo = originalFileInfo;
 
-        //One character of the original base href is replaced by _pathBase.
-        Length = originalFileInfo.Length + pathBase.Length - 1;
+        Length = Encoding.UTF8.GetByteCount(UpdatePathBase(ReadOriginalFileContent()));
         LastModified = DateTimeOffset.Now;
     }
 
