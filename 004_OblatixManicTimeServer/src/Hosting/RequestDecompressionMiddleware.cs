@@ -40,6 +40,7 @@ public class RequestDecompressionMiddleware
 			if (maxRequestBodySize != null)
 			{
 				var bufferedBody = await ReadLimitedAsync(decompressionStream, maxRequestBodySize.Value, context.RequestAborted);
+				await decompressionStream.DisposeAsync();
 
 				if (bufferedBody == null)
 				{
