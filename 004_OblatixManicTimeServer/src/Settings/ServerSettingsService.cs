@@ -49,7 +49,7 @@ namespace Oblatix.ManicTime.Server.Settings
 				}
 			}
 
-			var result = new ServerSettings(settings);
+			var result = settings;
 
 			// fall back to Global Settings file or to runtime calculated values here :)
 			result.ServerUrl = _globalAppSettings.GetSnapshot().GetActualServerUrl().NullIfEmpty()
