@@ -72,7 +72,8 @@ namespace Oblatix.ManicTime.Server.Settings
 					? await _documentDatabase.CreateAsync(settings, cancellationToken).ConfigureAwait(false)
 					: await _documentDatabase.UpdateAsync(settings, cancellationToken).ConfigureAwait(false);
 
-				_cachedSettings = saved;
+				if (_cacheEnabled)
+					_cachedSettings = saved;
 				_settingsChangedObserver.OnNext(new ServerSettingsChanged(saved));
 			}
 		}
@@ -80,7 +81,7 @@ namespace Oblatix.ManicTime.Server.Settings
 
 		public void EnableCache(bool enabled)
 		{
-			lock (_syncRoot)
+			using (_syncRoot.LockAsync().GetAwaiter().GetResult())
 			{
 				_cachedSettings = null;
 				_cacheEnabled = enabled;
