@@ -84,5 +84,17 @@ public sealed class ActivityReportTests : IDisposable
 
 		var commonIds = await connection.QueryAsync(DbQuery.Create(provider.GetCommonGroupIdsSql(new[] { "K0" }), P("ReportGroupType", (short)0), P("K0", "h1")), default);
 		Assert.Equal(1, commonIds.Single().Get<int>(0));
+
+		// Day rows before the new minimum leave the year rows of their hour and weekday, afternoon hours too.
+		var year = new ActivityReportTimeTableRule(ActivityReportTimeGrouping.Year);
+		using (var transaction = await database.StartTransactionAsync(default))
+		{
+			await transaction.InsertRowsAsync(provider.GroupTimeTable(day, 4), new[] { new DbRow(1, hour.AddHours(5), 5, 600) }, default);
+			await transaction.InsertRowsAsync(provider.GroupTimeTable(year, 4), new[] { new DbRow(1, new DateTime(2024, 1, 1, 9, 0, 0), 3, 5, 3000), new DbRow(1, new DateTime(2024, 1, 1, 14, 0, 0), 3, 5, 1000) }, default);
+			await transaction.CommitAsync(default);
+		}
+		await connection.ExecuteAsync(DbQuery.Create(provider.UpdateReportGroupTypeByYearBeforeMinTimeSql(4), P("ReportId", 1), P("minTime", new DateTime(2024, 6, 1)), P("minTimeYear", new DateTime(2024, 1, 1))), default);
+		var yearRows = await connection.QueryAsync(DbQuery.Create("select totalseconds from ar_taglistbyyear order by hour"), default);
+		Assert.Equal(new[] { 1200, 400 }, yearRows.Select(a => a.Get<int>(0)));
 	}
 }

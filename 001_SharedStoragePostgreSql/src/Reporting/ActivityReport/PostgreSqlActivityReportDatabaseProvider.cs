@@ -200,7 +200,7 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
             return $"update {GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)} " +
                    $"set TotalSeconds = {GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)}.TotalSeconds - t1.TotalSeconds " +
                    "from (select ReportId, \"hour\", DayOfWeek, CommonId, sum(TotalSeconds) TotalSeconds " +
-                   "from (select ReportId, (@minTimeYear::date + \"hour\"::time)\"hour\", ((extract(epoch from \"hour\" - '1900-01-01'::timestamp) / 3600 + 16646280) / 24 + 1)::bigint % 7 DayOfWeek, CommonId, TotalSeconds " +
+                   "from (select ReportId, (@minTimeYear::date + \"hour\"::time)\"hour\", (floor((extract(epoch from \"hour\" - '1900-01-01'::timestamp) / 3600 + 16646280) / 24) + 1)::bigint % 7 DayOfWeek, CommonId, TotalSeconds " +
                    $"from {GetGroupTimeTableName(ActivityReportTimeGrouping.Day, reportGroupType)} " +
                    "where ReportId = @ReportId and \"hour\" < @minTime and \"hour\" >= @minTimeYear) t2 " +
                    "group by ReportId, \"hour\", DayOfWeek, CommonId) t1 " +
