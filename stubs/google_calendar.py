@@ -9,8 +9,8 @@ POST /token (form client_id, client_secret, and code, redirect_uri, grant_type=a
      grant_type=refresh_token) -> {access_token, expires_in, refresh_token (the code grant only), token_type}; 401 for a
      wrong client or secret, 400 for an unknown code or refresh token.
 POST /calendar/v3/users/me/calendarList {id, summary, colorId, description} and
-POST /calendar/v3/calendars/ID/events {summary, description, start: {dateTime} or {date}, end: ...} put a calendar and
-     an event in (the run's way in, no token) -> 201.
+POST /calendar/v3/calendars/ID/events {id (optional), summary, description, start: {dateTime} or {date}, end: ...} put a
+     calendar and an event in (the run's way in, no token) -> 201.
 GET  /calendar/v3/users/me/calendarList, /calendar/v3/colors, /calendar/v3/calendars/ID/events?timeMin&timeMax with
      Authorization: Bearer (a live access token, else 401): the calendars (backgroundColor of their colorId), the calendar
      colors, the events that overlap timeMin..timeMax (all-day dates as UTC days); 404 for an unknown calendar.
@@ -82,7 +82,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(201, calendars[value["id"]])
         if len(parts) == 6 and parts[1:4] == ["calendar", "v3", "calendars"] and parts[5] == "events":
             value = json.loads(body)
-            event = {"kind": "calendar#event", "id": secrets.token_hex(8), "summary": value.get("summary"),
+            event = {"kind": "calendar#event", "id": value.get("id") or secrets.token_hex(8), "summary": value.get("summary"),
                      "description": value.get("description"), "start": value["start"], "end": value["end"]}
             events[unquote(parts[4])].append(event)
             return self.answer(201, event)

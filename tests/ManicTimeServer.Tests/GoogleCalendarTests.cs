@@ -110,6 +110,11 @@ public sealed class GoogleCalendarTests : IDisposable
         await PutAsync("calendars/work@group/events", Event("Next day", "2026-12-10T23:30:00Z", "2026-12-11T00:00:00Z"));
         await PutAsync("calendars/work@group/events", Event("Offsite", "2026-12-10", "2026-12-11", "date"));
         await PutAsync("calendars/home/events", Event("Dentist", "2026-12-10T16:00:00+01:00", "2026-12-10T17:00:00+01:00"));
+        // An invitation in both calendars (the same event id) shows once.
+        var invitation = Event("Review", "2026-12-10T10:00:00Z", "2026-12-10T11:00:00Z");
+        invitation["id"] = "inv1";
+        await PutAsync("calendars/work@group/events", invitation);
+        await PutAsync("calendars/home/events", invitation);
 
         Assert.Equal("/private/administration/myConnections", await ConnectAsync(admin));
         var timeline = Assert.Single(await TimelinesAsync(admin));
@@ -125,13 +130,13 @@ public sealed class GoogleCalendarTests : IDisposable
         }
 
         Assert.Equal(new[] { "Work #7BD148", "Home #D06B64", $"Offsite work@group {Ms(0)}-{Ms(24)}", $"Early work@group {Ms(0.5)}-{Ms(1)}",
-            $"Standup work@group {Ms(9)}-{Ms(9.25)}", $"Dentist home {Ms(16)}-{Ms(17)}" }, await DayAsync());
+            $"Standup work@group {Ms(9)}-{Ms(9.25)}", $"Review work@group {Ms(11)}-{Ms(12)}", $"Dentist home {Ms(16)}-{Ms(17)}" }, await DayAsync());
         Assert.Equal(new[] { "Work #7BD148", "Home #D06B64", $"Next day work@group {Ms(24.5)}-{Ms(25)}" }, await DayAsync("2026-12-11"));
         var form = (await _server.GetAsync(Google + "settings", admin))["fields"]![0]!;
         Assert.Equal(new[] { "work@group", "home" }, form["selectedOptions"]!.Select(a => (string)a));
         await _server.JsonAsync(HttpMethod.Post, Google + "settings", admin, JObject.Parse("""{"calendarList":["work@group"]}"""));
         var workOnly = await DayAsync();
-        Assert.Equal(new[] { "Work #7BD148", $"Offsite work@group {Ms(0)}-{Ms(24)}", $"Early work@group {Ms(0.5)}-{Ms(1)}", $"Standup work@group {Ms(9)}-{Ms(9.25)}" }, workOnly);
+        Assert.Equal(new[] { "Work #7BD148", $"Offsite work@group {Ms(0)}-{Ms(24)}", $"Early work@group {Ms(0.5)}-{Ms(1)}", $"Standup work@group {Ms(9)}-{Ms(9.25)}", $"Review work@group {Ms(11)}-{Ms(12)}" }, workOnly);
 
         _server.Stop();
         Assert.True(_server.Run());

@@ -57,7 +57,7 @@ public class ActivityReader : IExternalSourceActivityReader
 					calendarEvent.EndTime
 				);
 
-				activities.Add(externalSourceActivity.ActivityId, externalSourceActivity);
+				activities.TryAdd(externalSourceActivity.ActivityId, externalSourceActivity);
 			}
 		}
 		
