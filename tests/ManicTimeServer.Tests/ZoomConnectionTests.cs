@@ -95,6 +95,11 @@ public sealed class ZoomConnectionTests : IDisposable
         Assert.Empty(await ZoomTimelinesAsync(bob));
         Assert.Empty(await _server.GetAsync("ui-api/plugins/myConnections", bob));
         Assert.Equal(new[] { "private/administration/connections/zoom/configure" }, await ActionUrlsAsync("ui-api/plugins/connectionsConfiguration", admin));
+
+        // An app saved without its secret: a save with one asks first, in Zoom's own words.
+        await _server.JsonAsync(HttpMethod.Post, Zoom + "configure", admin, new JObject { ["clientId"] = "zid" });
+        confirm = await _server.JsonAsync(HttpMethod.Post, Zoom + "configure", admin, App);
+        Assert.Equal((Zoom + "editconfiguration", 5), ((string)confirm["url"], (int)confirm["type"]));
     }
 
     [Fact]

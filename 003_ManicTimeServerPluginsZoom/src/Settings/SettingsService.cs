@@ -112,11 +112,11 @@ namespace ManicTime.Server.Plugins.Zoom.Settings
                 _globalAppSettings.GetSnapshot(ignoreCache: false).GetZoomConfiguration(_ie);
             if (previousConfiguration != null)
             {
-                if (!previousConfiguration.ClientSecret.Equals(configuration.ClientSecret) ||
-                    !previousConfiguration.ClientId.Equals(configuration.ClientId))
+                if (previousConfiguration.ClientSecret != configuration.ClientSecret ||
+                    previousConfiguration.ClientId != configuration.ClientId)
                 {
                     var translation = await _translationCache.GetTranslationAsync().ConfigureAwait(false);
-                    var message = translation.Mapper.GetValueOrDefault("googleCalendar.saveConfigurationWarning") ??
+                    var message = translation.Mapper.GetValueOrDefault("zoom.saveConfigurationWarning") ??
                                   "Client Id and/or Client secret changed. All user data will be deleted. Are you sure?";
 
                     return new ConnectionAction("from save to edit",
@@ -280,7 +280,7 @@ namespace ManicTime.Server.Plugins.Zoom.Settings
             }
             
             var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
-            var timeline = timelines.SingleOrDefault(x => x.Properties.Values.SingleOrDefault(y => y.Value == content?.Payload?.UserId) != null);
+            var timeline = timelines.FirstOrDefault(x => x.Source?.Name == TimelineSourceName && x.Properties.Values.Any(y => y.Value == content?.Payload?.UserId));
             if (timeline == null)
             {
                 _logger.LogInformation("Zoom timeline not found");
