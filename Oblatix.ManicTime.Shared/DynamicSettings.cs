@@ -65,7 +65,7 @@ public class DynamicSettings
 	{
 		if (value == null || JToken.DeepEquals(ToToken(value), defaults?.GetToken(key)))
 		{
-			return this;
+			return GetToken(key) == null ? this : Delete(key);
 		}
 		return Update(key, value);
 	}

@@ -129,7 +129,7 @@ public class SqlActivityReader : IActivityReader
 	{
 		var batch = batches.FirstOrDefault(a => a[0].Sequence <= sequence && a[^1].Sequence >= sequence);
 		// The batch that holds it ends at or after it: look in ever longer ranges.
-		for (var length = 64; batch == null; length *= 2)
+		for (var length = 64L; batch == null; length *= 2)
 		{
 			if (length > 1 << 30)
 			{
