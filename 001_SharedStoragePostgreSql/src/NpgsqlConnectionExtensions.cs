@@ -16,11 +16,11 @@ public static class NpgsqlConnectionExtensions
 		}
 
 		var sql = $"copy {table.Name}({string.Join(",", table.Columns.Select(c => c.Name))}) from stdin";
-		using (TextWriter writer = connection.BeginTextImport(sql))
+		using (TextWriter writer = await connection.BeginTextImportAsync(sql, cancellationToken).ConfigureAwait(false))
 		{
 			foreach (var row in rows)
 			{
-				await writer.WriteAsync(string.Join("\t", row.Select(CreateTextValue)) + "\n").ConfigureAwait(false);
+				await writer.WriteAsync((string.Join("\t", row.Select(CreateTextValue)) + "\n").AsMemory(), cancellationToken).ConfigureAwait(false);
 			}
 			writer.Close();
 		}

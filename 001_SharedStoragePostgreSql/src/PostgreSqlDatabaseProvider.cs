@@ -47,7 +47,15 @@ public class PostgreSqlDatabaseProvider : ISqlDatabaseProvider, IDisposable
 				using (Profiler.Task("PostgreSql.OpenConnection"))
 				{
 					var connection = new NpgsqlConnection(connectionInfo.ConnectionString);
-					await connection.OpenAsync(ct).ConfigureAwait(false);
+					try
+					{
+						await connection.OpenAsync(ct).ConfigureAwait(false);
+					}
+					catch
+					{
+						await connection.DisposeAsync().ConfigureAwait(false);
+						throw;
+					}
 					return connection;
 				}
 			},

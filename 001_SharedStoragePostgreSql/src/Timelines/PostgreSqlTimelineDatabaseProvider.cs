@@ -28,7 +28,7 @@ public class PostgreSqlTimelineDatabaseProvider : ISqlTimelineDatabaseProvider
 			"select table_name " +
 			"from information_schema.tables " +
 			"where lower(table_name) like '" + SqlChangeLogTableNameGenerator.TableNamePrefix.Replace("_", "\\_").ToLowerInvariant() + "%' " +
-			"and table_type <> 'view'";
+			"and table_type <> 'VIEW'";
 	}
 
 	public string GetChangeRows(string changeLogKey)

@@ -37,6 +37,11 @@ public sealed class ActivityExporter : IAsyncDisposable
 			return false;
 		}
 
+		if (to != null && activity.StartTime.DateTime >= to)
+		{
+			return true;
+		}
+
 		var start = activity.StartTime.DateTime < from ? from : activity.StartTime.DateTime;
 		var end = to != null && activity.EndTime.DateTime > to ? to.Value : activity.EndTime.DateTime;
 
