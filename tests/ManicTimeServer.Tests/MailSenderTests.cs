@@ -1,9 +1,12 @@
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using Autofac;
 using MimeKit;
 using netDumbster.smtp;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
 namespace ManicTimeServer.Tests;
@@ -31,6 +34,16 @@ public class MailSenderTests
         Assert.Equal(HttpStatusCode.BadRequest, (await ResetAsync(server, "")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await ResetAsync(server, "nobody@example.com")).StatusCode);
         Assert.Equal(1, smtp.ReceivedEmailCount);
+
+        // A link older than a day no longer sets the password, even before the hourly cleanup drops it.
+        await ResetAsync(server, "bob@example.com");
+        var users = Startup.Container.Resolve<IUserDatabase>();
+        var bob = (await users.GetAllUsersAsync()).Single(a => a.Username == "bob@example.com");
+        await users.SaveAsync(bob with { PasswordResetDate = DateTime.Now.AddDays(-2) });
+        await server.SendAsync(HttpMethod.Post, "ui-api/account/setPassword/" + bob.PasswordResetSecret.FromBase64(),
+            json: new JObject { ["password"] = "Late-pass33", ["confirmPassword"] = "Late-pass33", ["setPasswordType"] = 1 });
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.LoginAsync("bob@example.com", "Late-pass33")).StatusCode);
+        await server.CookieAsync("bob@example.com", "New-pass22");
     }
 
     // A new user's activation mail; its link activates the user, after which no activation mail is sent (403).

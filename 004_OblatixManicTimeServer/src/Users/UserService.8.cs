@@ -31,7 +31,7 @@ public partial class UserService : IUserService
                 : null;
 
             var activeUser = windowsUser != null
-                ? kvp.Value.SingleOrDefault(user => user.Username.Equals(windowsUser.Username))
+                ? kvp.Value.FirstOrDefault(user => user.UserKey == windowsUser.UserKey)
                 : null;
             if (activeUser == null)
                 activeUser = kvp.Value[0];
@@ -68,6 +68,8 @@ public partial class UserService : IUserService
             return null;
 
         if (user.PasswordResetSecret.FromBase64() != manicTimeUser.PasswordResetSecret)
+            return null;
+        if (user.PasswordResetDate == null || DateTime.Now.Subtract(user.PasswordResetDate.Value).TotalDays > 1)
             return null;
 
         var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
