@@ -58,12 +58,13 @@ public sealed class JiraSettingsTests : IDisposable
     [Fact]
     public async Task UserConnectsPicksProjectsAndStatusesAndDisconnects()
     {
-        foreach (var path in new[] { "callback?code=x", "settings", "savedjirasettings", "disconnect" })
+        foreach (var path in new[] { "callback?code=x", "settings", "savedjirasettings" })
         {
             Assert.Equal(HttpStatusCode.Unauthorized, (await _server.SendAsync(HttpMethod.Get, Jira + path)).StatusCode);
         }
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _server.SendAsync(HttpMethod.Post, Jira + "disconnect")).StatusCode);
         var admin = await _server.CookieAsync("admin", "Secret-pass1");
-        Assert.Equal("http://localhost:4200/private/administration/myPlugins/jira/settings", await ConnectAsync(admin));
+        Assert.Equal("/private/administration/myPlugins/jira/settings", await ConnectAsync(admin));
 
         var fields = (await _server.GetAsync(Jira + "settings", admin))["fields"]!;
         Assert.Equal(new[] { "Demo", "Operations", "Secret" }, fields[1]!["pluginAppOptions"]!.Select(a => (string)a["label"]));
@@ -81,7 +82,10 @@ public sealed class JiraSettingsTests : IDisposable
         Assert.Equal(new[] { "10000" }, fields[1]!["selectedOptions"]!.Select(a => (string)a));
         Assert.Equal(new[] { "1" }, fields[3]!["selectedOptions"]!.Select(a => (string)a));
 
-        Assert.Equal(HttpStatusCode.OK, (await _server.SendAsync(HttpMethod.Get, Jira + "disconnect", admin)).StatusCode);
+        // A GET (a link or an image of another site) changes nothing.
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await _server.SendAsync(HttpMethod.Get, Jira + "disconnect", admin)).StatusCode);
+        Assert.True(JToken.DeepEquals(saved, await _server.GetAsync(Jira + "savedjirasettings", admin)));
+        Assert.Equal(HttpStatusCode.OK, (await _server.SendAsync(HttpMethod.Post, Jira + "disconnect", admin)).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await _server.SendAsync(HttpMethod.Get, Jira + "savedjirasettings", admin)).StatusCode);
         Assert.Null(_server.AppSettings.GetSnapshot(Admin).Get<JObject>("jira.credentials"));
     }

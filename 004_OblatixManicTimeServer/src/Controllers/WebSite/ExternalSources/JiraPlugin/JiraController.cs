@@ -59,14 +59,14 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
 
                     var accessToken = Guid.NewGuid().ToString();
 
-                    return new RedirectResult($"http://localhost:4200/private/administration/myPlugins/jira/settings");
+                    return Redirect("~/private/administration/myPlugins/jira/settings");
                 }
 
                 return Redirect("~/private/administration/myPlugins/error/Jira");
             }
             catch (Exception ex)
             {
-                _logger.LogError(null, ex);
+                _logger.LogError(ex, "Jira authorization failed.");
 
                 return Redirect("~/private/administration/myPlugins/error/Jira");
             }
@@ -98,7 +98,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
             await updater.CommitAsync(CancellationToken.None);
         }
 
-        [HttpGet]
+        [HttpPost]
         [Route("disconnect")]
         public async Task DeleteData(CancellationToken cancellationToken)
         {

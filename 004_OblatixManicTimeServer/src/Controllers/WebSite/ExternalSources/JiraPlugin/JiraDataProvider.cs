@@ -132,7 +132,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
 
             var results = await _httpClient.GetIssuesAsync(search, accessToken, cloudId).ConfigureAwait(false);
 
-            results.AddRange(keys.Except(results.Select(issue => issue.Key)).Select(key => new Issue { Key = key.ToString() }));
+            results.AddRange(keys.Except(results.Select(issue => issue.Key), StringComparer.OrdinalIgnoreCase).Select(key => new Issue { Key = key.ToString() }));
 
             return results;
         }
