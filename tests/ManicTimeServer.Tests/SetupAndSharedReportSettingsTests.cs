@@ -36,6 +36,8 @@ public class SetupAndSharedReportSettingsTests
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, Shots, bob)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, Reports + "getAll", bob)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Post, "ui-api/setup", bob)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, "ui-api/setup/checkUser?clientUsername=admin", bob)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Get, "ui-api/setup-obsolete/checkUser?clientUsername=a%5Cb", bob)).StatusCode);
     }
 
     [Fact]
@@ -59,6 +61,10 @@ public class SetupAndSharedReportSettingsTests
         Assert.NotEqual(report["hash"]!.ToString(), changed["hash"]!.ToString());
 
         await server.PostAsync(Reports + $"delete?id={id}", admin);
+        Assert.Empty(await server.GetAsync(Reports + "getAll", admin));
+        // A report that is gone: an empty one, and an edit saves nothing.
+        Assert.Null((await server.GetAsync(Reports + $"get?id={id}", admin))["name"]!.Value<string>());
+        await server.PostAsync(Reports + $"edit?id={id}&name=Again&tagCombinations=acme&billableFilterType=0", admin);
         Assert.Empty(await server.GetAsync(Reports + "getAll", admin));
     }
 
@@ -128,5 +134,10 @@ public class SetupAndSharedReportSettingsTests
         var saved = await server.GetAsync("ui-api/setup-obsolete", admin);
         Assert.Equal("trial", saved["license"]!["value"]!.ToString());
         Assert.Equal(JTokenType.Null, saved["password"]!.Type);
+
+        // A kept file without a server, then one with a client user that keeps the kept client password.
+        await server.PostAsync("ui-api/setup-obsolete?licenseType=trial", admin);
+        await server.PostAsync("ui-api/setup-obsolete?licenseType=trial&serverUrl=http://127.0.0.1:8080&logOnAs=custom&clientUsername=d%5Cann&updateClientPassword=true", admin);
+        Assert.Equal(@"d\ann", (await server.GetAsync("ui-api/setup-obsolete", admin))["servers"]![0]!["username"]!.ToString());
     }
 }

@@ -58,6 +58,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             bool updateClientPassword,
             CancellationToken cancellationToken)
         {
+            await _authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken))
                 return ClientValidStatus.Success;
 

@@ -55,6 +55,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
         [HttpGet("checkUser")]
         public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
         {
+            await _authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
             var isAuthorized = await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken);
             if (isAuthorized)
                 return true;
@@ -203,7 +204,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             {
                 if (newDeploymentFile.Server != null)
                 {
-                    newDeploymentFile.Server.Password = string.IsNullOrEmpty(newDeploymentFile.Server.Username) ? null : existingDeploymentFile?.Server.Password;
+                    newDeploymentFile.Server.Password = string.IsNullOrEmpty(newDeploymentFile.Server.Username) ? null : existingDeploymentFile?.Server?.Password;
                 }
             }
 

@@ -45,7 +45,7 @@ public class SharedReportSettingsController : Controller {
   public async Task<SharedReportSettingsViewModel> Get(int id, CancellationToken cancellationToken) {
     await _authorizer.AssertAuthorizationAsync(Operation.EditSharedReportsSettings, cancellationToken);
     var sharedReport = await _sharedReportsDatabase.GetSharedReportAsync(id, cancellationToken);
-    if (id == 0)
+    if (id == 0 || sharedReport == null)
       return new();
     if (!await IsOwnedByCurrentUserAsync(id, cancellationToken))
       return new();
@@ -67,7 +67,8 @@ public class SharedReportSettingsController : Controller {
     }
     if (!await IsOwnedByCurrentUserAsync(id.Value, CancellationToken.None)) return;
     var sharedReport = await _sharedReportsDatabase.GetSharedReportAsync(id.Value, CancellationToken.None);
-    sharedReport?.Update(name, parsedTagCombinations, billableFilterType);
+    if (sharedReport == null) return;
+    sharedReport.Update(name, parsedTagCombinations, billableFilterType);
     await _sharedReportsDatabase.SaveSharedReportAsync(sharedReport, CancellationToken.None);
   }
 
