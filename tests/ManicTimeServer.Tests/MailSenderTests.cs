@@ -40,8 +40,9 @@ public class MailSenderTests
         var users = Startup.Container.Resolve<IUserDatabase>();
         var bob = (await users.GetAllUsersAsync()).Single(a => a.Username == "bob@example.com");
         await users.SaveAsync(bob with { PasswordResetDate = DateTime.Now.AddDays(-2) });
-        await server.SendAsync(HttpMethod.Post, "ui-api/account/setPassword/" + bob.PasswordResetSecret.FromBase64(),
+        var late = await server.SendAsync(HttpMethod.Post, "ui-api/account/setPassword/" + bob.PasswordResetSecret.FromBase64(),
             json: new JObject { ["password"] = "Late-pass33", ["confirmPassword"] = "Late-pass33", ["setPasswordType"] = 1 });
+        Assert.Equal(HttpStatusCode.Unauthorized, late.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.LoginAsync("bob@example.com", "Late-pass33")).StatusCode);
         await server.CookieAsync("bob@example.com", "New-pass22");
     }

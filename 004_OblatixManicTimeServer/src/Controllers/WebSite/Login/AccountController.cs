@@ -92,7 +92,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Login
                 await UnlockUserAsync(password: setPasswordModel.Password, user: user, lockSecret: secret, cancellationToken: CancellationToken.None);
             }
             else {
-                await ResetUserPasswordAsync(password: setPasswordModel.Password, user: user, passwordResetSecret: secret, cancellationToken: CancellationToken.None);
+                if (await ResetUserPasswordAsync(password: setPasswordModel.Password, user: user, passwordResetSecret: secret, cancellationToken: CancellationToken.None) is null) return new StatusCodeResult(401);
             }
             return new StatusCodeResult(200);
         }
@@ -177,8 +177,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Login
             await _userService.UnlockUserAsync(_userService.CreateUserSource(user.Username, user.DisplayName, password, _tokenGenerator.Generate(), _tokenGenerator.Generate(), lockSecret, null), cancellationToken);
         }
         
-        private async Task ResetUserPasswordAsync(string password, ServerUser user, string passwordResetSecret, CancellationToken cancellationToken) {
-            await _userService.ResetPasswordAsync(new ManicTimeUser(user.Username, user.DisplayName, password, _tokenGenerator.Generate(), _tokenGenerator.Generate(), null, passwordResetSecret), cancellationToken);
+        private async Task<ServerUser> ResetUserPasswordAsync(string password, ServerUser user, string passwordResetSecret, CancellationToken cancellationToken) {
+            return await _userService.ResetPasswordAsync(new ManicTimeUser(user.Username, user.DisplayName, password, _tokenGenerator.Generate(), _tokenGenerator.Generate(), null, passwordResetSecret), cancellationToken);
         }
 
         private bool ValidateSetPasswordType(int setPasswordType) {
