@@ -4,6 +4,7 @@ using Autofac;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Search;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Shared.DataExport;
 using Oblatix.ManicTime.Shared.Timelines;
 using Xunit;
 
@@ -68,6 +69,18 @@ public class SearchApiTests
         Assert.Equal(new[] { "Name,Start,End,Duration,Device", "Inbox - Outlook,12/7/2026 10:00:00 AM,12/7/2026 10:30:00 AM,0:30:00,Laptop",
             "Report - Word,12/7/2026 9:00:00 AM,12/7/2026 10:00:00 AM,1:00:00,Laptop" }, (await export.Content.ReadAsStringAsync()).TrimStart('\uFEFF').TrimEnd().Split(Environment.NewLine));
         File.Delete(file);
+        // A name in another folder is written to the temporary folder under its last part; an empty device is every device.
+        var outside = Path.Combine(AppContext.BaseDirectory, Guid.NewGuid() + ".csv");
+        Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, $"{Search}export?{Query}&fileName={outside}&exportType=Csv", cookie)).StatusCode);
+        Assert.False(File.Exists(outside));
+        using (var scope = Startup.Container.BeginLifetimeScope())
+        {
+            await scope.Resolve<SearchService>().ExportAsync(new SearchQuery(1, "", "ManicTime/Applications", new DateTime(2026, 12, 7), new DateTime(2026, 12, 8), null, "word"),
+                ExportType.Csv, file, default);
+        }
+        Assert.Equal("Report - Word,12/7/2026 9:00:00 AM,12/7/2026 10:00:00 AM,1:00:00,Laptop", File.ReadAllLines(file)[1]);
+        File.Delete(file);
+        File.Delete(Path.Combine(Path.GetTempPath(), Path.GetFileName(outside)));
 
         Assert.Equal(HttpStatusCode.OK, (await server.SendAsync(HttpMethod.Post, $"{Search}deleteAll?{Query}&filter=outlook", cookie)).StatusCode);
         server.Stop();

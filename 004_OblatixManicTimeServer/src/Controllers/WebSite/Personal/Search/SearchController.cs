@@ -70,6 +70,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Search
             CancellationToken cancellationToken)
         {
             Enum.TryParse(exportType, true, out ExportType type);
+            // The export is written to and read from the temporary folder, under the name's last part.
+            fileName = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileName));
             await _searchService.ExportAsync(new SearchQuery(_requestStore.User.UserId,
                 device,
                 timelineType,
@@ -105,7 +107,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Search
             string tagMode,
             CancellationToken cancellationToken)
         {
-            Enum.TryParse(tagMode, true, out TagMode type);
+            if (!Enum.TryParse(tagMode, true, out TagMode type))
+            {
+                return BadRequest();
+            }
+
             await _searchService.TagAllAs(new SearchQuery(_requestStore.User.UserId,
                 device,
                 timelineType,

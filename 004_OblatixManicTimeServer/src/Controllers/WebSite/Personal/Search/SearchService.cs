@@ -139,7 +139,7 @@ public class SearchService
             fileName,
             exportType,
             query.TimelineType,
-            timelines.First().Schema.Type.BaseType.Name,
+            timelines.FirstOrDefault()?.Schema.Type.BaseType.Name,
             true,
             cancellationToken).ConfigureAwait(false);
 
@@ -158,7 +158,7 @@ public class SearchService
     {
         return await exporter.ExportActivityAsync(
                 activity,
-                environments[query.EnvironmentId ?? timelines.Single(a => a.PublishKey == activity.TimelinePublishKey).EnvironmentId].Name,
+                environments[string.IsNullOrEmpty(query.EnvironmentId) ? timelines.Single(a => a.PublishKey == activity.TimelinePublishKey).EnvironmentId : query.EnvironmentId].Name,
                 query.FromTime,
                 query.ToTime,
                 cancellationToken)
