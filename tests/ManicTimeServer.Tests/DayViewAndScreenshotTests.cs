@@ -75,13 +75,16 @@ public class DayViewAndScreenshotTests
     }
 
     // A device's screenshots as the README places them: the day's list, a capture, a thumbnail, the previous and next
-    // ones around a time, a deleted one (also after a restart), the diagnostics, deleting them all; disabled, every action answers 400.
+    // ones around a time, a deleted one (also after a restart; a user who may only view the timeline deletes none), the diagnostics,
+    // deleting them all; disabled, every action answers 400.
     [Fact]
     public async Task ScreenshotsAreListedShownThumbnailedAndDeleted()
     {
         var dir = Directory.CreateTempSubdirectory("mt-shots-").FullName;
         using var server = new TestServer();
-        var (cookie, _) = await server.StartAsync(bob: false);
+        var (cookie, bob) = await server.StartAsync();
+        await server.PostAsync("ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", cookie);
+        await server.PostAsync("ui-api/generalSettings/saveDefaultRole?roleId=2", cookie);
         var token = await server.TokenAsync("admin", "Secret-pass1");
         await SendAsync(server, HttpMethod.Post, "api/timelines", bearer: token, accept: V3, environmentId: "dev-1",
             json: "{timelineKey: 'tl-1', name: 'Apps', schema: {name: 'ManicTime/Applications'}}");
@@ -121,6 +124,8 @@ public class DayViewAndScreenshotTests
 
         var shot = await SendAsync(server, HttpMethod.Get, Timelines + "getScreenshotUrl?timelineKey=tl-1&screenshotTime=" + (Ms(9, 20) + 5000), cookie);
         Assert.Equal((Ms(9, 10), Ms(9, 20), Ms(9, 30)), ((long)shot["previousScreenshotAt"], (long)shot["screenshotAt"], (long)shot["nextScreenshotAt"]));
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.SendAsync(HttpMethod.Post, Timelines + "deleteScreenshot", bob,
+            json: JObject.Parse($"{{timelineKey: 'tl-1', image: '{items[0]["fullSize"]}'}}"))).StatusCode);
         await SendAsync(server, HttpMethod.Post, Timelines + "deleteScreenshot", cookie, json: $"{{timelineKey: 'tl-1', image: '{middle["fullSize"]}?v=1'}}");
         server.Stop();
         server.Run();

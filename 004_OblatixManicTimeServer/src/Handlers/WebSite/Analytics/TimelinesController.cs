@@ -304,7 +304,7 @@ public class TimelinesController : Controller
             return StatusCode(400, "Screenshots disabled.");
         }
 
-        var timeline = await _timelineHandlerHelper.GetTimelineAsync(requestData.TimelineKey, TimelineAccessType.Read, false, cancellationToken);
+        var timeline = await _timelineHandlerHelper.GetTimelineAsync(requestData.TimelineKey, TimelineAccessType.Write, false, cancellationToken);
         var userId = timeline.Owner.UserId;
 
         var document = await _screenshotsDatabase.GetAsync(userId.ToString(), timeline.TimelineEnvironment.Environment.EnvironmentId, cancellationToken);
