@@ -10,7 +10,7 @@ public class PersonalDashboardAndTodayTests
     private const string V3 = "application/vnd.manictime.v3+json";
 
     // Mon 11-30 and Tue 12-1 a full day, Thu 12-3 three hours (under the expected 8), Wed 12-2 work-free, Fri 12-4 nothing, Mon 12-7 a leave;
-    // two of the hours of 11-30 tagged.
+    // two of the hours of 11-30 tagged; the weekend and the work-free day without work have no status.
     [Fact]
     public async Task DashboardShowsWorkTimeWorkHistoryAndUntaggedTime()
     {
@@ -27,7 +27,7 @@ public class PersonalDashboardAndTodayTests
         var days = (await server.GetAsync("ui-api/personal/dashboard/workHistory?dayDate=12-8-2026", admin))["days"]!
             .ToDictionary(a => ((DateTime)a["date"]).ToString("MM-dd"));
         Assert.Equal(28800, (int)days["11-30"]["workTime"]);
-        Assert.Equal(new[] { 0, 0, 0, 2, 1, 0 }, new[] { "11-29", "11-30", "12-02", "12-03", "12-04", "12-05" }.Select(a => (int)days[a]["workHistoryType"]));
+        Assert.Equal(new int?[] { null, 0, null, 2, 1, null }, new[] { "11-29", "11-30", "12-02", "12-03", "12-04", "12-05" }.Select(a => (int?)days[a]["workHistoryType"]));
         Assert.True((bool)days["12-02"]["isWorkFreeDay"]);
         Assert.Equal("Vacation", (string)days["12-07"]["leaveType"]!["name"]);
 

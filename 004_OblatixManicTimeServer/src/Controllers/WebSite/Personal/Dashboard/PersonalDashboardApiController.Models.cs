@@ -132,7 +132,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard
 		{
 			if (IsWeekend || IsWorkFreeDay)
 			{
-				if (WorkTime < 0)
+				if (WorkTime <= 0)
 					return null;
 				return PersonalDashboardWorkHistoryType.Ok;
 			}
