@@ -11,14 +11,15 @@ public class AttendanceAndLeaveTests
     // A group a user (GroupByUnit.User); ShowAll (2) also groups by user but counts leave days as absent too.
     private const string Attendance = "ui-api/analytics/attendance?from=11-30-2026&to=12-4-2026&groupBy=0&attendanceFilter=";
 
-    // Computer usage on Mon, Tue and Thu; Wed is work-free, Fri is a leave: 4 work days, 3 active, then the leave instead of an absence.
-    // Deleting the type deletes the leave; a regular user sees nothing of the administrator's; all of it outlives a restart.
+    // Computer usage on Mon, Tue and Thu (and the Saturday before); Wed is work-free, Fri is a leave: 4 work days, 3 active, then the leave
+    // instead of an absence; the details' totals count the work days only. Deleting the type deletes the leave; a regular user sees nothing
+    // of the administrator's; all of it outlives a restart.
     [Fact]
     public async Task AttendanceCountsWorkFreeDaysAndLeavesAndOutlivesARestart()
     {
         using var server = new TestServer();
         var (admin, bob) = await server.StartAsync();
-        await server.UploadComputerUsageAsync(new DateTime(2026, 11, 30), new DateTime(2026, 12, 1), new DateTime(2026, 12, 3));
+        await server.UploadComputerUsageAsync(new DateTime(2026, 11, 28), new DateTime(2026, 11, 30), new DateTime(2026, 12, 1), new DateTime(2026, 12, 3));
 
         Assert.Equal("true", await server.PostAsync("ui-api/workFreeDays/saveWorkFreeDays?dates=12-2-2026", admin));
         Assert.Equal(HttpStatusCode.BadRequest, (await server.SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays?dates=12-3-2026%0A13-45-2026", admin)).StatusCode);
@@ -44,6 +45,8 @@ public class AttendanceAndLeaveTests
         Assert.Single(Counts(await server.GetAsync(Attendance + "2", admin)));
         var details = (await server.GetAsync(Attendance.Replace("?", "/getDetails?") + "3&userIds=1&singleUserDetails=true", admin))["items"]!;
         Assert.Equal(new[] { "active", "active", "workFree absent", "active", "Vacation" }, details.Select(Describe));
+        var header = (await server.GetAsync(Attendance.Replace("?", "/getDetails?").Replace("11-30", "11-28") + "3&userIds=1&singleUserDetails=true", admin))["header"]!;
+        Assert.Equal("4 3 0 1 1", $"{header["totalWorkdays"]} {header["totalActiveWorkdays"]} {header["totalAbsentWorkdays"]} {header["totalActiveWorkFreeDays"]} {header["totalLeaveDays"]}");
 
         Assert.Equal("1", await server.PostAsync($"ui-api/leaveType/confirmDelete?id={vacation}", admin));
         await server.PostAsync("ui-api/roles/edit?roleId=Server:;1&selectedUsers=admin", admin);

@@ -262,13 +262,14 @@ public class AttendanceViewModelHeader
     public AttendanceViewModelHeader(AttendanceDetailsViewModelItem[] items)
     {
         TotalWorkdays = items.Sum(a => a.Users.Count(c => !a.IsWeekend && !a.IsWorkFreeDay));
-        TotalActiveWorkdays = items.Sum(a => a.Users.Count(c => c?.AttendanceStatus == AttendanceStatus.Active));
+        TotalActiveWorkdays = items.Sum(a => a.Users.Count(c => !a.IsWeekend && !a.IsWorkFreeDay && c?.AttendanceStatus == AttendanceStatus.Active));
         TotalAbsentWorkdays = items.Sum(a => a.Users.Count(d =>
             {
                 var u = d;
-                return a.LeaveTypesWithUsers == null || a.LeaveTypesWithUsers.Any(c => c.Usernames?.Contains(u?.DisplayName) == true);
+                return !a.IsWeekend && !a.IsWorkFreeDay && u?.AttendanceStatus == AttendanceStatus.Absent &&
+                    (a.LeaveTypesWithUsers == null || !a.LeaveTypesWithUsers.Any(c => c.Usernames?.Contains(u.DisplayName) == true));
             }));
-        TotalActiveWorkFreeDays = items.Sum(a => !a.IsWorkFreeDay && a.Users != null ? a.Users.Count(c => c?.AttendanceStatus == AttendanceStatus.Active) : 0);
+        TotalActiveWorkFreeDays = items.Sum(a => (a.IsWeekend || a.IsWorkFreeDay) && a.Users != null ? a.Users.Count(c => c?.AttendanceStatus == AttendanceStatus.Active) : 0);
         TotalLeaveDays = items.Where(a => !a.IsWeekend && !a.IsWorkFreeDay).Sum(a => a.LeaveTypesWithUsers?.Sum(d => d.Usernames?.Length ?? 0) ?? 0);
     }
 }
