@@ -37,7 +37,7 @@ public class UsageReportTests
     }
 
     // Groups by hours with shares of the total of all types asked for; a page by startAt and maxResultCount; days of the week;
-    // folder shares of the folder's hours; a regular user sees its own groups only.
+    // folder shares of the folder's hours (of the groups of the folder's types); a regular user sees its own groups only.
     [Fact]
     public async Task TopGroupsAreRankedMergedPagedAndFiltered()
     {
@@ -59,6 +59,11 @@ public class UsageReportTests
         Assert.Equal(new[] { "Word 6 0.8", "Plan 1.5 0.2" },
             Rows(await server.GetAsync("ui-api/analytics/usageAll/getGroupsInServerFolder?folderName=Office&" + Range, admin)));
         Assert.Equal("Word,Plan", string.Join(",", (await server.GetAsync(Usage + "0,1", admin)).Where(a => a["folderId"]!.Type != JTokenType.Null).Select(a => a["displayName"])));
+        // Documents with the keys of applications, put into the folder, bring no application in.
+        await server.SendAsync(HttpMethod.Post, "ui-api/analytics/serverFolders/setServerFolder?folderName=Office&type=1&displayKey=excel&name=Excel", admin);
+        await server.SendAsync(HttpMethod.Post, "ui-api/analytics/serverFolders/setServerFolder?folderName=Office&type=1&displayKey=winword&name=Word", admin);
+        Assert.Equal(new[] { "Word 6 0.8", "Plan 1.5 0.2" },
+            Rows(await server.GetAsync("ui-api/analytics/usageAll/getGroupsInServerFolder?folderName=Office&" + Range, admin)));
     }
 
     private static string[] Rows(JToken groups) =>

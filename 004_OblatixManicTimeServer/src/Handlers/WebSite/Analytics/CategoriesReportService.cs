@@ -34,13 +34,13 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
             
             var categoryGroups = await _categoryDatabase.GetCategoryGroupsAsync(folderName, cancellationToken).ConfigureAwait(false);
 
-            var groupFolderIds = categoryGroups.ToDictionary(a => a.CategoryGroupKey.GroupKeyHash, a => a);
+            var groupFolderIds = categoryGroups.ToDictionary(a => a.CategoryGroupKey, a => a);
 
             var groupKeys = await GetGroupKeysAsync(from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken).ConfigureAwait(false);
 
             var groups = groupKeys
-                .Where(a => groupFolderIds.ContainsKey(a.Item1.GroupKeyHash))
-                .Select(a => new GroupReportViewModel(a.Item2, groupFolderIds.GetValueOrDefault(a.Item1.GroupKeyHash).CategoryId, a.Item3))
+                .Where(a => groupFolderIds.ContainsKey(a.Item1))
+                .Select(a => new GroupReportViewModel(a.Item2, groupFolderIds.GetValueOrDefault(a.Item1).CategoryId, a.Item3))
                 .ToArray();
 
             var totalHours = groups.Sum(a => a.TotalHours);

@@ -85,11 +85,11 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
             var groupKeys = groupsWithKeyHashes.Select(a => new CategoryGroupKey(
                 ReportGroupTypeMap.GetSchemaName(a.Group.ReportGroupType), a.KeyHash)).ToArray();
             var groups = await _categoryDatabase.GetCategoryGroupsAsync(groupKeys, cancellationToken);
-            var groupFolderIds = groups.ToDictionary(a => a.CategoryGroupKey.GroupKeyHash, a => (int?)a.CategoryId);
+            var groupFolderIds = groups.ToDictionary(a => a.CategoryGroupKey, a => (int?)a.CategoryId);
             var viewModels = groupsWithKeyHashes.Select(a =>
                     new GroupReportViewModel(
                         a.Group,
-                        groupFolderIds.GetValueOrDefault(a.KeyHash),
+                        groupFolderIds.GetValueOrDefault(new CategoryGroupKey(ReportGroupTypeMap.GetSchemaName(a.Group.ReportGroupType), a.KeyHash)),
                         a.Group.ReportGroupType,
                         totalHours
                     )
