@@ -89,11 +89,11 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
         public int NoOfWorkedLessThanRequiredTimeDays => WorkedLessThanRequiredTimeDaysByUsers.Sum(a => a.NoOfDays);
 
-        public double PercentLateArrival => NoOfLateArrivalDays / (double)NoOfWorkDaysWorked * 100;
+        public double PercentLateArrival => NoOfWorkDaysWorked > 0 ? NoOfLateArrivalDays / (double)NoOfWorkDaysWorked * 100 : 0;
 
-        public double PercentEarlyLeave => NoOfEarlyLeaveDays / (double)NoOfWorkDaysWorked * 100;
+        public double PercentEarlyLeave => NoOfWorkDaysWorked > 0 ? NoOfEarlyLeaveDays / (double)NoOfWorkDaysWorked * 100 : 0;
 
-        public double PercentWorkedLessThanRequiredTime => NoOfWorkedLessThanRequiredTimeDays / (double)NoOfWorkDaysWorked * 100;
+        public double PercentWorkedLessThanRequiredTime => NoOfWorkDaysWorked > 0 ? NoOfWorkedLessThanRequiredTimeDays / (double)NoOfWorkDaysWorked * 100 : 0;
 
         public UsageChartData AverageTimeChartData { get; set; }
 

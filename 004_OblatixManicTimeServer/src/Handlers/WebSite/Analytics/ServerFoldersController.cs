@@ -50,7 +50,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
         {
             var data = await _categoryDatabase.GetAllCategoriesAsync(cancellationToken);
             return data.Select(a => new CategoryViewModel(a.CategoryId, a.Name))
-                .Single(a => a.Name.Equals(QueryStringHelper.UrlDecode(displayKey), StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(a => a.Name.Equals(QueryStringHelper.UrlDecode(displayKey), StringComparison.OrdinalIgnoreCase));
         }
 
         [Authorize]
