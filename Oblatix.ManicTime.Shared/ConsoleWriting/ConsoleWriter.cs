@@ -31,10 +31,10 @@ public static class ConsoleWriter
 	{
 		if (Output is ColoredConsoleWriterOutput colored)
 		{
-			colored.Write(entryType, message, ConsoleLineEnding.None, color);
+			colored.Write(entryType, message, ConsoleLineEnding.Standard, color);
 			return;
 		}
-		Output.Write(entryType, message, ConsoleLineEnding.None);
+		Output.Write(entryType, message, ConsoleLineEnding.Standard);
 	}
 
 	private class ColoredConsoleWriterOutput : IConsoleWriterOutput
@@ -50,7 +50,7 @@ public static class ConsoleWriter
 				{
 					Console.ForegroundColor = color.Value;
 				}
-				writer.Write(lineEnding == ConsoleLineEnding.None ? entry + Environment.NewLine : entry);
+				writer.Write(lineEnding == ConsoleLineEnding.Standard ? entry + Environment.NewLine : entry);
 				if (color != null)
 				{
 					Console.ResetColor();

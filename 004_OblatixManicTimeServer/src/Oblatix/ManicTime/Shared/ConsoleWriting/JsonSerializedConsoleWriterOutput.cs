@@ -19,7 +19,7 @@ namespace Oblatix.ManicTime.Shared.ConsoleWriting
                     _continueOutputBuffer.Append(entry);
                     switch (lineEnding)
                     {
-                        case ConsoleLineEnding.None:
+                        case ConsoleLineEnding.Standard:
                             Console.WriteLine(JsonConvert.SerializeObject(new
                             {
                                 t = entryType.ToString(),
@@ -27,7 +27,7 @@ namespace Oblatix.ManicTime.Shared.ConsoleWriting
                             }));
                             _continueOutputBuffer.Clear();
                             break;
-                        case ConsoleLineEnding.Standard:
+                        case ConsoleLineEnding.None:
                             break;
                         default:
                             throw new ArgumentOutOfRangeException(nameof(lineEnding), lineEnding, null);
