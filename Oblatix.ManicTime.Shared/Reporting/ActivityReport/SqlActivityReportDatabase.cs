@@ -122,7 +122,7 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IEntityReportD
 		}
 
 		await connection.ExecuteAsync(DbQuery.Create(Provider.DeleteReportSql(), new DbQueryParameter("ReportId", report.ReportId)), cancellationToken).ConfigureAwait(false);
-		await connection.ExecuteAsync(DbQuery.Create(Provider.ColllectCommonGroupGarbageSql()), cancellationToken).ConfigureAwait(false);
+		await connection.ExecuteAsync(DbQuery.Create(Provider.CollectCommonGroupGarbageSql()), cancellationToken).ConfigureAwait(false);
 		await connection.ExecuteAsync(DbQuery.Create(Provider.CollectCommonGroupListGarbageSql()), cancellationToken).ConfigureAwait(false);
 	}
 

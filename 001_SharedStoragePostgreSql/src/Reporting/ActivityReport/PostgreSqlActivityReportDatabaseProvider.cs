@@ -50,7 +50,7 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
             ActivityTable = ActivityReportTables.ActivityTable(TablePrefix);
 
             _weekSql = 0.Through(7).ToDictionary(d => (DayOfWeek)d,
-                d => $"('1900-01-01'::date + interval '1 hour' *({string.Format("(({{0}} - {{1}}) - {0}) / 168 * 168 + {0})", ((((7 - d) / 7) * 7 + d - 1) * 24))})");
+                d => $"('1900-01-01'::date + interval '1 hour' *({string.Format("(({{0}} - {{1}}) - {0}) / 168 * 168 + {0})", (d + 6) % 7 * 24)})");
         }
 
         public string GetReportsSql(bool byPublishKey)
@@ -286,7 +286,7 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
                 $"select ReportId, ActivityId, Name, GroupId, CommonGroupId, GroupListId, CommonGroupListId, IsActive, " +
                 $"IsBillable, StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime, Notes, RelatedActivityId, SourceId, " +
                 $"CurrentChangeSequence, CurrentChangeRandomValue, Other " +
-                $"from Ar_Activity where ReportId = @ReportId order by ActivityId desc limit @ActivityCount";
+                $"from {TablePrefix}Activity where ReportId = @ReportId order by ActivityId desc limit @ActivityCount";
         }
 
         public string GetActivitiesByIdsSql(IEnumerable<string> activityIdParameters)
@@ -436,7 +436,7 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
                 $"where CommonId = @CommonId{queryIndex}";
         }
 
-        public string ColllectCommonGroupGarbageSql()
+        public string CollectCommonGroupGarbageSql()
         {
             return
                 $"delete from {TablePrefix}CommonGroup where CommonId in (" +
@@ -452,7 +452,7 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
 
         public string GetCommonGroupListIdMapSql()
         {
-            return $"select CommonId, GroupListId from Ar_GroupList where ReportId = @ReportId ";
+            return $"select CommonId, GroupListId from {TablePrefix}GroupList where ReportId = @ReportId ";
         }
 
         public string GetGroupListUsageCountSql()
@@ -948,7 +948,7 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
             return builder.ToString();
         }
 
-        public string GetUsedReportIdsAsync()
+        public string GetUsedReportIdsSql()
         {
             return $"select distinct ReportId from {ActivityReportTables.GetActivityTimeTableName(TablePrefix)}";
         }

@@ -111,7 +111,7 @@ public interface ISqlActivityReportDatabaseProvider
 
 	string UpdateCommonGroupSql(int? queryIndex);
 
-	string ColllectCommonGroupGarbageSql();
+	string CollectCommonGroupGarbageSql();
 
 	string GetCommonGroupListIdsSql(IEnumerable<string> keyHashParameters);
 
@@ -189,5 +189,5 @@ public interface ISqlActivityReportDatabaseProvider
 
 	string GetTotalSecondsByReportDaySql(IEnumerable<int> reportIds, IEnumerable<int> commonIds, byte reportGroupType, Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> hourQueryByTable, GroupByTime dateType, DayOfWeek firstDayOfWeek, int[] hoursOfDay, int dayStartShift);
 
-	string GetUsedReportIdsAsync();
+	string GetUsedReportIdsSql();
 }
