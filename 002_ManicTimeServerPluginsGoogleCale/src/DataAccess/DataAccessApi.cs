@@ -28,7 +28,7 @@ public class DataAccessApi
 
         if (_calendarColors == null)
         {
-            await GetColors(credentials.AccessToken);
+            await LoadColorsAsync(credentials.AccessToken);
         }
             
         using var service = new CalendarService(new BaseClientService.Initializer()
@@ -73,7 +73,7 @@ public class DataAccessApi
         return (await service.CalendarList.List().ExecuteAsync()).Items.Select(i => new Calendar(i.Id, i.Summary, i.BackgroundColor, i.Description)).ToArray();
     }
 
-    private async Task GetColors(string accessToken)
+    private async Task LoadColorsAsync(string accessToken)
     {
         using var service = new CalendarService(new BaseClientService.Initializer()
         {

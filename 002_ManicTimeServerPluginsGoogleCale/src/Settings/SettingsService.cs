@@ -250,9 +250,9 @@ public class SettingsService
 			IsTest: false
 		);
 
-		var sessionId = _authenticationSessionService.StartSession(session);
+		var url = _authenticationSessionService.StartSession(session);
 
-		return new ConnectionAction("OAuthUri", sessionId, ConnectionActionType.NoAction);
+		return new ConnectionAction("OAuthUri", url, ConnectionActionType.NoAction);
 	}
 	
 	private async Task RemovePluginUsersData(CancellationToken cancellationToken)
