@@ -19,7 +19,7 @@ public class AccessTokenCache
 
     public bool TryGetValidToken(string refreshToken, out string token)
     {
-        var isKnown = _tokens.TryGetValue(refreshToken, out var accessToken);
+        var isKnown = _tokens.TryGetValue(refreshToken, out var entry);
         if (!isKnown)
         {
             token = null;
@@ -27,7 +27,7 @@ public class AccessTokenCache
         }
 
         var buffer = TimeSpan.FromMinutes(5);
-        if (accessToken.expiration < DateTime.UtcNow.Add(buffer))
+        if (entry.expiration < DateTime.UtcNow.Add(buffer))
         {
             _tokens.Remove(refreshToken);
 
@@ -35,7 +35,7 @@ public class AccessTokenCache
             return false;
         }
 
-        token = accessToken.token;
+        token = entry.token;
         return true;
     }
 }

@@ -34,10 +34,9 @@ namespace ManicTime.Server.Plugins.Zoom.DataAccess
 
             if (!response.IsSuccessStatusCode)
             {
-                var responseMessage = response.StatusCode;
                 var content = await response.Content.ReadAsStringAsync();
                 throw new System.Exception(
-                    $"Could not fetch items. \nStatus Code: {responseMessage}. \nContent: {content}");
+                    $"Could not fetch items. \nStatus Code: {response.StatusCode}. \nContent: {content}");
             }
 
             return await response.Content.ReadFromJsonAsync<ZoomMeetingResponse>().ConfigureAwait(false);

@@ -26,7 +26,7 @@ public class ConnectionProvider : IMyConnectionProvider, IConnectionConfiguratio
     public Connection GetMyConnection(ConnectionContext context)
     {
         var appSettingsSnapshot = context.AppSettingsSnapshot;
-        var scope = appSettingsSnapshot.Scopes;
+        var scopes = appSettingsSnapshot.Scopes;
 
         var configuration = appSettingsSnapshot.GetZoomConfiguration(_ie.Value);
         var isConfigurationValid = configuration?.ClientId != null && configuration.ClientSecret != null;
@@ -41,7 +41,7 @@ public class ConnectionProvider : IMyConnectionProvider, IConnectionConfiguratio
             selectedTimeline = context.Timelines?.SingleOrDefault(x => x.TimelineKey == timelineKey);
             if (selectedTimeline == null)
             {
-                _garbageCollector.Value.DeletePluginDataAsync(scope).Forget();
+                _garbageCollector.Value.DeletePluginDataAsync(scopes).Forget();
             }
         }
 

@@ -11,18 +11,10 @@ public class GarbageCollector
         _appSettings = appSettings;
     }
 
-    public async Task DeletePluginDataAsync(IReadOnlyList<SettingsScope> readOnlyList)
+    public async Task DeletePluginDataAsync(IReadOnlyList<SettingsScope> scopes)
     {
-        var updater = await _appSettings.GetUpdaterAsync(readOnlyList.ToArray()).ConfigureAwait(false);
-
-        try
-        {
-            updater.DeleteZoom();
-            await updater.CommitAsync().ConfigureAwait(false);
-        }
-        finally
-        {
-            updater?.Dispose();
-        }
+        using var updater = await _appSettings.GetUpdaterAsync(scopes.ToArray()).ConfigureAwait(false);
+        updater.DeleteZoom();
+        await updater.CommitAsync().ConfigureAwait(false);
     }
 }
