@@ -83,11 +83,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
             return amountTextFormat;
         }
 
-        private static Byte[] CreateMetadata(Byte[] inputStream)
+        private static Byte[] CreateMetadata(Byte[] pdf)
         {
             using (var outputStream = new MemoryStream())
             {
-                var reader = new PdfReader(inputStream);
+                var reader = new PdfReader(pdf);
                 var stamp = new PdfStamper(reader, outputStream);
                 var info = reader.Info;
                 info["Title"] = "ManicTime Invoice";
@@ -106,16 +106,16 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
         private static Byte[] WritePdf(InvoicePdfViewModel invoice, NumberFormatInfo numberFormat)
         {
             var defaultFontFile = Paths.GetAbsolutePath(Path.Combine("Fonts", "Roboto-Light.ttf"));
-            var defaultFontName = BaseFont.CreateFont(defaultFontFile, BaseFont.CP1252, BaseFont.EMBEDDED);
-            var defaultFont = new Font(defaultFontName, TextSize, Font.NORMAL, BaseColor.Black);
-            var smallerFont = new Font(defaultFontName, ItemNotesTextSize, Font.NORMAL, BaseColor.Black);
-            var boldFont = new Font(defaultFontName, TextSize, Font.BOLD, BaseColor.Black);
+            var defaultBaseFont = BaseFont.CreateFont(defaultFontFile, BaseFont.CP1252, BaseFont.EMBEDDED);
+            var defaultFont = new Font(defaultBaseFont, TextSize, Font.NORMAL, BaseColor.Black);
+            var smallerFont = new Font(defaultBaseFont, ItemNotesTextSize, Font.NORMAL, BaseColor.Black);
+            var boldFont = new Font(defaultBaseFont, TextSize, Font.BOLD, BaseColor.Black);
 
             var iTextDocument = new Document(PageSize.A4);
 
-            using (var iTextWriter = new MemoryStream())
+            using (var outputStream = new MemoryStream())
             {
-                var writer = PdfWriter.GetInstance(iTextDocument, iTextWriter);
+                var writer = PdfWriter.GetInstance(iTextDocument, outputStream);
 
                 iTextDocument.Open();
 
@@ -130,7 +130,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
                 iTextDocument.Close();
                 writer.Close();
 
-                return iTextWriter.ToArray();
+                return outputStream.ToArray();
             }
         }
 
@@ -164,7 +164,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
         private static Single WriteToAndInvoiceData(PdfContentByte cb, Invoice invoice, ReadOnlyDictionary<String, String> translations, String dateFormat, Font defaultFont, Font boldFont)
         {
             var x = InvoiceDataNamesLeftMargin;
-            var y = FromTopMargin - DefaultLineSpacing - DefaultLineSpacing - DefaultLineSpacing - DefaultLineSpacing - DefaultLineSpacing - DefaultLineSpacing - 20;
+            var y = FromTopMargin - DefaultLineSpacing * 6 - 20;
 
             WriteLine(cb, MinX, y);
 
@@ -194,9 +194,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
             var x2 = BilledToLeftMargin;
             y = StartBillToTopMargin;
             WriteTextAlignedLeft(cb, translations.GetValueOrDefault("invoicing.billTo") + ":", defaultFont, x2, y);
-            var items = invoice.Client?.Name + "\n" + invoice.Client?.Address;
+            var billToText = invoice.Client?.Name + "\n" + invoice.Client?.Address;
 
-            var lines = items.Split("\n");
+            var lines = billToText.Split("\n");
             y -= DefaultLineSpacing;
             foreach (var line in lines)
             {
@@ -280,7 +280,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
             if (invoiceItem.Taxes?.Length > 0)
             {
                 var c2 = new ColumnText(cb);
-                Phrase p2 = new Phrase(String.Join(", ", invoiceItem.Taxes?.Select(id => id.Name.ToString())) ?? "", defaultFont);
+                Phrase p2 = new Phrase(String.Join(", ", invoiceItem.Taxes?.Select(tax => tax.Name.ToString())) ?? "", defaultFont);
                 c2.SetSimpleColumn(p2, x + ItemTaxStartX, topMargin + DescriptionMargin, x + ItemTaxStartX + ItemTaxMaxLength, 0, DescriptionMargin, Element.ALIGN_RIGHT);
                 c2.Go(simulate);
                 taxYPosition = c2.YLine;
@@ -322,29 +322,27 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 
         public static Single DoWriteTotals(PdfContentByte cb, InvoicePdfViewModel invoice, ReadOnlyDictionary<String, String> translations, NumberFormatInfo numberFormat, Single currentX, Single currentY, Font fontBold, Font font, Boolean simulate)
         {
-            var amountAndSubtotalLeftMargin = AmountAndSubtotalLeftMargin;
-
             WriteTextAlignedLeft(cb, translations.GetValueOrDefault("invoicing.subtotal") + ":", font, currentX, currentY, simulate);
-            WriteTextAlignedRight(cb, invoice.Subtotal.ToString("C", numberFormat), font, amountAndSubtotalLeftMargin, currentY, simulate);
+            WriteTextAlignedRight(cb, invoice.Subtotal.ToString("C", numberFormat), font, AmountAndSubtotalLeftMargin, currentY, simulate);
             currentY -= DefaultItemsSpacing;
 
             if (invoice.DiscountTotal != 0)
             {
                 WriteTextAlignedLeft(cb, (translations.GetValueOrDefault("invoicing.discount") + $" ({invoice.Invoice.Discount}%):"), font, currentX, currentY, simulate);
-                WriteTextAlignedRight(cb, "-" + invoice.DiscountTotal.ToString("C", numberFormat), font, amountAndSubtotalLeftMargin, currentY, simulate);
+                WriteTextAlignedRight(cb, "-" + invoice.DiscountTotal.ToString("C", numberFormat), font, AmountAndSubtotalLeftMargin, currentY, simulate);
                 currentY -= DefaultItemsSpacing;
             }
 
             if (invoice.Taxes?.Length > 0)
             {
                 WriteTextAlignedLeft(cb, translations.GetValueOrDefault("invoicing.totalBeforeTax") + ":", font, currentX, currentY, simulate);
-                WriteTextAlignedRight(cb, invoice.TotalBeforeTax.ToString("C", numberFormat), font, amountAndSubtotalLeftMargin, currentY, simulate);
+                WriteTextAlignedRight(cb, invoice.TotalBeforeTax.ToString("C", numberFormat), font, AmountAndSubtotalLeftMargin, currentY, simulate);
                 currentY -= DefaultItemsSpacing;
 
                 foreach (var (taxName, amount, _) in invoice.Taxes)
                 {
                     WriteTextAlignedLeft(cb, taxName + ":", font, currentX, currentY, simulate);
-                    WriteTextAlignedRight(cb, amount.ToString("C", numberFormat), font, amountAndSubtotalLeftMargin, currentY, simulate);
+                    WriteTextAlignedRight(cb, amount.ToString("C", numberFormat), font, AmountAndSubtotalLeftMargin, currentY, simulate);
                     currentY -= DefaultItemsSpacing;
                 }
             }
@@ -354,7 +352,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
             WriteLine(cb, currentX, currentY, simulate);
             currentY -= DefaultLineSpacing;
             WriteTextAlignedLeft(cb, translations.GetValueOrDefault("invoicing.total") + ":", fontBold, currentX, currentY, simulate);
-            WriteTextAlignedRight(cb, invoice.TotalSum.ToString("C", numberFormat), fontBold, amountAndSubtotalLeftMargin, currentY, simulate);
+            WriteTextAlignedRight(cb, invoice.TotalSum.ToString("C", numberFormat), fontBold, AmountAndSubtotalLeftMargin, currentY, simulate);
             currentY -= DefaultLineBeforeMargin;
             WriteLine(cb, currentX, currentY, simulate);
             return currentY;
@@ -365,7 +363,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
             topMargin -= NotesAfterTotalsMargin;
 
             var testTopMargin = DoWriteNotes(cb, notes, topMargin, defaultFont, true);
-            if (testTopMargin < 90)
+            if (testTopMargin < LastWritePosition)
             {
                 topMargin = CreateNewPage(iTextBuilder);
             }
@@ -431,7 +429,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
             // Continue adding to new page
             iTextBuilder.NewPage();
 
-            return 52 * 15;
+            return DefaultTopMargin;
         }
 
         private static void WriteTextAlignedLeft(PdfContentByte cb, String text, Font font, Single x, Single y, Boolean simulate = false)
