@@ -126,13 +126,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard
             {
                 return null;
             }
-            var todayResult = userActiveTimeGroup.ActiveDays.OrderByDescending(a => a.Day).Take(30).ToArray();
-            if (!todayResult.Any())
+            var recentActiveDays = userActiveTimeGroup.ActiveDays.OrderByDescending(a => a.Day).Take(30).ToArray();
+            if (!recentActiveDays.Any())
             {
                 return null;
             }
             return PersonalDashboardProgressViewModel.CreateFromResult(toDate,
-                todayResult,
+                recentActiveDays,
                 expectedWorkHourEnabled ? expectedUserWorkHours : null,
                 requiredPresenceEnabled
                     ? requiredStartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(dayStartShiftValue)

@@ -37,27 +37,26 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard
 
         public static PersonalDashboardHeaderViewModel CreateFromResult(Date dayDate, GetActiveTimeDay[] workDays, GetActiveTimeDay[] activeDays, int expectedUserWorkHoursInSeconds, DayOfWeek dayOfWeek, ActiveTimeSource activeTimeSource)
         {
-            var workTimeWeek = WorktimeService.GetExpectedWorkTime(DaysInWeek(dayDate, dayOfWeek, workDays), expectedUserWorkHoursInSeconds);
-            var workTimeMonth = WorktimeService.GetExpectedWorkTime(DaysInMonth(dayDate, workDays), expectedUserWorkHoursInSeconds);
-            var workTimeYear = WorktimeService.GetExpectedWorkTime(DaysInYear(dayDate, workDays), expectedUserWorkHoursInSeconds);
-            var timeWeek = WorktimeService.GetTotalWorkTime(DaysInWeek(dayDate, dayOfWeek, activeDays), activeTimeSource);
-            var timeMonth = WorktimeService.GetTotalWorkTime(DaysInMonth(dayDate, activeDays), activeTimeSource);
-            var timeYear = WorktimeService.GetTotalWorkTime(DaysInYear(dayDate, activeDays), activeTimeSource);
+            var expectedWorkTimeWeek = WorktimeService.GetExpectedWorkTime(DaysInWeek(dayDate, dayOfWeek, workDays), expectedUserWorkHoursInSeconds);
+            var expectedWorkTimeMonth = WorktimeService.GetExpectedWorkTime(DaysInMonth(dayDate, workDays), expectedUserWorkHoursInSeconds);
+            var expectedWorkTimeYear = WorktimeService.GetExpectedWorkTime(DaysInYear(dayDate, workDays), expectedUserWorkHoursInSeconds);
+            var actualWorkTimeWeek = WorktimeService.GetTotalWorkTime(DaysInWeek(dayDate, dayOfWeek, activeDays), activeTimeSource);
+            var actualWorkTimeMonth = WorktimeService.GetTotalWorkTime(DaysInMonth(dayDate, activeDays), activeTimeSource);
+            var actualWorkTimeYear = WorktimeService.GetTotalWorkTime(DaysInYear(dayDate, activeDays), activeTimeSource);
             var weekFrom = dayDate.WeekStartDate(dayOfWeek);
             var monthFrom = dayDate.MonthStartDate();
             var yearFrom = dayDate.YearStartDate();
-            var toStartOfDay = dayDate;
 
-            return new PersonalDashboardHeaderViewModel(workTimeWeek,
-                timeWeek,
-                workTimeMonth,
-                timeMonth,
-                workTimeYear,
-                timeYear,
+            return new PersonalDashboardHeaderViewModel(expectedWorkTimeWeek,
+                actualWorkTimeWeek,
+                expectedWorkTimeMonth,
+                actualWorkTimeMonth,
+                expectedWorkTimeYear,
+                actualWorkTimeYear,
                 weekFrom.StartDateTime(),
                 monthFrom.StartDateTime(),
                 yearFrom.StartDateTime(),
-                toStartOfDay.StartDateTime());
+                dayDate.StartDateTime());
         }
 
         private static IEnumerable<GetActiveTimeDay> DaysInYear(Date dayDate, GetActiveTimeDay[] result)

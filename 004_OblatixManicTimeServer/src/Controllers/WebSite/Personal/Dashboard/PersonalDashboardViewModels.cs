@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard
 			var historyDays = day == null ? activeDays : activeDays.Except(new[] { day }).ToArray();
 			if (historyDays.Any())
 			{
-				result.AvgWorktime = (int)historyDays.Select(a => RangeService.GetTotalWorkTime(a, activeTimeSource)).Average(a => a);
+				result.AvgWorktime = (int)historyDays.Select(a => RangeService.GetTotalWorkTime(a, activeTimeSource)).Average();
 				result.AvgFromDate = historyDays.Min(a => a.Day.StartDateTime());
 				result.AvgToDate = historyDays.Max(a => a.Day.StartDateTime());
 				result.LongestAtWork = historyDays.Max(a => RangeService.GetTotalWorkTime(a, activeTimeSource));
@@ -77,7 +77,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard
 
 		public static PersonalDashboardUntaggedTimeViewModel CreateFromResult(UntaggedTimeReportResult result, DateTime from, DateTime to, int shiftDayStart)
 		{
-			var computerUserIntervals = result.GetComputerUsageIntervalsByDate(shiftDayStart);
+			var computerUsageIntervals = result.GetComputerUsageIntervalsByDate(shiftDayStart);
 			var totalUntaggedActiveTimeByDay = result
 				.GetUntaggedActiveIntervalsByDate(shiftDayStart)
 				.ToDictionary(a => a.Date, a => a.Intervals.Sum(c => c.End - c.Start));
@@ -87,7 +87,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard
 			var totalTaggedTimeByDay = result
 				.GetTagIntervalsByDate(shiftDayStart)
 				.ToDictionary(a => a.Date, a => a.Intervals.Sum(c => c.End - c.Start));
-			var dayResults = computerUserIntervals
+			var dayResults = computerUsageIntervals
 				.Select(a =>
 				{
 					var computerTime = a.Intervals.Sum(r => r.End - r.Start);

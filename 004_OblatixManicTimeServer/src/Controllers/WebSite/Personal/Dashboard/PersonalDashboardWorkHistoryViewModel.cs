@@ -37,7 +37,7 @@ public class PersonalDashboardWorkHistoryViewModel
         RangeService rangeService,
         DayOfWeek firstDayOfWeek,
         double? expectedUserWorkHours,
-        Dictionary<int, int> getExpectedWorkHoursByUser,
+        Dictionary<int, int> expectedWorkHoursByUser,
         ActiveTimeSource activeTimeSource,
         Leave.LeavesByDate[] leaves,
         DateTime? firstActivityDate
@@ -61,30 +61,29 @@ public class PersonalDashboardWorkHistoryViewModel
         daysViewModel.AddRange(
             days
                 .Where(a => leaves.All(c => DateOnly.FromDateTime(c.Date) != a.ToDateOnly()))
-                .Select(a =>
+                .Select(day =>
                 {
-                    var d = a;
-                    var activeDay = activeDays.Where(r => r.Day == d).ToArray();
+                    var activeDay = activeDays.Where(r => r.Day == day).ToArray();
                     var totalWorkTimeInSeconds = activeDay
                         .Sum(u => RangeService.GetTotalWorkTime(u, activeTimeSource));
-                    var expectedUserWorkHoursByActiveUsers = rangeService.IsWorkDay(d) && expectedUserWorkHours != null
+                    var expectedUserWorkHoursByActiveUsers = rangeService.IsWorkDay(day) && expectedUserWorkHours != null
                         ? activeDay.Sum(x =>
-                            RangeService.GetExpectedUserWorkHoursByActiveUsers(x, expectedUserWorkHoursInSeconds, getExpectedWorkHoursByUser))
+                            RangeService.GetExpectedUserWorkHoursByActiveUsers(x, expectedUserWorkHoursInSeconds, expectedWorkHoursByUser))
                         : 0;
 
                     int overtime = !expectedUserWorkHours.HasValue
                         ? 0
                         : totalWorkTimeInSeconds - expectedUserWorkHoursByActiveUsers;
                     return new PersonalDashboardWorkHistoryDayViewModel(
-                        d.StartDateTime(),
-                        rangeService.IsWorkFreeDay(d),
-                        rangeService.IsWeekend(d),
+                        day.StartDateTime(),
+                        rangeService.IsWorkFreeDay(day),
+                        rangeService.IsWeekend(day),
                         totalWorkTimeInSeconds,
                         expectedUserWorkHoursByActiveUsers,
                         overtime,
                         expectedUserWorkHours.HasValue,
                         null,
-                        firstActivityDate.HasValue && d.StartDateTime() < firstActivityDate.Value.AddDays(-1));
+                        firstActivityDate.HasValue && day.StartDateTime() < firstActivityDate.Value.AddDays(-1));
                 }));
 
 
@@ -95,13 +94,13 @@ public class PersonalDashboardWorkHistoryViewModel
                 var totalWorkTimeInSeconds = a.Value.Sum(t => t.WorkTime);
                 var overtime = a.Value.Sum(t => t.Overtime);
                 var expectedWorkTime = a.Value.Sum(t => t.ExpectedWorkTime);
-                var hasVacationForThisMonth = !expectedUserWorkHours.HasValue
+                var isMonthOk = !expectedUserWorkHours.HasValue
                     ? a.Value.Any(y => y.WorkHistoryType == PersonalDashboardWorkHistoryType.Ok)
                     : totalWorkTimeInSeconds >= expectedWorkTime;
                 return new PersonalDashboardWorkHistoryGroupViewModel(
                     a.Key.StartDateTime(), a.Key.StartDateTime().AddMonths(1).AddDays(-1),
                     totalWorkTimeInSeconds,
-                    expectedWorkTime, overtime, hasVacationForThisMonth);
+                    expectedWorkTime, overtime, isMonthOk);
             }).Where(a => a.ExpectedWorkTime > 0)
             .ToArray();
 
@@ -112,12 +111,12 @@ public class PersonalDashboardWorkHistoryViewModel
                 var totalWorkTimeInSeconds = a.Value.Sum(t => t.WorkTime);
                 var overtime = a.Value.Sum(t => t.Overtime);
                 var expectedWorkTime = a.Value.Sum(t => t.ExpectedWorkTime);
-                var hasVacationForThisWeek = !expectedUserWorkHours.HasValue
+                var isWeekOk = !expectedUserWorkHours.HasValue
                     ? a.Value.Any(y => y.WorkHistoryType == PersonalDashboardWorkHistoryType.Ok)
                     : totalWorkTimeInSeconds >= expectedWorkTime;
                 return new PersonalDashboardWorkHistoryGroupViewModel(
                     a.Key.StartDateTime(), a.Key.StartDateTime().AddDays(6),
-                    totalWorkTimeInSeconds, expectedWorkTime, overtime, hasVacationForThisWeek
+                    totalWorkTimeInSeconds, expectedWorkTime, overtime, isWeekOk
                 );
             }).Where(a => a.ExpectedWorkTime > 0)
             .ToArray();
