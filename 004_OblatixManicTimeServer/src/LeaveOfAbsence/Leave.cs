@@ -7,7 +7,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 
 	public sealed record LeaveType(int Id, string Name, string Color, RandomSequence Timestamp, DateTime UpdatedUtcTime)
 	{
-		public static LeaveType CreteNew(string name, string color) => new(Random.Shared.Next(1, int.MaxValue), name, color, null, DateTime.UtcNow);
+		public static LeaveType CreateNew(string name, string color) => new(Random.Shared.Next(1, int.MaxValue), name, color, null, DateTime.UtcNow);
 	}
 
 	public sealed record LeaveQuery(int[] UserIds, DateOnly FromDate, DateOnly ToDate);

@@ -144,9 +144,7 @@ public class LeaveControllerService
     public async Task<LeaveWithUserAndDateTime[]> GetForUsersAsync(int? teamId, string[] userIds, int currentUserId, GroupByUnit groupByUnit, CancellationToken cancellationToken)
     {
         var query = await CreateLeaveQueryAsync(teamId, userIds, currentUserId, DateOnly.MinValue, DateOnly.MaxValue, groupByUnit).ConfigureAwait(false);
-        var result = await GetWithUserAndTypeAsync(query, cancellationToken).ConfigureAwait(false);
-
-        return result;
+        return await GetWithUserAndTypeAsync(query, cancellationToken).ConfigureAwait(false);
     }
 
     public AttendanceLegend CreateAttendanceLegendData(AttendanceDetailsViewModelItem[] attendanceDetailsViewModelItems)
@@ -157,8 +155,8 @@ public class LeaveControllerService
         {
             legend.AbsentDaysCount += attendanceDetailsViewModelItem.Users.Count(a => a?.AttendanceStatus == AttendanceStatus.Absent && !attendanceDetailsViewModelItem.IsWeekend && !attendanceDetailsViewModelItem.IsWorkFreeDay);
             legend.ActiveDaysCount += attendanceDetailsViewModelItem.Users.Count(a => a?.AttendanceStatus == AttendanceStatus.Active);
-            legend.WeekendsCount = attendanceDetailsViewModelItem.IsWeekend ? legend.WeekendsCount + 1 : legend.WeekendsCount;
-            legend.WorkFreeDaysCount = attendanceDetailsViewModelItem.IsWorkFreeDay ? legend.WorkFreeDaysCount + 1 : legend.WorkFreeDaysCount;
+            legend.WeekendsCount += attendanceDetailsViewModelItem.IsWeekend ? 1 : 0;
+            legend.WorkFreeDaysCount += attendanceDetailsViewModelItem.IsWorkFreeDay ? 1 : 0;
         }
 
         var types = attendanceDetailsViewModelItems.Where(a => a.LeaveTypesWithUsers != null && !a.IsWeekend && !a.IsWorkFreeDay).SelectMany(a => a.LeaveTypesWithUsers).ToArray();
@@ -172,14 +170,14 @@ public class LeaveControllerService
         return legend;
     }
 
-    private LeaveByTypeTotalWorkDays[] CreateTypes(IEnumerable<IGrouping<LeaveType?, LeaveTypeWithUsernames?>> a)
+    private LeaveByTypeTotalWorkDays[] CreateTypes(IEnumerable<IGrouping<LeaveType?, LeaveTypeWithUsernames?>> groupTypes)
     {
-        return a.Select(d => new
+        return groupTypes.Select(d => new
                 {
-                    one = d,
-                    type = d.First()
+                    group = d,
+                    first = d.First()
                 })
-                .Select(f => new LeaveByTypeTotalWorkDays(f.type!.Type!, f.one.Sum(c => c!.Usernames.Length)))
+                .Select(f => new LeaveByTypeTotalWorkDays(f.first!.Type!, f.group.Sum(c => c!.Usernames.Length)))
                 .ToArray();
     }
 

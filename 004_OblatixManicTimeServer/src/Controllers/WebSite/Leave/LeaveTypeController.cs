@@ -39,7 +39,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Leave
             }
             else
             {
-                type = LeaveType.CreteNew(name, color);
+                type = LeaveType.CreateNew(name, color);
             }
 
             await _leaveTypeDatabase.SaveAsync(type, CancellationToken.None).ConfigureAwait(false);

@@ -49,7 +49,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Leave
                 .GroupBy(a => a.Date)
                 .ToArray();
 
-            var leaveTuGroups =
+            var leaveTypeGroups =
                 leavesByDates
                     .GroupBy(a => a.Type)
                     .ToArray();
@@ -61,7 +61,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Leave
                 items.Add(new LeaveChartViewModelItem(first.Date, first.IsWorkFreeDay, first.IsWeekend, GetLeaveTypesWithUsers(dateGroup.GroupBy(a => a.Type?.Name))));
             }
 
-            var headerItems = leaveTuGroups.Select(a => new LeaveChartViewModelHeaderItem
+            var headerItems = leaveTypeGroups.Select(a => new LeaveChartViewModelHeaderItem
             {
                 Type = a.Key,
                 TotalDays = a.Count(),
@@ -73,13 +73,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Leave
             return new LeaveChartViewModel { HeaderItems = headerItems, Items = items.ToArray() };
         }
 
-        private static LeaveTypeWithUsernames[] GetLeaveTypesWithUsers(IEnumerable<IGrouping<string, LeavesByDate>> a)
+        private static LeaveTypeWithUsernames[] GetLeaveTypesWithUsers(IEnumerable<IGrouping<string, LeavesByDate>> leavesByTypeName)
         {
             List<LeaveTypeWithUsernames> result = new();
-            foreach (var group in a)
+            foreach (var group in leavesByTypeName)
             {
-                var one = group.First();
-                result.Add(new LeaveTypeWithUsernames(one.Type, group.Where(g => g.Type?.Color == one.Type?.Color).Select(i => i.DisplayName).ToArray()));
+                var first = group.First();
+                result.Add(new LeaveTypeWithUsernames(first.Type, group.Where(g => g.Type?.Color == first.Type?.Color).Select(i => i.DisplayName).ToArray()));
             }
 
             return result.ToArray();

@@ -55,10 +55,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
 
                 if (fromCodeResponse)
                 {
-                    var user = _requestStore.User;
-
-                    var accessToken = Guid.NewGuid().ToString();
-
                     return Redirect("~/private/administration/myPlugins/jira/settings");
                 }
 
@@ -167,7 +163,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
 
             var projectsDto = projects.Select(project => new JiraProjectDto { Id = project.Id, Key = project.Key, ProjectName = project.Name }).ToArray();
 
-            var issueStatuses = await _jiraDataProvider.GetJiraIssueStatuesAsync(credentials.AccessToken, credentials.CloudId).ConfigureAwait(false);
+            var issueStatuses = await _jiraDataProvider.GetJiraIssueStatusesAsync(credentials.AccessToken, credentials.CloudId).ConfigureAwait(false);
             var issueStatusesDto = issueStatuses.Select(status => new JiraIssueStatusesDto { Id = status.Id, StatusName = status.Name });
 
             if (settings.IssueStatuses != null)

@@ -57,7 +57,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
             return value?.Replace("\\", "\\\\").Replace("'", "\\'");
         }
 
-        private string JiraQueryBuilder(JiraProjectDto[] checkedProjects, JiraIssueStatusesDto[] checkedIssueStatuses, IssuesAssignedOptions issuesAssignedOption, string[] issueKeys, bool checkCanLogWork, string username)
+        private string BuildJiraQuery(JiraProjectDto[] checkedProjects, JiraIssueStatusesDto[] checkedIssueStatuses, IssuesAssignedOptions issuesAssignedOption, string[] issueKeys, bool checkCanLogWork, string username)
         {
             var queryChunks = new List<string>();
 
@@ -95,32 +95,26 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
 
             var resultQuery = queryChunks.Any() ? queryChunks.Aggregate((current, next) => current + " and " + next) : string.Empty;
 
-            var q = $"{resultQuery} ORDER BY createdDate DESC";
-
-            return q;
+            return $"{resultQuery} ORDER BY createdDate DESC";
         }
 
-        public async Task<List<IssueStatus>> GetJiraIssueStatuesAsync(string accessToken, string cloudId)
+        public async Task<List<IssueStatus>> GetJiraIssueStatusesAsync(string accessToken, string cloudId)
         {
-            var statues = await _httpClient.GetAllIssueStatusesAsync(accessToken, cloudId).ConfigureAwait(false);
-
-            return statues;
+            return await _httpClient.GetAllIssueStatusesAsync(accessToken, cloudId).ConfigureAwait(false);
         }
 
         public async Task<int> GetIssuesCountAsync(JiraProjectDto[] checkedProjects, JiraIssueStatusesDto[] checkedIssueStatuses, IssuesAssignedOptions issuesAssignedOption, string username, string accessToken, string cloudId)
         {
             if (!checkedProjects.Any())
-                return await Task.FromResult(0);
+                return 0;
 
             var any = checkedIssueStatuses?.Any();
             if (any != true)
-                return await Task.FromResult(0);
+                return 0;
 
-            var query = JiraQueryBuilder(checkedProjects, checkedIssueStatuses, issuesAssignedOption, null, false, username);
+            var query = BuildJiraQuery(checkedProjects, checkedIssueStatuses, issuesAssignedOption, null, false, username);
 
-            var issuesCount = await _httpClient.GetIssuesCountAsync(query, accessToken, cloudId).ConfigureAwait(false);
-
-            return issuesCount;
+            return await _httpClient.GetIssuesCountAsync(query, accessToken, cloudId).ConfigureAwait(false);
         }
 
         public async Task<List<Issue>> LoadIssuesByKeysAsync(int instanceId, string[] keys, IssuesAssignedOptions issuesAssignedOption, bool checkCanLogWork, string username, string accessToken, string cloudId)
@@ -128,7 +122,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.ExternalSources.JiraPlugi
             if (!keys.Any())
                 return new List<Issue>();
 
-            var search = JiraQueryBuilder(null, null, issuesAssignedOption, keys, checkCanLogWork, username);
+            var search = BuildJiraQuery(null, null, issuesAssignedOption, keys, checkCanLogWork, username);
 
             var results = await _httpClient.GetIssuesAsync(search, accessToken, cloudId).ConfigureAwait(false);
 
