@@ -23,7 +23,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api
             _authorizer = authorizer;
         }
 
-        public async Task SetClientStateContainer(StopwatchStateResource stopwatchStateResource,
+        public async Task SetClientStateAsync(StopwatchStateResource stopwatchStateResource,
             SystemEnvironment environment)
         {
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, CancellationToken.None))

@@ -172,7 +172,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
         }
 
         [HttpGet]
-        [ApiVersion(3)]
+        [ApiVersion(MajorVersions.Version3)]
         public async Task<object> Get(string timelineKey, DateTimeOffset? fromTime, DateTimeOffset? toTime,
             string updatedAfterTimestamp, int? lastCreated, System.Threading.CancellationToken cancellationToken)
         {
@@ -183,9 +183,9 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
                     false,
                     cancellationToken);
 
-                var randomSequence = RandomSequence.Parse(updatedAfterTimestamp);
+                var updatedAfterChangeId = RandomSequence.Parse(updatedAfterTimestamp);
 
-                if (lastCreated != null && lastCreated.HasValue)
+                if (lastCreated.HasValue)
                 {
                     return await GetLastCreatedActivitiesAsync(timelineResult.Timeline, timelineResult.TimelineEnvironment, lastCreated.Value, cancellationToken);
                 }
@@ -200,19 +200,19 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
                     return StatusCode(400, "Missing toTime.");
                 }
 
-                if (randomSequence == null)
+                if (updatedAfterChangeId == null)
                 {
                     return await GetAllActivitiesAsync(timelineResult.Timeline, timelineResult.TimelineEnvironment, fromTime.Value.DateTime,
                         toTime.Value.DateTime, cancellationToken);
                 }
 
-                if (timelineResult.Timeline.GetLastChangeId().Sequence - randomSequence.Sequence > MaxChanges)
+                if (timelineResult.Timeline.GetLastChangeId().Sequence - updatedAfterChangeId.Sequence > MaxChanges)
                 {
                     return StatusCode(403, "Too many changes on server.");
                 }
 
                 return await GetUpdatedActivitiesAsync(timelineResult.Timeline, timelineResult.TimelineEnvironment, fromTime.Value.DateTime,
-                    toTime.Value.DateTime, randomSequence, cancellationToken);
+                    toTime.Value.DateTime, updatedAfterChangeId, cancellationToken);
             }
             catch (Exception x) when
             (!x.IsCancelledBy(cancellationToken))
@@ -225,7 +225,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
         }
 
         [HttpPost]
-        [ApiVersion(3)]
+        [ApiVersion(MajorVersions.Version3)]
         public Task<V3TimelineResource> CreateTag([FromBody]V3TagActivitySaveResource save, string timelineKey, System.Threading.CancellationToken cancellationToken)
         {
             return SaveActivityAsync(timelineKey, null, save, cancellationToken);
@@ -233,7 +233,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
 
         [HttpPut]
         [Route("{activityId}")]
-        [ApiVersion(3)]
+        [ApiVersion(MajorVersions.Version3)]
         public Task<V3TimelineResource> UpdateTag([FromBody]V3TagActivitySaveResource save, string timelineKey, int activityId, System.Threading.CancellationToken cancellationToken)
         {
             return SaveActivityAsync(timelineKey, activityId, save, cancellationToken);
@@ -241,7 +241,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
 
         [HttpDelete]
         [Route("{activityId}")]
-        [ApiVersion(3)]
+        [ApiVersion(MajorVersions.Version3)]
         public async Task<object> DeleteTag(string timelineKey, int activityId, System.Threading.CancellationToken cancellationToken)
         {
             if (activityId <= 0)

@@ -29,13 +29,13 @@ public class V3ClientSettingsController : Controller
     }
         
     [HttpGet]
-    [ApiVersion(3)]
+    [ApiVersion(MajorVersions.Version3)]
     public object Get()
     {
-        var cachedClietSettings = _clientSettingsCache.Get(_requestStore.User.UserId);
-        HttpContext.Response.Headers[HeaderNames.ETag] = cachedClietSettings.Etag;
+        var cachedClientSettings = _clientSettingsCache.Get(_requestStore.User.UserId);
+        HttpContext.Response.Headers[HeaderNames.ETag] = cachedClientSettings.Etag;
 
-        if (HttpContext.Request.Headers[HeaderNames.IfNoneMatch] == cachedClietSettings.Etag)
+        if (HttpContext.Request.Headers[HeaderNames.IfNoneMatch] == cachedClientSettings.Etag)
         {
             return new StatusCodeResult(304);
         }
@@ -50,6 +50,6 @@ public class V3ClientSettingsController : Controller
             }
         };
             
-        return Json(V3ClientSettingsResource.Create(_uris, cachedClietSettings.Content), serializerSettings);
+        return Json(V3ClientSettingsResource.Create(_uris, cachedClientSettings.Content), serializerSettings);
     }
 }

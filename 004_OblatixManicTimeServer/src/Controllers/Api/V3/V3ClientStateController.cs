@@ -24,9 +24,9 @@ public class V3ClientStateController : Controller
     }
 
     [HttpPost]
-    [ApiVersion(3)]
+    [ApiVersion(MajorVersions.Version3)]
     public async Task Post([FromBody] V3ClientStateResource clientState)
     {
-        await _clientStateControllerHelper.SetClientStateContainer(clientState.StopwatchState, _requestStore.Environment);
+        await _clientStateControllerHelper.SetClientStateAsync(clientState.StopwatchState, _requestStore.Environment);
     }
 }

@@ -52,7 +52,7 @@ public class V3EnvironmentsController : Controller
     }
         
     [HttpGet]
-    [ApiVersion(3)]
+    [ApiVersion(MajorVersions.Version3)]
     public async Task<V3EnvironmentsResource> Get(bool ownedOnly, CancellationToken cancellationToken)
     {
         var environments = (await GetAllAndAccessibleTimelineEnvironmentsAsync(ownedOnly, cancellationToken)).Item2;
@@ -62,7 +62,7 @@ public class V3EnvironmentsController : Controller
 
     [Route("{environmentId}")]
     [HttpGet]
-    [ApiVersion(3)]
+    [ApiVersion(MajorVersions.Version3)]
     public async Task<V3EnvironmentGetResource> Get(string environmentId, CancellationToken cancellationToken)
     {
         var environments = await GetAllAndAccessibleTimelineEnvironmentsAsync(false, cancellationToken);
@@ -73,8 +73,8 @@ public class V3EnvironmentsController : Controller
             throw new NotFoundException("Environment does not exist: " + environmentId);
         }
 
-        var ownedEnvironment = environments.Item2.FirstOrDefault(a => a.Environment.EnvironmentId.EqualsIgnoringCase(environmentId));
-        if (ownedEnvironment == null)
+        var accessibleEnvironment = environments.Item2.FirstOrDefault(a => a.Environment.EnvironmentId.EqualsIgnoringCase(environmentId));
+        if (accessibleEnvironment == null)
         {
             throw new SecurityException("Not allowed.");
         }
@@ -83,7 +83,7 @@ public class V3EnvironmentsController : Controller
     }
 
     [HttpPost]
-    [ApiVersion(3)]
+    [ApiVersion(MajorVersions.Version3)]
     public async Task<V3EnvironmentGetResource> Post([FromBody] V3EnvironmentPostResource environmentReplaceResource)
     {
         var timelinesResult = await _timelinesHandlerHelper.GetTimelinesAsync(null, true, null, null, true, CancellationToken.None);
@@ -111,7 +111,7 @@ public class V3EnvironmentsController : Controller
             environmentReplaceResource.Environment.Each(a => systemEnvironment.Add(a.Key, a.Value));
         }
 
-        var replacementTimelineEnvironment = await _timelineEnvironmentDatabase.GetAsync(environmentReplaceResource.ReplaceEnvironmentId, CancellationToken.None);
+        var replacedTimelineEnvironment = await _timelineEnvironmentDatabase.GetAsync(environmentReplaceResource.ReplaceEnvironmentId, CancellationToken.None);
         
         //create new environment
         var timelineEnvironment = await _timelineEnvironmentDatabase.CreateOrUpdateSystemEnvironmentAsync(systemEnvironment, CancellationToken.None, false);
@@ -121,10 +121,10 @@ public class V3EnvironmentsController : Controller
         }
 
         //update device display name
-        if (replacementTimelineEnvironment?.DeviceDisplayName != null)
+        if (replacedTimelineEnvironment?.DeviceDisplayName != null)
         {
             timelineEnvironment = await _timelineEnvironmentDatabase.CreateOrUpdateDeviceDisplayNameAsync(
-                systemEnvironment["environmentId"], replacementTimelineEnvironment.DeviceDisplayName, CancellationToken.None);
+                systemEnvironment["environmentId"], replacedTimelineEnvironment.DeviceDisplayName, CancellationToken.None);
         }
 
         await _screenshotsDatabase.ReplaceEnvironmentAsync(_requestStore.User.UserId.ToString(), environmentReplaceResource.ReplaceEnvironmentId, systemEnvironment["environmentId"], CancellationToken.None);
@@ -154,14 +154,14 @@ public class V3EnvironmentsController : Controller
             .TimelineEnvironments
             .ToDictionary(a => a.Environment.EnvironmentId);
 
-        var environments =
+        var accessibleEnvironments =
             timelinesResult
                 .Timelines
                 .Select(a => environmentsDic[a.EnvironmentId])
                 .Distinct()
                 .ToArray();
 
-        var ownedEnvironments = environmentsDic.Values.ToArray();
-        return Tuple.Create(ownedEnvironments, environments);
+        var allEnvironments = environmentsDic.Values.ToArray();
+        return Tuple.Create(allEnvironments, accessibleEnvironments);
     }
 }

@@ -69,8 +69,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Login
         public IActionResult SetPassword(string secret) {
             if (IsForbidden() && _appSettingsSnapshot.AuthenticationType() != "OpenIdConnect") return new StatusCodeResult(403);
             
-            var encryptedSecret = secret.ToBase64();
-            var user = _userCache.Users.SingleOrDefault(a => a.LockSecret == encryptedSecret);
+            var storedSecret = secret.ToBase64();
+            var user = _userCache.Users.SingleOrDefault(a => a.LockSecret == storedSecret);
             if (user is null) return new StatusCodeResult(404);
             return new ObjectResult(new SetPasswordUser { Name = user.Name, Username = user.Username });
         }
@@ -84,7 +84,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Login
             var user = GetUser(secret, setPasswordModel.SetPasswordType);
             if (user is null) return new StatusCodeResult(401);
 
-            if (!ValidateSetPasswordModelAsync(setPasswordModel, username: user.Username)) {
+            if (!ValidateSetPasswordModel(setPasswordModel, username: user.Username)) {
                 return new StatusCodeResult(400);
             }
 
@@ -159,7 +159,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Login
             return true;
         }
 
-        private bool ValidateSetPasswordModelAsync(SetPasswordModel setPasswordModel, string username) {
+        private bool ValidateSetPasswordModel(SetPasswordModel setPasswordModel, string username) {
             if (!ValidatePasswordAndPasswordConfirm(setPasswordModel.Password, setPasswordModel.ConfirmPassword)) return false;
             var validationResult = _passwordValidator.Validate(setPasswordModel.Password, username);
             if (!validationResult.Success) return false;
@@ -168,8 +168,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Login
         }
 
         private ServerUser GetUser(string secret, int setPasswordType) {
-            var encryptedSecret = secret.ToBase64();
-            var user = setPasswordType == 0  ? _userCache.Users.SingleOrDefault(a => a.LockSecret == encryptedSecret) : _userCache.Users.SingleOrDefault(a => a.PasswordResetSecret == encryptedSecret);
+            var storedSecret = secret.ToBase64();
+            var user = setPasswordType == 0  ? _userCache.Users.SingleOrDefault(a => a.LockSecret == storedSecret) : _userCache.Users.SingleOrDefault(a => a.PasswordResetSecret == storedSecret);
             return user;
         }
 

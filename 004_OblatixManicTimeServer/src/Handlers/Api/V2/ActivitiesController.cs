@@ -69,7 +69,7 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V2
         }
 
         [HttpGet]
-        [ApiVersion(2)]
+        [ApiVersion(MajorVersions.Version2)]
         public async Task<object> Get(
             string timelineId,
             DateTimeOffset fromTime,

@@ -20,9 +20,7 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V2
         [ApiVersion(MajorVersions.Version2)]
         public object Get()
         {
-            var uris = _uris;
-            var resource = HomeResource.Create(uris);
-            return resource;
+            return HomeResource.Create(_uris);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V2
                 return;
             }
 
-            await _clientStateControllerHelper.SetClientStateContainer(clientState.StopwatchState, SystemEnvironment.CreateFromLegacy(clientState.ClientEnvironment));
+            await _clientStateControllerHelper.SetClientStateAsync(clientState.StopwatchState, SystemEnvironment.CreateFromLegacy(clientState.ClientEnvironment));
         }
     }
 }

@@ -26,16 +26,14 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V2
         [ApiVersion(MajorVersions.Version2)]
         public async Task<IActionResult> Get(bool? getAll, CancellationToken cancellationToken)
         {
-            var result = await _combinationListControllerHelper.GetTagCombinationListAsync(getAll, HttpContext, cancellationToken);
-            return result;
+            return await _combinationListControllerHelper.GetTagCombinationListAsync(getAll, HttpContext, cancellationToken);
         }
 
         [HttpPost]
         [ApiVersion(MajorVersions.Version2)]
         public async Task<IActionResult> Post([FromBody] TagCombinationListResource tagCombinationList)
         {
-            var result = await _combinationListControllerHelper.SetTagCombinationListAsync(V3TagCombinationListResource.CreateV3TagCombinationListResource(tagCombinationList, _uris));
-            return result;
+            return await _combinationListControllerHelper.SetTagCombinationListAsync(V3TagCombinationListResource.CreateV3TagCombinationListResource(tagCombinationList, _uris));
         }
     }
 }

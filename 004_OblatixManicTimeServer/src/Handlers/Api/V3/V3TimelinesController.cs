@@ -62,7 +62,7 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V3
         }
 
         [HttpGet]
-        [ApiVersion(3)]
+        [ApiVersion(MajorVersions.Version3)]
         public async Task<V3TimelinesResource> Get(string? timelineKey, bool ownedOnly, string? environmentId, string? schemaName, CancellationToken cancellationToken)
         {
             var timelines = await _timelinesHandlerHelper.GetTimelinesAsync(timelineKey, ownedOnly, environmentId, schemaName, true, cancellationToken);
@@ -77,7 +77,7 @@ namespace Oblatix.ManicTime.Server.Handlers.Api.V3
 
 
         [HttpPost]
-        [ApiVersion(3)]
+        [ApiVersion(MajorVersions.Version3)]
         public async Task<IActionResult> Post([FromBody]V3TimelineResource timelineResource)
         {
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, CancellationToken.None))

@@ -39,7 +39,7 @@ public class SearchService
     public SearchService(
         ActivitySearcher activitySearcher,
         ITimelineService timelineService,
-        TimelineEnvironmentDatabase timelineEnvironmentCache,
+        TimelineEnvironmentDatabase timelineEnvironmentDatabase,
         GlobalAppSettings globalAppSettings,
         ActivityService activityService,
         ReportService reportService,
@@ -50,7 +50,7 @@ public class SearchService
     {
         _activitySearcher = activitySearcher;
         _timelineService = timelineService;
-        _timelineEnvironmentDatabase = timelineEnvironmentCache;
+        _timelineEnvironmentDatabase = timelineEnvironmentDatabase;
         _globalAppSettings = globalAppSettings;
         _activityService = activityService;
         _reportService = reportService;
@@ -118,7 +118,7 @@ public class SearchService
         var allTimelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
         var timelines = allTimelines.Where(a => a.OwnerId == userId && a.PublicChangeLog is not null).ToArray();
         var devices = await GetDevicesAsync(timelines.Select(a => a.EnvironmentId).ToArray(), cancellationToken).ConfigureAwait(false);
-        var environments = devices.Values.Select(a => a).ToArray();
+        var environments = devices.Values.ToArray();
 
         return new SearchParameters(
             timelines.Select(a => a.Schema.Type.Name).Distinct().OrderBy(a => a).ToArray(),
@@ -369,7 +369,6 @@ public class SearchService
     private TimeSpan GetDayStartShift()
     {
         var appSettings = _globalAppSettings.GetSnapshot();
-        var dayStartShift = appSettings.GetDayStartShiftAsTimeSpan();
-        return dayStartShift;
+        return appSettings.GetDayStartShiftAsTimeSpan();
     }
 }
