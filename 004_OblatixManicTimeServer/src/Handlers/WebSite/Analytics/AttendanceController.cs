@@ -74,14 +74,12 @@ public class AttendanceController : Controller
 
         LeaveWithUserAndDateTime[] leaves = Array.Empty<LeaveWithUserAndDateTime>();
 
-        if (groupByUnit != GroupByUnit.Day && !singleUserDetails || singleUserDetails)
+        if (groupByUnit != GroupByUnit.Day || singleUserDetails)
         {
             leaves = await _leaveControllerService.GetForUsersAsync(teamId, userIds, _requestStore.User.UserId, groupByUnit, cancellationToken).ConfigureAwait(false);
         }
 
-        var items = AttendanceDetailsViewModel.CreateFromResult(fromDate, toDate, result, expectedUserWorkSeconds, attendanceFilterValue, rangeService, leaves, singleUserDetails, _leaveControllerService);
-
-        return items;
+        return AttendanceDetailsViewModel.CreateFromResult(fromDate, toDate, result, expectedUserWorkSeconds, attendanceFilterValue, rangeService, leaves, singleUserDetails, _leaveControllerService);
     }
 }
 
@@ -91,9 +89,9 @@ public class AttendanceDetailsViewModel
     public AttendanceDetailsViewModelItem[] Items { get; set; }
     public AttendanceLegend Legend { get; set; }
 
-    public static AttendanceDetailsViewModel CreateFromResult(Date fromDate, Date toDate, ActiveDaysResult activeDaysResult, int minActiveTimeInSeconds, int attendanceFilter, RangeService rangeService, LeaveWithUserAndDateTime[] leaves, bool isSingleUSer, LeaveControllerService leaveControllerService)
+    public static AttendanceDetailsViewModel CreateFromResult(Date fromDate, Date toDate, ActiveDaysResult activeDaysResult, int minActiveTimeInSeconds, int attendanceFilter, RangeService rangeService, LeaveWithUserAndDateTime[] leaves, bool isSingleUser, LeaveControllerService leaveControllerService)
     {
-        var attendanceDetails = AttendanceDetailsViewModelItem.CreateFromResult(fromDate, toDate, activeDaysResult, minActiveTimeInSeconds, rangeService, leaves, attendanceFilter, isSingleUSer);
+        var attendanceDetails = AttendanceDetailsViewModelItem.CreateFromResult(fromDate, toDate, activeDaysResult, minActiveTimeInSeconds, rangeService, leaves, attendanceFilter, isSingleUser);
         var legend = leaveControllerService.CreateAttendanceLegendData(attendanceDetails);
 
         return new AttendanceDetailsViewModel
@@ -132,13 +130,12 @@ public class AttendanceDetailsViewModelItem
         var dateItems = leavesByDates.GroupBy(a => a.Date).ToArray();
 
         return rangeService.GetAllDays(fromDate, toDate, false)
-            .Select(a =>
+            .Select(date =>
             {
-                var date = a;
                 var leavesForDate = dateItems.SingleOrDefault(i => i.Key == date);
                 var leaveTypeWithUsers = GetLeaveTypesWithUsers(leavesForDate?.GroupBy(t => t.Type?.Name).ToArray());
 
-                var items = new AttendanceDetailsViewModelItem()
+                return new AttendanceDetailsViewModelItem()
                 {
                     Date = date,
                     IsWorkFreeDay = rangeService.IsWorkFreeDay(date),
@@ -155,8 +152,6 @@ public class AttendanceDetailsViewModelItem
                         .ToArray(),
                     LeaveTypesWithUsers = attendanceFilter == 2 || isSingleUser ? leaveTypeWithUsers : null
                 };
-
-                return items;
             }).ToArray();
     }
 
@@ -263,9 +258,8 @@ public class AttendanceViewModelHeader
     {
         TotalWorkdays = items.Sum(a => a.Users.Count(c => !a.IsWeekend && !a.IsWorkFreeDay));
         TotalActiveWorkdays = items.Sum(a => a.Users.Count(c => !a.IsWeekend && !a.IsWorkFreeDay && c?.AttendanceStatus == AttendanceStatus.Active));
-        TotalAbsentWorkdays = items.Sum(a => a.Users.Count(d =>
+        TotalAbsentWorkdays = items.Sum(a => a.Users.Count(u =>
             {
-                var u = d;
                 return !a.IsWeekend && !a.IsWorkFreeDay && u?.AttendanceStatus == AttendanceStatus.Absent &&
                     (a.LeaveTypesWithUsers == null || !a.LeaveTypesWithUsers.Any(c => c.Usernames?.Contains(u.DisplayName) == true));
             }));

@@ -29,7 +29,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
             bool isSingleUser = userIds?.Length == 1;
 
             var leavesByUsers = Array.Empty<LeaveByGroup>();
-            if ((groupByUnit != GroupByUnit.Category && !isSingleUser) || isSingleUser)
+            if (groupByUnit != GroupByUnit.Category || isSingleUser)
             {
                 leavesByUsers = await leaveControllerService.CreateDataForAttendanceDetailsAsync(teamId,
                         userIds, currentUserId,

@@ -34,13 +34,13 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
             
             var categoryGroups = await _categoryDatabase.GetCategoryGroupsAsync(folderName, cancellationToken).ConfigureAwait(false);
 
-            var groupFolderIds = categoryGroups.ToDictionary(a => a.CategoryGroupKey, a => a);
+            var categoryGroupsByKey = categoryGroups.ToDictionary(a => a.CategoryGroupKey, a => a);
 
             var groupKeys = await GetGroupKeysAsync(from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken).ConfigureAwait(false);
 
             var groups = groupKeys
-                .Where(a => groupFolderIds.ContainsKey(a.Item1))
-                .Select(a => new GroupReportViewModel(a.Item2, groupFolderIds.GetValueOrDefault(a.Item1).CategoryId, a.Item3))
+                .Where(a => categoryGroupsByKey.ContainsKey(a.Item1))
+                .Select(a => new GroupReportViewModel(a.Item2, categoryGroupsByKey.GetValueOrDefault(a.Item1).CategoryId, a.Item3))
                 .ToArray();
 
             var totalHours = groups.Sum(a => a.TotalHours);
@@ -61,11 +61,11 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
             var groupKeys = await GetGroupKeysAsync(from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken).ConfigureAwait(false);
             var categoryGroups = await _categoryDatabase.GetCategoryGroupsAsync(groupKeys.Select(a => a.Item1).ToArray(), cancellationToken).ConfigureAwait(false);
             
-            var groupFolderIds = categoryGroups.ToDictionary(a => a.CategoryGroupKey, a => a);
+            var categoryGroupsByKey = categoryGroups.ToDictionary(a => a.CategoryGroupKey, a => a);
 
             var folders = groupKeys
-                .Where(a => groupFolderIds.ContainsKey(a.Item1))
-                .GroupBy(a => groupFolderIds[a.Item1].CategoryId)
+                .Where(a => categoryGroupsByKey.ContainsKey(a.Item1))
+                .GroupBy(a => categoryGroupsByKey[a.Item1].CategoryId)
                 .Select(g => new CategoryReportViewModel
                 {
                     DisplayKeyId = g.Key,

@@ -54,10 +54,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
         [Route("isDefined")]
         public async Task<bool> IsDefined(CancellationToken cancellationToken)
         {
-            var isDefined = await _timelinesViewHelper
+            return await _timelinesViewHelper
                 .IsProductivityDefinedAsync(cancellationToken);
-
-            return isDefined;
         }
 
         [Authorize]
@@ -202,9 +200,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 
             activities
                 .Where(g => g.GroupId == productiveId)
-                .Each(i =>
+                .Each(a =>
                 {
-                    var a = i;
                     if (activities
                         .Where(c => c.GroupId == unproductiveId)
                         .Any(d => Interval

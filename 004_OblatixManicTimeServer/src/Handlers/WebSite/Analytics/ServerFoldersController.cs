@@ -18,9 +18,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
         private readonly ICategoryDatabase _categoryDatabase;
         private readonly IAuthorizer _authorizer;
 
-        public ServerFoldersController(ICategoryDatabase CategoryDatabase, IAuthorizer authorizer)
+        public ServerFoldersController(ICategoryDatabase categoryDatabase, IAuthorizer authorizer)
         {
-            _categoryDatabase = CategoryDatabase;
+            _categoryDatabase = categoryDatabase;
             _authorizer = authorizer;
         }
 

@@ -13,13 +13,11 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics {
         public static StartEndDetailsViewModel CreateFromResult(ActiveDaysResult result, Date[] workFreeDays, int? expectedUserWorkInSeconds, DayOfWeek[] daysOfWeek, int? requiredPresenceFrom, int? requiredPresenceTo, 
             RangeService rangeService, int[] userIds, Dictionary<int,Tuple<int,int>> expectedPresenceByUser,Dictionary<int,int> expectedUserWorkHoursByUser) {
             Func<ReportQueries.ActiveTime.GetActiveTimeDay, int> getActiveDayDuration = a => RangeService.GetDuration(Convert.ToInt32(a.ActiveAverageStartTime.TotalSeconds), (Convert.ToInt32(a.ActiveAverageEndTime.TotalSeconds))) ?? 0;
-            var allDates = result.FromDate.Through(result.ToDate).Where(a => {
-                var d = a;
+            var allDates = result.FromDate.Through(result.ToDate).Where(d => {
                 return daysOfWeek == null || daysOfWeek.Any(c => c == d.DayOfWeek);
             }).ToArray();
 
-            var items = allDates.Select(a => {
-                var d = a;
+            var items = allDates.Select(d => {
                 var activeDaysGroupViewModel = result.Groups.Single();
                 var activeDay = activeDaysGroupViewModel.ActiveDays.SingleOrDefault(id => id.Day == d);
                 var duration = activeDay != null ? (int?)getActiveDayDuration(activeDay) : null;

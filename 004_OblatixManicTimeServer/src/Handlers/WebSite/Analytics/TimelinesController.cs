@@ -246,8 +246,8 @@ public class TimelinesController : Controller
             return new StatusCodeResult(404);
         }
 
-        var globalAppSettings = _globalAppSettings.GetSnapshot();
-        var shiftDayStart = globalAppSettings.GetDayStartShiftAsTimeSpan();
+        var settingsSnapshot = _globalAppSettings.GetSnapshot();
+        var shiftDayStart = settingsSnapshot.GetDayStartShiftAsTimeSpan();
         var fromDateTime = DateTime.Parse(date, CultureInfo.InvariantCulture).Add(shiftDayStart);
         var files = await _screenshotCaptureFileService.GetScreenshotsInRangeAsync(userId, document.StorageId, fromDateTime, fromDateTime.AddDays(1), CaptureFileOrder.KeyAscending, cancellationToken);
         var screenshotViewModels = files.Select(a => new ScreenshotViewModel

@@ -114,7 +114,7 @@ public class TimesheetController : Controller
 
 
         var timeSheetTreeBuilder = new TimeSheetTreeBuilder(columnOptions, includeNotes, totalsGenerator, dayStartShift,
-            GetElapsedSecondsForDateAsync(AnalyticsService.ParseHoursOfDayRange(hoursOfDay), dayStartShift));
+            GetElapsedSecondsForDate(AnalyticsService.ParseHoursOfDayRange(hoursOfDay), dayStartShift));
 
         var reportQuery = await _analyticsService.CreateReportQueryAsync(ReportGroupType.TimesheetExport, teamId, userIds, cancellationToken);
         var matcher = string.IsNullOrEmpty(filter) ? null : new QueryToActivityMatcher(_queryParser, filter);
@@ -183,7 +183,7 @@ public class TimesheetController : Controller
         await _timesheetDatabase.DeleteAsync(timesheetId, CancellationToken.None);
     }
 
-    private Func<TimeSheetActivity, DateTime, int> GetElapsedSecondsForDateAsync(int[] hoursOfDayRange, int dayStartShift)
+    private Func<TimeSheetActivity, DateTime, int> GetElapsedSecondsForDate(int[] hoursOfDayRange, int dayStartShift)
     {
         var fromHour = 0;
         var toHour = 0;

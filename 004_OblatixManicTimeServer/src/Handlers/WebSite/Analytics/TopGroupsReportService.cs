@@ -46,19 +46,18 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
             var results = new System.Collections.Generic.List<TopGroupsReportsResult>();
             foreach (var groupType in groupTypes)
             {
-                var commonReportQuery = await _analyticsService.CreateReportQueryAsync(
+                var reportQuery = await _analyticsService.CreateReportQueryAsync(
                     groupType,
                     teamId,
                     userIds,
                     cancellationToken,
                     false);
-                var reportQuery = commonReportQuery;
                 if (!reportQuery.GroupType.HasValue)
                 {
                     throw new InvalidOperationException($"{nameof(CommonReportQuery)}.{nameof(CommonReportQuery.GroupType)} must not be null.");
                 }
 
-                var r = await _topGroupsReports.GetAsync(
+                var topGroupsResult = await _topGroupsReports.GetAsync(
                     new GetTopGroupsQuery(
                         from,
                         to,
@@ -68,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
                         reportQuery),
                     cancellationToken);
 
-                results.Add(r);
+                results.Add(topGroupsResult);
             }
 
             var totalHours = results.Sum(a => a.TotalHours);

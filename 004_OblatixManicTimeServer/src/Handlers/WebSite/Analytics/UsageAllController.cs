@@ -26,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
 		public async Task<GroupReportViewModel[]?> Get(string types, string from, string to, int? teamId, string[] userIds, int maxResultCount, string daysOfWeek, string hoursOfDay, int startAt, CancellationToken cancellationToken)
 		{
 			var groupTypes = types.Split(",").Select(a => (ReportGroupType) (byte) int.Parse(a)).ToArray();
-			var viewModels = await _topGroupsReportService.GetReportAsync(
+			return await _topGroupsReportService.GetReportAsync(
                 groupTypes,
                 teamId,
                 userIds,
@@ -37,26 +37,20 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
                 startAt,
                 maxResultCount,
                 cancellationToken);
-
-			return viewModels;
 		}
 
 		[HttpGet("getGroupsInServerFolder")]
 		[Authorize]
 		public async Task<GroupReportViewModel[]?> GetGroupsInServerFolder(string folderName, string from, string to, int? teamId, string[] userIds, string daysOfWeek, string hoursOfDay, CancellationToken cancellationToken)
 		{
-			var viewModels = await _categoriesReportService.GetGroupsInCategoryAsync(QueryStringHelper.UrlDecode(folderName), from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken);
-
-			return viewModels;
+			return await _categoriesReportService.GetGroupsInCategoryAsync(QueryStringHelper.UrlDecode(folderName), from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken);
 		}
 
 		[HttpGet("getFolders")]
 		[Authorize]
 		public async Task<CategoriesReportViewModel> GetFolders(string from, string to, int? teamId, string[] userIds, string daysOfWeek, string hoursOfDay, CancellationToken cancellationToken)
 		{
-			var viewModel = await _categoriesReportService.GetFoldersAsync(from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken);
-
-			return viewModel;
+			return await _categoriesReportService.GetFoldersAsync(from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken);
 		}
 	}
 }

@@ -77,7 +77,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
                     : (int) days.Sum(a => a.AwayTotalTime.TotalSeconds) / days.Length,
                 AverageActiveTime = !days.Any()
                     ? default(int?)
-                    : (int) days.Sum(a => a.ActiveTotalTime.TotalSeconds) / (int) (days.Length),
+                    : (int) days.Sum(a => a.ActiveTotalTime.TotalSeconds) / days.Length,
                 UsageGridData = usageGridData,
                 UsageChartData = UsageChartData.CreateFromResult(result, shiftDayStart, null, null),
                 UsageDetailsGridData = includeDetails 

@@ -104,9 +104,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
             {
                 var databaseTeams = await _teamDatabase.GetAllAsync(CancellationToken.None);
 
-                var teammates = databaseTeams.Where(a => authorizedTeamIds.Any(c => c == a.TeamId)).ToArray();
+                var authorizedTeams = databaseTeams.Where(a => authorizedTeamIds.Any(c => c == a.TeamId)).ToArray();
 
-                var teams = teammates.Select(a => new TeamViewModel
+                var teams = authorizedTeams.Select(a => new TeamViewModel
                     {
                         TeamId = a.TeamId.ToString(),
                         Name = a.Name
@@ -114,7 +114,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite.Analytics
                     .OrderBy(a => a.Name).ToArray();
 
 
-                var members = teammates.SelectMany(a => a.Members).Distinct().ToArray();
+                var members = authorizedTeams.SelectMany(a => a.Members).Distinct().ToArray();
 
                 var serverUsers = await _commonReportingQueries.GetAllUsersWithActiveTimelinesAsync(CancellationToken.None);
 
