@@ -4,7 +4,7 @@ public enum CustomWorkTimeSettingsOwnerType
 {
 }
 
-public enum CustomWorkTimeSetingsType
+public enum CustomWorkTimeSettingsType
 {
 	Inherit,
 	Enabled,

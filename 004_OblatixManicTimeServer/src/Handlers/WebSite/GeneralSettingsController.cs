@@ -129,7 +129,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             {
                 Settings = await CreateGeneralSettingsAsync(cancellationToken),
                 Users = users.Select(a => new WorkTimeUser(a)).OrderBy(a => a.Name).ToArray(),
-                ActiveTimeSettings = new WortTimeActiveTimeSettings(settingsSnapshot.GetWorkTimeActiveTime()),
+                ActiveTimeSettings = new WorkTimeActiveTimeSettings(settingsSnapshot.GetWorkTimeActiveTime()),
                 CustomWorkTimeSettings = settingsSnapshot.GetWorkTimeCustomWorkTime().Select(a => new WorkTimeCustomWorkTimeSettings(a, dayStartShift)).ToArray()
             };
         }
@@ -241,7 +241,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
 
             var userWorkTimeSettings = customWorktimeSettingsJson == null ? null : JsonConvert.DeserializeObject<CustomWorkTimeSettingsDto[]>(customWorktimeSettingsJson);
 
-            var currentCorkTimeRequiredPresenceSettings = snapshot.GetWorkTimeRequiredPresence();
+            var currentRequiredPresenceSettings = snapshot.GetWorkTimeRequiredPresence();
             var currentExpectedWorkHoursSettings = snapshot.GetWorkTimeExpectedWorkHours();
             var customWorkTimeSettingsToSave = ModifyCustomWorkTimes(userWorkTimeSettings, snapshot);
 
@@ -252,8 +252,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
                 updater.SetWorkTimeRequiredPresence(new RequiredPresenceSettings
                 {
                     Enabled = requiredPresenceEnabled,
-                    StartTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceFrom) : currentCorkTimeRequiredPresenceSettings.StartTimeOfDay,
-                    EndTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceTo) : currentCorkTimeRequiredPresenceSettings.EndTimeOfDay
+                    StartTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceFrom) : currentRequiredPresenceSettings.StartTimeOfDay,
+                    EndTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceTo) : currentRequiredPresenceSettings.EndTimeOfDay
                 });
 
                 updater.SetWorkTimeExpectedWorkHours(new ExpectedWorkHoursSettings
@@ -288,8 +288,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
 
             await _authorizer.AssertAuthorizationAsync(Operation.EditServerRoles, CancellationToken.None);
 
-            var owner = new[] { ServerRole.AnonymousAdmin.ServerRoleId, ServerRole.AnonymousRegular.ServerRoleId }.Contains(roleId);
-            if (owner || ServerRole.All.All(a => a.ServerRoleId != roleId))
+            var isAnonymousRole = new[] { ServerRole.AnonymousAdmin.ServerRoleId, ServerRole.AnonymousRegular.ServerRoleId }.Contains(roleId);
+            if (isAnonymousRole || ServerRole.All.All(a => a.ServerRoleId != roleId))
                 return;
 
             using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
@@ -352,15 +352,15 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             return customWorkTimeSettingsToUpdate;
         }
 
-        private void SetCustomWorkTime(int ownerId, CustomWorkTimeSetingsType requiredPresenceType, TimeSpan? requiredPresenceFrom, TimeSpan? requiredPresenceTo, double? expectedUserWorkHours, CustomWorkTimeSetingsType expectedUserWorkHoursType, List<CustomWorkTimeSettings> customWorkTimeSettingsToUpdate)
+        private void SetCustomWorkTime(int ownerId, CustomWorkTimeSettingsType requiredPresenceType, TimeSpan? requiredPresenceFrom, TimeSpan? requiredPresenceTo, double? expectedUserWorkHours, CustomWorkTimeSettingsType expectedUserWorkHoursType, List<CustomWorkTimeSettings> customWorkTimeSettingsToUpdate)
         {
             var customWorkTimeSettingsForUser = customWorkTimeSettingsToUpdate.SingleOrDefault(t => t.OwnerId == ownerId) ?? new CustomWorkTimeSettings();
-            if (expectedUserWorkHoursType != CustomWorkTimeSetingsType.Inherit)
+            if (expectedUserWorkHoursType != CustomWorkTimeSettingsType.Inherit)
             {
                 customWorkTimeSettingsForUser.ExpectedWorkHours = new NullableExpectedWorkHoursSettings
                 {
-                    Enabled = expectedUserWorkHoursType == CustomWorkTimeSetingsType.Custom,
-                    Hours = expectedUserWorkHoursType == CustomWorkTimeSetingsType.Custom ? expectedUserWorkHours : null
+                    Enabled = expectedUserWorkHoursType == CustomWorkTimeSettingsType.Custom,
+                    Hours = expectedUserWorkHoursType == CustomWorkTimeSettingsType.Custom ? expectedUserWorkHours : null
                 };
             }
             else
@@ -368,13 +368,13 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
                 customWorkTimeSettingsForUser.ExpectedWorkHours = null;
             }
 
-            if (requiredPresenceType != CustomWorkTimeSetingsType.Inherit)
+            if (requiredPresenceType != CustomWorkTimeSettingsType.Inherit)
             {
                 customWorkTimeSettingsForUser.RequiredPresence = new NullableRequiredPresenceSettings
                 {
-                    Enabled = requiredPresenceType == CustomWorkTimeSetingsType.Custom,
-                    StartTimeOfDay = requiredPresenceType == CustomWorkTimeSetingsType.Custom ? requiredPresenceFrom : null,
-                    EndTimeOfDay = requiredPresenceType == CustomWorkTimeSetingsType.Custom ? requiredPresenceTo : null
+                    Enabled = requiredPresenceType == CustomWorkTimeSettingsType.Custom,
+                    StartTimeOfDay = requiredPresenceType == CustomWorkTimeSettingsType.Custom ? requiredPresenceFrom : null,
+                    EndTimeOfDay = requiredPresenceType == CustomWorkTimeSettingsType.Custom ? requiredPresenceTo : null
                 };
             }
             else

@@ -80,14 +80,14 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
 			Dictionary<string, ScreenshotsDiagnosticsViewModel[]> screenshotsDiagnostics;
 			if (snapshot.GetScreenshotsSettings().Enabled)
 			{
-				var screenshotsDiagnostics1 =
+				var allScreenshotsDiagnostics =
 					await _screenshotsDiagnosticsService.GetScreenshotsDiagnosticsAsync(
 						timelines.Select(a=>a.OwnerId.ToString()).ToArray(),
 						a => _timelinesViewHelper.GetDeviceName(a, deviceInfo.EnvironmentId, () => timelineEnvironments.GetValueOrDefault(a)?.Environment.DeviceSystemName) ?? "", users,
 						cancellationToken);
 
 				screenshotsDiagnostics =
-					screenshotsDiagnostics1.Where(a => a.DatabaseId != null).GroupBy(a => a.DatabaseId ?? "").ToDictionary(a=>a.Key, a=>a.ToArray());
+					allScreenshotsDiagnostics.Where(a => a.DatabaseId != null).GroupBy(a => a.DatabaseId ?? "").ToDictionary(a=>a.Key, a=>a.ToArray());
 			}
 			else
 			{
@@ -171,7 +171,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
 			var isAuthorizedToEditTimelines = await _authorizer.IsAuthorizedAsync(Operation.EditTimelines, CancellationToken.None);
 
 			var timelines = (await _timelineService.GetTimelinesAsync(CancellationToken.None))
-				.Where(a => a.EnvironmentId == databaseId && ((a.OwnerId == _requestStore.User.UserId) | isAuthorizedToEditTimelines)).ToArray();
+				.Where(a => a.EnvironmentId == databaseId && (a.OwnerId == _requestStore.User.UserId || isAuthorizedToEditTimelines)).ToArray();
 
 			foreach (var timeline in timelines)
 			{

@@ -155,11 +155,11 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
 			var response = new ExpandoObject();
 			var propertyBag = (IDictionary<string, object>)response;
 
-			Operation[] userRoles = await _authorizer.GetAuthorizedOperationsAsync(cancellationToken);
+			Operation[] authorizedOperations = await _authorizer.GetAuthorizedOperationsAsync(cancellationToken);
 
-			foreach (var userRole in userRoles)
+			foreach (var operation in authorizedOperations)
 			{
-				propertyBag[userRole.ToString().ToCamelCase()] = true;
+				propertyBag[operation.ToString().ToCamelCase()] = true;
 			}
 
 			return propertyBag;

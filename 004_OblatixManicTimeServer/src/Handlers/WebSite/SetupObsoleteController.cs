@@ -140,7 +140,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             deploymentFile.Screenshots.EnableScreenshots = enableScreenshots;
             deploymentFile.Tracking.TrackPrivateBrowsing = trackPrivateBrowsing;
             deploymentFile.Tracking.AllowOffTheRecord = allowUserOffTheRecord;
-            ParseJsonTackingSchedule(deploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
+            ParseJsonTrackingSchedule(deploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 
             ParseJsonTrackingLists(deploymentFile, applicationTracking, applicationsList, webSiteTracking, webSitesList);
 
@@ -239,7 +239,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             return text.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries).Select(item => item.Trim()).ToArray();
         }
 
-        private void ParseJsonTackingSchedule(JsonDeploymentFile deploymentFile, bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
+        private void ParseJsonTrackingSchedule(JsonDeploymentFile deploymentFile, bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
         {
             if (!trackingScheduleEnabled || trackingScheduleWeekdays == null)
                 return;
@@ -255,9 +255,9 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
         private void ParseJsonTrackingLists(JsonDeploymentFile deploymentFile, string appTracking, string appsList, string webTracking, string websList)
         {
             var appsDisabled = appTracking == "all";
-            var weedDisabled = webTracking == "all";
+            var webDisabled = webTracking == "all";
 
-            if (appsDisabled && weedDisabled)
+            if (appsDisabled && webDisabled)
                 return;
 
             deploymentFile.Tracking.TrackingLists = new TrackingListsDto

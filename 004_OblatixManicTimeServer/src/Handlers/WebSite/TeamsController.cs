@@ -74,8 +74,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite {
 				AllUsers = allUsers.Select(a => a.Username).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
 				Users = team.Members
 					.Select(a => {
-						var gm = a;
-						var user = allUsers.FirstOrDefault(c => c.UserId == gm.UserId);
+						var user = allUsers.FirstOrDefault(c => c.UserId == a.UserId);
 						return new { User = user, SourceName = a.DeviceName };
 					})
 					.Where(a => a.User != null)
@@ -161,10 +160,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite {
 				var globalSettings = _globalAppSettings.GetSnapshot(null, false);
 				var mailReportsToSave = globalSettings.GetEmailReportingReports().Where(a => a.TeamId != teamId).ToArray();
 				var mailReportStates = globalSettings.GetEmailReportingStateReports();
-				var reportStatesToSave = mailReportsToSave.Select(a => {
-					var gm = a;
-					return mailReportStates.SingleOrDefault(c => c.Id == gm.Id);
-				}).ToArray();
+				var reportStatesToSave = mailReportsToSave.Select(a => mailReportStates.SingleOrDefault(c => c.Id == a.Id)).ToArray();
 
 				using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
 				updater.SetEmailReportingReports(mailReportsToSave);

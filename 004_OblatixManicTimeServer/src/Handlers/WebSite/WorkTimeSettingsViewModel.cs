@@ -10,7 +10,7 @@ public class WorkTimeSettingsViewModel
 {
     public WorkTimeUser[]? Users { get; set; }
     public GeneralSettings? Settings { get; set; }
-    public WortTimeActiveTimeSettings? ActiveTimeSettings { get; set; }
+    public WorkTimeActiveTimeSettings? ActiveTimeSettings { get; set; }
     public WorkTimeCustomWorkTimeSettings[]? CustomWorkTimeSettings { get; set; }
 }
 public class WorkTimeUser
@@ -26,13 +26,13 @@ public class WorkTimeUser
         Name = user.Name;
     }
 }
-public class WortTimeActiveTimeSettings
+public class WorkTimeActiveTimeSettings
 {
     public ActiveTimeSource ActiveTimeSource { get; }
     public ActiveTagsType ActiveTagsType { get; }
     public string[] ActiveTagsList { get; }
 
-    public WortTimeActiveTimeSettings(ServerActiveTimeSettings settings)
+    public WorkTimeActiveTimeSettings(ServerActiveTimeSettings settings)
     {
         ActiveTimeSource = settings.Source;
         ActiveTagsType = settings.Type;
@@ -44,9 +44,9 @@ public class WorkTimeCustomWorkTimeSettings
 {
     public int OwnerId { get; }
     public CustomWorkTimeSettingsOwnerType OwnerType { get; }
-    public CustomWorkTimeSetingsType ExpectedUserWorkHoursType { get; }
+    public CustomWorkTimeSettingsType ExpectedUserWorkHoursType { get; }
     public double? ExpectedUserWorkHours { get; }
-    public CustomWorkTimeSetingsType RequiredPresenceType { get; }
+    public CustomWorkTimeSettingsType RequiredPresenceType { get; }
     public TimeSpan? RequiredPresenceFrom { get; }
     public TimeSpan? RequiredPresenceTo { get; }
     public int? RequiredPresenceFromInSeconds { get; }
@@ -58,14 +58,14 @@ public class WorkTimeCustomWorkTimeSettings
         OwnerId = settings.OwnerId;
 
         ExpectedUserWorkHoursType = settings.ExpectedWorkHours == null
-            ? CustomWorkTimeSetingsType.Empty
-            : settings.ExpectedWorkHours.Enabled ? CustomWorkTimeSetingsType.Enabled : CustomWorkTimeSetingsType.Disabled;
+            ? CustomWorkTimeSettingsType.Empty
+            : settings.ExpectedWorkHours.Enabled ? CustomWorkTimeSettingsType.Enabled : CustomWorkTimeSettingsType.Disabled;
 
         ExpectedUserWorkHours = settings.ExpectedWorkHours?.Hours;
 
         RequiredPresenceType = settings.RequiredPresence == null
-            ? CustomWorkTimeSetingsType.Empty
-            : settings.RequiredPresence.Enabled ? CustomWorkTimeSetingsType.Enabled : CustomWorkTimeSetingsType.Disabled;
+            ? CustomWorkTimeSettingsType.Empty
+            : settings.RequiredPresence.Enabled ? CustomWorkTimeSettingsType.Enabled : CustomWorkTimeSettingsType.Disabled;
 
         RequiredPresenceFrom = settings.RequiredPresence?.StartTimeOfDay;
 
