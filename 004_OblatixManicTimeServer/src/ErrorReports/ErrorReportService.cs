@@ -37,8 +37,8 @@ namespace Oblatix.ManicTime.Server.ErrorReports
 
         private string CreateErrorContent(string emailAddress, string comment, string errorDetails)
         {
-            string applicatonVersion = "S" + SystemInfo.Current.ApplicationVersionString;
-            ErrorReport report = SharedErrorReportFactory.Create(applicatonVersion, null, CreateError(errorDetails), null, emailAddress, comment);
+            string applicationVersion = "S" + SystemInfo.Current.ApplicationVersionString;
+            ErrorReport report = SharedErrorReportFactory.Create(applicationVersion, null, CreateError(errorDetails), null, emailAddress, comment);
             return Serialize(report);
         }
 

@@ -11,7 +11,7 @@ namespace Oblatix.ManicTime.Server.Mailing
 
         public MailReportType ReportType { get; private set; }
 
-        public MailPeriod(MailReportType reportType, DateTime currentDate, DayOfWeek dayOfWeek, bool forceCurrentPeriod)
+        public MailPeriod(MailReportType reportType, DateTime currentDate, DayOfWeek firstDayOfWeek, bool forceCurrentPeriod)
         {
             ReportType = reportType;
 
@@ -24,7 +24,7 @@ namespace Oblatix.ManicTime.Server.Mailing
                     SetMonthPeriod(currentDate, forceCurrentPeriod);
                     break;
                 case MailReportType.Weekly:
-                    SetWeekPeriod(currentDate, dayOfWeek, forceCurrentPeriod);
+                    SetWeekPeriod(currentDate, firstDayOfWeek, forceCurrentPeriod);
                     break;
                 default:
                     throw new ArgumentException("Mail type not recognized.");

@@ -70,11 +70,11 @@ namespace Oblatix.ManicTime.Server.Mailing
       var rangeService = await _rangeServiceProvider.CreateAsync(cancellationToken).ConfigureAwait(false);
       var mailPeriod = new MailPeriod(_reportType, currentDate,
           _appSettingsSnapshot.GetGeneralFirstDayOfWeek(), forceCurrentPeriod);
-      var currDashbrd = await GetDashboardViewModelAsync(mailPeriod.Current, rangeService,
+      var currentDashboard = await GetDashboardViewModelAsync(mailPeriod.Current, rangeService,
           cancellationToken).ConfigureAwait(false);
-      var prevDashbrd = await GetDashboardViewModelAsync(mailPeriod.Previous, rangeService,
+      var previousDashboard = await GetDashboardViewModelAsync(mailPeriod.Previous, rangeService,
           cancellationToken).ConfigureAwait(false);
-      var multipleUsers = currDashbrd.NoOfAllUsers > 1 || prevDashbrd.NoOfAllUsers > 1;
+      var multipleUsers = currentDashboard.NoOfAllUsers > 1 || previousDashboard.NoOfAllUsers > 1;
       var serverUrl = _appSettingsSnapshot.GetActualServerUrl();
       var model = new MailTemplateViewModel
       {
@@ -82,9 +82,9 @@ namespace Oblatix.ManicTime.Server.Mailing
         DashboardUrl = GetDashboardUrl(mailPeriod.Current, serverUrl),
         Title = await GetSubjectAsync(mailPeriod, cancellationToken).ConfigureAwait(false),
         Subject = await GetSubjectAsync(mailPeriod, cancellationToken).ConfigureAwait(false),
-        WeekendDays = currDashbrd.WeekendDays.Length,
-        WorkFreeDays = currDashbrd.WorkFreeDays.Length,
-        WorkTotalDays = currDashbrd.WorkTotalDays.Length,
+        WeekendDays = currentDashboard.WeekendDays.Length,
+        WorkFreeDays = currentDashboard.WorkFreeDays.Length,
+        WorkTotalDays = currentDashboard.WorkTotalDays.Length,
         Period = GetPeriodName(mailPeriod),
         Translation = _translation
       };
@@ -96,20 +96,20 @@ namespace Oblatix.ManicTime.Server.Mailing
 
       var tables = new List<MailTemplateTableViewModel>
       {
-          GetAttendanceDetailsTable(mailPeriod, currDashbrd, prevDashbrd),
-          GetWorktimeDetailsTable(mailPeriod, currDashbrd, prevDashbrd),
-          GetAverageWorkdayTable(mailPeriod, currDashbrd, prevDashbrd)
+          GetAttendanceDetailsTable(mailPeriod, currentDashboard, previousDashboard),
+          GetWorktimeDetailsTable(mailPeriod, currentDashboard, previousDashboard),
+          GetAverageWorkdayTable(mailPeriod, currentDashboard, previousDashboard)
       };
 
       if (multipleUsers)
       {
-        tables.Add(GetTopAchieversTable(mailPeriod, currDashbrd, prevDashbrd));
+        tables.Add(GetTopAchieversTable(mailPeriod, currentDashboard, previousDashboard));
       }
 
       if (_appSettingsSnapshot.GetWorkTimeRequiredPresence().Enabled ||
           _appSettingsSnapshot.GetWorkTimeExpectedWorkHours().Enabled)
       {
-        tables.Add(GetWorktimeAlertsTable(mailPeriod, currDashbrd, prevDashbrd, multipleUsers));
+        tables.Add(GetWorktimeAlertsTable(mailPeriod, currentDashboard, previousDashboard, multipleUsers));
       }
 
       model.Tables = tables
@@ -311,10 +311,10 @@ namespace Oblatix.ManicTime.Server.Mailing
         }).Take(10).ToArray();
     }
 
-    string FormatDouble(double? f, string separator, bool withSign = false, string enumledString = null,
+    string FormatDouble(double? value, string separator, bool withSign = false, string suffix = null,
         int decimals = 1)
     {
-      if (!f.HasValue)
+      if (!value.HasValue)
       {
         return null;
       }
@@ -324,15 +324,15 @@ namespace Oblatix.ManicTime.Server.Mailing
         NumberDecimalSeparator = separator
       };
 
-      var str = f.Value.ToString($"0.{new string('0', decimals)}", nfi);
-      if (withSign && f.Value > 0)
+      var str = value.Value.ToString($"0.{new string('0', decimals)}", nfi);
+      if (withSign && value.Value > 0)
       {
         str = "+" + str;
       }
 
-      if (!string.IsNullOrEmpty(enumledString))
+      if (!string.IsNullOrEmpty(suffix))
       {
-        str += enumledString;
+        str += suffix;
       }
       return str;
     }
@@ -378,14 +378,14 @@ namespace Oblatix.ManicTime.Server.Mailing
       return str;
     }
 
-    string[] FormatUserNoOfDays(UserNoOfDays[] o)
+    string[] FormatUserNoOfDays(UserNoOfDays[] usersNoOfDays)
     {
       const int showFirst = 5;
-      var items = o.OrderByDescending(i => i.NoOfDays).ToArray();
-      var result = items.Take(showFirst).Select(r => r.Name + " (" + FormatDays(r.NoOfDays, withPlusSign: true) + ")").ToList();
-      if (o.Length > showFirst)
+      var items = usersNoOfDays.OrderByDescending(i => i.NoOfDays).ToArray();
+      var result = items.Take(showFirst).Select(r => r.Name + " (" + FormatDays(r.NoOfDays, shortUnit: true) + ")").ToList();
+      if (usersNoOfDays.Length > showFirst)
       {
-        result.Add($"{items.Skip(showFirst).Count()} {_translation.Mapper.GetValueOrDefault("emailMessage.otherUsers")} ({FormatDays(items.Skip(showFirst).Sum(u => u.NoOfDays), withPlusSign: true)})");
+        result.Add($"{items.Skip(showFirst).Count()} {_translation.Mapper.GetValueOrDefault("emailMessage.otherUsers")} ({FormatDays(items.Skip(showFirst).Sum(u => u.NoOfDays), shortUnit: true)})");
       }
       return result.ToArray();
     }
@@ -423,9 +423,9 @@ namespace Oblatix.ManicTime.Server.Mailing
     string GetTotalHoursUrl(Tuple<DateTime, DateTime> timeRange, string serverUrl) =>
         GetUrl("/analytics/totalHours", timeRange, serverUrl);
 
-    string FormatDays(int? value, bool short0 = false, bool withPlusSign = false)
+    string FormatDays(int? value, bool withSign = false, bool shortUnit = false)
     {
-      var output = withPlusSign ? new[] { "d", "d" } :
+      var output = shortUnit ? new[] { "d", "d" } :
           new[] { " " + _translation.Mapper.GetValueOrDefault("day"), " " + _translation.Mapper.GetValueOrDefault("days") };
       if (!value.HasValue)
       {
@@ -433,7 +433,7 @@ namespace Oblatix.ManicTime.Server.Mailing
       }
 
       var str = Math.Abs(value.Value) == 1 ? $"{value}{output[0]}" : $"{value}{output[1]}";
-      if (short0 && value.Value > 0)
+      if (withSign && value.Value > 0)
       {
         str = "+" + str;
       }
@@ -512,24 +512,24 @@ namespace Oblatix.ManicTime.Server.Mailing
                 new MailTemplateTableRowViewModel
                 {
                     Title = _translation.Mapper.GetValueOrDefault("attendance.totalWorkdays"),
-                    Current = dashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfWorkDaysWorked, withPlusSign: true),
+                    Current = dashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfWorkDaysWorked, shortUnit: true),
                     CurrentUrl = GetAttendanceUrl(mailPeriod.Current, serverUrl),
-                    Previous = lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(lastDashboard.NoOfWorkDaysWorked, withPlusSign: true),
+                    Previous = lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(lastDashboard.NoOfWorkDaysWorked, shortUnit: true),
                     PreviousUrl = GetAttendanceUrl(mailPeriod.Previous, serverUrl),
                     Trend = dashboard.PercentWorkdaysWorked == null || lastDashboard.PercentWorkdaysWorked == null
                             ? null
-                            : FormatDays(dashboard.NoOfWorkDaysWorked - lastDashboard.NoOfWorkDaysWorked, short0: true, withPlusSign: true),
+                            : FormatDays(dashboard.NoOfWorkDaysWorked - lastDashboard.NoOfWorkDaysWorked, withSign: true, shortUnit: true),
                     TrendOk = dashboard.NoOfWorkDaysWorked - lastDashboard.NoOfWorkDaysWorked >= 0,
                 },
                 new MailTemplateTableRowViewModel
                 {
                     Title = _translation.Mapper.GetValueOrDefault("attendance.absentWorkdays"),
-                    Current = dashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfWorkDaysNotWorked, withPlusSign: true),
+                    Current = dashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfWorkDaysNotWorked, shortUnit: true),
                     CurrentUrl = GetAttendanceUrl(mailPeriod.Current, serverUrl),
-                    Previous = lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(lastDashboard.NoOfWorkDaysNotWorked, withPlusSign: true),
+                    Previous = lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(lastDashboard.NoOfWorkDaysNotWorked, shortUnit: true),
                     PreviousUrl = GetAttendanceUrl(mailPeriod.Previous, serverUrl),
                     Trend = dashboard.PercentWorkdaysWorked == null || lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfWorkDaysNotWorked - lastDashboard.NoOfWorkDaysNotWorked,
-                            short0: true, withPlusSign: true),
+                            withSign: true, shortUnit: true),
                     TrendOk = dashboard.NoOfWorkDaysNotWorked - lastDashboard.NoOfWorkDaysNotWorked <= 0
                 }
           }
@@ -636,7 +636,7 @@ namespace Oblatix.ManicTime.Server.Mailing
           PreviousSubInfo = multipleUsers ? FormatUserNoOfDays(lastDashboard.WorkedLessThanRequiredTimeDaysByUsers) : null,
           PreviousUrl = GetOvertimeUrl(mailPeriod.Previous, serverUrl),
           Trend = dashboard.PercentWorkdaysWorked == null || lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(
-            dashboard.NoOfWorkedLessThanRequiredTimeDays - lastDashboard.NoOfWorkedLessThanRequiredTimeDays, short0: true, withPlusSign: true),
+            dashboard.NoOfWorkedLessThanRequiredTimeDays - lastDashboard.NoOfWorkedLessThanRequiredTimeDays, withSign: true, shortUnit: true),
           TrendOk = dashboard.NoOfWorkedLessThanRequiredTimeDays - lastDashboard.NoOfWorkedLessThanRequiredTimeDays <= 0,
           AlignVertical = true
         });
@@ -658,7 +658,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             Previous = lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(lastDashboard.NoOfLateArrivalDays) + (multipleUsers ? $" ({FormatUser(lastDashboard.NoOfLateArrivalUsers)})" : ""),
             PreviousSubInfo = multipleUsers ? FormatUserNoOfDays(lastDashboard.LateArrivalDaysByUsers) : null,
             PreviousUrl = GetOvertimeUrl(mailPeriod.Previous, serverUrl),
-            Trend = dashboard.PercentWorkdaysWorked == null || lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfLateArrivalDays - lastDashboard.NoOfLateArrivalDays, short0: true, withPlusSign: true),
+            Trend = dashboard.PercentWorkdaysWorked == null || lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfLateArrivalDays - lastDashboard.NoOfLateArrivalDays, withSign: true, shortUnit: true),
             TrendOk = dashboard.NoOfLateArrivalDays - lastDashboard.NoOfLateArrivalDays <= 0,
             AlignVertical = true
           },
@@ -674,7 +674,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             Previous = lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(lastDashboard.NoOfEarlyLeaveDays) + (multipleUsers ? $" ({FormatUser(lastDashboard.NoOfEarlyLeaveUsers)})" : ""),
             PreviousSubInfo = multipleUsers ? FormatUserNoOfDays(lastDashboard.EarlyLeaveDaysByUsers) : null,
             PreviousUrl = GetOvertimeUrl(mailPeriod.Previous, serverUrl),
-            Trend = dashboard.PercentWorkdaysWorked == null || lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfEarlyLeaveDays - lastDashboard.NoOfEarlyLeaveDays, short0: true, withPlusSign: true),
+            Trend = dashboard.PercentWorkdaysWorked == null || lastDashboard.PercentWorkdaysWorked == null ? null : FormatDays(dashboard.NoOfEarlyLeaveDays - lastDashboard.NoOfEarlyLeaveDays, withSign: true, shortUnit: true),
             TrendOk = dashboard.NoOfEarlyLeaveDays - lastDashboard.NoOfEarlyLeaveDays <= 0,
             AlignVertical = true
           }

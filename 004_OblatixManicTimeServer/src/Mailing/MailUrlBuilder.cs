@@ -17,8 +17,6 @@ namespace Oblatix.ManicTime.Server.Mailing
         public string GetSetPasswordUrl(string secret, int setPasswordType = 0) =>
             $"{GetServerUrl()}/setPassword/{secret}?type={setPasswordType}";
 
-        public string GetServerUrlAsync() => GetServerUrl();
-
-        private string GetServerUrl() => (_globalAppSettings.GetSnapshotForGlobalScope().GetActualServerUrl() ?? _webHostConfiguration.Url).TrimEnd('/');
+        public string GetServerUrl() => (_globalAppSettings.GetSnapshotForGlobalScope().GetActualServerUrl() ?? _webHostConfiguration.Url).TrimEnd('/');
     }
 }

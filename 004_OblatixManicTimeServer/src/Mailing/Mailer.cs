@@ -168,22 +168,22 @@ namespace Oblatix.ManicTime.Server.Mailing
             return shouldSend;
         }
 
-        private Mail[] GenerateMailMessages(string fromMailAddress, string fromDisplayName, string[] mailReciepients, IMailTemplateViewModel viewModel)
+        private Mail[] GenerateMailMessages(string fromMailAddress, string fromDisplayName, string[] mailRecipients, IMailTemplateViewModel viewModel)
         {
             var fullMailContent = _viewRenderer.RenderViewToString(viewModel.TemplateName, viewModel);
             return new Mail[]
             {
-                CreateMail(fromMailAddress, fromDisplayName, mailReciepients, viewModel.Subject, fullMailContent, GetAttachments()),
+                CreateMail(fromMailAddress, fromDisplayName, mailRecipients, viewModel.Subject, fullMailContent, GetAttachments()),
             };
         }
 
-        private Mail CreateMail(string fromMailAddress, string fromDisplayName, string[] mailReciepients, string subject, string mailContent, IEnumerable<Attachment> attachments)
+        private Mail CreateMail(string fromMailAddress, string fromDisplayName, string[] mailRecipients, string subject, string mailContent, IEnumerable<Attachment> attachments)
         {
             Mail mail = new Mail
             {
                 From = new MailAddress(fromMailAddress, string.IsNullOrEmpty(fromDisplayName) ? fromMailAddress : fromDisplayName)
             };
-            mailReciepients.Each(p => mail.To.Add(new MailAddress(p)));
+            mailRecipients.Each(p => mail.To.Add(new MailAddress(p)));
             mail.Subject = subject;
             mail.HtmlContent = mailContent;
             attachments?.Each(a => mail.Attachments.Add(a));
@@ -393,7 +393,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             var translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
             var viewModel = new MailTestTemplateViewModel
             {
-                ServerUrl = _mailUrlBuilder.GetServerUrlAsync(),
+                ServerUrl = _mailUrlBuilder.GetServerUrl(),
                 Subject = translation.Mapper.GetValueOrDefault("emailMessage.testEmailSubject"),
                 Translation = translation
             };
