@@ -21,14 +21,14 @@ namespace Oblatix.ManicTime.Server
 
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var Timeline = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var Timeline = await GetTimelineDescriptionAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 
             return Timeline == null
                 ? $"Error on timeline {timelineKey}. {ex}"
                 : $"Error on timeline {Timeline.Item1}, {Timeline.Item2}, {Timeline.Item3}, {Timeline.Item4}. {ex}";
         }
 
-        private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>> GetTimelineDescriptionAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {

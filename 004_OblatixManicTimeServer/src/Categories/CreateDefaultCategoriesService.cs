@@ -19,8 +19,8 @@ namespace Oblatix.ManicTime.Server.Categories
         public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            bool hasAllCategories = await _defaultCategoriesSaver.CreateDefaultCategories(cancellationToken).ConfigureAwait(false);
-            if (hasAllCategories) return default;
+            bool defaultCategoriesCreated = await _defaultCategoriesSaver.CreateDefaultCategories(cancellationToken).ConfigureAwait(false);
+            if (defaultCategoriesCreated) return default;
 
             // Default categories were not created, determine if custom categories exist and if so enable custom categories.
             bool customCategoriesExist = await _defaultCategoriesSaver.CustomCategoriesExists(cancellationToken).ConfigureAwait(false);

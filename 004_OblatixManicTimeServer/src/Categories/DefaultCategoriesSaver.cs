@@ -61,9 +61,8 @@ namespace Oblatix.ManicTime.Server.Categories
                    !AreCurrentCategoryNamesSameAsDefault(names);
         }
 
-        private bool AreCurrentCategoryNamesSameAsDefault(string[] categoryNames)
+        private bool AreCurrentCategoryNamesSameAsDefault(string[] currentCategoryNames)
         {
-            var currentCategoryNames = categoryNames;
             return DefaultCategories
                 .GetNames()
                 .All(c =>

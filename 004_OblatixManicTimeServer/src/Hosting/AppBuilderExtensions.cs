@@ -81,33 +81,33 @@ namespace Oblatix.ManicTime.Server.Hosting
                         break;
                     }
 
-                    var n = TryParseNetwork(network);
+                    var ipNetwork = TryParseNetwork(network);
 
-                    if (n == null)
+                    if (ipNetwork == null)
                     {
                         ApplicationLog.WriteError("Invalid network format: " + network);
                         continue;
                     }
 
-                    options.KnownNetworks.Add(n);
+                    options.KnownNetworks.Add(ipNetwork);
 
-                    ApplicationLog.WriteInfo($"Known network '{n.Prefix}/{n.PrefixLength}' added.");
+                    ApplicationLog.WriteInfo($"Known network '{ipNetwork.Prefix}/{ipNetwork.PrefixLength}' added.");
                 }
             }
 
             return app.UseForwardedHeaders(options);
         }
 
-        private static IPNetwork TryParseNetwork(string prefixLength)
+        private static IPNetwork TryParseNetwork(string network)
         {
             try
             {
-                if (prefixLength == null)
+                if (network == null)
                 {
                     return null;
                 }
 
-                var split = prefixLength.SplitLast("/");
+                var split = network.SplitLast("/");
 
                 var prefix = IPAddress.Parse(split.Item1);
                 var length = Convert.ToInt32(split.Item2);

@@ -45,7 +45,7 @@ public class ContentFormatSelectorMiddleware
 		}
 		else if (contentTypeApiVersion == null)
 		{
-			request.ApiVersion = 3;
+			request.ApiVersion = MajorVersions.Version3;
 		}
 
 		await _next.Invoke(context);

@@ -72,9 +72,9 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
         {
             using (Profiler.Task(nameof(LeaveDatabase) + "." + nameof(GetAllAsync)))
             {
-                var tenant = Tenant?.UserId;
+                var tenantUserId = Tenant?.UserId;
                 var leaveDtos = await _documentDatabase!.GetAllAsync(cancellationToken).ConfigureAwait(false);
-                return leaveDtos.Where(a => !tenant.HasValue || a.UserId == tenant).Select(a => a.CreateLeave()).ToArray();
+                return leaveDtos.Where(a => !tenantUserId.HasValue || a.UserId == tenantUserId).Select(a => a.CreateLeave()).ToArray();
             }
         }
 
@@ -101,14 +101,14 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
                 Leave? leaveAfter;
                 using (await _updateLock.LockAsync(leave.Id.ToString(), cancellationToken).ConfigureAwait(false))
                 {
-                    var tenant = Tenant?.UserId;
+                    var tenantUserId = Tenant?.UserId;
                     var leaveDto = await _documentDatabase!.GetSingleAsync(leave.Id, cancellationToken).ConfigureAwait(false);
                     if (leaveDto?.Timestamp == null)
                     {
                         leaveBefore = null;
                         leaveAfter = (await _documentDatabase!.CreateAsync(LeaveDto.Create(leave), cancellationToken).ConfigureAwait(false))?.CreateLeave();
                     }
-                    else if (leaveDto == null || (tenant.HasValue && leaveDto.UserId != tenant))
+                    else if (leaveDto == null || (tenantUserId.HasValue && leaveDto.UserId != tenantUserId))
                     {
                         throw new DBConcurrencyException($"Leave {leaveDto.Id} not found");
                     }

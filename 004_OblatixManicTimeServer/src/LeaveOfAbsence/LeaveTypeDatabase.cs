@@ -98,8 +98,8 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
             if (!userId.HasValue)
                 throw new InvalidOperationException("Tenant should never be null when deleting all leave types of deleted user");
             
-            var leaveTypeDto = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-            var ids = leaveTypeDto
+            var leaveTypeDtos = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            var ids = leaveTypeDtos
                 .Where(a => a.OwnerId == userId)
                 .Select(a => a.Id)
                 .ToArray();
@@ -159,16 +159,16 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
             return new LeaveType(Id, Name, Color, RandomSequence.Parse(Timestamp), UpdatedUtcTime);
         }
 
-        public static LeaveTypeDto Create(LeaveType leave, int? ownerId)
+        public static LeaveTypeDto Create(LeaveType leaveType, int? ownerId)
         {
             return new LeaveTypeDto
             {
-                Id = leave.Id,
+                Id = leaveType.Id,
                 OwnerId = ownerId,
-                Name = leave.Name,
-                Color = leave.Color,
-                Timestamp = leave.Timestamp?.Format(),
-                UpdatedUtcTime = leave.UpdatedUtcTime,
+                Name = leaveType.Name,
+                Color = leaveType.Color,
+                Timestamp = leaveType.Timestamp?.Format(),
+                UpdatedUtcTime = leaveType.UpdatedUtcTime,
             };
         }
     }

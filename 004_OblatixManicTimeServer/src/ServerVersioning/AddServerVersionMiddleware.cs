@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Handlers.Api;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -30,7 +31,7 @@ public class AddServerVersionMiddleware
 			_headers = null;
 			}
 		EnumerableHelper.Each(_headers ?? (_headers = GetHeaders()), ((ICollection<KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>>)context.Response.Headers).Add);
-		if (request.ApiVersion == 2)
+		if (request.ApiVersion == MajorVersions.Version2)
 			{
 			context.Response.Headers["ManicTime-Server-Version"] = SystemInfo.Current.ApplicationVersionString;
 			context.Response.Headers["Server-Version"] = SystemInfo.Current.ApplicationVersionString;

@@ -38,26 +38,26 @@ namespace Oblatix.ManicTime.Server.Authentication.OAuth
             }
 
             var form = Request.HasFormContentType ? await Request.ReadFormAsync(Context.RequestAborted) : null;
-            string grantType = form?[RopcgContants.Parameters.GrantType];
+            string grantType = form?[RopcgConstants.Parameters.GrantType];
             string username = form?["username"];
             string password = form?["password"];
             if (string.IsNullOrEmpty(grantType))
             {
-                return await WriteAsync(StatusCodes.Status400BadRequest, RopcgContants.Errors.InvalidRequest, "The grant_type is missing.");
+                return await WriteAsync(StatusCodes.Status400BadRequest, RopcgConstants.Errors.InvalidRequest, "The grant_type is missing.");
             }
-            if (grantType != RopcgContants.GrantTypes.Password)
+            if (grantType != RopcgConstants.GrantTypes.Password)
             {
-                return await WriteAsync(StatusCodes.Status400BadRequest, RopcgContants.Errors.UnsupportedGrantType, $"The grant_type must be {RopcgContants.GrantTypes.Password}.");
+                return await WriteAsync(StatusCodes.Status400BadRequest, RopcgConstants.Errors.UnsupportedGrantType, $"The grant_type must be {RopcgConstants.GrantTypes.Password}.");
             }
             if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
             {
-                return await WriteAsync(StatusCodes.Status400BadRequest, RopcgContants.Errors.InvalidRequest, "The username and password are required.");
+                return await WriteAsync(StatusCodes.Status400BadRequest, RopcgConstants.Errors.InvalidRequest, "The username and password are required.");
             }
 
             var user = _userCache.Users.SingleOrDefault(a => a.UserKey == username.ToLowerInvariant() && a.LockSecret == null);
             if (user?.Token == null || !_passwordHasher.VerifyHashedPassword(user.Password, password))
             {
-                return await WriteAsync(StatusCodes.Status400BadRequest, RopcgContants.Errors.InvalidGrant, "The username or password is wrong.");
+                return await WriteAsync(StatusCodes.Status400BadRequest, RopcgConstants.Errors.InvalidGrant, "The username or password is wrong.");
             }
 
             return await WriteAsync(StatusCodes.Status200OK, new RopcgResponse { Token = user.Token.FromBase64() });
@@ -89,7 +89,7 @@ namespace Oblatix.ManicTime.Server.Authentication.OAuth
         protected override Task HandleChallengeAsync(AuthenticationProperties properties)
         {
             Response.StatusCode = StatusCodes.Status401Unauthorized;
-            Response.Headers[HeaderNames.WWWAuthenticate] = RopcgContants.TokenTypes.Bearer;
+            Response.Headers[HeaderNames.WWWAuthenticate] = RopcgConstants.TokenTypes.Bearer;
             return Task.CompletedTask;
         }
 

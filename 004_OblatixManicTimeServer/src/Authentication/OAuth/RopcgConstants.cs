@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.Authentication.OAuth
 {
-    public class RopcgContants
+    public class RopcgConstants
     {
         public static class Errors
         {

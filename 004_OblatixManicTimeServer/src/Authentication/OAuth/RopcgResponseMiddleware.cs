@@ -27,8 +27,8 @@ namespace Oblatix.ManicTime.Server.Authentication.OAuth
         {
             await _next(context);
 
-            if (context.Response.Headers[HeaderNames.WWWAuthenticate] == RopcgContants.TokenTypes.Bearer &&
-                context.Response.StatusCode == 401)
+            if (context.Response.Headers[HeaderNames.WWWAuthenticate] == RopcgConstants.TokenTypes.Bearer &&
+                context.Response.StatusCode == StatusCodes.Status401Unauthorized)
             {
                 var content = new V3HomeResource()
                 {

@@ -61,7 +61,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
             }
             else
             {
-                var serverDirectory = Path.Combine(Path.GetDirectoryName(MainAssembly.Current.Location));
+                var serverDirectory = Path.GetDirectoryName(MainAssembly.Current.Location);
 
                 var manicTimeExePath = Path.Combine(serverDirectory, "ManicTimeServer.exe");
 
