@@ -20,7 +20,7 @@ public class RenameDuplicateUsernamesService : IStartupService {
     }
 
     public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken) {
-        RemoveDuplicateUsernamesAsync(_cancellationTokenSource.Token);
+        RenameDuplicateUsernamesAsync(_cancellationTokenSource.Token);
         return Task.FromResult(StartupServiceStartResult.Successful);
     }
 
@@ -30,7 +30,7 @@ public class RenameDuplicateUsernamesService : IStartupService {
         return Task.FromResult(true);
     }
 
-    private async void RemoveDuplicateUsernamesAsync(CancellationToken cancellationToken) {
+    private async void RenameDuplicateUsernamesAsync(CancellationToken cancellationToken) {
         try {
             // Necessary after restart
             await Task.Delay(TimeSpan.FromSeconds(15), cancellationToken).ConfigureAwait(false);

@@ -12,20 +12,15 @@ public partial class UserService : IUserService
 {
     public async Task DeleteUserAsync(int userId, CancellationToken cancellationToken)
     {
-        // Inputs: userId — целевой пользователь; cancellationToken — токен отмены.
-        // Side effects: удаляет пользователя по userId, снимает его с ролей и команд, удаляет связанные
-        // настройки, удаляет данные таймлайна, данные отпуска в scope пользователя,
-        // скриншоты пользователя и сбрасывает per-user appsettings.
-        // Returns: задача без результата.
         using var dbOpTask = Profiler.Task("UserService.RemoveAllUserReferences");
 
-        // = 0.1. Удаляем данные пользователя из таймлайна.
-        await DeleteUserTimelines(userId, cancellationToken).ConfigureAwait(false);
+        // Delete the user's timelines.
+        await DeleteUserTimelinesAsync(userId, cancellationToken).ConfigureAwait(false);
 
-        // = 0.2. Удаляем пользователя из всех ролей.
+        // Remove the user from all roles.
         await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(userId, cancellationToken);
 
-        // = 0.3. В tenant scope пользователя удаляем его данные отпусков; без мультитенантности — и типы отпусков.
+        // Delete the user's leaves in the user's tenant scope; with multitenancy also the tenant's leave types.
         using ( var scope = _tenantScopeFactory.Create(userId) )
         {
             await _leaveService.DeleteAllForUserAsync(userId, cancellationToken);
@@ -35,7 +30,7 @@ public partial class UserService : IUserService
             }
         }
 
-        // = 0.4. Удаляем пользователя из всех команд.
+        // Remove the user from all teams.
         {
             var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
             foreach ( var team in teams )
@@ -49,16 +44,16 @@ public partial class UserService : IUserService
             }
         }
 
-        // = 0.5. Удаляем пользовательские настройки рабочего времени.
-        await RemoveCustomWorkTimeForAllUsers(userId, cancellationToken).ConfigureAwait(false);
+        // Delete the user's custom work time settings.
+        await RemoveCustomWorkTimeOfUser(userId, cancellationToken).ConfigureAwait(false);
         
-        // = 0.6. Удаляем скриншоты пользователя.
+        // Delete the user's screenshots.
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(userId.ToString(), cancellationToken).ConfigureAwait(false);
 
-        // = 1. Удаляем пользователя.
+        // Delete the user.
         await _userDatabase.DeleteAsync(userId, cancellationToken).ConfigureAwait(false);
 
-        // = 2. Сбрасываем индивидуальные настройки приложения для пользовательского scope.
+        // Reset the settings of the user's scope.
         using var settingsUpdater = await _globalAppSettings.GetUpdaterAsync(
             new[] { new SettingsScope("User", userId.ToString()) }, null, cancellationToken).ConfigureAwait(false);
         var rootKeys = settingsUpdater.GetAllRootKeys();

@@ -16,7 +16,7 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task RemoveCustomWorkTimeForAllUsers(int userId,
+        public async Task RemoveCustomWorkTimeOfUser(int userId,
             CancellationToken cancellationToken)
         {
             var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot(null, false);
@@ -24,24 +24,24 @@ namespace Oblatix.ManicTime.Server.Users
                 globalAppSettingsSnapshot.AuthenticationType() == "OpenIdConnect" &&
                 globalAppSettingsSnapshot.Get<bool>("multitenancy.enabled");
 
-            using var result = useUserUpdater
+            using var settingsUpdater = useUserUpdater
                 ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
                 : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
-            var customWorkTime = result.GetWorkTimeCustomWorkTime();
+            var customWorkTime = settingsUpdater.GetWorkTimeCustomWorkTime();
 
             var removedCustomWorkTimes = customWorkTime.Where(_ => _.OwnerId == userId).ToArray();
             if (removedCustomWorkTimes.Any())
             {
                 customWorkTime.RemoveRange(removedCustomWorkTimes);
 
-                result.SetWorkTimeCustomWorkTime(customWorkTime);
+                settingsUpdater.SetWorkTimeCustomWorkTime(customWorkTime);
 
-                await result.CommitAsync(cancellationToken)
+                await settingsUpdater.CommitAsync(cancellationToken)
                     .ConfigureAwait(false);
             }
         }
 
-        public async Task DeleteUserTimelines(
+        public async Task DeleteUserTimelinesAsync(
             int userId, CancellationToken cancellationToken)
         {
             var timelines = await _timelineService.GetTimelinesAsync(cancellationToken)

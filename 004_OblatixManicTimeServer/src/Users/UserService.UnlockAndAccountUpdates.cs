@@ -51,8 +51,8 @@ public partial class UserService : IUserService
 
         var token = UserSecretEncoding.Encode(manicTimeUser.Token);
         var cookieSecret = UserSecretEncoding.Encode(manicTimeUser.CookieSecret);
-        var unlocked = dbUser.ResetPasswordHard(passwordHash, token, cookieSecret);
-        return await _userDatabase.SaveAsync(unlocked, cancellationToken).ConfigureAwait(false);
+        var resetUser = dbUser.ResetPasswordHard(passwordHash, token, cookieSecret);
+        return await _userDatabase.SaveAsync(resetUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task UpdateNameFromActiveDirectory(ServerUser user, CancellationToken cancellationToken)

@@ -15,9 +15,9 @@ namespace Oblatix.ManicTime.Server.Users
         [SupportedOSPlatform("windows")]
         public WindowsUser? Find(string username)
         {
-            var username_ = (username.Contains('\\') || username.Contains('@')) ?
+            var accountName = (username.Contains('\\') || username.Contains('@')) ?
                  username : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username;
-            var ntAccount = new NTAccount(username_);            
+            var ntAccount = new NTAccount(accountName);            
             try
             {
                 return FindByIdentityReference(ntAccount.Translate(typeof(SecurityIdentifier)));
