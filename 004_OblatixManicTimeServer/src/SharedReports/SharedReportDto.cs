@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server.SharedReports
 			);
 		}
 
-		public static SharedReportDto CreateFromDto(SharedReport report)
+		public static SharedReportDto CreateFromSharedReport(SharedReport report)
 		{
 			if (report == null)
 				return null;

@@ -5,7 +5,7 @@ namespace Oblatix.ManicTime.Server.SharedReports
 {
 	public class SharedReportSaved
 	{
-		public int TeamId => SharedReportBeforeSave?.Id ?? SharedReportAfterSave.Id;
+		public int SharedReportId => SharedReportBeforeSave?.Id ?? SharedReportAfterSave.Id;
 
 		public SharedReport SharedReportBeforeSave { get; }
 		public SharedReport SharedReportAfterSave { get; }

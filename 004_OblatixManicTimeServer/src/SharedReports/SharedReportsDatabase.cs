@@ -30,8 +30,7 @@ namespace Oblatix.ManicTime.Server.SharedReports
 		{
 			using (var profiledTask = Profiler.Task("SharedReportsDatabase.GetAll"))
 			{
-				var teams = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-				return teams;
+				return await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 			}
 		}
 
@@ -39,8 +38,7 @@ namespace Oblatix.ManicTime.Server.SharedReports
 		{
 			using (var profiledTask = Profiler.Task("SharedReportsDatabase.Get"))
 			{
-				var report = await _documentDatabase.GetSingleAsync(id, cancellationToken).ConfigureAwait(false);
-				return report;
+				return await _documentDatabase.GetSingleAsync(id, cancellationToken).ConfigureAwait(false);
 			}
 		}
 
@@ -53,7 +51,7 @@ namespace Oblatix.ManicTime.Server.SharedReports
 			}
 		}
 
-		public async Task<SharedReport[]> GetSharedReportByOwnerAsync(string ownerId, CancellationToken cancellationToken)
+		public async Task<SharedReport[]> GetSharedReportsByOwnerAsync(string ownerId, CancellationToken cancellationToken)
 		{
 			using (var profiledTask = Profiler.Task("SharedReportsDatabase.GetForOwner"))
 			{
@@ -143,11 +141,11 @@ namespace Oblatix.ManicTime.Server.SharedReports
 					sharedReportConfiguration,
 					dto => dto.CreateSharedReport(),
 					Convert.ToInt32,
-					SharedReportDto.CreateFromDto,
+					SharedReportDto.CreateFromSharedReport,
 					Convert.ToString,
-					userGroupMappings => userGroupMappings.Id,
-					userGroupMappings => userGroupMappings.Timestamp,
-					userGroupMappings => userGroupMappings.UpdatedUtcTime,
+					sharedReport => sharedReport.Id,
+					sharedReport => sharedReport.Timestamp,
+					sharedReport => sharedReport.UpdatedUtcTime,
 					TimeSpan.FromMinutes(5)
 				)
 			);

@@ -34,7 +34,7 @@ public class SharedReportSettingsController : Controller {
   public async Task<SharedReportSettingsViewModel[]> GetAll(CancellationToken cancellationToken) {
     await _authorizer.AssertAuthorizationAsync(Operation.EditSharedReportsSettings, cancellationToken);
     var sharedReports = _multitenancySettings.Enabled
-        ? await _sharedReportsDatabase.GetSharedReportByOwnerAsync(_requestStore.User.UserId.ToString(), cancellationToken)
+        ? await _sharedReportsDatabase.GetSharedReportsByOwnerAsync(_requestStore.User.UserId.ToString(), cancellationToken)
         : await _sharedReportsDatabase.GetSharedReportsAsync(cancellationToken);
     return sharedReports.Select(a => new SharedReportSettingsViewModel(a.Id, a.Name, a.Hash, a.TagCombinations, (TagLabelFilterType)a.BillableFilterType)).ToArray();
   }
@@ -97,7 +97,7 @@ public class SharedReportSettingsController : Controller {
 
   async Task<bool> IsOwnedByCurrentUserAsync(int id, CancellationToken cancellationToken) {
     if (!_multitenancySettings.Enabled) return true;
-    var ownedReports = await _sharedReportsDatabase.GetSharedReportByOwnerAsync(_requestStore.User.UserId.ToString(), cancellationToken);
+    var ownedReports = await _sharedReportsDatabase.GetSharedReportsByOwnerAsync(_requestStore.User.UserId.ToString(), cancellationToken);
     return ownedReports.Any(a => a.Id == id);
   }
 }
