@@ -36,7 +36,7 @@ namespace Oblatix.ManicTime.Server.PasswordPolicy
 
             if (password.Length > _maxPasswordLength)
             {
-                return new PasswordValidatorResult(false, GetDefaultPasswordToLongMessage(),
+                return new PasswordValidatorResult(false, GetDefaultPasswordTooLongMessage(),
                     PasswordValidatorResultType.TooLong);
             }
 
@@ -77,7 +77,7 @@ namespace Oblatix.ManicTime.Server.PasswordPolicy
             return new PasswordValidatorResult(true, GetDefaultOkMessage(), PasswordValidatorResultType.Ok);
         }
         
-        private string GetDefaultPasswordToLongMessage() =>
+        private string GetDefaultPasswordTooLongMessage() =>
             $"Password must not be longer than {_maxPasswordLength} characters.";
         
         private string GetDefaultOkMessage() => "OK.";

@@ -55,11 +55,11 @@ public class ScreenshotsDiagnosticsService
                 cancellationToken).ConfigureAwait(false);
         }
 
-        var allScreenshotDocuments = GetAllScreenshotEnvironmentData(screenshotDocuments, captureDirsByStorageId);
+        var screenshotEnvironmentData = GetAllScreenshotEnvironmentData(screenshotDocuments, captureDirsByStorageId);
         
         var diagnosticsViewModels = new List<ScreenshotsDiagnosticsViewModel>();
         
-        foreach (var screenshotEnvironmentDataItem in allScreenshotDocuments)
+        foreach (var screenshotEnvironmentDataItem in screenshotEnvironmentData)
         {
             var captureDir = captureDirsByStorageId.FirstOrDefault(
                 a => a.UserId.ToString() == screenshotEnvironmentDataItem.UserId

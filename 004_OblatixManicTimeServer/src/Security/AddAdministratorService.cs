@@ -35,8 +35,7 @@ namespace Oblatix.ManicTime.Server.Security
 
 		public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
 		{
-			var result = await _securityService.StartAsync(cancellationToken).ConfigureAwait(false);
-			return result;
+			return await _securityService.StartAsync(cancellationToken).ConfigureAwait(false);
 		}
 
         public Task StopAsync(CancellationToken cancellationToken)

@@ -47,7 +47,7 @@ public class AuthorizerCache : IDisposable, ICacheThingsAsync
 		}
 
 		using var profilerTask = Profiler.Task("AuthorizerCache.RefreshIfStale");
-		using var refreshLock = await _refreshLock.LockAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		using var refreshLock = await _refreshLock.LockAsync(cancellationToken).ConfigureAwait(false);
 		if (_cacheEnabled && _timeSinceLastFullUpdate is { } stopwatch2 && stopwatch2.Elapsed < maxAge)
 		{
 			return;
@@ -61,9 +61,9 @@ public class AuthorizerCache : IDisposable, ICacheThingsAsync
 		{
 			[ResourceKey.Server] = defaultOperations
 		};
-		_defaultAuthorizedResourceIds = defaultServerRole.Permissions.ToDictionary(operation => (type: ResourceKey.Server.Type, operation: operation), (Operation _) => new[] { ResourceKey.Server.Id });
-		var serverRoleMembers = await _serverRoleDatabase.GetServerRoleMembersAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-		var authorizedOperationsByMemberId = serverRoleMembers.GroupBy((ServerRoleMember member) => member.MemberId).ToDictionary((IGrouping<int, ServerRoleMember> memberGroup) => memberGroup.Key, (IGrouping<int, ServerRoleMember> memberGroup) => memberGroup.GroupBy((ServerRoleMember member) => member.ResourceRoleKey.ResourceKey).ToDictionary((IGrouping<ResourceKey, ServerRoleMember> resourceGroup) => resourceGroup.Key, (IGrouping<ResourceKey, ServerRoleMember> resourceGroup) => resourceGroup.SelectMany((ServerRoleMember member) => ServerRole.Get(member.ResourceRoleKey.RoleId).Permissions).ToHashSet()));
+		_defaultAuthorizedResourceIds = defaultServerRole.Permissions.ToDictionary(operation => (type: ResourceKey.Server.Type, operation: operation), _ => new[] { ResourceKey.Server.Id });
+		var serverRoleMembers = await _serverRoleDatabase.GetServerRoleMembersAsync(cancellationToken).ConfigureAwait(false);
+		var authorizedOperationsByMemberId = serverRoleMembers.GroupBy(member => member.MemberId).ToDictionary(memberGroup => memberGroup.Key, memberGroup => memberGroup.GroupBy(member => member.ResourceRoleKey.ResourceKey).ToDictionary(resourceGroup => resourceGroup.Key, resourceGroup => resourceGroup.SelectMany(member => ServerRole.Get(member.ResourceRoleKey.RoleId).Permissions).ToHashSet()));
 		foreach (var item in authorizedOperationsByMemberId)
 		{
 			if (!item.Value.ContainsKey(ResourceKey.Server))
@@ -73,7 +73,7 @@ public class AuthorizerCache : IDisposable, ICacheThingsAsync
 		}
 
 		_authorizedOperationsByMemberId = authorizedOperationsByMemberId;
-		_authorizedResourceIds = serverRoleMembers.SelectMany((ServerRoleMember member) => ServerRole.Get(member.ResourceRoleKey.RoleId).Permissions, (ServerRoleMember member, Operation operation) => (Member: member, Operation: operation)).GroupBy(entry => (MemberId: entry.Member.MemberId, ResourceType: entry.Member.ResourceRoleKey.ResourceKey.Type, Operation: entry.Operation))
+		_authorizedResourceIds = serverRoleMembers.SelectMany(member => ServerRole.Get(member.ResourceRoleKey.RoleId).Permissions, (member, operation) => (Member: member, Operation: operation)).GroupBy(entry => (MemberId: entry.Member.MemberId, ResourceType: entry.Member.ResourceRoleKey.ResourceKey.Type, Operation: entry.Operation))
 			.ToDictionary(group => group.Key, group => group.Select(entry => entry.Member.ResourceRoleKey.ResourceKey.Id).Distinct().ToArray());
 		_timeSinceLastFullUpdate = Stopwatch.StartNew();
 	}
@@ -99,7 +99,7 @@ public class AuthorizerCache : IDisposable, ICacheThingsAsync
 
 	public async Task EnableCacheAsync(bool enabled, CancellationToken cancellationToken)
 	{
-		using var refreshLock = await _refreshLock.LockAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		using var refreshLock = await _refreshLock.LockAsync(cancellationToken).ConfigureAwait(false);
 		_cacheEnabled = enabled;
 		_authorizedOperationsByMemberId = new();
 		_authorizedResourceIds = new();
@@ -122,7 +122,7 @@ public class AuthorizerCache : IDisposable, ICacheThingsAsync
 
 	private async Task InvalidateCacheAsync()
 	{
-		using var refreshLock = await _refreshLock.LockAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+		using var refreshLock = await _refreshLock.LockAsync(CancellationToken.None).ConfigureAwait(false);
 		_timeSinceLastFullUpdate = null;
 	}
 }

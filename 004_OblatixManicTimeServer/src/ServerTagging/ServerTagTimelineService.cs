@@ -34,8 +34,7 @@ namespace Oblatix.ManicTime.Server.ServerTagging
             var users = await _userDatabase.GetUsersAsync(cancellationToken, userId).ConfigureAwait(false); //must exist
             if (users.Any())
             {
-                var tagTimeline = await _timelineService.GetTimelineBySingleInstanceKeyAsync(GenerateServerTagSingleInstanceKey(userId), cancellationToken).ConfigureAwait(false);
-                return tagTimeline;
+                return await _timelineService.GetTimelineBySingleInstanceKeyAsync(GenerateServerTagSingleInstanceKey(userId), cancellationToken).ConfigureAwait(false);
             }
 
             return null;

@@ -12,14 +12,14 @@ public class MigrateFromServerSettingsToGlobalAppSettingsService : IStartupServi
 {
     private readonly GlobalAppSettings _globalAppSettings;
     private readonly DocumentDatabase _documentDatabase;
-    private readonly IServerSettingsService _serverSettings;
+    private readonly IServerSettingsService _serverSettingsService;
 
     public MigrateFromServerSettingsToGlobalAppSettingsService(GlobalAppSettings globalAppSettings, 
-        DocumentDatabase documentDatabase, IServerSettingsService serverSettings)
+        DocumentDatabase documentDatabase, IServerSettingsService serverSettingsService)
     {
         _globalAppSettings = globalAppSettings;
         _documentDatabase = documentDatabase;
-        _serverSettings = serverSettings;
+        _serverSettingsService = serverSettingsService;
     }
 
     public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
@@ -37,7 +37,7 @@ public class MigrateFromServerSettingsToGlobalAppSettingsService : IStartupServi
             await MergeDynamicSettingsWithGlobalAppSettings(_globalAppSettings, dynamicSettings);
             
             serverSettings.MigratedUtcDate = DateTime.UtcNow;
-            await _serverSettings.SaveAsync(serverSettings, cancellationToken).ConfigureAwait(false); // Save for possible codebase roll-back when migration not finished yet
+            await _serverSettingsService.SaveAsync(serverSettings, cancellationToken).ConfigureAwait(false); // Save for possible codebase roll-back when migration not finished yet
         }
 
         // Delete after 3 months

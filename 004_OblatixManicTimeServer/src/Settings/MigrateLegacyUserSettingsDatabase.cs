@@ -38,16 +38,13 @@ public class MigrateLegacyUserSettingsDatabase : IDocumentDatabase
 
     public async Task<UserSettings[]> GetSettingsForAllUsers(CancellationToken cancellationToken)
     {
-        UserSettings[] userSettings = await _documentDatabase.GetAsync<UserSettings>(
+        return await _documentDatabase.GetAsync<UserSettings>(
             DocumentQuery.All,
             cancellationToken).ConfigureAwait(false);
-
-        return userSettings;
     }
 
     public async Task<UserSettings> SaveSettings(UserSettings userSettings, CancellationToken cancellationToken)
     {
-        UserSettings result = await _documentDatabase.UpdateAsync(userSettings, cancellationToken).ConfigureAwait(false);
-        return result;
+        return await _documentDatabase.UpdateAsync(userSettings, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -20,7 +20,7 @@ public class PredefinedSmtpProviderDic
         _globalAppSettings = globalAppSettings;
     }
 
-    private void CreateDictionaryAsync()
+    private void CreateDictionary()
     {
         IGlobalAppSettingsSnapshot globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot();
         _dictionary = new Dictionary<int, PredefinedSmtpProvider>
@@ -39,13 +39,13 @@ public class PredefinedSmtpProviderDic
 
     public List<PredefinedSmtpProvider> GetAll()
     {
-        CreateDictionaryAsync();
+        CreateDictionary();
         return _dictionary.Values.ToList();
     }
 
     public PredefinedSmtpProvider Get(int id)
     {
-        CreateDictionaryAsync();
+        CreateDictionary();
         if (_dictionary.ContainsKey(id))
         {
             return _dictionary[id];

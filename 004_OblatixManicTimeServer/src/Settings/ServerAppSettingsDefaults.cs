@@ -42,7 +42,7 @@ namespace Oblatix.ManicTime.Server.Settings
 
 				.Update("email.authEnabled", false)
 				.Update("email.fromDisplayName", "ManicTime Report")
-				.Update("email.smtpProviderId", 0)
+				.Update("email.smtpProviderId", PredefinedSmtpProviderDic.Custom)
 				.Update("email.sslEnabled", false)
 
 				.Update("emailReporting.reports", new EmailReport[0])

@@ -49,15 +49,13 @@ namespace Oblatix.ManicTime.Server.Settings
 				}
 			}
 
-			var result = settings;
-
 			// fall back to Global Settings file or to runtime calculated values here :)
-			result.ServerUrl = _globalAppSettings.GetSnapshot().GetActualServerUrl().NullIfEmpty()
+			settings.ServerUrl = _globalAppSettings.GetSnapshot().GetActualServerUrl().NullIfEmpty()
 				?? settings.ServerUrl.NullIfEmpty()
 				?? settings.MailingSettings?.ServerUrl.NullIfEmpty()
 				?? _webHost.Url;
 
-			return result;
+			return settings;
 		}
 
 

@@ -27,7 +27,7 @@ namespace Oblatix.ManicTime.Server.TagCombinationLists
             {
                 var sourceSettings = await _tagCombinationListService.GetSourceSettingsAsync(cancellationToken).ConfigureAwait(false);
 
-                AssertTagCombinationListSourceSettingsChanged(sourceSettings);
+                AssertTagCombinationListSourceSettingsUnchanged(sourceSettings);
 
                 await UpdateFromFileAsync(sourceSettings.SourceFilePath, cancellationToken).ConfigureAwait(false);
             }
@@ -57,14 +57,14 @@ namespace Oblatix.ManicTime.Server.TagCombinationLists
 
             var sourceSettings = await _tagCombinationListService.GetSourceSettingsAsync(cancellationToken).ConfigureAwait(false);
 
-            AssertTagCombinationListSourceSettingsChanged(sourceSettings, filePath);
+            AssertTagCombinationListSourceSettingsUnchanged(sourceSettings, filePath);
 
             await _tagCombinationListService.SaveAsync(TagsParser.LineParser.ParseTagCombinationLists(text), cancellationToken).ConfigureAwait(false);
 
             _lastFileInfo = currentFileInfo;
         }
 
-        private void AssertTagCombinationListSourceSettingsChanged(TagCombinationListSourceSettings settings, string filePath = null)
+        private void AssertTagCombinationListSourceSettingsUnchanged(TagCombinationListSourceSettings settings, string filePath = null)
         {
             if (settings.SourceType != TagCombinationListSourceType.File)
             {

@@ -36,10 +36,9 @@ public class TagCombinationListService
 
     public async Task<TagCombinationListDocument?> GetAsync(CancellationToken cancellationToken)
     {
-        var document = await _tagCombinationListDocumentDatabases.TagCombinationListDocumentDatabase
+        return await _tagCombinationListDocumentDatabases.TagCombinationListDocumentDatabase
                                                                  .GetSingleAsync(0, cancellationToken)
                                                                  .ConfigureAwait(false);
-        return document;
     }
 
     public async Task<TagCombinationListDocument> SaveAsync(Dictionary<string[], string[]> tagCombinations,
@@ -55,15 +54,15 @@ public class TagCombinationListService
 
         var (parsedTagCombinations, unparsedTagCombinations) = TagCombinationListServiceHelper.GetTagCombinations(tagCombinations);
 
-        var createNewDocument = document != null
+        var newDocument = document != null
                                     ? TagCombinationListDocument.Update(document, parsedTagCombinations, unparsedTagCombinations)
                                     : TagCombinationListDocument.CreateNew(parsedTagCombinations, unparsedTagCombinations);
 
-        if (createNewDocument.Timestamp is null)
-            return await _tagCombinationListDocumentDatabases.TagCombinationListDocumentDatabase.CreateAsync(createNewDocument, cancellationToken)
+        if (newDocument.Timestamp is null)
+            return await _tagCombinationListDocumentDatabases.TagCombinationListDocumentDatabase.CreateAsync(newDocument, cancellationToken)
                                                              .ConfigureAwait(false);
         else
-            return await _tagCombinationListDocumentDatabases.TagCombinationListDocumentDatabase.UpdateAsync(createNewDocument, cancellationToken)
+            return await _tagCombinationListDocumentDatabases.TagCombinationListDocumentDatabase.UpdateAsync(newDocument, cancellationToken)
                                                              .ConfigureAwait(false);
     }
 
@@ -79,20 +78,20 @@ public class TagCombinationListService
 
         var existingSettings = document?.GetSettings() ?? TagCombinationListSourceSettings.Default;
 
-        var createNewDocument = document != null
+        var newDocument = document != null
                                     ? TagCombinationListSourceSettingsDocument.Update(document,
                                                                                       sourceSettings.SourceType,
                                                                                       sourceSettings.SourceFilePath)
                                     : TagCombinationListSourceSettingsDocument.CreateNew(sourceSettings.SourceType,
                                                                                          sourceSettings.SourceFilePath);
 
-        if (createNewDocument.Timestamp is null)
+        if (newDocument.Timestamp is null)
             _ = await _tagCombinationListDocumentDatabases.TagCombinationListSourceSettingsDocumentDatabase
-                                                          .CreateAsync(createNewDocument, cancellationToken)
+                                                          .CreateAsync(newDocument, cancellationToken)
                                                           .ConfigureAwait(false);
         else
             _ = await _tagCombinationListDocumentDatabases.TagCombinationListSourceSettingsDocumentDatabase
-                                                          .UpdateAsync(createNewDocument, cancellationToken)
+                                                          .UpdateAsync(newDocument, cancellationToken)
                                                           .ConfigureAwait(false);
 
         var sourceSettingsChanged = existingSettings.SourceFilePath != sourceSettings.SourceFilePath
@@ -151,7 +150,7 @@ public class TagCombinationListService
         var username = _requestStore.User!.Username;
         var userId = _requestStore.User!.UserId;
 
-        var team = (await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+        var userTeams = (await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
                    .Where(a => a.Members.Any(c => c.UserId == userId))
                    .ToArray();
 
@@ -159,7 +158,7 @@ public class TagCombinationListService
                                                         tagCombinationListDocument.TagCombinations,
                                                         username,
                                                         userId,
-                                                        team,
+                                                        userTeams,
                                                         (a, c, d) => TagsParser.TagCombinations.GetForTeamOrUser(a, c,
                                                                                                                  d.Select(f => f.Name)
                                                                                                                      .ToHashSet(StringComparer.OrdinalIgnoreCase)));

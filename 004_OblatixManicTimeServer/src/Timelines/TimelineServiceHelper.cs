@@ -85,9 +85,8 @@ namespace Oblatix.ManicTime.Server.Timelines
                 var otherTeamMembersUserIsAuthorized = await GetOtherTeamMembersCurrentUserIsAuthorizedAsync(operation, cancellationToken)
                     .ConfigureAwait(false);
 
-                return timelines.Where(a =>
+                return timelines.Where(timeline =>
                 {
-                    var timeline = a;
                     if (timeline.OwnerId == _requestStore.User.UserId)
                     {
                         return true;
@@ -262,10 +261,10 @@ namespace Oblatix.ManicTime.Server.Timelines
             Operation operation,
             CancellationToken cancellationToken)
         {
-            var teams = await GetOtherTeamMembersCurrentUserIsAuthorizedAsync(operation, cancellationToken)
+            var teamMembers = await GetOtherTeamMembersCurrentUserIsAuthorizedAsync(operation, cancellationToken)
                 .ConfigureAwait(false);
 
-            return teams?
+            return teamMembers?
                 .Where(a => string.IsNullOrEmpty(a.DeviceName))
                 .Select(a => a.UserId)
                 .Distinct()
@@ -285,7 +284,7 @@ namespace Oblatix.ManicTime.Server.Timelines
         private async Task<bool> IsAuthorizedAsync(
             ServerUser user,
             Operation operation,
-            IEnumerable<TeamMember> otherUserIdsCurrentUserIsAuthorized,
+            IEnumerable<TeamMember> otherTeamMembersCurrentUserIsAuthorized,
             int ownerId,
             string deviceName,
             CancellationToken cancellationToken)
@@ -295,7 +294,7 @@ namespace Oblatix.ManicTime.Server.Timelines
                 return user is null ||
                     user.UserId == ownerId ||
                     await _authorizer.IsAuthorizedAsync(operation, cancellationToken).ConfigureAwait(false) ||
-                    otherUserIdsCurrentUserIsAuthorized.Any(a => a.Includes(ownerId, deviceName));
+                    otherTeamMembersCurrentUserIsAuthorized.Any(a => a.Includes(ownerId, deviceName));
             }
         }
 

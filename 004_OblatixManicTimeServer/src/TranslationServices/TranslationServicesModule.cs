@@ -11,7 +11,7 @@ namespace Oblatix.ManicTime.Server.TranslationServices
             builder.RegisterType<TranslationService>().SingleInstance();
             builder.RegisterType<TranslationCache>().SingleInstance();
             builder.RegisterType<LanguagesEnumerator>().SingleInstance();
-            // The plug-ins' translations; the plug-in loading (Plugins/PluginsModule.cs) is not in the build yet.
+            // The plug-ins' translations.
             builder.RegisterType<PluginManager>().SingleInstance();
         }
     }

@@ -19,19 +19,19 @@ public static class HttpRequestExtensions
 
     public static string[] GetPossibleUrls(this HttpRequest request, WebHostConfiguration configuration, string path)
     {
-        string Bed(int a) => a == 80 ? string.Empty : $":{a}";
+        string PortSuffix(int port) => port == 80 ? string.Empty : $":{port}";
 
-        var s = configuration.HostName;
+        var hostName = configuration.HostName;
 
-        if (!s.IsAnyOf("+", "*"))
+        if (!hostName.IsAnyOf("+", "*"))
         {
             return new[] { $"{configuration.Url}/{path}" };
         }
 
-        var res = new List<string>
+        var urls = new List<string>
         {
             GetAbsoluteUrl(request, path),
-            $"{configuration.Protocol}://{System.Environment.MachineName.ToLowerInvariant()}{Bed(configuration.PortNumber)}/{configuration.VirtualDir}{path}",
+            $"{configuration.Protocol}://{System.Environment.MachineName.ToLowerInvariant()}{PortSuffix(configuration.PortNumber)}/{configuration.VirtualDir}{path}",
         };
 
         bool IsDnsEligible(UnicastIPAddressInformation a)
@@ -46,11 +46,11 @@ public static class HttpRequestExtensions
             }
         }
 
-        res.AddRange(NetworkInterface.GetAllNetworkInterfaces()
+        urls.AddRange(NetworkInterface.GetAllNetworkInterfaces()
             .SelectMany(a => a.GetIPProperties().UnicastAddresses)
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && IsDnsEligible(a))
-            .Select(a => $"{configuration.Protocol}://{a.Address.ToString().ToLowerInvariant()}{Bed(configuration.PortNumber)}/{configuration.VirtualDir}")
+            .Select(a => $"{configuration.Protocol}://{a.Address.ToString().ToLowerInvariant()}{PortSuffix(configuration.PortNumber)}/{configuration.VirtualDir}")
             .Select(a=> a + path));
-        return res.Select(a=> a.TrimEnd('/')).Distinct().ToArray();
+        return urls.Select(a=> a.TrimEnd('/')).Distinct().ToArray();
     }
 }

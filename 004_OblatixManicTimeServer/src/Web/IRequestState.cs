@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Oblatix.ManicTime.Server.Web;
 
-public interface IRequestSate
+public interface IRequestState
 {
     object this[string key] { get; set; }
 

@@ -5,7 +5,7 @@ using System.Web;
 
 namespace Oblatix.ManicTime.Server.Web;
 
-public class RequestSate : IRequestSate, IEnumerable<KeyValuePair<string, object>>
+public class RequestState : IRequestState, IEnumerable<KeyValuePair<string, object>>
 {
     #region Instance Fields
     private readonly IDictionary<string, object> _state = new Dictionary<string, object>();

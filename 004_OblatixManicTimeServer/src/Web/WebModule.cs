@@ -10,7 +10,7 @@ public class WebModule : Module
     {
         builder.RegisterType<AutofacLifetimeScopeTaskRunner>().As<IScopedTaskRunner>().SingleInstance();
         builder.RegisterType<AutofacServiceRegistry>().As<IServiceRegistry>().InstancePerLifetimeScope();
-        builder.RegisterType<RequestSate>().As<IRequestSate>().InstancePerLifetimeScope();
+        builder.RegisterType<RequestState>().As<IRequestState>().InstancePerLifetimeScope();
         builder.RegisterType<UrlHelper>().InstancePerLifetimeScope();
     }
     #endregion

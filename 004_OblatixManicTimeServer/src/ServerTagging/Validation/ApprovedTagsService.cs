@@ -45,8 +45,7 @@ namespace Oblatix.ManicTime.Server.ServerTagging.Validation
                 createContainer: () =>
                 {
                     var tagCombs = GetApprovedTags(tagCombinationsWithHash);
-                    var container = ApprovedTagsContainer.Build(tagCombs, false);
-                    return container;
+                    return ApprovedTagsContainer.Build(tagCombs, false);
                 });
         }
     }

@@ -74,9 +74,9 @@ namespace Oblatix.ManicTime.Server.Timelines.Legacy
                         var timelineDtos = await _documentDatabase.GetAsync<LegacyTimelineDto>(DocumentQuery.All, cancellationToken).ConfigureAwait(false);
 
                         // Delete legacy timelines that do not have corresponding timeline
-                        var timelineDatabase1 = timelineDtos.Where(a => timelinePublishKeys.Contains((a.TimelineKey, a.PublishKey)));
+                        var existingTimelineDtos = timelineDtos.Where(a => timelinePublishKeys.Contains((a.TimelineKey, a.PublishKey)));
 
-                        var timelineByLegacyTimelineId = timelineDatabase1.ToDictionary(a => a.LegacyTimelineId);
+                        var timelineByLegacyTimelineId = existingTimelineDtos.ToDictionary(a => a.LegacyTimelineId);
                         var legacyTimelineIdByTimelinePublishKey = timelineByLegacyTimelineId.Values.ToDictionary(a => a.PublishKey, a => a.LegacyTimelineId);
 
                         if (timelineDtos.Length != timelineByLegacyTimelineId.Count)
