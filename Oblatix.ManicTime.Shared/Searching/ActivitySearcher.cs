@@ -43,7 +43,7 @@ public class ActivitySearcher
 		DbRow[] rows;
 		using (var connection = await _database.Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
 		{
-			rows = (await connection.QueryAsync(DbQuery.Create(sql, parameters.ToArray()), cancellationToken).ConfigureAwait(false)).ToArray();
+			rows = await connection.QueryAsync(DbQuery.Create(sql, parameters.ToArray()), cancellationToken).ConfigureAwait(false);
 		}
 
 		var publishKeyByReportId = reports.ToDictionary(a => a.ReportId, a => a.PublishKey);

@@ -25,7 +25,7 @@ public class SystemEnvironment : Dictionary<string, string>
 		var values = legacyEnvironment switch
 		{
 			null => Enumerable.Empty<KeyValuePair<string, object>>(),
-			JObject json => json.Properties().Select(a => KeyValuePair.Create(a.Name, (object)(a.Value as JValue)?.Value)),
+			JObject json => json.Properties().Select(a => KeyValuePair.Create(a.Name, (a.Value as JValue)?.Value)),
 			IDictionary<string, object> dictionary => dictionary,
 			_ => throw new ArgumentException("Unknown client environment: " + legacyEnvironment.GetType().Name),
 		};

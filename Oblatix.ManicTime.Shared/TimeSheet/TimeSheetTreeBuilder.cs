@@ -63,7 +63,7 @@ public class TimeSheetTreeBuilder
 
 	private int CellCount => Math.Max(1, _totals.ColumnCount);
 
-	public void AddActivitiy(TimeSheetActivity activity)
+	public void AddActivity(TimeSheetActivity activity)
 	{
 		var firstDay = (activity.StartTime.DateTime - _dayStartShift).Date;
 		var lastDay = (activity.EndTime.DateTime - _dayStartShift).AddTicks(-1).Date;

@@ -13,7 +13,7 @@ public static class UserSecretEncoding
 
 	public static string Encode(string secret) => secret.ToBase64();
 
-	public static string EncodeLockSecret(string storedLockSecret) => storedLockSecret.FromBase64();
+	public static string DecodeLockSecret(string storedLockSecret) => storedLockSecret.FromBase64();
 
-	public static string LockSecretToHex(this string storedLockSecret) => EncodeLockSecret(storedLockSecret);
+	public static string LockSecretToHex(this string storedLockSecret) => DecodeLockSecret(storedLockSecret);
 }

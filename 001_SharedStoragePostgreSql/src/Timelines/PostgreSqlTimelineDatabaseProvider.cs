@@ -31,7 +31,7 @@ public class PostgreSqlTimelineDatabaseProvider : ISqlTimelineDatabaseProvider
 			"and table_type <> 'VIEW'";
 	}
 
-	public string GetChangeRows(string changeLogKey)
+	public string GetChangeRowsSql(string changeLogKey)
 	{
 		return
 			"select LastSequence, ContentId " +

@@ -25,7 +25,7 @@ public partial class UserService : IUserService
             throw new ArgumentException("UnlockUser arguments are missing.");
         }
         var dbUser = (await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-        if (dbUser?.LockSecret is null || UserSecretEncoding.EncodeLockSecret(dbUser.LockSecret) != manicTimeUser.LockSecret) return null;
+        if (dbUser?.LockSecret is null || UserSecretEncoding.DecodeLockSecret(dbUser.LockSecret) != manicTimeUser.LockSecret) return null;
 
         var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
 

@@ -20,7 +20,7 @@ public interface ISqlTimelineDatabaseProvider
 
 	DbTable ContentTable(string changeLogKey);
 
-	string GetChangeRows(string changeLogKey);
+	string GetChangeRowsSql(string changeLogKey);
 
 	string GetContentSql(string changeLogKey);
 

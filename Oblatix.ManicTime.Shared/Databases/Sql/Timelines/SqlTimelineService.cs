@@ -248,7 +248,7 @@ public class SqlTimelineService : ITimelineService, ITimelineCache, ITimelineDat
 
 		var key = timeline.PublicChangeLog.Key;
 		using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-		var rows = await connection.QueryAsync(DbQuery.Create(_provider.GetChangeRows(key),
+		var rows = await connection.QueryAsync(DbQuery.Create(_provider.GetChangeRowsSql(key),
 			new DbQueryParameter("FromLastSequence", afterSequence + 1),
 			new DbQueryParameter("ToLastSequence", toSequence)), cancellationToken).ConfigureAwait(false);
 		var batches = new List<Change[]>();

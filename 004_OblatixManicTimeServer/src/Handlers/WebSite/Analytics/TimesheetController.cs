@@ -139,7 +139,7 @@ public class TimesheetController : Controller
                 {
                     matchCount++;
 
-                    timeSheetTreeBuilder.AddActivitiy(a);
+                    timeSheetTreeBuilder.AddActivity(a);
                 }
             }, cancellationToken);
 
